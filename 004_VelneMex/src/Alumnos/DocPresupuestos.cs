@@ -1,0 +1,13 @@
+using VelneMex.Documentos;
+
+namespace VelneMex.Alumnos
+{
+    class DocPresupuestos : DetDocumentos
+    {
+        public DocPresupuestos()
+        {
+            DocTabla = "Presupuestos";
+        }
+
+    }
+}

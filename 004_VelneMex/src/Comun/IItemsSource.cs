@@ -1,0 +1,9 @@
+using System.Collections;
+
+namespace VelneMex.Comun
+{
+    interface IItemsSource
+    {
+        IEnumerable ItemsSource { get; set; }
+    }
+}

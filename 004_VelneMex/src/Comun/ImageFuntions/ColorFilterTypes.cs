@@ -1,0 +1,9 @@
+namespace VelneMex.Comun.ImageFuntions
+{
+    public enum ColorFilterTypes
+    {
+        Red,
+        Green,
+        Blue
+    }
+}

@@ -1,0 +1,10 @@
+namespace VelneMex.Controles
+{
+    public enum ToastTipos
+    {
+        Warning,
+        Error,
+        Success,
+        Info
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Forms;
+using VelneMex.Controles;
+using TorleLio;
+using static VelneMex.Controles.Base;
+using static VelneMex.Controles.UIControles;
+
+namespace VelneMex.Dnis
+{
+    public enum TiposGrifos
+    {
+        Grifos4Esquinas,
+        Grifos4EsquinasPeque
+    }
+}

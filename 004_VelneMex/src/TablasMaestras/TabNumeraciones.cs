@@ -1,0 +1,25 @@
+using System.Windows;
+using System.Windows.Controls;
+
+using Galibo;
+using VelneMex.Controles;
+
+
+namespace VelneMex.TablasMaestras
+{
+    /// <summary>
+    /// Numbering table: list and details only.
+    /// </summary>
+    class TabNumeraciones : BaseTab
+    {
+        public TabNumeraciones()
+        {
+            ConFoto = false;
+
+            Titulo = "Numeraciones";
+
+            AddBase("Listado", typeof(BusNumeraciones));
+            AddBase("Detalles", typeof(DetNumeraciones));
+        }
+    }
+}

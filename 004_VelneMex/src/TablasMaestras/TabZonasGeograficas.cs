@@ -1,0 +1,10 @@
+using System.Windows;
+using System.Windows.Controls;
+
+using Galibo;
+using VelneMex.Controles;
+
+
+namespace VelneMex.TablasMaestras
+{
+}
