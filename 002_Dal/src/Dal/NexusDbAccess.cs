@@ -89,6 +89,12 @@ namespace Dal
             ConnectDb = null;
         }
 
+        public override void Dispose()
+        {
+            if (ConnectDb != null) CloseDb();
+            base.Dispose();
+        }
+
 
         public bool BeginTransaction()
         {

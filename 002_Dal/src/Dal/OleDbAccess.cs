@@ -111,6 +111,12 @@ namespace Dal
 
 		} //function
 
+		public override void Dispose()
+		{
+			CloseDb();
+			base.Dispose();
+		}
+
 		///====================================================
 		public bool BeginTransaction()
 		{
