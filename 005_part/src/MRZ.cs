@@ -154,8 +154,8 @@ public class MRZ
         {
             // Nacimiento is read as YYMMDD after a fixed prefix. Non-digits make int.Parse throw,
             // and an impossible month or day makes the DateTime constructor throw. Years before
-            // 1950 move forward a century.
-            return MinDate(new System.DateTime(int.Parse(p.bz(478999317) + Nacimiento.Substring(0, 2)), int.Parse(Nacimiento.Substring(2, 2)), int.Parse(Nacimiento.Substring(4, 2))), 1950);
+            // this year - 99 move forward a century, so a birth year never lies in the future.
+            return MinDate(new System.DateTime(int.Parse(p.bz(478999317) + Nacimiento.Substring(0, 2)), int.Parse(Nacimiento.Substring(2, 2)), int.Parse(Nacimiento.Substring(4, 2))), System.DateTime.Today.Year - 99);
         }
     }
 
