@@ -15,7 +15,7 @@ namespace TorleLio
 {
 	public partial class dbAccess
 	{
-		private partial struct DataTableRunner : IAsyncStateMachine
+		private partial struct TableBuilderState : IAsyncStateMachine
 		{
 			[DebuggerHidden]
 			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
@@ -132,9 +132,9 @@ namespace TorleLio
 					{
 						args = new dbAccess.TableQueryArgs();
 						args.Owner = this.Owner;
-						args.FlagOne = this.FlagOne;
-						args.FlagTwo = this.FlagTwo;
-						args.Number = this.Number;
+						args.OnlyActive = this.FlagOne;
+						args.OnlyPending = this.FlagTwo;
+						args.MaxRows = this.Number;
 					}
 					try
 					{
@@ -577,17 +577,17 @@ namespace TorleLio
 
 			void IAsyncStateMachine.MoveNext()
 			{
-				dbAccess.GuidDateArgs args = null;
+				dbAccess.GuidDateArgs2 args = null;
 				int num = this.State;
 				DataTable result;
 				try
 				{
 					if (num != 0)
 					{
-						args = new dbAccess.GuidDateArgs();
+						args = new dbAccess.GuidDateArgs2();
 						args.Owner = this.Owner;
-						args.Id = this.Id;
-						args.Date = this.Date;
+						args.UserId = this.Id;
+						args.ReadDate = this.Date;
 					}
 					try
 					{
@@ -596,7 +596,7 @@ namespace TorleLio
 						{
 							// The id and date are captured together, so both come from the same
 							// call.
-							awaiter = Task.Run<DataTable>(new Func<DataTable>(args.SelectByGuidAndDate)).GetAwaiter();
+							awaiter = Task.Run<DataTable>(new Func<DataTable>(args.LoadAndMarkRead)).GetAwaiter();
 							if (!awaiter.IsCompleted)
 							{
 								this.State = 0;
@@ -662,15 +662,15 @@ namespace TorleLio
 					{
 						args = new dbAccess.FlaggedArgs();
 						args.Owner = this.Owner;
-						args.Flag = this.Flag;
-						args.Text = this.Text;
+						args.IncludeHidden = this.Flag;
+						args.Filter = this.Text;
 					}
 					try
 					{
 						TaskAwaiter<DataTable> awaiter;
 						if (num != 0)
 						{
-							awaiter = Task.Run<DataTable>(new Func<DataTable>(args.Fetch)).GetAwaiter();
+							awaiter = Task.Run<DataTable>(new Func<DataTable>(args.SelectFiltered)).GetAwaiter();
 							if (!awaiter.IsCompleted)
 							{
 								this.State = 0;
@@ -938,14 +938,14 @@ namespace TorleLio
 					{
 						args = new dbAccess.IdOnlyArgs();
 						args.Owner = this.Owner;
-						args.Id = this.Id;
+						args.AccountId = this.Id;
 					}
 					try
 					{
 						TaskAwaiter<DataTable> awaiter;
 						if (num != 0)
 						{
-							awaiter = Task.Run<DataTable>(new Func<DataTable>(args.Fetch)).GetAwaiter();
+							awaiter = Task.Run<DataTable>(new Func<DataTable>(args.LoadAccountTable)).GetAwaiter();
 							if (!awaiter.IsCompleted)
 							{
 								this.State = 0;

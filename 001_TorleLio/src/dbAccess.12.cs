@@ -158,20 +158,20 @@ namespace TorleLio
 
         public async Task<DataTable> ProcessGroupsAsync(bool isActive, bool includeAll, bool recursive, bool flag, Guid scopeId, Guid userId, int depth)
         {
-            ProcessGroupsQuery query = new ProcessGroupsQuery
+            FilteredTableQuery3 query = new FilteredTableQuery3
             {
                 Owner = this,
-                IsActive = isActive,
-                IncludeAll = includeAll,
-                Recursive = recursive,
-                Flag = flag,
-                ScopeId = scopeId,
-                UserId = userId,
-                Depth = depth
+                FilterOne = isActive,
+                FilterTwo = includeAll,
+                FilterThree = recursive,
+                FilterFour = flag,
+                SchoolId = scopeId,
+                TeacherId = userId,
+                Page = depth
             };
             try
             {
-                return await Task.Run(() => query.Load());
+                return await Task.Run(() => query.LoadFiltered());
             }
             catch (Exception ex)
             {
@@ -341,10 +341,10 @@ namespace TorleLio
 
         public async Task<DataTable> GetFlagTableAsync(bool flag)
         {
-            FlagTableQuery query = new FlagTableQuery { Owner = this, Flag = flag };
+            BoolLoadContext query = new BoolLoadContext { Owner = this, IncludeExtra = flag };
             try
             {
-                return await Task.Run(() => query.Load());
+                return await Task.Run(() => query.LoadCachedResults());
             }
             catch (Exception ex)
             {

@@ -4,7 +4,6 @@ using System.Data;
 using System.Globalization;
 using System.Threading.Tasks;
 using Dal;
-using Winsvcs;
 
 namespace TorleLio
 {
@@ -455,10 +454,10 @@ namespace TorleLio
 		{
 			SyncTableContext context = new SyncTableContext();
 			context.Owner = this;
-			context.TableName = strTabla;
+			context.Name = strTabla;
 			try
 			{
-				return await Task.Run(new Func<DataTable>(context.LoadTable));
+				return await Task.Run(new Func<DataTable>(context.SearchByName));
 			}
 			catch (Exception ex)
 			{

@@ -9,17 +9,8 @@ using System.Management;
 using System.Threading.Tasks;
 using System.Web;
 using System.Xml.Serialization;
-using static BaseCon.Excepciones;
-using static BaseGlobal.GlobalSettings;
 using System.Collections.Generic;
 using Dal;
-using static BaseWS.WS;
-using Common.CmdR4;
-using static TorleLio.Common;
-using static CoreCore4.Constantes;
-using static Systema.Registros;
-using static TorleLio.OpcionesPresupuesto;
-using static TorleLio.OpcionesFactura;
 namespace TorleLio {
     public partial class dbAccess {
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Linq;
 using Dal;
-using BaseWS;
 using System.Web;
 using System.Threading.Tasks;
 using System.IO.Compression;

@@ -203,7 +203,7 @@ namespace TorleLio
             }
         }
 
-        public async System.Threading.Tasks.Task<System.Data.DataTable> getTelefonosSeleccionado()
+        public async System.Threading.Tasks.Task<System.Data.DataTable> getTelefonosSeleccionado_Old()
         {
             System.Data.DataTable tb;
             // The current IdSeleccionado is passed to the overload. If it changes during the

@@ -1,10 +1,8 @@
-using BaseWS;
 using Dal;
 using System;
 using System.Data;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using Utilidadese;
 
 namespace TorleLio
 {
@@ -169,7 +167,7 @@ namespace TorleLio
 
         public async Task<DataTable> LoadRjDataTableAsync(Guid userId, int pageIndex)
         {
-            PageArgs args = new PageArgs { Owner = this, UserId = userId, PageIndex = pageIndex };
+            UserPageArgs args = new UserPageArgs { Owner = this, UserId = userId, PageIndex = pageIndex };
             try
             {
                 return await Task.Run(() => args.Execute());
@@ -364,7 +362,7 @@ namespace TorleLio
             internal DataTable Execute()
             {
                 owner.GetConexion(false);
-                return WS.getDetSmsRecargas(rechargeUserId);
+                return BaseWS.WS.getDetSmsRecargas(rechargeUserId);
             }
         }
 

@@ -172,7 +172,7 @@ namespace TorleLio
 		/// There is no catch, so allocation errors propagate to the caller without being
 		/// dispatched.
 		/// </summary>
-		public async Task<string> AllocatePaymentsAsync(Guid targetId, Guid movementId, decimal amount, Guid parentId, Guid accountId, string concept, DateTime paymentDate)
+		public async Task<string> AllocatePaymentsAsync_Old(Guid targetId, Guid movementId, decimal amount, Guid parentId, Guid accountId, string concept, DateTime paymentDate)
 		{
 			PaymentAllocator allocator = new PaymentAllocator();
 			allocator.Owner = this;

@@ -1,5 +1,4 @@
 using System.Data;
-using Components;
 using Dal;
 using System;
 using System.Collections.Generic;

@@ -83,7 +83,7 @@ namespace TorleLio {
             }
         }
 
-        public async Task<DataTable> GetRelacionClientesAsync(Guid firstClientId, Guid secondClientId, List<string> clientNames) {
+        public async Task<DataTable> GetRelacionClientesAsync_Old(Guid firstClientId, Guid secondClientId, List<string> clientNames) {
             RelacionClientesQuery context = new RelacionClientesQuery();
             context.Database = this;
             context.FirstClientId = firstClientId;

@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Windows;
 using System.Windows.Media.Animation;
-using BaseWS;
 using Dal;
 namespace TorleLio
 {
@@ -23,7 +22,7 @@ namespace TorleLio
     {
         public async Task<DataTable> listarTelefonos(DateTime dat1, DateTime dat2, Guid codcli, Guid codtel)
         {
-            DataTable cop = await WS.getBusSMSAsync(this.BBDD, dat1, dat2, codcli, codtel);
+            DataTable cop = await BaseWS.WS.getBusSMSAsync(this.BBDD, dat1, dat2, codcli, codtel);
             foreach (object obj in cop.Rows)
             {
                 DataRow dr = (DataRow)obj;

@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Text;
 using System.Windows;
-using P = GaliboPrincipal;
 using Dal;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices;
@@ -13,7 +12,6 @@ using System.Management;
 using WebSocket4Net;
 using System.Globalization;
 using System.ServiceModel;
-using BaseWS;
 using System.Net.NetworkInformation;
 
 

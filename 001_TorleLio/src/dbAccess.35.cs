@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Threading.Tasks;
-using libDinamicaBase;
 using Dal;
-using libDinamica.servicios.Externos;
 
 namespace TorleLio
 {

@@ -192,18 +192,18 @@ namespace TorleLio {
 
 		private sealed class FilterContext {
 			public dbAccess Owner;
-			public bool IncludeCurrent;
-			public bool IncludeArchived;
+			public bool IncludeInactive;
+			public bool IncludeDeleted;
 
-			internal DataTable SelectCached() {
+			internal DataTable LoadTable() {
 				Dal.IDbAccess _db = Owner.bcb(false);
 				_db.AddSql(SqlTextCatalog.ResolveString(-486874937));
 				// Each flag adds its own fragment. When both flags are false, only the fixed
 				// fragments are sent.
-				if (IncludeCurrent) {
+				if (IncludeInactive) {
 					_db.AddSql(SqlTextCatalog.ResolveString(-486874990));
 				}
-				if (IncludeArchived) {
+				if (IncludeDeleted) {
 					_db.AddSql(SqlTextCatalog.ResolveString(-486874993));
 				}
 				_db.AddSql(SqlTextCatalog.ResolveString(-486875058));

@@ -1,4 +1,3 @@
-using BaseWS;
 using Dal;
 using System;
 using System.Data;
@@ -514,7 +513,7 @@ namespace TorleLio
                     bool flag = num != 0;
                     if (flag)
                     {
-                        awaiter = WS.getBusSMSSmRAsync(dbAccess.BBDD, this.StartDate, this.EndDate).GetAwaiter();
+                        awaiter = BaseWS.WS.getBusSMSSmRAsync(dbAccess.BBDD, this.StartDate, this.EndDate).GetAwaiter();
                         bool isCompleted = awaiter.IsCompleted;
                         if (!isCompleted)
                         {

@@ -7,9 +7,6 @@ using System.Threading.Tasks;
 using System.Transactions;
 using System.Windows;
 using Dal;
-using Dal.DataBD;
-using Extensiones;
-using MonederosDLL.Tarjetas;
 
 namespace TorleLio
 {

@@ -92,7 +92,7 @@ namespace TorleLio
         /// Unlike the other methods, this one returns no value; awaiting it still raises the same
         /// empty-message exception if logging fails.
         /// </summary>
-        public async Task RegistraLoginSinSync(string modulo, string detalle)
+        public async Task RegistraLoginSinSync_Old(string modulo, string detalle)
         {
             try
             {

@@ -1,7 +1,4 @@
-using BaseWS;
 using Dal;
-using GLB_PGT_CAJA_MODC_Traspasos;
-using libCorreo;
 using Newtonsoft.Json.Linq;
 using System;
 using System.CodeDom.Compiler;
@@ -130,7 +127,7 @@ namespace TorleLio
 									// The invoice number comes from the numbering service, keyed
 									// by a Guid field of the source invoice. It is drawn while the
 									// row is built, before anything is saved.
-									this.invoiceRow[SqlTextCatalog.ResolveString(-486808834)] = WS.NextFrSNumeracion(parameter.Owner.BBDD, (Guid)this.sourceTable.Rows[0][SqlTextCatalog.ResolveString(-486818339)], SqlTextCatalog.ResolveString(-486808942), 1);
+									this.invoiceRow[SqlTextCatalog.ResolveString(-486808834)] = BaseWS.WS.NextFrSNumeracion(parameter.Owner.BBDD, (Guid)this.sourceTable.Rows[0][SqlTextCatalog.ResolveString(-486818339)], SqlTextCatalog.ResolveString(-486808942), 1);
 									this.invoiceRow[SqlTextCatalog.ResolveString(-486808936)] = Ahora.Now;
 									this.invoiceRow[SqlTextCatalog.ResolveString(-486818445)] = parameter.Owner.SecIdSeleccionada;
 									this.invoiceRow[SqlTextCatalog.ResolveString(-486818436)] = parameter.Owner.UsuIdSeleccionada;

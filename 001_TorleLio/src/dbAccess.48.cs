@@ -1,5 +1,3 @@
-using BaseWS;
-using CoreGalibo;
 using Dal;
 using System;
 using System.Collections.Generic;
@@ -25,7 +23,7 @@ namespace TorleLio
             // check for null before using the table.
             try
             {
-                WS.Alive();
+                BaseWS.WS.Alive();
             }
             catch
             {

@@ -662,7 +662,7 @@ namespace TorleLio
 			dbaccess.AddSql(" WHERE ConActivo=1");
 			if ( Todos == false )
 			{
-				dbaccess.AddSql("   AND ConCTiCode IN (" + sqlFormatter.DevuelveConComasCadena(ConstsAgora.CUENTA_MANUAL) + ")");
+				dbaccess.AddSql("   AND ConCTiCode IN (" + sqlFormatter.DevuelveConComasCadena(string.Join(",", ConstsAgora.CUENTA_MANUAL)) + ")");
 			}
 			dbaccess.AddSql("   AND ConId<>" + sqlFormatter.ToSql(Guid.Empty));
 			if ( ConPTiCode > 0 )

@@ -18,7 +18,7 @@ namespace TorleLio
                             + "union select PerId as Id, PerDescripcion from comPermisos where PerId>0 ";
             string stFilDesde, stFilHasta, stDol;
             //Porque el contexto es compartido por todos los alumnos que pueden preguntar por distintos PT_Code
-            lock (Contexto.BBDD)
+            lock (Contexto)
             {
                 switch (PTiCode)
                 {
@@ -479,7 +479,7 @@ namespace TorleLio
             finally { dbAccess.SystemAccess = false; }
         }
 
-        public async Task<int> setNumeracionesAsync(Guid TipId, Guid SecId)
+        public async Task<int> setNumeracionesAsync_Old(Guid TipId, Guid SecId)
         {
             int Result = await Task.Run(() =>
             {
@@ -564,7 +564,7 @@ namespace TorleLio
             {
                 using (Dal.IDbAccess dbAccess = Contexto.NuevoDbContexto())
                 {
-                    string stSql = "Select TelId, Telefonos.PreId, Telefono, Propietario, OrigenId, TabId FROM Telefonos WHERE TelId = " + sqlFormatter.ToSql(IdSeleccionado);
+                    string stSql = "Select TelId, Telefonos.PreId, Telefono, Propietario, OrigenId, TabId FROM Telefonos WHERE Telefonos.OrigenId = " + sqlFormatter.ToSql(IdSeleccionado);
                     return dbAccess.SqlSelectDT(stSql);
                 }
             });

@@ -3,7 +3,6 @@ using Dal;
 using System.Data;
 using System.Data.SqlClient;
 using System.Windows;
-using GaliboClient;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
@@ -126,11 +125,11 @@ namespace TorleLio
 		{
 			FetchObjectContext context = new FetchObjectContext();
 			context.Owner = this;
-			context.Id = id;
+			context.RecordId = id;
 
 			try
 			{
-				return await Task.Run(new Func<object>(context.Fetch));
+				return await Task.Run(new Func<object>(context.ReadScalar));
 			}
 			catch (Exception ex)
 			{
@@ -163,11 +162,11 @@ namespace TorleLio
 		{
 			BoolTableContext context = new BoolTableContext();
 			context.Owner = this;
-			context.Flag = flag;
+			context.OnlyOpen = flag;
 
 			try
 			{
-				return await Task.Run(new Func<DataTable>(context.Load));
+				return await Task.Run(new Func<DataTable>(context.Fetch));
 			}
 			catch (Exception ex)
 			{

@@ -12,7 +12,7 @@ namespace TorleLio
         /// <summary>
         /// Runs delRowNo on a worker thread with a new IDbAccess and returns its result unchanged.
         /// </summary>
-        public async Task<bool> delRowNoAsync(string Tabla, Guid id, string Columna)
+        public async Task<bool> delRowNoAsync_Old(string Tabla, Guid id, string Columna)
         {
             try
             {

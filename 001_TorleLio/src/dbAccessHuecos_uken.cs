@@ -4,7 +4,6 @@ using System.Linq;
 using Dal;
 using System.Web;
 using System.Threading.Tasks;
-using BaseWS;
 using System.Security;
 using System.Security.Cryptography;
 using System.IO.Compression;

@@ -3,7 +3,6 @@ using System.Data;
 using Dal;
 using System.Web;
 using System.Threading.Tasks;
-using BaseWS;
 
 
 namespace TorleLio
@@ -23,7 +22,7 @@ namespace TorleLio
         /// </summary>
         public async void EnviarEmail(Guid UsuarioId, string Asunto, string Cuerpo, DataTable Adjuntos)
         {
-            await WS.EnviarEmailAsync(UsuarioId, Asunto, Cuerpo, this.SUsIdSeleccionada, Adjuntos);
+            await BaseWS.WS.EnviarEmailAsync(UsuarioId, Asunto, Cuerpo, this.SUsIdSeleccionada, Adjuntos);
         }
 
     }

@@ -3,7 +3,6 @@ using System.Data;
 using Dal;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using BaseWS;
 
 
 namespace TorleLio

@@ -48,6 +48,8 @@ namespace Dal
 
         private IDbAccess Db => (IDbAccess)this;
 
+        public string Sql => spSql.ToString();
+
         public void AddSql(string Sql)
         {
             spSql.Append(Sql).Append(' ');
@@ -207,6 +209,59 @@ namespace Dal
             }
         }
 
+        /// <summary>Parámetro sin valor (NULL).</summary>
+        public void AddParam(string Nombre)
+        {
+            AddParam(Nombre, DBNull.Value);
+        }
+
+        /// <summary>UPDATE tbName SET tbSet WHERE tbWhere, con los parámetros comunes.</summary>
+        public int SqlUpdate(string tbName, string tbSet, string tbWhere)
+        {
+            return Db.SqlExecNonQuery("UPDATE " + tbName + " SET " + tbSet + (tbWhere == string.Empty ? string.Empty : " WHERE " + tbWhere));
+        }
+
+        public int SqlExecute() => Db.SqlExecNonQuery();
+
+        public DataSet SqlSelect(string stSql) => Db.SqlSelectDS(stSql);
+
+        public int Max(string Table, string Field)
+        {
+            return Convert.ToInt32(Db.SqlOneField("SELECT ISNULL(MAX(" + Field + "), 0) FROM " + Table));
+        }
+
+        public bool IsNull(object Valor) => Valor == null || Valor is DBNull;
+
+        public DateTime ToSqlDateTimeNow() => Db.GetDbCurrentTime();
+
+        /// <summary>Primer campo de stSql; los {n} reciben los valores como parámetros.</summary>
+        public object SqlValor(string stSql, params object[] Valores)
+        {
+            AddSql(stSql);
+            FormatSql(Valores.Select(v => (object)new DefPar(v)).ToArray());
+            return Db.SqlOneField();
+        }
+
+        private string intoTabla;
+        private DataRow intoFila;
+
+        /// <summary>Fija la tabla de SqlInsertExec y lee, si hay SQL pendiente, la fila que se actualizará.</summary>
+        public void SqlSelectInto(string tbName)
+        {
+            intoTabla = tbName;
+            DataTable dt = spSql.Length > 0 ? Db.SqlSelectDT() : null;
+            intoFila = dt != null && dt.Rows.Count > 0 ? dt.Rows[0] : null;
+        }
+
+        /// <summary>Inserta en la tabla de SqlSelectInto, o actualiza la fila leída por su primera columna.</summary>
+        public int SqlInsertExec()
+        {
+            if (intoFila == null) return Db.SqlInsert(intoTabla);
+            string clave = intoFila.Table.Columns[0].ColumnName;
+            if (!spParamNamesComun.Contains(clave)) AddParam(clave, intoFila[0]);
+            return Db.SqlUpdate(intoTabla, "[" + clave + "] = @" + clave);
+        }
+
         public static void ClearCacheDataTables()
         {
             lock (cacheDataTables) cacheDataTables.Clear();
@@ -326,13 +381,16 @@ namespace Dal
         public static void QuitarCamposDiferentePrefijo(DataSet ds)
         {
             foreach (DataTable dt in ds.Tables)
+                QuitarCamposDiferentePrefijo(dt);
+        }
+
+        public static void QuitarCamposDiferentePrefijo(DataTable dt)
+        {
+            if (dt.Columns.Count == 0 || dt.Columns[0].ColumnName.Length < 3) return;
+            string prefijo = dt.Columns[0].ColumnName.Substring(0, 3);
+            foreach (DataColumn col in dt.Columns.Cast<DataColumn>().ToList())
             {
-                if (dt.Columns.Count == 0 || dt.Columns[0].ColumnName.Length < 3) continue;
-                string prefijo = dt.Columns[0].ColumnName.Substring(0, 3);
-                foreach (DataColumn col in dt.Columns.Cast<DataColumn>().ToList())
-                {
-                    if (!col.ColumnName.StartsWith(prefijo) && !dt.PrimaryKey.Contains(col)) dt.Columns.Remove(col);
-                }
+                if (!col.ColumnName.StartsWith(prefijo) && !dt.PrimaryKey.Contains(col)) dt.Columns.Remove(col);
             }
         }
 

@@ -25,6 +25,8 @@ namespace Dal
         bool EndTransaction();
         DateTime GetDbCurrentTime();
 
+        /// <summary>SQL acumulado hasta ahora.</summary>
+        string Sql { get; }
         void AddSql(string Sql);
         void FormatSql(params object[] Valores);
         void ClearSql();
@@ -70,6 +72,17 @@ namespace Dal
         int DataTableManager(DataTable dt, bool EliminaInexitentes);
         DataTable GetCacheDataTable(string Clave);
         void AddCacheDataTable(string Clave, DataTable dt, bool Reemplazar);
+
+        void AddParam(string Nombre);
+        int SqlUpdate(string tbName, string tbSet, string tbWhere);
+        int SqlExecute();
+        DataSet SqlSelect(string stSql);
+        int Max(string Table, string Field);
+        bool IsNull(object Valor);
+        DateTime ToSqlDateTimeNow();
+        object SqlValor(string stSql, params object[] Valores);
+        void SqlSelectInto(string tbName);
+        int SqlInsertExec();
     }
 
     /// <summary>Valor que FormatSql pasa como parámetro de la sentencia en lugar de texto.</summary>

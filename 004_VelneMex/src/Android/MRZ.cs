@@ -1,4 +1,3 @@
-using MrzSharp.Model;
 using System;
 using System.Threading.Tasks;
 

@@ -9,6 +9,7 @@ namespace VelneMex.Dnis
     public enum TiposGrifos
     {
         Grifos4Esquinas,
-        Grifos4EsquinasPeque
+        Grifos4EsquinasPeque,
+        Grifos2EsquinasFicticios
     }
 }

@@ -1,0 +1,34 @@
+using System;
+using System.Collections.Generic;
+
+namespace DevComponents.WPF.Controls
+{
+    public delegate void ColumnRenderDataInvidatedEventHandler( object sender, ColumnRenderDataInvidatedEventArgs e );
+
+    /// <summary>
+    /// Tells the panels that one column (Column), several (Columns) or all (both null) must be drawn again, and why.
+    /// </summary>
+    public class ColumnRenderDataInvidatedEventArgs : EventArgs
+    {
+        public ColumnRenderDataInvidatedEventArgs( ColumnDefinition column, ColumnRenderDataInvlidatedReason reason, object originalEventArgs )
+        {
+            Column = column;
+            Reason = reason;
+            OriginalEventArgs = originalEventArgs;
+        }
+
+        public ColumnRenderDataInvidatedEventArgs( IList<ColumnDefinition> columns, ColumnRenderDataInvlidatedReason reason )
+        {
+            Columns = columns;
+            Reason = reason;
+        }
+
+        public ColumnDefinition Column { get; private set; }
+
+        public IList<ColumnDefinition> Columns { get; private set; }
+
+        public ColumnRenderDataInvlidatedReason Reason { get; private set; }
+
+        public object OriginalEventArgs { get; private set; }
+    }
+}

@@ -1,0 +1,14 @@
+namespace DevComponents.WPF.Controls
+{
+    /// <summary>
+    /// Draws the lines joining a tree node to its child nodes.
+    /// </summary>
+    public interface IRootLineAdorner
+    {
+        void Attach();
+
+        void Detatch();
+
+        void Refresh();
+    }
+}

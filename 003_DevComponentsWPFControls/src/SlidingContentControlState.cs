@@ -1,0 +1,11 @@
+namespace DevComponents.WPF.Controls
+{
+    public enum SlidingContentControlState
+    {
+        Normal,
+        DockedLeft,
+        DockedTop,
+        DockedRight,
+        DockedBottom
+    }
+}
