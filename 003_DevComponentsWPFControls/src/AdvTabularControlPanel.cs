@@ -20,6 +20,7 @@ namespace DevComponents.WPF.Controls
         private Size _Viewport;
         private LayoutUnit _LayoutUnit;
         private double _LastAvailableHeight;
+        private bool _HasScrollData;
 
         /// <summary>
         /// The width the rows were given in the last measure.
@@ -83,6 +84,7 @@ namespace DevComponents.WPF.Controls
             _Viewport.Height = viewport;
             _Extent.Height = extent;
             _LayoutOffset = layoutOffset;
+            _HasScrollData = true;
             if( adjustedOffset != null )
                 _VerticalOffset = adjustedOffset.Value;
             if( ScrollOwner != null )
@@ -103,6 +105,7 @@ namespace DevComponents.WPF.Controls
 
             if( ScrollOwner == null )
                 _VerticalOffset = 0;
+            _HasScrollData = false;
             manager.UpdateLayout( heightChange );
 
             var desired = new Size();
@@ -117,8 +120,13 @@ namespace DevComponents.WPF.Controls
             {
                 _Extent.Width = desired.Width;
                 _Viewport.Width = AvailableWidth;
-                if( _LayoutUnit == LayoutUnit.Pixel && manager.RealizedContainers.Any() )
-                    _Extent.Height = Math.Max( _Extent.Height, desired.Height );
+                if( !_HasScrollData )
+                {
+                    // the manager laid out every item: scroll by pixels over their total height
+                    _LayoutUnit = LayoutUnit.Pixel;
+                    _Extent.Height = desired.Height;
+                    _Viewport.Height = AvailableHeight;
+                }
                 ScrollOwner.InvalidateScrollInfo();
                 return new Size( Math.Min( desired.Width, AvailableWidth ), double.IsInfinity( AvailableHeight ) ? desired.Height : AvailableHeight );
             }

@@ -74,9 +74,17 @@ namespace DevComponents.WPF.Controls
 
         protected bool UpdatingLayout { get; set; }
 
+        /// <summary>
+        /// The number of items, or of groups when the host groups its items.
+        /// </summary>
         public int ItemCount
         {
-            get { return _Host.Items.Count; }
+            get { return Source.Count; }
+        }
+
+        private System.Collections.IList Source
+        {
+            get { return _Host.IsGrouping ? (System.Collections.IList)_Host.Items.Groups : _Host.Items; }
         }
 
         internal int ItemCountInternal
@@ -103,7 +111,7 @@ namespace DevComponents.WPF.Controls
 
         public int IndexFromItem( object item )
         {
-            return _Host.Items.IndexOf( item );
+            return Source.IndexOf( item );
         }
 
         public int IndexFromContainer( DependencyObject container )
@@ -141,7 +149,7 @@ namespace DevComponents.WPF.Controls
 
         internal object ItemFromIndexInternal( int index )
         {
-            return _Host.Items[ index ];
+            return Source[ index ];
         }
 
         internal FrameworkElement ContainerFromIndexInternal( int index, bool create, out bool newlyCreated )
