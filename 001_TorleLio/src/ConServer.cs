@@ -55,6 +55,7 @@ namespace TorleLio
         {
             helpers = new CommonHelpers();
             dbCore = DbCore;
+            dbCore.Privilegios.Db = dbCore;
             Inicializa();
         }
  

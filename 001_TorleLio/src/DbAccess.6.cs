@@ -227,11 +227,11 @@ namespace TorleLio
                         
                                      
 
-                        P.SqlInsert("CliEntes", "");
+                        P.SqlInsert("CliEntes");
                         
                         CliId = lCli.Insert(P, false);
 
-                        P.SqlInsert("CliTuAutoescuela", " rtrim(@CliTuAutoescuela)=" + string.Format(" rtrim({0})", sqlFormatter.ToSql(tRow["Code"])));
+                        P.SqlUpdateInsert("CliTuAutoescuela", " rtrim(@CliTuAutoescuela)=" + string.Format(" rtrim({0})", sqlFormatter.ToSql(tRow["Code"])));
                     }
                     else
                     {

@@ -490,7 +490,7 @@ namespace TorleLio
                 DataTable dataTable = dbAccess.SqlSelectDT();
                 // Trims one column of the result to a single line after loading, so later code
                 // sees one-line text.
-                dbAccess.DtCampoSoloUnaLinea(dataTable, SqlTextCatalog.ResolveString(-486811170), 1);
+                TorleLio.dbAccess.DtCampoSoloUnaLinea(dataTable, SqlTextCatalog.ResolveString(-486811170), 1);
                 return dataTable;
             }
         }

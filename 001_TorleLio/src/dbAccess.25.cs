@@ -52,7 +52,7 @@ namespace TorleLio
             }
         }
 
-        private sealed class DateArgs
+        private sealed partial class DateArgs
         {
             public dbAccess Owner;
             public Guid Id;

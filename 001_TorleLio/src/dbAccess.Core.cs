@@ -90,6 +90,26 @@ namespace TorleLio
                 : Directory.Exists(DirAppData) && Directory.GetFiles(DirAppData, "*.mdf").Length > 0);
         }
 
+        /// <summary>
+        /// Ejecuta en la base de datos las sentencias que el servicio tiene pendientes para esta
+        /// conexión (columna Sql, como en setPedirSql).
+        /// </summary>
+        public void SqlPendiente()
+        {
+            try
+            {
+                System.Data.DataTable dt = BaseWS.WS.getSqlPendientes(LogIdSeleccionada);
+                foreach (System.Data.DataRow dr in dt.Rows)
+                {
+                    CreateDbAccess(false).SqlExecNonQuery(dr["Sql"].ToString());
+                }
+            }
+            catch (Exception e)
+            {
+                ExcepcionesDespachador.Despacha(e);
+            }
+        }
+
         #endregion
     }
 }

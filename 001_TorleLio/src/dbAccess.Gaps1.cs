@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Globalization;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Dal;
 
 namespace TorleLio
@@ -168,6 +170,484 @@ namespace TorleLio
 
             internal DataTable DetailTable() => Owner.DetailTable(Mode, CodeFilter, FromDate, ToDate, StatusFilter, TypeFilter, CategoryFilter, GroupFilter, RegionFilter, ZoneFilter, BranchFilter, Text);
         }
+
+        #endregion
+
+        #region Miembros de D1b
+
+        private dbAccess Self => this;
+        private dbAccess ServiciosRest => this;
+        private FunSerVeh SerVehUltimo => new FunSerVeh { Owner = this };
+        private FunSerVeh dbFunSerVeh => SerVehUltimo;
+        private FunSync dbFunSync => new FunSync { Owner = this };
+        public Guid DbLdbId => aux_LdbId;
+
+        private void UpdateSyncLog(string mBBDD, string Tabla, Guid LdbId, DateTime Fecha, Guid NextLdbId)
+        {
+            IDbAccess db = CreateSqlAccess(mBBDD);
+            string clave = Tabla == "Txn" ? "LsyLdbId" : "LdbId";
+            db.AddParam("@LdbId", LdbId);
+            db.AddParam("@Fecha", Fecha);
+            db.AddParam("@NextLdbId", NextLdbId);
+            db.SqlExecNonQuery("UPDATE Syn" + Tabla + " SET LsyLdtFecha = @Fecha" + (NextLdbId != Guid.Empty ? ", " + clave + " = @NextLdbId" : string.Empty) + " WHERE " + clave + " = @LdbId");
+        }
+
+        public void SyncTable()
+        {
+            ServerSincroniza(BBDD).GetAwaiter().GetResult();
+        }
+
+        private async Task RunAliveTasksAsync()
+        {
+            await ServerSincroniza(BBDD).ConfigureAwait(false);
+        }
+
+        private bool TriggerEvaluacionRegistro()
+        {
+            ConServer.DatosGuardados(1, new List<string> { "Evaluacion" }, false);
+            return true;
+        }
+
+        private DataTable DataMostradoSyncNoAsync()
+        {
+            return CreateDbAccess(false).SqlSelectDT("SELECT LdnEstado, COUNT(*) AS Cantidad FROM SynTxnN GROUP BY LdnEstado");
+        }
+
+        public DataTable GetPobMunCodPosNoAsync(int CodPos)
+        {
+            IDbAccess db = CreateDbAccess(false);
+            db.AddParam("@CodPos", CodPos);
+            return db.SqlSelectDT("SELECT PblId, PblMunId AS Value, PblNombre AS PobNombre FROM Poblaciones WHERE PblCodPos = @CodPos ORDER BY PblNombre");
+        }
+
+        public DataTable GetDataSetEvaluacionPuntosNoAsync(string Clave)
+        {
+            IDbAccess db = CreateDbAccess(false);
+            db.AddParam("@Clave", Clave);
+            return db.SqlSelectDT("SELECT * FROM EvaluacionPuntos WHERE EvPClave = @Clave");
+        }
+
+        public DataTable GetTasaSeccionesNoAsync(Guid CliId)
+        {
+            IDbAccess db = CreateDbAccess(false);
+            db.AddParam("@CliId", CliId);
+            return db.SqlSelectDT("SELECT Tasas.* FROM Tasas INNER JOIN SecCli ON SecCli.SecId = Tasas.TasSecId WHERE SecCli.CliId = @CliId");
+        }
+
+        public DataTable GetCategoriasNoAsync()
+        {
+            return CreateDbAccess(false).SqlSelectDT("SELECT * FROM Categorias");
+        }
+
+        public bool NeedUpdateTarifaNoAsync(Guid CliId, Guid TarId, Guid TaOId)
+        {
+            IDbAccess db = CreateDbAccess(false);
+            db.AddParam("@CliId", CliId);
+            db.AddParam("@TarId", TarId);
+            db.AddParam("@TaOId", TaOId);
+            return Convert.ToInt32(db.SqlOneField("SELECT COUNT(*) FROM ClienteTarifa WHERE CliId = @CliId AND (TarId <> @TarId OR TaOId <> @TaOId)")) > 0;
+        }
+
+        public DataTable getComboZonasNoAsync(bool ConVacio)
+        {
+            string stSql = "SELECT ZonId AS _KEY, ZonNombre AS _VALUE FROM Zonas";
+            if (ConVacio) stSql = "SELECT CONVERT(uniqueidentifier, @Vacio) AS _KEY, '' AS _VALUE UNION ALL " + stSql;
+            IDbAccess db = CreateDbAccess(false);
+            db.AddParam("@Vacio", Guid.Empty);
+            return db.SqlSelectDT(stSql + " ORDER BY _VALUE");
+        }
+
+        public DataTable GetModelo347(int Anio, bool PorTrimestre)
+        {
+            IDbAccess db = CreateDbAccess(false);
+            db.AddParam("@Anio", Anio);
+            string trimestre = PorTrimestre ? ", DATEPART(quarter, FacFecha)" : string.Empty;
+            return db.SqlSelectDT("SELECT FacCliId" + trimestre + (PorTrimestre ? " AS Trimestre" : string.Empty) + ", SUM(FacImporte) AS Importe FROM Facturas WHERE YEAR(FacFecha) = @Anio"
+                + " GROUP BY FacCliId" + trimestre + (PorTrimestre ? string.Empty : " HAVING SUM(FacImporte) > 3005.06"));
+        }
+
+        #region Cargos, pagos y cuenta
+
+        public bool PasoPagoACuenta(Guid MovId, Guid CueId)
+        {
+            IDbAccess db = CreateDbAccess(false);
+            db.AddParam("@MovClaId", CueId);
+            return db.SqlUpdate("Movimientos", "MovId = " + sqlFormatter.ToSql(MovId)) > 0;
+        }
+
+        public bool PagoConACuenta(Guid CarId, DataTable Pagos, string Referencia)
+        {
+            IDbAccess db = CreateDbAccess(false);
+            foreach (DataRow dr in Pagos.Rows)
+            {
+                db.AddParam("@MovClaId", CarId);
+                db.SqlUpdate("Movimientos", "MovId = " + sqlFormatter.ToSql(dr["MovId"]));
+            }
+            return true;
+        }
+
+        public Guid SetMovimiento(Guid ClaId, Guid ConId, Guid MasterId)
+        {
+            IDbAccess db = CreateDbAccess(false);
+            Guid MovId = Guid.NewGuid();
+            db.AddParam("@MovId", MovId);
+            db.AddParam("@MovClaId", ClaId);
+            db.AddParam("@MovConId", ConId);
+            db.AddParam(MasterId != Guid.Empty, "@MovMasterId", MasterId);
+            db.SqlInsert("Movimientos");
+            return MovId;
+        }
+
+        public Guid SetCargo(Guid MovId, string Concepto, int Cantidad, decimal Precio, Guid SecId, Guid UsuId, Guid ConId)
+        {
+            return SetCargo(Ahora.Now, MovId, Concepto, Cantidad, Precio, SecId == Guid.Empty ? SecIdSeleccionada : SecId, UsuId == Guid.Empty ? UsuIdSeleccionada : UsuId, ConId, Guid.Empty, Guid.Empty);
+        }
+
+        public Guid SetCargo(DateTime Fecha, Guid MovId, string Concepto, int Cantidad, decimal Precio, Guid SecId, Guid UsuId, Guid ConId, Guid TarId, Guid PagId)
+        {
+            IDbAccess db = CreateDbAccess(false);
+            Guid CarId = Guid.NewGuid(), CarMovId = Guid.NewGuid();
+            db.AddParam("@MovId", CarMovId);
+            db.AddParam("@MovMasterId", MovId);
+            db.AddParam("@MovFecha", Fecha);
+            db.AddParam("@MovConcepto", Concepto);
+            db.AddParam("@MovCantidad", Cantidad);
+            db.AddParam("@MovPrecio", Precio);
+            db.AddParam("@MovSecId", SecId);
+            db.AddParam("@MovUsuId", UsuId);
+            db.AddParam(ConId != Guid.Empty, "@MovConId", ConId);
+            db.SqlInsert("Movimientos");
+            db.AddParam("@CarId", CarId);
+            db.AddParam("@CarMovId", CarMovId);
+            db.AddParam(TarId != Guid.Empty, "@CarTarId", TarId);
+            db.AddParam(PagId != Guid.Empty, "@CarPagId", PagId);
+            db.SqlInsert("Cargos");
+            return CarId;
+        }
+
+        public bool SetCargosAuto(Guid CliId, string Valores, Guid ReTId, bool SecSaldAut, Guid SecId, Guid UsuId, int Contador = 1)
+        {
+            IDbAccess db = CreateDbAccess(false);
+            db.AddParam("@CliId", CliId);
+            db.AddParam("@ReTId", ReTId);
+            db.AddParam("@Contador", Contador);
+            string set = Valores != null && Valores.StartsWith("SET ") ? Valores + ", " : "SET ";
+            return db.SqlExecNonQuery("UPDATE RelacionClientes " + set + "Autorizado = @Contador WHERE CliId = @CliId AND ReTId = @ReTId") > 0;
+        }
+
+        #endregion
+
+        #region Tu Autoescuela, listados e históricos (DbAccess.6)
+
+        private void SetPermisoTuAutoescuela(IDbAccess P, string Permiso, string CliId, Guid UsuId)
+        {
+            P.AddParam("@CliId", new Guid(CliId));
+            P.AddParam("@Permiso", Permiso);
+            P.AddParam("@UsuId", UsuId);
+            P.SqlExecNonQuery("UPDATE CliEntes SET CliIdPermiso = (SELECT TOP 1 PerId FROM comPermisos WHERE PerDescripcion = @Permiso), CliUsuIdModif = @UsuId WHERE CliId = @CliId");
+        }
+
+        private void SetFotoTuAutoescuela(IDbAccess P, string Usuario, string CliId)
+        {
+            P.AddParam("@CliId", new Guid(CliId));
+            P.AddParam("@Foto", CliFichaViewModel.NombreFicheroFotoGrande + Usuario + CliFichaViewModel.Ficheroextension(""));
+            P.SqlExecNonQuery("UPDATE CliEntes SET CliFoto = @Foto WHERE CliId = @CliId");
+        }
+
+        private string CompletarTuAutoEscuela()
+        {
+            return "IF OBJECT_ID('myOrdenTuAuto') IS NULL EXEC('CREATE VIEW myOrdenTuAuto AS SELECT C.*, T.CliTuAutoescuela FROM Clientes C INNER JOIN CliTuAutoescuela T ON T.CliId = C.CliId');";
+        }
+
+        private DataTable getListadoClientes(object Tipo, object Seccion, object Permiso, object Tarifa, object Grupo, int Activo, string Orden, List<string> Filtros)
+        {
+            IDbAccess P = getDatosGenerales(false);
+            P.AddParam(Tarifa != null, "@Tarifa", Tarifa);
+            return P.SqlSelectDT("SELECT DISTINCT A.* FROM Clientes A LEFT JOIN TipCli B ON B.CliId = A.CliId LEFT JOIN SecCli C ON C.CliId = A.CliId"
+                + " WHERE (@Tarifa IS NULL OR A.CliIdTarifa = @Tarifa)" + ListadoClientesFiltro(Tipo, Seccion, Permiso, Grupo, Activo, Filtros)
+                + (string.IsNullOrEmpty(Orden) ? string.Empty : " ORDER BY " + DelimitaIdentificador(Orden)));
+        }
+
+        private DataTable getValesDetalles(int Filtro, Guid ValId, Guid VLiId, Guid CliId, object TipId, object PerId, object TarId, object ConId,
+            int NSerie, object SecId, int Filtro2, DateTime Desde, DateTime Hasta, object UsuId, bool NoImp, bool Imp, bool ReImp)
+        {
+            IDbAccess P = getDatosGenerales(false);
+            P.AddParam(ValId != Guid.Empty, "@ValId", ValId);
+            P.AddParam(VLiId != Guid.Empty, "@VLiId", VLiId);
+            P.AddParam(CliId != Guid.Empty, "@CliId", CliId);
+            P.AddParam("@SecId", SecId);
+            P.AddParam("@UsuId", UsuId);
+            P.AddParam(NSerie > 0, "@NSerie", NSerie);
+            P.AddParam("@Desde", Desde);
+            P.AddParam("@Hasta", Hasta);
+            string impresos = (NoImp ? "0," : "") + (Imp ? "1," : "") + (ReImp ? "2," : "");
+            return P.SqlSelectDT("SELECT V.*, L.* FROM Vales V INNER JOIN ValesLineas L ON L.ValId = V.ValId"
+                + " WHERE (@ValId IS NULL OR V.ValId = @ValId) AND (@VLiId IS NULL OR L.VLiId = @VLiId) AND (@CliId IS NULL OR V.CliId = @CliId)"
+                + " AND (@SecId IS NULL OR V.SecId = @SecId) AND (@UsuId IS NULL OR V.UsuId = @UsuId) AND (@NSerie IS NULL OR V.ValNSerie = @NSerie)"
+                + " AND V.ValFecha BETWEEN @Desde AND @Hasta AND V.ValImpreso IN (" + impresos + "-1)");
+        }
+
+        private DataTable getValesPendientes(int Filtro, object TipId, object PerId, object GruId, object TarId, object ConId, int Activo, object SecId,
+            int Filtro2, DateTime Desde, DateTime Hasta, bool Negativo, bool Positivo)
+        {
+            IDbAccess P = getDatosGenerales(false);
+            P.AddParam("@SecId", SecId);
+            P.AddParam("@Desde", Desde);
+            P.AddParam("@Hasta", Hasta);
+            string saldo = Negativo == Positivo ? string.Empty : Negativo ? " HAVING SUM(L.VLiUnidades) < 0" : " HAVING SUM(L.VLiUnidades) > 0";
+            return P.SqlSelectDT("SELECT V.CliId, SUM(L.VLiUnidades) AS Pendientes FROM Vales V INNER JOIN ValesLineas L ON L.ValId = V.ValId"
+                + " WHERE (@SecId IS NULL OR V.SecId = @SecId) AND V.ValFecha BETWEEN @Desde AND @Hasta GROUP BY V.CliId" + saldo);
+        }
+
+        private DataTable getSolapamientoDiario(DateTime Desde, DateTime Hasta, object PrfUsuId, object VehId, object ZonId, bool EsVehiculo, bool NoAutorizado)
+        {
+            IDbAccess P = getDatosGenerales(false);
+            P.AddParam("@Desde", Desde);
+            P.AddParam("@Hasta", Hasta);
+            P.AddParam("@ZonId", ZonId);
+            return P.SqlSelectDT("SELECT Z.* FROM ZonClaves Z WHERE Z.ClaFdesde < @Hasta AND Z.ClaFhasta > @Desde AND (@ZonId IS NULL OR Z.ClaZonId = @ZonId)"
+                + (NoAutorizado ? " AND Z.L_Autorizado = 0" : string.Empty)
+                + (EsVehiculo ? " AND Z.ClaNV < (SELECT COUNT(*) FROM AgCalEntidades WHERE ClaIdNV = Z.ClaId)" : " AND Z.ClaNP < (SELECT COUNT(*) FROM AgCalEntidades WHERE ClaIdNP = Z.ClaId)"));
+        }
+
+        private DataTable getHisDiario(DateTime Desde, DateTime Hasta, object PrfUsuId, object PerId, object ConId, object SecId, object TipId, object TarId,
+            object ZonId, string Estados, object UsuId, int TipoAgrupado)
+        {
+            IDbAccess P = getDatosGenerales(false);
+            P.AddParam("@Desde", Desde);
+            P.AddParam("@Hasta", Hasta);
+            P.AddParam("@SecId", SecId);
+            P.AddParam("@UsuId", UsuId);
+            P.AddParam("@ZonId", ZonId);
+            string estados = string.IsNullOrEmpty(Estados) ? string.Empty : " AND ClaCEsCode IN (" + string.Join(",", Estados.Split(',').Select(e => int.Parse(e.Trim()))) + ")";
+            return P.SqlSelectDT("SELECT * FROM Clases WHERE ClaFInicio BETWEEN @Desde AND @Hasta AND (@SecId IS NULL OR ClaSecId = @SecId)"
+                + " AND (@UsuId IS NULL OR ClaUsuId = @UsuId) AND (@ZonId IS NULL OR ClaZonId = @ZonId)" + estados + " ORDER BY ClaFInicio");
+        }
+
+        #endregion
+
+        #region Clases auxiliares (D1b)
+
+        private static class Caracteres
+        {
+            public static readonly char[] caracteres = "ABCDEFGHIJKLMNOPQRSTUVWXYZ".ToCharArray();
+            public static int Total => caracteres.Length;
+        }
+
+        private sealed class Cli
+        {
+            private string asignacion = string.Empty;
+
+            public void Asigna(string Asignacion) { asignacion = Asignacion; }
+
+            public string Insert(IDbAccess P, bool ReturnIdentity)
+            {
+                Guid CliId = Guid.NewGuid();
+                P.AddParam("@CliId", CliId);
+                P.AddParam("@CliCode", asignacion.Split('=')[0].Trim('\''));
+                P.SqlInsert("CliEntes", ReturnIdentity);
+                return CliId.ToString();
+            }
+
+            public static string SqlUpdCliCambiado(string CliId) => "UPDATE CliEntes SET CliCambiado = 1 WHERE CliId = " + CliId + ";";
+            public static string SqlUpdCli(string CliId) => "UPDATE CliEntes SET CliFOpt = GETDATE() WHERE CliId = " + CliId + ";";
+            public static string SqlUpdCliStandby(string CliId) => "UPDATE CliEntes SET CliStandby = 0 WHERE CliId = " + CliId + ";";
+        }
+
+        private sealed class FunSync
+        {
+            public dbAccess Owner;
+
+            public Task<bool> SincronizadorRecibir(bool FuerzaSync) => Owner.ServerSincroniza(Owner.BBDD);
+            public Task<bool> LimpiaTablasAsync(string mBBDD) => BaseWS.WS.LimpiaTablasAsync(mBBDD);
+            public Task<bool> PropagaGuid(string Tabla, Guid Id, bool Borrado) => BaseWS.WS.PropagaGuidAsync(Owner.BBDD, Id, Tabla);
+            public Task<string> ReparaSincronizadoTablas(bool FuerzaServer) => Owner.GetTablasErrorPropagacionAsync(FuerzaServer);
+        }
+
+        private sealed class FunSerVeh
+        {
+            public dbAccess Owner;
+
+            public int DescargarPlazas(string Filtro)
+            {
+                return Owner.CreateDbAccess(false).SqlExecNonQuery("UPDATE SerVeh SET SerPlazasDescargadas = 1 WHERE " + Filtro);
+            }
+
+            public int ActualizaCarnets()
+            {
+                return Owner.CreateDbAccess(false).SqlExecNonQuery("DELETE FROM CarVehLen WHERE SerId NOT IN (SELECT SerId FROM SerVeh); DELETE FROM CarVehCar WHERE SerId NOT IN (SELECT SerId FROM SerVeh)");
+            }
+        }
+
+        private sealed class RetryContext
+        {
+            public dbAccess Owner;
+            public DataTable Result;
+
+            internal DataTable LoadTable()
+            {
+                Result = Owner.DataMostradoSyncNoAsync();
+                return Result;
+            }
+        }
+
+        internal sealed class ActivityDateQuery
+        {
+            public dbAccess Owner;
+            public Guid ClientId;
+            public Guid ItemId;
+
+            internal string GetFormattedDate()
+            {
+                IDbAccess db = Owner.CreateDbAccess(false);
+                db.AddParam("@CliId", ClientId);
+                db.AddParam("@ItemId", ItemId);
+                object fecha = db.SqlOneField("SELECT MAX(ClaFInicio) FROM Clases WHERE ClaCliId = @CliId AND ClaId = @ItemId");
+                return fecha is DateTime f ? f.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture) : string.Empty;
+            }
+        }
+
+        internal sealed class FirstIdRequest
+        {
+            public dbAccess Owner;
+            public string Code;
+            public int Number;
+
+            internal Guid GetFirstId()
+            {
+                IDbAccess db = Owner.CreateDbAccess(false);
+                string prefijo = Code.Substring(0, 3);
+                db.AddParam("@Numero", Number);
+                object id = db.SqlOneField("SELECT TOP 1 [" + prefijo + "Id] FROM " + DelimitaIdentificador(Code) + " WHERE [" + prefijo + "Code] = @Numero");
+                return id is Guid g ? g : Guid.Empty;
+            }
+        }
+
+        internal sealed class DateRangeArgs3
+        {
+            public dbAccess Database;
+            public DateTime StartDate;
+            public DateTime EndDate;
+
+            internal DataTable Execute()
+            {
+                IDbAccess db = Database.CreateDbAccess(false);
+                db.AddParam("@Desde", SqlDb.datecero(StartDate));
+                db.AddParam("@Hasta", SqlDb.dateUno(EndDate));
+                return db.SqlSelectDT("SELECT * FROM Clases WHERE ClaFInicio BETWEEN @Desde AND @Hasta ORDER BY ClaFInicio");
+            }
+        }
+
+        private sealed class ClientSearchQuery
+        {
+            public dbAccess Owner;
+            public Guid Identifier;
+
+            internal DataTable SearchClients()
+            {
+                IDbAccess db = Owner.CreateDbAccess(false);
+                db.AddParam("@CliId", Identifier);
+                return db.SqlSelectDT("SELECT * FROM Clientes WHERE CliId = @CliId");
+            }
+        }
+
+        private sealed class GuidFlagArgs2
+        {
+            public dbAccess Owner;
+            public bool Flag;
+            public Guid Id;
+
+            internal DataTable Load()
+            {
+                IDbAccess db = Owner.CreateDbAccess(false);
+                db.AddParam("@CliId", Id);
+                db.AddParam("@Activo", Flag);
+                return db.SqlSelectDT("SELECT * FROM Clientes WHERE CliId = @CliId AND CliActivo = @Activo");
+            }
+        }
+
+        private sealed class DateRangeArgs
+        {
+            public dbAccess Owner;
+            public string Name;
+            public DateTime FromDate;
+            public DateTime ToDate;
+            public object Filter1;
+            public object Filter2;
+
+            internal DataTable Load()
+            {
+                IDbAccess db = Owner.CreateDbAccess(false);
+                string prefijo = Name.Substring(0, 3);
+                db.AddParam("@Desde", SqlDb.datecero(FromDate));
+                db.AddParam("@Hasta", SqlDb.dateUno(ToDate));
+                db.AddParam("@Filtro1", Filter1);
+                db.AddParam("@Filtro2", Filter2);
+                return db.SqlSelectDT("SELECT * FROM " + DelimitaIdentificador(Name) + " WHERE [" + prefijo + "Fecha] BETWEEN @Desde AND @Hasta"
+                    + " AND (@Filtro1 IS NULL OR [" + prefijo + "SecId] = @Filtro1) AND (@Filtro2 IS NULL OR [" + prefijo + "UsuId] = @Filtro2)");
+            }
+        }
+
+        private sealed class ItemInsertQuery
+        {
+            public dbAccess Database;
+            public List<ItemTasa> Items;
+            public DateTime Date;
+            public string Reference;
+            public DataTable Template;
+
+            internal int Execute()
+            {
+                IDbAccess db = Database.CreateDbAccess(false);
+                int n = 0;
+                foreach (ItemTasa item in Items)
+                {
+                    db.AddParam("@TasTipo", item.Tipo);
+                    db.AddParam("@TasNumero", item.Numero);
+                    db.AddParam("@TasImporte", item.Importe);
+                    db.AddParam("@TasOrden", item.Orden);
+                    db.AddParam("@TasFecha", Date);
+                    db.AddParam("@TasReferencia", Reference);
+                    n += db.SqlInsert(string.IsNullOrEmpty(Template?.TableName) ? "Tasas" : Template.TableName);
+                }
+                return n;
+            }
+        }
+
+        private sealed class DistinctRowsQuery2
+        {
+            public dbAccess Owner;
+            public Guid Id;
+            public List<string> Names;
+            public object Value;
+            public bool IncludeSelected;
+
+            internal DataTable SelectDistinctRows()
+            {
+                IDbAccess db = Owner.CreateDbAccess(false);
+                db.AddParam("@Id", Id);
+                db.AddParam("@Valor", Value);
+                string campos = string.Join(", ", Names.Select(DelimitaIdentificador));
+                return db.SqlSelectDT("SELECT DISTINCT " + campos + " FROM Clientes WHERE (@Valor IS NULL OR CliIdTarifa = @Valor)" + (IncludeSelected ? string.Empty : " AND CliId <> @Id"));
+            }
+        }
+
+        private sealed class ChecksumTableRequest
+        {
+            public dbAccess Owner;
+            public string TableName;
+            public string KeyName;
+            public string ValueName;
+
+            internal DataTable GetChecksumTable()
+            {
+                string clave = DelimitaIdentificador(KeyName), valor = DelimitaIdentificador(ValueName);
+                return Owner.CreateDbAccess(false).SqlSelectDT("SELECT " + clave + ", sys.fn_varbintohexstr(ISNULL(CHECKSUM_AGG(HASHBYTES('SHA1', ISNULL(CONVERT(NVARCHAR(256), " + valor + "), ''))), 0)) AS CheckSum FROM "
+                    + DelimitaIdentificador(TableName) + " GROUP BY " + clave);
+            }
+        }
+
+        #endregion
 
         #endregion
     }

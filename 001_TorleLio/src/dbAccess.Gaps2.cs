@@ -28,12 +28,13 @@ namespace TorleLio
             return new ClientTableArgs { Owner = this, Id = IdiId }.LoadById();
         }
 
-        private void FacEliminarBorrador(Guid SecId, Guid FraId)
+        public void FacEliminarBorrador(Guid SecId, Guid FrSId)
         {
             IDbAccess db = CreateDbAccess(false);
-            db.AddParam("FraId", FraId);
+            db.AddParam("FrSId", FrSId);
             db.AddParam("SecId", SecId);
-            db.SqlDelete("FraCab", "FraId = @FraId AND FraSecId = @SecId AND FraBorrador = 1");
+            db.SqlExecNonQuery("DELETE FraLin WHERE FrLFraId IN (SELECT FraId FROM FraCab WHERE FraFrSId = @FrSId AND FraSecId = @SecId AND FraBorrador = 1 AND FraMensual = 1); "
+                + "DELETE FraCab WHERE FraFrSId = @FrSId AND FraSecId = @SecId AND FraBorrador = 1 AND FraMensual = 1");
         }
 
         private string GetConcatenatedText(string code, string leftTable, string joinTable, string rightTable, string linkTable, Guid itemId)
@@ -220,6 +221,75 @@ namespace TorleLio
             return Acceso.SqlSelectDT();
         }
 
+        private Task<int> RunAsync(bool includeAll, object filter, DateTime startDate, DateTime endDate, object clientFilter, object vehicleFilter, object invoiceFilter, object paymentFilter, bool isDetailed, EventHandler completed, object tag)
+        {
+            return new AsyncReportRequest { Db = this, IncludeAll = includeAll, Filter = filter, StartDate = startDate, EndDate = endDate, ClientFilter = clientFilter, VehicleFilter = vehicleFilter, InvoiceFilter = invoiceFilter, PaymentFilter = paymentFilter, IsDetailed = isDetailed, Completed = completed, Tag = tag }.RunExportAsync();
+        }
+
+        private DataTable DePaginaSeleccionada_1Vez(DateTime pFecha1, DateTime pFecha2, ParamCaducidades pParams)
+        {
+            return GetCaducidadesNoAsync(pFecha1, pFecha2, pParams);
+        }
+
+        private DataTable DePaginaSeleccionadaTodos_1Vez(DateTime pFecha1, DateTime pFecha2, object pBuscarRango, object pBuscarEmpleado, object pIdEmpresaVisor, object pIdCentro)
+        {
+            return new DateRangeQuery { Owner = this, DateFrom = pFecha1, DateTo = pFecha2, FilterOne = pBuscarRango, FilterTwo = pBuscarEmpleado, RangeStart = pIdEmpresaVisor, RangeEnd = pIdCentro }.BuildDateRangeQuery();
+        }
+
+        private DataTable getfichajesSeleccionado_1Vez(bool trabajador, bool incidencia, bool huella, Guid pIdEmpresaVisor, Guid pIdCentro, bool pConVacio)
+        {
+            return new FilteredListQuery { Owner = this, HasDateRange = trabajador, IncludePending = incidencia, ExcludeInactive = huella, FilterId = pIdEmpresaVisor, EndId = pIdCentro, IncludeEmptyRow = pConVacio }.Load();
+        }
+
+        /// <summary>Búsqueda de facturas (FraCab) del listado busFacturas. Un filtro null/DBNull/vacío no filtra;
+        /// los estados (Normales...Borradores) a false excluyen los suyos; Enviadas/Impresas a true exigen la marca.
+        /// Tablas: FraCab, Iva (bases por FrLIvaId), Total, _Pago (por forma de pago) y _PagoTotal.</summary>
+        public Task<DataSet> getBusFacturas(bool Factura, bool Ingreso, object FrSId, DateTime Desde, DateTime Hasta, object nDesde, object nHasta, object TipId, object FPaId, object Busqueda, object SuNumero, object CliId,
+            bool? Normales, bool? Anuladas, bool? Rectificadas, bool? Enviadas, bool? Impresas, bool? Borradores, bool Manual, bool Mensual)
+        {
+            return Task.Run(() =>
+            {
+                IDbAccess db = CreateDbAccess(false);
+                Func<object, bool> hay = v => v != null && v != DBNull.Value && v.ToString().Length > 0;
+                string w = " WHERE FraFactura = @Factura AND FraIngreso = @Ingreso AND FraFecha >= @Desde AND FraFecha < @Hasta";
+                db.AddParam("Factura", Factura);
+                db.AddParam("Ingreso", Ingreso);
+                db.AddParam("Desde", Desde.Date);
+                db.AddParam("Hasta", Hasta.Date.AddDays(1));
+                if (hay(FrSId)) { w += " AND FraFrSId = @FrSId"; db.AddParam("FrSId", FrSId); }
+                if (hay(nDesde)) { w += " AND FraNumeracion >= @nDesde"; db.AddParam("nDesde", nDesde); }
+                if (hay(nHasta)) { w += " AND FraNumeracion <= @nHasta"; db.AddParam("nHasta", nHasta); }
+                if (hay(TipId)) { w += " AND FraCliId IN (SELECT CliId FROM Clientes WHERE CliTipId = @TipId)"; db.AddParam("TipId", TipId); }
+                if (hay(FPaId)) { w += " AND FraFPaId = @FPaId"; db.AddParam("FPaId", FPaId); }
+                if (hay(Busqueda)) { w += " AND (FraNombre LIKE @Busqueda OR FraCif LIKE @Busqueda)"; db.AddParam("Busqueda", "%" + Busqueda + "%"); }
+                if (hay(SuNumero)) { w += " AND FraSuNumeracion = @SuNumero"; db.AddParam("SuNumero", SuNumero); }
+                if (hay(CliId)) { w += " AND FraCliId = @CliId"; db.AddParam("CliId", CliId); }
+                if (Normales == false) w += " AND (FraAnulada = 1 OR FraRectificada = 1 OR FraBorrador = 1)";
+                if (Anuladas == false) w += " AND FraAnulada = 0";
+                if (Rectificadas == false) w += " AND FraRectificada = 0";
+                if (Borradores == false) w += " AND FraBorrador = 0";
+                if (Enviadas == true) w += " AND FraEnviada = 1";
+                if (Impresas == true) w += " AND FraImpresa = 1";
+                if (!Manual) w += " AND FraManual = 0";
+                if (!Mensual) w += " AND FraMensual = 0";
+                string lin = " FROM FraLin INNER JOIN FraCab ON FrLFraId = FraId" + w;
+                DataSet ds = db.SqlSelectDS("SELECT * FROM FraCab" + w + " ORDER BY FraFecha, FraNumeracion;"
+                    + " SELECT FrLIvaId AS IvaId, SUM(FrLUnidades * FrLImporte) AS Base, 1 AS Activo" + lin + " GROUP BY FrLIvaId;"
+                    + " SELECT COUNT(DISTINCT FraId) AS Facturas, ISNULL(SUM(FrLUnidades * FrLImporte), 0) AS Total" + lin + ";"
+                    + " SELECT FPaId, FPaNombre, SUM(FrLUnidades * FrLImporte) AS Total, 1 AS Activo" + " FROM FraLin INNER JOIN FraCab ON FrLFraId = FraId INNER JOIN PagoFormas ON FPaId = FraFPaId" + w + " GROUP BY FPaId, FPaNombre;"
+                    + " SELECT ISNULL(SUM(FrLUnidades * FrLImporte), 0) AS Total" + lin + " AND FraFPaId IS NOT NULL");
+                string[] nombres = { "FraCab", "Iva", "Total", "_Pago", "_PagoTotal" };
+                for (int i = 0; i < nombres.Length && i < ds.Tables.Count; i++)
+                    ds.Tables[i].TableName = nombres[i];
+                return ds;
+            });
+        }
+
+        public Task<DataSet> getBusFacturas(Guid CliId)
+        {
+            return getBusFacturas(true, true, null, new DateTime(1900, 1, 1), new DateTime(2999, 12, 31), null, null, null, null, null, null, CliId, null, null, null, null, null, null, true, true);
+        }
+
         #endregion
 
         #region Cuerpos síncronos (24 - 33)
@@ -280,7 +350,7 @@ namespace TorleLio
             return new ExportContext { Owner = this, Id = CueId }.LoadById();
         }
 
-        public DataTable GetCaducidadesNoAsync(DateTime pdDesde, DateTime pdHasta, ParamCaducidades poParam, bool pbMuestraDGT)
+        public DataTable GetCaducidadesNoAsync(DateTime pdDesde, DateTime pdHasta, ParamCaducidades poParam, bool pbMuestraDGT = false)
         {
             return new DateRangeQuery { Owner = this, DateFrom = pdDesde, DateTo = pdHasta, FilterOne = poParam, FilterTwo = pbMuestraDGT, RangeStart = pdDesde, RangeEnd = pdHasta }.BuildDateRangeQuery();
         }
@@ -342,7 +412,7 @@ namespace TorleLio
 
         private DataTable GetTabla()
         {
-            return CreateDbAccess(false).SqlSelectDTCache("select * from Tablas");
+            return CreateDbAccess(false).SqlSelectDT("select * from Tablas", 0, true);
         }
 
         public int SetHuellaNoAsync(Guid HuellaId, string Code, string Description, byte[] Fingerprint1, byte[] Fingerprint2, byte[] Fingerprint3, int Score, int Quality, int Finger, int DeviceType, string Notes, DateTime CapturedAt, Guid UserId, bool IsValid)
@@ -611,6 +681,62 @@ namespace TorleLio
             {
                 DataRow row = Owner.GetRowNoAsync(Category, Id);
                 return row == null ? null : row[Name];
+            }
+        }
+
+        /// <summary>Borrador de facturación mensual: cada grupo es una factura (FraCab) de la serie InvoiceId
+        /// y sus líneas van a FraLin. Save graba lo pendiente; RemoveGroup borra un grupo ya grabado o no.</summary>
+        private sealed class InvoiceLine
+        {
+            public dbAccess Owner;
+            public IDbAccess Db;
+            public Guid InvoiceId;
+            public string Code;
+            public DateTime Date;
+            public Guid SecurityId;
+            public Guid UserId;
+            public bool IsDraft;
+            private readonly DataTable cab = Tabla("FraCab", "FraId", "FraFrSId", "FraFrSPrefijo", "FraSecId", "FraUsuId", "FraFecha", "FraFAlta", "FraCliId", "FraDirId", "FraBorrador", "FraMensual", "FraManual", "FraFactura", "FraIngreso", "FraAnulada", "FraRectificada", "FraImpresa", "FraEnviada");
+            private readonly DataTable lin = Tabla("FraLin", "FrLId", "FrLFraId", "FrLConId", "FrLNombre", "FrLUnidades", "FrLImporte", "FrLOrden", "FrLIvaId");
+            private readonly Dictionary<Guid, int> orden = new Dictionary<Guid, int>();
+
+            private static DataTable Tabla(string nombre, params string[] columnas)
+            {
+                DataTable dt = new DataTable(nombre);
+                foreach (string c in columnas)
+                    dt.Columns.Add(c, typeof(object));
+                return dt;
+            }
+
+            /// <summary>Abre una factura para el cliente; el grupo sin coste (sinCoste) no lleva cliente.</summary>
+            internal void AddGroup(Guid groupId, object clientId, object addressId, bool sinCoste)
+            {
+                orden[groupId] = 0;
+                cab.Rows.Add(groupId, InvoiceId, Code, SecurityId, UserId, Date, Ahora.Now, sinCoste ? DBNull.Value : clientId ?? DBNull.Value, sinCoste ? DBNull.Value : addressId ?? DBNull.Value, IsDraft, true, false, true, true, false, false, false, false);
+            }
+
+            /// <summary>El texto de origen (reference) no tiene columna en FraLin y no se guarda.</summary>
+            internal void AddLine(Guid lineId, Guid groupId, Guid conceptId, string name, int units, decimal price, string reference, Guid ivaId)
+            {
+                orden[groupId] = orden[groupId] + 1;
+                lin.Rows.Add(lineId, groupId, conceptId, name, units, price, orden[groupId], ivaId);
+            }
+
+            internal void RemoveGroup(Guid groupId)
+            {
+                foreach (DataRow r in lin.Select().Where(r => (Guid)r["FrLFraId"] == groupId).Concat(cab.Select().Where(r => (Guid)r["FraId"] == groupId)).ToList())
+                    r.Table.Rows.Remove(r);
+                Db.AddParam("FraId", groupId);
+                Db.SqlExecNonQuery("DELETE FraLin WHERE FrLFraId = @FraId; DELETE FraCab WHERE FraId = @FraId");
+                orden.Remove(groupId);
+            }
+
+            internal void Save()
+            {
+                Db.DataTableManager(cab, false);
+                Db.DataTableManager(lin, false);
+                cab.Clear();
+                lin.Clear();
             }
         }
 
@@ -1045,5 +1171,23 @@ namespace TorleLio
         }
 
         #endregion
+
+        private sealed partial class DateArgs
+        {
+            // Nada en el código dice qué DataSet corresponde a un id y una fecha.
+            internal DataSet Load() { throw new NotSupportedException("LoadDataSetByDateAsync: consulta no disponible."); }
+        }
+    }
+
+    internal static class TaskExtensions
+    {
+        /// <summary>Espera la tarea como mucho milisegundos; si no ha terminado, TimeoutException.</summary>
+        public static async Task<T> TimeoutAfter<T>(this Task<T> task, int milisegundos)
+        {
+            if (await Task.WhenAny(task, Task.Delay(milisegundos)) != task)
+                throw new TimeoutException();
+            return await task;
+        }
+    
     }
 }

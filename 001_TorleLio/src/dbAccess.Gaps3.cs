@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
+using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Dal;
@@ -111,6 +114,611 @@ namespace TorleLio
 				return true;
 			return cliente < bbdd && Ahora.Now - info.FechaSincronizado <= tsMargen;
 		}
+
+		#region Cargos, pagos y deuda (34, 39, 43, 45)
+
+		/// <summary>Registra un pago de Importe con la forma de pago FPaId contra el movimiento MovId; devuelve el PagId.</summary>
+		public Guid SetPago(Guid MovId, Guid FPaId, string Nombre, decimal Importe, DateTime Fecha)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			Guid PagId = Guid.NewGuid();
+			db.AddParam("@PagId", PagId);
+			db.AddParam("@PagMovId", MovId);
+			db.AddParam(FPaId != Guid.Empty, "@PagFPaId", FPaId);
+			db.AddParam("@PagNombre", Nombre);
+			db.AddParam("@PagImporte", Importe);
+			db.AddParam("@PagFecha", Fecha);
+			db.AddParam("@PagSecId", SecIdSeleccionada);
+			db.AddParam("@PagUsuId", UsuIdSeleccionada);
+			db.SqlInsert("Pagos");
+			return PagId;
+		}
+
+		/// <summary>Crea un movimiento nuevo que cuelga del movimiento maestro y devuelve su MovId.</summary>
+		public Guid SetMovimiento(Guid MovMasterId)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			Guid MovId = Guid.NewGuid();
+			db.AddParam("@MovId", MovId);
+			db.AddParam("@MovMasterId", MovMasterId);
+			db.AddParam("@MovFecha", Ahora.Now);
+			db.SqlInsert("Movimientos");
+			return MovId;
+		}
+
+		/// <summary>Cargos del cliente aún sin facturar: la deuda que se abona con una factura rectificativa.</summary>
+		public Task<DataTable> CargosClientesAbonarDeuda(Guid CliId)
+		{
+			return Task.Run(() =>
+			{
+				IDbAccess db = CreateDbAccess(false);
+				db.AddParam("@CliId", CliId);
+				return db.SqlSelectDT("SELECT * FROM Cargos WHERE CarCliId = @CliId AND CarFraId IS NULL");
+			});
+		}
+
+		/// <summary>
+		/// Genera los cargos de una factura rectificativa: Tables[0] es la cabecera (FraCab) y
+		/// Tables[1] sus líneas (FraLin); cada línea da un cargo ligado a la factura.
+		/// </summary>
+		public void CargosRectificada(DataSet ds)
+		{
+			DataRow fra = ds.Tables[0].Rows[0];
+			IDbAccess db = CreateDbAccess(false);
+			foreach (DataRow lin in ds.Tables[1].Rows)
+			{
+				if (lin.RowState == DataRowState.Deleted) continue;
+				db.AddParam("@CarId", Guid.NewGuid());
+				db.AddParam("@CarFraId", fra["FraId"]);
+				db.AddParam("@CarCliId", fra["FraCliId"]);
+				db.AddParam("@CarFecha", fra["FraFecha"]);
+				db.AddParam("@CarNombre", lin["FrLNombre"]);
+				db.AddParam("@CarUnidades", lin["FrLUnidades"]);
+				db.AddParam("@CarImporte", lin["FrLImporte"]);
+				db.SqlInsert("Cargos");
+			}
+		}
+
+		/// <summary>Marca como arqueados los cargos ya facturados del cliente.</summary>
+		public int ArqueaCargosFactura(Guid CliId)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@CliId", CliId);
+			return db.SqlExecNonQuery("UPDATE Cargos SET CarArqueado = 1 WHERE CarCliId = @CliId AND CarFraId IS NOT NULL AND CarArqueado = 0");
+		}
+
+		/// <summary>
+		/// Vuelve a numerar las cuentas contables de la tabla: vacía la columna de cuenta de las filas
+		/// (filtradas por Filtro si se da) y asigna a cada una la siguiente cuenta bajo CuentaRaiz.
+		/// </summary>
+		public void resetCuenta(string Clave, string CuentaRaiz, string Tabla, string CampoId, string CampoCuenta, string Filtro, int inc)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			string where = string.IsNullOrEmpty(Filtro) ? string.Empty : " WHERE " + Filtro;
+			db.SqlExecNonQuery("UPDATE [" + Tabla + "] SET [" + CampoCuenta + "] = NULL" + where);
+			foreach (DataRow dr in db.SqlSelectDT("SELECT [" + CampoId + "] FROM [" + Tabla + "]" + where + " ORDER BY [" + CampoId + "]").Rows)
+			{
+				db.AddParam(CampoCuenta, MaxConta(Tabla, CampoCuenta, CuentaRaiz, inc + 1));
+				db.SqlUpdate(Tabla, "[" + CampoId + "] = " + sqlFormatter.ToSql(dr[0]));
+			}
+		}
+
+		/// <summary>Escribe las tablas del DataSet en el fichero, una línea por fila con los campos separados por ';'.</summary>
+		private static void generaFichero(DataSet ds, string Fichero)
+		{
+			List<string> lineas = new List<string>();
+			foreach (DataTable dt in ds.Tables)
+				foreach (DataRow dr in dt.Rows)
+					lineas.Add(string.Join(";", dr.ItemArray.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture))));
+			File.WriteAllLines(Fichero, lineas);
+		}
+
+		/// <summary>Avisa de las tablas guardadas durante la exportación contable.</summary>
+		private sealed class DataSavedHandler
+		{
+			public AsyncReportRequest Host;
+			public List<string> Items;
+
+			internal void OnDataSaved(object sender, EventArgs e)
+			{
+				Host.Db.ConServer.DatosGuardados(Items.Count, Items, false);
+			}
+		}
+
+		/// <summary>Aplica el saldo de la cuenta del producto a su stock (ApplyAccountBalanceAsync).</summary>
+		private sealed class AccountBalanceUpdater
+		{
+			public dbAccess Owner;
+			public Guid AccountKey;
+
+			internal bool ApplyAccountBalance()
+			{
+				return Owner.ApplyAccountBalanceAsync(AccountKey).GetAwaiter().GetResult();
+			}
+		}
+
+		/// <summary>Importe de cada línea sumado en la fila de resumen, columna a columna (las decimales de ambas).</summary>
+		private void bcb(DataRow Linea, DataRow Resumen)
+		{
+			foreach (DataColumn c in Resumen.Table.Columns)
+				if (c.DataType == typeof(decimal) && Linea.Table.Columns.Contains(c.ColumnName))
+					Resumen[c] = ToAmount(Resumen[c]) + ToAmount(Linea[c.ColumnName]);
+		}
+
+		/// <summary>Total agrupado por clave (aji: clave, ajj: total).</summary>
+		private sealed class KeyValueTotal<TKey, TValue>
+		{
+			private readonly TKey key;
+			private readonly TValue total;
+			public KeyValueTotal(TKey Key, TValue Total) { key = Key; total = Total; }
+			internal TKey aji() { return key; }
+			internal TValue ajj() { return total; }
+		}
+
+		/// <summary>Agrupación de las líneas por id con su total (37.cs).</summary>
+		private static class LineTotals
+		{
+			internal static Guid hkg(DataRow dr) { return (Guid)dr[SqlTextCatalog.ResolveString(-486804573)]; }
+			internal static KeyValueTotal<Guid, decimal> cxh(IGrouping<Guid, DataRow> g)
+			{
+				return new KeyValueTotal<Guid, decimal>(g.Key, g.Sum(dr => (decimal)dr[SqlTextCatalog.ResolveString(-486804562)]));
+			}
+		}
+
+		#endregion
+
+		#region Cuerpos síncronos (34 - 49, Huecos, Uni, 2026)
+
+		/// <summary>Datos del cliente que se está editando.</summary>
+		private sealed class ClienteBeingData { public Guid idCliente; }
+		private readonly ClienteBeingData clienteBeingData = new ClienteBeingData();
+
+		// Sin consulta conocida: no hay llamadores ni nombre que diga qué tabla leen.
+		private DataTable FetchTableTwo() { return new DataTable(); }
+		private DataTable FetchTablePlain() { return new DataTable(); }
+		private DataTable FetchTableSimple() { return new DataTable(); }
+		private DataTable bdp() { return new DataTable(); }
+		private DataTable bcn() { return new DataTable(); }
+		private DataTable bcz() { return new DataTable(); }
+		private static DataTable bdj() { return new DataTable(); }
+		private string GetUpdateAuesNoAsync() { return string.Empty; }
+
+		/// <summary>Sumas de comprobación de la tabla en el servidor (una fila por id).</summary>
+		private DataTable getDataTableChecksumTablaNoAsync(string table, string id, string clienteId)
+		{
+			return BaseWS.WS.getDataTableChecksumTabla(clienteId, id, table);
+		}
+
+		/// <summary>
+		/// Compara la suma de comprobación de cada fila de las tablas fijas locales con la del
+		/// servidor para la licencia Licuri (vacía: la base de datos actual). Una fila distinta o
+		/// que falte es un fallo: con SoloComprobar devuelve false, si no lanza la excepción.
+		/// </summary>
+		private bool ComprobarHashTablasFijas(string Licuri, bool SoloComprobar)
+		{
+			string[,] tablas = { { "Parametro", "ParCodigo" }, { "TForm", "TFaCodigo" }, { "FPago", "FPaId" } };
+			IDbAccess db = CreateDbAccess(false);
+			for (int i = 0; i < tablas.GetLength(0); i++)
+			{
+				DataTable remoto = getDataTableChecksumTablaNoAsync(tablas[i, 0], tablas[i, 1], string.IsNullOrEmpty(Licuri) ? BBDD : Licuri);
+				DataTable local = db.SqlSelectDT("SELECT CONVERT(NVARCHAR(256), [" + tablas[i, 1] + "]) AS Id, BINARY_CHECKSUM(*) AS CheckSum FROM [" + tablas[i, 0] + "]");
+				Dictionary<string, string> sumas = local.AsEnumerable().ToDictionary(r => Convert.ToString(r[0]), r => Convert.ToString(r[1], CultureInfo.InvariantCulture), StringComparer.OrdinalIgnoreCase);
+				bool iguales = remoto != null && remoto.Rows.Count == local.Rows.Count && remoto.AsEnumerable().All(r =>
+				{
+					string suma;
+					return sumas.TryGetValue(Convert.ToString(r[0]), out suma) && suma == Convert.ToString(r[1], CultureInfo.InvariantCulture);
+				});
+				if (!iguales)
+				{
+					if (SoloComprobar) return false;
+					throw new InvalidOperationException("Las tablas fijas no coinciden con las del servidor: " + tablas[i, 0]);
+				}
+			}
+			return true;
+		}
+
+		/// <summary>Como delRowNoAsync, con la conexión dada: borra la fila o, si no se puede, la marca de baja.</summary>
+		private bool delRowNo(string Tabla, Guid Id, string CampoId, IDbAccess db)
+		{
+			DataTable dtTabla = SelectSystemTable(Tabla);
+			if (CampoId == string.Empty) CampoId = dtTabla.Rows[0]["TablaClave"].ToString();
+			string campoBaja = CampoId.Substring(0, 3) + "Baja";
+			string where = "[" + CampoId + "] = " + sqlFormatter.ToSql(Id);
+			try { return db.SqlDelete(Tabla, where) >= 0; }
+			catch { }
+			if (dtTabla.Select("TablaCampo = '" + campoBaja + "'").Length == 0) return false;
+			db.AddParam(campoBaja, true);
+			return db.SqlUpdate(Tabla, where) > 0;
+		}
+
+		/// <summary>Nombre, documento y numeración del cliente para facturar; con detalles, también su población.</summary>
+		private DatosFacturacion getDatosFacturacionNoAsync(Guid CliId, bool IncluirDetalles)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@CliId", CliId);
+			DataTable dt = db.SqlSelectDT("SELECT CliId, CliNombre, CliApellido1, CliApellido2, CliDni, CliNumeracion, CliCP, CliPoblacion FROM Clientes WHERE CliId = @CliId");
+			DatosFacturacion datos = new DatosFacturacion();
+			if (dt.Rows.Count == 0) return datos;
+			DataRow r = dt.Rows[0];
+			datos.CliId = r["CliId"];
+			datos.Nombre = string.Join(" ", new[] { r["CliNombre"], r["CliApellido1"], r["CliApellido2"] }.Select(Convert.ToString).Where(s => s.Length > 0));
+			datos.Cif = Convert.ToString(r["CliDni"]);
+			datos.CliNumeracion = sqlFormatter.ToInt(r["CliNumeracion"], 0);
+			if (IncluirDetalles) datos.Direccion = (Convert.ToString(r["CliCP"]) + " " + Convert.ToString(r["CliPoblacion"])).Trim();
+			return datos;
+		}
+
+		private DataTable GetperfilesMensajesFiltrosPorMensaje(Guid MensajesId)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@MensajesId", MensajesId);
+			return db.SqlSelectDT("SELECT * FROM uniTablaMensperfMensajesFiltros WHERE MensajesId = @MensajesId");
+		}
+
+		private DataTable GetficfichProyectosPorfichProyectosImSinBorrar(Guid fichaProyectoId)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@fichProyectosId", fichaProyectoId);
+			return db.SqlSelectDT("SELECT * FROM ficfichProyectos WHERE fichProyectosId = @fichProyectosId AND ISNULL(ficfichProyectosBorradoSN, 0) = 0");
+		}
+
+		private DataTable SelectAll(string Tabla)
+		{
+			return CreateDbAccess(false).SqlSelectDT("SELECT * FROM [" + Tabla + "]");
+		}
+
+		private DataTable LSTInspeccionSVmanuales() { return SelectAll("InspeccionSVmanuales"); }
+		private DataTable LSTEmpresasOperadoras() { return SelectAll("EmpresasOperadoras"); }
+		private DataTable RemesaLegajosConectados() { return SelectAll("RemesaLegajosConectados"); }
+		private DataTable GetTiposComercio() { return SelectAll("TiposComercio"); }
+		private DataTable LoadConfigColores() { return SelectAll("ConfigColores"); }
+		private DataTable GetPlantillasGaleriaEmail() { return SelectAll("PlantillasGaleriaEmail"); }
+		private DataTable CargaFacturacionBonificadaTablasDocentes() { return SelectAll("FacturacionBonificadaTablasDocentes"); }
+		private DataTable GetConvocatoriaTrazabilidad() { return SelectAll("ConvocatoriaTrazabilidad"); }
+
+		private DataTable GetFacturaCuotas_Asientos(Guid FraId)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@FraId", FraId);
+			return db.SqlSelectDT("SELECT * FROM FacturaCuotas_Asientos WHERE FraId = @FraId");
+		}
+
+		private DataRow ConductorTurnoPlanificacion(string Folio)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@Folio", Folio);
+			DataTable dt = db.SqlSelectDT("SELECT TOP 1 * FROM ConductorTurnoPlanificacion WHERE Folio = @Folio");
+			return dt.Rows.Count > 0 ? dt.Rows[0] : null;
+		}
+
+		/// <summary>¿Existe la tabla Name? (Strict: con acceso de sistema).</summary>
+		private bool bcb(string Name, bool Strict)
+		{
+			return CreateDbAccess(Strict).ExistTable(Name);
+		}
+
+		private bool TableExists(string pNomTabla)
+		{
+			return CreateDbAccess(false).ExistTable(pNomTabla);
+		}
+
+		private int SetDelComandosMonedero(Guid IdComando)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@IdComando", IdComando);
+			return db.SqlExecNonQuery("DELETE FROM ComandosMonedero WHERE IdComando = @IdComando");
+		}
+
+		private DataSet GetPartes_Clientes(object IdCliente)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@CliId", IdCliente);
+			return db.SqlSelectDS("SELECT * FROM Partes_Clientes WHERE CliId = @CliId");
+		}
+
+		/// <summary>Minutos registrados en la tarea.</summary>
+		private int GetReClTTiempoNoAsync(Guid idTarea)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@idTarea", idTarea);
+			return sqlFormatter.ToInt(db.SqlOneField("SELECT SUM(ReClTTiempo) FROM ReClT WHERE ReClTTareaId = @idTarea"), 0);
+		}
+
+		/// <summary>Alumnos (relaciones de cliente) que usan el vehículo en la agenda ReAId.</summary>
+		public int GetNumClientesVehiculoNoAsync(Guid ReAId, Guid VehId)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@ReAId", ReAId);
+			db.AddParam("@VehId", VehId);
+			return sqlFormatter.ToInt(db.SqlOneField("SELECT COUNT(DISTINCT ReCCliId) FROM RelacionClientes WHERE ReCReAId = @ReAId AND ReCVehId = @VehId"), 0);
+		}
+
+		#endregion
+
+		#region Cuerpos y consultas (37 - 49, 2026)
+
+		/// <summary>Tablas de los informes fijos del cliente: "_Clientes" (su ficha) y "_Relaciones" (sus relaciones).</summary>
+		public List<DataTable> GetClienteDTReportesNoAsync(Guid CliId, bool ModoNormal, bool ConFirma)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@CliId", CliId);
+			DataTable clientes = db.SqlSelectDT("SELECT * FROM Clientes WHERE CliId = @CliId");
+			clientes.TableName = "_Clientes";
+			db.AddParam("@CliId", CliId);
+			DataTable relaciones = db.SqlSelectDT("SELECT Relaciones.*, RelacionClientes.* FROM RelacionClientes INNER JOIN Relaciones ON Relaciones.RelId = RelacionClientes.ReCRelId WHERE RelacionClientes.ReCCliId = @CliId ORDER BY Relaciones.RelFechaIni");
+			relaciones.TableName = "_Relaciones";
+			return new List<DataTable> { clientes, relaciones };
+		}
+
+		/// <summary>
+		/// Relaciones del tipo PTiCode (agenda JptId, tipo ReTId, grupo ReGId; null o DBNull no filtran) con
+		/// inicio entre FechaIniDesde y FechaIniHasta y, si se dan, fin entre FechaFinDesde y FechaFinHasta (dd/MM/yyyy).
+		/// </summary>
+		public DataTable BusRelacionesNoAsync(int PTiCode, object JptId, object ReTId, object ReGId, string FechaIniDesde, string FechaIniHasta, string FechaFinDesde = null, string FechaFinHasta = null)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@PTiCode", PTiCode);
+			db.AddParam("@JptId", JptId);
+			db.AddParam("@ReTId", ReTId);
+			db.AddParam("@ReGId", ReGId);
+			db.AddParam("@IniDesde", ParseFecha(FechaIniDesde));
+			db.AddParam("@IniHasta", ParseFecha(FechaIniHasta));
+			db.AddParam("@FinDesde", ParseFecha(FechaFinDesde));
+			db.AddParam("@FinHasta", ParseFecha(FechaFinHasta));
+			return db.SqlSelectDT("SELECT * FROM Relaciones WHERE RelPTiCode = @PTiCode AND (@JptId IS NULL OR RelJptId = @JptId) AND (@ReTId IS NULL OR RelReTId = @ReTId) AND (@ReGId IS NULL OR RelReGId = @ReGId)"
+				+ " AND (@IniDesde IS NULL OR CONVERT(date, RelFechaIni) >= @IniDesde) AND (@IniHasta IS NULL OR CONVERT(date, RelFechaIni) <= @IniHasta)"
+				+ " AND (@FinDesde IS NULL OR CONVERT(date, RelFechaFin) >= @FinDesde) AND (@FinHasta IS NULL OR CONVERT(date, RelFechaFin) <= @FinHasta) ORDER BY RelFechaIni");
+		}
+
+		private static object ParseFecha(string Fecha)
+		{
+			DateTime valor;
+			return DateTime.TryParseExact(Fecha, "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out valor) ? (object)valor : DBNull.Value;
+		}
+
+		/// <summary>Exámenes DGT con fecha entre From y To, para actualizarlos.</summary>
+		private DataSet GetDataSetExamenesDgtActualizaNo(DateTime From, DateTime To)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@Desde", From);
+			db.AddParam("@Hasta", To);
+			return db.SqlSelectDS("SELECT * FROM Relaciones WHERE RelPTiCode = 1 AND RelFechaIni >= @Desde AND RelFechaIni <= @Hasta ORDER BY RelFechaIni");
+		}
+
+		/// <summary>Tipos de IVA para la contabilidad (todos o solo los activos).</summary>
+		private DataTable getDataSetIvaConta(bool Todos)
+		{
+			return CreateDbAccess(false).SqlSelectDT("SELECT * FROM Iva" + (Todos ? string.Empty : " WHERE ISNULL(IvaBaja, 0) = 0"));
+		}
+
+		/// <summary>Esquema (sin filas) de la tabla, en un DataSet con una tabla del mismo nombre.</summary>
+		private DataSet bEsquemaDS(string Tabla, Guid Id)
+		{
+			DataSet ds = CreateDbAccess(false).SqlSelectDS("SELECT * FROM [" + Tabla + "] WHERE 1 = 0");
+			if (ds.Tables.Count > 0) ds.Tables[0].TableName = Tabla;
+			return ds;
+		}
+
+		private int hjy() { return 0; }
+
+		/// <summary>Valor SQL con que se marca "a cuenta" (bit) al aplicar el saldo.</summary>
+		private const string ConNombreACuenta = "1";
+
+		/// <summary>Crea la fila hija de pIdPadre para la entidad, con la fecha en el campo dado; devuelve las filas insertadas.</summary>
+		private int Insertar(Guid pIdEntidad, Guid pIdPadre, string campo, DateTime? pFecha, EventHandler pAfterThrowException)
+		{
+			try
+			{
+				IDbAccess db = CreateDbAccess(false);
+				db.AddParam("@EntId", pIdEntidad);
+				db.AddParam("@EntIdPadre", pIdPadre);
+				db.AddParam(campo, pFecha.HasValue ? (object)pFecha.Value : DBNull.Value);
+				return db.SqlInsert("Entidades");
+			}
+			catch (Exception ex)
+			{
+				if (pAfterThrowException == null) throw;
+				pAfterThrowException(ex, EventArgs.Empty);
+				return 0;
+			}
+		}
+
+		private ResultadoRelaciones_ConvocatoriasDGT Relaciones_ConvocatoriasDGTNuevoConPrimerRegistro(Guid pIdEntidad, DataRow pDrCampos, Guid pIdEntiTipoGestion)
+		{
+			return new ConvocatoriaRelationResolver { Database = this, Identifier = pIdEntidad, ResultRow = pDrCampos, UserIdentifier = pIdEntiTipoGestion }.ResolveRelations();
+		}
+
+		/// <summary>Consultas SQL/XML guardadas por el usuario actual.</summary>
+		private DataTable ExportarSqlXmlUsuario(bool pConCabeceras)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@UsuId", UsuIdSeleccionada);
+			DataTable dt = db.SqlSelectDT("SELECT * FROM SqlXmlUsuario WHERE UsuId = @UsuId");
+			if (!pConCabeceras) foreach (DataColumn c in dt.Columns) c.Caption = string.Empty;
+			return dt;
+		}
+
+		private DateTime ObtieneUltimaModificacionElementos(Guid pIdSesionFiltro, Guid pIdVistaFiltro)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@SesionId", pIdSesionFiltro);
+			db.AddParam("@VistaId", pIdVistaFiltro);
+			object valor = db.SqlOneField("SELECT MAX(FechaModificacion) FROM Elementos WHERE SesionId = @SesionId AND VistaId = @VistaId");
+			return valor is DateTime ? (DateTime)valor : DateTime.MinValue;
+		}
+
+		/// <summary>¿Hay que actualizar la tarifa del cliente? (mismo criterio que NeedUpdateTarifaNoAsync).</summary>
+		private bool IsUpdateTarifaNo(Guid pIdTarifa, Guid pIdArticulo, Guid pIdCliente)
+		{
+			return NeedUpdateTarifaNoAsync(pIdCliente, pIdTarifa, pIdArticulo);
+		}
+
+		private DataTable SqlDistinctSelectEsCache(object pNomTabla, object pNomCampo)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddSql("SELECT DISTINCT [" + pNomCampo + "] FROM [" + pNomTabla + "] ORDER BY [" + pNomCampo + "]");
+			return db.SqlSelectDTCache();
+		}
+
+		private DataTable BasesDatosGetByName()
+		{
+			return CreateDbAccess(true).SqlSelectDT("SELECT name FROM sys.databases ORDER BY name");
+		}
+
+		/// <summary>¿El tipo de relación g se llama sNombre?</summary>
+		private bool EsReTNombreNoAsync(Guid g, string sNombre)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@ReTId", g);
+			db.AddParam("@ReTNombre", sNombre);
+			return sqlFormatter.ToInt(db.SqlOneField("SELECT COUNT(*) FROM RelacionesTipos WHERE ReTId = @ReTId AND ReTNombre = @ReTNombre"), 0) > 0;
+		}
+
+		private DataTable ProductGetInfo(Guid g)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@ProId", g);
+			return db.SqlSelectDT("SELECT * FROM Productos WHERE ProId = @ProId");
+		}
+
+		private DataTable AlumnoGetInforme(int nInformeIndividual, int nVersion)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@Informe", nInformeIndividual);
+			db.AddParam("@Version", nVersion);
+			return db.SqlSelectDT("SELECT * FROM AlumnoInformes WHERE InfCode = @Informe AND InfVersion = @Version");
+		}
+
+		/// <summary>Clientes con la mensualidad del mes sin pagar, sin los de lstNoIn.</summary>
+		private DataTable MensualidadPendientePorPagar(DateTime dtInicioMes, DateTime dtFinMes, List<Guid> lstNoIn)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@Desde", dtInicioMes);
+			db.AddParam("@Hasta", dtFinMes);
+			string noIn = string.Empty;
+			for (int i = 0; i < lstNoIn.Count; i++)
+			{
+				db.AddParam("@N" + i, lstNoIn[i]);
+				noIn += (i == 0 ? " AND CliId NOT IN (@N" : ", @N") + i + (i == lstNoIn.Count - 1 ? ")" : string.Empty);
+			}
+			return db.SqlSelectDT("SELECT * FROM Clientes WHERE ISNULL(CliBaja, 0) = 0 AND CliId NOT IN (SELECT FraCliId FROM FraCab WHERE FraMensual = 1 AND FraFecha >= @Desde AND FraFecha <= @Hasta AND FraCliId IS NOT NULL)" + noIn);
+		}
+
+		// Consultas sin tabla conocida (sin llamadores): devuelven vacío.
+		private sealed class GuidListDataTableQuery { public dbAccess Owner; public List<Guid> GuidList; internal DataTable LoadByGuids() { return new DataTable(); } }
+		private sealed class RelationsFetchClosure
+		{
+			public dbAccess Owner; public Guid Id; public int Count; public Guid ParentId; public DateTime Date; public Guid ChildId; public bool Flag; public Guid ExtraId;
+			internal DataTable FetchRelations() { return new DataTable(); }
+		}
+		private sealed class FilteredCachedQuery { public dbAccess Owner; public bool Flag; public Guid UserId; internal DataTable Select() { return new DataTable(); } }
+		private sealed class DataTableJobContext { public dbAccess Database; public int Page; public int MinimumCode; public string Name; public object Filter; internal DataTable Execute() { return new DataTable(); } }
+		private sealed class CachedIntTableQuery { public dbAccess Owner; public int Limit; internal DataTable Execute() { return new DataTable(); } }
+		private sealed class ObjectJobContext { public dbAccess Owner; public bool IncludeAll; internal object LoadSectionGroupings() { return null; } }
+		private sealed class DateRangeQuery3 { public dbAccess Owner; public object Filter; public DateTime StartDate; public DateTime EndDate; internal DataTable SelectByDateRange() { return new DataTable(); } }
+		private sealed class DateRangeQueryArgs
+		{
+			public dbAccess Owner; public object ClientId; public object CategoryId; public object TypeId; public object GroupId; public DateTime FromDate; public DateTime ToDate;
+			internal DataTable GetScheduleReport() { return new DataTable(); }
+		}
+		private sealed class SystemQuery { public dbAccess Owner; public string Query; internal DataTable RunSystemQuery() { return Owner.CreateDbAccess(true).SqlSelectDT(Query); } }
+		private sealed class CachedTableQuery4 { public dbAccess Owner; public bool IncludeDeleted; internal DataTable ExecuteCached() { return new DataTable(); } }
+		private sealed class TableQuery { public dbAccess Owner; public object FirstFilter; public object SecondFilter; public object KeyValue; internal DataTable LoadTable() { return new DataTable(); } }
+		private sealed class dp { public dbAccess bga; public Guid bgb; internal DataTable bgc() { return new DataTable(); } }
+		private sealed class DateRangeFilter
+		{
+			public dbAccess Owner; public bool FilterByStart; public bool FilterByEnd; public DateTime StartDate; public DateTime EndDate; public bool IncludeStart; public bool IncludeEnd; public object FilterValue;
+			internal DataTable BuildDateRangeTable() { return new DataTable(); }
+		}
+		private sealed class ItemLookup { public dbAccess Owner; public int Id; internal DataTable SelectTable() { return new DataTable(); } }
+		private sealed class GuidQuery2 { public dbAccess Owner; public Guid Identifier; internal DataTable GetTransfers() { return Owner.getTableTrasladosNoAsync(Identifier); } }
+		private sealed class CountContext { public dbAccess Owner; public Guid Id; internal int GetTimeValue() { return Owner.GetReClTTiempoNoAsync(Id); } }
+		private sealed class RunCheckContext { public dbAccess Owner; public string Key; public bool IncludeDetails; internal bool Check() { return Owner.bcb(Key, IncludeDetails); } }
+		private sealed class SelectionTableQuery { public dbAccess Owner; public Guid RecordId; internal DataTable SelectionTable() { return new DataTable(); } }
+		private sealed class ClientPermissionsQuery { public dbAccess Db; public Guid Id; internal DataTable Execute() { return new DataTable(); } }
+
+		/// <summary>¿Existe la entidad Id? (ExisteId).</summary>
+		private sealed class IdExistenceCheck { public dbAccess Owner; public Guid Id; internal bool Exists() { return Owner.ExisteId(Id); } }
+
+		#endregion
+
+		#region Seguridad, imágenes y grupos de circulación (44)
+
+		private SegUsuarioWs WsSegUsuario { get { return new SegUsuarioWs { Owner = this }; } }
+		private SegAutImagenesWs WsSegAutImagenes { get { return new SegAutImagenesWs { Owner = this }; } }
+		private GruposCirculacionSql RelacionarGruposCirculacion { get { return new GruposCirculacionSql(); } }
+
+		/// <summary>Acceso "super": lo valida siempre el servicio web (AccesoSuper); no hay paso por defecto.</summary>
+		private sealed class SegUsuarioWs
+		{
+			public dbAccess Owner;
+
+			/// <summary>Usuario del sistema: el de la sesión actual.</summary>
+			internal string RutUsuarioSistema { get { return Owner.UsuIdSeleccionada.ToString(); } }
+
+			internal bool ValidarValeSUPER(string Rut, string Token, out string Autenticacion)
+			{
+				WS.AccesoSuperRespuesta r = BaseWS.WS.AccesoSuper(Rut, Token);
+				Autenticacion = r.AccesoAutenticacion;
+				return string.IsNullOrEmpty(r.Error) && r.SUsId != Guid.Empty;
+			}
+
+			internal string ObtenerPermisosSuper(string Rut, string Token, ref string[] OpcionesSistema)
+			{
+				WS.AccesoSuperRespuesta r = BaseWS.WS.AccesoSuper(Rut, Token);
+				if (!string.IsNullOrEmpty(r.Error)) throw new UnauthorizedAccessException(r.Error);
+				OpcionesSistema = r.OpcionesSistema;
+				return r.AccesoAutenticacion;
+			}
+		}
+
+		/// <summary>Imágenes de seguridad y autenticación (tabla SegAutImagenes).</summary>
+		private sealed class SegAutImagenesWs
+		{
+			public dbAccess Owner;
+
+			internal DataRow ConsultarSegAutImagenesPorFicheroBOD(string NombreFichero)
+			{
+				IDbAccess db = Owner.CreateDbAccess(false);
+				db.AddParam("@NombreFichero", NombreFichero);
+				DataTable dt = db.SqlSelectDT("SELECT TOP 1 * FROM SegAutImagenes WHERE NombreFichero = @NombreFichero");
+				return dt.Rows.Count > 0 ? dt.Rows[0] : null;
+			}
+
+			internal int InsertarSegAutImagenesBOD(string Id, string IdGrupo, string NombreFichero, byte[] Foto, byte[] Miniatura, byte[] Macro, int TamanyoMax, int TamanoMin, int Ancho, int Alto,
+				string TipoArchivo, DateTime FechaFoto, Guid IdFoto, string RutUsuario, bool ModError, int secidBandeja)
+			{
+				IDbAccess db = Owner.CreateDbAccess(false);
+				db.AddParam("@Id", Id);
+				db.AddParam("@IdGrupo", IdGrupo);
+				db.AddParam("@NombreFichero", NombreFichero);
+				db.AddParam("@Foto", Foto);
+				db.AddParam("@Miniatura", Miniatura);
+				db.AddParam("@Macro", Macro);
+				db.AddParam("@TamanyoMax", TamanyoMax);
+				db.AddParam("@TamanoMin", TamanoMin);
+				db.AddParam("@Ancho", Ancho);
+				db.AddParam("@Alto", Alto);
+				db.AddParam("@TipoArchivo", TipoArchivo);
+				db.AddParam("@FechaFoto", FechaFoto);
+				db.AddParam("@IdFoto", IdFoto);
+				db.AddParam("@RutUsuario", RutUsuario);
+				db.AddParam("@ModError", ModError);
+				db.AddParam("@SecIdBandeja", secidBandeja);
+				return db.SqlInsert("SegAutImagenes");
+			}
+		}
+
+		/// <summary>SQL del grupo de circulación del aspirante (el Guid va formateado como literal).</summary>
+		private sealed class GruposCirculacionSql
+		{
+			internal string ObtenerGrupoCirculacion(Guid AspiranteId)
+			{
+				return "SELECT * FROM GruposCirculacion WHERE AspiranteId = '" + AspiranteId.ToString("D") + "'";
+			}
+		}
+
+		#endregion
 		/// <summary>Asigna el valor a la columna de la fila (null se guarda como DBNull).</summary>
 		internal void SetColumnValue(DataRow Fila, string Columna, object Valor)
 		{

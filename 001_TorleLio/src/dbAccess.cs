@@ -295,28 +295,6 @@ namespace TorleLio
         }
         #endregion
 
-        public async Task<TorleLio.WS.HayActualizacionBBDDRespuesta> HayActualizacionBBDD_Old(string mBBDD)
-        {
-            #region csSincronizacion
-            if (mBBDD.EndsWith("Def"))
-            {
-                mBBDD = mBBDD.Substring(0, mBBDD.Length - 3);
-            }
-
-            Dal.IDbAccess IDbAccess = CreateSqlAccess(mBBDD);
-            #endregion
-
-            return await BaseWS.WS.HayActualizacionBBDD(aux_LdbId, AppVersion.ToString(), sqlFormatter.DictionaryToXmlString(IDbAccess.SqlSelectDT(
-                @"SELECT * 
-                FROM CfgVal, FunActRes, FunAct 
-                WHERE CfgClave='VersionDatabase' 
-                    AND CfgCodigo='Menu' 
-                    AND FarFunTipo = 'M' 
-                    AND FarAgrupacion = '' 
-                    AND ActCodigoPadre = '' 
-                    AND FarResValor = CfgValor ",0,false).Rows[0], false));
-        }
-
         #region public bool SyncTablasFijas(string BBDD)
 
         public async Task<bool> SyncTablasFijas(bool SinDescarga)

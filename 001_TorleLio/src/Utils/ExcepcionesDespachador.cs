@@ -14,5 +14,11 @@ namespace TorleLio
             Fun.RegistraError(e.TargetSite?.DeclaringType?.FullName ?? typeof(ExcepcionesDespachador).FullName,
                 Fun.RemoveInvalidXmlChars(e.Message), Fun.RemoveInvalidXmlChars(e.StackTrace), null, Environment.MachineName, null);
         }
+
+        /// <summary>Despacha la excepción de una tarea fallida; una tarea correcta no hace nada.</summary>
+        public static void Despacha(System.Threading.Tasks.Task t)
+        {
+            if (t.IsFaulted) Despacha(t.Exception.GetBaseException());
+        }
     }
 }

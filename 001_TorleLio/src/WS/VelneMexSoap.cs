@@ -613,5 +613,44 @@ namespace TorleLio.WS
 
         [OperationContract(Action = "https://tempuri.org/getConfigInt", ReplyAction = "*")]
         Task<int> getConfigIntAsync(string BBDD, string CfgCode);
+
+        // Sin XmlSerializerFormat: XmlSerializer no admite Dictionary ni DataRow.
+        [OperationContract(Action = "https://tempuri.org/SincroSubir", ReplyAction = "*")]
+        Task SincroSubir(System.Collections.Generic.Dictionary<string, string> Datos, Guid LdbId, string BBDDAlias);
+
+        [OperationContract(Action = "https://tempuri.org/sincronizadorEnviar", ReplyAction = "*")]
+        bool sincronizadorEnviar(DataRow DrHashTable, Guid LdbId, string BBDDAlias, Guid NextLdbId, DateTime FechaHora, byte[] BytesZip, Guid[] LdbIds, int[] LdtIds);
+
+        [OperationContract(Action = "https://tempuri.org/SynDescargarTablasFijas", ReplyAction = "*")]
+        Task<System.Xml.XmlDocument> SynDescargarTablasFijas(Guid LdbId, string AppVersion, string CheckSums, Guid LdbIdSync, bool Completo);
+
+        [OperationContract(Action = "https://tempuri.org/GuardaSolicitudPruebaAptitud", ReplyAction = "*")]
+        Task GuardaSolicitudPruebaAptitud(Guid LdbId, string Cabecera, string Solicitud, bool ConDomicilio);
+
+        [OperationContract(Action = "https://tempuri.org/GuardaSolicitudTrasladoExpediente", ReplyAction = "*")]
+        Task GuardaSolicitudTrasladoExpediente(Guid LdbId, string Cabecera, string Solicitud);
+
+        [OperationContract(Action = "https://tempuri.org/InsertWSSelect", ReplyAction = "*")]
+        Task<System.Xml.Linq.XElement[]> InsertWSSelect(string Consulta, string Tabla, Guid LdbId, Guid Id, string Cabecera, params string[] Parametros);
+
+        [OperationContract(Action = "https://tempuri.org/getCajasMovimientos", ReplyAction = "*")]
+        Task<DataSet> getCajasMovimientos(DateTime Desde, DateTime Hasta, bool Cargo, bool Pago, bool GCargo, bool GPago, object SecIdMovi, object SecId, object GruId, object UsuId, object FPaId, object TipId, object PerId, object ConId, bool SoloNoArqueado, object ArqId, object CliId,
+            Guid LdbId, string Cabecera, string Desc, string Importe14, string Importe21, string ImporteTotal, string Vehiculo, string Alumno, string DoiUsuario, string Cargo2, string Pago2, string GCargo2, string GPago2, string RecCob2,
+            string Fecha2, string TiM2, string Mensaje, string Documento, string TFaPluralLU, string TFaTipLU, string TmpTGId, string Comentario, string IdSerVeh, string IdServicioDepositado, string Serie, string Modelo, string IdTramitacion, string TipoPago, string IdDevolucion);
+
+        [OperationContract(Action = "https://tempuri.org/getCajasBusArqueos", ReplyAction = "*")]
+        Task<DataTable> getCajasBusArqueos(DateTime Desde, DateTime Hasta, object SecId, object UsuId, object FPaId, object CreadorUsuId, Guid LdbId, string Cabecera, string DoiUsuario);
+
+        [OperationContract(Action = "https://tempuri.org/getArqueoLineas", ReplyAction = "*")]
+        Task<System.Xml.Linq.XElement> getArqueoLineas(Guid LdbId, string Cabecera);
+
+        [OperationContract(Action = "https://tempuri.org/esArqueoUltimo", ReplyAction = "*")]
+        Task<System.Xml.Linq.XDocument> esArqueoUltimo(Guid LdbId);
+
+        [OperationContract(Action = "https://tempuri.org/getFechaArqueoUltimo", ReplyAction = "*")]
+        Task<object> getFechaArqueoUltimo(object ArqSecId, object ArqUsuId, Guid LdbId);
+
+        [OperationContract(Action = "https://tempuri.org/getArqueosFechaAntertior", ReplyAction = "*")]
+        Task<object> getArqueosFechaAntertior(DateTime Fecha, object SecId, object UsuId, Guid LdbId, string Cabecera);
     }
 }

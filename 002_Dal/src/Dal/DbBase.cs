@@ -112,6 +112,13 @@ namespace Dal
             spParamTypes.Clear();
         }
 
+        /// <summary>Deja el acceso sin SQL ni parámetros pendientes.</summary>
+        public void Limpiar()
+        {
+            ClearSql();
+            ClearParam();
+        }
+
         /// <summary>Prefijo del marcador de un valor en una sentencia con parámetros posicionales.</summary>
         protected string AddValor(object Valor)
         {

@@ -35,6 +35,7 @@ namespace Dal
         void AddParam(string Nombre, object Valor, SqlDbType Tipo);
         void AddSqlParameter(string Nombre, object Valor);
         void ClearParam();
+        void Limpiar();
 
         object SqlOneField();
         object SqlOneField(string stSql);

@@ -1,4 +1,3 @@
-using ControlzEx.Native;
 using TorleLio;
 using VelneMex.Comun;
 using VelneMex.Controles;
