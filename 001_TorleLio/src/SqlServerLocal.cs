@@ -500,12 +500,14 @@ namespace TorleLio
             private static States SacarStateDatosInstancia(string buffer)
             {
                 var ret = SacarValorDatosInstancia(buffer);
-                // Running and stopped are recognised in Portuguese and Spanish only; any other
-                // text is Unknown.
-                if (string.Equals(ret, "Executando", StringComparison.OrdinalIgnoreCase) ||
+                // Running and stopped are recognised in English, Portuguese and Spanish, as the
+                // labels are; any other text is Unknown.
+                if (string.Equals(ret, "Running", StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(ret, "Executando", StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(ret, "En ejecución", StringComparison.OrdinalIgnoreCase))
                     return States.Running;
-                if (string.Equals(ret, "Detido", StringComparison.OrdinalIgnoreCase) ||
+                if (string.Equals(ret, "Stopped", StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(ret, "Detido", StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(ret, "Detenida", StringComparison.OrdinalIgnoreCase))
                     return States.Stopped;
                 return States.Unknown;

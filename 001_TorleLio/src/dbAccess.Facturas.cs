@@ -127,7 +127,7 @@ namespace TorleLio
 
         public async Task<string> getMaxFechaBorradorString(Guid SecId, Guid FrSId) => FechaTexto(await getMaxFechaBorrador(SecId, FrSId));
 
-        internal static string FechaTexto(DateTime Fecha) => Fecha == SqlDateTime.MinValue.Value ? "Sin datos" : Fecha.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
+        public static string FechaTexto(DateTime Fecha) => Fecha == SqlDateTime.MinValue.Value ? "Sin datos" : Fecha.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
 
         /// <summary>Fecha del cargo sin facturar más antiguo de la sección; hoy si no queda ninguno.</summary>
         public Task<DateTime> getMinFechaCargoSinFacturar(Guid SecId, Guid FrSId)
@@ -150,8 +150,8 @@ namespace TorleLio
 
         /// <summary>
         /// Cargos sin facturar de la sección entre Desde y Hasta (con el filtro de alumnos si lo hay): "Cargos" para el
-        /// borrador, "FraClienteCero" los clientes con total cero, "Fra1" por concepto y "Fra2" por alumno, cada una
-        /// con su fila 'Total', y las reglas expertas de la serie.
+        /// borrador (en modo avanzado, Activo solo si lo cubre una regla experta activa), "FraClienteCero" los clientes
+        /// con total cero, "Fra1" por concepto y "Fra2" por alumno, cada una con su fila 'Total', y las reglas expertas.
         /// </summary>
         public Task<DataSet> GetFraMensual(Guid SecId, Guid FrSId, DateTime Desde, DateTime Hasta, bool ModoAvanzado, object QueryFiltro)
         {
@@ -162,16 +162,20 @@ namespace TorleLio
                 db.AddParam("@FrSId", FrSId);
                 db.AddParam("@Desde", Desde.Date);
                 db.AddParam("@Hasta", Hasta.Date.AddDays(1));
+                db.AddParam("@Avanzado", ModoAvanzado);
+                Func<string, string, string> regla = (campo, lista) => " AND (ISNULL(" + lista + ", '') = '' OR CHARINDEX(CONVERT(varchar(36), " + campo + "), " + lista + ") > 0)";
+                string activo = "CAST(CASE WHEN @Avanzado = 0 OR EXISTS (SELECT 1 FROM FraExperto WHERE FExFrSId = @FrSId AND FExActivo = 1"
+                    + regla("MovConId", "FExConIds") + regla("CliTipId", "FExTipIds") + regla("CliIdPermiso", "FExPerIds") + regla("CliIdGrupo", "FExGruIds") + ") THEN 1 ELSE 0 END AS bit)";
                 string cargos = " FROM Cargos INNER JOIN Movimientos ON MovId = CarMovId INNER JOIN Clientes ON CliId = CarCliId"
                     + " WHERE CarFraId IS NULL AND MovSecId = @SecId AND CarFecha >= @Desde AND CarFecha < @Hasta"
                     + (sqlFormatter.IsNull(QueryFiltro) ? string.Empty : " AND CarCliId IN (SELECT A.CliId FROM Clientes A LEFT JOIN TipCli B ON B.CliId = A.CliId LEFT JOIN SecCli C ON C.CliId = A.CliId WHERE 1=1" + QueryFiltro + ")");
-                DataSet ds = db.SqlSelectDS("SELECT CarId, CarCliId, CliNombre, CarFecha, CarNombre, CarUnidades, CarImporte, MovIvaId, MovConId, CAST(1 AS bit) AS Activo" + cargos + " ORDER BY CliNombre, CarCliId, CarFecha;"
+                DataSet ds = db.SqlSelectDS("SELECT CarId, CarCliId, CliNombre, CarFecha, CarNombre, CarUnidades, CarImporte, MovIvaId, MovConId, " + activo + " AS Activo" + cargos + " ORDER BY CliNombre, CarCliId, CarFecha;"
                     + " SELECT CarCliId" + cargos + " GROUP BY CarCliId HAVING SUM(CarUnidades * CarImporte) = 0;"
                     + " SELECT ISNULL(MovConcepto, CarNombre) AS Facturacion, COUNT(*) AS Cargos, SUM(CarUnidades) AS Unidades, SUM(CarUnidades * CarImporte) AS Importe, 1 AS orden" + cargos + " GROUP BY ISNULL(MovConcepto, CarNombre)"
                     + " UNION ALL SELECT 'Total', COUNT(*), ISNULL(SUM(CarUnidades), 0), ISNULL(SUM(CarUnidades * CarImporte), 0), 2" + cargos + ";"
                     + " SELECT CliNombre AS Facturacion, COUNT(*) AS Cargos, SUM(CarUnidades * CarImporte) AS Importe, 1 AS orden" + cargos + " GROUP BY CarCliId, CliNombre"
                     + " UNION ALL SELECT 'Total', COUNT(*), ISNULL(SUM(CarUnidades * CarImporte), 0), 2" + cargos + ";"
-                    + " SELECT * FROM FraExperto WHERE FExFrSId = @FrSId" + (ModoAvanzado ? " AND FExActivo = 1" : " AND 1 = 0") + " ORDER BY FExOrden;"
+                    + " SELECT * FROM FraExperto WHERE FExFrSId = @FrSId ORDER BY FExOrden;"
                     + " SELECT COUNT(*) AS Reglas FROM FraExperto WHERE FExFrSId = @FrSId AND FExActivo = 1");
                 string[] nombres = { "Cargos", "FraClienteCero", "Fra1", "Fra2", "FraExperto", "FraExpertoTotal" };
                 for (int i = 0; i < nombres.Length; i++)
@@ -201,7 +205,7 @@ namespace TorleLio
         /// <summary>
         /// Números de una serie para Cuantas facturas cuando el servicio ha reservado el bloque que acaba en Ultimo.
         /// </summary>
-        internal static int[] NumerosSerie(int Ultimo, int Cuantas)
+        public static int[] NumerosSerie(int Ultimo, int Cuantas)
         {
             return Enumerable.Range(Ultimo - Cuantas + 1, Cuantas).ToArray();
         }
@@ -297,15 +301,17 @@ namespace TorleLio
             return db.SqlExecNonQuery("UPDATE Cargos SET CarFraId = @Nueva WHERE CarFraId = @Original");
         }
 
-        /// <summary>Rellena _MovId de cada línea con el movimiento de su cargo en la factura original (por orden de línea).</summary>
+        /// <summary>Rellena _MovId de cada línea con el movimiento de su cargo en la factura original (por _CarId, o por nombre).</summary>
         public void LlenarMovId(DataTable FraLin, Guid FraId)
         {
             IDbAccess db = CreateDbAccess(false);
             db.AddParam("@FraId", FraId);
-            DataTable cargos = db.SqlSelectDT("SELECT CarMovId, CarNombre FROM Cargos WHERE CarFraId = @FraId ORDER BY CarFecha");
+            DataTable cargos = db.SqlSelectDT("SELECT CarId, CarMovId, CarNombre FROM Cargos WHERE CarFraId = @FraId ORDER BY CarFecha");
+            bool conCarId = FraLin.Columns.Contains("_CarId");
             foreach (DataRow lin in FraLin.Rows)
             {
-                DataRow car = cargos.AsEnumerable().FirstOrDefault(c => c["CarNombre"].ToString() == lin["FrLNombre"].ToString());
+                DataRow car = cargos.AsEnumerable().FirstOrDefault(c => conCarId && c["CarId"].Equals(lin["_CarId"]))
+                    ?? cargos.AsEnumerable().FirstOrDefault(c => c["CarNombre"].ToString() == lin["FrLNombre"].ToString());
                 if (car == null)
                     continue;
                 lin["_MovId"] = car["CarMovId"];
@@ -345,7 +351,7 @@ namespace TorleLio
             db.AddParam("@DrTCode", DrTCode);
             db.AddParam("@SecId", sqlFormatter.IsNull(SecId) ? DBNull.Value : SecId);
             return db.SqlSelectDTAsync("SELECT * FROM vistaDirecciones WHERE DirDrTCode = @DrTCode AND (@SecId IS NULL OR DirSecId = @SecId)"
-                + (Activo == 1 ? " AND DirActivo = 1" : Activo == 2 ? " AND DirActivo = 0" : string.Empty)
+                + (Activo >= 0 ? " AND DirActivo = " + (Activo == 1 ? "1" : "0") : string.Empty)
                 + " AND (DirNombre LIKE @Busqueda OR DirDni LIKE @Busqueda OR DirConta LIKE @Busqueda) ORDER BY DirNombre");
         }
 

@@ -1,0 +1,87 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using System.Web;
+using Dal;
+using TorleLio;
+using Xunit;
+
+namespace TorleLio.Tests
+{
+    public class ServiceSigningTests
+    {
+        [Fact]
+        public void ParametersSignTheTickWithTheKeysFromSettings()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "velnemex-tests-" + Guid.NewGuid()));
+            ConfigLocal.Write("ConfigWs", "ADM1", "clave-uno");
+            ConfigLocal.Write("ConfigWs", "ADM2", "clave-dos");
+            ConfigLocal.Write("Config", "ADM1", "fs-uno");
+            ConfigLocal.Write("Config", "ADM2", "fs-dos");
+
+            AssertFirmado(BaseWS.Parameters, "clave-uno", "clave-dos");
+            AssertFirmado(BaseFS.Parameters, "fs-uno", "fs-dos");
+        }
+
+        private static void AssertFirmado(string parametros, string clave1, string clave2)
+        {
+            Assert.StartsWith("/?CurTick=", parametros);
+            var query = HttpUtility.ParseQueryString(parametros.Substring(2));
+            byte[] esperado = SHA1.Create().ComputeHash(Encoding.Unicode.GetBytes(clave1 + query["CurTick"] + clave2));
+            Assert.Equal(Convert.ToBase64String(esperado), query["CurCode"]);
+        }
+    }
+
+    public class SqlServerLocalInfoTests
+    {
+        [Fact]
+        public void ReadsTheInstanceInfoInEnglishAndSpanish()
+        {
+            var ingles = new SqlServerLocal.Info(new[] { "Name:               CoreTelmevex", "Version:            15.0.4153.1", "Shared name:", "Owner:              PC\\ana", "Auto-create:        No", "State:              Running" });
+            Assert.Equal("CoreTelmevex", ingles.Name);
+            Assert.Equal(new Version(15, 0, 4153, 1), ingles.Version);
+            Assert.False(ingles.AutoCreate);
+            Assert.Equal(SqlServerLocal.Info.States.Running, ingles.State);
+
+            var espanol = new SqlServerLocal.Info(new[] { "Nombre:  CoreTelmevex", "Versión:  15.0.2000.5", "Estado:  Detenida" });
+            Assert.Equal(SqlServerLocal.Info.States.Stopped, espanol.State);
+            Assert.True(espanol.AutoCreate);
+            Assert.Equal(SqlServerLocal.Info.States.Unknown, new SqlServerLocal.Info(new[] { "Name: X", "Version: 1.0", "State: Pausada" }).State);
+        }
+    }
+
+    public class FactoryTests
+    {
+        [Fact]
+        public void ConnectionModeChoosesTheAccess()
+        {
+            IDbAccess ws = dbAccess.NuevoAcceso("Server=http://servidor/ws;Password=secreto", true, string.Empty, "AE001", true);
+            Assert.IsType<WSDbAccess>(ws);
+            Assert.True(ws.SystemAccess);
+            Assert.IsType<WSDbAccess>(dbAccess.NuevoAcceso("Server=(local)\\CoreTelmevex;Database=AE001", false, "http://admin/WSSqlDbAccess.asmx", "AE001", false));
+            IDbAccess sql = dbAccess.NuevoAcceso("Server=(local)\\CoreTelmevex;Database=AE001", false, string.Empty, "AE001", false);
+            Assert.IsType<SqlDbAccess>(sql);
+            Assert.False(sql.SystemAccess);
+        }
+    }
+
+    public class CommonHelpersTests
+    {
+        [Fact]
+        public void ToSqlWritesSafeLiterals()
+        {
+            var f = new CommonHelpers();
+            Assert.Equal("NULL", f.ToSql((object)null));
+            Assert.Equal("NULL", f.ToSql(DBNull.Value));
+            Assert.Equal("'O''Brien'", f.ToSql("O'Brien"));
+            Assert.Equal("'2026-03-18T09:05:00.000'", f.ToSql(new DateTime(2026, 3, 18, 9, 5, 0)));
+            Assert.Equal("12.5", f.ToSql(12.5m));
+            Assert.Equal("1", f.ToSql(true));
+            Assert.Equal("'00000000-0000-0000-0000-000000000000'", f.ToSql(Guid.Empty));
+        }
+    }
+}
