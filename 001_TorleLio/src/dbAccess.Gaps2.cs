@@ -311,13 +311,14 @@ namespace TorleLio
             CreateDbAccess(true).SqlExecNonQuery("EXEC sp_updatestats");
         }
 
-        private DataRow getLastRecordNoAsync(Guid IdAlumno, string NombreTabla)
+        /// <summary>Último fichaje del alumno o usuario en la tabla de registros de NombreTabla (Clientes/Usuarios).</summary>
+        public DataRow getLastRecordNoAsync(Guid IdAlumno, string NombreTabla)
         {
             NombreTabla = NombreTabla ?? "Clientes";
+            string prefijo = NombreTabla.Substring(0, 2) + "R";
             IDbAccess db = CreateDbAccess(false);
-            db.AddSql("SELECT TOP 1 * FROM [" + NombreTabla + "] WHERE CliId = @CliId ORDER BY FechaAlta DESC");
-            db.AddParam("CliId", IdAlumno);
-            DataTable tb = db.SqlSelectDT();
+            db.AddParam("Id", IdAlumno);
+            DataTable tb = db.SqlSelectDT("SELECT TOP 1 * FROM [" + NombreTabla + "Registros] WHERE " + prefijo + NombreTabla.Substring(0, 3) + "Id = @Id ORDER BY " + prefijo + "FAlta DESC");
             return tb.Rows.Count == 0 ? null : tb.Rows[0];
         }
 
@@ -415,24 +416,25 @@ namespace TorleLio
             return CreateDbAccess(false).SqlSelectDT("select * from Tablas", 0, true);
         }
 
-        public int SetHuellaNoAsync(Guid HuellaId, string Code, string Description, byte[] Fingerprint1, byte[] Fingerprint2, byte[] Fingerprint3, int Score, int Quality, int Finger, int DeviceType, string Notes, DateTime CapturedAt, Guid UserId, bool IsValid)
+        /// <summary>Guarda la huella registrada de un alumno o usuario (tabla Huellas); devuelve las filas grabadas.</summary>
+        public int SetHuellaNoAsync(Guid HueOrigenId, string HueTabla, string HueTemplateStr, byte[] HueImage1, byte[] HueImage2, byte[] HueImage3, int HueQuality1, int HueQuality2, int HueQuality3, int HueFingerId, string HueHand, DateTime HueFAlta, Guid HueUsuId, bool HueActivo)
         {
             IDbAccess db = CreateDbAccess(false);
-            db.AddParam("id", HuellaId);
-            db.AddParam("codigo", Code);
-            db.AddParam("descripcion", Description);
-            db.AddParam("huella1", Fingerprint1);
-            db.AddParam("huella2", Fingerprint2);
-            db.AddParam("huella3", Fingerprint3);
-            db.AddParam("puntuacion", Score);
-            db.AddParam("calidad", Quality);
-            db.AddParam("dedo", Finger);
-            db.AddParam("dispositivo", DeviceType);
-            db.AddParam("notas", Notes);
-            db.AddParam("fecha", CapturedAt);
-            db.AddParam("usuid", UserId);
-            db.AddParam("valida", IsValid);
-            return db.SqlUpdateInsert("huellas", "id = " + sqlFormatter.ToSql(HuellaId));
+            db.AddParam("HueOrigenId", HueOrigenId);
+            db.AddParam("HueTabla", HueTabla);
+            db.AddParam("HueTemplateStr", HueTemplateStr);
+            db.AddParam("HueImage1", HueImage1);
+            db.AddParam("HueImage2", HueImage2);
+            db.AddParam("HueImage3", HueImage3);
+            db.AddParam("HueQuality1", HueQuality1);
+            db.AddParam("HueQuality2", HueQuality2);
+            db.AddParam("HueQuality3", HueQuality3);
+            db.AddParam("HueFingerId", HueFingerId);
+            db.AddParam("HueHand", HueHand);
+            db.AddParam("HueFAlta", HueFAlta);
+            db.AddParam("HueUsuId", HueUsuId);
+            db.AddParam("HueActivo", HueActivo);
+            return db.SqlUpdateInsert("Huellas", "HueOrigenId = @HueOrigenId AND HueTabla = @HueTabla AND HueFingerId = @HueFingerId");
         }
 
         private void LoadHuellasInDigiEventLinked()
