@@ -102,7 +102,10 @@ namespace TorleLio
         public enum TiposEnvio
         {
             Api,
-            Email
+            Email,
+            SMS,
+            WhatsApp,
+            Diario
         }
         #endregion
 
