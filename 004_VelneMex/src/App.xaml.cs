@@ -20,12 +20,12 @@ namespace VelneMex
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
-            if (!WpfSingleInstance.Make(MainWindow.NombreApp))
+            if (!WpfSingleInstance.Make(VelneMex.MainWindow.NombreApp))
             {
                 Shutdown();
                 return;
             }
-            new MainWindow().Show();
+            new VelneMex.MainWindow().Show();
         }
 
         public static void CerrarAplicacion()

@@ -545,7 +545,7 @@ namespace VelneMex
             }
             catch (Exception ex)
             {
-                Fun.RegistraError("CheckCefSharp", Fun.RemoveInvalidXmlChars(ex.Message), Fun.RemoveInvalidXmlChars(ex.StackTrace), DbCore.BBDD, DbCore.Maquina, DbCore.AppVersion.ToString(), false, false);
+                TorleLio.Fun.RegistraError("CheckCefSharp", TorleLio.Fun.RemoveInvalidXmlChars(ex.Message), TorleLio.Fun.RemoveInvalidXmlChars(ex.StackTrace), DbCore.BBDD, DbCore.Maquina, DbCore.AppVersion.ToString(), false, false);
                 return HasCefSharp;
             }
         }

@@ -1,8 +1,8 @@
 using Dal;
 using VelneMex.Alumnos.Listado;
 using VelneMex.Controles;
-using VelneMex.Controles.Alertas;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Alertas;
+using static VelneMex.Controles.Base;
 using VelneMex.Enviar;
 using VelneMex.Impresion;
 using System;

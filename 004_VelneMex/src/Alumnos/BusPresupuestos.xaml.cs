@@ -1,6 +1,6 @@
 using Dal;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using System;
 using System.Threading.Tasks;
 using System.Windows;

@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 
 namespace VelneMex.Alumnos
 {

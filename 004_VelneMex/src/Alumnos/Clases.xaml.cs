@@ -7,7 +7,7 @@ using MahApps.Metro.IconPacks;
 
 using TorleLio;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 
 
 

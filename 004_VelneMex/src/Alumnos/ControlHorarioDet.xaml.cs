@@ -1,6 +1,5 @@
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
-using VelneMex.Maestros;
+using static VelneMex.Controles.Base;
 using System;
 using System.Data;
 using System.Windows;

@@ -5,9 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using TorleLio;
-using TorleLio.SeguridadPrivilegios;
 using VelneMex.Controles;
-using VelneMex.Controles.Cursos;
 
 namespace VelneMex.Alumnos
 {

@@ -1,7 +1,6 @@
 using Dal;
-using VelneMex.baremos;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using System;
 using System.Data;
 using System.Windows;

@@ -3,7 +3,7 @@ using System.Data;
 using System.Windows;
 using Dal;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 
 namespace VelneMex.Alumnos
 {

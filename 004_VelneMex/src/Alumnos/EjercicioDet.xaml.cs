@@ -1,16 +1,12 @@
 using DevComponents.WPF.Controls;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
-using VelneMex.Controles.Timeline;
-using DevComponents.WPF.Schedule.Controls;
-using VelneMex.Controles.ModalFicheros;
+using static VelneMex.Controles.Base;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using DevComponents.WPF.Schedule;
 using static TorleLio.Fun;
 
 namespace VelneMex.Alumnos

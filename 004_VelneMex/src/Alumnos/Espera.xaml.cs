@@ -1,7 +1,7 @@
 using Dal;
 using VelneMex.Alumnos;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using System;
 using System.Data;
 using System.Windows;

@@ -6,9 +6,8 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using VelneMex.Controles;
 using System.Globalization;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using System.Windows.Input;
-using VelneMex.Controles.Dialogs;
 using VelneMex.Relaciones;
 using System.Threading.Tasks;
 

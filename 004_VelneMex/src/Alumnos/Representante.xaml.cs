@@ -6,8 +6,6 @@ using System.Windows.Interop;
 using System.Windows.Media.Animation;
 using AutoUpdaterDotNET;
 using TorleLio;
-using TorleLio.BasicDatos.BusquedaSql;
-using TorleLio.SeguridadPrivilegios;
 using VelneMex.Controles;
 
 namespace VelneMex.Alumnos

@@ -1,8 +1,7 @@
 using System;
 using System.Windows;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
-using VelneMex.Controles.RFid.Base;
+using static VelneMex.Controles.Base;
 using MahApps.Metro.IconPacks;
 
 namespace VelneMex.Alumnos

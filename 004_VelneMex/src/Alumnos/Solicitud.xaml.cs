@@ -1,6 +1,6 @@
 using DevComponents.WPF.Controls;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using System;
 using System.Data;
 using System.Linq;

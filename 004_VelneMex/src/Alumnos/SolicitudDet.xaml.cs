@@ -6,7 +6,7 @@ using System;
 using System.ComponentModel;
 using System.Data;
 using System.Windows;
-using static VelneMex.Controles.ComboUtils;
+using static VelneMex.ComboUtils;
 using System.IO;
 using System.Windows.Controls;
 using System.Collections.Generic;
@@ -211,9 +211,6 @@ namespace VelneMex.Alumnos
             if ((bool)drPer["PerEspecifico"])
                 drRelC["ReCReECodeAux"] = 0;
             drRelC["ReCReAId"] = DbCore.ConstanteNuevoId;
-            // This unconditional assignment sets ReCReECode to 0 whatever PerComun held, so the
-            // DBNull check that follows can never clear ReCNCExa.
-            drRelC["ReCReECode"] = 0;
             if (drRelC["ReCReECode"] == DBNull.Value)
                 drRelC["ReCNCExa"] = DBNull.Value;
             if (drRelC["ReCReECodeAux"] == DBNull.Value)

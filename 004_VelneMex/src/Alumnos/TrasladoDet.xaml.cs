@@ -2,7 +2,7 @@ using TorleLio;
 using VelneMex.Controles;
 using static VelneMex.Controles.Base;
 using CW = TorleLio.WS;
-using BW = TorleLio.BaseWS.WS;
+using static TorleLio.BaseWS;
 using System;
 using System.ComponentModel;
 using System.Data;
@@ -64,7 +64,7 @@ namespace VelneMex.Alumnos
         /// Runs on the worker thread and only stores the response. All UI work and database
         /// follow-up happen in the completed handler on the UI thread.
         /// </summary>
-        private void SolicitudTrasladoExpediente_DoWork(object? sender, DoWorkEventArgs e) => SolicitudTrasladoExpedienteResponse = BW.SolicitudTrasladoExpediente(SolicitudTrasladoExpedienteRequest);
+        private void SolicitudTrasladoExpediente_DoWork(object? sender, DoWorkEventArgs e) => SolicitudTrasladoExpedienteResponse = WS.SolicitudTrasladoExpediente(SolicitudTrasladoExpedienteRequest);
 
         private void SolicitudTrasladoExpediente_Complete(object sender, RunWorkerCompletedEventArgs e)
         {
@@ -208,7 +208,7 @@ namespace VelneMex.Alumnos
                 tramitabilidad = new CW.tramitabilidad { documento = dr["CliDni"].ToString(), fechaNacimiento = (DateTime)dr["CliFNaci"], tipoPermiso = PerNombre },
                 trasladoExpediente = true
             };
-            ComprobarTramitabilidadTrasladoResponse = BW.ComprobarTramitabilidad(pet);
+            ComprobarTramitabilidadTrasladoResponse = WS.ComprobarTramitabilidad(pet);
         }
 
         private async void EnAviso(string Mensaje)

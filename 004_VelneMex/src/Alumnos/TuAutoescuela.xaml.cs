@@ -1,4 +1,4 @@
-using TorleLio.BaseWS;
+using static TorleLio.BaseWS;
 using VelneMex.Controles;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;

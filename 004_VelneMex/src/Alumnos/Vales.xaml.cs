@@ -1,8 +1,6 @@
 using TorleLio;
 using VelneMex.Controles;
 using VelneMex.Impresion;
-using VelneMex.Res;
-using VelneMex.Sys;
 using MahApps.Metro.IconPacks;
 using System;
 using System.Collections.Generic;

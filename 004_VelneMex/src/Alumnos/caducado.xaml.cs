@@ -1,8 +1,6 @@
 using TorleLio;
 using VelneMex.Controles;
-using VelneMex.Datos;
 using VelneMex.Enviar;
-using VelneMex.Models;
 using MahApps.Metro.IconPacks;
 using System;
 using System.Data;

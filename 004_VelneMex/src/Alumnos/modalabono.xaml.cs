@@ -1,6 +1,5 @@
 using TorleLio;
 using VelneMex.Controles;
-using VelneMex.Datos;
 using MahApps.Metro.IconPacks;
 using System;
 using System.Data;

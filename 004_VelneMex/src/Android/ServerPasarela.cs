@@ -1,7 +1,6 @@
 using TorleLio;
 using VelneMex.Controles;
 using static VelneMex.Controles.Base;
-using HAPILib;
 using PasarelaTcp;
 using System;
 using System.Drawing;

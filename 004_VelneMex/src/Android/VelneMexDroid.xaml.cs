@@ -2,7 +2,6 @@ using CefSharp.Wpf;
 using TorleLio;
 using VelneMex.Controles;
 using static VelneMex.Controles.Base;
-using HAPILib;
 using MahApps.Metro.Controls;
 using PasarelaTcp;
 using System;
@@ -12,6 +11,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 
 namespace VelneMex.Android

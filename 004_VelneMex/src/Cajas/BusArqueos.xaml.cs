@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 
 namespace VelneMex.Cajas
 {

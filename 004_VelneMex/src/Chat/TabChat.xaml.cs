@@ -4,7 +4,6 @@ using VelneMex.Controles;
 using System.Windows.Controls;
 using VelneMex.Chat;
 using static VelneMex.Controles.Base;
-using VelneMex.Controles.Alertas;
 using VelneMex.Principal;
 using ControlzEx.Theming;
 

@@ -17,13 +17,12 @@ namespace VelneMex.Controles
     /// <summary>
     /// Raíz de todas las pantallas: acceso a datos, alertas, traductor, privilegios y utilidades comunes.
     /// </summary>
-    public class Base : UserControl, IDisposable
+    public partial class Base : UserControl, IDisposable
     {
         #region Estáticos
         public static dbAccess DbCore { get; private set; }
         public static Alertas Alertas { get; private set; }
         public static Traductor Traductor { get; private set; }
-        public static Fun Fun { get; private set; }
 
         /// <summary>Contador de cargas que lanza PostCarga (ComboUtils lo incrementa).</summary>
         public static Invocador BaseInvocador { get; private set; }
@@ -34,7 +33,6 @@ namespace VelneMex.Controles
             {
                 if (DbCore != null) return;
                 DbCore = new dbAccess(Assembly.GetExecutingAssembly().GetName().Version);
-                Fun = new Fun();
                 Traductor = new Traductor();
                 Alertas = new Alertas();
                 DbCore.ConServer.EventoNotificaSincronizado = MainWindow.Current.NotificaSincronizado;

@@ -1,6 +1,4 @@
 using TorleLio;
-using VelneMex.Controles.Ayudas;
-using VelneMex.Windows;
 using MahApps.Metro;
 using MahApps.Metro.Controls;
 using Microsoft.Win32;

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using VelneMex.Impresion;
-using VelneMex.Modulos;
 using MahApps.Metro.IconPacks;
 
 namespace VelneMex.Controles;

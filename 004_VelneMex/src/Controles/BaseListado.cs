@@ -1,4 +1,4 @@
-using TorleLio.dbAccess;
+using static TorleLio.dbAccess;
 using VelneMex.Impresion;
 using System;
 using System.Collections.Generic;
@@ -11,7 +11,6 @@ using System.ComponentModel;
 using System.Data;
 using System.Threading.Tasks;
 using MahApps.Metro.IconPacks;
-using VelneMex.Catalogo;
 using VelneMex.Alumnos;
 using TorleLio;
 

@@ -22,7 +22,6 @@ namespace VelneMex.Controles
     }
     public class Traductor
     {      
-       Fun Fun = Base.Fun;
 
         bool NuevosLiteralres;
         System.Data.DataTable dt;
@@ -85,8 +84,8 @@ namespace VelneMex.Controles
             if (StrTraducir.Length <= 1) return StrTraducir;
             if (dv == null) return StrTraducir;
 
-            int iletra = Fun.IniLetra(StrTraducir);
-            int fletra = Fun.FinLetra(StrTraducir);
+            int iletra = Base.Fun.IniLetra(StrTraducir);
+            int fletra = Base.Fun.FinLetra(StrTraducir);
             // Without at least one letter-bearing position there is nothing to look up, so the
             // text is returned unchanged.
             if (iletra < 0 || fletra < 0) return StrTraducir;

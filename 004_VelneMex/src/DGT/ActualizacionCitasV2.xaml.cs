@@ -9,7 +9,7 @@ using TorleLio;
 using TorleLio.WS;
 using DevComponents.WPF.Controls;
 using VelneMex.Controles;
-using VelneMex.Controles.Alertas;
+using static VelneMex.Controles.Alertas;
 using static VelneMex.Controles.Base;
 
 namespace VelneMex.DGT

@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using CefSharp;
 using TorleLio;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 
 namespace VelneMex.DGT
 {

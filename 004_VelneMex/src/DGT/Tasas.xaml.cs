@@ -9,7 +9,7 @@ using System.Windows.Input;
 using TorleLio;
 using DevComponents.WPF.Controls;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using VelneMex.Impresion;
 using MahApps.Metro.Controls.Dialogs;
 using MahApps.Metro.IconPacks;

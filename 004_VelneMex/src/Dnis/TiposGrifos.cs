@@ -2,7 +2,6 @@ using System.Windows.Forms;
 using VelneMex.Controles;
 using TorleLio;
 using static VelneMex.Controles.Base;
-using static VelneMex.Controles.UIControles;
 
 namespace VelneMex.Dnis
 {

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.ComponentModel;
 using MahApps.Metro.IconPacks;
 using VelneMex.Controles;
-using VelneMex.Windows;
 using static VelneMex.Controles.Base;
 using System.Windows;
 using System.Windows.Controls;

@@ -8,18 +8,15 @@ using System.Windows;
 using System.Windows.Controls;
 using VelneMex.Controles;
 using static VelneMex.Controles.Base;
-using TorleLio.Clases;
 using MahApps.Metro.Controls.Dialogs;
 using MahApps.Metro.IconPacks;
 using System.Net.Http;
 using System.Xml.Linq;
 using System.Printing;
-using VelneMex.Windows;
 using FastReport;
 using System.Xml.XPath;
 using System.Web;
 using System.Web.UI;
-using OCR;
 using MahApps.Metro.Controls;
 
 namespace VelneMex.Documentos

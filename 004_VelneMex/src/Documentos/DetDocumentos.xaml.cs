@@ -329,7 +329,7 @@ namespace VelneMex.Documentos
             // DbCore.IdSeleccionado.
             Guid idSel = DbCore.IdSeleccionado;
 
-            MainWindow.Current.AddNavegacion(new TituloPantallaCompleta("Actualizando documentos con el servidor..."));
+            MainWindow.Current.AddNavegacion(new TituloPantallaCompleta("Actualizando documentos con el servidor..."), false);
 
             Controles.Base.LanzaEnOtroHilo(2000, true, async (b, c) =>
             {

@@ -1,5 +1,5 @@
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using VelneMex.Documentos;
 using VelneMex.Properties;
 using System.Data;

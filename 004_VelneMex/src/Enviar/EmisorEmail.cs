@@ -7,7 +7,7 @@ namespace VelneMex.Enviar {
     using System.Threading.Tasks;
 
     using Controles;
-    using TorleLio.dbAccess;
+    using static TorleLio.dbAccess;
 
 
     //---------------------------------------------------------------------------
@@ -18,7 +18,7 @@ namespace VelneMex.Enviar {
 
         // Privado
         private bool AutoEnvio = true;
-        private readonly bool MailCDO;
+        private readonly bool MailCDO = TorleLio.ConfigLocal.Read("MailCDO", false);
 
         private string PieEmail = string.Empty;
         public TiposEnvio TipoEnvio { get { return TiposEnvio.Email; } }
@@ -156,7 +156,7 @@ namespace VelneMex.Enviar {
                 try {
                     // The footer is appended on every call, so calling Enviar twice on the same
                     // message adds it twice.
-                    mMailMessage.Body +=  "<br>" + RtfToHtml.ConvertRtfToHtml(PieEmail);
+                    string pie = "<br>" + RtfToHtml.ConvertRtfToHtml(PieEmail); if (!mMailMessage.Body.EndsWith(pie)) mMailMessage.Body += pie;
                     // MailCDO is never assigned, so it stays false and Send always runs.
                     if (!MailCDO)
                         clienteSmtp.Send(mMailMessage);

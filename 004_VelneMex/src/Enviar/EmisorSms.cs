@@ -5,8 +5,8 @@ namespace VelneMex.Enviar {
     using System;
     using System.Collections.Generic;
 
-    using TorleLio.BaseWS;
-    using TorleLio.dbAccess;
+    using static TorleLio.BaseWS;
+    using static TorleLio.dbAccess;
     using Controles;
     using TorleLio;
 
@@ -17,7 +17,7 @@ namespace VelneMex.Enviar {
         // Privado
         //---------------------------------------------------------------------------
         private List<string> Nombres, Destinatarios;
-        public TiposEnvio TipoEnvio { get { return TiposEnvio.Sms; } }
+        public TiposEnvio TipoEnvio { get { return TiposEnvio.SMS; } }
 
         //---------------------------------------------------------------------------
         public override void Dispose() { base.Dispose(); }
@@ -75,7 +75,7 @@ namespace VelneMex.Enviar {
             return await Task.Run(async () => {
                 // Names and numbers are passed as parallel arrays, so Add must keep both lists the
                 // same length.
-                try { MsgError = WS.SendSMS(DbCore.BBDD, Cuerpo, Titulo, Nombres.ToArray(), Destinatarios.ToArray(), DbCore.UsuIdSeleccionada, DbCore.SecIdSeleccionada); } 
+                try { MsgError = WS.SendSMS(DbCore.BBDD, Cuerpo, Titulo, Nombres.ToArray(), Destinatarios.ToArray(), DbCore.UsuIdSeleccionada, DbCore.SecIdSeleccionada, true); } 
                 catch (Exception ex) {
                     string Msg = ex.Message;
                     // A message with "[msg]" after the first character is a user-facing text: only

@@ -4,8 +4,8 @@ using System.Threading.Tasks;
 using System.Web;
 
 namespace VelneMex.Enviar {
-    using TorleLio.BaseWS;
-    using TorleLio.dbAccess;
+    using static TorleLio.BaseWS;
+    using static TorleLio.dbAccess;
     using Controles;
     using System;
 

@@ -1,4 +1,4 @@
-using TorleLio.dbAccess;
+using static TorleLio.dbAccess;
 using System;
 using System.Data;
 using System.Threading.Tasks;

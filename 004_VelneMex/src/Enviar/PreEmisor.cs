@@ -12,7 +12,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using TorleLio;
 using VelneMex.Controles;
-using VelneMex.Controles.Alertas;
+using static VelneMex.Controles.Alertas;
 using static VelneMex.Controles.Base;
 using MahApps.Metro.Controls;
 using TorleLio;
@@ -64,7 +64,7 @@ namespace VelneMex.Enviar
             RaSms.IsChecked = (Emisor.TipoEnvio == dbAccess.TiposEnvio.SMS);
             RaWhatsApp.IsChecked = (Emisor.TipoEnvio == dbAccess.TiposEnvio.WhatsApp);
         }
-        public static bool Abre(string Prefijo, DataTable dt = null, object mId = null, Exception ExInformar = null)
+        public static bool Abre(string Prefijo = null, DataTable dt = null, object mId = null, Exception ExInformar = null)
         {
             PreEmisor c = new PreEmisor()
             {
@@ -82,7 +82,7 @@ namespace VelneMex.Enviar
             BaseModal d = new BaseModal();
             Button b = d.Botonera.AddBoton("Enviar", PackIconModernKind.Send, c.Aceptar_Click, true);
             Button e = d.Botonera.AddBoton("Cancelar", PackIconMaterialKind.Cancel, c.Cancelar_Click, false, true);
-            return d.Abre("Enviar", c, b: b, Cancelar: e) == true;
+            return d.Abre("Enviar", c, null, b, e) == true;
         }
         private void SelAlumno_Loaded(object sender, RoutedEventArgs e)
         {

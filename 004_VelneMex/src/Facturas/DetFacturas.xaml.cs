@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using TorleLio;
-using TorleLio.dbAccess;
+using static TorleLio.dbAccess;
 using VelneMex.Controles;
 using VelneMex.Impresion;
 using MahApps.Metro.IconPacks;

@@ -1,5 +1,5 @@
 using TorleLio;
-using TorleLio.BaseWS;
+using static TorleLio.BaseWS;
 using static TorleLio.dbAccess;
 using Dal;
 using DevComponents.WPF.Controls;

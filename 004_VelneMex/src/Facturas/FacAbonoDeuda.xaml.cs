@@ -1,8 +1,8 @@
 using System;
 using MahApps.Metro.Controls.Dialogs;
 using Dal;
-using VelneMex.Controles.Base;
-using VelneMex.Controles.Alertas;
+using static VelneMex.Controles.Base;
+using static VelneMex.Controles.Alertas;
 using System.Windows;
 using System.Windows.Input;
 using System.Data;
@@ -11,7 +11,6 @@ using VelneMex.Alumnos;
 using System.Windows.Controls;
 using TorleLio;
 using VelneMex.Controles;
-using VelneMex.Informes.Base;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

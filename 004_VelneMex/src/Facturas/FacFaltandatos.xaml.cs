@@ -1,7 +1,7 @@
 using MahApps.Metro.Controls.Dialogs;
 using Dal;
-using VelneMex.Controles.Base;
-using VelneMex.Controles.Alertas;
+using static VelneMex.Controles.Base;
+using static VelneMex.Controles.Alertas;
 using System.Windows;
 using System.Windows.Input;
 using System.Data;
@@ -9,7 +9,6 @@ using VelneMex.Alumnos;
 using System.Windows.Controls;
 using TorleLio;
 using VelneMex.Controles;
-using VelneMex.Informes.Base;
 using MahApps.Metro.IconPacks;
 using System;
 using System.Threading.Tasks;

@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using TorleLio;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using MahApps.Metro.IconPacks;
 
 namespace VelneMex.Facturas
@@ -61,7 +61,7 @@ namespace VelneMex.Facturas
             // through LanzaEnUI.
             var IdsFras = await DbCore.GenerarContaPlusFile((Guid)ComboSerie.SelectedValue, ComboSerie.Text, TabFacturas.EsIngresos, GDesdeHasta1.Desde, GDesdeHasta1.Hasta, TextNDesde.Text, TextNHasta.Text, (Guid)ComboContaPlusVersion.SelectedValue, CheckAsientosCaja.IsChecked.Value, TextFileContaPlusFolder.Text, (mSender, mE) =>
             {
-                DbCore.LanzaEnUI((b, c) =>
+                LanzaEnUI((b, c) =>
                 {
                     Progreso.Value = Convert.ToDouble(mSender);
                 });

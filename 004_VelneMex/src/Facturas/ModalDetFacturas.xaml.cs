@@ -4,7 +4,7 @@ using System.Data.SqlClient;
 using System.Windows;
 using TorleLio;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using MahApps.Metro.Controls.Dialogs;
 using MahApps.Metro.IconPacks;
 

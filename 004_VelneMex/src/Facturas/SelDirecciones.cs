@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using MahApps.Metro.IconPacks;
 using System.Windows.Controls;
 

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Media;
 using Color = System.Drawing.Color;
 using Image = System.Windows.Controls.Image;
-using ListItem = VelneMex.Controles.ListItem;
 using AForge.Video;
 using AForge.Video.DirectShow;
 using MahApps.Metro.IconPacks;
@@ -175,7 +174,7 @@ namespace VelneMex.Fotos
         {
             if (mFoto != null)
             {
-                var Carga = await mFoto.CargaBitmapSource();
+                var Carga = await mFoto.CargaBitmapSource(false);
                 ImageFoto.Source = Carga;
             }
         }

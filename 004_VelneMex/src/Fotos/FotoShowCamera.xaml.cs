@@ -5,7 +5,6 @@ using AForge.Video;
 using AForge.Video.DirectShow;
 using TorleLio;
 using MahApps.Metro.IconPacks;
-using OCR;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -139,7 +138,7 @@ namespace VelneMex.Fotos
 
         private void InitCamsCollection()
         {
-            this.nCamera = ConfigLocal.Read("nWebCam" + (this.ModoFoto ? "Foto" : "Dni"));
+            this.nCamera = ConfigLocal.Read("nWebCam" + (this.ModoFoto ? "Foto" : "Dni"), 0);
             this.SliderContador.Value = ConfigLocal.Read("SegundosDetectar" + (this.ModoFoto ? "Foto" : "Dni"), this.ModoFoto ? 3 : 2);
             this.SliderContador_ValueChanged(null, null);
             // enumerate video devices
@@ -637,7 +636,7 @@ namespace VelneMex.Fotos
             }
 
             Bitmap mBmp = (Bitmap)e.Argument;
-            iMRZ mMrz = new OCR.OCR().ProcessSimple(mBmp);
+            iMRZ mMrz = new OCR().ProcessSimple(mBmp);
 
             e.Result = mMrz;
         }
@@ -880,7 +879,7 @@ namespace VelneMex.Fotos
         {
             this.Cerrando = true;
             //guarda la configuracion si sha cambiado
-            if (this.nCamera != ConfigLocal.Read("nWebCam" + (this.ModoFoto ? "Foto" : "Dni")))
+            if (this.nCamera != ConfigLocal.Read("nWebCam" + (this.ModoFoto ? "Foto" : "Dni"), 0))
             {
                 ConfigLocal.Write("nWebCam" + (this.ModoFoto ? "Foto" : "Dni"), this.nCamera);
             }

@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using VelneMex.Controles;
 using TorleLio;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using MahApps.Metro.IconPacks;
 
 namespace VelneMex.Historiales

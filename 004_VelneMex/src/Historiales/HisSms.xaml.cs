@@ -1,6 +1,6 @@
-using TorleLio.BaseWS;
+using static TorleLio.BaseWS;
 using VelneMex.Controles;
-using VelneMex.Controles.Alertas;
+using static VelneMex.Controles.Alertas;
 using static VelneMex.Controles.Base;
 using MahApps.Metro.IconPacks;
 using System;

@@ -451,7 +451,7 @@ namespace VelneMex.Impresion
                     </table>";
 
                     fileName = "Documentos\\" + fileName;
-                    string url = "https://server.example/document/Sign.aspx?id=" + System.Web.HttpUtility.UrlEncode(Encryption.EncryptData(fileName)) + "&d=" + System.Web.HttpUtility.UrlEncode(Encryption.EncryptData(Destinatario)) + "&f=" + System.Web.HttpUtility.UrlEncode(Encryption.EncryptData(DbCore.SecIdSeleccionada.ToString()));
+                    string url = ConfigLocal.AdminUrl + "/document/Sign.aspx?id=" + System.Web.HttpUtility.UrlEncode(Encryption.EncryptData(fileName)) + "&d=" + System.Web.HttpUtility.UrlEncode(Encryption.EncryptData(Destinatario)) + "&f=" + System.Web.HttpUtility.UrlEncode(Encryption.EncryptData(DbCore.SecIdSeleccionada.ToString()));
 
                     // string.Format fills {0}, {1} and {2} into the template. Any literal brace
                     // added to the HTML would have to be doubled.
@@ -701,7 +701,7 @@ namespace VelneMex.Impresion
 
                 // Fees are recorded as used only after the file has been written. If the export
                 // throws earlier, nothing is marked.
-                DbCore.SetUsoTasa(it.Key, Ahora.Now, DbCore.UsuIdSeleccionada, Valor);
+                DbCore.SetUsoTasa(new Guid(it.Key), Ahora.Now, DbCore.UsuIdSeleccionada, Valor);
             }
             if (tasasUsadas.Count > 0)
             {

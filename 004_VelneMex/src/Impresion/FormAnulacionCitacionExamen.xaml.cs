@@ -1,7 +1,5 @@
 using TorleLio;
-using VelneMex.Controles.Base;
-using VelneMex.Preferencias;
-using VelneMex.Financiero;
+using static VelneMex.Controles.Base;
 using System;
 using System.Data;
 using System.Reflection;

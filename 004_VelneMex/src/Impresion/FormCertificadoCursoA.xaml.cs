@@ -1,5 +1,5 @@
 using TorleLio;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using System;
 
 using System.Threading.Tasks;

@@ -1,6 +1,6 @@
 using TorleLio;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using System;
 using System.Data;
 using System.Reflection;
@@ -31,7 +31,7 @@ namespace VelneMex.Impresion {
 
     public override async Task CargaInicial() {
       await BaseLoaded();
-      ComboZona.CargaCombo(await DbCore.getComboZonas(true), true, true);
+      ComboUtils.CargaCombo(ComboZona, await DbCore.getComboZonas(true), true, true);
       ComboZona.SelectedValue = (Guid)await DbCore.GetCampo("Secciones", "SecZonId", DbCore.SecIdSeleccionada);
       drForm["VehiculosAcom"] = ConfigLocal.Read(GrupoReportesCfg, "VehiculosAcom");
       drForm["Vehiculos"] = ConfigLocal.Read(GrupoReportesCfg, "Vehiculos");

@@ -1,6 +1,5 @@
 using TorleLio;
 using VelneMex.Controles;
-using VelneMex.Uteis;
 using MahApps.Metro.Controls.Dialogs;
 using System;
 using System.Reflection;

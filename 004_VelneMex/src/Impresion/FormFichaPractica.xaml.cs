@@ -1,6 +1,6 @@
 using TorleLio;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -29,7 +29,7 @@ namespace VelneMex.Impresion {
       drForm["Circulacion"] = true;
       drForm["Vacia"] = false;
 
-      ComboPractica.CargaComboAsync(DbCore.getComboUsuariosAsync(false), (s, ev) =>
+      ComboUtils.CargaComboAsync(ComboPractica, DbCore.getComboUsuariosAsync(false), (s, ev) =>
              ComboUtils.ComboSelect(ComboPractica, DbCore.GetUsuIdPractica(DbCore.IdSeleccionado)));
 
       await CargaDatos();

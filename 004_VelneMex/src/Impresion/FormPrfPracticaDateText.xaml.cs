@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using TorleLio;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 
 namespace VelneMex.Impresion
 {

@@ -1,8 +1,5 @@
 using TorleLio;
-using VelneMex.Clases;
-using VelneMex.Controles.Base;
-using VelneMex.Dialogos;
-using VelneMex.Docentes;
+using static VelneMex.Controles.Base;
 using VelneMex.Log;
 using MahApps.Metro.Controls.Dialogs;
 using Newtonsoft.Json;

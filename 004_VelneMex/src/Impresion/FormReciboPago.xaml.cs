@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using TorleLio;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 
 namespace VelneMex.Impresion
 {

@@ -1,6 +1,6 @@
 using TorleLio;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,8 +1,6 @@
 using TorleLio;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
-using VelneMex.Preferencias;
-using VelneMex.Uteis;
+using static VelneMex.Controles.Base;
 using MahApps.Metro.Controls.Dialogs;
 using System;
 using System.Collections.Generic;

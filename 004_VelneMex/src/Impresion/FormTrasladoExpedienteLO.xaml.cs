@@ -7,7 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using VelneMex.Alumnos;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 
 namespace VelneMex.Impresion
 {

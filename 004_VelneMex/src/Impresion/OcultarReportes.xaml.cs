@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Windows;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using VelneMex.Controles;
 
 namespace VelneMex.Impresion
@@ -31,7 +31,7 @@ namespace VelneMex.Impresion
             control.LabelReporte.Content = mPreImpresion.GrupoReporte;
 
             BaseModal mod = new BaseModal();
-            var result =  mod.Abre(titulo: "Ver/ocultar reportes", control: control);
+            var result =  mod.Abre("Ver/ocultar reportes", control);
 
             return result == true;
         }
@@ -133,7 +133,7 @@ namespace VelneMex.Impresion
             }
             // Other screens are told the Config data changed before permissions are reloaded, so
             // both see the hidden lists just saved.
-            NotificarDatosGuardados(1, new List<string>() { "Config" }, skipCommand: true);
+            NotificarDatosGuardados(1, new List<string>() { "Config" }, true);
             DbCore.Privilegios.Inicia();
             base.Aceptar_Click(sender, e);
         }

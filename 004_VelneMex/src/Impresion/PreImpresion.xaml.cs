@@ -111,7 +111,7 @@ namespace VelneMex.Impresion
                         ListaEmails = null;
                         // Not awaited: the invoices are marked as sent without waiting for the
                         // call to finish.
-                        if (listaFraIds.Count() > 0) { DbCore.setFraEnviada(listaFraIds); }                    
+                        if (listaFraIds.Count() > 0) { DbCore.setFraEnviadaAsync(listaFraIds); }                    
                     }
                     else { Alertas.Toast("Use el botón de LibreOffice para los reportes de este tipo.", ToastTipos.Info); }
                 });
@@ -1156,7 +1156,7 @@ namespace VelneMex.Impresion
                 else { mBaseFrx.PrintReport(); }
                 
                 if (listaFraIds.Count() > 0)
-                    DbCore.setFraImpresa(listaFraIds);
+                    DbCore.setFraImpresaAsync(listaFraIds);
 
                 if (MBaseForm != null)
                 {

@@ -1,6 +1,6 @@
 using TorleLio;
 using VelneMex.Controles;
-using VelneMex.Controles.Alertas;
+using static VelneMex.Controles.Alertas;
 using System;
 using System.ComponentModel;
 using System.IO;

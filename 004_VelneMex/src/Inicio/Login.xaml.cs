@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using TorleLio;
 using VelneMex.Controles;
-using VelneMex.Controles.Alertas;
+using static VelneMex.Controles.Alertas;
 using VelneMex.Huellas;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;

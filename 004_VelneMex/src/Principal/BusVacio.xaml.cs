@@ -1,7 +1,6 @@
 using Dal;
 using VelneMex.Controles;
 using static VelneMex.Controles.Base;
-using VelneMex.Imaging;
 using Microsoft.Win32;
 using System;
 using System.Threading.Tasks;

@@ -7,7 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using TorleLio;
 using VelneMex.Controles;
-using VelneMex.Controles.Alertas;
+using static VelneMex.Controles.Alertas;
 using static VelneMex.Controles.Base;
 
 namespace VelneMex.Relaciones

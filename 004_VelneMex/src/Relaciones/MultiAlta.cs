@@ -4,18 +4,14 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Forms;
 using System.Windows.Ink;
-using Prefs = VelneMex.Properties.Settings;
 using System.Windows.Media.Animation;
 using VelneMex.Controles;
 using MahApps.Metro.IconPacks;
 using TorleLio;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using Controles = VelneMex.Controles;
-using VelneMex.Busqueda.Controles;
-using VelneMex.Busqueda;
 using DevComponents.WPF.Controls;
 using MahApps.Metro.IconPacks;
-using VelneMex.Clases;
 using static VelneMex.Controles.Base.InicioBase;
 
 namespace VelneMex.Relaciones

@@ -1,8 +1,8 @@
 using TorleLio;
-using TorleLio.dbAccess;
+using static TorleLio.dbAccess;
 
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using VelneMex.Impresion;
 
 using MahApps.Metro.IconPacks;

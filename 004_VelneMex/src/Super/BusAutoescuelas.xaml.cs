@@ -104,7 +104,7 @@ namespace VelneMex.Super
             {
                 Wait(DataGrid1);
                 var db = DataGrid1 as System.Windows.Controls.DataGrid;
-                var dt = await Base.DbCore.getBusAutoescuelas(
+                var dt = await Base.DbCore.LoadAutoschoolsAsync(
                     ComboActivo.SelectedIndex,
                     TextBoxNombre.Text,
                     ComboTipo.SelectedValue,

@@ -1,8 +1,6 @@
-using TorleLio.BaseWS;
-using TorleLio.DBBroker;
+using static TorleLio.BaseWS;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
-using VelneMex.DetallesListados;
+using static VelneMex.Controles.Base;
 using System;
 using System.Threading.Tasks;
 using System.Windows;

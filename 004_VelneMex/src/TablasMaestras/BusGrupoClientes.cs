@@ -1,5 +1,5 @@
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using System.Threading.Tasks;
 
 namespace VelneMex.TablasMaestras

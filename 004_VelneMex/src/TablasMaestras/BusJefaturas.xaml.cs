@@ -2,12 +2,9 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using TorleLio.DBBroker;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
-using VelneMex.DetallesListados;
-using TorleLio.PropertyBinding;
-using TorleLio.BaseWS;
+using static VelneMex.Controles.Base;
+using static TorleLio.BaseWS;
 
 namespace VelneMex.TablasMaestras
 {

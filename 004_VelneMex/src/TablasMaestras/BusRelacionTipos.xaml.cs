@@ -1,7 +1,5 @@
-using TorleLio.DBBroker;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
-using VelneMex.DetallesListados;
+using static VelneMex.Controles.Base;
 using System;
 using System.Data;
 using System.Threading.Tasks;

@@ -1,5 +1,5 @@
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using System;
 using System.Threading.Tasks;
 using System.Windows;

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using TorleLio;
 using VelneMex.Controles;
-using Core = TorleLio.VarGlobal;
 
 
 

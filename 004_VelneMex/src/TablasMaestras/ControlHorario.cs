@@ -5,7 +5,6 @@ using System.Data;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Core = TorleLio.VarGlobal;
 
 namespace VelneMex.TablasMaestras
 {

@@ -6,7 +6,6 @@ using System;
 using System.Data;
 using System.Linq.Expressions;
 using System.Windows.Controls;
-using Core = TorleLio.VarGlobal;
 
 namespace VelneMex.TablasMaestras
 {

@@ -14,7 +14,7 @@ namespace VelneMex.TablasMaestras
     using MahApps.Metro.Controls.Dialogs;
     using System.CodeDom.Compiler;
     using VelneMex.Controles;
-    using VelneMex.Controles.Base;
+    using static VelneMex.Controles.Base;
     using VelneMex.Properties;
     using MahApps.Metro.IconPacks;
 

@@ -1,9 +1,7 @@
 using Dal;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using VelneMex.Impresion;
-using VelneMex.Utils;
-using Intercambio;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,10 +1,10 @@
 using System;
 using System.Threading.Tasks;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 
-using static VelneMex.Controles.Base.Alertas;
-using static VelneMex.Controles.Base.DbCore;
+using static VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using static VelneMex.Controles.Base.Fun;
 using System.Windows;
 

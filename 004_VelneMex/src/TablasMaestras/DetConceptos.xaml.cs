@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using MahApps.Metro.Controls;
 using VelneMex.Controles;
 using TorleLio;
-using SistemaTelmevex;
 
 namespace VelneMex.TablasMaestras
 {

@@ -1,8 +1,7 @@
 using TorleLio;
-using TorleLio.BaseWS;
-using TorleLio.Formularios;
+using static TorleLio.BaseWS;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using MahApps.Metro.IconPacks;
 using System.Data;
 using System.Threading.Tasks;

@@ -1,10 +1,10 @@
 using System.Data;
 using System.Threading.Tasks;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using System;
 using System.Windows;
-using static VelneMex.Controles.Base.DbCore;
+using static VelneMex.Controles.Base;
 using System.Windows.Controls;
 using static VelneMex.Controles.Base.Fun;
 

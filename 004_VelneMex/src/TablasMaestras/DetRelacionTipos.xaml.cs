@@ -1,7 +1,6 @@
-using TorleLio.BaseWS;
-using TorleLio.DBBroker;
+using static TorleLio.BaseWS;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using System;
 using System.Data;
 using System.Threading.Tasks;

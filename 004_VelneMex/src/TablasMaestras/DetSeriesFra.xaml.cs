@@ -4,11 +4,11 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
-using static VelneMex.Controles.Base.Alertas;
-using static VelneMex.Controles.Base.DbCore;
+using static VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using static VelneMex.Controles.Base.Fun;
-using TorleLio.BaseWS;
+using static TorleLio.BaseWS;
 using MahApps.Metro.IconPacks;
 
 namespace VelneMex.TablasMaestras

@@ -17,7 +17,7 @@ namespace VelneMex.TablasMaestras
     using MahApps.Metro.Controls.Dialogs;
     using System.CodeDom.Compiler;
     using VelneMex.Controles;
-    using VelneMex.Controles.Base;
+    using static VelneMex.Controles.Base;
 
     /// <summary>
     /// Lógica de interacción para DetTarifaLineas

@@ -1,5 +1,5 @@
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using MahApps.Metro.IconPacks;
 using System.Data;
 using System.Threading.Tasks;

@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using System.Threading.Tasks;
 using TorleLio;
 using VelneMex.Huellas;
 using VelneMex.Enviar;
 using System.Windows;
-using VelneMex.Integracion;
 
 namespace VelneMex.TablasMaestras
 {
@@ -47,7 +46,7 @@ namespace VelneMex.TablasMaestras
                 return false;
             }
             // A new user starts with the default password from the user password policy.
-            DrBase["UsuPassword"] = DbCore.PassPolicitiesUsuarios.GetDefaultPass();
+            DrBase["UsuPassword"] = DbCore.PassPolicitiesUsuarios.GetDefaultPass(true);
             await GDomicilio1.CargaTelefonos(this);
 
             if (TabUsuarios.SoloProfesores) {

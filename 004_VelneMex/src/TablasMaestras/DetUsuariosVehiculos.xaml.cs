@@ -2,11 +2,9 @@ using VelneMex.Controles;
 using System.Data;
 using System;
 using System.Threading.Tasks;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using System.Collections.Generic;
-using VelneMex.TablasMaestras.Secciones;
 using System.Windows;
-using com.telmevex.mvvm;
 using MahApps.Metro.IconPacks;
 using System.Windows.Controls;
 

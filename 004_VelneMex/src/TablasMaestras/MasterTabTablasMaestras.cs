@@ -7,7 +7,6 @@ using System.Data;
 using System.Windows;
 using System.Windows.Controls;
 
-using Galibo;
 using VelneMex.Controles;
 
 namespace VelneMex.TablasMaestras

@@ -1,6 +1,6 @@
 using VelneMex.Controles;
-using VelneMex.Controles.Alertas;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Alertas;
+using static VelneMex.Controles.Base;
 
 using TorleLio;
 

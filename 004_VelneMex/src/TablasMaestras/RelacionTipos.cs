@@ -1,6 +1,4 @@
-using VelneMex.BasesFormularios;
 using VelneMex.Controles;
-using VelneMex.Pestañas.Relacionadores;
 using System.Windows.Controls;
 
 

@@ -1,4 +1,3 @@
-using Galibo;
 using VelneMex.Controles;
 
 

@@ -1,5 +1,4 @@
 using VelneMex.Controles;
-using VelneMex.Dominio;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,7 +1,7 @@
 using TorleLio;
 using Dal;
 using VelneMex.Controles;
-using VelneMex.Controles.Base;
+using static VelneMex.Controles.Base;
 using MahApps.Metro.Controls;
 using System;
 using System.Data;

@@ -1,5 +1,4 @@
 using TorleLio;
-using TorleLio.AuxModelos;
 using Dal;
 using VelneMex.Controles;
 using System;
