@@ -11,6 +11,17 @@ namespace TorleLio.FS
     [DebuggerStepThrough]
     public partial class DownloadFileRequest
     {
+        [MessageBodyMember(Namespace="https://tempuri.org/", Order=0)]
+        public string fileName;
+
+        public DownloadFileRequest()
+        {
+        }
+
+        public DownloadFileRequest(string fileName)
+        {
+            this.fileName = fileName;
+        }
     }
     
     [MessageContract(WrapperName="DownloadFileResponse", WrapperNamespace="https://tempuri.org/", IsWrapped=true)]
@@ -19,6 +30,17 @@ namespace TorleLio.FS
     [DebuggerStepThrough]
     public partial class DownloadFileResponse
     {
+        [MessageBodyMember(Namespace="https://tempuri.org/", Order=0)]
+        public byte[] DownloadFileResult;
+
+        public DownloadFileResponse()
+        {
+        }
+
+        public DownloadFileResponse(byte[] DownloadFileResult)
+        {
+            this.DownloadFileResult = DownloadFileResult;
+        }
     }
     
     [MessageContract(WrapperName="DownloadFileByDocIdRequest", WrapperNamespace="https://tempuri.org/", IsWrapped=true)]
@@ -43,6 +65,25 @@ namespace TorleLio.FS
     [DebuggerStepThrough]
     public partial class UploadFileRequest
     {
+        [MessageBodyMember(Namespace="https://tempuri.org/", Order=0)]
+        public string fileName;
+
+        [MessageBodyMember(Namespace="https://tempuri.org/", Order=1)]
+        public byte[] contents;
+
+        [MessageBodyMember(Namespace="https://tempuri.org/", Order=2)]
+        public bool UpdateMd5;
+
+        public UploadFileRequest()
+        {
+        }
+
+        public UploadFileRequest(string fileName, byte[] contents, bool UpdateMd5)
+        {
+            this.fileName = fileName;
+            this.contents = contents;
+            this.UpdateMd5 = UpdateMd5;
+        }
     }
     
     [MessageContract(WrapperName="UploadFileResponse", WrapperNamespace="https://tempuri.org/", IsWrapped=true)]
@@ -51,5 +92,16 @@ namespace TorleLio.FS
     [DebuggerStepThrough]
     public partial class UploadFileResponse
     {
+        [MessageBodyMember(Namespace="https://tempuri.org/", Order=0)]
+        public bool UploadFileResult;
+
+        public UploadFileResponse()
+        {
+        }
+
+        public UploadFileResponse(bool UploadFileResult)
+        {
+            this.UploadFileResult = UploadFileResult;
+        }
     }
 }
