@@ -190,7 +190,10 @@ namespace TorleLio
             return db.SqlSelectDT();
         }
 
-        private Task ordenRow(string campo, Guid Id, DirOrden direccion, string tabla, string filtro, int posicion)
+        /// <summary>Sube o baja el registro una posición en el orden de su tabla.</summary>
+        public Task ordenRow(string tabla, Guid Id, DirOrden direccion = DirOrden.Abajo) => ordenRow(string.Empty, Id, direccion, tabla, string.Empty, 0);
+
+        public Task ordenRow(string campo, Guid Id, DirOrden direccion, string tabla, string filtro, int posicion)
         {
             return Task.Run(() => new OrderPositionUpdater { Owner = this, Column = campo, ParentId = Id, Direction = direccion, TableName = tabla, Filter = filtro, Position = posicion }.UpdatePositions());
         }
@@ -480,9 +483,10 @@ namespace TorleLio
             return new IdParams { owner = this, limit = 0 }.Load();
         }
 
-        private bool IsSinVales
+        /// <summary>La autoescuela trabaja sin vales de clases (configuración "SinVales").</summary>
+        public bool IsSinVales
         {
-            get { return Convert.ToInt32(CreateDbAccess(false).SqlOneField("SELECT COUNT(*) FROM Vales")) == 0; }
+            get { return Privilegios.GetConfigInt("SinVales") == 1; }
         }
 
         #endregion

@@ -270,5 +270,12 @@ namespace TorleLio
         }
 
         #endregion
+    
+        /// <summary>Cambia la contraseña del usuario según su política; devuelve el motivo del rechazo o "".</summary>
+        public Task<string> SetPasswordUsuario(Guid UsuId, string Actual, string Nueva, string Nueva2)
+        {
+            return Task.Run(() => PassPolicities.Usuarios.SetPass(CreateDbAccess(false), "Usuarios", "UsuPassword", string.Empty,
+                "WHERE UsuId = " + sqlFormatter.ToSql(UsuId), Nueva, Nueva2, Actual, true, UsuId.ToString()));
+        }
     }
 }

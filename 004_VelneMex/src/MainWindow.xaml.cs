@@ -343,9 +343,8 @@ namespace VelneMex
                 }
             }
 
-            // When the update manifest cannot be reached, this returns true, so Inicio treats an
-            // unreachable update URL as an update and stops there, handing over to AutoUpdate.
-            return true;
+            // When the update manifest cannot be reached there is no update to apply.
+            return false;
         }
 
 
@@ -397,9 +396,8 @@ namespace VelneMex
                 }
             }
 
-            // Same rule as HayActualizacion: an unreachable backup manifest counts as an update,
-            // while a failed AliveAsync above counts as none.
-            return true;
+            // Same rule as HayActualizacion: an unreachable backup manifest counts as no update.
+            return false;
         }
 
 
@@ -1082,7 +1080,7 @@ namespace VelneMex
                                lblMenssaje.Content = LiteralSincronizando;
                                break;
                            // Si hubo error en la sincronización avisa con fondo rojo
-                           case TorleLio.ConServer.ConServerEstados.Error_sincronizando:
+                           case TorleLio.ConServer.ConServerEstados.ProblemaSincronizado:
 
                                // Same one-minute grace as SinConexion: within that minute the
                                // error icon is shown on the normal background, and after it on

@@ -17,8 +17,14 @@ namespace TorleLio
 
         public static bool EsNumero(object Valor) => helpers.EsNumero(Valor);
 
-        /// <summary>Fecha en orden día/mes/año.</summary>
-        public static string DateTimeToRomance(DateTime Fecha) => Fecha.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
+        /// <summary>La fecha u hora (p. ej. de la DGT, en UTC) en la hora de España peninsular (zona "Romance Standard Time").</summary>
+        public static DateTime DateTimeToRomance(this DateTime Fecha)
+        {
+            TimeZoneInfo zona;
+            try { zona = TimeZoneInfo.FindSystemTimeZoneById("Romance Standard Time"); }
+            catch (TimeZoneNotFoundException) { zona = TimeZoneInfo.FindSystemTimeZoneById("Europe/Madrid"); }
+            return Fecha.Kind == DateTimeKind.Unspecified ? Fecha : TimeZoneInfo.ConvertTime(Fecha, zona);
+        }
 
         public static double ConvertBytesToMegabytes(long Bytes) => Bytes / 1024d / 1024d;
 

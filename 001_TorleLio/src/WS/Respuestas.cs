@@ -40,6 +40,8 @@ namespace TorleLio.WS
     [DataContract(Namespace = "https://tempuri.org/")]
     public partial class AccesoAERespuesta
     {
+        [DataMember] public string Error;
+        [DataMember] public string BBDD;
     }
 
     /// <summary>Resultado del acceso de superusuario. AccesoAutenticacion y OpcionesSistema son campos: se rellenan por out/ref.</summary>

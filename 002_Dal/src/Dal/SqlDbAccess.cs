@@ -250,7 +250,7 @@ namespace Dal
 		{
 			SetComunes(tbFields, tbValues);
 			String strSql = "UPDATE " + tbName + " SET " + String.Join(", ", spParamNamesComun.Select(f => "[" + f + "] = @" + f));
-			if (tbWhere != String.Empty) strSql += " WHERE " + tbWhere;
+			if (tbWhere != String.Empty) strSql += ConWhere(tbWhere);
 			return Execute(strSql, cmd => cmd.ExecuteNonQuery(), -1);
 		}
 
@@ -273,7 +273,7 @@ namespace Dal
 		public Int32 SqlDelete(String tbName, String tbWhere)
 		{
 			String strSql = "DELETE FROM " + tbName;
-			if (tbWhere != String.Empty) strSql += " WHERE " + tbWhere;
+			if (tbWhere != String.Empty) strSql += ConWhere(tbWhere);
 			return SqlExecNonQuery(strSql);
 		}
 
@@ -313,6 +313,12 @@ namespace Dal
 				+ String.Join(", ", spParamNamesComun.Select(f => "@" + f)) + ")";
 			if (!ReturnIdentity) return Execute(strSql, cmd => cmd.ExecuteNonQuery(), -1);
 			return Execute(strSql + "; SELECT CAST(SCOPE_IDENTITY() AS int)", cmd => Convert.ToInt32(cmd.ExecuteScalar()), -1);
+		}
+
+		/// <summary>The where clause may come with its WHERE word already (PassPolicity passes it so).</summary>
+		private static String ConWhere(String tbWhere)
+		{
+			return tbWhere.TrimStart().StartsWith("WHERE ", StringComparison.OrdinalIgnoreCase) ? " " + tbWhere : " WHERE " + tbWhere;
 		}
 
 		private void SetComunes(List<String> tbFields, List<Object> tbValues)

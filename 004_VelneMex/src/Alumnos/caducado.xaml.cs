@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using static VelneMex.Controles.Base;
-using static VelneMex.Controles.Fun;
+using static VelneMex.Controles.Base.Fun;
 
 namespace VelneMex.Alumnos {
     public partial class Caducado : BaseListado {

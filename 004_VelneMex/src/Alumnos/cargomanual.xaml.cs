@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using TorleLio;
 using VelneMex.Controles;
-using DbCore = VelneMex.Controles.Base.DbCore;
+using static VelneMex.Controles.Base;
 using Fun = VelneMex.Controles.Base.Fun;
 
 namespace VelneMex.Alumnos

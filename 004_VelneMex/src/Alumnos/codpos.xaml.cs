@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using VelneMex.Controles;
-using DbCore = VelneMex.Controles.Base.DbCore;
+using static VelneMex.Controles.Base;
 using Fun = VelneMex.Controles.Base.Fun;
 
 namespace VelneMex.Alumnos

@@ -8,7 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using static VelneMex.Controles.Base;
-using static VelneMex.Controles.Fun;
+using static VelneMex.Controles.Base.Fun;
 
 namespace VelneMex.Alumnos {
 	public partial class ModalAbono : BaseControlModal {

@@ -20,6 +20,88 @@ namespace VelneMex.Controles
 
             public static bool EsNumero(object Valor) => TorleLio.Fun.EsNumero(Valor);
 
+            public static bool IsNull(object Valor) => Valor == null || Valor == DBNull.Value || Valor.ToString() == string.Empty;
+
+            public static bool IsNullOrDbNull(object Valor) => Valor == null || Valor == DBNull.Value;
+
+            public static decimal ToDecimal(object Valor, decimal Defecto = 0)
+                => Valor != null && Valor != DBNull.Value && decimal.TryParse(Valor.ToString(), NumberStyles.Number, CultureInfo.CurrentCulture, out decimal r) ? r : Defecto;
+
+            public static Guid GuidorEmpty(object Valor) => Valor is Guid g ? g : Guid.TryParse(DBToString(Valor), out Guid r) ? r : Guid.Empty;
+
+            /// <summary>Guid construido a partir de un número (valores de combos sin clave propia).</summary>
+            public static Guid IntToGuid(int Valor)
+            {
+                byte[] b = new byte[16];
+                BitConverter.GetBytes(Valor).CopyTo(b, 0);
+                return new Guid(b);
+            }
+
+            private static readonly TorleLio.CommonHelpers Sql = new TorleLio.CommonHelpers();
+
+            public static string ToSql(object Valor) => Sql.ToSql(Valor);
+
+            public static string GuidToSql(Guid Valor) => Sql.ToSql(Valor);
+
+            /// <summary>Añade Valor a Texto, con Separador si Texto no está vacío (con SinRepetir, solo si no está ya).</summary>
+            public static void Concatena(ref string Texto, string Valor, string Separador = ", ", bool SinRepetir = false)
+            {
+                if (SinRepetir && !string.IsNullOrEmpty(Texto) && Texto.Split(new[] { Separador }, StringSplitOptions.None).Contains(Valor)) return;
+                Texto = string.IsNullOrEmpty(Texto) ? Valor : Texto + Separador + Valor;
+            }
+
+            public static void Concatena(ref System.Text.StringBuilder Texto, string Valor, string Separador = ", ", bool SinRepetir = false)
+            {
+                string s = Texto.ToString();
+                Concatena(ref s, Valor, Separador, SinRepetir);
+                Texto.Clear().Append(s);
+            }
+
+            /// <summary>Inicial seguido de los elementos de la lista separados por Separador.</summary>
+            public static string Concatena(System.Collections.Generic.IEnumerable<string> Lista, string Inicial, string Separador) => Inicial + string.Join(Separador, Lista);
+
+            /// <summary>Texto rellenado por la izquierda con Relleno hasta Longitud caracteres.</summary>
+            public static string MinLength(object Valor, int Longitud, char Relleno = ' ') => DBToString(Valor).PadLeft(Longitud, Relleno);
+
+            public static string ToFechaString(object Valor) => Valor is DateTime f ? f.ToString("dd/MM/yyyy") : string.Empty;
+
+            public static DateTime DateTimeToRomance(DateTime Fecha) => TorleLio.Fun.DateTimeToRomance(Fecha);
+
+            public static double ConvertBytesToMegabytes(long Bytes) => TorleLio.Fun.ConvertBytesToMegabytes(Bytes);
+
+            public static bool EsAlfa(string Texto) => Regex.IsMatch(Texto ?? string.Empty, @"^[\p{L} ]*$");
+
+            public static bool EsAlfanum(string Texto) => Regex.IsMatch(Texto ?? string.Empty, @"^[\p{L}\d ]*$");
+
+            /// <summary>Móvil español: 9 cifras que empiezan por 6 o 7 (con prefijo 34 opcional).</summary>
+            public static bool EsMovil(string Telefono) => Regex.IsMatch(SoloNumero(Telefono), @"^(34)?[67]\d{8}$");
+
+            public static string SoloNumero(string Texto) => new string((Texto ?? string.Empty).Where(char.IsDigit).ToArray());
+
+            /// <summary>Teléfono sin espacios, puntos, guiones ni paréntesis.</summary>
+            public static string Telefono(string Texto) => Regex.Replace(Texto ?? string.Empty, @"[\s.\-()]", string.Empty);
+
+            public static bool ValidarNombreArchivoSinExtension(string Nombre)
+                => !string.IsNullOrWhiteSpace(Nombre) && Nombre.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) < 0 && !Nombre.Contains(".");
+
+            /// <summary>Si otro proceso tiene el fichero abierto.</summary>
+            public static bool FileLocked(string Fichero)
+            {
+                try
+                {
+                    using (System.IO.File.Open(Fichero, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None)) return false;
+                }
+                catch (System.IO.IOException)
+                {
+                    return true;
+                }
+            }
+
+            public static T GetVisualChild<T>(DependencyObject Padre) where T : DependencyObject => Base.GetVisualChild<T>(Padre);
+
+            public static System.Collections.Generic.Dictionary<string, object> DictionaryFromDataRow(System.Data.DataRow Fila)
+                => Fila.Table.Columns.Cast<System.Data.DataColumn>().ToDictionary(c => c.ColumnName, c => Fila[c]);
+
             public static Visibility BoolToVisibility(bool Visible) => Visible ? Visibility.Visible : Visibility.Collapsed;
 
             public static string DBToString(object Valor) => Valor == null || Valor == DBNull.Value ? string.Empty : Valor.ToString();

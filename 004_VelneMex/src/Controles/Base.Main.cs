@@ -61,6 +61,8 @@ namespace VelneMex.Controles
             return Timer;
         }
 
+        public static System.Timers.Timer LanzaEnOtroHilo(TimeSpan Espera, bool EnUI, EventHandler Evento) => LanzaEnOtroHilo((int)Espera.TotalMilliseconds, EnUI, Evento);
+
         public static DispatcherOperation LanzaEnUI(EventHandler Evento)
         {
             return Application.Current?.Dispatcher.BeginInvoke(Evento, null, EventArgs.Empty);
@@ -244,10 +246,10 @@ namespace VelneMex.Controles
         }
 
         /// <summary>Sin el privilegio se abre la petición remota a un usuario que lo tenga.</summary>
-        public bool PedirPrivilegio(string Code, TiposPrivilegio Tipo = TiposPrivilegio.Privado)
+        public bool PedirPrivilegio(string Code, TiposPrivilegio Tipo = TiposPrivilegio.Privado, string Seleccion = null)
         {
             if (GetPrivilegio(Code, Tipo)) return true;
-            return global::VelneMex.Privilegios.PedirPrivilegio.Abrir(Code, Tipo);
+            return global::VelneMex.Privilegios.PedirPrivilegio.Abrir(Code, Tipo, Seleccion);
         }
 
         public virtual bool SinControlPrivilegios() => false;
@@ -351,6 +353,12 @@ namespace VelneMex.Controles
         }
 
         public void NotificarDatosGuardados(int nReg, params string[] Tablas) => NotificarDatosGuardados(nReg, (IEnumerable<string>)Tablas);
+
+        /// <summary>Edición con un clic: la celda que recibe el foco entra en edición.</summary>
+        protected void DataGrid_CellGotFocus(object sender, RoutedEventArgs e)
+        {
+            if (e.OriginalSource is DataGridCell && sender is DataGrid Grid) Grid.BeginEdit(e);
+        }
 
         protected bool ValidaCampo(FrameworkElement Campo, DependencyProperty Propiedad)
         {

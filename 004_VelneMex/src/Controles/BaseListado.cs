@@ -347,7 +347,7 @@ namespace VelneMex.Controles
                 ds.Tables["Filtro"].Columns.Add("FiltroTexto");
                 ds.Tables["Filtro"].Rows.Add(FiltroTexto);
             }
-            PreImpresion.Abre(NombreTab, Tabla, ds, eventoCargaDatosExterno: EventoImpCargaDatos, Origenes: filtroDatagrids.ToArray());
+            PreImpresion.Abre(NombreTab, Tabla, ds, EventoCargaDatos: EventoImpCargaDatos, dws: filtroDatagrids.ToArray());
         }
 
         protected virtual void ImprimirCartas_Click(object sender, RoutedEventArgs e)

@@ -75,8 +75,8 @@ namespace VelneMex.Controles
                          , bool ConBtnBuscar = false, bool ConBtnNuevo = false, bool Maximizado = false)
         {
 
-            BtnAceptar = Botonera.AddBoton(LabelAceptar, IconoAceptar, mBaseControlModal.Aceptar_Click, ConBtnAceptar: true);
-            BtnCancelar = Botonera.AddBoton(LabelCancelar, IconoCancelar, mBaseControlModal.Cancelar_Click, ConBtnCancelar: true);
+            BtnAceptar = Botonera.AddBoton(LabelAceptar, IconoAceptar, mBaseControlModal.Aceptar_Click, Defecto: true);
+            BtnCancelar = Botonera.AddBoton(LabelCancelar, IconoCancelar, mBaseControlModal.Cancelar_Click, DefectoCancelado: true);
 
             return Abre(Titulo, mBaseControlModal, mWindow, BtnAceptar, BtnCancelar, ConBtnBuscar, ConBtnNuevo, Maximizado);
         }
@@ -126,11 +126,11 @@ namespace VelneMex.Controles
 
             if (ConBtnBuscar)
             {
-                BtnBuscar = Botonera.AddBoton("Filtrar", PackIconModernKind.Magnify, mBaseControlModal.Buscar_Click, ConBtnAceptar: true);
+                BtnBuscar = Botonera.AddBoton("Filtrar", PackIconModernKind.Magnify, mBaseControlModal.Buscar_Click, Defecto: true);
             }
             if (ConBtnNuevo)
             {
-                BtnBuscar = Botonera.AddBoton("Nuevo", PackIconModernKind.Add, mBaseControlModal.Nuevo_Click, ConBtnAceptar: true);
+                BtnBuscar = Botonera.AddBoton("Nuevo", PackIconModernKind.Add, mBaseControlModal.Nuevo_Click, Defecto: true);
             }
             this.BtnAceptar = BtnAceptar;
             this.BtnCancelar = BtnCancelar;

@@ -1,4 +1,5 @@
 using System;
+using TorleLio;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
@@ -153,7 +154,7 @@ namespace VelneMex.Controles
             {
                 // A marker " (!)" is added when IsUpdateTarifaNoAsync reports true for the
                 // selected record.
-                var NumAsync = DbCore.IsUpdateTarifaNoAsync(DbCore.IdSeleccionado, Guid.Empty, Guid.Empty);
+                var NumAsync = DbCore.IsUpdateTarifaNoAsync(DbCore.IdSeleccionado, Guid.Empty, Guid.Empty).Result;
                 if (!NumAsync) return string.Empty;
                 return " (!)";
             }

@@ -27,7 +27,7 @@ namespace VelneMex.Controles {
     public static DateTime? Abre(DateTime Fecha, bool IsDisplayDateStart = false) {
       var t = new Calendario() { Fecha = Fecha, IsDisplayDateStart = IsDisplayDateStart };
       var m = new Controles.BaseModal();
-      bool? res = m.Abre("Sel. fecha", t, icon: MahApps.Metro.IconPacks.PackIconMaterialKind.Calendar, iconAceptar: MahApps.Metro.IconPacks.PackIconMaterialKind.CheckBold);
+      bool? res = m.Abre("Sel. fecha", t, IconoAceptar: MahApps.Metro.IconPacks.PackIconMaterialKind.CheckBold);
 
       if (res != true) {
         return null;

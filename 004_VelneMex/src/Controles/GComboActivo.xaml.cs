@@ -7,8 +7,8 @@ namespace VelneMex.Controles {
     public GComboActivo() {
       InitializeComponent();
 
-      Items.Add(Traductor.Traduce("No Activos"));
-      Items.Add(Traductor.Traduce("Activos"));
+      Items.Add(Base.Traductor.Traduce("No Activos"));
+      Items.Add(Base.Traductor.Traduce("Activos"));
       // Index 1 is "Activos", so the filter starts on active records.
       SelectedIndex = 1; // Activo
     }

@@ -3,6 +3,7 @@ namespace VelneMex.Controles
     public enum ToastTipos
     {
         Warning,
+        Advertencia = Warning,
         Error,
         Success,
         Info

@@ -155,6 +155,9 @@ namespace VelneMex.Controles
             Botones = new List<StackPanel>();
         }
 
+        /// <summary>Título de la botonera (texto sin botón).</summary>
+        public Button AddBoton(string Nombre) => AddBoton(Nombre, (FrameworkElement)null);
+
         /// <summary>
         /// Añadir botón a la botonera usando iconos Material
         /// </summary>

@@ -16,7 +16,7 @@ using static VelneMex.Controles.Base;
 
 namespace VelneMex.Facturas
 {
-	public class Direcciones : BaseDetalle, IComponentConnector
+	public partial class Direcciones : BaseDetalle
 	{
 		public enum DireccionTipos
 		{
@@ -61,22 +61,6 @@ namespace VelneMex.Facturas
 			get;
 			set;
 		}
-
-		internal Grid MainPanel;
-
-		internal ComboBox ComboSeccion;
-
-		internal TextBox _CodSubcuenta;
-
-		internal TextBox _Subcuenta;
-
-		internal TextBox TextBoxSubcuentaExistente;
-
-		internal ComboBox ComboProvincia;
-
-		internal Telefonos Telefono1;
-
-		private bool _contentLoaded;
 
 		public Direcciones()
 		{
@@ -279,53 +263,6 @@ namespace VelneMex.Facturas
 			{
 				TextBoxSubcuentaExistente.Text = (await DbCore.CheckSubcuentaDuplicada(this._CodSubcuenta.Text + base.DrBase["DirConta"].ToString(), (Guid)base.DrBase["DirId"], "vistaDirecciones", "DirConta", "DirId", "CONCAT(DirNombre,' / ',DirDni)")) + (await DbCore.CheckSubcuentaDuplicada(this._CodSubcuenta.Text + base.DrBase["DirConta"].ToString(), (Guid)base.DrBase["DirId"], "vistaClientes", "CliConta", "CliId", "_CliIdentificador"));
 				this.TextBoxSubcuentaExistente.Visibility = ((this.TextBoxSubcuentaExistente.Text != string.Empty) ? Visibility.Visible : Visibility.Collapsed);
-			}
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-		public void InitializeComponent()
-		{
-			if (!this._contentLoaded)
-			{
-				this._contentLoaded = true;
-				Application.LoadComponent(this, new Uri("/VelneMex;component/facturas/direcciones/direcciones.xaml", UriKind.Relative));
-			}
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-		[EditorBrowsable(EditorBrowsableState.Never)]
-		void IComponentConnector.Connect(int connectionId, object target)
-		{
-			switch (connectionId)
-			{
-			case 1:
-				this.MainPanel = (Grid)target;
-				break;
-			case 2:
-				this.ComboSeccion = (ComboBox)target;
-				break;
-			case 3:
-				this._CodSubcuenta = (TextBox)target;
-				break;
-			case 4:
-				this._Subcuenta = (TextBox)target;
-				this._Subcuenta.GotFocus += this.MaskedTextBoxSubcuenta_GotFocus;
-				this._Subcuenta.LostFocus += this.MaskedTextBoxSubcuenta_LostFocus;
-				break;
-			case 5:
-				this.TextBoxSubcuentaExistente = (TextBox)target;
-				break;
-			case 6:
-				this.ComboProvincia = (ComboBox)target;
-				break;
-			case 7:
-				this.Telefono1 = (Telefonos)target;
-				break;
-			default:
-				this._contentLoaded = true;
-				break;
 			}
 		}
 	}

@@ -35,7 +35,7 @@ namespace VelneMex.Inicio
         /// </summary>
         private bool EnSegundaDescarga;
 
-        public DescargaBBDD(string BBDDaDescargar, bool ConEvio)
+        public DescargaBBDD(string BBDDaDescargar, bool ConEvio = false)
         {
             this.BBDDaDescargar = BBDDaDescargar;
             this.ConEvio = ConEvio;

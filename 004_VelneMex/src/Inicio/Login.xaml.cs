@@ -392,7 +392,7 @@ namespace VelneMex.Inicio
                 if(!DbCore.ModoInvisible) 
                 {
                     await DbCore.RegistraLogoutLocal();
-                    await DbCore.RegistraLogin();
+                    await DbCore.RegistraLogin(false);
                 }
 
                 await Traductor.Inicia();
@@ -418,7 +418,7 @@ namespace VelneMex.Inicio
 
         private async void AccesoSuper()
         {
-            WS.AccesoSuperRespuesta Resultado = await DbCore.AccesoSuper(TextBoxUsuario.Text, TextBoxPassword.Password);
+            TorleLio.WS.AccesoSuperRespuesta Resultado = await DbCore.AccesoSuper(TextBoxUsuario.Text, TextBoxPassword.Password);
             DbCore.SUsIdSeleccionada = Resultado.SUsId;
             DbCore.SUsParCodeSeleccionada = Resultado.SUsParCode;
             if (!string.IsNullOrEmpty(Resultado.MensajeCambioPassword))

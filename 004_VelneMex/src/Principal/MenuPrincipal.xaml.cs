@@ -2,6 +2,7 @@ using TorleLio;
 using VelneMex.Alumnos;
 using VelneMex.Android;
 using VelneMex.Cajas;
+using VelneMex.CaduTodos;
 using VelneMex.Chat;
 using VelneMex.Comun;
 using VelneMex.Controles;

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Interop;
 using VelneMex.Controles;
 using VelneMex.Comun;
-using static TorleLio.Logger;
 
 
 
