@@ -91,6 +91,8 @@ namespace TorleLio
         public bool Bloquea;
         public bool FaltanDetalleAlumno;
         public string Mensaje;
+        /// <summary>La alerta pide una nueva solicitud: el expediente pasa a código "N".</summary>
+        public bool NuevaSolitud;
     }
 
     public enum TiposAccion { SinDefinir }

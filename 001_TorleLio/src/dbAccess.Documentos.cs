@@ -224,6 +224,9 @@ namespace TorleLio
                 + " AND (TasSecId IS NULL OR TasSecId = @SecId)) AS Num FROM TasasTipos WHERE TTiActivo = 1 ORDER BY TTiCode");
         }
 
+        /// <summary>Combo de tipos de tasa (_KEY, _VALUE) con la descripción entera.</summary>
+        public Task<DataTable> getComboTasaTipos(bool Activo) => getComboTasaTipos(Activo, int.MaxValue);
+
         /// <summary>Tasas sin usar del tipo en la sección (Value TasId, Display), tras una fila 0 vacía de "ninguna".</summary>
         public async Task<DataTable> getComboTasa(string TaTCode)
         {

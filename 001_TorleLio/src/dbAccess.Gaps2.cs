@@ -457,12 +457,15 @@ namespace TorleLio
             return GetRelacionesClasesSeleccionado(Guid.Empty).GetAwaiter().GetResult();
         }
 
-        private Task<DataTable> GetRelacionesClasesSeleccionado(Guid ClaId)
+        /// <summary>Clases (Curso A / PxP) de la relación RelId, o todas si es vacío; la tabla se llama como la espera DetRelaciones.</summary>
+        private async Task<DataTable> GetRelacionesClasesSeleccionado(Guid RelId)
         {
             IDbAccess db = CreateDbAccess(false);
-            db.AddSql("SELECT * FROM RelacionClientes" + (ClaId == Guid.Empty ? string.Empty : " WHERE ClaId = @ClaId"));
-            db.AddParam(ClaId != Guid.Empty, "ClaId", ClaId);
-            return db.SqlSelectDTAsync();
+            db.AddSql("SELECT * FROM RelacionClases" + (RelId == Guid.Empty ? string.Empty : " WHERE ReClRelId = @RelId"));
+            db.AddParam(RelId != Guid.Empty, "RelId", RelId);
+            DataTable dt = await db.SqlSelectDTAsync();
+            dt.TableName = "RelacionesClases";
+            return dt;
         }
 
         private DataTable getSeccionAgrupacionesNo(bool usa_id_agrupacion)

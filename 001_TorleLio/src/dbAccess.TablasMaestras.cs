@@ -92,6 +92,11 @@ namespace TorleLio
 
         #region Combos de tablas maestras
 
+        /// <summary>Tipos de permiso de los filtros de las tablas maestras: solo los activos.</summary>
+        public Task<DataTable> getComboPermisoTipos() => getComboPermisoTipos(true);
+        /// <summary>Permisos de todos los tipos (PTiCode negativo).</summary>
+        public Task<DataTable> getComboPermisos(bool Activo, bool Defecto = false) => getComboPermisos(Activo, Defecto, -1);
+        public Task<DataTable> getComboNumeraciones(bool Activo) => TmSelect("Numeraciones", "SELECT NumId AS Value, NumNombre AS Display FROM Numeraciones WHERE @Activo = 0 OR NumActivo = 1 ORDER BY NumNombre", "@Activo", Activo);
         public Task<DataTable> getComboClaseTipos() => TmSelect("ClaseTipos", "SELECT ClTCode AS Value, ClTNombre AS Display FROM ClaseTipos ORDER BY ClTCode");
         public Task<DataTable> getComboResaltado() => TmSelect("Resaltados", "SELECT ResCode AS Value, ResNombre AS Display FROM Resaltados ORDER BY ResCode");
         public Task<DataTable> getComboRelacionOrden() => TmSelect("RelacionOrden", "SELECT ReOCode AS Value, ReONombre AS Display FROM RelacionOrden ORDER BY ReOCode");

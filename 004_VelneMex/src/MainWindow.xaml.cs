@@ -1288,7 +1288,7 @@ namespace VelneMex
             }
         }
 
-        public void AddNavegacion(Base mBase, bool Hija, object idSel = null, object idSel_aux = null)
+        public void AddNavegacion(Base mBase, bool Hija = false, object idSel = null, object idSel_aux = null)
         {
             // A partir de tres niveles solo se permiten alumnos, chat y seguimientos.
             if (ListaNavegacion.Count >= 3 && !(mBase is VelneMex.Alumnos.TabAlumnos) && !(mBase is VelneMex.Chat.TabChat) && !(mBase is VelneMex.Documentos.TabSeguimientos))
@@ -1540,7 +1540,7 @@ namespace VelneMex
 
                     if (HayFondoCorporativo)
                     {
-                        string Archivo_MD5_server = Dal.DbBase.GetMD5(FicheroFondoCorporativo);
+                        string Archivo_MD5_server = FileLibrary.Md5Fichero(FicheroFondoCorporativo);
                         string Archivo_MD5_bbdd = await DbCore.GetImagenHash("SeccionesFondo", DbCore.SecIdSeleccionada);
 
                         // The background is downloaded again only when the local file's MD5

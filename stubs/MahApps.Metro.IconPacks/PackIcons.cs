@@ -153,6 +153,7 @@ namespace MahApps.Metro.IconPacks
         PlusCircleOutline,
         Printer,
         PrinterSettings,
+        React,
         Refresh,
         RotateLeft,
         RotateRight,

@@ -99,7 +99,7 @@ namespace VelneMex.Alumnos
 
         protected virtual void Seleccionar_Click(object sender, RoutedEventArgs e)
         {
-            var dirid = Facturas.SelDirecciones.Abre(Facturas.Direcciones.DireccionTipos.Cliente_Ingresos, false);
+            var dirid = VelneMex.Facturas.SelDirecciones.Abre(VelneMex.Facturas.Direcciones.DireccionTipos.Cliente_Ingresos, false);
 
             // Guid.Empty means the selection dialog was cancelled; the current state is kept.
             if (dirid != Guid.Empty)

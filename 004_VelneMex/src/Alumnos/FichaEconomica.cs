@@ -447,7 +447,7 @@ namespace VelneMex.Alumnos {
         protected override async Task CargaDatos() {
             this.Wait(MainPanel);
             Mouse.OverrideCursor = Cursors.Wait;
-            TextBoxSaldo.GetVisualChild<ContentControl>().HorizontalAlignment = HorizontalAlignment.Right;
+            GetVisualChild<ContentControl>(TextBoxSaldo).HorizontalAlignment = HorizontalAlignment.Right;
             await CargaCombos();
             await Carga();
         }
@@ -597,7 +597,7 @@ namespace VelneMex.Alumnos {
             TextBoxSaldo.Text = tsaldo.ToString("N2") + "€";
             TextBoxSaldo.Foreground = tsaldo == 0 ? (Brush)FindResource("MahApps.Brushes.ThemeForeground") : tsaldo > 0 ? new SolidColorBrush(Colors.Green) : new SolidColorBrush(Colors.Red);
 
-            ComboUtils.CargaCombo(ComboConcepto, dtCon, true, true).IsEnabled = true;
+            ComboUtils.CargaCombo(ComboConcepto, dtCon, true, true);
             ComboConcepto.IsEnabled = true;
             TextBoxPago.IsEnabled = true;
             TextBoxPago.Text = string.Empty;

@@ -36,7 +36,7 @@ namespace VelneMex.Alumnos {
             await base.OnLoaded();
             if (base.PrimerLoaded) {
                 // Hides the totals grid unless the user holds the receipts-total privilege.
-                if (!GetPrivilegio("AlumnoRecibosTotal", Facturas.TabFacturas.Permisos.FacturasTotal))
+                if (!GetPrivilegio("AlumnoRecibosTotal", VelneMex.Facturas.TabFacturas.Permisos.FacturasTotal))
                     DataGridTotal.Visibility = Visibility.Collapsed;
 
                 // Clear before adding so the toolbars are not duplicated; the block also only runs
@@ -119,10 +119,10 @@ namespace VelneMex.Alumnos {
             DataRowView dr = DataGrid1.SelectedItem as DataRowView;
             if (dr != null) {
 
-                Facturas.TabFacturas.EsIngresos = true;
-                Facturas.TabFacturas.TipoFactura = Facturas.TabFacturas.TiposFacturas.Recibo;
+                VelneMex.Facturas.TabFacturas.EsIngresos = true;
+                VelneMex.Facturas.TabFacturas.TipoFactura = VelneMex.Facturas.TabFacturas.TiposFacturas.Recibo;
                 //abrir frm detalle
-                Facturas.ModalDetFacturas.Abre((Guid)dr["FraId"]);
+                VelneMex.Facturas.ModalDetFacturas.Abre((Guid)dr["FraId"]);
                 // Reloads after the modal closes so edits to the receipt show in the grids.
                 CargaDatos();
             } else {
@@ -167,15 +167,15 @@ namespace VelneMex.Alumnos {
                 }
             }
             EnCargaDatos = true;
-            Facturas.TabFacturas.EsIngresos = true;
-            Facturas.TabFacturas.TipoFactura = Facturas.TabFacturas.TiposFacturas.Recibo;
+            VelneMex.Facturas.TabFacturas.EsIngresos = true;
+            VelneMex.Facturas.TabFacturas.TipoFactura = VelneMex.Facturas.TabFacturas.TiposFacturas.Recibo;
             // Clears the previous-invoice values kept in TabFacturas so the new receipt form does
             // not take defaults from an earlier one.
-            Facturas.TabFacturas.AntDirId = Guid.Empty;
-            Facturas.TabFacturas.AntFPaId = Guid.Empty;
-            Facturas.TabFacturas.AntFecha = DateTime.MinValue;
+            VelneMex.Facturas.TabFacturas.AntDirId = Guid.Empty;
+            VelneMex.Facturas.TabFacturas.AntFPaId = Guid.Empty;
+            VelneMex.Facturas.TabFacturas.AntFecha = DateTime.MinValue;
             //abrir frm crear
-            Facturas.ModalDetFacturas.Abre(Controles.Base.DbCore.ConstanteNuevoId, dtPagosSelecc);
+            VelneMex.Facturas.ModalDetFacturas.Abre(Controles.Base.DbCore.ConstanteNuevoId, dtPagosSelecc);
             CargaDatos();
         }
 
@@ -186,8 +186,8 @@ namespace VelneMex.Alumnos {
                 if (PedirPrivilegio(GetCode(), TorleLio.TiposPrivilegio.Delete) == true) {
                     if (await Controles.Base.Alertas.Pregunta("¿Está seguro de eliminar?", Controles.Alertas.TiposPregunta.AceptarCancelar) == MahApps.Metro.Controls.Dialogs.MessageDialogResult.Affirmative) {
                         // CHAPUZADA PORQUE SI NO TRAE LA SEGUNDA FACTURA POR DEFECTO
-                        Facturas.TabFacturas.AntDirId = Guid.Empty;
-                        Facturas.TabFacturas.AntFPaId = Guid.Empty;
+                        VelneMex.Facturas.TabFacturas.AntDirId = Guid.Empty;
+                        VelneMex.Facturas.TabFacturas.AntFPaId = Guid.Empty;
                         await Controles.Base.DbCore.delRow("FraCab", (Guid)dr["FraId"]);
                         CargaDatos();
                         // Notifies with one affected row of FraCab so other views can refresh.
@@ -208,7 +208,7 @@ namespace VelneMex.Alumnos {
                 } else {
                     DataSet dsImp = await Controles.Base.DbCore.getFacturasImpLista(Controles.Base.Fun.ToSql(dr["FraId"]));
                     DataTable dtImp = dsImp.Tables["FraLin"];
-                    Facturas.TabFacturas.TipoFactura = Facturas.TabFacturas.TiposFacturas.Recibo;
+                    VelneMex.Facturas.TabFacturas.TipoFactura = VelneMex.Facturas.TabFacturas.TiposFacturas.Recibo;
                     // Pads the line table with blank rows, tied to the same receipt id, up to a
                     // multiple of 30, e.g. 7 lines become 30 and 31 become 60; an empty table
                     // stays empty.
@@ -218,7 +218,7 @@ namespace VelneMex.Alumnos {
                     }
                     // The series row is added to the dataset for the print preview.
                     dsImp.Tables.Add(await Controles.Base.DbCore.getTable("FraSeries",(Guid)dr["FraFrSId"])); 
-                    if (Impresion.PreImpresion.Abre("Detalles", Facturas.TabFacturas.TipoFactura.ToString() + " ingresos", dsImp)) {
+                    if (Impresion.PreImpresion.Abre("Detalles", VelneMex.Facturas.TabFacturas.TipoFactura.ToString() + " ingresos", dsImp)) {
                         // Only a confirmed preview is recorded as printed.
                         Impreso(NombreTab, Tabla);
                     } else {

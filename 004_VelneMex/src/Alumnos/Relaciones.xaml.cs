@@ -205,7 +205,7 @@ namespace VelneMex.Alumnos
                     DbCore.SetCliFOpt((Guid)dr["ReCCliId"], null);
                 }
 
-            var cual = RelacionPruAux.Abre(dr);
+            var cual = RelacionPruAux.Abre(dr, null);
 
             // The first flag is true when the dialog returns 0 or Ambas. The second is true for
             // PruebaAux or Ambas. The grid reloads only when at least one row changed, but
@@ -300,7 +300,7 @@ namespace VelneMex.Alumnos
                     Alertas.Toast("Operación solo permitida desde MODO SERVICIO WEB", ToastTipos.Warning);
                 }
 
-                if (PedirPrivilegio(GetCode(), 1))
+                if (PedirPrivilegio(GetCode(), (TorleLio.TiposPrivilegio)1))
                 {
                     // Botonera2 stays disabled while the delete runs. The finally block turns it
                     // back on and reloads even after the early return for AUES.
@@ -419,15 +419,11 @@ namespace VelneMex.Alumnos
                 if (dt.Rows.Count > 0 )
                 {
                     // Only the first row's ReTReRCode decides DGT mode, with codes 1 to 3 meaning
-                    // DGT. The Sol columns are never collapsed again on a later load in this
-                    // method.
+                    // DGT. The Sol columns follow it on every load.
                     EsDGT =  (int)dt.Rows[0]["ReTReRCode"] >= 1 && (int)dt.Rows[0]["ReTReRCode"] <= 3;
-                    if (EsDGT)
-                    {
-                        ColSol1.Visibility = System.Windows.Visibility.Visible;
-                        ColSol2.Visibility = System.Windows.Visibility.Visible;
-                        ColSol3.Visibility = System.Windows.Visibility.Visible;
-                    }
+                    ColSol1.Visibility = EsDGT ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+                    ColSol2.Visibility = EsDGT ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+                    ColSol3.Visibility = EsDGT ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
                 }
 
                 //añadir dinámicamente las columnas de estados

@@ -1,4 +1,5 @@
 using static TorleLio.BaseWS;
+using ControlesUtils = VelneMex;
 using VelneMex.Controles;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
@@ -79,7 +80,7 @@ namespace VelneMex.Alumnos
         private void CargaComboRepeticiones()
         {
             // Limite preguntas
-            DataTable dt = ControlesUtils.ComboUtils.DtVacio();
+            DataTable dt = ControlesUtils.ComboUtils.DtVacio(string.Empty, string.Empty);
             ControlesUtils.ComboUtils.AddTodt("25", "25", dt);
             ControlesUtils.ComboUtils.AddTodt("20", "20", dt);
             ControlesUtils.ComboUtils.AddTodt("15", "15", dt);

@@ -186,7 +186,7 @@ namespace VelneMex.Alumnos
       var selItem = DataGridAdquiridas.SelectedItem;
       if (selItem is DataRowView dr)
       {
-        var dt = await DbCore.ValesDetalles(0, (Guid)dr[0], Guid.Empty, Guid.Empty, DBNull.Value, 0, DateTime.MinValue, DateTime.MaxValue, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value);
+        var dt = await DbCore.ValesDetalles(0, (Guid)dr[0], Guid.Empty, Guid.Empty, DBNull.Value, 0, DateTime.MinValue, DateTime.MaxValue, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, true, true, true);
         dt.Columns.Add("_VLiActivo", typeof(bool));
 
         // CarUnidades marks how many lines of the pack are still active: with CarUnidades 3 and 5

@@ -198,7 +198,7 @@ namespace VelneMex.Alumnos
                         // The date must not be earlier than the latest invoice date in the same
                         // series; SqlDateTime.MinValue means the series has no invoice yet, so
                         // today becomes the floor.
-                        DateTime FechaMin = DbCore.getMaxFechaFactura((Guid)dr["FraFrSId"], false, (Guid)dr["FraSecId"]);
+                        DateTime FechaMin = await DbCore.getMaxFechaFacturaAsync((Guid)dr["FraFrSId"], false, (Guid)dr["FraSecId"]);
                         if (FechaMin == System.Data.SqlTypes.SqlDateTime.MinValue.Value) FechaMin = Ahora.Today;
                         DateTime? Fecha = Calendario.Abre(FechaMin);
                         if (Fecha.HasValue)

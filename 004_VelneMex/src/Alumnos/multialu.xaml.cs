@@ -25,7 +25,7 @@ namespace VelneMex.Alumnos
         protected override async Task CargaDatos()
         {
             // Loads asynchronously; the callback runs once the list's rows are available.
-            ListMulti.CargaItemsSourceAsync(DbCore.GetMultiAlu(), (object s, EventArgs ea) =>
+            ComboUtils.CargaItemsSourceAsync(ListMulti, DbCore.GetMultiAlu(), (object s, EventArgs ea) =>
             {
                 this.dsBase = new DataSet();
                 DataTable dt = ((DataView)ListMulti.ItemsSource).Table;

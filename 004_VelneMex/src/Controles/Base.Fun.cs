@@ -11,7 +11,7 @@ namespace VelneMex.Controles
         /// <summary>
         /// Funciones generales del programa; las de la capa de datos se toman de TorleLio.Fun.
         /// </summary>
-        public static class Fun
+        public static partial class Fun
         {
             public static void RegistraError(string Clase, string Mensaje, string Pila, string BBDD, string Maquina, string Version, bool Sincronizado = false, bool Espera = false)
                 => TorleLio.Fun.RegistraError(Clase, Mensaje, Pila, BBDD, Maquina, Version, Sincronizado, Espera);

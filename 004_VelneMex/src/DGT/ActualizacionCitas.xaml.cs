@@ -441,7 +441,7 @@ namespace VelneMex.DGT
                         // needs them.
                         DataTable dtRClientSpare = new DataTable();
                         dtRClientSpare = dtRClient.Copy();
-                        dtRClient.QuitarCamposDiferentePrefijo();
+                        Dal.DbBase.QuitarCamposDiferentePrefijo(dtRClient);
                         DbCore.setDataTable(dtRClient);
                         NombreTablas.Add("RelacionClientes");
                         // Appointments are linked to their new client assignment only after the

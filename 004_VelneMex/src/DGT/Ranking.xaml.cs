@@ -46,7 +46,7 @@ namespace VelneMex.DGT
             {
                 // Loading state events can come from a thread other than the UI one, so hiding the
                 // panel is sent through LanzaEnOtroHilo.
-                DbCore.LanzaEnOtroHilo(delegate { PanelCalculando.Visibility = Visibility.Collapsed; });
+                LanzaEnOtroHilo(delegate { PanelCalculando.Visibility = Visibility.Collapsed; });
             }
         }
 
@@ -64,13 +64,13 @@ namespace VelneMex.DGT
                 else
                 {
                     Alertas.Aviso("Por favor espere a que finalice el sincronizado de documentos para visualizar correctamente.");
-                    DbCore.LanzaEnOtroHilo(delegate { PanelCalculando.Visibility = Visibility.Collapsed; });
+                    LanzaEnOtroHilo(delegate { PanelCalculando.Visibility = Visibility.Collapsed; });
                     return;
                 }
             }
             catch
             {
-                DbCore.LanzaEnOtroHilo(delegate { PanelCalculando.Visibility = Visibility.Collapsed; });
+                LanzaEnOtroHilo(delegate { PanelCalculando.Visibility = Visibility.Collapsed; });
                 Alertas.Aviso("El sincronizado de la carpeta C:\\ProgramData\\VelneMex\\bin no ha terminado o es incorrecta. \n\n Si persiste borre la carpeta bin y pulse sincronizar para forzar las descarga.");
                 return;
             }
@@ -128,7 +128,7 @@ namespace VelneMex.DGT
         {
             // The 100 ms delay lets the combos finish binding before the defaults are set and the
             // first search runs.
-            DbCore.LanzaEnOtroHilo(100, delegate {
+            LanzaEnOtroHilo(100, delegate {
                 ComboRanking.SelectedIndex = 0;
                 GDesdeHasta1.Desde = Ahora.Today.AddMonths(-1);
                 GDesdeHasta1.Hasta = Ahora.Today;

@@ -97,7 +97,7 @@ namespace VelneMex.DGT
 
             ComboUtils.CargaComboAsync(ComboUsuario, DbCore.getComboUsuariosAsync(true, false, false, true, false), null, true);
             ComboUtils.CargaComboAsync(ComboSeccion, DbCore.getComboSeccionesAsync(true, true, true), null, true);
-            ComboUtils.CargaComboAsync(ComboTasa, DbCore.getComboTasaTipos(true), null, true);
+            ComboUtils.CargaComboAsync(ComboTasa, DbCore.getComboTasaTipos(true, 100), null, true);
         }
 
         protected override void Imprimir_Click(object sender, RoutedEventArgs e)
@@ -149,7 +149,7 @@ namespace VelneMex.DGT
                     return;
                 }
 
-                if (await Alertas.Pregunta("¿Está seguro de eliminar?", TiposPregunta.AceptarCancelar) == MessageDialogResult.Affirmative)
+                if (await Alertas.Pregunta("¿Está seguro de eliminar?", Alertas.TiposPregunta.AceptarCancelar) == MessageDialogResult.Affirmative)
                 {
                     if (await DbCore.delRow("Tasas", (Guid)dr["TasId"], ""))
                     {
@@ -259,7 +259,7 @@ namespace VelneMex.DGT
                 // no message.
                 if (dr["TasFUso"] != DBNull.Value)
                 {
-                    if (await Alertas.Pregunta("¿Está seguro de marcar como sin usar?\n\nSi intenta usar una tasa más de una vez en la DGT no será aceptada", TiposPregunta.AceptarCancelar) == MessageDialogResult.Affirmative)
+                    if (await Alertas.Pregunta("¿Está seguro de marcar como sin usar?\n\nSi intenta usar una tasa más de una vez en la DGT no será aceptada", Alertas.TiposPregunta.AceptarCancelar) == MessageDialogResult.Affirmative)
                     {
                         // Clearing the date, user and description together puts the voucher back
                         // into the state the delete and edit checks treat as unused.

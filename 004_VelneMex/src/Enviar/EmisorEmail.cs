@@ -154,10 +154,9 @@ namespace VelneMex.Enviar {
             return await Task.Run(async () => {
                 // Leer el pie del EMail desde la sección del usuario conectado y añadirsela al body del Email
                 try {
-                    // The footer is appended on every call, so calling Enviar twice on the same
-                    // message adds it twice.
+                    // The footer is appended once, so sending the same message again does not repeat it.
                     string pie = "<br>" + RtfToHtml.ConvertRtfToHtml(PieEmail); if (!mMailMessage.Body.EndsWith(pie)) mMailMessage.Body += pie;
-                    // MailCDO is never assigned, so it stays false and Send always runs.
+                    // MailCDO comes from the local settings; without it Send runs.
                     if (!MailCDO)
                         clienteSmtp.Send(mMailMessage);
                 } catch (Exception ex) {

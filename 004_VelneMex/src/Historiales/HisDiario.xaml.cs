@@ -98,11 +98,11 @@ namespace VelneMex.Historiales
 
             SetPostCarga(seg: 100);
 
-            ComboUtils.CargaComboAsync(ComboZona, DbCore.getComboZonas(), reiniciacombo: true);
-            ComboUtils.CargaComboAsync(ComboUsuario, DbCore.getComboUsuariosAsync(), reiniciacombo: true);
-            ComboUtils.CargaComboAsync(ComboGrupo, DbCore.getComboGrupoClientes(), reiniciacombo: true);
-            ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTipos(), reiniciacombo: true);
-            ComboUtils.CargaComboAsync(ComboSeccion, DbCore.getComboSeccionesAsync(SoloIndividuales:true), reiniciacombo: true);
+            ComboUtils.CargaComboAsync(ComboZona, DbCore.getComboZonas());
+            ComboUtils.CargaComboAsync(ComboUsuario, DbCore.getComboUsuariosAsync());
+            ComboUtils.CargaComboAsync(ComboGrupo, DbCore.getComboGrupoClientes(true, false));
+            ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTipos(true, false));
+            ComboUtils.CargaComboAsync(ComboSeccion, DbCore.getComboSeccionesAsync(SoloIndividuales:true));
             // Called directly to fill the instructor list before any zone is picked.
             ComboZona_SelectionChanged(null, null);
         }
@@ -174,11 +174,11 @@ namespace VelneMex.Historiales
             // zone's users.
             if (ComboZona.SelectedItem == null)
             {
-                ComboUtils.CargaComboAsync(ComboProfesor, DbCore.getComboUsuariosAsync(false, true, true), reiniciacombo: true);
+                ComboUtils.CargaComboAsync(ComboProfesor, DbCore.getComboUsuariosAsync(false, true, true));
             }
             else
             {
-                ComboUtils.CargaComboAsync(ComboProfesor, DbCore.getComboZonaUsuarios((Guid)ComboZona.SelectedValue), reiniciacombo: true);
+                ComboUtils.CargaComboAsync(ComboProfesor, DbCore.getComboZonaUsuarios((Guid)ComboZona.SelectedValue));
             }
         }
 
@@ -191,8 +191,8 @@ namespace VelneMex.Historiales
                 // The client type row carries the code needed to load its concepts; permits load
                 // by the type id itself.
                 int TipPTiCode = (int)drv["TipPTiCode"];
-                ComboUtils.CargaComboAsync(ComboPermiso, DbCore.getComboPermisos(TipId: (Guid)ComboTipo.SelectedValue), reiniciacombo: true);
-                ComboUtils.CargaComboAsync(ComboConcepto, DbCore.getComboConceptos(TipPTiCode:TipPTiCode, Periodicidad:"1, 2, 3"), reiniciacombo: true);
+                ComboUtils.CargaComboAsync(ComboPermiso, DbCore.getComboPermisos(true, false, (Guid)ComboTipo.SelectedValue));
+                ComboUtils.CargaComboAsync(ComboConcepto, DbCore.getComboConceptos(true, false, TipPTiCode, "1, 2, 3"));
             } else
             {
                 // Without a client type the permit and concept lists are cleared, because both
@@ -208,7 +208,7 @@ namespace VelneMex.Historiales
             // cleared.
             if (ComboPermiso.SelectedValue != null && ComboTipo.SelectedValue != null)
             {
-                ComboUtils.CargaComboAsync(ComboTarifa, DbCore.getComboTarifas(true, false, (Guid)ComboPermiso.SelectedValue, (Guid)ComboTipo.SelectedValue, false, true), reiniciacombo: true);
+                ComboUtils.CargaComboAsync(ComboTarifa, DbCore.getComboTarifas(true, false, (Guid)ComboPermiso.SelectedValue, (Guid)ComboTipo.SelectedValue, false, true));
             } else
             {
                 ComboTarifa.ItemsSource = null;
@@ -361,16 +361,16 @@ namespace VelneMex.Historiales
             var dtTotal = await GetdtTotal(dt);
 
             FunImage.ColImagenesEstados(dt, "ClaCEsCode", "ImageFilePath");
-            AsignarDataGrid(DataGrid1, dt, DCBaseDatos: false);
+            AsignarDataGrid(DataGrid1, dt);
 
             FunImage.ColImagenesEstados(dtResumen, "ClaCEsCode", "ImageFilePath");
-            AsignarDataGrid(this.DataGridResumen, dtResumen, DCBaseDatos: false);
+            AsignarDataGrid(this.DataGridResumen, dtResumen);
 
             // The summary is ordered by state, then permit order, then concept order.
             dtResumen.DefaultView.Sort = "ClaCEsCode, PerOrden, ConOrden";
 
             FunImage.ColImagenesEstados(dtTotal, "Value", "ImageFilePath");
-            AsignarDataGrid(DataGridTotal, dtTotal, DCBaseDatos: false);
+            AsignarDataGrid(DataGridTotal, dtTotal);
             
         }
 

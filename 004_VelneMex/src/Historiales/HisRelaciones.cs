@@ -80,11 +80,11 @@ namespace VelneMex.Historiales
             SetPostCarga(11, 100);
 
             ComboUtils.CargaComboAsync(ComboSeccion, DbCore.getComboSeccionesAsync(), null, true, null, true);
-            ComboUtils.CargaComboAsync(ComboGrupo, DbCore.getComboGrupoClientes(), null, true, null, true);
+            ComboUtils.CargaComboAsync(ComboGrupo, DbCore.getComboGrupoClientes(true, false), null, true, null, true);
             ComboUtils.CargaComboAsync(ComboUsuario, DbCore.getComboUsuariosAsync(), null, true, null, true);
             ComboUtils.CargaComboAsync(ComboZona, DbCore.getComboZonas(), null, true, null, true);
-            ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTipos(), null, true, null, true);
-            ComboUtils.CargaComboAsync(ComboPTi, DbCore.getComboPermisoTipos(), delegate (object x, EventArgs y) { ComboPTi.SelectedIndex = 0; }, true, null, true);
+            ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTipos(true, false), null, true, null, true);
+            ComboUtils.CargaComboAsync(ComboPTi, DbCore.getComboPermisoTipos(true), delegate (object x, EventArgs y) { ComboPTi.SelectedIndex = 0; }, true, null, true);
             ComboUtils.CargaComboAsync(ComboJefatura, DbCore.getComboJefaturas(), null, true, null, true);
 
             ComboUtils.CargaCombo(ComboOperador1, DtComboOperadores());

@@ -418,6 +418,7 @@ namespace VelneMex.Inicio
 
         private async void AccesoSuper()
         {
+            try {
             TorleLio.WS.AccesoSuperRespuesta Resultado = await DbCore.AccesoSuper(TextBoxUsuario.Text, TextBoxPassword.Password);
             DbCore.SUsIdSeleccionada = Resultado.SUsId;
             DbCore.SUsParCodeSeleccionada = Resultado.SUsParCode;
@@ -440,7 +441,7 @@ namespace VelneMex.Inicio
             {
                 await Alertas.Aviso(Resultado.Error);
             }
-
+            } catch (Exception ex) { EnError(ex.Message); }
         }
         #endregion Acceso 
 

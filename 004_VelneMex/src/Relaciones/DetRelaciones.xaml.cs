@@ -257,7 +257,7 @@ namespace VelneMex.Relaciones
         {
             try
             {
-                DataTable dt = await DbCore.GetRelacionesClasesSeleccionado();
+                DataTable dt = await DbCore.GetRelacionesClasesSeleccionadoAsync();
                 // Classes are shown in ReClOrden order.
                 dt.DefaultView.Sort = "ReClOrden";
 

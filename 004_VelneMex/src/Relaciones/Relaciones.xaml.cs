@@ -1053,7 +1053,7 @@ namespace VelneMex.Relaciones
             
             // The selection moves one row down only when a row was changed, so statuses can be
             // entered student after student.
-            if (await DbCore.SetRelacionClientesEstados(DbCore.IdSeleccionado, res == RelacionPruAux.PruebasConfirmacion.PruebaRva || res == RelacionPruAux.PruebasConfirmacion.Ambas, 
+            if (await DbCore.SetRelacionClientesEstados(DbCore.IdSeleccionado, res == RelacionPruAux.PruebasConfirmacion.Prueba || res == RelacionPruAux.PruebasConfirmacion.Ambas, 
                                                                                res == RelacionPruAux.PruebasConfirmacion.PruebaAux || res == RelacionPruAux.PruebasConfirmacion.Ambas,
                                                                                CEsCode) > 0)
             {
@@ -1336,7 +1336,7 @@ namespace VelneMex.Relaciones
                 DataGridPrfSec.Focus();
                 try
                 {
-                    await DbCore.ordenRow("RelacionAgrupaciones", (Guid)dr["Value"], TorleLio.dbAccess.DirOrden.Arriba, "ReARelId = '" + RelId + "'");
+                    await DbCore.ordenRow(string.Empty, (Guid)dr["Value"], TorleLio.dbAccess.DirOrden.Arriba, "RelacionAgrupaciones", "ReARelId = '" + RelId + "'", 0);
                     var dt = await DbCore.GetComboRelacionAgrupaciones(true, DepenPrf, RelId);
                     DataGridPrfSec.DataContext = dt.DefaultView;
                     DataGridPrfSec.Items.Refresh();
@@ -1367,7 +1367,7 @@ namespace VelneMex.Relaciones
                 DataGridPrfSec.Focus();
                 try
                 {
-                    await DbCore.ordenRow("RelacionAgrupaciones", (Guid)dr["Value"], TorleLio.dbAccess.DirOrden.Abajo, "ReARelId = '" + RelId + "'");
+                    await DbCore.ordenRow(string.Empty, (Guid)dr["Value"], TorleLio.dbAccess.DirOrden.Abajo, "RelacionAgrupaciones", "ReARelId = '" + RelId + "'", 0);
 
                     var dt = await DbCore.GetComboRelacionAgrupaciones(true, DepenPrf, RelId);
                     DataGridPrfSec.DataContext = dt.DefaultView;

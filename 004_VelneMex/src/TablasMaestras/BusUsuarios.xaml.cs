@@ -7,6 +7,7 @@ using System.Windows.Input;
 using VelneMex.Controles;
 using static VelneMex.Controles.Base;
 using VelneMex.Huellas;
+using MahApps.Metro.IconPacks;
 
 namespace VelneMex.TablasMaestras
 {
@@ -42,20 +43,20 @@ namespace VelneMex.TablasMaestras
         {
             if (DbCore.EsSuper)
             {
-                Botonera.AddBoton("Reinicia|contraseña", Modern.key1_line, ((b, c) =>
+                Botonera.AddBoton("Reinicia|contraseña", PackIconModernKind.Key, ((b, c) =>
                 {
                     DetUsuarios.ReiniciaPassword();
                 }));
                
                 //Acceder como con esta empresa/purser code, pero solo cuando se quiera acceder como empresa, y no como SUPER
-                if (DbCore.SUsParCodeSeleccionada == 0) Botonera.AddBoton("Acceder como|servicio web", Material.react, ((b, c) =>
+                if (DbCore.SUsParCodeSeleccionada == 0) Botonera.AddBoton("Acceder como|servicio web", PackIconMaterialKind.React, ((b, c) =>
                 {
                     Super.BusAutoescuelas.LoginSuper();
                 }));
             }
             else
             {
-                var botReg = Botonera.AddBoton("Registrar|Asistencia", Material.fingerprint, RegistrarAsistencia_Click);
+                var botReg = Botonera.AddBoton("Registrar|Asistencia", PackIconMaterialKind.Fingerprint, RegistrarAsistencia_Click);
                 BtnRegistrarAsistencia = (StackPanel)botReg.Parent;
             }
         }

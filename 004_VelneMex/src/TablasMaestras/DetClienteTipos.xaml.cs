@@ -25,7 +25,7 @@ namespace VelneMex.TablasMaestras
         protected override async Task OnLoaded()
         {
             TituloSel1.Nombre = Traduce("Tipos de permiso: ") + BusClienteTipos.PTiNombre;
-            TextBoxTraDuraContra.Visibility = (bool)await (Task<object>)GetCampo("Secciones", "SecTarDurContra", DbCore.SecIdSeleccionada) ? Visibility.Collapsed : Visibility.Visible;
+            TextBoxTraDuraContra.Visibility = (bool)await (Task<object>)DbCore.GetCampo("Secciones", "SecTarDurContra", DbCore.SecIdSeleccionada) ? Visibility.Collapsed : Visibility.Visible;
             bool PrimerLoadedTemp = this.PrimerLoaded;
             await base.OnLoaded();
         }
@@ -44,7 +44,7 @@ namespace VelneMex.TablasMaestras
 
         protected async override Task CargaCombos()
         {
-            ComboUtils.CargaComboAsync(this.ComboNumeracion, getComboNumeraciones(true));
+            ComboUtils.CargaComboAsync(this.ComboNumeracion, DbCore.getComboNumeraciones(true));
         }
         /// <summary>
         /// Only after creating a new client type are its tariffs filled in and the initial contract

@@ -86,7 +86,7 @@ namespace VelneMex.TablasMaestras
             CalculaHash(false);
 
             if (DrBase != null)
-                this.PanelDetalle.IsEnabled = (Guid)DrBase["NumId"] != ConstanteNumeracionValesId;
+                this.PanelDetalle.IsEnabled = (Guid)DrBase["NumId"] != DbCore.ConstanteNumeracionValesId;
        }
     }
 }

@@ -35,7 +35,7 @@ namespace VelneMex.TablasMaestras
         protected override async Task OnLoaded()
         {
             Wait(MainPanel); // pone el cursor de waiting y bloque el formulario
-            await SincronizadorRecibir(BBDD);
+            await DbCore.SincronizadorRecibir(DbCore.BBDD);
             EndWait(MainPanel); // reestablece el cursor y desbloque el formulario
 
 
@@ -58,7 +58,7 @@ namespace VelneMex.TablasMaestras
             TextBoxFrSPrefijoRec.Visibility = BoolToVisibility(BusSeriesFra.IngresoGasto);
             TextBoxFrSNumeracionRec.Visibility = BoolToVisibility(BusSeriesFra.IngresoGasto);
 
-            Botonera.AddBoton("Reiniciar|Series", IconosBotones.Reiniciar, Reiniciar_Click);
+            Botonera.AddBoton("Reiniciar|Series", PackIconMaterialKind.Refresh, Reiniciar_Click);
 
             // The copy goes into a cloned table because a DataRow can only be created by a table
             // with the same schema; it is taken after base.OnLoaded so it holds the loaded values.
@@ -81,7 +81,7 @@ namespace VelneMex.TablasMaestras
             TextBoxFrSNumeracionFra.IsEnabled = true;
             TextBoxFrSNumeracionRec.IsEnabled = true;
 
-            DrBase["FrSIngreso"] = this.BusSeriesFra.IngresoGasto;
+            DrBase["FrSIngreso"] = BusSeriesFra.IngresoGasto;
             return true;
         }
 
@@ -112,7 +112,7 @@ namespace VelneMex.TablasMaestras
 
 
             // The service signals failure by returning -1.
-            ret = !(WS.UpdateFraSeries(BBDD, (Guid)DrBase["FrSId"], (int)DrBase["FrSNumeracionFra"],(int)DrBase["FrSNumeracionRec"], DrBase["FrSNombre"].ToString(), DrBase["FrSCabecera"].ToString(), (int)DrBase["FrSNumeracionAlb"], DrBase["FrSPrefijoFra"].ToString(),DrBase["FrSPrefijoAlb"].ToString(), DrBase["FrSPrefijoRec"].ToString()) == -1);
+            ret = !(WS.UpdateFraSeries(DbCore.BBDD, (Guid)DrBase["FrSId"], (int)DrBase["FrSNumeracionFra"],(int)DrBase["FrSNumeracionRec"], DrBase["FrSNombre"].ToString(), DrBase["FrSCabecera"].ToString(), (int)DrBase["FrSNumeracionAlb"], DrBase["FrSPrefijoFra"].ToString(),DrBase["FrSPrefijoAlb"].ToString(), DrBase["FrSPrefijoRec"].ToString()) == -1);
 
             // Si ha cambiado la numeración de Facturas entra en la rectificación de numeraciones
             if (!BusSeriesFra.IngresoGasto && (int)DrBase["FrSNumeracionFra"] != 1 && (int)DrBase["FrSNumeracionAlb"] != 1)
@@ -130,12 +130,12 @@ namespace VelneMex.TablasMaestras
                     }
                     catch
                     {
-                        Toast("Error al modificar la numeración de facturas.", ToastTipos.Warning, true, false);
+                        Alertas.Toast("Error al modificar la numeración de facturas.", ToastTipos.Warning, true, false);
                         ret = false;
                     }
-                    if (WS.NextFrSNumeracion(BBDD, (Guid)DrBase["FrSId"], "Fra", difNS) == -1)
+                    if (WS.NextFrSNumeracion(DbCore.BBDD, (Guid)DrBase["FrSId"], "Fra", difNS) == -1)
                     {
-                        Toast("Error al modificar la numeración de facturas.", ToastTipos.Warning, true, false);
+                        Alertas.Toast("Error al modificar la numeración de facturas.", ToastTipos.Warning, true, false);
                         ret = false;
                     }
                  }
@@ -161,7 +161,7 @@ namespace VelneMex.TablasMaestras
 
             if (IsNullOrDbNull(DrBase["FrSCabecera"]))
             {
-                Toast("En obligatorio los Datos de facturación", ToastTipos.Warning, true, false);
+                Alertas.Toast("En obligatorio los Datos de facturación", ToastTipos.Warning, true, false);
                 return false;
             }
 
@@ -170,58 +170,58 @@ namespace VelneMex.TablasMaestras
             {
                 if (IsNullOrDbNull(DrBase["FrSNombre"]))
                 {
-                    Toast("En obligatorio un nombre para la Serie", ToastTipos.Warning, true, false);
+                    Alertas.Toast("En obligatorio un nombre para la Serie", ToastTipos.Warning, true, false);
                     return false;
                 }
                 if (IsNullOrDbNull(DrBase["FrSPrefijoFra"]))
                 {
-                    Toast("En obligatorio un prefijo para Facturas", ToastTipos.Warning, true, false);
+                    Alertas.Toast("En obligatorio un prefijo para Facturas", ToastTipos.Warning, true, false);
                     return false;
                 }
                 if (IsNullOrDbNull(DrBase["FrSPrefijoAlb"]))
                 {
-                    Toast("En obligatorio un prefijo para Albaranes", ToastTipos.Warning, true, false);
+                    Alertas.Toast("En obligatorio un prefijo para Albaranes", ToastTipos.Warning, true, false);
                     return false;
                 }
                 if (IsNullOrDbNull(DrBase["FrSPrefijoRec"]))
                 {
-                    Toast("En obligatorio un prefijo para facturas Rectificativas", ToastTipos.Warning, true, false);
+                    Alertas.Toast("En obligatorio un prefijo para facturas Rectificativas", ToastTipos.Warning, true, false);
                     return false;
                 }
 
                 // The prefix must not already exist in the table; each of the three prefixes is
                 // checked on its own column.
-                if (GetCampoNoAsync("FraSeries", "FrSId", DrBase["FrSPrefijoFra"].ToString().Trim(), "FrSPrefijoFra") != null)
+                if (DbCore.GetCampoNoAsync("FraSeries", "FrSId", DrBase["FrSPrefijoFra"].ToString().Trim(), "FrSPrefijoFra") != null)
                 {
-                    Toast("Prefijo existente para Facturas", ToastTipos.Warning, true, false);
+                    Alertas.Toast("Prefijo existente para Facturas", ToastTipos.Warning, true, false);
                     return false;
                 }
                   
-                if (GetCampoNoAsync("FraSeries", "FrSId", DrBase["FrSPrefijoAlb"].ToString().Trim(), "FrSPrefijoAlb") != null)
+                if (DbCore.GetCampoNoAsync("FraSeries", "FrSId", DrBase["FrSPrefijoAlb"].ToString().Trim(), "FrSPrefijoAlb") != null)
                 {
-                    Toast("Prefijo existente para para Albaranes", ToastTipos.Warning, true, false);
+                    Alertas.Toast("Prefijo existente para para Albaranes", ToastTipos.Warning, true, false);
                     return false;
                 }
-                if (GetCampoNoAsync("FraSeries", "FrSId", DrBase["FrSPrefijoRec"].ToString().Trim(), "FrSPrefijoRec") != null)
+                if (DbCore.GetCampoNoAsync("FraSeries", "FrSId", DrBase["FrSPrefijoRec"].ToString().Trim(), "FrSPrefijoRec") != null)
                 {
-                    Toast("Prefijo existente para facturas Rectificativas", ToastTipos.Warning, true, false);
+                    Alertas.Toast("Prefijo existente para facturas Rectificativas", ToastTipos.Warning, true, false);
                     return false;
                 }
                  
                 // A number that cannot be read as an integer falls back to -1 and is rejected.
                 if (ToInt(DrBase["FrSNumeracionFra"], -1) == -1)
                 {
-                    Toast("El próximo numero de Facturas es incorrecto", ToastTipos.Warning, true, false);
+                    Alertas.Toast("El próximo numero de Facturas es incorrecto", ToastTipos.Warning, true, false);
                     return false;
                 }
                 if (ToInt(DrBase["FrSNumeracionAlb"], -1) == -1)
                 {
-                    Toast("El próximo numero de Albarán es incorrecto", ToastTipos.Warning, true, false);
+                    Alertas.Toast("El próximo numero de Albarán es incorrecto", ToastTipos.Warning, true, false);
                     return false;
                 }
                 if (ToInt(DrBase["FrSNumeracionRec"], -1) == -1)
                 {
-                    Toast("El próximo numero de facturas Rectificativas es incorrecto", ToastTipos.Warning, true, false);
+                    Alertas.Toast("El próximo numero de facturas Rectificativas es incorrecto", ToastTipos.Warning, true, false);
                     return false;
                 }
             }
@@ -235,14 +235,14 @@ namespace VelneMex.TablasMaestras
         /// </summary>
         private async void Reiniciar_Click(object sender, RoutedEventArgs e)
         {
-            DateTime fec = await getMaxFechaFacturaAsync((Guid)DrBase["FrSId"], false);
+            DateTime fec = await DbCore.getMaxFechaFacturaAsync((Guid)DrBase["FrSId"], false);
             if (fec.Year == Ahora.Today.Year)
             {
-                await Aviso("No es posible reiniciar las numeraciones, existen facturas emitidas en el ejercicio actual.\nDebe crear una serie nueva.", Animaciones: VelneMex.Controles.Alertas.Animaciones.Si, Block: true, Parar: true);
+                await Alertas.Aviso("No es posible reiniciar las numeraciones, existen facturas emitidas en el ejercicio actual.\nDebe crear una serie nueva.", null, VelneMex.Controles.Alertas.Animaciones.Si);
                 return;
             }
 
-            if (await Pregunta("¿Desea reiniciar todas las series a 1?", VelneMex.Controles.Alertas.TiposPregunta.AceptarCancelar, null, VelneMex.Controles.Alertas.Animaciones.Si, true, true) == MahApps.Metro.Controls.Dialogs.MessageDialogResult.Affirmative)
+            if (await Alertas.Pregunta("¿Desea reiniciar todas las series a 1?", VelneMex.Controles.Alertas.TiposPregunta.AceptarCancelar, null, VelneMex.Controles.Alertas.Animaciones.Si, true, true) == MahApps.Metro.Controls.Dialogs.MessageDialogResult.Affirmative)
             {
                 // Setting the text boxes and pressing Accept saves through the normal path, so all
                 // three numbers become 1.

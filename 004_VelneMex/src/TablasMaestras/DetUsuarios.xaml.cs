@@ -146,7 +146,7 @@ namespace VelneMex.TablasMaestras
         }
 
         public async static void ReiniciaPassword() {
-            var pass = PassPolicities.Usuarios.GetDefaultPass();
+            var pass = PassPolicities.Usuarios.GetDefaultPass(false);
             // The dialog shows the default password, so the user can be told it directly.
             if (await Alertas.Pregunta($"¿Desea reiniciar la contraseña a su valor por defecto: {pass}\n\nEs obligatorio el cambio en su primer uso") == MahApps.Metro.Controls.Dialogs.MessageDialogResult.Affirmative) {
                 DbCore.setUsuDefaultPass(DbCore.IdSeleccionado);

@@ -103,7 +103,7 @@ namespace VelneMex.TablasMaestras
             Random RandomContraClave = new Random();
             Thread.Sleep(100);
             int ClaveAut = RandomContraClave.Next(9999);
-            string ContraClave = ModalTexto.Abre("", Titulo, "Contra clave:", false, Descripcion + "\n" + $@"Debido a la peligrosidad de este proceso es necesario llamar a AutoGest {new Acerca().TelefonoComercial}" + "\n" + $@"Clave autorización:{ClaveAut}");
+            string ContraClave = ModalTexto.Abre("", Titulo, "Contra clave:", false, Descripcion + "\n" + $@"Debido a la peligrosidad de este proceso es necesario llamar a AutoGest {new Principal.Acerca().TelefonoComercial}" + "\n" + $@"Clave autorización:{ClaveAut}");
             if (string.IsNullOrEmpty(ContraClave)) return false;
             int Cruzada = (ClaveAut - 4) * 3 / 2;
 
