@@ -756,5 +756,21 @@ namespace TorleLio
         #endregion
 
         #endregion
+    
+        /// <summary>Da de alta en Tasas los números que aún no están, con la fecha de hoy; devuelve cuántos.</summary>
+        public int ImportaTasas(IEnumerable<string> Numeros)
+        {
+            int altas = 0;
+            foreach (string numero in Numeros)
+            {
+                IDbAccess db = CreateDbAccess(false);
+                db.AddParam("@TasId", Guid.NewGuid());
+                db.AddParam("@TasNumero", numero);
+                db.AddParam("@TasFecha", DateTime.Today);
+                db.AddParam("@UsuId", UsuIdSeleccionada);
+                altas += Math.Max(0, db.SqlExecNonQuery("INSERT INTO Tasas (TasId, TasNumero, TasFecha, UsuId) SELECT @TasId, @TasNumero, @TasFecha, @UsuId WHERE NOT EXISTS (SELECT 1 FROM Tasas WHERE TasNumero = @TasNumero)"));
+            }
+            return altas;
+        }
     }
 }

@@ -57,6 +57,9 @@ namespace TorleLio
         }
 
         public Task<DataTable> getBusClienteTipos(int PTiCode, int Activo) => TmBus("ClienteTipos", "Tip", Activo, " AND TipPTiCode = @PTiCode", "TipNombre", "@PTiCode", PTiCode);
+        public Task<DataTable> getBusConceptos(int PTiCode, int Activo) => TmBus("Conceptos", "Con", Activo, " AND ConPTiCode = @PTiCode", "ConNombre", "@PTiCode", PTiCode);
+        public Task<DataTable> getBusPagoFormas(int Activo) => TmBus("PagoFormas", "FPa", Activo, string.Empty, "FPaNombre");
+        public Task<DataTable> getBusSecciones(int Activo) => TmBus("Secciones", "Sec", Activo, string.Empty, "SecNombre");
         public Task<DataTable> getBusFiestas() => TmBus("Horarios", "Hor", -1, " AND HorUSuId IS NULL", "HorFInicio");
         public Task<DataTable> getBusFraSeries(bool Ingreso, int Activo = -1) => TmBus("FraSeries", "FrS", Activo, " AND FrSIngreso = @Ingreso", "FrSNombre", "@Ingreso", Ingreso);
         public Task<DataTable> getBusGrupoClientes(int Activo) => TmBus("GrupoClientes", "Gru", Activo, string.Empty, "GruNombre");

@@ -19,7 +19,7 @@ namespace VelneMex.Alumnos
         }
 
         /// <summary>
-        /// FPaId is copied back to the caller whether or not the dialog was accepted.
+        /// FPaId is copied back to the caller only when the dialog was accepted.
         /// </summary>
         public static bool Abre(decimal Total, ref Guid FPaId)
         {
@@ -31,7 +31,7 @@ namespace VelneMex.Alumnos
             var m = new BaseModal();
             bool ok = m.Abre("Cambio", v) == true;
 
-            FPaId = v.FPaId;
+            if (ok) FPaId = v.FPaId;
             return ok;
         }
 

@@ -55,7 +55,7 @@ namespace VelneMex.Alumnos
                 TabInicial = GetnTab(NombreTab);
         }
 
-        public static void Abrir(string NombreTab, Guid idSel, object idSel_aux, EventHandler EventoRefreso = null)
+        public static void Abrir(string NombreTab, Guid idSel, object idSel_aux = null, EventHandler EventoRefreso = null)
         {
             TabAlumnos TabNavegador = new TabAlumnos(NombreTab);
             MainWindow.Current.FlyoutHerramientas.IsOpen = false;
