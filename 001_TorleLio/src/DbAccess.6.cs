@@ -676,9 +676,9 @@ namespace TorleLio
                         from Clientes CEnt,CajasxEmpleadoslGrupos CxE");
 
                 P.AddSql(@"where CEnt.CliId=CxE.Entidad");
-                P.AddSql("and @P_CliId is null or CxE.Entidad =@P_CliId");
-                P.AddSql("@P_SecId is null or SecId = @P_SecId");
-                P.AddSql("@P_UsuId is null or UsuId = @P_UsuId");
+                P.AddSql("and (@P_CliId is null or CxE.Entidad =@P_CliId)");
+                P.AddSql("and (@P_SecId is null or SecId = @P_SecId)");
+                P.AddSql("and (@P_UsuId is null or UsuId = @P_UsuId)");
                 P.AddSql("and CxE.CArqdFxOperacion>=@P_Desde and CxE.CArqdFxOperacion<=@P_Hasta");
                 P.AddSql("and CEnt.CliId is not null");
                 P.AddSql("and CxE.CArqdTipoEntidad in (0,8,9)");
