@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace TorleLio
@@ -73,13 +74,45 @@ namespace TorleLio
             lock (config) config[Clave] = Valor ?? string.Empty;
         }
 
+        private Guid usuPrivilegios = Guid.Empty;
+        private DataTable privilegios;
+
         /// <summary>
-        /// Si el usuario tiene el privilegio. La tabla de privilegios por perfil no aparece en el
-        /// código, así que no se puede consultar y se deniega.
+        /// Si el perfil del usuario tiene el privilegio (tabla UsuarioPerfilPrivilegios, la que edita la
+        /// pantalla de perfiles): alta, baja y edición tienen su marca; el resto de tipos, la de visualizar.
         /// </summary>
         public bool GetPrivilegio(string PriCode, TiposPrivilegio Tipo)
         {
-            return false;
+            if (Db == null || UsuId == Guid.Empty) return false;
+            lock (config)
+            {
+                if (privilegios == null || usuPrivilegios != UsuId)
+                {
+                    Dal.IDbAccess db = Db.CreateDbAccess(false);
+                    db.AddParam("UsuId", UsuId);
+                    privilegios = db.SqlSelectDT("SELECT U.UPPPriCode, U.UPPVisualizar, U.UPPEditar, U.UPPNuevo, U.UPPBaja FROM UsuarioPerfilPrivilegios AS U INNER JOIN Usuarios ON UsuUsPId = U.UPPUsPId WHERE UsuId = @UsuId");
+                    usuPrivilegios = UsuId;
+                }
+                DataRow fila = privilegios.Select().FirstOrDefault(r => string.Equals(r["UPPPriCode"].ToString(), PriCode, StringComparison.OrdinalIgnoreCase));
+                return fila != null && true.Equals(fila[ColumnaPrivilegio(Tipo)]);
+            }
+        }
+
+        private static string ColumnaPrivilegio(TiposPrivilegio Tipo)
+        {
+            switch (Tipo)
+            {
+                case TiposPrivilegio.Alta: case TiposPrivilegio.Add: case TiposPrivilegio.Anadir: case TiposPrivilegio.Nuevo:
+                case TiposPrivilegio.Crear: case TiposPrivilegio.Anotar: case TiposPrivilegio.GrabarO:
+                    return "UPPNuevo";
+                case TiposPrivilegio.Baja: case TiposPrivilegio.Borrar: case TiposPrivilegio.Delete: case TiposPrivilegio.Eliminar:
+                    return "UPPBaja";
+                case TiposPrivilegio.Escritura: case TiposPrivilegio.Edicion: case TiposPrivilegio.Edición: case TiposPrivilegio.Editar:
+                case TiposPrivilegio.Modificar: case TiposPrivilegio.Modificacion: case TiposPrivilegio.ModificarExtendido:
+                    return "UPPEditar";
+                default:
+                    return "UPPVisualizar";
+            }
         }
     }
 }
