@@ -60,6 +60,7 @@ namespace TorleLio
         public Task<DataTable> getBusConceptos(int PTiCode, int Activo) => TmBus("Conceptos", "Con", Activo, " AND ConPTiCode = @PTiCode", "ConNombre", "@PTiCode", PTiCode);
         public Task<DataTable> getBusPagoFormas(int Activo) => TmBus("PagoFormas", "FPa", Activo, string.Empty, "FPaNombre");
         public Task<DataTable> getBusSecciones(int Activo) => TmBus("Secciones", "Sec", Activo, string.Empty, "SecNombre");
+        public Task<DataTable> getBusSeccionAgrupaciones(int Activo) => TmBus("SeccionAgrupaciones", "SeA", Activo, string.Empty, "SeANombre");
         public Task<DataTable> getBusFiestas() => TmBus("Horarios", "Hor", -1, " AND HorUSuId IS NULL", "HorFInicio");
         public Task<DataTable> getBusFraSeries(bool Ingreso, int Activo = -1) => TmBus("FraSeries", "FrS", Activo, " AND FrSIngreso = @Ingreso", "FrSNombre", "@Ingreso", Ingreso);
         public Task<DataTable> getBusGrupoClientes(int Activo) => TmBus("GrupoClientes", "Gru", Activo, string.Empty, "GruNombre");
@@ -275,8 +276,16 @@ namespace TorleLio
 
         public Task<DataTable> getListBoxTarifaTipoClientes(Guid TarId, int PTiCode)
         {
-            return TmSelect("TarifaTipoClientes", "SELECT ISNULL(T.TTCId, NEWID()) AS TTCId, @TarId AS TTCTarId, C.TipId AS TTCTipId, ISNULL(T.TTCActivo, 0) AS TTCActivo, C.TipId AS Value, C.TipNombre AS Display"
-                + " FROM ClienteTipos AS C LEFT OUTER JOIN TarifaTipoClientes AS T ON T.TTCTipId = C.TipId AND T.TTCTarId = @TarId WHERE C.TipPTiCode = @PTiCode ORDER BY Display", "@TarId", TarId, "@PTiCode", PTiCode);
+            return TmSelect("TarifaClienteTipos", "SELECT ISNULL(T.TTCId, NEWID()) AS TTCId, @TarId AS TTCTarId, C.TipId AS TTCTipId, ISNULL(T.TTCActivo, 0) AS TTCActivo, C.TipId AS Value, C.TipNombre AS Display"
+                + " FROM ClienteTipos AS C LEFT OUTER JOIN TarifaClienteTipos AS T ON T.TTCTipId = C.TipId AND T.TTCTarId = @TarId WHERE C.TipPTiCode = @PTiCode ORDER BY Display", "@TarId", TarId, "@PTiCode", PTiCode);
+        }
+
+        /// <summary>Tarifas de los permisos del tipo de alumno, marcadas (TTCActivo) las permitidas.</summary>
+        public Task<DataTable> getListBoxClienteTipoTarifas(Guid TipId)
+        {
+            return TmSelect("TarifaClienteTipos", "SELECT ISNULL(T.TTCId, NEWID()) AS TTCId, R.TarId AS TTCTarId, @TipId AS TTCTipId, ISNULL(T.TTCActivo, 0) AS TTCActivo, R.TarId AS Value, CONCAT(P.PerNombre, ' - ', R.TarNombre) AS Display"
+                + " FROM Tarifas AS R INNER JOIN Permisos AS P ON P.PerId = R.TarPerId INNER JOIN ClienteTipos AS C ON C.TipId = @TipId AND C.TipPTiCode = P.PerPTiCode"
+                + " LEFT OUTER JOIN TarifaClienteTipos AS T ON T.TTCTarId = R.TarId AND T.TTCTipId = @TipId ORDER BY Display", "@TipId", TipId);
         }
 
         public Task<DataTable> getListBoxTarifaUsuarioPerfiles(Guid TarId)
@@ -311,6 +320,31 @@ namespace TorleLio
         {
             return TmExec("INSERT INTO UsuarioSecciones (UsSId, UsSUsuId, UsSSecId, UsSActivoT, UsSActivoP, UsSActivoC, UsSActivoA) SELECT NEWID(), U.UsuId, S.SecId, 0, 0, 0, 0"
                 + " FROM Usuarios AS U CROSS JOIN Secciones AS S WHERE NOT EXISTS (SELECT 1 FROM UsuarioSecciones AS X WHERE X.UsSUsuId = U.UsuId AND X.UsSSecId = S.SecId)");
+        }
+
+        /// <summary>Crea, sin marcar, los enlaces tarifa-tipo de alumno que faltan entre tarifas y tipos del mismo tipo de permiso.</summary>
+        public int RellenaTarifaClienteTipos()
+        {
+            return TmExec("INSERT INTO TarifaClienteTipos (TTCId, TTCTarId, TTCTipId, TTCActivo) SELECT NEWID(), R.TarId, C.TipId, 0 FROM Tarifas AS R INNER JOIN Permisos AS P ON P.PerId = R.TarPerId"
+                + " INNER JOIN ClienteTipos AS C ON C.TipPTiCode = P.PerPTiCode WHERE NOT EXISTS (SELECT 1 FROM TarifaClienteTipos AS X WHERE X.TTCTarId = R.TarId AND X.TTCTipId = C.TipId)");
+        }
+
+        /// <summary>Numeración de cada sección para la numeración seleccionada; _Activo marca las que ya tienen fila.</summary>
+        public Task<DataTable> getNumSecciones()
+        {
+            return TmSelect("NumSecciones", "SELECT ISNULL(N.NSeId, NEWID()) AS NSeId, @NumId AS NSeNumId, S.SecId AS NSeSecId, ISNULL(N.NSeNumeracion, 0) AS NSeNumeracion,"
+                + " S._SecIdentificador, CONVERT(bit, CASE WHEN N.NSeId IS NULL THEN 0 ELSE 1 END) AS _Activo"
+                + " FROM vistaSecciones AS S LEFT OUTER JOIN NumSecciones AS N ON N.NSeSecId = S.SecId AND N.NSeNumId = @NumId ORDER BY S._SecIdentificador", "@NumId", IdSeleccionado);
+        }
+
+        /// <summary>Variables de contrato del tipo de alumno.</summary>
+        public Task<DataTable> getDetUsuarioVarContrato(Guid TipId) => TmSelect("VarContrato", "SELECT * FROM VarContrato WHERE VaCTipId = @TipId ORDER BY VaCNombre", "@TipId", TipId);
+
+        /// <summary>Da al tipo de alumno las variables de contrato iniciales: una copia de las generales (sin tipo) que aún no tenga.</summary>
+        public int setDetUsuarioVarContratoInicial(Guid TipId)
+        {
+            return TmExec("INSERT INTO VarContrato (VaCId, VaCTipId, VaCNombre, VaCValor) SELECT NEWID(), @TipId, G.VaCNombre, G.VaCValor FROM VarContrato AS G"
+                + " WHERE G.VaCTipId IS NULL AND NOT EXISTS (SELECT 1 FROM VarContrato AS X WHERE X.VaCTipId = @TipId AND X.VaCNombre = G.VaCNombre)", "@TipId", TipId);
         }
 
         /// <summary>Crea, sin marcar, la opción de cada línea para cada opción de su tarifa que aún no la tenga.</summary>
@@ -412,6 +446,12 @@ namespace TorleLio
             if (Existente) BaseWS.WS.ActualizaAutoescuela(BBDD);
             return n;
         }
+
+        /// <summary>Cambio de contraseña del superusuario conectado; lo comprueba el servicio y devuelve su respuesta.</summary>
+        public Task<string> setSuperPassword(string Old, string New, string New2) => BaseWS.WS.setSuperPasswordAsync(SUsIdSeleccionada, Old, New, New2);
+
+        /// <summary>Consulta escrita por el usuario, por la conexión en curso (la forzada del servicio SQL en modo super).</summary>
+        public Task<DataTable> getSqlRemoto(string Sql) => TmNombre(CreateDbAccess(false).SqlSelectDTAsync(Sql), "SqlRemoto");
 
         public int setDetNoticia(DataTable dt) => BaseWS.WS.DataTableManager(dt, false);
         public int setDetSmsRecarga(DataTable dt) => BaseWS.WS.DataTableManager(dt, false);

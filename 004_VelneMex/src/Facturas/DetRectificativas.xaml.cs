@@ -495,7 +495,7 @@ namespace VelneMex.Facturas
 
             if (SubTipoFactura == DetFacturas.SubTiposFacturas.Anulada)
                 return generaFacturaAnulada();
-            else if (SubTipoFactura == DetFacturas.SubTiposFacturas.Sustitucion)
+            else if (SubTipoFactura == DetFacturas.SubTiposFacturas.Sustitución)
                 return generaFacturaRectificadaSustitucion();
             else if (SubTipoFactura == DetFacturas.SubTiposFacturas.Diferencia)
                 return generaFacturaRectificadaDiferencia();
@@ -551,7 +551,7 @@ namespace VelneMex.Facturas
             row["FraFrSIdRect"] = dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFrSId"];
             row["FraFechaRect"] = dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFecha"];
 
-            row["FraObs"] = "Anula la factura factura Nro. : " + dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFrSPrefijo"] + dsBaseOriginal.Tables["Fracab"].Rows[0]["FraNumeracion"] + " de fecha " + dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFecha"]?.ToString("dd/MM/yyyy");
+            row["FraObs"] = "Anula la factura factura Nro. : " + dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFrSPrefijo"] + dsBaseOriginal.Tables["Fracab"].Rows[0]["FraNumeracion"] + " de fecha " + (dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFecha"] as DateTime?)?.ToString("dd/MM/yyyy");
 
             DataTable dtSeries = Base.DbCore.getTableNoAsync("FraSeries", (Guid)dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFrSId"]);
             row["FraFrSPrefijo"] = dtSeries.Rows[0]["FrSPrefijoRec"];
@@ -565,7 +565,7 @@ namespace VelneMex.Facturas
 
             // Marcamos como anulada o factura original
             Base.DbCore.setCampo("Fracab", FraIdOriginal, "FraAnulada", true);
-            Base.DbCore.setCampo("Fracab", FraIdOriginal, "FraObs", "Anulada la con factura Nro. " + row["FraFrSPrefijo"] + row["FraNumeracion"] + " de fecha " + row["FraFecha"]?.ToString("dd/MM/yyyy"));
+            Base.DbCore.setCampo("Fracab", FraIdOriginal, "FraObs", "Anulada la con factura Nro. " + row["FraFrSPrefijo"] + row["FraNumeracion"] + " de fecha " + (row["FraFecha"] as DateTime?)?.ToString("dd/MM/yyyy"));
 
             bool RetGraba = base.GrabaDatos();
             if (RetGraba)
@@ -618,7 +618,7 @@ namespace VelneMex.Facturas
             DataTable dtSeries = Base.DbCore.getTableNoAsync("FraSeries", (Guid)dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFrSId"]);
             dr["FraFrSPrefijo"] = dtSeries.Rows[0]["FrSPrefijoRec"];
 
-            dr["FraObs"] = "Rectifica por diferencias la factura Nro. " + dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFrSPrefijo"] + dsBaseOriginal.Tables["Fracab"].Rows[0]["FraNumeracion"] + " de fecha " + dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFecha"]?.ToString("dd/MM/yyyy");
+            dr["FraObs"] = "Rectifica por diferencias la factura Nro. " + dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFrSPrefijo"] + dsBaseOriginal.Tables["Fracab"].Rows[0]["FraNumeracion"] + " de fecha " + (dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFecha"] as DateTime?)?.ToString("dd/MM/yyyy");
 
             DataTable dtLinAnterior = dsRectificativa.Tables["FraLin"];
             // _MovId is added and filled so that the difference lines keep their link to the
@@ -750,7 +750,7 @@ namespace VelneMex.Facturas
 
             DbCore.setCampo("Fracab", FraIdOriginal, "FraRectificada", true);
 
-            DbCore.setCampo("Fracab", FraIdOriginal, "FraObs", "Rectificada por diferencias. Factura: " + dr["FraFrSPrefijo"] + dr["FraNumeracion"] + " de fecha " + dr["FraFecha"]?.ToString("dd/MM/yyyy"));
+            DbCore.setCampo("Fracab", FraIdOriginal, "FraObs", "Rectificada por diferencias. Factura: " + dr["FraFrSPrefijo"] + dr["FraNumeracion"] + " de fecha " + (dr["FraFecha"] as DateTime?)?.ToString("dd/MM/yyyy"));
 
             // The saved data is replaced with the difference invoice alone. The lines edited on
             // screen are never saved.
@@ -849,7 +849,7 @@ namespace VelneMex.Facturas
             dr["FraFrSIdRect"] = dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFrSId"];
             dr["FraFechaRect"] = dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFecha"];
 
-            dr["FraObs"] = "Rectifica por sustitución abonando la factura Nro. " + dsBaseOriginal.Tables[0].Rows[0]["FraFrSPrefijo"] + dsBaseOriginal.Tables[0].Rows[0]["FraNumeracion"] + " de fecha " + dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFecha"]?.ToString("dd/MM/yyyy");
+            dr["FraObs"] = "Rectifica por sustitución abonando la factura Nro. " + dsBaseOriginal.Tables[0].Rows[0]["FraFrSPrefijo"] + dsBaseOriginal.Tables[0].Rows[0]["FraNumeracion"] + " de fecha " + (dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFecha"] as DateTime?)?.ToString("dd/MM/yyyy");
 
             DataTable dtSeries = Base.DbCore.getTableNoAsync("FraSeries", (Guid)dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFrSId"]);
             dr["FraFrSPrefijo"] = dtSeries.Rows[0]["FrSPrefijoRec"];
@@ -872,12 +872,12 @@ namespace VelneMex.Facturas
             Dal.DbBase.QuitarCamposDiferentePrefijo(dtLinModif);
             Controles.Base.DbCore.setDataTable(dtLinModif, false);
 
-            dsBase.Tables["Fracab"].Rows[0]["FraObs"] = "Rectifica por sustitución con cargos la factura Nro. " + dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFrSPrefijo"] + dsBaseOriginal.Tables["Fracab"].Rows[0]["FraNumeracion"] + " de fecha " + dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFecha"]?.ToString("dd/MM/yyyy");
+            dsBase.Tables["Fracab"].Rows[0]["FraObs"] = "Rectifica por sustitución con cargos la factura Nro. " + dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFrSPrefijo"] + dsBaseOriginal.Tables["Fracab"].Rows[0]["FraNumeracion"] + " de fecha " + (dsBaseOriginal.Tables["Fracab"].Rows[0]["FraFecha"] as DateTime?)?.ToString("dd/MM/yyyy");
             dsBase.Tables["Fracab"].Rows[0]["FraTipoFac"] = "CR";
             dsBase.Tables["Fracab"].Rows[0]["FraNumeracion"] = iNum;
 
             DbCore.setCampo("Fracab", FraIdOriginal, "FraRectificada", true);
-            DbCore.setCampo("Fracab", FraIdOriginal, "FraObs", "Rectificada por sustitución con Abono: " + dr["FraFrSPrefijo"] + dr["FraNumeracion"] + " y Cargo: " + dsBase.Tables["Fracab"].Rows[0]["FraFrSPrefijo"] + dsBase.Tables["Fracab"].Rows[0]["FraNumeracion"] + " de fecha " + dr["FraFecha"]?.ToString("dd/MM/yyyy"));
+            DbCore.setCampo("Fracab", FraIdOriginal, "FraObs", "Rectificada por sustitución con Abono: " + dr["FraFrSPrefijo"] + dr["FraNumeracion"] + " y Cargo: " + dsBase.Tables["Fracab"].Rows[0]["FraFrSPrefijo"] + dsBase.Tables["Fracab"].Rows[0]["FraNumeracion"] + " de fecha " + (dr["FraFecha"] as DateTime?)?.ToString("dd/MM/yyyy"));
 
             DataSet dsFinal = dsBase.Copy();
             bool RetGraba = base.GrabaDatos();

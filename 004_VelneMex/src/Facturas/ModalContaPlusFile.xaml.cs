@@ -112,7 +112,7 @@ namespace VelneMex.Facturas
 
 
 
-            DbCore.LanzaEnOtroHilo((b, c) =>
+            LanzaEnOtroHilo((b, c) =>
             {
                 GDesdeHasta1.Desde = Ahora.GetQuarterStartingDate(Ahora.Today);
                 // Defaults to the current quarter: a quarter starting 1 April gives 1 April to 30

@@ -7,7 +7,8 @@ namespace VelneMex.Facturas {
         public enum TiposFacturas {
             Factura = 0,
             Albaran = 1,
-            Recibo = 2
+            Recibo = 2,
+            Presupuesto = 3
         }
 
         public static DateTime  AntFecha       = DateTime.MinValue;

@@ -15,6 +15,9 @@ namespace VelneMex.Principal
             LabelBBDD.Content = DbCore.BBDD;
         }
 
+        /// <summary>Teléfono comercial, de la configuración local (vacío si no está).</summary>
+        public string TelefonoComercial => TorleLio.ConfigLocal.Read("TelefonoComercial", string.Empty);
+
         public static void Abre() => new BaseModal().Abre("Acerca de", new Acerca());
     }
 }

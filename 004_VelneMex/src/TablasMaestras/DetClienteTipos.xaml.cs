@@ -55,8 +55,8 @@ namespace VelneMex.TablasMaestras
         {
             if (EsNuevo)
             {
-                RellenaTarifaClienteTipos();
-                setDetUsuarioVarContratoInicial(DbCore.IdSeleccionado);
+                DbCore.RellenaTarifaClienteTipos();
+                DbCore.setDetUsuarioVarContratoInicial(DbCore.IdSeleccionado);
                 NotificarDatosGuardados(1, "TarifaClienteTipos", "VarContrato");
             }
         }

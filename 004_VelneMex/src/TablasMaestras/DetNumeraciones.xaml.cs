@@ -34,7 +34,7 @@ namespace VelneMex.TablasMaestras
 
             // Per-section values are loaded into a second table of dsBase so the base class saves
             // them together with the numbering.
-            DataTable dt = await getNumSecciones();
+            DataTable dt = await DbCore.getNumSecciones();
             dsBase.Tables.Add(dt);
             this.DataGrid1.DataContext = dt.DefaultView;
             dt.ColumnChanged += new DataColumnChangeEventHandler(DtLineas_ColumnChanged);
@@ -79,7 +79,7 @@ namespace VelneMex.TablasMaestras
         protected override async Task CargaDatos()
         {
             await base.CargaDatos();
-            DataTable dt = await getNumSecciones();
+            DataTable dt = await DbCore.getNumSecciones();
             dsBase.Tables.Add(dt);
             this.DataGrid1.DataContext = dt.DefaultView;
             dt.ColumnChanged += new DataColumnChangeEventHandler(DtLineas_ColumnChanged);
