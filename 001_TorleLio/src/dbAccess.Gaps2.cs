@@ -191,7 +191,7 @@ namespace TorleLio
         }
 
         /// <summary>Sube o baja el registro una posición en el orden de su tabla.</summary>
-        public Task ordenRow(string tabla, Guid Id, DirOrden direccion = DirOrden.Abajo) => ordenRow(string.Empty, Id, direccion, tabla, string.Empty, 0);
+        public Task ordenRow(string tabla, Guid Id, DirOrden direccion = DirOrden.Abajo, string filtro = "") => ordenRow(string.Empty, Id, direccion, tabla, filtro, 0);
 
         public Task ordenRow(string campo, Guid Id, DirOrden direccion, string tabla, string filtro, int posicion)
         {
@@ -377,19 +377,8 @@ namespace TorleLio
             return new CachedFilterQuery { Owner = this }.LoadCached();
         }
 
-        private DateTime getMaxFechaFactura(Guid CliId, bool ConDigito, object TpvConDigito)
-        {
-            IDbAccess db = CreateDbAccess(false);
-            db.AddSql("SELECT MAX(FraFecha) FROM FraCab WHERE FraCliId = @CliId");
-            db.AddParam("CliId", CliId);
-            if (ConDigito && !sqlFormatter.IsNull(TpvConDigito))
-            {
-                db.AddSql(" AND FraFrSId = @FrSId");
-                db.AddParam("FrSId", TpvConDigito);
-            }
-            object valor = db.SqlOneField();
-            return sqlFormatter.IsNull(valor) ? DateTime.MinValue : (DateTime)valor;
-        }
+        /// <summary>Fecha de la última factura de la serie (y sección); una nueva no puede ser anterior.</summary>
+        public DateTime getMaxFechaFactura(Guid FrSId, bool Mensual, object SecId) => MaxFechaFactura(FrSId, Mensual, SecId);
 
         private DataTable getConfig(string Nombre)
         {

@@ -13,7 +13,7 @@ using MahApps.Metro.IconPacks;
 
 namespace VelneMex.Controles;
 
-public class BaseDetalle : Base
+public partial class BaseDetalle : Base
 {
     public DataSet dsBase;
 

@@ -44,7 +44,7 @@ namespace VelneMex.Facturas
             {
                 var ctrlAdd = new AddDirecciones();
 
-                if (new BaseModal { ConFoto = false }.Abre("Nuevo " + DrTCode.ToString().Replace('_', ' '), ctrlAdd, conBuscar: false) == true)
+                if (new BaseModal { ConFoto = false }.Abre("Nuevo " + DrTCode.ToString().Replace('_', ' '), ctrlAdd, ConBtnBuscar: false) == true)
                 {
                     // A new id is returned only when the dialog was accepted and the id changed;
                     // otherwise Guid.Empty is returned.

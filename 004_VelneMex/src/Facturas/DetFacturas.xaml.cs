@@ -541,28 +541,28 @@ namespace VelneMex.Facturas
         /// </summary>
         protected override async Task CargaCombos()
         {
-            ComboUtils.CargaComboAsync(ComboUsuario, DbCore.getComboUsuariosAsync(), null, true, nulo:true);
-            ComboUtils.CargaComboAsync(ComboSeccion, DbCore.getComboSeccionesAsync(), null, true, nulo:true);
+            ComboUtils.CargaComboAsync(ComboUsuario, DbCore.getComboUsuariosAsync(), null, true);
+            ComboUtils.CargaComboAsync(ComboSeccion, DbCore.getComboSeccionesAsync(), null, true);
             if (EsNuevo && TabFacturas.AntFPaId != Guid.Empty)
             {
                 ComboUtils.CargaComboAsync(ComboPago, DbCore.getComboPagoFormas(true, EsNuevo, false),
-                    (a, b) => { ComboUtils.ComboSelect(ComboPago, TabFacturas.AntFPaId); }, nulo: true);
+                    (a, b) => { ComboUtils.ComboSelect(ComboPago, TabFacturas.AntFPaId); });
             }
             else
             {
-                ComboUtils.CargaComboAsync(ComboPago, DbCore.getComboPagoFormas(true, EsNuevo, false), nulo: true);
+                ComboUtils.CargaComboAsync(ComboPago, DbCore.getComboPagoFormas(true, EsNuevo, false));
             }
 
             var Campo = TabFacturas.TipoFactura == TabFacturas.TiposFacturas.Recibo ? "Alb" : "Fra";
             ComboSerie.SetValue(MahApps.Metro.Controls.TextBoxHelper.WatermarkProperty, "Prefijo serie");
-            ComboUtils.CargaComboAsync(ComboSerie, DbCore.getComboFraSeries(TabFacturas.EsIngresos, EsNuevo, false, -1, Campo), nulo: true);
+            ComboUtils.CargaComboAsync(ComboSerie, DbCore.getComboFraSeries(TabFacturas.EsIngresos, EsNuevo, false, -1, Campo));
             ComboUtils.CargaItemsSourceAsync(ComboIva, DbCore.getComboIvaPlus(), (a, b) =>
             {
                 dtIva = ((DataView)ComboIva.ItemsSource).Table;
                 IvaIdDefecto = (Guid)dtIva.Select("Defecto = 1")[0]["value"];
             });
-            ComboUtils.CargaComboAsync(ComboUsuarioPago, DbCore.getComboUsuariosAsync(), nulo: true);
-            ComboUtils.CargaComboAsync(ComboSeccionPago, DbCore.getComboSeccionesAsync(), nulo: true);
+            ComboUtils.CargaComboAsync(ComboUsuarioPago, DbCore.getComboUsuariosAsync());
+            ComboUtils.CargaComboAsync(ComboSeccionPago, DbCore.getComboSeccionesAsync());
         }
 
         private string CampoPrefijo

@@ -145,7 +145,7 @@ namespace VelneMex.Facturas
 				if (IdsGenerados >= 0)
 				{
 					// Other screens are told that Fracab rows were inserted so they can reload.
-					NotificarDatosGuardados(TiposNotificacion.Insertada, new[] { "Fracab" });
+					NotificarDatosGuardados(1, new[] { "Fracab" });
 					await Base.Alertas.Aviso("Emisión finalizada, se han generado " + IdsGenerados.ToString() + "  Facturas");
 				}
 				else

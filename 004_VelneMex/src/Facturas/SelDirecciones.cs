@@ -64,7 +64,7 @@ namespace VelneMex.Facturas
                 ctrlAdd.ConNuevo = ConNuevo;
                 if (new BaseModal { ConFoto = true }.Abre("Selección de " + DrTCode.ToString().Replace('_', ' '), 
                     ctrlAdd, 
-                    conNuevo: true) == true)
+                    ConBtnNuevo: true) == true)
                 {
                     // Returns Guid.Empty when the dialog was cancelled or no new id was chosen.
                     // The previous IdSeleccionado is restored in finally.

@@ -206,9 +206,9 @@ namespace VelneMex.Facturas
         {
             switch (TabFacturas.TipoFactura)
             {
-                case TabFacturas.TiposFacturas.Factura:Botonera.AddBoton("Imprimir|facturas", MahApps.Metro.IconPacks.PackIconModernKind.Printer2, Impresion_Masivo_Click, toggle: false, acceso: false, listepriv: false); break;
-                case TabFacturas.TiposFacturas.Albaran: Botonera.AddBoton("Imprimir|albaranes", MahApps.Metro.IconPacks.PackIconModernKind.Printer2, Impresion_Masivo_Click, toggle: false, acceso: false, listepriv: false); break;
-                case TabFacturas.TiposFacturas.Recibo: Botonera.AddBoton("Imprimir|recibos", MahApps.Metro.IconPacks.PackIconModernKind.Printer2, Impresion_Masivo_Click, toggle: false, acceso: false, listepriv: false); break;
+                case TabFacturas.TiposFacturas.Factura:Botonera.AddBoton("Imprimir|facturas", MahApps.Metro.IconPacks.PackIconModernKind.Printer2, Impresion_Masivo_Click); break;
+                case TabFacturas.TiposFacturas.Albaran: Botonera.AddBoton("Imprimir|albaranes", MahApps.Metro.IconPacks.PackIconModernKind.Printer2, Impresion_Masivo_Click); break;
+                case TabFacturas.TiposFacturas.Recibo: Botonera.AddBoton("Imprimir|recibos", MahApps.Metro.IconPacks.PackIconModernKind.Printer2, Impresion_Masivo_Click); break;
             }
             Botonera.AddBoton("Imprimir|listado", MahApps.Metro.IconPacks.PackIconMaterialKind.Printer, Imprimir_Click, false, false, false);
             if (TabFacturas.TipoFactura == TabFacturas.TiposFacturas.Factura)
