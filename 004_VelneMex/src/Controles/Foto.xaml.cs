@@ -23,6 +23,8 @@ namespace VelneMex.Controles
         private bool _EsLogo;
         private bool _ModoEdicion;
         public string ImaTabla { get; set; } = string.Empty;
+        /// <summary>Si es false la foto sólo se puede ver, no cambiar.</summary>
+        public bool PermitirChange { get; set; } = true;
         public bool Cargada;
         private Guid _ImaOrigenId = Guid.Empty;
         private ImageFormat FormatoGuardado = ImageFormat.Jpeg;
@@ -206,7 +208,7 @@ namespace VelneMex.Controles
 
 
                 // A read-only tab opens the viewer without editing, even when ModoEdicion is on.
-                var control = new FotoShow(this, this.ModoEdicion && !SoloLectura , this.EsLogo);
+                var control = new FotoShow(this, this.ModoEdicion && !SoloLectura && PermitirChange, this.EsLogo);
                 var dlg = new BaseModal();
                 var result = dlg.Abre("Foto", control , null, "Aceptar", "Cancelar", PackIconMaterialKind.Image, PackIconMaterialKind.SquareEditOutline, false, false, true);
                 // Changes apply only when the dialog is accepted. A null source from the viewer

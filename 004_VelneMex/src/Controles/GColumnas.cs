@@ -26,6 +26,8 @@ namespace VelneMex.Controles
 
     public class GColNumero : GColText { public GColNumero() { TipoCampo = TipoCampos.Enano; } }
 
+    public class GColText2 : GColText { public GColText2() { TipoCampo = TipoCampos.Largo; } }
+
     public class GColBool : DataGridCheckBoxColumn
     {
         public GColBool() { DataGridColumnHelper.SetTipoCampo(this, TipoCampos.Icono); }

@@ -49,6 +49,8 @@ namespace VelneMex.Controles
         {
             AplicaTipoCampos();
         }
+        /// <summary>Las columnas de la rejilla, para declararlas en XAML como GDataGrid.ColumnstGD.</summary>
+        public System.Collections.ObjectModel.ObservableCollection<DataGridColumn> ColumnstGD => Columns;
         public bool MultiSeleccion { get { return CanSelectMultipleItems;} set { CanSelectMultipleItems = value;} }
         private void GDataGrid_SizeChanged(object sender, SizeChangedEventArgs e)
         {

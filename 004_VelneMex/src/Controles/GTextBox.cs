@@ -11,6 +11,9 @@ namespace VelneMex.Controles
     public class GTextBox : TextBox
     {
         private bool YaTraducido = false;
+        /// <summary>El watermark de MahApps como propiedad propia, para poder asignarlo o enlazarlo como Watermark.</summary>
+        public static readonly DependencyProperty WatermarkProperty = TextBoxHelper.WatermarkProperty.AddOwner(typeof(GTextBox));
+        public string Watermark { get => (string)GetValue(WatermarkProperty); set => SetValue(WatermarkProperty, value); }
         public GTextBox()
         {
             if (!DesignerProperties.GetIsInDesignMode(this))

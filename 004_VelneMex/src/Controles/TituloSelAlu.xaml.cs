@@ -42,6 +42,13 @@ namespace VelneMex.Controles
             }
         }
 
+        /// <summary>
+        /// Id del alumno impuesto desde fuera (normalmente enlazado); al cambiar pasa a CliId y recarga el título.
+        /// </summary>
+        public static readonly DependencyProperty IdForzadoProperty = DependencyProperty.Register(nameof(IdForzado), typeof(Guid), typeof(TituloSelAlu),
+            new PropertyMetadata(Guid.Empty, (d, e) => ((TituloSelAlu)d).CliId = (Guid)e.NewValue));
+        public Guid IdForzado { get => (Guid)GetValue(IdForzadoProperty); set => SetValue(IdForzadoProperty, value); }
+
         public static void ResetCache()
         {
             LastId = Guid.Empty;

@@ -103,6 +103,28 @@ namespace VelneMex.Controles
             }
         }
         /// <summary>
+        /// "V" coloca los botones uno debajo de otro (con desplazamiento vertical); cualquier otro valor, en fila
+        /// </summary>
+        public string Orientacion
+        {
+            get { return MainPanel.Orientation == Orientation.Vertical ? "V" : "H"; }
+            set
+            {
+                bool Vertical = value == "V";
+                MainPanel.Orientation = Vertical ? Orientation.Vertical : Orientation.Horizontal;
+                mScrollViewer.HorizontalScrollBarVisibility = Vertical ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Hidden;
+                mScrollViewer.VerticalScrollBarVisibility = Vertical ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled;
+            }
+        }
+        /// <summary>
+        /// Los botones se apilan pegados al borde inferior de la botonera
+        /// </summary>
+        public bool ModoAbajo
+        {
+            get { return MainPanel.VerticalAlignment == VerticalAlignment.Bottom; }
+            set { MainPanel.VerticalAlignment = value ? VerticalAlignment.Bottom : VerticalAlignment.Top; }
+        }
+        /// <summary>
         /// Margen de los botones
         /// </summary>
         public Thickness MargenBotones = new Thickness(0);

@@ -11,8 +11,14 @@ namespace VelneMex.Controles
     /// <summary>
     /// Groupbox personalizado para los filtros en el listados generales
     /// </summary>
+    [System.Windows.Markup.ContentProperty(nameof(Campos))]
     public class FiltroBox : GroupBox
     {
+        /// <summary>
+        /// Los controles escritos dentro del filtro: uno solo es el contenido; si hay varios se colocan en fila en un WrapPanel
+        /// </summary>
+        public System.Collections.ObjectModel.ObservableCollection<UIElement> Campos { get; } = new System.Collections.ObjectModel.ObservableCollection<UIElement>();
+        private WrapPanel PanelCampos;
         /// <summary>
         /// Array con lo tipos admitidos
         /// </summary>
@@ -47,6 +53,10 @@ namespace VelneMex.Controles
             }
         }
         /// <summary>
+        /// Título del recuadro del filtro
+        /// </summary>
+        public object TituloBox { get => Header; set => Header = value; }
+        /// <summary>
         /// La fila con los valores del filtro
         /// </summary>
         public DataRow drFiltro
@@ -77,6 +87,12 @@ namespace VelneMex.Controles
         /// </summary>
         public FiltroBox()
         {
+            Campos.CollectionChanged += (b, c) =>
+            {
+                if (Campos.Count == 1) { Content = Campos[0]; return; }
+                if (PanelCampos == null) { Content = null; PanelCampos = new WrapPanel(); PanelCampos.Children.Add(Campos[0]); Content = PanelCampos; }
+                foreach (UIElement mCampo in c.NewItems) PanelCampos.Children.Add(mCampo);
+            };
             // In the designer the control has no Loaded hook, and no translation is done.
             if (System.ComponentModel.DesignerProperties.GetIsInDesignMode(this))
             {
