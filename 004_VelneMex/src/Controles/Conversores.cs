@@ -9,8 +9,10 @@ namespace VelneMex.Controles
     /// <summary>
     /// Muestra un valor lógico como texto: "Sí" o "No"; vacío si no hay valor.
     /// </summary>
-    public class BoolToTextConv : IValueConverter
+    public class BoolToTextConv : System.Windows.Markup.MarkupExtension, IValueConverter
     {
+        public override object ProvideValue(IServiceProvider serviceProvider) => this;
+
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             if (value == null || value == DBNull.Value) return "";
@@ -23,8 +25,10 @@ namespace VelneMex.Controles
     /// <summary>
     /// Muestra una fecha como dd/MM/yyyy, o como HH:mm si el parámetro es "Hora". Un texto se muestra tal cual.
     /// </summary>
-    public class DateStrConv : IValueConverter
+    public class DateStrConv : System.Windows.Markup.MarkupExtension, IValueConverter
     {
+        public override object ProvideValue(IServiceProvider serviceProvider) => this;
+
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             bool Hora = parameter?.ToString() == "Hora";
@@ -39,8 +43,10 @@ namespace VelneMex.Controles
     /// <summary>
     /// Convierte un DataView en la lista de sus filas (DataRowView).
     /// </summary>
-    public class DataViewAListConv : IValueConverter
+    public class DataViewAListConv : System.Windows.Markup.MarkupExtension, IValueConverter
     {
+        public override object ProvideValue(IServiceProvider serviceProvider) => this;
+
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             return value is DataView mDataView ? mDataView.Cast<DataRowView>().ToList() : null;
