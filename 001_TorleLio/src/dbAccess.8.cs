@@ -812,9 +812,11 @@ namespace TorleLio
             var ds = await Task<DataSet>.Run(() =>
             {
                 Dal.IDbAccess dbAccess = Contexto.NuevoDbContexto();
-                DataTable dtTabla = SelectSystemTable(Tabla);
-                string stSql = "SELECT * FROM " + Tabla;
-                return dbAccess.SqlSelect(stSql);
+                DataTable dtTabla = getTableNoAsync(Tabla, IdSeleccionado);
+                dtTabla.TableName = Tabla;
+                DataSet dsTabla = new DataSet();
+                dsTabla.Tables.Add(dtTabla);
+                return dsTabla;
             });
             return ds;
 

@@ -145,9 +145,10 @@ namespace TorleLio
 
         #region Alumnos: listados, registros y combos
 
+        /// <summary>Value es LPrFiltro: "filtro#tipo#permiso#sección#tarifa#grupo#activo#orden", como lo parte CampoFiltro.</summary>
         public DataTable getListadosPredefinidos(bool Activo)
         {
-            return CreateDbAccess(false).SqlSelectDT("SELECT LPrId AS Value, LPrNombre AS Display, LPrFiltro FROM ListadosPredefinidos" + (Activo ? " WHERE Activo = 1" : string.Empty) + " ORDER BY LPrNombre");
+            return CreateDbAccess(false).SqlSelectDT("SELECT LPrFiltro AS Value, LPrNombre AS Display, LPrId FROM ListadosPredefinidos" + (Activo ? " WHERE Activo = 1" : string.Empty) + " ORDER BY LPrNombre");
         }
 
         public DataTable getComboSecciones(bool Activo, bool Defecto, bool ConVacio)
@@ -273,10 +274,10 @@ namespace TorleLio
             return SelectCliente("SELECT D.*, Co.ConNombre FROM Disponibilidad D LEFT JOIN Conceptos Co ON Co.ConId = D.DisConId WHERE D.DisCliId = @Id ORDER BY D.DisFInicio, D.DisHInicio", CliId, "Disponibilidad");
         }
 
-        /// <summary>Profesores para la lista de la disponibilidad DisId; Check marca los ya asignados.</summary>
+        /// <summary>Profesores para la lista de la disponibilidad DisId; Option (lo que enlaza el CheckBox de DisponibilidadDet) marca los ya asignados.</summary>
         public Task<DataTable> getListBoxDisponibilidadUsuarios(Guid DisId)
         {
-            return SelectCliente("SELECT U.UsuId AS Value, U.UsuNombre AS Name, @Id AS DUsDisId, CONVERT(bit, CASE WHEN D.DUsUsuId IS NULL THEN 0 ELSE 1 END) AS [Check]"
+            return SelectCliente("SELECT U.UsuId AS Value, U.UsuNombre AS Name, @Id AS DUsDisId, CONVERT(bit, CASE WHEN D.DUsUsuId IS NULL THEN 0 ELSE 1 END) AS [Option]"
                 + " FROM Usuarios U LEFT JOIN DisponibilidadUsuarios D ON D.DUsUsuId = U.UsuId AND D.DUsDisId = @Id WHERE U.UsuPractica = 1 AND U.UsuActivo = 1 ORDER BY U.UsuNombre", DisId, "DisponibilidadUsuarios");
         }
 
@@ -580,7 +581,11 @@ namespace TorleLio
                 for (int i = 0; i < ids.Count; i++)
                     db.AddParam("@VLi" + i, new Guid(ids[i]));
                 if (ids.Count > 0) lineas = " AND L.VLiId IN (" + string.Join(",", ids.Select((s, i) => "@VLi" + i)) + ")";
-                DataTable dt = db.SqlSelectDT("SELECT V.ValId, V.ValFecha, V.ValNSerie, L.*, L.Activo AS _VLiActivo, CONVERT(bit, CASE WHEN I.VImFecha IS NULL THEN 0 ELSE 1 END) AS VImp,"
+                // Por alumno, una fila por vale con lo que lee la pantalla Vales (ValId primero, Nombre, CarUnidades = líneas activas, MovId, VImReImp).
+                DataTable dt = ValId == Guid.Empty ? db.SqlSelectDT("SELECT V.ValId, MAX(L.VLiNombre) AS Nombre, SUM(CASE WHEN L.Activo = 1 THEN 1 ELSE 0 END) AS CarUnidades, C.CarMovId AS MovId, V.ValFecha, V.ValNSerie,"
+                    + " CONVERT(bit, MAX(CASE WHEN I.Veces > 1 THEN 1 ELSE 0 END)) AS VImReImp FROM Vales V INNER JOIN ValesLineas L ON L.ValId = V.ValId LEFT JOIN Cargos C ON C.CarId = V.ValCarId"
+                    + " OUTER APPLY (SELECT COUNT(*) AS Veces FROM ValesImpresiones WHERE VImVLiId = L.VLiId) I WHERE V.CliId = @CliId GROUP BY V.ValId, C.CarMovId, V.ValFecha, V.ValNSerie ORDER BY V.ValFecha")
+                    : db.SqlSelectDT("SELECT V.ValId, V.ValFecha, V.ValNSerie, L.*, L.Activo AS _VLiActivo, CONVERT(bit, CASE WHEN I.VImFecha IS NULL THEN 0 ELSE 1 END) AS VImp,"
                     + " CONVERT(bit, CASE WHEN I.Veces > 1 THEN 1 ELSE 0 END) AS VImReImp, I.VImFecha, I.VImUsuario"
                     + " FROM Vales V INNER JOIN ValesLineas L ON L.ValId = V.ValId"
                     + " OUTER APPLY (SELECT MAX(VImFecha) AS VImFecha, MAX(VImUsuario) AS VImUsuario, COUNT(*) AS Veces FROM ValesImpresiones WHERE VImVLiId = L.VLiId) I"
@@ -748,7 +753,7 @@ namespace TorleLio
 
         #region Alumnos: presupuestos
 
-        /// <summary>Presupuestos del permiso PerId (todos si vacío); Activo: 0 activos, 1 inactivos, otro todos.</summary>
+        /// <summary>Presupuestos del permiso PerId (todos si vacío); Activo (índice de GComboActivo): 1 activos, 0 inactivos, otro todos.</summary>
         public Task<DataTable> GetBusPresupuestos(Guid PerId, int Activo)
         {
             return Task.Run(() =>
@@ -757,7 +762,7 @@ namespace TorleLio
                 db.AddParam("@PerId", PerId);
                 DataTable dt = db.SqlSelectDT("SELECT P.*, T.TarNombre FROM Presupuestos P LEFT JOIN Tarifas T ON T.TarId = P.PreTarId"
                     + " WHERE (@PerId = '00000000-0000-0000-0000-000000000000' OR P.PrePerId = @PerId)"
-                    + (Activo == 0 ? " AND P.Activo = 1" : Activo == 1 ? " AND P.Activo = 0" : string.Empty) + " ORDER BY P.PreNombre");
+                    + (Activo == 1 ? " AND P.Activo = 1" : Activo == 0 ? " AND P.Activo = 0" : string.Empty) + " ORDER BY P.PreNombre");
                 dt.TableName = "Presupuestos";
                 return dt;
             });

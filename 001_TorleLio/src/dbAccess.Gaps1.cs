@@ -250,11 +250,11 @@ namespace TorleLio
 
         public DataTable getComboZonasNoAsync(bool ConVacio)
         {
-            string stSql = "SELECT ZonId AS _KEY, ZonNombre AS _VALUE FROM Zonas";
-            if (ConVacio) stSql = "SELECT CONVERT(uniqueidentifier, @Vacio) AS _KEY, '' AS _VALUE UNION ALL " + stSql;
+            string stSql = "SELECT ZonId AS Value, ZonNombre AS Display FROM Zonas";
+            if (ConVacio) stSql = "SELECT CONVERT(uniqueidentifier, @Vacio) AS Value, '' AS Display UNION ALL " + stSql;
             IDbAccess db = CreateDbAccess(false);
             db.AddParam("@Vacio", Guid.Empty);
-            return db.SqlSelectDT(stSql + " ORDER BY _VALUE");
+            return db.SqlSelectDT(stSql + " ORDER BY Display");
         }
 
         public DataTable GetModelo347(int Anio, bool PorTrimestre)

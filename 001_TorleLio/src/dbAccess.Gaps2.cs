@@ -218,10 +218,7 @@ namespace TorleLio
 
         public DataTable GetRelacionAgrupacionesNoAsync(bool DepenPrf, Guid RelId)
         {
-            IDbAccess Acceso = GetAccess(false);
-            Acceso.AddSql("select * from RelacionAgrupaciones where " + (DepenPrf ? "ReAPrfSecGr" : "ReAId") + " = @RelId order by ReAOrden");
-            Acceso.AddParam("RelId", RelId);
-            return Acceso.SqlSelectDT();
+            return RelAgrupaciones(DepenPrf, RelId);
         }
 
         private Task<int> RunAsync(bool includeAll, object filter, DateTime startDate, DateTime endDate, object clientFilter, object vehicleFilter, object invoiceFilter, object paymentFilter, bool isDetailed, EventHandler completed, object tag)
@@ -276,7 +273,7 @@ namespace TorleLio
                 if (!Manual) w += " AND FraManual = 0";
                 if (!Mensual) w += " AND FraMensual = 0";
                 string lin = " FROM FraLin INNER JOIN FraCab ON FrLFraId = FraId" + w;
-                DataSet ds = db.SqlSelectDS("SELECT * FROM FraCab" + w + " ORDER BY FraFecha, FraNumeracion;"
+                DataSet ds = db.SqlSelectDS("SELECT *, FraCliId AS CliId FROM FraCab" + w + " ORDER BY FraFecha, FraNumeracion;"
                     + " SELECT FrLIvaId AS IvaId, SUM(FrLUnidades * FrLImporte) AS Base, 1 AS Activo" + lin + " GROUP BY FrLIvaId;"
                     + " SELECT COUNT(DISTINCT FraId) AS Facturas, ISNULL(SUM(FrLUnidades * FrLImporte), 0) AS Total" + lin + ";"
                     + " SELECT FPaId, FPaNombre, SUM(FrLUnidades * FrLImporte) AS Total, 1 AS Activo" + " FROM FraLin INNER JOIN FraCab ON FrLFraId = FraId INNER JOIN PagoFormas ON FPaId = FraFPaId" + w + " GROUP BY FPaId, FPaNombre;"

@@ -465,7 +465,7 @@ namespace TorleLio
 			db.AddParam("@IniHasta", ParseFecha(FechaIniHasta));
 			db.AddParam("@FinDesde", ParseFecha(FechaFinDesde));
 			db.AddParam("@FinHasta", ParseFecha(FechaFinHasta));
-			return db.SqlSelectDT("SELECT * FROM Relaciones WHERE RelPTiCode = @PTiCode AND (@JptId IS NULL OR RelJptId = @JptId) AND (@ReTId IS NULL OR RelReTId = @ReTId) AND (@ReGId IS NULL OR RelReGId = @ReGId)"
+			return db.SqlSelectDT("SELECT * FROM vistaRelaciones WHERE ReTPTiCode = @PTiCode AND (@JptId IS NULL OR RelJptId = @JptId) AND (@ReTId IS NULL OR ReTId = @ReTId) AND (@ReGId IS NULL OR RelReGId = @ReGId)"
 				+ " AND (@IniDesde IS NULL OR CONVERT(date, RelFechaIni) >= @IniDesde) AND (@IniHasta IS NULL OR CONVERT(date, RelFechaIni) <= @IniHasta)"
 				+ " AND (@FinDesde IS NULL OR CONVERT(date, RelFechaFin) >= @FinDesde) AND (@FinHasta IS NULL OR CONVERT(date, RelFechaFin) <= @FinHasta) ORDER BY RelFechaIni");
 		}

@@ -70,7 +70,12 @@ namespace TorleLio
         /// Secciones (o profesores si DepenPrf) con su agrupación en la relación: Activo indica que ya la tiene.
         /// Las que no la tienen traen ReARelId y ReASecId/ReAPrfUsuId rellenos para darla de alta.
         /// </summary>
-        public async Task<DataTable> GetRelacionAgrupaciones(bool DepenPrf, Guid RelId)
+        public Task<DataTable> GetRelacionAgrupaciones(bool DepenPrf, Guid RelId)
+        {
+            return Task.Run(() => RelAgrupaciones(DepenPrf, RelId));
+        }
+
+        private DataTable RelAgrupaciones(bool DepenPrf, Guid RelId)
         {
             IDbAccess db = CreateDbAccess(false);
             db.AddParam("@RelId", RelId);
@@ -79,7 +84,7 @@ namespace TorleLio
                   + " LEFT OUTER JOIN RelacionAgrupaciones AS A ON A.ReAPrfUsuId = U.UsuId AND A.ReARelId = @RelId WHERE A.ReAId IS NOT NULL OR " + RelPrfPredicado
                 : "SELECT S.SecId AS Value, S._SecIdentificador AS Display, CAST(CASE WHEN A.ReAId IS NULL THEN 0 ELSE 1 END AS bit) AS Activo, A.* FROM vistaSecciones AS S"
                   + " LEFT OUTER JOIN RelacionAgrupaciones AS A ON A.ReASecId = S.SecId AND A.ReARelId = @RelId";
-            DataTable dt = await db.SqlSelectDTAsync(sql + " ORDER BY CASE WHEN A.ReAOrden IS NULL THEN 1 ELSE 0 END, A.ReAOrden, Display");
+            DataTable dt = db.SqlSelectDT(sql + " ORDER BY CASE WHEN A.ReAOrden IS NULL THEN 1 ELSE 0 END, A.ReAOrden, Display");
             foreach (DataColumn c in dt.Columns) c.ReadOnly = false;
             foreach (DataRow dr in dt.Rows)
             {
@@ -644,7 +649,8 @@ namespace TorleLio
         public Task<DataTable> HisMovimientos(DateTime Desde, DateTime Hasta, object PerId, object ConId, object SecId, object TipId, object TarId, object GruId, object ZonId, string EEs, object UsuId, int TipoOrden)
         {
             IDbAccess db = CreateDbAccess(false);
-            StringBuilder sql = new StringBuilder("SELECT M.*, C._CliIdentificador, C.CliPerId, C.CliTipId, C.CliTarId, C.CliSecId FROM vistaMovimientos AS M INNER JOIN vistaClientes AS C ON C.CliId = M.MovCliId WHERE 1 = 1");
+            StringBuilder sql = new StringBuilder("SELECT M.*, M.MovEEs AS _MovEsCode, Co.ConOrden, 1 AS Numero, C._CliIdentificador, C.CliPerId, C.CliTipId, C.CliTarId, C.CliSecId FROM vistaMovimientos AS M INNER JOIN vistaClientes AS C ON C.CliId = M.MovCliId"
+                + " LEFT OUTER JOIN Conceptos AS Co ON Co.ConId = M.MovConId WHERE 1 = 1");
             RelRango(db, sql, "M.MovFecha", Desde, Hasta);
             RelFiltro(db, sql, "C.CliPerId", PerId);
             RelFiltro(db, sql, "M.MovConId", ConId);

@@ -224,13 +224,13 @@ namespace TorleLio
         {
             return TmSelect("TarifaLineas", "SELECT L.*, C.ConNombre, C.ConTaTCode, K.TaCNombre, CAST(CASE WHEN C.ConTaTCode IS NULL THEN 0 ELSE 1 END AS bit) AS _EsTasa,"
                 + " CAST(CASE WHEN L.TaLTaCCode IN ('ExC', 'ExM', 'ExT') THEN 1 ELSE 0 END AS bit) AS _TaLVisNCExa FROM TarifaLineas AS L"
-                + " LEFT OUTER JOIN Conceptos AS C ON C.ConId = L.TaLConId LEFT OUTER JOIN Fijas.TarifaCargos AS K ON K.TaCCode = L.TaLTaCCode WHERE L.TaLTarId = @TarId ORDER BY L.TaLNombre", "@TarId", TarId);
+                + " LEFT OUTER JOIN Conceptos AS C ON C.ConId = L.TaLConId LEFT OUTER JOIN Fijas.TarifaCargos AS K ON K.TaCCode = L.TaLTaCCode WHERE L.TaLTarId = @TarId ORDER BY L.TaLNombre, L.TaLId", "@TarId", TarId);
         }
 
-        /// <summary>Opciones de cada línea de la tarifa, agrupadas por línea.</summary>
+        /// <summary>Opciones de cada línea de la tarifa, agrupadas por línea en el orden de getDetTarifaLineas.</summary>
         public Task<DataTable> getDetTarifaLinOpc(Guid TarId)
         {
-            return TmSelect("TarifaLinOpc", "SELECT O.* FROM TarifaLinOpc AS O INNER JOIN TarifaLineas AS L ON L.TaLId = O.TLOTaLId WHERE L.TaLTarId = @TarId ORDER BY O.TLOTaLId", "@TarId", TarId);
+            return TmSelect("TarifaLinOpc", "SELECT O.* FROM TarifaLinOpc AS O INNER JOIN TarifaLineas AS L ON L.TaLId = O.TLOTaLId WHERE L.TaLTarId = @TarId ORDER BY L.TaLNombre, L.TaLId", "@TarId", TarId);
         }
 
         /// <summary>Privilegios del perfil: todos los del catálogo, con los valores del perfil o sin marcar (id vacío) si no los tiene.</summary>
@@ -298,8 +298,8 @@ namespace TorleLio
         public Task<DataTable> getListBoxUsuarioSecciones(Guid UsuId)
         {
             return TmSelect("UsuarioSecciones", "SELECT U.UsSId, @UsuId AS UsSUsuId, S.SecId AS UsSSecId, ISNULL(U.UsSActivoT, 0) AS UsSActivoT, ISNULL(U.UsSActivoP, 0) AS UsSActivoP,"
-                + " ISNULL(U.UsSActivoC, 0) AS UsSActivoC, ISNULL(U.UsSActivoA, 0) AS UsSActivoA, S.SecId AS Value, S._SecIdentificador AS Display"
-                + " FROM vistaSecciones AS S LEFT OUTER JOIN UsuarioSecciones AS U ON U.UsSSecId = S.SecId AND U.UsSUsuId = @UsuId ORDER BY Display", "@UsuId", UsuId);
+                + " ISNULL(U.UsSActivoC, 0) AS UsSActivoC, ISNULL(U.UsSActivoA, 0) AS UsSActivoA, S.SecId AS Value, S._SecIdentificador AS UsuarioNombreGrupo"
+                + " FROM vistaSecciones AS S LEFT OUTER JOIN UsuarioSecciones AS U ON U.UsSSecId = S.SecId AND U.UsSUsuId = @UsuId ORDER BY UsuarioNombreGrupo", "@UsuId", UsuId);
         }
 
         public Task<DataTable> getListBoxZonaUsuarios(Guid ZonId)

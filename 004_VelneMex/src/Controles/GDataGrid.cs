@@ -41,6 +41,9 @@ namespace VelneMex.Controles
             if (scrollViewer != null)
                 scrollViewer.PanningMode = PanningMode.Both;
             MultiSeleccion = false;
+            // The screens hand the rows over as DataContext (AsignarDataGrid); a grid whose XAML sets
+            // no ItemsSource shows them through this default binding.
+            SetBinding(ItemsSourceProperty, new System.Windows.Data.Binding());
 
             Loaded += GDataGrid_Loaded;
             SizeChanged += GDataGrid_SizeChanged;
