@@ -53,7 +53,10 @@ namespace TorleLio
                     if (Unico && lanzamientosUnicos.TryGetValue(Manejador, out Timer actual) && actual == t) lanzamientosUnicos.Remove(Manejador);
                 }
                 t.Dispose();
-                Manejador(this, EventArgs.Empty);
+                // Con Unico (los llamadores de la interfaz pasan true) el manejador corre en el hilo de la interfaz, si la hay.
+                var ui = Unico ? System.Windows.Application.Current?.Dispatcher : null;
+                if (ui != null) ui.BeginInvoke(Manejador, this, EventArgs.Empty);
+                else Manejador(this, EventArgs.Empty);
             }, null, Timeout.Infinite, Timeout.Infinite);
             if (Unico)
             {

@@ -22,7 +22,15 @@ namespace VelneMex.Controles
         public GDesdeHasta() {
             InitializeComponent();
             Width = 312;
+            DateIni.SelectedDateChanged += (s, e) => SetCurrentValue(DesdeProperty, Desde);
+            DateFin.SelectedDateChanged += (s, e) => SetCurrentValue(HastaProperty, Hasta);
         }
+
+        // Desde and Hasta can be bound from a screen's XAML (Tasas, Ranking), so they are dependency properties kept in step with the pickers.
+        public static readonly DependencyProperty DesdeProperty = DependencyProperty.Register("Desde", typeof(DateTime), typeof(GDesdeHasta),
+            new FrameworkPropertyMetadata(DateTime.MinValue, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((GDesdeHasta)d).DateIni.SelectedDate = (DateTime)e.NewValue));
+        public static readonly DependencyProperty HastaProperty = DependencyProperty.Register("Hasta", typeof(DateTime), typeof(GDesdeHasta),
+            new FrameworkPropertyMetadata(DateTime.MinValue, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((GDesdeHasta)d).DateFin.SelectedDate = (DateTime)e.NewValue));
 
         private void GDesdeHasta_Loaded(object sender, RoutedEventArgs e) {
             CalculaFechas();
@@ -37,12 +45,12 @@ namespace VelneMex.Controles
             // A cleared picker is returned as DateTime.MinValue, never null; use Validate to
             // detect it.
             get { return DateIni.SelectedDate ?? DateTime.MinValue; }
-            set { DateIni.SelectedDate = value; }
+            set { SetValue(DesdeProperty, value); DateIni.SelectedDate = value; }
         }
         [System.Reflection.Obfuscation(Feature = "renaming")]
         public DateTime Hasta {
             get { return DateFin.SelectedDate ?? DateTime.MinValue; }
-            set { DateFin.SelectedDate = value; }
+            set { SetValue(HastaProperty, value); DateFin.SelectedDate = value; }
         }
 
         public bool ForzadoDia1 {
