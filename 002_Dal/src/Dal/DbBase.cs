@@ -31,7 +31,6 @@ namespace Dal
         protected Dictionary<string, SqlDbType> spParamTypes = new Dictionary<string, SqlDbType>();
         public bool AutoTrim = true;
         public bool SystemAccess { get; set; }
-        public string LastError => _lastError;
 
         /// <summary>La clave se busca en connectionStrings y appSettings; si no está, es la propia cadena.</summary>
         public DbBase(string CnnStrKey)

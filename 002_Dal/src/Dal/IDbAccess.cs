@@ -15,11 +15,7 @@ namespace Dal
     public interface IDbAccess : IDisposable
     {
         bool SystemAccess { get; set; }
-        string LastError { get; }
 
-        bool Connect(bool IsTransactionSupported);
-        ConnectionState ConnectionState();
-        void CloseDb();
         bool BeginTransaction();
         bool AbortTransaction();
         bool EndTransaction();
@@ -47,7 +43,6 @@ namespace Dal
         DataTable SqlSelectDTCache();
         DataSet SqlSelectDS();
         DataSet SqlSelectDS(string stSql);
-        string SqlSelectXml(string stSql);
         Hashtable SqlSelectHashTable(string stSql);
         Hashtable SqlSelectHashTable(string stSql, int TimeOut, bool UsarCache);
         DataTable SqlExecReaderDT(Guid LdbId);
@@ -67,7 +62,6 @@ namespace Dal
         int SqlExecNonQuery();
         int SqlExecNonQuery(string stSql);
         bool ExistTable(string Table);
-        bool ExistField(string Table, string FieldName);
 
         int DataSetManager(DataSet ds, bool EliminaInexitentes);
         int DataTableManager(DataTable dt, bool EliminaInexitentes);

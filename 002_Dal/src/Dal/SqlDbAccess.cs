@@ -14,7 +14,7 @@ namespace Dal
 	{
 		public SqlConnection dbConnection = null;
 		protected SqlTransaction dbTrans = null;
-		public int CommandTimeout = 30;
+		private const int CommandTimeout = 30;
 
 		public SqlDbAccess(String CnnString)
 			: base(CnnString)
@@ -40,9 +40,6 @@ namespace Dal
 				return false;
 			}
 		}
-
-		public ConnectionState ConnectionState()
-		{ return dbConnection?.State ?? System.Data.ConnectionState.Closed; }
 
 		protected void CloseDbConnection()
 		{
@@ -185,13 +182,6 @@ namespace Dal
 			return SqlOneField("SELECT TOP 1 1 FROM information_schema.tables WHERE table_name = @Tabla") != null;
 		}
 
-		public Boolean ExistField(String Table, String FieldName)
-		{
-			AddParam("Tabla", Table);
-			AddParam("Campo", FieldName);
-			return SqlOneField("SELECT TOP 1 1 FROM information_schema.columns WHERE table_name = @Tabla AND column_name = @Campo") != null;
-		}
-
 		public DataTable SqlSelectDT()
 		{
 			try
@@ -228,11 +218,6 @@ namespace Dal
 				foreach (DataTable dt in ds.Tables) if (AutoTrim) TrimData(dt);
 				return ds;
 			}, null);
-		}
-
-		public String SqlSelectXml(String stSql)
-		{
-			return SqlSelectDS(stSql).GetXml();
 		}
 
 		public Int32 SqlUpdate(String tbName)

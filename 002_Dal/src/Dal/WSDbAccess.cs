@@ -32,12 +32,6 @@ namespace Dal
 
         public int DataTableManager(DataTable dt, bool EliminaInexitentes) => ExecDataTableManager(this, dt, EliminaInexitentes);
 
-        public bool Connect(bool IsTransactionSupported) => !string.IsNullOrEmpty(url);
-
-        public ConnectionState ConnectionState() => Connect(false) ? System.Data.ConnectionState.Open : System.Data.ConnectionState.Closed;
-
-        public void CloseDb() { }
-
         public bool BeginTransaction() => SinTransacciones();
 
         public bool AbortTransaction() => SinTransacciones();
@@ -116,13 +110,6 @@ namespace Dal
             return SqlOneField("SELECT TOP 1 1 FROM information_schema.tables WHERE table_name = @Tabla") != null;
         }
 
-        public bool ExistField(string Table, string FieldName)
-        {
-            AddParam("Tabla", Table);
-            AddParam("Campo", FieldName);
-            return SqlOneField("SELECT TOP 1 1 FROM information_schema.columns WHERE table_name = @Tabla AND column_name = @Campo") != null;
-        }
-
         public DataTable SqlSelectDT()
         {
             try { return SqlSelectDT(spSql.ToString()); }
@@ -151,8 +138,6 @@ namespace Dal
             foreach (DataTable dt in ds.Tables) if (AutoTrim) TrimData(dt);
             return ds;
         }
-
-        public string SqlSelectXml(string stSql) => SqlSelectDS(stSql).GetXml();
 
         public int SqlExecNonQuery()
         {
