@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 namespace Dal
@@ -55,8 +56,8 @@ namespace Dal
         }
 
         /// <summary>
-        /// Sustituye los {n} del SQL acumulado. Un DefPar pasa como parámetro @pfN; el resto se
-        /// inserta tal cual (los valores ya vienen formateados para SQL).
+        /// Sustituye los {n} y los ģn+1ĥ del SQL acumulado. Un DefPar pasa como parámetro @pfN; el
+        /// resto se inserta tal cual (los valores ya vienen formateados para SQL).
         /// </summary>
         public void FormatSql(params object[] Valores)
         {
@@ -74,6 +75,7 @@ namespace Dal
                 }
             }
             string sql = string.Format(spSql.ToString(), textos);
+            for (int i = 0; i < textos.Length; i++) sql = sql.Replace("ģ" + (i + 1) + "ĥ", Convert.ToString(textos[i]));
             spSql.Clear().Append(sql);
         }
 
@@ -88,9 +90,13 @@ namespace Dal
             spParamValuesComun.Add(Valor ?? DBNull.Value);
         }
 
+        /// <summary>Sin la condición, el valor "sin filtro" que espera el SQL por el prefijo del nombre: @L_/@I_ -1, @B_ 0, el resto NULL.</summary>
         public void AddParam(bool Condicion, string Nombre, object Valor)
         {
-            AddParam(Nombre, Condicion ? Valor : DBNull.Value);
+            string prefijo = Nombre.TrimStart('@');
+            prefijo = prefijo.Length > 1 && prefijo[1] == '_' ? prefijo.Substring(0, 2) : string.Empty;
+            object sinFiltro = prefijo == "L_" || prefijo == "I_" ? -1 : prefijo == "B_" ? (object)false : DBNull.Value;
+            AddParam(Nombre, Condicion ? Valor : sinFiltro);
         }
 
         public void AddParam(string Nombre, object Valor, SqlDbType Tipo)
@@ -190,13 +196,46 @@ namespace Dal
             return Db.SqlSelectDS(sql.ToString());
         }
 
-        public int SqlInsertFields(DataRow Fila, params string[] Campos)
+        /// <summary>Añade los campos de la fila a los parámetros pendientes de SqlInsertExec.</summary>
+        public void SqlInsertFields(DataRow Fila, params string[] Campos)
         {
             foreach (string campo in Campos)
             {
-                AddParam(campo, Fila[campo]);
+                AddCampo(Db, Fila, Fila.Table.Columns[campo]);
             }
-            return Db.SqlInsert(Fila.Table.TableName);
+        }
+
+        /// <summary>Valor de la columna como parámetro; un NULL de una columna byte[] va como varbinary.</summary>
+        protected static void AddCampo(IDbAccess db, DataRow Fila, DataColumn Columna)
+        {
+            if (Columna.DataType == typeof(byte[]) && Fila[Columna] is DBNull) db.AddParam(Columna.ColumnName, DBNull.Value, SqlDbType.VarBinary);
+            else db.AddParam(Columna.ColumnName, Fila[Columna]);
+        }
+
+        /// <summary>Saca de los pendientes los parámetros que nombra la sentencia; los demás siguen pendientes.</summary>
+        protected List<(string Nombre, object Valor, SqlDbType? Tipo)> TomarParams(string stSql)
+        {
+            var tomados = new List<(string Nombre, object Valor, SqlDbType? Tipo)>();
+            for (int i = 0; i < spParamNamesComun.Count;)
+            {
+                string nombre = spParamNamesComun[i];
+                if (!Regex.IsMatch(stSql, "@" + Regex.Escape(nombre) + @"(?![\w@#$])", RegexOptions.IgnoreCase))
+                {
+                    i++;
+                    continue;
+                }
+                tomados.Add((nombre, spParamValuesComun[i], spParamTypes.TryGetValue(nombre, out SqlDbType tipo) ? tipo : (SqlDbType?)null));
+                spParamNamesComun.RemoveAt(i);
+                spParamValuesComun.RemoveAt(i);
+            }
+            foreach (var p in tomados) spParamTypes.Remove(p.Nombre);
+            return tomados;
+        }
+
+        /// <summary>La condición puede traer ya la palabra WHERE (PassPolicity la pasa así).</summary>
+        protected static string ConWhere(string tbWhere)
+        {
+            return tbWhere.TrimStart().StartsWith("WHERE ", StringComparison.OrdinalIgnoreCase) ? " " + tbWhere : " WHERE " + tbWhere;
         }
 
         public DataTable GetCacheDataTable(string Clave)
@@ -228,8 +267,6 @@ namespace Dal
         }
 
         public int SqlExecute() => Db.SqlExecNonQuery();
-
-        public DataSet SqlSelect(string stSql) => Db.SqlSelectDS(stSql);
 
         public int Max(string Table, string Field)
         {
@@ -320,7 +357,7 @@ namespace Dal
                 claves.Add(row[0].ToString());
                 foreach (DataColumn col in dt.Columns)
                 {
-                    db.AddParam(col.ColumnName, row[col]);
+                    AddCampo(db, row, col);
                 }
                 total += Math.Max(0, db.SqlUpdateInsert(dt.TableName, "[" + clave + "] = @" + clave));
             }

@@ -52,7 +52,7 @@ namespace Dal
         int SqlInsert(string tbName, bool ReturnIdentity);
         int SqlInsert(string tbName, List<string> tbFields, List<object> tbValues);
         int SqlInsert(string tbName, List<string> tbFields, List<object> tbValues, bool ReturnIdentity);
-        int SqlInsertFields(DataRow Fila, params string[] Campos);
+        void SqlInsertFields(DataRow Fila, params string[] Campos);
         int SqlUpdate(string tbName);
         int SqlUpdate(string tbName, string tbWhere);
         int SqlUpdate(string tbName, List<string> tbFields, List<object> tbValues, string tbWhere);
@@ -71,7 +71,6 @@ namespace Dal
         void AddParam(string Nombre);
         int SqlUpdate(string tbName, string tbSet, string tbWhere);
         int SqlExecute();
-        DataSet SqlSelect(string stSql);
         int Max(string Table, string Field);
         bool IsNull(object Valor);
         DateTime ToSqlDateTimeNow();

@@ -8,7 +8,7 @@ namespace Dal
 {
 	/// <summary>
 	/// SQL Server implementation of IDbAccess through System.Data.SqlClient. The common parameters
-	/// (AddParam) are bound by name to the next statement and then cleared.
+	/// (AddParam) are bound by name to the next statement that names them; the rest stay pending.
 	/// </summary>
 	public class SqlDbAccess : DbBase, IDbAccess, IDisposable
 	{
@@ -116,19 +116,17 @@ namespace Dal
 			}
 		}
 
-		/// <summary>Command on the open connection, with the pending common parameters bound and cleared.</summary>
+		/// <summary>Command on the open connection, with the pending common parameters it names bound and taken.</summary>
 		private SqlCommand NewCommand(String stSql)
 		{
 			var cmd = new SqlCommand(stSql, dbConnection) { CommandType = CommandType.Text, CommandTimeout = CommandTimeout };
 			if (inTransaction) cmd.Transaction = dbTrans;
-			for (int i = 0; i < spParamNamesComun.Count; i++)
+			foreach (var (nombre, valor, tipo) in TomarParams(stSql))
 			{
-				String nombre = spParamNamesComun[i];
 				if (cmd.Parameters.Contains("@" + nombre)) continue;
-				var p = cmd.Parameters.AddWithValue("@" + nombre, spParamValuesComun[i] ?? DBNull.Value);
-				if (spParamTypes.TryGetValue(nombre, out SqlDbType tipo)) p.SqlDbType = tipo;
+				var p = cmd.Parameters.AddWithValue("@" + nombre, valor ?? DBNull.Value);
+				if (tipo.HasValue) p.SqlDbType = tipo.Value;
 			}
-			ClearParam();
 			return cmd;
 		}
 
@@ -298,12 +296,6 @@ namespace Dal
 				+ String.Join(", ", spParamNamesComun.Select(f => "@" + f)) + ")";
 			if (!ReturnIdentity) return Execute(strSql, cmd => cmd.ExecuteNonQuery(), -1);
 			return Execute(strSql + "; SELECT CAST(SCOPE_IDENTITY() AS int)", cmd => Convert.ToInt32(cmd.ExecuteScalar()), -1);
-		}
-
-		/// <summary>The where clause may come with its WHERE word already (PassPolicity passes it so).</summary>
-		private static String ConWhere(String tbWhere)
-		{
-			return tbWhere.TrimStart().StartsWith("WHERE ", StringComparison.OrdinalIgnoreCase) ? " " + tbWhere : " WHERE " + tbWhere;
 		}
 
 		private void SetComunes(List<String> tbFields, List<Object> tbValues)

@@ -44,14 +44,13 @@ namespace Dal
             return false;
         }
 
-        /// <summary>Envía la operación con la sentencia y los parámetros pendientes, y devuelve el resultado.</summary>
+        /// <summary>Envía la operación con la sentencia y los parámetros pendientes que nombra, y devuelve el resultado.</summary>
         private XElement Llamar(string operacion, string stSql)
         {
             var parametros = new XElement(XName.Get("parametros", Ns),
-                spParamNamesComun.Select((n, i) => new XElement(XName.Get("Parametro", Ns),
-                    new XElement(XName.Get("Nombre", Ns), n),
-                    new XElement(XName.Get("Valor", Ns), Convert.ToString(spParamValuesComun[i] is DBNull ? null : spParamValuesComun[i], System.Globalization.CultureInfo.InvariantCulture)))));
-            ClearParam();
+                TomarParams(stSql).Select(p => new XElement(XName.Get("Parametro", Ns),
+                    new XElement(XName.Get("Nombre", Ns), p.Nombre),
+                    new XElement(XName.Get("Valor", Ns), Convert.ToString(p.Valor is DBNull ? null : p.Valor, System.Globalization.CultureInfo.InvariantCulture)))));
             XNamespace soap = "http://schemas.xmlsoap.org/soap/envelope/";
             var sobre = new XElement(soap + "Envelope", new XElement(soap + "Body",
                 new XElement(XName.Get(operacion, Ns),
@@ -159,7 +158,7 @@ namespace Dal
         {
             SetComunes(tbFields, tbValues);
             string stSql = "UPDATE " + tbName + " SET " + string.Join(", ", spParamNamesComun.Select(f => "[" + f + "] = @" + f));
-            if (tbWhere != string.Empty) stSql += " WHERE " + tbWhere;
+            if (tbWhere != string.Empty) stSql += ConWhere(tbWhere);
             return SqlExecNonQuery(stSql);
         }
 
@@ -173,7 +172,7 @@ namespace Dal
 
         public int SqlDelete(string tbName) => SqlDelete(tbName, string.Empty);
 
-        public int SqlDelete(string tbName, string tbWhere) => SqlExecNonQuery("DELETE FROM " + tbName + (tbWhere != string.Empty ? " WHERE " + tbWhere : string.Empty));
+        public int SqlDelete(string tbName, string tbWhere) => SqlExecNonQuery("DELETE FROM " + tbName + (tbWhere != string.Empty ? ConWhere(tbWhere) : string.Empty));
 
         public int SqlInsert(string tbName) => SqlInsert(tbName, spParamNamesComun, spParamValuesComun, false);
 
