@@ -1,8 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
+using System.Security;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
 using Dal;
 
 namespace Dal.Tests
@@ -26,5 +34,59 @@ namespace Dal.Tests
             Llamadas.Add((call.MethodName, call.Args));
             return new ReturnMessage(respuesta(call.MethodName, call.Args), null, 0, call.LogicalCallContext, call);
         }
+    }
+
+    /// <summary>SQL web service on localhost: records each operation's SQL and parameters and answers from a function.</summary>
+    public class FakeSqlWs : IDisposable
+    {
+        private const string Ns = "https://tempuri.org/";
+        public readonly List<(string Operacion, string Sql, Dictionary<string, string> Parametros)> Llamadas = new List<(string, string, Dictionary<string, string>)>();
+        private readonly HttpListener listener = new HttpListener();
+        public readonly string Url;
+
+        public FakeSqlWs(Func<string, string, string> respuesta)
+        {
+            var libre = new TcpListener(IPAddress.Loopback, 0);
+            libre.Start();
+            Url = "http://localhost:" + ((IPEndPoint)libre.LocalEndpoint).Port + "/";
+            libre.Stop();
+            listener.Prefixes.Add(Url);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext ctx;
+                    try { ctx = listener.GetContext(); } catch (HttpListenerException) { return; } catch (ObjectDisposedException) { return; }
+                    XElement op = XDocument.Load(ctx.Request.InputStream).Descendants().First(e => e.Name.LocalName == "Body").Elements().First();
+                    string sql = op.Element(XName.Get("sql", Ns)).Value;
+                    Llamadas.Add((op.Name.LocalName, sql, op.Descendants(XName.Get("Parametro", Ns))
+                        .ToDictionary(e => e.Element(XName.Get("Nombre", Ns)).Value, e => e.Element(XName.Get("Valor", Ns)).Value)));
+                    string res = "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><" + op.Name.LocalName + "Response xmlns=\"" + Ns + "\"><"
+                        + op.Name.LocalName + "Result>" + SecurityElement.Escape(respuesta(op.Name.LocalName, sql)) + "</" + op.Name.LocalName + "Result></" + op.Name.LocalName + "Response></s:Body></s:Envelope>";
+                    byte[] cuerpo = Encoding.UTF8.GetBytes(res);
+                    ctx.Response.ContentType = "text/xml; charset=utf-8";
+                    ctx.Response.OutputStream.Write(cuerpo, 0, cuerpo.Length);
+                    ctx.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public IDbAccess Db => new WSDbAccess("Data Source=.", Url, "u", "c");
+
+        /// <summary>A one-row, one-column DataSet as the service sends it (WriteXml with schema).</summary>
+        public static string Fila(object Valor)
+        {
+            var dt = new DataTable("T");
+            dt.Columns.Add("V", Valor.GetType());
+            dt.Rows.Add(Valor);
+            var ds = new DataSet();
+            ds.Tables.Add(dt);
+            var sw = new StringWriter();
+            ds.WriteXml(sw, XmlWriteMode.WriteSchema);
+            return sw.ToString();
+        }
+
+        public void Dispose() => listener.Close();
     }
 }
