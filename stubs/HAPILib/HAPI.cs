@@ -6,7 +6,6 @@ namespace HAPILib
     public static class HAPI
     {
         public const int Ok = 0;
-        public const int NoDevice = -1;
 
         public static int Init() => Ok;
 
@@ -14,7 +13,7 @@ namespace HAPILib
 
         public static IntPtr OpenDevice(int index) => IntPtr.Zero;
 
-        public static int CloseDevice(IntPtr device) => NoDevice;
+        public static int CloseDevice(IntPtr device) => Ok;
 
         public static int Terminate() => Ok;
     }

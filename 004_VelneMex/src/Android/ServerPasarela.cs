@@ -1,6 +1,7 @@
 using TorleLio;
 using VelneMex.Controles;
 using static VelneMex.Controles.Base;
+using HAPILib;
 using PasarelaTcp;
 using System;
 using System.Drawing;

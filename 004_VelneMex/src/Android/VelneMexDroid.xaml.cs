@@ -2,6 +2,7 @@ using CefSharp.Wpf;
 using TorleLio;
 using VelneMex.Controles;
 using static VelneMex.Controles.Base;
+using HAPILib;
 using MahApps.Metro.Controls;
 using PasarelaTcp;
 using System;
