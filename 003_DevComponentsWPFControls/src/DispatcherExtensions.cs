@@ -9,11 +9,6 @@ namespace DevComponents.WPF.Controls
         private static readonly Dictionary<Tuple<Dispatcher, Delegate>, DispatcherOperation> _Scheduled = new Dictionary<Tuple<Dispatcher, Delegate>, DispatcherOperation>();
         private static readonly Dictionary<Tuple<Dispatcher, Delegate>, DispatcherTimer> _Timers = new Dictionary<Tuple<Dispatcher, Delegate>, DispatcherTimer>();
 
-        public static DispatcherOperation BeginInvoke( this Dispatcher dispatcher, Action action )
-        {
-            return dispatcher.BeginInvoke( action );
-        }
-
         /// <summary>
         /// Queues the call unless the same call is already waiting on this dispatcher.
         /// </summary>

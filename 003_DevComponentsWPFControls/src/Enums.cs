@@ -129,8 +129,7 @@ namespace DevComponents.WPF.Controls
     /// </summary>
     public enum AdvTreeSelectionBoxType
     {
-        Full,
-        Content
+        Full
     }
 
     /// <summary>
@@ -144,9 +143,6 @@ namespace DevComponents.WPF.Controls
 
     public enum AutoCompleteMode
     {
-        None,
-        Suggest,
-        Append,
-        SuggestAppend
+        None
     }
 }

@@ -5,8 +5,6 @@ namespace DevComponents.WPF.Controls
     /// </summary>
     public interface IRootLineAdorner
     {
-        void Attach();
-
         void Detatch();
 
         void Refresh();

@@ -57,11 +57,6 @@ namespace DevComponents.WPF.Controls
         /// </summary>
         public AdvTabularControlPanel Panel { get; internal set; }
 
-        public virtual ScrollViewer ScrollViewer
-        {
-            get { return Panel != null ? Panel.ScrollOwner : null; }
-        }
-
         /// <summary>
         /// True to scroll a whole item at a time; false to scroll by pixels.
         /// </summary>

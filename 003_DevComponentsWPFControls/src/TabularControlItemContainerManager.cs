@@ -16,7 +16,7 @@ namespace DevComponents.WPF.Controls
             _Table = table;
         }
 
-        public override ScrollViewer ScrollViewer
+        public ScrollViewer ScrollViewer
         {
             get { return _Table.ScrollViewer; }
         }

@@ -17,18 +17,6 @@ namespace DevComponents.WPF.Controls
             _Target = handler.Target != null ? new WeakReference( handler.Target ) : null;
             _Method = handler.Method;
         }
-
-        /// <summary>
-        /// Calls the handler; false when its target has been collected.
-        /// </summary>
-        public bool Invoke( object sender, T e )
-        {
-            object target = null;
-            if( _Target != null && ( target = _Target.Target ) == null )
-                return false;
-            _Method.Invoke( target, new[] { sender, e } );
-            return true;
-        }
     }
 
     /// <summary>
@@ -41,13 +29,6 @@ namespace DevComponents.WPF.Controls
         public void AddHandler( WeakEventHandler<T> handler )
         {
             _Handlers.Add( handler );
-        }
-
-        public void Raise( object sender, T e )
-        {
-            foreach( var handler in _Handlers.ToArray() )
-                if( !handler.Invoke( sender, e ) )
-                    _Handlers.Remove( handler );
         }
     }
 }
