@@ -31,7 +31,7 @@ namespace TorleLio
         public static string DirAppData => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VelneMex");
 
         /// <summary>Carpeta de datos del usuario (configuración local).</summary>
-        public static string DirUserData => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VelneMex");
+        public static string DirUserData => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "VelneMex");
 
         #endregion
 

@@ -17,7 +17,6 @@ namespace TorleLio.Tests
         [Fact]
         public void ParametersSignTheTickWithTheKeysFromSettings()
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "velnemex-tests-" + Guid.NewGuid()));
             ConfigLocal.Write("ConfigWs", "ADM1", "clave-uno");
             ConfigLocal.Write("ConfigWs", "ADM2", "clave-dos");
             ConfigLocal.Write("Config", "ADM1", "fs-uno");
