@@ -324,14 +324,23 @@ namespace TorleLio
         {
             IDbAccess db = CreateDbAccess(false);
             db.AddParam("@FraId", FraId);
-            return db.SqlExecNonQuery("UPDATE Cargos SET CarFraId = @FraId WHERE CarFraId IS NULL AND CarId IN (" + CarIds + ")");
+            return db.SqlExecNonQuery("UPDATE Cargos SET CarFraId = @FraId WHERE CarFraId IS NULL AND CarId IN (" + ListaIds(db, "@Car", CarIds) + ")");
         }
 
         public int SetAlumnosPagosSinRecibo(Guid FraId, string PagIds)
         {
             IDbAccess db = CreateDbAccess(false);
             db.AddParam("@FraId", FraId);
-            return db.SqlExecNonQuery("UPDATE Pagos SET PagFraId = @FraId WHERE PagFraId IS NULL AND PagId IN (" + PagIds + ")");
+            return db.SqlExecNonQuery("UPDATE Pagos SET PagFraId = @FraId WHERE PagFraId IS NULL AND PagId IN (" + ListaIds(db, "@Pag", PagIds) + ")");
+        }
+
+        /// <summary>Añade como parámetros los ids de una lista SQL separada por comas y devuelve sus nombres.</summary>
+        private static string ListaIds(IDbAccess db, string Prefijo, string Ids)
+        {
+            List<string> ids = (Ids ?? string.Empty).Split(',').Select(s => s.Trim(' ', '\'')).Where(s => s.Length > 0).ToList();
+            for (int i = 0; i < ids.Count; i++)
+                db.AddParam(Prefijo + i, new Guid(ids[i]));
+            return ids.Count == 0 ? "NULL" : string.Join(",", ids.Select((s, i) => Prefijo + i));
         }
 
         /// <summary>Nombres de los otros registros de la tabla cuya subcuenta coincide con la dada; vacío si no hay.</summary>

@@ -331,14 +331,23 @@ namespace TorleLio
 			return db.SqlUpdate(Tabla, where) > 0;
 		}
 
-		/// <summary>Nombre, documento y numeración del cliente para facturar; con detalles, también su población.</summary>
+		/// <summary>Nombre, documento y numeración del cliente (o nombre y documento de la dirección) para facturar; con detalles, también su población.</summary>
 		private DatosFacturacion getDatosFacturacionNoAsync(Guid CliId, bool IncluirDetalles)
 		{
 			IDbAccess db = CreateDbAccess(false);
 			db.AddParam("@CliId", CliId);
 			DataTable dt = db.SqlSelectDT("SELECT CliId, CliNombre, CliApellido1, CliApellido2, CliDni, CliNumeracion, CliCP, CliPoblacion FROM Clientes WHERE CliId = @CliId");
 			DatosFacturacion datos = new DatosFacturacion();
-			if (dt.Rows.Count == 0) return datos;
+			if (dt.Rows.Count == 0)
+			{
+				db.AddParam("@DirId", CliId);
+				dt = db.SqlSelectDT("SELECT DirId, DirNombre, DirDni FROM Direcciones WHERE DirId = @DirId");
+				if (dt.Rows.Count == 0) return datos;
+				datos.DirId = dt.Rows[0]["DirId"];
+				datos.Nombre = Convert.ToString(dt.Rows[0]["DirNombre"]);
+				datos.Cif = Convert.ToString(dt.Rows[0]["DirDni"]);
+				return datos;
+			}
 			DataRow r = dt.Rows[0];
 			datos.CliId = r["CliId"];
 			datos.Nombre = string.Join(" ", new[] { r["CliNombre"], r["CliApellido1"], r["CliApellido2"] }.Select(Convert.ToString).Where(s => s.Length > 0));

@@ -97,7 +97,7 @@ namespace VelneMex.DGT
 
             ComboUtils.CargaComboAsync(ComboUsuario, DbCore.getComboUsuariosAsync(true, false, false, true, false), null, true);
             ComboUtils.CargaComboAsync(ComboSeccion, DbCore.getComboSeccionesAsync(true, true, true), null, true);
-            ComboUtils.CargaComboAsync(ComboTasa, DbCore.getComboTasaTipos(true, 100), null, true);
+            ComboUtils.CargaComboAsync(ComboTasa, DbCore.getComboTasaTipos(true), null, true);
         }
 
         protected override void Imprimir_Click(object sender, RoutedEventArgs e)

@@ -330,6 +330,8 @@ namespace VelneMex.Facturas
                         if (!BaseTab.EspecialClientes && !IsRectificada && TabFacturas.EsIngresos)
                         {
                             Botonera.AddBoton("Anular|Factura", PackIconMaterialKind.CloseBox, Anular_Click);
+                            Botonera.AddBoton("Rectificar|Diferencia", PackIconMaterialKind.DeleteOutline, Rect_Dif_Click);
+                            Botonera.AddBoton("Rectificar|Sustitución", PackIconMaterialKind.DeleteCircleOutline, Rect_Sus_Click);
                         }
                         if ((bool) DrBase["FraEnviadoTBAI"])
                         {

@@ -45,6 +45,8 @@ namespace VelneMex.Facturas
             if ((!DetFacturas1.IsRectificada) && dr != null && (bool)dr["FraBorrador"] == false)
             {
                 BaseModal.Botonera.AddBoton("Anular|Factura", PackIconMaterialKind.DeleteEmpty, Anular_Click);
+                BaseModal.Botonera.AddBoton("Rectificar|Diferencia", PackIconMaterialKind.DeleteOutline, Rect_Dif_Click);
+                BaseModal.Botonera.AddBoton("Rectificar|Sustitución", PackIconMaterialKind.DeleteCircleOutline, Rect_Sus_Click);
             }
             else
             {

@@ -318,11 +318,12 @@ namespace VelneMex.Facturas
 
         private async void Impresion_Masivo_Click(object sender, RoutedEventArgs e)
         {
-            // The readable name goes in a local, so Tabla stays "FraCab" after a bulk print.
-            var Nombre = TabFacturas.TipoFactura.ToString() + " " + (TabFacturas.EsIngresos ? "ingresos" : "gastos");
+            // Here Tabla is changed and never put back to "FraCab", so actions run after a bulk
+            // print see the readable name.
+            Tabla = TabFacturas.TipoFactura.ToString() + " " + (TabFacturas.EsIngresos ? "ingresos" : "gastos");
             if(dtFra == null || dtFra.Rows.Count == 0)
             {
-                Alertas.Toast("No existe " + Nombre + " con el filtro actual.", ToastTipos.Warning); return;
+                Alertas.Toast("No existe " + Tabla + " con el filtro actual.", ToastTipos.Warning); return;
             }
             var ids = new StringBuilder();
             // Builds a comma separated list of the FraId values of every row in the current

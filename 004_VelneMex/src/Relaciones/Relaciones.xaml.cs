@@ -1336,7 +1336,7 @@ namespace VelneMex.Relaciones
                 DataGridPrfSec.Focus();
                 try
                 {
-                    await DbCore.ordenRow(string.Empty, (Guid)dr["Value"], TorleLio.dbAccess.DirOrden.Arriba, "RelacionAgrupaciones", "ReARelId = '" + RelId + "'", 0);
+                    await DbCore.ordenRow("RelacionAgrupaciones", (Guid)dr["Value"], TorleLio.dbAccess.DirOrden.Arriba, "ReARelId = '" + RelId + "'");
                     var dt = await DbCore.GetComboRelacionAgrupaciones(true, DepenPrf, RelId);
                     DataGridPrfSec.DataContext = dt.DefaultView;
                     DataGridPrfSec.Items.Refresh();
@@ -1367,7 +1367,7 @@ namespace VelneMex.Relaciones
                 DataGridPrfSec.Focus();
                 try
                 {
-                    await DbCore.ordenRow(string.Empty, (Guid)dr["Value"], TorleLio.dbAccess.DirOrden.Abajo, "RelacionAgrupaciones", "ReARelId = '" + RelId + "'", 0);
+                    await DbCore.ordenRow("RelacionAgrupaciones", (Guid)dr["Value"], TorleLio.dbAccess.DirOrden.Abajo, "ReARelId = '" + RelId + "'");
 
                     var dt = await DbCore.GetComboRelacionAgrupaciones(true, DepenPrf, RelId);
                     DataGridPrfSec.DataContext = dt.DefaultView;
