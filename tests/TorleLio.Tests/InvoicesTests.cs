@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Text;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using TorleLio;
+using Xunit;
+
+namespace TorleLio.Tests
+{
+    public class InvoicesTests
+    {
+        private static readonly XNamespace Ns = "https://tempuri.org/";
+
+        /// <summary>SQL web service on localhost: answers each call (operation, sql, parameters) from a function.</summary>
+        private sealed class ServicioSql : IDisposable
+        {
+            public readonly List<(string Operacion, string Sql, Dictionary<string, string> Parametros)> Llamadas = new List<(string, string, Dictionary<string, string>)>();
+            private readonly HttpListener listener = new HttpListener();
+            public readonly string Url;
+
+            public ServicioSql(Func<string, string, string> respuesta)
+            {
+                var libre = new TcpListener(IPAddress.Loopback, 0);
+                libre.Start();
+                int puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
+                libre.Stop();
+                Url = "http://localhost:" + puerto + "/";
+                listener.Prefixes.Add(Url);
+                listener.Start();
+                Task.Run(() =>
+                {
+                    while (listener.IsListening)
+                    {
+                        HttpListenerContext ctx;
+                        try { ctx = listener.GetContext(); } catch { return; }
+                        XElement op = XDocument.Load(ctx.Request.InputStream).Descendants().First(e => e.Name.LocalName == "Body").Elements().First();
+                        string sql = (string)op.Element(Ns + "sql");
+                        lock (Llamadas)
+                            Llamadas.Add((op.Name.LocalName, sql, op.Descendants(Ns + "Parametro").ToDictionary(p => (string)p.Element(Ns + "Nombre"), p => (string)p.Element(Ns + "Valor"))));
+                        XNamespace soap = "http://schemas.xmlsoap.org/soap/envelope/";
+                        var sobre = new XElement(soap + "Envelope", new XElement(soap + "Body",
+                            new XElement(Ns + (op.Name.LocalName + "Response"), new XElement(Ns + (op.Name.LocalName + "Result"), respuesta(op.Name.LocalName, sql)))));
+                        byte[] cuerpo = Encoding.UTF8.GetBytes(sobre.ToString());
+                        ctx.Response.ContentType = "text/xml; charset=utf-8";
+                        ctx.Response.OutputStream.Write(cuerpo, 0, cuerpo.Length);
+                        ctx.Response.Close();
+                    }
+                });
+            }
+
+            public void Dispose() => listener.Close();
+        }
+
+        private static string Tabla(params (string Columna, Type Tipo, object Valor)[] campos)
+        {
+            var dt = new DataTable("T");
+            foreach (var c in campos) dt.Columns.Add(c.Columna, c.Tipo);
+            if (campos.Any(c => c.Valor != null)) dt.Rows.Add(campos.Select(c => c.Valor).ToArray());
+            var ds = new DataSet();
+            ds.Tables.Add(dt);
+            var sw = new StringWriter();
+            ds.WriteXml(sw, XmlWriteMode.WriteSchema);
+            return sw.ToString();
+        }
+
+        /// <summary>A dbAccess that reaches the SQL web service at the given url (its constructor would open the server socket).</summary>
+        private static dbAccess Db(ServicioSql servicio)
+        {
+            WebRequest.DefaultWebProxy = null;
+            var db = (dbAccess)FormatterServices.GetUninitializedObject(typeof(dbAccess));
+            typeof(dbAccess).GetField("connectionString", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(db, "Server=ws");
+            db.ConexionForzada(servicio.Url);
+            return db;
+        }
+
+        [Fact]
+        public async Task PickedCustomerOrSupplierGivesItsNameTaxIdAndAddressId()
+        {
+            Guid dirId = Guid.NewGuid();
+            using (var servicio = new ServicioSql((op, sql) => sql.Contains("FROM Clientes")
+                ? Tabla(("CliId", typeof(Guid), null))
+                : Tabla(("DirId", typeof(Guid), dirId), ("DirNombre", typeof(string), "Autos Sur SL"), ("DirDni", typeof(string), "B12345678"))))
+            {
+                DatosFacturacion datos = await Db(servicio).getDatosFacturacion(dirId, true);
+
+                Assert.Equal(dirId, datos.DirId);
+                Assert.Equal(DBNull.Value, datos.CliId);
+                Assert.Equal("Autos Sur SL", datos.Nombre);
+                Assert.Equal("B12345678", datos.Cif);
+                var direccion = servicio.Llamadas.Single(l => l.Sql.Contains("FROM Direcciones"));
+                Assert.Equal(dirId.ToString(), direccion.Parametros["DirId"]);
+            }
+        }
+
+        [Fact]
+        public void ChargesOfTheInvoiceAreLinkedThroughParameters()
+        {
+            Guid fraId = Guid.NewGuid(), car1 = Guid.NewGuid(), car2 = Guid.NewGuid();
+            using (var servicio = new ServicioSql((op, sql) => "2"))
+            {
+                int filas = Db(servicio).SetAlumnosCargosSinFacturar(fraId, "'" + car1 + "', '" + car2 + "'");
+
+                Assert.Equal(2, filas);
+                var llamada = servicio.Llamadas.Single();
+                Assert.Equal("UPDATE Cargos SET CarFraId = @FraId WHERE CarFraId IS NULL AND CarId IN (@Car0,@Car1)", llamada.Sql);
+                Assert.Equal(car1.ToString(), llamada.Parametros["Car0"]);
+                Assert.Equal(car2.ToString(), llamada.Parametros["Car1"]);
+                Assert.Equal(fraId.ToString(), llamada.Parametros["FraId"]);
+            }
+        }
+    }
+}
