@@ -701,9 +701,9 @@ namespace TorleLio
 				db.AddParam("@Id", Id);
 				db.AddParam("@IdGrupo", IdGrupo);
 				db.AddParam("@NombreFichero", NombreFichero);
-				db.AddParam("@Foto", Foto);
-				db.AddParam("@Miniatura", Miniatura);
-				db.AddParam("@Macro", Macro);
+				db.AddParam("@Foto", Foto, SqlDbType.VarBinary);
+				db.AddParam("@Miniatura", Miniatura, SqlDbType.VarBinary);
+				db.AddParam("@Macro", Macro, SqlDbType.VarBinary);
 				db.AddParam("@TamanyoMax", TamanyoMax);
 				db.AddParam("@TamanoMin", TamanoMin);
 				db.AddParam("@Ancho", Ancho);
