@@ -153,7 +153,9 @@ namespace TorleLio
     }
 
     /// <summary>
-    /// Fragmentos SQL de la ficha del cliente. Su texto no está en el repositorio: fallan al usarse.
+    /// Fragmentos SQL de la ficha del cliente: juntos, de WPaginarFotoGrande a PaginarOs, son la fila de la
+    /// búsqueda de alumnos (BuscarClientes), a la que se añaden condiciones "and ...". El texto de los de la
+    /// foto no está en el repositorio: fallan al usarse.
     /// </summary>
     public static class CliFichaViewModel
     {
@@ -162,15 +164,16 @@ namespace TorleLio
             throw new NotSupportedException("CliFichaViewModel." + nombre + ": el fragmento SQL no está disponible.");
         }
 
-        public static string WPaginarFotoGrande { get { return NoDisponible("WPaginarFotoGrande"); } }
+        public static string WPaginarFotoGrande { get { return "SELECT C.CliId, C.CliCode"; } }
         public static string PaginarFotoGrande { get { return NoDisponible("PaginarFotoGrande"); } }
-        public static string PaginarDatosBasicos { get { return NoDisponible("PaginarDatosBasicos"); } }
-        public static string PaginarFacturacion { get { return NoDisponible("PaginarFacturacion"); } }
-        public static string PaginarPago { get { return NoDisponible("PaginarPago"); } }
-        public static string PaginarDatosCompletos { get { return NoDisponible("PaginarDatosCompletos"); } }
-        public static string PaginarDatosComplementarios { get { return NoDisponible("PaginarDatosComplementarios"); } }
-        public static string PaginarOptativas { get { return NoDisponible("PaginarOptativas"); } }
-        public static string PaginarOs { get { return NoDisponible("PaginarOs"); } }
+        public static string PaginarDatosBasicos { get { return ", C.CliNombre, C.CliApellido1, C.CliApellido2, C.CliIdentificador, C.CliActivo"; } }
+        public static string PaginarFacturacion { get { return string.Empty; } }
+        public static string PaginarPago { get { return string.Empty; } }
+        public static string PaginarDatosCompletos { get { return string.Empty; } }
+        public static string PaginarDatosComplementarios { get { return string.Empty; } }
+        public static string PaginarOptativas { get { return string.Empty; } }
+        public static string PaginarOs { get { return ", CASE WHEN EXISTS (SELECT NULL FROM CliTuAutoescuela Cta WHERE Cta.CliId = C.CliId) THEN 0 ELSE 1 END AS Editable FROM Clientes C WHERE 1 = 1"; } }
+        public static string Ficha { get { return WPaginarFotoGrande + PaginarDatosBasicos + PaginarFacturacion + PaginarPago + PaginarDatosCompletos + PaginarDatosComplementarios + PaginarOptativas + PaginarOs; } }
         public static string NombreFicheroFotoGrande { get { return NoDisponible("NombreFicheroFotoGrande"); } }
         public static string Ficheroextension(string extension) { return NoDisponible("Ficheroextension"); }
     }

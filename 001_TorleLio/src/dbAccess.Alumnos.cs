@@ -79,13 +79,15 @@ namespace TorleLio
                 + " AS Value, ProNombre AS Display FROM Provincias" + (Activo ? " WHERE ProActivo = 1" : string.Empty) + " ORDER BY ProNombre"));
         }
 
+        /// <summary>Anota la consulta del alumno seleccionado donde la lee HisClienteConsultado (tipo de entidad 0).</summary>
         public void SetClienteConsultado()
         {
             IDbAccess db = CreateDbAccess(false);
             db.AddParam("@CliId", IdSeleccionado);
+            db.AddParam("@SecId", SecIdSeleccionada);
             db.AddParam("@UsuId", UsuIdSeleccionada);
             db.AddParam("@Fecha", Ahora.Now);
-            db.SqlExecNonQuery("INSERT INTO ClientesConsultados (CCoId, CCoCliId, CCoUsuId, CCoFecha) VALUES (NEWID(), @CliId, @UsuId, @Fecha)");
+            db.SqlExecNonQuery("INSERT INTO CajasxEmpleadoslGrupos (CArqId, CArqdFxOperacion, Entidad, SecId, UsuId, CArqdTipoEntidad) VALUES (NEWID(), @Fecha, @CliId, @SecId, @UsuId, 0)");
         }
 
         public void SetRecMedico(Guid CliId, string CodigoCentro, string Restricciones)
@@ -271,20 +273,25 @@ namespace TorleLio
 
         public Task<DataTable> GetClienteDisponibilidad(Guid CliId)
         {
-            return SelectCliente("SELECT D.*, Co.ConNombre FROM Disponibilidad D LEFT JOIN Conceptos Co ON Co.ConId = D.DisConId WHERE D.DisCliId = @Id ORDER BY D.DisFInicio, D.DisHInicio", CliId, "Disponibilidad");
+            return SelectCliente("SELECT D.*, Co.ConNombre, STUFF((SELECT ', ' + U.UsuNombre FROM DisponibilidadUsuarios DU INNER JOIN Usuarios U ON U.UsuId = DU.DUsUsuId"
+                + " WHERE DU.DUsDisId = D.DisId AND DU.DUsActivo = 1 ORDER BY U.UsuNombre FOR XML PATH('')), 1, 2, '') AS Usuarios FROM Disponibilidades D LEFT JOIN Conceptos Co ON Co.ConId = D.DisConId WHERE D.DisCliId = @Id ORDER BY D.DisFInicio, D.DisHInicio", CliId, "Disponibilidades");
         }
 
-        /// <summary>Profesores para la lista de la disponibilidad DisId; Option (lo que enlaza el CheckBox de DisponibilidadDet) marca los ya asignados.</summary>
+        /// <summary>
+        /// Profesores para la lista de la disponibilidad DisId, una fila de DisponibilidadUsuarios por profesor (la clave
+        /// primero, para grabarla con setDataSet); DUsActivo (lo que enlaza el CheckBox de DisponibilidadDet) marca los asignados.
+        /// </summary>
         public Task<DataTable> getListBoxDisponibilidadUsuarios(Guid DisId)
         {
-            return SelectCliente("SELECT U.UsuId AS Value, U.UsuNombre AS Name, @Id AS DUsDisId, CONVERT(bit, CASE WHEN D.DUsUsuId IS NULL THEN 0 ELSE 1 END) AS [Option]"
+            return SelectCliente("SELECT ISNULL(D.DUsId, NEWID()) AS DUsId, @Id AS DUsDisId, U.UsuId AS DUsUsuId, CONVERT(bit, ISNULL(D.DUsActivo, 0)) AS DUsActivo, U.UsuNombre AS Name"
                 + " FROM Usuarios U LEFT JOIN DisponibilidadUsuarios D ON D.DUsUsuId = U.UsuId AND D.DUsDisId = @Id WHERE U.UsuPractica = 1 AND U.UsuActivo = 1 ORDER BY U.UsuNombre", DisId, "DisponibilidadUsuarios");
         }
 
+        /// <summary>La lista de espera entera, en su orden: la pantalla busca en ella la fila del alumno CliId.</summary>
         public Task<DataTable> GetClienteEspera(Guid CliId)
         {
-            return SelectCliente("SELECT E.*, Z.ZonNombre, U.UsuNombre FROM Espera E LEFT JOIN Zonas Z ON Z.ZonId = E.EspZonId LEFT JOIN Usuarios U ON U.UsuId = E.EspUsuId"
-                + " WHERE E.EspCliId = @Id ORDER BY E.EspOrden", CliId, "Espera");
+            return SelectCliente("SELECT E.*, Z.ZonNombre, U.UsuNombre FROM Espera E"
+                + " LEFT JOIN Zonas Z ON Z.ZonId = E.EspZonId LEFT JOIN Usuarios U ON U.UsuId = E.EspUsuId ORDER BY E.EspOrden", CliId, "Espera");
         }
 
         public object GetClienteZona(Guid CliId)

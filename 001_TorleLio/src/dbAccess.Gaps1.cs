@@ -69,11 +69,53 @@ namespace TorleLio
         public Dal.IDbAccess dbGestioBaseMySQL(bool SystemAccess) => CreateDbAccess(SystemAccess);
         public Dal.IDbAccess getDatosGenerales(bool SystemAccess = false) => CreateDbAccess(SystemAccess);
 
-        public Dal.IDbAccess getDatosClientes(object Leng)
+        public BusquedaClientes getDatosClientes(object Leng)
         {
             Dal.IDbAccess P = getDatosGenerales(false);
             P.AddParam("@Leng", Leng);
-            return P;
+            return new BusquedaClientes(P, BBDDAux);
+        }
+
+        /// <summary>
+        /// Búsqueda de clientes: la ficha de CliFichaViewModel con las condiciones dadas unidas con AND;
+        /// {prefijo} es BBDDAux, {0} y {1} filtran tipo y sección, y un @P_ no dado vale NULL.
+        /// </summary>
+        public sealed class BusquedaClientes
+        {
+            private readonly Dal.IDbAccess db;
+            private readonly string prefijo;
+            private readonly List<string> condiciones = new List<string>();
+            private readonly HashSet<string> parametros = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+            public BusquedaClientes(Dal.IDbAccess Db, string Prefijo)
+            {
+                db = Db;
+                prefijo = Prefijo;
+            }
+
+            public void AddSql(string Condicion) => condiciones.Add(Condicion.Trim());
+
+            public void AddParam(string Nombre, object Valor)
+            {
+                parametros.Add(Nombre.TrimStart('@'));
+                db.AddParam(Nombre, Valor);
+            }
+
+            public void AddParam(bool Condicion, string Nombre, object Valor)
+            {
+                parametros.Add(Nombre.TrimStart('@'));
+                db.AddParam(Condicion, Nombre, Valor);
+            }
+
+            public Task<DataTable> SqlSelectDTAsync()
+            {
+                string sql = CliFichaViewModel.Ficha;
+                foreach (string c in condiciones)
+                    sql += c.StartsWith("and ", StringComparison.OrdinalIgnoreCase) ? " " + c : " and (" + c + ")";
+                foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(sql, @"@P_\w+"))
+                    if (parametros.Add(m.Value.Substring(1))) db.AddParam(m.Value, DBNull.Value);
+                return db.SqlSelectDTAsync(string.Format(sql.Replace("{prefijo}", prefijo), " and Z.TipId=@P_Tipo", " and Z.SecId=@P_Seccion", string.Empty));
+            }
         }
 
         #endregion
@@ -325,10 +367,24 @@ namespace TorleLio
             return CarId;
         }
 
+        /// <summary>
+        /// Con un código de línea de tarifa ("Alt": alta), carga al alumno sus líneas de ese código; con "SET ...",
+        /// actualiza la relación ReTId del alumno.
+        /// </summary>
         public bool SetCargosAuto(Guid CliId, string Valores, Guid ReTId, bool SecSaldAut, Guid SecId, Guid UsuId, int Contador = 1)
         {
             IDbAccess db = CreateDbAccess(false);
             db.AddParam("@CliId", CliId);
+            if (Valores != null && !Valores.StartsWith("SET"))
+            {
+                db.AddParam("@Codigo", Valores);
+                DataTable lineas = db.SqlSelectDT("SELECT L.CTLConId, L.CTLUnidades, L.CTLImporte, Co.ConNombre, C.CliTarId FROM ClienteTarifaLineas L INNER JOIN Clientes C ON C.CliId = L.CTLCliId"
+                    + " LEFT JOIN Conceptos Co ON Co.ConId = L.CTLConId WHERE L.CTLCliId = @CliId AND L.CTLTaCCode = @Codigo");
+                foreach (DataRow dr in lineas.Rows)
+                    SetCargoInteligente(CliId, (Guid)dr["CTLConId"], Guid.Empty, dr["ConNombre"].ToString(), Convert.ToInt32(dr["CTLUnidades"]), Convert.ToDecimal(dr["CTLImporte"]),
+                        SecId, UsuId, dr["CliTarId"] is Guid TarId ? TarId : Guid.Empty, Guid.Empty, SecSaldAut, Ahora.Now, Guid.Empty, Guid.Empty);
+                return lineas.Rows.Count > 0;
+            }
             db.AddParam("@ReTId", ReTId);
             db.AddParam("@Contador", Contador);
             string set = Valores != null && Valores.StartsWith("SET ") ? Valores + ", " : "SET ";
@@ -365,7 +421,7 @@ namespace TorleLio
             P.AddParam(Tarifa != null, "@Tarifa", Tarifa);
             return P.SqlSelectDT("SELECT DISTINCT A.* FROM Clientes A LEFT JOIN TipCli B ON B.CliId = A.CliId LEFT JOIN SecCli C ON C.CliId = A.CliId"
                 + " WHERE (@Tarifa IS NULL OR A.CliIdTarifa = @Tarifa)" + ListadoClientesFiltro(Tipo, Seccion, Permiso, Grupo, Activo, Filtros)
-                + (string.IsNullOrEmpty(Orden) ? string.Empty : " ORDER BY " + DelimitaIdentificador(Orden)));
+                + (string.IsNullOrEmpty(Orden) ? string.Empty : " ORDER BY " + string.Join(", ", Orden.Split(',').Select(DelimitaIdentificador))));
         }
 
         private DataTable getValesDetalles(int Filtro, Guid ValId, Guid VLiId, Guid CliId, object TipId, object PerId, object TarId, object ConId,

@@ -353,7 +353,8 @@ namespace TorleLio
 
         public DataTable GetCaducidadesNoAsync(DateTime pdDesde, DateTime pdHasta, ParamCaducidades poParam, bool pbMuestraDGT = false)
         {
-            return new DateRangeQuery { Owner = this, DateFrom = pdDesde, DateTo = pdHasta, FilterOne = poParam, FilterTwo = pbMuestraDGT, RangeStart = pdDesde, RangeEnd = pdHasta }.BuildDateRangeQuery();
+            return new DateRangeQuery { Owner = this, DateFrom = pdDesde, DateTo = pdHasta, FilterOne = poParam.CliId == Guid.Empty ? DBNull.Value : (object)poParam.CliId,
+                FilterTwo = poParam.SecId == Guid.Empty ? DBNull.Value : (object)poParam.SecId, RangeStart = DBNull.Value, RangeEnd = DBNull.Value }.BuildDateRangeQuery();
         }
 
         private DataTable getParametrosNoAsync(Guid ParId)

@@ -17,8 +17,8 @@ namespace VelneMex.Alumnos
         }
 
         /// <summary>
-        /// Devuelve { descripción, fecha, FPaId } en texto, vacío lo que no cambia, o null si se
-        /// cancela. Un cargo facturado no cambia de fecha. MovId, MovConId y SecId identifican el
+        /// Devuelve { descripción, fecha, FPaId, fecha } en texto, vacío lo que no cambia, o null si se
+        /// cancela; la cuarta, no vacía, pide recargar los movimientos (cambian de fecha). Un cargo facturado no cambia de fecha. MovId, MovConId y SecId identifican el
         /// movimiento en la llamada; el que graba es quien llama.
         /// </summary>
         public static string[] Abre(bool IsPag, bool IsArqMov, bool IsFacCargo, string Nombre, DateTime Fecha, object FPaId, Guid MovId, Guid MovConId, Guid SecId)
@@ -32,11 +32,13 @@ namespace VelneMex.Alumnos
                 ComboUtils.CargaComboAsync(v.ComboPago, DbCore.getComboPagoFormas(true, true, false), (b, c) => v.ComboPago.SelectedValue = FPaId, false);
             if (new BaseModal().Abre(IsArqMov ? "Movimiento arqueado" : "Movimiento", v) != true)
                 return null;
+            string fecha = v.DatePickerFecha.SelectedDate == null || v.DatePickerFecha.SelectedDate.Value.Date == Fecha.Date ? string.Empty : v.DatePickerFecha.SelectedDate.Value.ToString();
             return new string[]
             {
                 v.TextBoxNombre.Text,
-                v.DatePickerFecha.SelectedDate == null || v.DatePickerFecha.SelectedDate.Value.Date == Fecha.Date ? string.Empty : v.DatePickerFecha.SelectedDate.Value.ToString(),
-                v.ComboPago.SelectedValue is Guid g ? g.ToString() : Guid.Empty.ToString()
+                fecha,
+                v.ComboPago.SelectedValue is Guid g ? g.ToString() : Guid.Empty.ToString(),
+                fecha
             };
         }
     }
