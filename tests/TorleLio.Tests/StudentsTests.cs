@@ -1,0 +1,56 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using System.Threading.Tasks;
+using Dal;
+using Xunit;
+
+namespace TorleLio.Tests
+{
+    public class StudentsTests
+    {
+        private sealed class FakeDb : RealProxy
+        {
+            public readonly List<(string Metodo, object[] Args)> Llamadas = new List<(string, object[])>();
+
+            public FakeDb() : base(typeof(IDbAccess)) { }
+
+            public IDbAccess Db => (IDbAccess)GetTransparentProxy();
+
+            public override IMessage Invoke(IMessage msg)
+            {
+                var call = (IMethodCallMessage)msg;
+                Llamadas.Add((call.MethodName, call.Args));
+                object r = call.MethodName == "SqlSelectDTAsync" ? Task.FromResult(new DataTable()) : null;
+                return new ReturnMessage(r, null, 0, call.LogicalCallContext, call);
+            }
+        }
+
+        [Fact]
+        public async Task StudentSearchJoinsConditionsOnTheRecordRowAndFillsTheFilters()
+        {
+            var fake = new FakeDb();
+            var P = new dbAccess.BusquedaClientes(fake.Db, "Aux.dbo.");
+            P.AddSql("@L_Activo <0 or C.CliActivo=@L_Activo");
+            P.AddSql(@"and (@P_Tipo is null or
+                        exists(SELECT null from {prefijo}TipCli Z Where Z.CliId=C.CliId{0}))");
+            P.AddSql("@P_Apellido1 is null or C.CliApellido1 like @P_Apellido1+'%'");
+            P.AddParam(true, "@L_Activo", 1);
+            P.AddParam(true, "@P_Apellido1", "Gar");
+
+            await P.SqlSelectDTAsync();
+
+            string sql = (string)fake.Llamadas.Single(l => l.Metodo == "SqlSelectDTAsync").Args[0];
+            Assert.StartsWith(CliFichaViewModel.WPaginarFotoGrande, sql);
+            Assert.Contains("FROM Clientes C WHERE 1 = 1 and (@L_Activo <0 or C.CliActivo=@L_Activo) and (@P_Tipo is null or", sql);
+            Assert.Contains("from Aux.dbo.TipCli Z Where Z.CliId=C.CliId and Z.TipId=@P_Tipo))", sql);
+            Assert.EndsWith("and (@P_Apellido1 is null or C.CliApellido1 like @P_Apellido1+'%')", sql);
+            Assert.DoesNotContain("{", sql);
+            var nulos = fake.Llamadas.Where(l => l.Metodo == "AddParam" && l.Args.Length == 2).Select(l => (string)l.Args[0]).ToList();
+            Assert.Equal(new[] { "@P_Tipo" }, nulos);
+        }
+    }
+}
