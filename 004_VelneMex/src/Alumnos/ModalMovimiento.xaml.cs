@@ -18,8 +18,9 @@ namespace VelneMex.Alumnos
 
         /// <summary>
         /// Devuelve { descripción, fecha, FPaId, fecha } en texto, vacío lo que no cambia, o null si se
-        /// cancela; la cuarta, no vacía, pide recargar los movimientos (cambian de fecha). Un cargo facturado no cambia de fecha. MovId, MovConId y SecId identifican el
-        /// movimiento en la llamada; el que graba es quien llama.
+        /// cancela; la cuarta, no vacía, pide recargar los movimientos (cambian de fecha). Un cargo
+        /// facturado no cambia de fecha. MovId, MovConId y SecId identifican el movimiento en la
+        /// llamada; el que graba es quien llama.
         /// </summary>
         public static string[] Abre(bool IsPag, bool IsArqMov, bool IsFacCargo, string Nombre, DateTime Fecha, object FPaId, Guid MovId, Guid MovConId, Guid SecId)
         {
