@@ -71,21 +71,22 @@ namespace TorleLio
 
         public BusquedaClientes getDatosClientes(object Leng)
         {
-            Dal.IDbAccess P = getDatosGenerales(false);
+            BusquedaClientes P = new BusquedaClientes(getDatosGenerales(false), BBDDAux);
             P.AddParam("@Leng", Leng);
-            return new BusquedaClientes(P, BBDDAux);
+            return P;
         }
 
         /// <summary>
         /// Búsqueda de clientes: la ficha de CliFichaViewModel con las condiciones dadas unidas con AND;
-        /// {prefijo} es BBDDAux, {0} y {1} filtran tipo y sección, y un @P_ no dado vale NULL.
+        /// {prefijo} es BBDDAux, {0} y {1} filtran tipo y sección, y un @P_ no dado vale NULL. Cada consulta
+        /// vuelve a dar todos los parámetros, con el último valor de cada nombre.
         /// </summary>
         public sealed class BusquedaClientes
         {
             private readonly Dal.IDbAccess db;
             private readonly string prefijo;
             private readonly List<string> condiciones = new List<string>();
-            private readonly HashSet<string> parametros = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            private readonly Dictionary<string, Action> parametros = new Dictionary<string, Action>(StringComparer.OrdinalIgnoreCase);
 
             public BusquedaClientes(Dal.IDbAccess Db, string Prefijo)
             {
@@ -95,17 +96,9 @@ namespace TorleLio
 
             public void AddSql(string Condicion) => condiciones.Add(Condicion.Trim());
 
-            public void AddParam(string Nombre, object Valor)
-            {
-                parametros.Add(Nombre.TrimStart('@'));
-                db.AddParam(Nombre, Valor);
-            }
+            public void AddParam(string Nombre, object Valor) => parametros[Nombre.TrimStart('@')] = () => db.AddParam(Nombre, Valor);
 
-            public void AddParam(bool Condicion, string Nombre, object Valor)
-            {
-                parametros.Add(Nombre.TrimStart('@'));
-                db.AddParam(Condicion, Nombre, Valor);
-            }
+            public void AddParam(bool Condicion, string Nombre, object Valor) => parametros[Nombre.TrimStart('@')] = () => db.AddParam(Condicion, Nombre, Valor);
 
             public Task<DataTable> SqlSelectDTAsync()
             {
@@ -113,7 +106,9 @@ namespace TorleLio
                 foreach (string c in condiciones)
                     sql += c.StartsWith("and ", StringComparison.OrdinalIgnoreCase) ? " " + c : " and (" + c + ")";
                 foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(sql, @"@P_\w+"))
-                    if (parametros.Add(m.Value.Substring(1))) db.AddParam(m.Value, DBNull.Value);
+                    if (!parametros.ContainsKey(m.Value.Substring(1))) AddParam(m.Value, DBNull.Value);
+                db.ClearParam();
+                foreach (Action a in parametros.Values) a();
                 return db.SqlSelectDTAsync(string.Format(sql.Replace("{prefijo}", prefijo), " and Z.TipId=@P_Tipo", " and Z.SecId=@P_Seccion", string.Empty));
             }
         }

@@ -51,6 +51,14 @@ namespace TorleLio.Tests
             Assert.DoesNotContain("{", sql);
             var nulos = fake.Llamadas.Where(l => l.Metodo == "AddParam" && l.Args.Length == 2).Select(l => (string)l.Args[0]).ToList();
             Assert.Equal(new[] { "@P_Tipo" }, nulos);
+
+            // The second search (BuscarClientes retries with a shorter DNI) gives every parameter again, with its last value.
+            fake.Llamadas.Clear();
+            P.AddParam("@P_Apellido1", "Ga");
+            await P.SqlSelectDTAsync();
+            Assert.Equal("ClearParam", fake.Llamadas[0].Metodo);
+            var dados = fake.Llamadas.Where(l => l.Metodo == "AddParam").Select(l => l.Args[l.Args.Length - 2] + "=" + l.Args[l.Args.Length - 1]).ToList();
+            Assert.Equal(new[] { "@L_Activo=1", "@P_Apellido1=Ga", "@P_Tipo=" }, dados);
         }
     }
 }
