@@ -195,6 +195,7 @@ namespace TorleLio
 
         public Task ordenRow(string campo, Guid Id, DirOrden direccion, string tabla, string filtro, int posicion)
         {
+            if (tabla == string.Empty) { tabla = campo; campo = string.Empty; }
             return Task.Run(() => new OrderPositionUpdater { Owner = this, Column = campo, ParentId = Id, Direction = direccion, TableName = tabla, Filter = filtro, Position = posicion }.UpdatePositions());
         }
 
