@@ -11,6 +11,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using TorleLio;
+using Dal.Tests;
 using Xunit;
 
 namespace TorleLio.Tests
@@ -18,46 +19,6 @@ namespace TorleLio.Tests
     public class InvoicesTests
     {
         private static readonly XNamespace Ns = "https://tempuri.org/";
-
-        /// <summary>SQL web service on localhost: answers each call (operation, sql, parameters) from a function.</summary>
-        private sealed class ServicioSql : IDisposable
-        {
-            public readonly List<(string Operacion, string Sql, Dictionary<string, string> Parametros)> Llamadas = new List<(string, string, Dictionary<string, string>)>();
-            private readonly HttpListener listener = new HttpListener();
-            public readonly string Url;
-
-            public ServicioSql(Func<string, string, string> respuesta)
-            {
-                var libre = new TcpListener(IPAddress.Loopback, 0);
-                libre.Start();
-                int puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
-                libre.Stop();
-                Url = "http://localhost:" + puerto + "/";
-                listener.Prefixes.Add(Url);
-                listener.Start();
-                Task.Run(() =>
-                {
-                    while (listener.IsListening)
-                    {
-                        HttpListenerContext ctx;
-                        try { ctx = listener.GetContext(); } catch { return; }
-                        XElement op = XDocument.Load(ctx.Request.InputStream).Descendants().First(e => e.Name.LocalName == "Body").Elements().First();
-                        string sql = (string)op.Element(Ns + "sql");
-                        lock (Llamadas)
-                            Llamadas.Add((op.Name.LocalName, sql, op.Descendants(Ns + "Parametro").ToDictionary(p => (string)p.Element(Ns + "Nombre"), p => (string)p.Element(Ns + "Valor"))));
-                        XNamespace soap = "http://schemas.xmlsoap.org/soap/envelope/";
-                        var sobre = new XElement(soap + "Envelope", new XElement(soap + "Body",
-                            new XElement(Ns + (op.Name.LocalName + "Response"), new XElement(Ns + (op.Name.LocalName + "Result"), respuesta(op.Name.LocalName, sql)))));
-                        byte[] cuerpo = Encoding.UTF8.GetBytes(sobre.ToString());
-                        ctx.Response.ContentType = "text/xml; charset=utf-8";
-                        ctx.Response.OutputStream.Write(cuerpo, 0, cuerpo.Length);
-                        ctx.Response.Close();
-                    }
-                });
-            }
-
-            public void Dispose() => listener.Close();
-        }
 
         private static string Tabla(params (string Columna, Type Tipo, object Valor)[] campos)
         {
@@ -72,7 +33,7 @@ namespace TorleLio.Tests
         }
 
         /// <summary>A dbAccess that reaches the SQL web service at the given url (its constructor would open the server socket).</summary>
-        private static dbAccess Db(ServicioSql servicio)
+        private static dbAccess Db(FakeSqlWs servicio)
         {
             WebRequest.DefaultWebProxy = null;
             var db = (dbAccess)FormatterServices.GetUninitializedObject(typeof(dbAccess));
@@ -85,7 +46,7 @@ namespace TorleLio.Tests
         public async Task PickedCustomerOrSupplierGivesItsNameTaxIdAndAddressId()
         {
             Guid dirId = Guid.NewGuid();
-            using (var servicio = new ServicioSql((op, sql) => sql.Contains("FROM Clientes")
+            using (var servicio = new FakeSqlWs((op, sql) => sql.Contains("FROM Clientes")
                 ? Tabla(("CliId", typeof(Guid), null))
                 : Tabla(("DirId", typeof(Guid), dirId), ("DirNombre", typeof(string), "Autos Sur SL"), ("DirDni", typeof(string), "B12345678"))))
             {
@@ -104,7 +65,7 @@ namespace TorleLio.Tests
         public void ChargesOfTheInvoiceAreLinkedThroughParameters()
         {
             Guid fraId = Guid.NewGuid(), car1 = Guid.NewGuid(), car2 = Guid.NewGuid();
-            using (var servicio = new ServicioSql((op, sql) => "2"))
+            using (var servicio = new FakeSqlWs((op, sql) => "2"))
             {
                 int filas = Db(servicio).SetAlumnosCargosSinFacturar(fraId, "'" + car1 + "', '" + car2 + "'");
 

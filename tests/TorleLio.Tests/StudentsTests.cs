@@ -12,27 +12,10 @@ namespace TorleLio.Tests
 {
     public class StudentsTests
     {
-        private sealed class FakeDb : RealProxy
-        {
-            public readonly List<(string Metodo, object[] Args)> Llamadas = new List<(string, object[])>();
-
-            public FakeDb() : base(typeof(IDbAccess)) { }
-
-            public IDbAccess Db => (IDbAccess)GetTransparentProxy();
-
-            public override IMessage Invoke(IMessage msg)
-            {
-                var call = (IMethodCallMessage)msg;
-                Llamadas.Add((call.MethodName, call.Args));
-                object r = call.MethodName == "SqlSelectDTAsync" ? Task.FromResult(new DataTable()) : null;
-                return new ReturnMessage(r, null, 0, call.LogicalCallContext, call);
-            }
-        }
-
         [Fact]
         public async Task StudentSearchJoinsConditionsOnTheRecordRowAndFillsTheFilters()
         {
-            var fake = new FakeDb();
+            var fake = new Dal.Tests.FakeDb((metodo, args) => metodo == "SqlSelectDTAsync" ? Task.FromResult(new DataTable()) : null);
             var P = new dbAccess.BusquedaClientes(fake.Db, "Aux.dbo.");
             P.AddSql("@L_Activo <0 or C.CliActivo=@L_Activo");
             P.AddSql(@"and (@P_Tipo is null or
