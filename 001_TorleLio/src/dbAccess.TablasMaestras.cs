@@ -96,8 +96,8 @@ namespace TorleLio
 
         #region Combos de tablas maestras
 
-        /// <summary>Tipos de permiso de los filtros de las tablas maestras: solo los activos.</summary>
-        public Task<DataTable> getComboPermisoTipos() => getComboPermisoTipos(true);
+        /// <summary>Tipos de permiso de los filtros de las tablas maestras, con su código (TipCode, el PTiCode de los listados) como Value.</summary>
+        public Task<DataTable> getComboPermisoTipos() => TmSelect("MultiProductoTipos", "SELECT TipCode AS Value, " + sqlFormatter.SqlIdiomaField("TipDesc") + " AS Display FROM MultiProductoTipos WHERE TipId <> @Vacio ORDER BY TipDesc", "@Vacio", Guid.Empty);
         /// <summary>Permisos de todos los tipos (PTiCode negativo).</summary>
         public Task<DataTable> getComboPermisos(bool Activo, bool Defecto = false) => getComboPermisos(Activo, Defecto, -1);
         public Task<DataTable> getComboNumeraciones(bool Activo) => TmSelect("Numeraciones", "SELECT NumId AS Value, NumNombre AS Display FROM Numeraciones WHERE @Activo = 0 OR NumActivo = 1 ORDER BY NumNombre", "@Activo", Activo);

@@ -24,8 +24,24 @@ namespace VelneMex
             return dt;
         }
 
+        /// <summary>
+        /// Las consultas de combos de dbAccess devuelven la clave y el texto como _KEY y _VALUE;
+        /// los combos y las listas leen Value y Display.
+        /// </summary>
+        public static DataTable Nombres(DataTable dt)
+        {
+            if (dt == null)
+                return null;
+            if (dt.Columns.Contains("_KEY") && !dt.Columns.Contains("Value"))
+                dt.Columns["_KEY"].ColumnName = "Value";
+            if (dt.Columns.Contains("_VALUE") && !dt.Columns.Contains("Display"))
+                dt.Columns["_VALUE"].ColumnName = "Display";
+            return dt;
+        }
+
         public static void AddTodt(string Display, object Value, DataTable dt, bool Arriba = false)
         {
+            Nombres(dt);
             DataRow dt2 = dt.NewRow();
             dt2["Display"] = Display;
             dt2["Value"] = Value;
@@ -63,6 +79,7 @@ namespace VelneMex
 
         public static void AddComboTodas(DataTable dt, string Display = "Todas", object Value = null)
         {
+            Nombres(dt);
             DataRow dt2 = dt.NewRow();
             dt2["Display"] = Display;
             if (Value == null)
@@ -75,6 +92,7 @@ namespace VelneMex
 
         public static void CargaCombo(ComboBox Combo, DataTable dt, bool CargarDefecto = true, bool AsignaCampo = true)
         {
+            Nombres(dt);
             if (AsignaCampo)
             {
                 if (Combo.DisplayMemberPath != "Display")
@@ -93,6 +111,7 @@ namespace VelneMex
 
         public static void CargaComboTexto(ComboBox Combo, DataTable dt, string Campo = "Display", string Filtro = "")
         {
+            Nombres(dt);
 
             // Only Unchanged rows are listed, so rows added or edited and not yet accepted are
             // left out.
@@ -117,7 +136,7 @@ namespace VelneMex
 
         public static void CargaItemsSource(ItemsControl mListBox, DataTable dt, EventHandler mEventHandler = null, Invocador mInvocador = null)
         {
-            mListBox.ItemsSource = dt.DefaultView;
+            mListBox.ItemsSource = Nombres(dt).DefaultView;
             if(mEventHandler != null)
                 mEventHandler(mListBox, new System.EventArgs());
             mInvocador?.Inc();
@@ -125,7 +144,7 @@ namespace VelneMex
         }
         public static void CargaItemsSource(DataGridComboBoxColumn mListBox, DataTable dt, EventHandler mEventHandler = null, Invocador mInvocador = null)
         {
-            mListBox.ItemsSource = dt.DefaultView;
+            mListBox.ItemsSource = Nombres(dt).DefaultView;
             if (mEventHandler != null)
                 mEventHandler(mListBox, new System.EventArgs());
             mInvocador?.Inc();
@@ -133,7 +152,7 @@ namespace VelneMex
         }
         public async static void CargaItemsSourceAsync(ItemsControl mListBox, Task<DataTable> tdt, EventHandler mEventHandler = null, Invocador mInvocador = null)
         {
-            DataTable dt = await tdt;
+            DataTable dt = Nombres(await tdt);
             mListBox.ItemsSource = dt.DefaultView;
             mEventHandler?.Invoke(mListBox, new System.EventArgs());
             mInvocador?.Inc();
@@ -142,7 +161,7 @@ namespace VelneMex
 
         public async static void CargaItemsSourceAsync(DataGridComboBoxColumn mListBox, Task<DataTable> tdt, EventHandler mEventHandler = null, Invocador mInvocador = null)
         {
-            DataTable dt = await tdt;
+            DataTable dt = Nombres(await tdt);
             mListBox.ItemsSource = dt.DefaultView;
             mEventHandler?.Invoke(mListBox, new System.EventArgs());
             mInvocador?.Inc();
@@ -218,6 +237,8 @@ namespace VelneMex
         {
             ComboRadioSeleccion seleccion = new ComboRadioSeleccion();
             RadioButton rbDefecto = null;
+            object idDefecto = null;
+            Nombres(dt);
             mPanel.Children.Clear();
             foreach (DataRow item in dt.Rows)
             {
@@ -235,7 +256,10 @@ namespace VelneMex
                     // Only the first visible row becomes the fallback, because later matches set
                     // Id and stop this branch.
                     if (seleccion.Id == null)
+                    {
                         rbDefecto = rb;
+                        idDefecto = item["Value"];
+                    }
 
                     if (ValorSeleccionado != null)
                     {
@@ -261,10 +285,8 @@ namespace VelneMex
             }
             if (seleccion.Id == null && rbDefecto != null)
             {
-                // The fallback builds a Guid from the first visible row's Tag, so this path throws
-                // when Value is not a Guid string; with no visible rows nothing is checked and Id
-                // stays null.
-                seleccion.Id = new Guid(rbDefecto.Tag.ToString());
+                // With no visible rows nothing is checked and Id stays null.
+                seleccion.Id = idDefecto;
                 seleccion.Nombre = rbDefecto.Content.ToString();
                 rbDefecto.IsChecked = true;
             }

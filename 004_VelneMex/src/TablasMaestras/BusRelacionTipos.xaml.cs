@@ -41,7 +41,7 @@ namespace VelneMex.TablasMaestras
             AsignarDataGrid(DataGrid1, await DbCore.getBusRelacionTipos(PTiCode, ComboActivo.SelectedIndex), true, false);
             // One radio button per permit type, with PTiCode preselected; the chosen name feeds
             // PTiNombre.
-            var combo = ComboUtils.ComboToRadio(await DbCore.getComboPermisoTipos(true, false), PanelFiltro, PTiCode, Rb_Click);
+            var combo = ComboUtils.ComboToRadio(await DbCore.getComboPermisoTipos(), PanelFiltro, PTiCode, Rb_Click);
             PTiNombre = combo.Nombre;
 
             FiltroTexto = "Tipo de permiso: " + combo.Nombre + (ComboActivo.SelectedIndex >= 0 ? ", Activos: " + ComboActivo.Text : "");
