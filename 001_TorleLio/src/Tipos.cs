@@ -176,8 +176,10 @@ namespace TorleLio
     }
 
     /// <summary>
-    /// Cliente de tuautoescuela.net. Las credenciales son las de la configuración de la autoescuela;
-    /// la definición de la API remota no está en el repositorio, así que las llamadas fallan con un error claro.
+    /// Sustituto del cliente de tuautoescuela.net: el servicio externo y su API no están aquí ni los
+    /// describe el código, así que cada operación devuelve un resultado vacío de su tipo (tabla sin
+    /// filas, diccionario vacío, cadena vacía, 0, false) sin llamar a nada. Las credenciales son las
+    /// de la configuración de la autoescuela.
     /// </summary>
     public class TuAutoescuelaReader
     {
@@ -225,7 +227,10 @@ namespace TorleLio
         {
             if (!Configurado) throw new InvalidOperationException("tuautoescuela.net no está configurado.");
             parametros.Clear();
-            throw new NotSupportedException("tuautoescuela.net: la API remota no está disponible (" + operacion + ").");
+            if (typeof(T) == typeof(string)) return (T)(object)string.Empty;
+            if (typeof(T) == typeof(DataTable)) return (T)(object)new DataTable(operacion);
+            if (typeof(T) == typeof(Dictionary<string, string>)) return (T)(object)new Dictionary<string, string>();
+            return default(T);
         }
     }
 
@@ -248,10 +253,22 @@ namespace TorleLio
     {
         public static PassPolicity Usuarios = new PassPolicity();
 
-        /// <summary>Vuelve a la política por defecto de Dal, con los intentos fallidos ya registrados.</summary>
+        /// <summary>Política de los usuarios (cadena de PassPolicity.LoadPolicity) que envía el servicio.</summary>
+        public string StringUsuarios { get; set; }
+
+        /// <summary>
+        /// Pide al servicio la política de los usuarios con el checksum de la cargada y la carga si trae una;
+        /// los intentos fallidos ya registrados se conservan.
+        /// </summary>
         public static void Inicia()
         {
-            Usuarios = new PassPolicity();
+            PassPolicities Servidor = BaseWS.WS.getPassPolicity(PassPolicity.GetCheckSum(Usuarios.StringPolicity));
+            if (!string.IsNullOrEmpty(Servidor?.StringUsuarios))
+            {
+                PassPolicity Nueva = new PassPolicity();
+                Nueva.LoadPolicity(Servidor.StringUsuarios);
+                Usuarios = Nueva;
+            }
         }
     }
 

@@ -129,19 +129,8 @@ namespace TorleLio
             return guidSuplido;
         }
 
-        /// <summary>Idiomas de la aplicación, por el sufijo de los campos traducidos.</summary>
-        public Task<DataTable> getComboIdiomas()
-        {
-            DataTable dt = new DataTable("Idiomas");
-            dt.Columns.Add("Value", typeof(string));
-            dt.Columns.Add("Display", typeof(string));
-            dt.Rows.Add("es", "Español");
-            dt.Rows.Add("en", "English");
-            dt.Rows.Add("pt", "Português");
-            dt.Rows.Add("it", "Italiano");
-            dt.Rows.Add("fr", "Français");
-            return Task.FromResult(dt);
-        }
+        /// <summary>Idiomas de la aplicación: los que tienen traducciones (Traducciones.TraIdioma).</summary>
+        public Task<DataTable> getComboIdiomas() => TmSelect("Idiomas", "SELECT DISTINCT TraIdioma AS Value, TraIdioma AS Display FROM Traducciones ORDER BY TraIdioma");
 
         /// <summary>Vehículos; ConActivo trae la columna Activo con la que el combo oculta los de baja.</summary>
         public Task<DataTable> getComboVehiculos(bool activos = true, bool ConActivo = false)

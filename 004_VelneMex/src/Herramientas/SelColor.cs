@@ -7,7 +7,8 @@ namespace VelneMex.Herramientas
 {
     /// <summary>
     /// Tema de la aplicación: claro u oscuro, color principal ("Default" o uno de la lista) y si se tiñe la
-    /// pantalla principal. Cada cambio se guarda y se aplica con MainWindow.AplicaTema.
+    /// pantalla principal. Cada cambio se guarda y se aplica con MainWindow.AplicaTema (el teñido, con
+    /// MenuPrincipal.AplicaTenirFondo).
     /// </summary>
     public class SelColor : Base
     {
@@ -28,7 +29,7 @@ namespace VelneMex.Herramientas
             CheckBox Claro = new CheckBox { Content = Traduce("Tema claro"), IsChecked = mw.TemaClaro, Margin = new Thickness(10) };
             Claro.Click += (s, e) => { mw.TemaClaro = Claro.IsChecked == true; mw.AplicaTema(); };
             CheckBox Tenir = new CheckBox { Content = Traduce("Teñir la pantalla principal"), IsChecked = mw.TemaTenirPrincipal, Margin = new Thickness(10) };
-            Tenir.Click += (s, e) => { mw.TemaTenirPrincipal = Tenir.IsChecked == true; mw.AplicaTema(); };
+            Tenir.Click += (s, e) => { mw.TemaTenirPrincipal = Tenir.IsChecked == true; Principal.MenuPrincipal.Current?.AplicaTenirFondo(); };
 
             WrapPanel Panel = new WrapPanel();
             foreach (string Color in Colores)

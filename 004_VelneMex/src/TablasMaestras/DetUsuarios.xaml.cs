@@ -46,7 +46,7 @@ namespace VelneMex.TablasMaestras
                 return false;
             }
             // A new user starts with the default password from the user password policy.
-            DrBase["UsuPassword"] = DbCore.PassPolicitiesUsuarios.GetDefaultPass(true);
+            DrBase["UsuPassword"] = DbCore.PassPolicitiesUsuarios.GetDefaultPass();
             await GDomicilio1.CargaTelefonos(this);
 
             if (TabUsuarios.SoloProfesores) {
@@ -146,7 +146,7 @@ namespace VelneMex.TablasMaestras
         }
 
         public async static void ReiniciaPassword() {
-            var pass = PassPolicities.Usuarios.GetDefaultPass(false);
+            var pass = PassPolicities.Usuarios.GetDefaultPass();
             // The dialog shows the default password, so the user can be told it directly.
             if (await Alertas.Pregunta($"¿Desea reiniciar la contraseña a su valor por defecto: {pass}\n\nEs obligatorio el cambio en su primer uso") == MahApps.Metro.Controls.Dialogs.MessageDialogResult.Affirmative) {
                 DbCore.setUsuDefaultPass(DbCore.IdSeleccionado);
