@@ -187,9 +187,9 @@ namespace TorleLio
                 "@ConId", ConId, "@PTiCode", PTiCode);
         }
 
-        public Task<DataTable> getDetPreguntaRespuestas(Guid PrgId) => TmSelect("PreguntaRespuestas", "SELECT * FROM PreguntaRespuestas WHERE PrRPrgId = @PrgId ORDER BY PrROrden", "@PrgId", PrgId);
+        public Task<DataTable> getDetPreguntaRespuestas(Guid PrgId) => TmSelect("PreguntaRespuestas", "SELECT PrRId, PrRPrgId, PrRRespuesta, PrROrden FROM PreguntaRespuestas WHERE PrRPrgId = @PrgId ORDER BY PrROrden", "@PrgId", PrgId);
         public Task<DataTable> getDetRelacionGrupos(Guid ReTId) => TmSelect("RelacionGrupos", "SELECT * FROM RelacionGrupos WHERE ReGReTId = @ReTId ORDER BY ReGOrden", "@ReTId", ReTId);
-        public Task<DataTable> getDetTarifaOpciones(Guid TarId) => TmSelect("TarifaOpciones", "SELECT * FROM TarifaOpciones WHERE TaOTarId = @TarId ORDER BY TaOOrden", "@TarId", TarId);
+        public Task<DataTable> getDetTarifaOpciones(Guid TarId) => TmSelect("TarifaOpciones", "SELECT TaOId, TaOTarId, TaONombre, TaOOrden, TaOContrato FROM TarifaOpciones WHERE TaOTarId = @TarId ORDER BY TaOOrden", "@TarId", TarId);
         public Task<DataTable> getDetUsuarioVehiculos(Guid UsuId) => TmSelect("UsuarioVehiculos", "SELECT * FROM UsuarioVehiculos WHERE UsVUsuId = @UsuId ORDER BY UsVPerId, UsVOrden", "@UsuId", UsuId);
 
         /// <summary>Horarios del usuario: los habituales (sin fechas) o los puntuales (con fecha de inicio).</summary>
