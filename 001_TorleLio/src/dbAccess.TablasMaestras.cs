@@ -366,7 +366,7 @@ namespace TorleLio
         /// <summary>Vuelve la contraseña del usuario a la de la política, que obliga a cambiarla en su primer uso.</summary>
         public int setUsuDefaultPass(Guid UsuId)
         {
-            return TmExec("UPDATE Usuarios SET UsuPassword = @Pass WHERE UsuId = @UsuId", "@Pass", PassPolicities.Usuarios.GetDefaultPass(true), "@UsuId", UsuId);
+            return TmExec("UPDATE Usuarios SET UsuPassword = @Pass WHERE UsuId = @UsuId", "@Pass", PassPolicities.Usuarios.GetDefaultPass(), "@UsuId", UsuId);
         }
 
         /// <summary>Graba la tabla (una serie ya numerada en el servidor); 1 si se grabó.</summary>
