@@ -96,8 +96,8 @@ namespace TorleLio
 
         #region Combos de tablas maestras
 
-        /// <summary>Tipos de permiso de los filtros de las tablas maestras: solo los activos.</summary>
-        public Task<DataTable> getComboPermisoTipos() => getComboPermisoTipos(true);
+        /// <summary>Tipos de permiso de los filtros de las tablas maestras, con su código (TipCode, el PTiCode de los listados) como Value.</summary>
+        public Task<DataTable> getComboPermisoTipos() => TmSelect("MultiProductoTipos", "SELECT TipCode AS Value, " + sqlFormatter.SqlIdiomaField("TipDesc") + " AS Display FROM MultiProductoTipos WHERE TipId <> @Vacio ORDER BY TipDesc", "@Vacio", Guid.Empty);
         /// <summary>Permisos de todos los tipos (PTiCode negativo).</summary>
         public Task<DataTable> getComboPermisos(bool Activo, bool Defecto = false) => getComboPermisos(Activo, Defecto, -1);
         public Task<DataTable> getComboNumeraciones(bool Activo) => TmSelect("Numeraciones", "SELECT NumId AS Value, NumNombre AS Display FROM Numeraciones WHERE @Activo = 0 OR NumActivo = 1 ORDER BY NumNombre", "@Activo", Activo);
@@ -129,19 +129,8 @@ namespace TorleLio
             return guidSuplido;
         }
 
-        /// <summary>Idiomas de la aplicación, por el sufijo de los campos traducidos.</summary>
-        public Task<DataTable> getComboIdiomas()
-        {
-            DataTable dt = new DataTable("Idiomas");
-            dt.Columns.Add("Value", typeof(string));
-            dt.Columns.Add("Display", typeof(string));
-            dt.Rows.Add("es", "Español");
-            dt.Rows.Add("en", "English");
-            dt.Rows.Add("pt", "Português");
-            dt.Rows.Add("it", "Italiano");
-            dt.Rows.Add("fr", "Français");
-            return Task.FromResult(dt);
-        }
+        /// <summary>Idiomas de la aplicación: los que tienen traducciones (Traducciones.TraIdioma).</summary>
+        public Task<DataTable> getComboIdiomas() => TmSelect("Idiomas", "SELECT DISTINCT TraIdioma AS Value, TraIdioma AS Display FROM Traducciones ORDER BY TraIdioma");
 
         /// <summary>Vehículos; ConActivo trae la columna Activo con la que el combo oculta los de baja.</summary>
         public Task<DataTable> getComboVehiculos(bool activos = true, bool ConActivo = false)
@@ -198,9 +187,9 @@ namespace TorleLio
                 "@ConId", ConId, "@PTiCode", PTiCode);
         }
 
-        public Task<DataTable> getDetPreguntaRespuestas(Guid PrgId) => TmSelect("PreguntaRespuestas", "SELECT * FROM PreguntaRespuestas WHERE PrRPrgId = @PrgId ORDER BY PrROrden", "@PrgId", PrgId);
+        public Task<DataTable> getDetPreguntaRespuestas(Guid PrgId) => TmSelect("PreguntaRespuestas", "SELECT PrRId, PrRPrgId, PrRRespuesta, PrROrden FROM PreguntaRespuestas WHERE PrRPrgId = @PrgId ORDER BY PrROrden", "@PrgId", PrgId);
         public Task<DataTable> getDetRelacionGrupos(Guid ReTId) => TmSelect("RelacionGrupos", "SELECT * FROM RelacionGrupos WHERE ReGReTId = @ReTId ORDER BY ReGOrden", "@ReTId", ReTId);
-        public Task<DataTable> getDetTarifaOpciones(Guid TarId) => TmSelect("TarifaOpciones", "SELECT * FROM TarifaOpciones WHERE TaOTarId = @TarId ORDER BY TaOOrden", "@TarId", TarId);
+        public Task<DataTable> getDetTarifaOpciones(Guid TarId) => TmSelect("TarifaOpciones", "SELECT TaOId, TaOTarId, TaONombre, TaOOrden, TaOContrato FROM TarifaOpciones WHERE TaOTarId = @TarId ORDER BY TaOOrden", "@TarId", TarId);
         public Task<DataTable> getDetUsuarioVehiculos(Guid UsuId) => TmSelect("UsuarioVehiculos", "SELECT * FROM UsuarioVehiculos WHERE UsVUsuId = @UsuId ORDER BY UsVPerId, UsVOrden", "@UsuId", UsuId);
 
         /// <summary>Horarios del usuario: los habituales (sin fechas) o los puntuales (con fecha de inicio).</summary>
@@ -377,7 +366,7 @@ namespace TorleLio
         /// <summary>Vuelve la contraseña del usuario a la de la política, que obliga a cambiarla en su primer uso.</summary>
         public int setUsuDefaultPass(Guid UsuId)
         {
-            return TmExec("UPDATE Usuarios SET UsuPassword = @Pass WHERE UsuId = @UsuId", "@Pass", PassPolicities.Usuarios.GetDefaultPass(true), "@UsuId", UsuId);
+            return TmExec("UPDATE Usuarios SET UsuPassword = @Pass WHERE UsuId = @UsuId", "@Pass", PassPolicities.Usuarios.GetDefaultPass(), "@UsuId", UsuId);
         }
 
         /// <summary>Graba la tabla (una serie ya numerada en el servidor); 1 si se grabó.</summary>
