@@ -531,7 +531,7 @@ namespace TorleLio
         }
 
         /// <summary>Usuarios: profesores de teórica y/o práctica (licencia) si se piden, activos salvo inactivo, y de la sección seleccionada si SoloSeccion.</summary>
-        public Task<DataTable> getComboUsuariosAsync(bool activos = true, bool profesores = false, bool licencia = false, bool inactivo = false, bool SoloSeccion = false)
+        public Task<DataTable> getComboUsuariosAsync(bool activos = true, bool profesores = false, bool licencia = false, bool inactivo = false, bool SoloSeccion = false, bool previo = false, bool instructores = false)
         {
             IDbAccess db = CreateDbAccess(false);
             db.AddParam("@SecId", SecIdSeleccionada);

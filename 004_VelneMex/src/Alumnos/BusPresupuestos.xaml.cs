@@ -32,7 +32,7 @@ namespace VelneMex.Alumnos
         protected override async Task OnLoaded()
         {
             //Tipo permiso
-            PTiNombre = ComboUtils.ComboToRadio(await DbCore.getComboPermisoTipos(true, false), PanelFiltroTipo, PTiCode, Rb_Click).Nombre;
+            PTiNombre = ComboUtils.ComboToRadio(await DbCore.getComboPermisoTipos(), PanelFiltroTipo, PTiCode, Rb_Click).Nombre;
 
             await base.OnLoaded();
 

@@ -105,7 +105,7 @@ namespace VelneMex.Relaciones
                 // cache.
                 Filtro.drFiltro["JptId"] = DbCore.Cache.drSeccion["SecJptId"];
                 Filtro.DataContext = Filtro.dtFiltro.DefaultView[0];
-                ComboUtils.CargaComboAsync(ComboPTi, DbCore.getComboPermisoTipos(true, false), null, true, null, true);
+                ComboUtils.CargaComboAsync(ComboPTi, DbCore.getComboPermisoTipos(), null, true, null, true);
                 ComboUtils.CargaComboAsync(ComboJefatura, DbCore.getComboJefaturas(true), null, true, null, true);
                 // Deferred so the search runs after the first load has finished; the date
                 // reference is set first so the initial search covers from one month back.

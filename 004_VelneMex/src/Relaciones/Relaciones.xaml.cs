@@ -293,7 +293,7 @@ namespace VelneMex.Relaciones
         /// </summary>
         protected override void ContentRendered()
         {
-            ComboUtils.CargaComboAsync(ComboPTi, DbCore.getComboPermisoTipos(true, false), delegate { ComboPTi.SelectedIndex = 0; });
+            ComboUtils.CargaComboAsync(ComboPTi, DbCore.getComboPermisoTipos(), delegate { ComboPTi.SelectedIndex = 0; });
 
             ComboUtils.CargaComboAsync(ComboJefatura ,DbCore.getComboJefaturas(true) , delegate
             {

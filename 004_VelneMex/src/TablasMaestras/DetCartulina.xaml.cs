@@ -31,7 +31,7 @@ namespace VelneMex.TablasMaestras {
         protected override async Task CargaDatos() {
             ComboUtils.CargaItemsSourceAsync(ComboVehiculo, DbCore.getComboVehiculos(activos: true), null, null);
             ComboUtils.CargaItemsSourceAsync(ComboUsuario, DbCore.getComboUsuariosAsync(
-                activos: true, profesores: true, licencia: false
+                previo: false, activos: true, profesores: true, licencia: false, instructores: false
                 ), null, null);
 
             DataTable dtUsuarioEstado = ComboUtils.DtVacio("Alta", "V");
