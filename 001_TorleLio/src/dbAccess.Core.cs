@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -86,10 +87,11 @@ namespace TorleLio
             return await BaseWS.WS.AutoescuelaDeAltaAsync(BBDD);
         }
 
-        /// <summary>Si existe la base local de la autoescuela seleccionada o, sin selección, alguna base local.</summary>
+        /// <summary>Si existe la base local de la autoescuela seleccionada o, sin selección, alguna base local (en modo servicio web, apuntada en configBBDD).</summary>
         public Task<bool> HayBBDDLocal()
         {
-            return Task.Run(() => HayBBDD ? SqlServerLocal.ExisteBBDDLocal(BBDD)
+            return Task.Run(() => EsSqlWS ? GetBBDDLocalNoAsync().Rows.Cast<System.Data.DataRow>().Any(r => !HayBBDD || r["Value"].ToString() == BBDD)
+                : HayBBDD ? SqlServerLocal.ExisteBBDDLocal(BBDD)
                 : Directory.Exists(DirAppData) && Directory.GetFiles(DirAppData, "*.mdf").Length > 0);
         }
 
