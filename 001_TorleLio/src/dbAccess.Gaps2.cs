@@ -200,10 +200,7 @@ namespace TorleLio
 
         private DataTable GetBBDDLocalSync()
         {
-            IDbAccess db = CreateDbAccess(true);
-            db.AddSql("SELECT name FROM sys.databases WHERE name = @BBDD");
-            db.AddParam("BBDD", BBDD);
-            return db.SqlSelectDT();
+            return GetBBDDLocalNoAsync();
         }
 
         private DataTable LoadDatabases()

@@ -150,6 +150,22 @@ namespace TorleLio
             return GetRandomNewsAsync(false);
         }
 
+        /// <summary>La fila de la autoescuela seleccionada (Autoescuelas: AutNombre, AutMsg...).</summary>
+        public Task<DataTable> getAutoescuelaBBDD()
+        {
+            IDbAccess db = CreateDbAccess(false);
+            db.AddParam("@BBDD", BBDD);
+            return db.SqlSelectDTAsync("SELECT * FROM Autoescuelas WHERE AutBBDD = @BBDD");
+        }
+
+        /// <summary>La fila del partner de la autoescuela seleccionada (Partners: ParAbreviatura, ParLogo...).</summary>
+        public Task<DataTable> getPartnerBBDD()
+        {
+            IDbAccess db = CreateDbAccess(false);
+            db.AddParam("@BBDD", BBDD);
+            return db.SqlSelectDTAsync("SELECT P.* FROM Partners AS P INNER JOIN Autoescuelas AS A ON A.AutParCode = P.ParCode WHERE A.AutBBDD = @BBDD");
+        }
+
         /// <summary>Conexiones recientes a la autoescuela (LogFAlta, _SecIdentificador, _UsuIdentificador), del servicio.</summary>
         public Task<DataTable> getInicioConexiones()
         {

@@ -282,7 +282,7 @@ namespace VelneMex.Principal
                 if (App.Cerrando || !DbCore.HayBBDD || !DbCore.IsLogin)
                     return;
 
-                var dt = await DbCore.getPartner();
+                var dt = await DbCore.getPartnerBBDD();
                 // Branding applies only when exactly one partner row is returned; otherwise the
                 // tiles keep their XAML state.
                 if (dt.Rows.Count == 1)
@@ -530,7 +530,7 @@ namespace VelneMex.Principal
             if (App.Cerrando || !DbCore.HayBBDD || !DbCore.IsLogin)
                 return;
 
-            var dt = await DbCore.getAutoescuela();
+            var dt = await DbCore.getAutoescuelaBBDD();
             if (dt != null && dt.Rows.Count > 0)
             {
                 DataRow dr = dt.Rows[0];
