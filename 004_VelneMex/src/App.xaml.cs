@@ -25,6 +25,14 @@ namespace VelneMex
                 Shutdown();
                 return;
             }
+            // Tras una actualización, AutoUpdate pasa el acceso como /Autologin="usuario contraseña /EsReinicio".
+            string Autologin = args.FirstOrDefault(a => a.StartsWith("/Autologin=", StringComparison.OrdinalIgnoreCase));
+            if (Autologin != null)
+            {
+                string[] Acceso = Autologin.Substring("/Autologin=".Length).Replace(" /EsReinicio", string.Empty).Trim('"').Split(new[] { ' ' }, 2);
+                Inicio.Login.UsuarioInicio = Acceso[0];
+                Inicio.Login.PasswordInicio = Acceso.Length > 1 ? Acceso[1] : string.Empty;
+            }
             new VelneMex.MainWindow().Show();
         }
 

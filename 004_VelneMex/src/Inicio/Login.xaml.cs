@@ -307,6 +307,7 @@ namespace VelneMex.Inicio
                 DbCore.BBDD = UltBBDD;
                 DbCore.SecIdSeleccionada = UltSeccion;
                 DbCore.UsuIdSeleccionada = r.UsuId;
+                await DbCore.Privilegios.Inicia();
                 await DbCore.RegistraLogin(false);
                 ((MainWindow)MainWindow.Current).CargaPersonalizacion(true);
                 ((MainWindow)MainWindow.Current).BackNavegacion(true);
@@ -365,6 +366,7 @@ namespace VelneMex.Inicio
                 if (SeccionDefecto(UltBBDD) == Guid.Empty) SeccionDefecto(UltBBDD, (Guid)ComboSeccion.SelectedValue);
                 DbCore.SecIdSeleccionada = UltSeccion;
                 DbCore.UsuIdSeleccionada = r.UsuId;
+                await DbCore.Privilegios.Inicia();
 
                 // Mensaje de cambiar contraseña pasados X días
                 if (!string.IsNullOrEmpty(r.MensajeCambioPassword))
