@@ -614,12 +614,12 @@ namespace TorleLio.WS
         [OperationContract(Action = "https://tempuri.org/getConfigInt", ReplyAction = "*")]
         Task<int> getConfigIntAsync(string BBDD, string CfgCode);
 
-        // Sin XmlSerializerFormat: XmlSerializer no admite Dictionary ni DataRow.
+        // Sin XmlSerializerFormat: XmlSerializer no admite Dictionary.
         [OperationContract(Action = "https://tempuri.org/SincroSubir", ReplyAction = "*")]
         Task SincroSubir(System.Collections.Generic.Dictionary<string, string> Datos, Guid LdbId, string BBDDAlias);
 
         [OperationContract(Action = "https://tempuri.org/sincronizadorEnviar", ReplyAction = "*")]
-        bool sincronizadorEnviar(DataRow DrHashTable, Guid LdbId, string BBDDAlias, Guid NextLdbId, DateTime FechaHora, byte[] BytesZip, Guid[] LdbIds, int[] LdtIds);
+        bool sincronizadorEnviar(DataTable DtHashTable, Guid LdbId, string BBDDAlias, Guid NextLdbId, DateTime FechaHora, byte[] BytesZip, Guid[] LdbIds, int[] LdtIds);
 
         [OperationContract(Action = "https://tempuri.org/SynDescargarTablasFijas", ReplyAction = "*")]
         Task<System.Xml.XmlDocument> SynDescargarTablasFijas(Guid LdbId, string AppVersion, string CheckSums, Guid LdbIdSync, bool Completo);

@@ -881,9 +881,18 @@ namespace TorleLio.WS
             return base.Channel.SincroSubir(Datos, LdbId, BBDDAlias);
         }
 
+        public bool sincronizadorEnviar(DataTable DtHashTable, Guid LdbId, string BBDDAlias, Guid NextLdbId, DateTime FechaHora, byte[] BytesZip, Guid[] LdbIds, int[] LdtIds)
+        {
+            return base.Channel.sincronizadorEnviar(DtHashTable, LdbId, BBDDAlias, NextLdbId, FechaHora, BytesZip, LdbIds, LdtIds);
+        }
+
+        /// <summary>La fila viaja en una tabla SynTxn de su esquema: el serializador de WCF no admite DataRow.</summary>
         public bool sincronizadorEnviar(DataRow DrHashTable, Guid LdbId, string BBDDAlias, Guid NextLdbId, DateTime FechaHora, byte[] BytesZip, Guid[] LdbIds, int[] LdtIds)
         {
-            return base.Channel.sincronizadorEnviar(DrHashTable, LdbId, BBDDAlias, NextLdbId, FechaHora, BytesZip, LdbIds, LdtIds);
+            DataTable Tabla = DrHashTable.Table.Clone();
+            Tabla.TableName = "SynTxn";
+            Tabla.Rows.Add(DrHashTable.ItemArray);
+            return sincronizadorEnviar(Tabla, LdbId, BBDDAlias, NextLdbId, FechaHora, BytesZip, LdbIds, LdtIds);
         }
 
         public Task<System.Xml.XmlDocument> SynDescargarTablasFijas(Guid LdbId, string AppVersion, string CheckSums, Guid LdbIdSync, bool Completo)
