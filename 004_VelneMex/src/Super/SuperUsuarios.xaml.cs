@@ -15,6 +15,7 @@ namespace VelneMex.Super
         {
             InitializeComponent();
             Tabla = string.Empty;
+            DbCore.IdSeleccionado = DbCore.ConstanteNuevoId;
             conBtnAceptar = false;
             conBtnCancelar = false;
             conBtnImprimir = false;
