@@ -58,17 +58,19 @@ namespace TorleLio.Tests
         }
 
         [Fact]
-        public void InstalledSchoolsListHoldsEverySavedSchoolBeforeOneIsChosen()
+        public void InstalledSchoolsListHoldsEverySavedSchoolWhicheverScreenSavedIt()
         {
             string r = (string)EnDominioConfigurado(() =>
             {
                 dbAccess db = ModoServicioWeb();
                 ConfigLocal.Write("configBBDD", "BBDD1", "AE001", ConCheckSum.Si);
-                ConfigLocal.Write("configBBDD", "BBDD3", "AE003", ConCheckSum.Si);
+                // Instalación (BusAutoescuelas) saves and checks the slots with Encrypt.
+                ConfigLocal.Write("configBBDD", "BBDD3", "AE003", ConCheckSum.Encrypt);
                 DataTable dt = db.GetBBDDLocal().Result;
-                AppDomain.CurrentDomain.SetData("r", string.Join(",", dt.Rows.Cast<DataRow>().Select(x => x["Value"])));
+                AppDomain.CurrentDomain.SetData("r", string.Join(",", dt.Rows.Cast<DataRow>().Select(x => x["Value"]))
+                    + " " + ConfigLocal.Read("configBBDD", "BBDD1", string.Empty, ConCheckSum.Encrypt));
             });
-            Assert.Equal("AE001,AE003", r);
+            Assert.Equal("AE001,AE003 AE001", r);
         }
 
         [Fact]

@@ -154,10 +154,12 @@ namespace TorleLio
                 case ConCheckSum.Si:
                 case ConCheckSum.Dialogo:
                     int i = Texto.LastIndexOf('|');
-                    if (i < 0) return null;
+                    // configBBDD se escribe con Si (MainWindow, LisAE) y con Encrypt (BusAutoescuelas): se lee de las dos formas.
+                    if (i < 0) return CheckSum == ConCheckSum.Si ? Desprotege(Grupo, Clave, Texto, ConCheckSum.Encrypt) : null;
                     string valor = Texto.Substring(0, i);
                     return Suma(Grupo, Clave, valor) == Texto.Substring(i + 1) ? valor : null;
                 case ConCheckSum.Encrypt:
+                    if (Texto.Contains("|")) return Desprotege(Grupo, Clave, Texto, ConCheckSum.Si);
                     return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(Texto), null, DataProtectionScope.CurrentUser));
                 default:
                     return Texto;
