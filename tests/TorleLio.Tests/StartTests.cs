@@ -9,6 +9,9 @@ using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
+// The tests share the settings file under the test host's home (test.runsettings).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TorleLio.Tests
 {
     public class StartTests
@@ -32,7 +35,7 @@ namespace TorleLio.Tests
 
         private static dbAccess ModoServicioWeb()
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", (string)AppDomain.CurrentDomain.GetData("dir"));
+            File.Delete(ConfigLocal.Fichero);
             var db = (dbAccess)FormatterServices.GetUninitializedObject(typeof(dbAccess));
             db.EsSqlWS = true;
             db.BBDD = string.Empty;

@@ -78,6 +78,7 @@ namespace VelneMex.Controles
                 dt = await tdt;
             }
 
+            ComboUtils.Nombres(dt);
             if (dt.Rows.Count == 0)
             {
                 // An empty list cancels the dialog, but the code still continues to the loop

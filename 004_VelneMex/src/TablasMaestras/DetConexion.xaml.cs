@@ -13,6 +13,7 @@ namespace VelneMex.TablasMaestras
         {
             InitializeComponent();
             Tabla = string.Empty;
+            DbCore.IdSeleccionado = DbCore.ConstanteNuevoId;
             conBtnAceptar = false;
             conBtnCancelar = false;
             conBtnImprimir = false;
