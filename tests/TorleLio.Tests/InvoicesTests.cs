@@ -20,7 +20,7 @@ namespace TorleLio.Tests
     {
         private static readonly XNamespace Ns = "https://tempuri.org/";
 
-        private static string Tabla(params (string Columna, Type Tipo, object Valor)[] campos)
+        internal static string Tabla(params (string Columna, Type Tipo, object Valor)[] campos)
         {
             var dt = new DataTable("T");
             foreach (var c in campos) dt.Columns.Add(c.Columna, c.Tipo);
@@ -33,7 +33,7 @@ namespace TorleLio.Tests
         }
 
         /// <summary>A dbAccess that reaches the SQL web service at the given url (its constructor would open the server socket).</summary>
-        private static dbAccess Db(FakeSqlWs servicio)
+        internal static dbAccess Db(FakeSqlWs servicio)
         {
             WebRequest.DefaultWebProxy = null;
             var db = (dbAccess)FormatterServices.GetUninitializedObject(typeof(dbAccess));
