@@ -941,12 +941,12 @@ namespace TorleLio
                         sqlFormatter.Concatena(ref strpreguntas, sqlFormatter.ToSql(PrfId), ",", true, string.Empty);
                     }
                     Fin = Fin.AddHours(23).AddMinutes(59).AddSeconds(59);
-                    P.AddSql("Select *, Usrcod, UsrValor from {prefijo}horariosmoviles H" +
+                    P.AddSql(("Select *, Usrcod, UsrValor from {prefijo}horariosmoviles H" +
                         " Left join {prefijo}Parametros on (PrfId =-1 or H.Prfid = Parametros.PrfId)" +
                         " inner join {prefijo}PerUsr U on U.PrfUsuId = H.PrfUsuid" +
                         " and(Usrcod = 'NOMBRE' or Usrcod = 'ORDEN' or Usrcod = 'COLOR1' or Usrcod ='COLOR2')" +
                         " Where(PrfusuId is not null and H.PrfUsuid in(" + strpreguntas + ") and VigenciaDesde < = " + sqlFormatter.ToSql(Ini) +
-                        " And VigenciaHasta>" + sqlFormatter.ToSql(Fin) + ")");
+                        " And VigenciaHasta>" + sqlFormatter.ToSql(Fin) + ")").Replace("{prefijo}", BBDDAux));
                     Dt = P.SqlSelectDTCache();
                 }
             }
@@ -975,7 +975,7 @@ namespace TorleLio
                     {
                         sqlFormatter.Concatena(ref strpreguntas, sqlFormatter.ToSql(PrfId), ",", true, string.Empty);
                     }
-                    P.AddSql("Select DesdeHora2 from {prefijo}horariosmoviles H Where H.PrfUsuid in(" + strpreguntas + ") order by VigenciaDesde desc ");
+                    P.AddSql(("Select DesdeHora2 from {prefijo}horariosmoviles H Where H.PrfUsuid in(" + strpreguntas + ") order by VigenciaDesde desc ").Replace("{prefijo}", BBDDAux));
                     Dt = P.SqlSelectDTCache();
 
                     if (Dt.Rows.Count == 0)
@@ -1045,9 +1045,10 @@ namespace TorleLio
                     {
                         sqlFormatter.Concatena(ref strpreguntas, sqlFormatter.ToSql(PrfId), ",", true, string.Empty);
                     }
-                    P.AddSql(@"select PrfUsuId,Prfnombre,PrfApellido1,PrfApellido2,Prfcodigo from {prefijo}PerUsr U INNER JOIN {prefijo}Perfiles P ON U.PRFID=P.PRFID 
+                    P.AddSql((@"select PrfUsuId,Prfnombre,PrfApellido1,PrfApellido2,Prfcodigo from {prefijo}PerUsr U INNER JOIN {prefijo}Perfiles P ON U.PRFID=P.PRFID 
                     WHERE (U.PrfusuId in(" + strpreguntas + @")) and SecId = @SecId and PrfusuEsProf = 1 and(PrfDesde <= getDate() And PrfLimite >= getDate())
-                    and Prfactivo=1 order by PrfApellido1,PrfApellido2");
+                    and Prfactivo=1 order by PrfApellido1,PrfApellido2").Replace("{prefijo}", BBDDAux));
+                    P.AddParam("@SecId", SecIdSeleccionada);
                     return await P.SqlSelectDTAsync();
                 }
 
@@ -1074,8 +1075,9 @@ namespace TorleLio
                     {
                         sqlFormatter.Concatena(ref strpreguntas, sqlFormatter.ToSql(VehId), ",", true, string.Empty);
                     }
-                    P.AddSql(@" select VehId,VehMatricula,VehAlias,VehNumBastidor from {prefijo}Vehiculos V WHERE vehid in(" + strpreguntas + @") and SecId = @SecId
-                    and (VehFecha_Baja is NULL or VehFecha_Baja='19000101' ) and (VigenciaHasta>getdate()) order by veh_alias");
+                    P.AddSql((@" select VehId,VehMatricula,VehAlias,VehNumBastidor from {prefijo}Vehiculos V WHERE vehid in(" + strpreguntas + @") and SecId = @SecId
+                    and (VehFecha_Baja is NULL or VehFecha_Baja='19000101' ) and (VigenciaHasta>getdate()) order by veh_alias").Replace("{prefijo}", BBDDAux));
+                    P.AddParam("@SecId", SecIdSeleccionada);
                     return await P.SqlSelectDTAsync();
                 }
 
@@ -1130,6 +1132,9 @@ namespace TorleLio
                 if (ParaImpresion)
                 {
                     strSql = strSql + ", SrvDatos1 as Notas ";
+                    strSql = strSql + @", U.PrfUsuId ClaPrfUsuId, C.VehId ClaVehId, ClaCfechaentrada ClaFecha, datediff(d, '19000101', ClaCfechaentrada) % 7 + 1 _ClaDiaSem,
+                        ltrim(rtrim(isnull(Cl.CliNombre, '') + ' ' + isnull(Cl.CliApellido1, '') + ' ' + isnull(Cl.CliApellido2, ''))) _CliNombreCompleto,
+                        datediff(mi, ClaCfechaentrada, CLAFHASTA) ClaMinutos, SrvDatos1 ClaObs ";
                 }
 
                 strSql = strSql + @" from {prefijo}ZonClaves C 
@@ -1159,7 +1164,7 @@ namespace TorleLio
                     strSql = strSql + "And V.VehId in(" + StrVehiculos + ")";
                 }
 
-                P.AddSql(strSql);
+                P.AddSql(strSql.Replace("{prefijo}", BBDDAux));
 
 
                 DataTable Dt = P.SqlSelectDT();

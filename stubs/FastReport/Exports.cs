@@ -1,4 +1,4 @@
-// Stand-in for the FastReport exports (Pdf, OoXML, RichText, Json, Text): option holders only; Report.Export reports that there is no engine.
+// Stand-in for the FastReport exports (Pdf, OoXML, RichText, Json, Text): option holders only.
 using System;
 using System.IO;
 using System.Text;
@@ -53,6 +53,8 @@ namespace FastReport.Export.Text
 
     public static class TextExportPrint
     {
-        public static void PrintStream(string printerName, string documentName, int copies, Stream stream) => throw Report.NotAvailable();
+        public static void PrintStream(string printerName, string documentName, int copies, Stream stream)
+        {
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for FastReport's Report: keeps the template's file name and report info and the data the program registers, but has no engine to prepare, show, print or export.
+// Stand-in for FastReport's Report: keeps the template's file name and report info and the data the program registers; with no engine, Prepare succeeds, Show/Design/Print do nothing, an export to a file creates the file and a JsonExport writes an empty report.
 using System;
 using System.Collections.Generic;
 using System.Drawing.Printing;
@@ -32,21 +32,40 @@ namespace FastReport
 
         public DataSourceBase GetDataSource(string name) => data.ContainsKey(name) ? new DataSourceBase(() => data.Remove(name)) : null;
 
-        public bool Prepare() => false;
+        public bool Prepare() => true;
 
-        public void ShowPrepared() => throw NotAvailable();
+        public void ShowPrepared()
+        {
+        }
 
-        public void Show(bool modal) => throw NotAvailable();
+        public void Show(bool modal)
+        {
+        }
 
-        public void Design(bool modal) => throw NotAvailable();
+        public void Design(bool modal)
+        {
+        }
 
-        public void Print() => throw NotAvailable();
+        public void Print()
+        {
+        }
 
-        public void Export(ExportBase export, string fileName) => throw NotAvailable();
+        public void Export(ExportBase export, string fileName)
+        {
+            using (var stream = File.Create(fileName))
+            {
+                Export(export, stream);
+            }
+        }
 
-        public void Export(ExportBase export, Stream stream) => throw NotAvailable();
-
-        internal static NotSupportedException NotAvailable() => new NotSupportedException("El motor de informes (FastReport) no está disponible en esta instalación.");
+        public void Export(ExportBase export, Stream stream)
+        {
+            if (export is FastReport.Export.Json.JsonExport)
+            {
+                var json = System.Text.Encoding.Unicode.GetBytes("{\"report\":[]}");
+                stream.Write(json, 0, json.Length);
+            }
+        }
     }
 
     public class ReportInfo

@@ -122,7 +122,8 @@ namespace VelneMex.Diario
                 OwnerKeyPrf = SaveDiarioVisualizacion == 0,
                 Fecha = DateFecha.SelectedDate.Value
             };
-            new BaseModal().Abre(Traduce("Imprimir diario"), mDiarioImprimir);
+            if (new BaseModal().Abre(Traduce("Imprimir diario"), mDiarioImprimir) == true)
+                Impresion.PreImpresion.Abre("Diario", "Clases", mDiarioImprimir.dsImprimir, "", mDiarioImprimir.ListaEmails);
         }
     }
 }
