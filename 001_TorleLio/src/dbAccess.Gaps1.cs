@@ -372,56 +372,111 @@ namespace TorleLio
             int NSerie, object SecId, int Filtro2, DateTime Desde, DateTime Hasta, object UsuId, bool NoImp, bool Imp, bool ReImp)
         {
             IDbAccess P = getDatosGenerales(false);
-            P.AddParam(ValId != Guid.Empty, "@ValId", ValId);
-            P.AddParam(VLiId != Guid.Empty, "@VLiId", VLiId);
-            P.AddParam(CliId != Guid.Empty, "@CliId", CliId);
-            P.AddParam("@SecId", SecId);
-            P.AddParam("@UsuId", UsuId);
-            P.AddParam(NSerie > 0, "@NSerie", NSerie);
-            P.AddParam("@Desde", Desde);
-            P.AddParam("@Hasta", Hasta);
-            string impresos = (NoImp ? "0," : "") + (Imp ? "1," : "") + (ReImp ? "2," : "");
-            return P.SqlSelectDT("SELECT V.*, L.* FROM Vales V INNER JOIN ValesLineas L ON L.ValId = V.ValId"
-                + " WHERE (@ValId IS NULL OR V.ValId = @ValId) AND (@VLiId IS NULL OR L.VLiId = @VLiId) AND (@CliId IS NULL OR V.CliId = @CliId)"
-                + " AND (@SecId IS NULL OR V.SecId = @SecId) AND (@UsuId IS NULL OR V.UsuId = @UsuId) AND (@NSerie IS NULL OR V.ValNSerie = @NSerie)"
-                + " AND V.ValFecha BETWEEN @Desde AND @Hasta AND V.ValImpreso IN (" + impresos + "-1)");
+            System.Text.StringBuilder sql = new System.Text.StringBuilder("SELECT V.CliId, V.ValId, L.VLiId, C._CliIdentificador, V.ValFecha, V.ValNSerie, L.VLiNombre, L.VLiUnidades, L.Activo,"
+                + " I.VImFecha, I.VImUsuario, CONVERT(bit, CASE WHEN I.Veces > 1 THEN 1 ELSE 0 END) AS VImReImp"
+                + " FROM Vales AS V INNER JOIN ValesLineas AS L ON L.ValId = V.ValId INNER JOIN vistaClientes AS C ON C.CliId = V.CliId"
+                + " OUTER APPLY (SELECT MAX(VImFecha) AS VImFecha, MAX(VImUsuario) AS VImUsuario, COUNT(*) AS Veces FROM ValesImpresiones WHERE VImVLiId = L.VLiId) AS I WHERE 1 = 1");
+            RelRango(P, sql, Filtro == 1 ? "I.VImFecha" : "V.ValFecha", Desde, Hasta);
+            RelFiltro(P, sql, "V.ValId", ValId);
+            RelFiltro(P, sql, "L.VLiId", VLiId);
+            RelFiltro(P, sql, "V.CliId", CliId);
+            RelFiltro(P, sql, "C.CliTipId", TipId);
+            RelFiltro(P, sql, "C.CliPerId", PerId);
+            RelFiltro(P, sql, "C.CliTarId", TarId);
+            RelFiltro(P, sql, "L.VLiConId", ConId);
+            RelFiltro(P, sql, "V.SecId", SecId);
+            RelFiltro(P, sql, "V.UsuId", UsuId);
+            if (NSerie > 0) RelFiltro(P, sql, "V.ValNSerie", NSerie);
+            List<string> impresos = new List<string>();
+            if (NoImp) impresos.Add("I.Veces = 0");
+            if (Imp) impresos.Add("I.Veces = 1");
+            if (ReImp) impresos.Add("I.Veces > 1");
+            sql.Append(" AND (" + (impresos.Count == 0 ? "1 = 0" : string.Join(" OR ", impresos)) + ") ORDER BY V.ValFecha, L.VLiId");
+            return P.SqlSelectDT(sql.ToString());
         }
 
+        /// <summary>
+        /// Saldo de vales por alumno y concepto de vale: vales comprados menos clases dadas. Filtro 1 pide la última clase en el periodo,
+        /// 2 el último vale, 3 ambos; Negativo/Positivo, solo uno de ellos, deja los saldos de ese signo.
+        /// </summary>
         private DataTable getValesPendientes(int Filtro, object TipId, object PerId, object GruId, object TarId, object ConId, int Activo, object SecId,
             int Filtro2, DateTime Desde, DateTime Hasta, bool Negativo, bool Positivo)
         {
             IDbAccess P = getDatosGenerales(false);
-            P.AddParam("@SecId", SecId);
-            P.AddParam("@Desde", Desde);
-            P.AddParam("@Hasta", Hasta);
-            string saldo = Negativo == Positivo ? string.Empty : Negativo ? " HAVING SUM(L.VLiUnidades) < 0" : " HAVING SUM(L.VLiUnidades) > 0";
-            return P.SqlSelectDT("SELECT V.CliId, SUM(L.VLiUnidades) AS Pendientes FROM Vales V INNER JOIN ValesLineas L ON L.ValId = V.ValId"
-                + " WHERE (@SecId IS NULL OR V.SecId = @SecId) AND V.ValFecha BETWEEN @Desde AND @Hasta GROUP BY V.CliId" + saldo);
+            System.Text.StringBuilder sql = new System.Text.StringBuilder("SELECT C.CliId, C._CliIdentificador, Co.ConId, Co.ConNombre, V.Vales, K.Clases, V.Vales - K.Clases AS Pendientes, V.UltimoVale, K.UltimaClase"
+                + " FROM vistaClientes AS C CROSS JOIN Conceptos AS Co"
+                + " CROSS APPLY (SELECT COUNT(*) AS Vales, MAX(Va.ValFecha) AS UltimoVale FROM ValesLineas AS L INNER JOIN Vales AS Va ON Va.ValId = L.ValId WHERE Va.CliId = C.CliId AND L.VLiConId = Co.ConId) AS V"
+                + " CROSS APPLY (SELECT COUNT(*) AS Clases, MAX(Cl.ClaFecha) AS UltimaClase FROM Clases AS Cl WHERE Cl.ClaCliId = C.CliId AND Cl.ClaConId = Co.ConId) AS K"
+                + " WHERE Co.ConVale = 1 AND (V.Vales > 0 OR K.Clases > 0)");
+            if (Filtro == 1 || Filtro == 3) RelRango(P, sql, "K.UltimaClase", Desde, Hasta);
+            if (Filtro == 2 || Filtro == 3) RelRango(P, sql, "V.UltimoVale", Desde, Hasta);
+            RelFiltro(P, sql, "C.CliTipId", TipId);
+            RelFiltro(P, sql, "C.CliPerId", PerId);
+            RelFiltro(P, sql, "C.CliGruId", GruId);
+            RelFiltro(P, sql, "C.CliTarId", TarId);
+            RelFiltro(P, sql, "Co.ConId", ConId);
+            RelFiltro(P, sql, "C.CliSecId", SecId);
+            if (Activo >= 0) RelFiltro(P, sql, "C.CliActivo", Activo == 1);
+            if (Negativo != Positivo) sql.Append(Negativo ? " AND V.Vales - K.Clases < 0" : " AND V.Vales - K.Clases > 0");
+            return P.SqlSelectDT(sql + " ORDER BY C._CliIdentificador, Co.ConNombre");
         }
 
+        /// <summary>
+        /// Clases solapadas (más entidades que plazas del profesor, o del vehículo), por profesor o vehículo y día;
+        /// NoAutorizado deja solo las pendientes de autorizar, sin fechas, profesor, vehículo ni zona (la pantalla los oculta).
+        /// </summary>
         private DataTable getSolapamientoDiario(DateTime Desde, DateTime Hasta, object PrfUsuId, object VehId, object ZonId, bool EsVehiculo, bool NoAutorizado)
         {
             IDbAccess P = getDatosGenerales(false);
-            P.AddParam("@Desde", Desde);
-            P.AddParam("@Hasta", Hasta);
-            P.AddParam("@ZonId", ZonId);
-            return P.SqlSelectDT("SELECT Z.* FROM ZonClaves Z WHERE Z.ClaFdesde < @Hasta AND Z.ClaFhasta > @Desde AND (@ZonId IS NULL OR Z.ClaZonId = @ZonId)"
-                + (NoAutorizado ? " AND Z.L_Autorizado = 0" : string.Empty)
-                + (EsVehiculo ? " AND Z.ClaNV < (SELECT COUNT(*) FROM AgCalEntidades WHERE ClaIdNV = Z.ClaId)" : " AND Z.ClaNP < (SELECT COUNT(*) FROM AgCalEntidades WHERE ClaIdNP = Z.ClaId)"));
+            string Num = EsVehiculo ? "NV" : "NP";
+            System.Text.StringBuilder sql = new System.Text.StringBuilder("SELECT Z.CliId, Z.ClaId, Z.ClaPrfUId AS ClaPrfUsuId, U.PrfUsuTitulo AS _PrfUsuIdentificador, U.PrfUsuTitulo AS Profesor,"
+                + " Z.VehId AS ClaVehId, V.VehAlias AS _VehNombre, CAST(CAST(Z.ClaFdesde AS date) AS datetime) AS ClaFecha, Z.ClaFdesde AS _ClaFecha,"
+                + " DATEDIFF(minute, Z.ClaFdesde, Z.ClaFhasta) AS ClaMinutos, Z.L_Autorizado AS ClaSolapado, Z.ClaCEsCode,"
+                + " LTRIM(RTRIM(ISNULL(Cl.CliNombre, '') + ' ' + ISNULL(Cl.CliApellido1, '') + ' ' + ISNULL(Cl.CliApellido2, ''))) AS Cliente"
+                + " FROM ZonClaves AS Z LEFT JOIN PerUsr AS U ON U.PrfUsuId = Z.ClaPrfUId LEFT JOIN Vehiculos AS V ON V.VehId = Z.VehId"
+                + " LEFT JOIN Clientes AS Cl ON Cl.CliId = Z.CliId"
+                + " WHERE Z.Cla" + Num + " < (SELECT COUNT(*) FROM AgCalEntidades WHERE ClaId" + Num + " = Z.ClaId)"
+                + (EsVehiculo ? " AND Z.VehId IS NOT NULL" : " AND Z.ClaPrfUId IS NOT NULL"));
+            if (NoAutorizado)
+                sql.Append(" AND Z.L_Autorizado = 0");
+            else
+            {
+                RelRango(P, sql, "Z.ClaFdesde", Desde, Hasta);
+                RelFiltro(P, sql, "Z.ClaPrfUId", PrfUsuId);
+                RelFiltro(P, sql, "Z.VehId", VehId);
+                RelFiltro(P, sql, "Z.ClaZonId", ZonId);
+            }
+            return P.SqlSelectDT(sql + (EsVehiculo ? " ORDER BY Z.VehId, ClaFecha, Z.ClaFdesde" : " ORDER BY Z.ClaPrfUId, ClaFecha, Z.ClaFdesde"));
         }
 
+        /// <summary>Clases del periodo; TipoAgrupado 1 por alumno, 2 por profesor, 3 por días y profesor, con Numero las clases de cada grupo.</summary>
         private DataTable getHisDiario(DateTime Desde, DateTime Hasta, object PrfUsuId, object PerId, object ConId, object SecId, object TipId, object TarId,
             object ZonId, string Estados, object UsuId, int TipoAgrupado)
         {
             IDbAccess P = getDatosGenerales(false);
-            P.AddParam("@Desde", Desde);
-            P.AddParam("@Hasta", Hasta);
-            P.AddParam("@SecId", SecId);
-            P.AddParam("@UsuId", UsuId);
-            P.AddParam("@ZonId", ZonId);
-            string estados = string.IsNullOrEmpty(Estados) ? string.Empty : " AND ClaCEsCode IN (" + string.Join(",", Estados.Split(',').Select(e => int.Parse(e.Trim()))) + ")";
-            return P.SqlSelectDT("SELECT * FROM Clases WHERE ClaFInicio BETWEEN @Desde AND @Hasta AND (@SecId IS NULL OR ClaSecId = @SecId)"
-                + " AND (@UsuId IS NULL OR ClaUsuId = @UsuId) AND (@ZonId IS NULL OR ClaZonId = @ZonId)" + estados + " ORDER BY ClaFInicio");
+            System.Text.StringBuilder where = new System.Text.StringBuilder(" WHERE 1 = 1");
+            RelRango(P, where, "Cl.ClaFecha", Desde, Hasta);
+            RelFiltro(P, where, "Cl.ClaPrfUsuId", PrfUsuId);
+            RelFiltro(P, where, "C.CliPerId", PerId);
+            RelFiltro(P, where, "Cl.ClaConId", ConId);
+            RelFiltro(P, where, "Cl.ClaSecId", SecId);
+            RelFiltro(P, where, "C.CliTipId", TipId);
+            RelFiltro(P, where, "C.CliTarId", TarId);
+            RelFiltro(P, where, "Cl.ClaZonId", ZonId);
+            RelFiltro(P, where, "Cl.ClaUsuId", UsuId);
+            RelEnLista(P, where, "Cl.ClaCEsCode", Estados);
+            string from = " FROM Clases AS Cl INNER JOIN vistaClientes AS C ON C.CliId = Cl.ClaCliId LEFT OUTER JOIN Permisos AS P ON P.PerId = C.CliPerId"
+                + " LEFT OUTER JOIN Conceptos AS Co ON Co.ConId = Cl.ClaConId LEFT OUTER JOIN vistaUsuarios AS Prf ON Prf.UsuId = Cl.ClaPrfUsuId";
+            string clave = "Cl.ClaCEsCode, Cl.ClaConId, C.CliPerId, P.PerOrden, Co.ConOrden, P.PerNombre, Co.ConNombre";
+            string campos = "Cl.ClaCEsCode, Cl.ClaConId, C.CliPerId AS PerId, P.PerOrden, Co.ConOrden, P.PerNombre, Co.ConNombre, P.PerNombre + ' ' + Co.ConNombre AS _PerCon";
+            string[] grupos = { null, "Cl.ClaCliId, C._CliIdentificador", "Cl.ClaPrfUsuId, Prf._UsuIdentificador", "Cl.ClaPrfUsuId, Prf._UsuIdentificador, CAST(Cl.ClaFecha AS date)" };
+            string[] claves = { null, "Cl.ClaCliId AS CliId, C._CliIdentificador", "CAST(NULL AS uniqueidentifier) AS CliId, Cl.ClaPrfUsuId, Prf._UsuIdentificador AS _Profesor",
+                "CAST(NULL AS uniqueidentifier) AS CliId, Cl.ClaPrfUsuId, Prf._UsuIdentificador AS _Profesor, CAST(Cl.ClaFecha AS date) AS Fecha" };
+            string sql = TipoAgrupado > 0 && TipoAgrupado < grupos.Length
+                ? "SELECT " + claves[TipoAgrupado] + ", " + campos + ", COUNT(*) AS Numero" + from + where + " GROUP BY " + clave + ", " + grupos[TipoAgrupado] + " ORDER BY " + grupos[TipoAgrupado]
+                : "SELECT Cl.ClaCliId AS CliId, Cl.ClaId, Cl.ClaFecha, C._CliIdentificador, Cl.ClaPrfUsuId, Prf._UsuIdentificador AS _Profesor, U._UsuIdentificador AS _Usuario, Cl.ClaObs, "
+                  + campos + ", 1 AS Numero" + from + " LEFT OUTER JOIN vistaUsuarios AS U ON U.UsuId = Cl.ClaUsuId" + where + " ORDER BY Cl.ClaFecha";
+            return P.SqlSelectDT(sql);
         }
 
         #endregion
