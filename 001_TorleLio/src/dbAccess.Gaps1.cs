@@ -403,7 +403,7 @@ namespace TorleLio
             int Filtro2, DateTime Desde, DateTime Hasta, bool Negativo, bool Positivo)
         {
             IDbAccess P = getDatosGenerales(false);
-            System.Text.StringBuilder sql = new System.Text.StringBuilder("SELECT C.CliId, C._CliIdentificador, Co.ConId, Co.ConNombre, V.Vales, K.Clases, V.Vales - K.Clases AS Pendientes, V.UltimoVale, K.UltimaClase"
+            System.Text.StringBuilder sql = new System.Text.StringBuilder("SELECT C.CliId, C._CliIdentificador, Co.ConNombre, V.Vales, K.Clases, V.Vales - K.Clases AS Pendientes, V.UltimoVale, K.UltimaClase, Co.ConId"
                 + " FROM vistaClientes AS C CROSS JOIN Conceptos AS Co"
                 + " CROSS APPLY (SELECT COUNT(*) AS Vales, MAX(Va.ValFecha) AS UltimoVale FROM ValesLineas AS L INNER JOIN Vales AS Va ON Va.ValId = L.ValId WHERE Va.CliId = C.CliId AND L.VLiConId = Co.ConId) AS V"
                 + " CROSS APPLY (SELECT COUNT(*) AS Clases, MAX(Cl.ClaFecha) AS UltimaClase FROM Clases AS Cl WHERE Cl.ClaCliId = C.CliId AND Cl.ClaConId = Co.ConId) AS K"

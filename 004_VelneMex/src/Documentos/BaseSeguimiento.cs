@@ -55,13 +55,12 @@ namespace VelneMex.Documentos
                 Abre(DbCore.ConstanteNuevoId);
         }
 
-        /// <summary>Abre el seguimiento SegId (o uno nuevo del registro) y lo graba al cerrar.</summary>
+        /// <summary>Abre el seguimiento SegId (o uno nuevo del registro) y lo graba al aceptar.</summary>
         private async void Abre(Guid SegId)
         {
             var Campos = new CamposSeguimiento { SegId = SegId };
-            var Ventana = new Window { Content = Campos, Title = "Seguimiento", SizeToContent = SizeToContent.WidthAndHeight, Owner = Window.GetWindow(this) };
-            Ventana.Closing += (s, e) => Campos.Graba();
-            Ventana.ShowDialog();
+            if (new BaseModal().Abre("Seguimiento", new BaseControlModal { Content = Campos }) == true)
+                Campos.Graba();
             await OnLoaded();
         }
     }

@@ -18,7 +18,7 @@ namespace VelneMex.Enviar {
 
         // Privado
         private bool AutoEnvio = true;
-        private readonly bool MailCDO = TorleLio.ConfigLocal.Read("MailCDO", false);
+        private readonly bool MailCDO;
 
         private string PieEmail = string.Empty;
         public TiposEnvio TipoEnvio { get { return TiposEnvio.Email; } }
@@ -154,9 +154,10 @@ namespace VelneMex.Enviar {
             return await Task.Run(async () => {
                 // Leer el pie del EMail desde la sección del usuario conectado y añadirsela al body del Email
                 try {
-                    // The footer is appended once, so sending the same message again does not repeat it.
-                    string pie = "<br>" + RtfToHtml.ConvertRtfToHtml(PieEmail); if (!mMailMessage.Body.EndsWith(pie)) mMailMessage.Body += pie;
-                    // MailCDO comes from the local settings; without it Send runs.
+                    // The footer is appended on every call, so calling Enviar twice on the same
+                    // message adds it twice.
+                    mMailMessage.Body +=  "<br>" + RtfToHtml.ConvertRtfToHtml(PieEmail);
+                    // MailCDO is never assigned, so it stays false and Send always runs.
                     if (!MailCDO)
                         clienteSmtp.Send(mMailMessage);
                 } catch (Exception ex) {
