@@ -241,7 +241,7 @@ namespace TorleLio
             return dt;
         }
 
-        private string TablaReportesPersonales => string.IsNullOrEmpty(BBDDAux) ? "ReportesPersonales" : BBDDAux + ".dbo.ReportesPersonales";
+        public string TablaReportesPersonales => string.IsNullOrEmpty(BBDDAux) ? "ReportesPersonales" : BBDDAux + ".dbo.ReportesPersonales";
 
         public Task<DataTable> GetReportesPersonales(string GrupoReporte)
         {

@@ -1107,7 +1107,7 @@ namespace VelneMex.Impresion
                     BaseFastReport1.Visibility = Visibility.Hidden;
                     if (await Alertas.Pregunta("¿Está seguro de querer ELIMINAR?\n\n(No podrá deshacer esta acción)", Alertas.TiposPregunta.AceptarCancelar) == MessageDialogResult.Affirmative)
                     {
-                        if (await DbCore.delRow(DbCore.BBDDAux + ".dbo.ReportesPersonales", (Guid)drSel["RPeId"], "RPeId"))
+                        if (await DbCore.delRow(DbCore.TablaReportesPersonales, (Guid)drSel["RPeId"], "RPeId"))
                         {
                             Alertas.Toast("Eliminado con éxito", ToastTipos.Success);
                             CargarListadoReportes();
