@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using TorleLio;
+using Xunit;
+
+namespace TorleLio.Tests
+{
+    /// <summary>The SQL web service on a local port: records each statement with its parameters and answers an empty table.</summary>
+    public sealed class SqlWsLocal : IDisposable
+    {
+        private static readonly XNamespace Ns = "https://tempuri.org/";
+        private readonly HttpListener listener = new HttpListener();
+        public readonly List<(string Sql, Dictionary<string, string> Parametros)> Sentencias = new List<(string, Dictionary<string, string>)>();
+        public readonly dbAccess Db;
+
+        public SqlWsLocal()
+        {
+            var libre = new TcpListener(IPAddress.Loopback, 0);
+            libre.Start();
+            int puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
+            libre.Stop();
+            listener.Prefixes.Add("http://127.0.0.1:" + puerto + "/");
+            listener.Start();
+            Task.Run(Atiende);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "velnemex-tests-" + Guid.NewGuid()));
+            ConfigLocal.Write("Admin", "CadenaConexion", "Server=http://127.0.0.1:" + puerto + "/;Password=x");
+            ConfigLocal.Write("Admin", "UrlWebSocket", "ws://127.0.0.1:" + puerto + "/");
+            Db = new dbAccess(new Version(1, 0));
+        }
+
+        private async Task Atiende()
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext c;
+                try { c = await listener.GetContextAsync(); } catch { return; }
+                try {
+                XElement op = XDocument.Load(c.Request.InputStream).Descendants().First(e => e.Element(Ns + "sql") != null);
+                lock (Sentencias)
+                    Sentencias.Add((op.Element(Ns + "sql").Value, op.Descendants(Ns + "Parametro").ToDictionary(p => p.Element(Ns + "Nombre").Value, p => p.Element(Ns + "Valor").Value)));
+                var ds = new DataSet();
+                ds.Tables.Add("T").Columns.Add("Id", typeof(Guid));
+                var xml = new StringWriter();
+                ds.WriteXml(xml, XmlWriteMode.WriteSchema);
+                byte[] cuerpo = System.Text.Encoding.UTF8.GetBytes(new XDocument(new XElement(XName.Get("Envelope", "http://schemas.xmlsoap.org/soap/envelope/"),
+                    new XElement(XName.Get("Body", "http://schemas.xmlsoap.org/soap/envelope/"),
+                        new XElement(Ns + (op.Name.LocalName + "Response"), new XElement(Ns + (op.Name.LocalName + "Result"), xml.ToString()))))).ToString());
+                c.Response.ContentType = "text/xml; charset=utf-8";
+                c.Response.OutputStream.Write(cuerpo, 0, cuerpo.Length);
+                c.Response.Close();
+                } catch { c.Response.Close(); }
+            }
+        }
+
+        public (string Sql, Dictionary<string, string> Parametros) Ultima => Sentencias.Last();
+
+        public void Dispose() => listener.Close();
+    }
+
+    public class DiaryTests
+    {
+        [Fact]
+        public async Task DiaryPrintReturnsTheColumnsThePrintReadsWithTheMarkersFilled()
+        {
+            using (var ws = new SqlWsLocal())
+            {
+                Guid prf = Guid.NewGuid();
+                await ws.Db.Diario(new List<Guid> { prf }, null, new DateTime(2026, 3, 4), new DateTime(2026, 3, 4), true);
+                string sql = ws.Ultima.Sql;
+                Assert.DoesNotContain("{prefijo}", sql);
+                foreach (string col in new[] { "ClaPrfUsuId", "ClaVehId", "ClaFecha", "_ClaDiaSem", "_CliNombreCompleto", "ClaMinutos", "ClaObs" })
+                    Assert.Contains(" " + col, sql);
+                Assert.Contains(prf.ToString(), sql);
+
+                await ws.Db.DiarioProfesores(new List<Guid> { prf });
+                Assert.DoesNotContain("{prefijo}", ws.Ultima.Sql);
+                Assert.True(ws.Ultima.Parametros.ContainsKey("SecId"));
+            }
+        }
+
+        [Fact]
+        public async Task VoucherShortfallFiltersByEveryArgumentAndReturnsTheConceptName()
+        {
+            using (var ws = new SqlWsLocal())
+            {
+                Guid tip = Guid.NewGuid(), con = Guid.NewGuid();
+                await ws.Db.ValesPendientes(1, DBNull.Value, DBNull.Value, new DateTime(2026, 1, 1), new DateTime(2026, 1, 31), tip, DBNull.Value, con, DBNull.Value, true, false, 1);
+                var (sql, par) = ws.Ultima;
+                Assert.Contains("Co.ConNombre", sql);
+                Assert.Contains("K.UltimaClase >= @Desde", sql);
+                Assert.DoesNotContain("V.UltimoVale >= @Desde", sql);
+                Assert.Contains("V.Vales - K.Clases < 0", sql);
+                Assert.Equal(tip.ToString(), par["C_CliTipId"]);
+                Assert.Equal(con.ToString(), par["Co_ConId"]);
+                Assert.Equal("True", par["C_CliActivo"]);
+                Assert.False(par.ContainsKey("C_CliSecId"));
+            }
+        }
+
+        [Fact]
+        public async Task VoucherHistoryMarksReprintsAndKeepsOnlyTheTickedPrintStates()
+        {
+            using (var ws = new SqlWsLocal())
+            {
+                Guid cli = Guid.NewGuid();
+                await ws.Db.ValesDetalles(1, Guid.Empty, Guid.Empty, cli, DBNull.Value, 7, new DateTime(2026, 1, 1), new DateTime(2026, 1, 31), DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, true, false, true);
+                var (sql, par) = ws.Ultima;
+                Assert.Contains("AS VImReImp", sql);
+                Assert.Contains("I.VImFecha >= @Desde", sql);
+                Assert.Contains("(I.Veces = 0 OR I.Veces > 1)", sql);
+                Assert.Equal(cli.ToString(), par["V_CliId"]);
+                Assert.Equal("7", par["V_ValNSerie"]);
+                Assert.False(par.ContainsKey("V_ValId"));
+            }
+        }
+
+        [Fact]
+        public async Task DiaryHistoryGroupsByTeacherAndDayCountingTheLessons()
+        {
+            using (var ws = new SqlWsLocal())
+            {
+                Guid prf = Guid.NewGuid();
+                await ws.Db.HisDiario(new DateTime(2026, 1, 1), new DateTime(2026, 1, 31), prf, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, "0,11", DBNull.Value, 3);
+                var (sql, par) = ws.Ultima;
+                Assert.StartsWith("SELECT CAST(NULL AS uniqueidentifier) AS CliId", sql);
+                Assert.Contains("COUNT(*) AS Numero", sql);
+                Assert.Contains("CAST(Cl.ClaFecha AS date) AS Fecha", sql);
+                Assert.Contains("P.PerOrden", sql);
+                Assert.Contains("Cl.ClaCEsCode IN (@Cl_ClaCEsCode0, @Cl_ClaCEsCode1)", sql);
+                Assert.Equal("11", par["Cl_ClaCEsCode1"]);
+                Assert.Equal(prf.ToString(), par["Cl_ClaPrfUsuId"]);
+            }
+        }
+
+        [Fact]
+        public async Task OverlapsFilterByTeacherOrVehicleAndPendingIgnoresTheHiddenFilters()
+        {
+            using (var ws = new SqlWsLocal())
+            {
+                Guid veh = Guid.NewGuid();
+                await ws.Db.SolapamientoDiario(new DateTime(2026, 1, 1), new DateTime(2026, 1, 31), DBNull.Value, veh, DBNull.Value, true, false);
+                var (sql, par) = ws.Ultima;
+                foreach (string col in new[] { "ClaPrfUsuId", "_PrfUsuIdentificador", "ClaSolapado", "_ClaFecha", "ClaCEsCode", "ClaVehId", "_VehNombre" })
+                    Assert.Contains(col, sql);
+                Assert.Contains("Z.ClaNV <", sql);
+                Assert.Equal(veh.ToString(), par["Z_VehId"]);
+
+                await ws.Db.SolapamientoDiario(new DateTime(2026, 1, 1), new DateTime(2026, 1, 31), Guid.NewGuid(), DBNull.Value, DBNull.Value, false, true);
+                Assert.Contains("Z.L_Autorizado = 0", ws.Ultima.Sql);
+                Assert.Empty(ws.Ultima.Parametros);
+            }
+        }
+    }
+}
