@@ -703,8 +703,8 @@ namespace TorleLio
         {
             Dal.IDbAccess P = getDatosGenerales(false);
 
-            P.AddSql("SELECT CliIdTarifa FROM {prefijo}CliEntes Where CliId={0}");
-            P.AddSql("SELECT TarId FROM {prefijo}Tarifas Where TarCod='50'");
+            P.AddSql("SELECT CliIdTarifa FROM {prefijo}CliEntes Where CliId={0}".Replace("{prefijo}", BBDDAux));
+            P.AddSql("SELECT TarId FROM {prefijo}Tarifas Where TarCod='50'".Replace("{prefijo}", BBDDAux));
             P.AddSql(@"Select Count(*) CantidadRegistros from TarConceptos where 
                        TarId=@TarId and ConId = {1}");
 
@@ -731,7 +731,7 @@ namespace TorleLio
             try
             {
                 Dal.IDbAccess P = getDatosGenerales(false);
-                P.AddSql("select rtrim(FicheroPlantillaId) Code,RTRIM(FicheroNombre) NOMBRE from {prefijo}ficheros f, {prefijo}EnlacesFicherosPlantillas F");
+                P.AddSql("select rtrim(FicheroPlantillaId) Code,RTRIM(FicheroNombre) NOMBRE from {prefijo}ficheros f, {prefijo}EnlacesFicherosPlantillas F".Replace("{prefijo}", BBDDAux));
                 P.AddSql(" where f.FicheroId = F.FicheroId and EncPlatipoEntidad=2 and EncPlaId = 9");
                 P.AddSql("and PlantillaAlumnoId ={0}");
                 P.AddSql(" And f.FicheroImagen =1 and f.LenguajeId = 'es-ES' order by NOMBRE");
@@ -808,7 +808,7 @@ namespace TorleLio
 
             P.AddParam("L_Autorizado", Solapado);
 
-            return P.SqlUpdate("ZonClaves", strsql);
+            return P.SqlUpdate("ZonClaves", strsql.Replace("{prefijo}", BBDDAux));
         }
 
         public async Task<int> CargaSolapamiento(bool DiarioTodasZonas, Guid ZonId)
@@ -849,7 +849,7 @@ namespace TorleLio
 
                 strSql += "And L_Autorizado=0";
 
-                P.AddSql(strSql);
+                P.AddSql(strSql.Replace("{prefijo}", BBDDAux));
                 return (int)P.SqlOneField();
             }
             catch (Exception ex)
@@ -1018,8 +1018,8 @@ namespace TorleLio
             try
             {
                 Dal.IDbAccess P = getDatosGenerales();
-                P.AddSql("select VehId,VehAlias,VehMatricula,VehNumBastidor from {prefijo}Vehiculos V");
-                P.AddSql("inner join {prefijo}AgCalEntidades A on (A.TipId=V.TipId and A.SecId=V.SecId)");
+                P.AddSql("select VehId,VehAlias,VehMatricula,VehNumBastidor from {prefijo}Vehiculos V".Replace("{prefijo}", BBDDAux));
+                P.AddSql("inner join {prefijo}AgCalEntidades A on (A.TipId=V.TipId and A.SecId=V.SecId)".Replace("{prefijo}", BBDDAux));
                 P.AddSql("where((V.VehFecha_Baja is NULL) or(V.VehFecha_Baja is not null and V.VehFecha_Baja = '19000101'))");
                 P.AddSql("and (A.CliId = " + sqlFormatter.GuidToSql(CliId) + " )and(V.VigenciaHasta > getdate())");
                 P.AddSql(" group by VehAlias,VehMatricula,VehNumBastidor,VehId order by veh_alias");

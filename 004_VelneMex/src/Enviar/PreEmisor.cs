@@ -213,7 +213,7 @@ namespace VelneMex.Enviar
                     // The binding is removed so the fixed incident title cannot be overwritten by
                     // a bound value.
                     BindingOperations.ClearBinding(Titulo, TextBox.TextProperty);
-                    Titulo.Text = "Reporte de inicidencia de " + (await DbCore.getAutoescuela()).Rows[0]["AutNombre"] +
+                    Titulo.Text = "Reporte de inicidencia de " + (await DbCore.getAutoescuelaBBDD()).Rows[0]["AutNombre"] +
                                   " el " + Ahora.Now.ToString("dd/MM/yyyy HH:mm");
                     Titulo.IsEnabled = false;
                     LabelError.Visibility = Visibility.Visible;
