@@ -271,7 +271,7 @@ namespace TorleLio
                 if (!Manual) w += " AND FraManual = 0";
                 if (!Mensual) w += " AND FraMensual = 0";
                 string lin = " FROM FraLin INNER JOIN FraCab ON FrLFraId = FraId" + w;
-                DataSet ds = db.SqlSelectDS("SELECT *, FraCliId AS CliId FROM FraCab" + w + " ORDER BY FraFecha, FraNumeracion;"
+                DataSet ds = db.SqlSelectDS("SELECT FraCab.*, FraCliId AS CliId, FPaNombre FROM FraCab LEFT JOIN PagoFormas ON FPaId = FraFPaId" + w + " ORDER BY FraFecha, FraNumeracion;"
                     + " SELECT FrLIvaId AS IvaId, SUM(FrLUnidades * FrLImporte) AS Base, 1 AS Activo" + lin + " GROUP BY FrLIvaId;"
                     + " SELECT COUNT(DISTINCT FraId) AS Facturas, ISNULL(SUM(FrLUnidades * FrLImporte), 0) AS Total" + lin + ";"
                     + " SELECT FPaId, FPaNombre, SUM(FrLUnidades * FrLImporte) AS Total, 1 AS Activo" + " FROM FraLin INNER JOIN FraCab ON FrLFraId = FraId INNER JOIN PagoFormas ON FPaId = FraFPaId" + w + " GROUP BY FPaId, FPaNombre;"
