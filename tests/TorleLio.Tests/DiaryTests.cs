@@ -29,7 +29,6 @@ namespace TorleLio.Tests
             listener.Prefixes.Add("http://127.0.0.1:" + puerto + "/");
             listener.Start();
             Task.Run(Atiende);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "velnemex-tests-" + Guid.NewGuid()));
             ConfigLocal.Write("Admin", "CadenaConexion", "Server=http://127.0.0.1:" + puerto + "/;Password=x");
             ConfigLocal.Write("Admin", "UrlWebSocket", "ws://127.0.0.1:" + puerto + "/");
             Db = new dbAccess(new Version(1, 0));
