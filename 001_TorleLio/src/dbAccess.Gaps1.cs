@@ -309,7 +309,8 @@ namespace TorleLio
         {
             IDbAccess db = CreateDbAccess(false);
             db.AddParam("@MovClaId", CueId);
-            return db.SqlUpdate("Movimientos", "MovId = " + sqlFormatter.ToSql(MovId)) > 0;
+            db.AddParam("@MovId", MovId);
+            return db.SqlUpdate("Movimientos", "MovClaId = @MovClaId", "MovId = @MovId") > 0;
         }
 
         public bool PagoConACuenta(Guid CarId, DataTable Pagos, string Referencia)
@@ -318,7 +319,8 @@ namespace TorleLio
             foreach (DataRow dr in Pagos.Rows)
             {
                 db.AddParam("@MovClaId", CarId);
-                db.SqlUpdate("Movimientos", "MovId = " + sqlFormatter.ToSql(dr["MovId"]));
+                db.AddParam("@MovId", dr["MovId"]);
+                db.SqlUpdate("Movimientos", "MovClaId = @MovClaId", "MovId = @MovId");
             }
             return true;
         }

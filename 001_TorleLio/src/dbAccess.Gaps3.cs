@@ -199,7 +199,8 @@ namespace TorleLio
 			foreach (DataRow dr in db.SqlSelectDT("SELECT [" + CampoId + "] FROM [" + Tabla + "]" + where + " ORDER BY [" + CampoId + "]").Rows)
 			{
 				db.AddParam(CampoCuenta, MaxConta(Tabla, CampoCuenta, CuentaRaiz, inc + 1));
-				db.SqlUpdate(Tabla, "[" + CampoId + "] = " + sqlFormatter.ToSql(dr[0]));
+				db.AddParam("@Id", dr[0]);
+				db.SqlUpdate(Tabla, "[" + CampoCuenta + "] = @" + CampoCuenta, "[" + CampoId + "] = @Id");
 			}
 		}
 
@@ -323,12 +324,14 @@ namespace TorleLio
 			DataTable dtTabla = SelectSystemTable(Tabla);
 			if (CampoId == string.Empty) CampoId = dtTabla.Rows[0]["TablaClave"].ToString();
 			string campoBaja = CampoId.Substring(0, 3) + "Baja";
-			string where = "[" + CampoId + "] = " + sqlFormatter.ToSql(Id);
+			string where = "[" + CampoId + "] = @Id";
+			db.AddParam("@Id", Id);
 			try { return db.SqlDelete(Tabla, where) >= 0; }
 			catch { }
 			if (dtTabla.Select("TablaCampo = '" + campoBaja + "'").Length == 0) return false;
 			db.AddParam(campoBaja, true);
-			return db.SqlUpdate(Tabla, where) > 0;
+			db.AddParam("@Id", Id);
+			return db.SqlUpdate(Tabla, "[" + campoBaja + "] = @" + campoBaja, where) > 0;
 		}
 
 		/// <summary>Nombre, documento y numeración del cliente (o nombre y documento de la dirección) para facturar; con detalles, también su población.</summary>
