@@ -231,7 +231,7 @@ namespace TorleLio
         {
             return SelectCliente("SELECT C.*, Co.ConNombre, (SELECT AVG(EjeEvaluacion) FROM Ejercicios WHERE EjeClaId = C.ClaId) AS _ClaEjeEvaluacion,"
                 + " (SELECT MIN(EjeEEsCode) FROM Ejercicios WHERE EjeClaId = C.ClaId) AS _ClaEjeEEsCode"
-                + " FROM Clases C LEFT JOIN Conceptos Co ON Co.ConId = C.ClaConId WHERE C.ClaCliId = @Id ORDER BY C.ClaFInicio", CliId, "Clases");
+                + " FROM Clases C LEFT JOIN Conceptos Co ON Co.ConId = C.ClaConId WHERE C.ClaCliId = @Id ORDER BY C.ClaFecha", CliId, "Clases");
         }
 
         public Task<DataTable> GetClienteClasesResumen(Guid CliId)
