@@ -691,7 +691,7 @@ namespace TorleLio
 
         #region Alumnos: DGT (solicitudes, traslados y relaciones)
 
-        private Task<DataTable> GetClienteTramites(string Tabla, string Prefijo, DateTime Desde, DateTime Hasta, object SecId, object UsuId, object CliId)
+        private Task<DataTable> GetClienteTramites(string Tabla, string Prefijo, string Fecha, string Usuario, DateTime Desde, DateTime Hasta, object SecId, object UsuId, object CliId)
         {
             return Task.Run(() =>
             {
@@ -702,8 +702,8 @@ namespace TorleLio
                 db.AddParam("@UsuId", UsuId ?? DBNull.Value);
                 db.AddParam("@CliId", CliId ?? DBNull.Value);
                 DataTable dt = db.SqlSelectDT("SELECT T.*, C._CliIdentificador, C.CliDni FROM " + Tabla + " T INNER JOIN vistaClientes C ON C.CliId = T." + Prefijo + "CliId"
-                    + " WHERE T." + Prefijo + "Fecha >= @Desde AND T." + Prefijo + "Fecha < @Hasta AND (@SecId IS NULL OR C.CliSecId = @SecId)"
-                    + " AND (@UsuId IS NULL OR T." + Prefijo + "UsuId = @UsuId) AND (@CliId IS NULL OR T." + Prefijo + "CliId = @CliId) ORDER BY T." + Prefijo + "Fecha DESC");
+                    + " WHERE T." + Fecha + " >= @Desde AND T." + Fecha + " < @Hasta AND (@SecId IS NULL OR C.CliSecId = @SecId)"
+                    + " AND (@UsuId IS NULL OR T." + Usuario + " = @UsuId) AND (@CliId IS NULL OR T." + Prefijo + "CliId = @CliId) ORDER BY T." + Fecha + " DESC");
                 dt.TableName = Tabla;
                 return dt;
             });
@@ -711,12 +711,12 @@ namespace TorleLio
 
         public Task<DataTable> GetClienteSolicitudes(DateTime Desde, DateTime Hasta, object SecId, object UsuId, object CliId)
         {
-            return GetClienteTramites("Citas", "Cit", Desde, Hasta, SecId, UsuId, CliId);
+            return GetClienteTramites("Citas", "Cit", "CitFechaPeticionCita", "CitReCUsuId", Desde, Hasta, SecId, UsuId, CliId);
         }
 
         public Task<DataTable> GetClienteTraslados(DateTime Desde, DateTime Hasta, object SecId, object UsuId, object CliId)
         {
-            return GetClienteTramites("Traslados", "Tra", Desde, Hasta, SecId, UsuId, CliId);
+            return GetClienteTramites("Traslados", "Tra", "TraFecha", "TraUsuId", Desde, Hasta, SecId, UsuId, CliId);
         }
 
         /// <summary>El alumno es apto (ReECode 1) en una relación del tipo de prueba ReRCode.</summary>
