@@ -231,7 +231,7 @@ namespace TorleLio
         {
             return SelectCliente("SELECT C.*, Co.ConNombre, (SELECT AVG(EjeEvaluacion) FROM Ejercicios WHERE EjeClaId = C.ClaId) AS _ClaEjeEvaluacion,"
                 + " (SELECT MIN(EjeEEsCode) FROM Ejercicios WHERE EjeClaId = C.ClaId) AS _ClaEjeEEsCode"
-                + " FROM Clases C LEFT JOIN Conceptos Co ON Co.ConId = C.ClaConId WHERE C.ClaCliId = @Id ORDER BY C.ClaFInicio", CliId, "Clases");
+                + " FROM Clases C LEFT JOIN Conceptos Co ON Co.ConId = C.ClaConId WHERE C.ClaCliId = @Id ORDER BY C.ClaFecha", CliId, "Clases");
         }
 
         public Task<DataTable> GetClienteClasesResumen(Guid CliId)
@@ -691,7 +691,7 @@ namespace TorleLio
 
         #region Alumnos: DGT (solicitudes, traslados y relaciones)
 
-        private Task<DataTable> GetClienteTramites(string Tabla, string Prefijo, DateTime Desde, DateTime Hasta, object SecId, object UsuId, object CliId)
+        private Task<DataTable> GetClienteTramites(string Tabla, string Prefijo, string Fecha, string Usuario, DateTime Desde, DateTime Hasta, object SecId, object UsuId, object CliId)
         {
             return Task.Run(() =>
             {
@@ -702,8 +702,8 @@ namespace TorleLio
                 db.AddParam("@UsuId", UsuId ?? DBNull.Value);
                 db.AddParam("@CliId", CliId ?? DBNull.Value);
                 DataTable dt = db.SqlSelectDT("SELECT T.*, C._CliIdentificador, C.CliDni FROM " + Tabla + " T INNER JOIN vistaClientes C ON C.CliId = T." + Prefijo + "CliId"
-                    + " WHERE T." + Prefijo + "Fecha >= @Desde AND T." + Prefijo + "Fecha < @Hasta AND (@SecId IS NULL OR C.CliSecId = @SecId)"
-                    + " AND (@UsuId IS NULL OR T." + Prefijo + "UsuId = @UsuId) AND (@CliId IS NULL OR T." + Prefijo + "CliId = @CliId) ORDER BY T." + Prefijo + "Fecha DESC");
+                    + " WHERE T." + Fecha + " >= @Desde AND T." + Fecha + " < @Hasta AND (@SecId IS NULL OR C.CliSecId = @SecId)"
+                    + " AND (@UsuId IS NULL OR T." + Usuario + " = @UsuId) AND (@CliId IS NULL OR T." + Prefijo + "CliId = @CliId) ORDER BY T." + Fecha + " DESC");
                 dt.TableName = Tabla;
                 return dt;
             });
@@ -711,12 +711,12 @@ namespace TorleLio
 
         public Task<DataTable> GetClienteSolicitudes(DateTime Desde, DateTime Hasta, object SecId, object UsuId, object CliId)
         {
-            return GetClienteTramites("Citas", "Cit", Desde, Hasta, SecId, UsuId, CliId);
+            return GetClienteTramites("Citas", "Cit", "CitFechaPeticionCita", "CitReCUsuId", Desde, Hasta, SecId, UsuId, CliId);
         }
 
         public Task<DataTable> GetClienteTraslados(DateTime Desde, DateTime Hasta, object SecId, object UsuId, object CliId)
         {
-            return GetClienteTramites("Traslados", "Tra", Desde, Hasta, SecId, UsuId, CliId);
+            return GetClienteTramites("Traslados", "Tra", "TraFecha", "TraUsuId", Desde, Hasta, SecId, UsuId, CliId);
         }
 
         /// <summary>El alumno es apto (ReECode 1) en una relación del tipo de prueba ReRCode.</summary>
