@@ -76,15 +76,16 @@ namespace TorleLio
         }
 
         /// <summary>
-        /// Como getChatUsuariosConexiones, solo los usuarios cuyo perfil tiene el privilegio PriCode. Tipo no
-        /// restringe más: la tabla de privilegios por perfil no tiene columnas conocidas por tipo.
+        /// Como getChatUsuariosConexiones, solo los usuarios cuyo perfil tiene el privilegio PriCode marcado
+        /// en la columna del tipo (Tipo, nombre de TiposPrivilegio).
         /// </summary>
         public Task<DataTable> getChatUsuariosConexionesPrivilegios(string PriCode, string Tipo)
         {
-            return ChatUsuarios(PriCode);
+            Enum.TryParse(Tipo, out TiposPrivilegio t);
+            return ChatUsuarios(PriCode, Privilegios.ColumnaPrivilegio(t));
         }
 
-        private async Task<DataTable> ChatUsuarios(string PriCode)
+        private async Task<DataTable> ChatUsuarios(string PriCode, string Columna = null)
         {
             IDbAccess db = CreateDbAccess(false);
             db.AddParam("@UsuId", UsuIdSeleccionada);
@@ -92,7 +93,7 @@ namespace TorleLio
                 + " FROM vistaUsuarios AS U WHERE U.UsuActivo = 1 AND U.UsuId <> @UsuId";
             if (PriCode != null)
             {
-                sql += " AND U.UsuUsPId IN (SELECT UPPUsPId FROM UsuarioPerfilPrivilegios WHERE UPPPriCode = @PriCode)";
+                sql += " AND U.UsuUsPId IN (SELECT UPPUsPId FROM UsuarioPerfilPrivilegios WHERE UPPPriCode = @PriCode AND " + Columna + " = 1)";
                 db.AddParam("@PriCode", PriCode);
             }
             DataTable dt = await db.SqlSelectDTAsync(sql + " ORDER BY U._UsuIdentificador");

@@ -98,7 +98,7 @@ namespace TorleLio
             }
         }
 
-        private static string ColumnaPrivilegio(TiposPrivilegio Tipo)
+        internal static string ColumnaPrivilegio(TiposPrivilegio Tipo)
         {
             switch (Tipo)
             {
