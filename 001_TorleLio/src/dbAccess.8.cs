@@ -957,6 +957,9 @@ namespace TorleLio
                     case "rptPlantillas":
                         Campo = "Nombre";
                         break;
+                    case "Tarifas":
+                        Campo = "TarNombre";
+                        break;
                 }
 
                 return GetCampoNoAsync(Tabla, Campo, IdSeleccionado) as string;

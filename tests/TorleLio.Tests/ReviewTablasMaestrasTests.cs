@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Dal.Tests;
 using Xunit;
@@ -20,6 +21,21 @@ namespace TorleLio.Tests
                 var llamada = servicio.Llamadas.Single();
                 Assert.Contains("WHERE UPPPriCode = @PriCode AND UPPEditar = 1)", llamada.Sql);
                 Assert.Equal("Facturas", llamada.Parametros["PriCode"]);
+            }
+        }
+
+        [Fact]
+        public async Task TariffTitleReadsTheTariffNameColumn()
+        {
+            using (var servicio = new FakeSqlWs((op, sql) => sql.Contains("tabla40") ? InvoicesTests.Tabla(("TablaClave", typeof(string), "TarId")) : FakeSqlWs.Fila("Tarifa B")))
+            {
+                var db = InvoicesTests.Db(servicio);
+                db.IdSeleccionado = Guid.NewGuid();
+                FieldInfo formato = typeof(dbAccess).GetField("sqlFormatter", BindingFlags.NonPublic | BindingFlags.Instance);
+                formato.SetValue(db, Activator.CreateInstance(formato.FieldType, true));
+
+                Assert.Equal("Tarifa B", await db.GetCampoSeleccionado("Tarifas", "Nombre"));
+                Assert.StartsWith("SELECT TarNombre FROM Tarifas WHERE TarId = ", servicio.Llamadas.Last().Sql);
             }
         }
     }
