@@ -645,11 +645,11 @@ namespace TorleLio
             return db.SqlSelectDTAsync("SELECT AudFieldName, AudOldValue, AudNewValue, AudType, AudUpdateDate FROM Auditoria WHERE AudPrimaryKeyValue = @Pk AND AudUpdateDate = @Fecha ORDER BY AudFieldName");
         }
 
-        /// <summary>Movimientos del periodo; EEs es la lista de estados marcados ("0,1,...") y TipoOrden 0 fecha, 1 alumno, 2 concepto.</summary>
+        /// <summary>Movimientos del periodo; EEs es la lista de estados marcados ("0,1,...") y TipoOrden 0 estado, 1 fecha, 2 concepto, 3 alumno, 4 usuario.</summary>
         public Task<DataTable> HisMovimientos(DateTime Desde, DateTime Hasta, object PerId, object ConId, object SecId, object TipId, object TarId, object GruId, object ZonId, string EEs, object UsuId, int TipoOrden)
         {
             IDbAccess db = CreateDbAccess(false);
-            StringBuilder sql = new StringBuilder("SELECT M.*, M.MovEEs AS _MovEsCode, Co.ConOrden, 1 AS Numero, C._CliIdentificador, C.CliPerId, C.CliTipId, C.CliTarId, C.CliSecId FROM vistaMovimientos AS M INNER JOIN vistaClientes AS C ON C.CliId = M.MovCliId"
+            StringBuilder sql = new StringBuilder("SELECT M.MovCliId AS CliId, M.*, M.MovEEs AS _MovEsCode, Co.ConOrden, 1 AS Numero, C._CliIdentificador, C.CliPerId, C.CliTipId, C.CliTarId, C.CliSecId FROM vistaMovimientos AS M INNER JOIN vistaClientes AS C ON C.CliId = M.MovCliId"
                 + " LEFT OUTER JOIN Conceptos AS Co ON Co.ConId = M.MovConId WHERE 1 = 1");
             RelRango(db, sql, "M.MovFecha", Desde, Hasta);
             RelFiltro(db, sql, "C.CliPerId", PerId);
@@ -661,7 +661,7 @@ namespace TorleLio
             RelFiltro(db, sql, "C.CliZonId", ZonId);
             RelFiltro(db, sql, "M.MovUsuId", UsuId);
             RelEnLista(db, sql, "M.MovEEs", EEs);
-            string[] orden = { "M.MovFecha", "C._CliIdentificador, M.MovFecha", "M.MovConcepto, M.MovFecha" };
+            string[] orden = { "M.MovEEs, M.MovFecha, M.MovConcepto", "M.MovFecha, M.MovEEs, M.MovConcepto", "M.MovConcepto, M.MovEEs, M.MovFecha", "C._CliIdentificador, M.MovEEs, M.MovFecha", "M.MovUsuId, M.MovEEs, M.MovFecha" };
             return db.SqlSelectDTAsync(sql + " ORDER BY " + orden[Math.Max(0, Math.Min(TipoOrden, orden.Length - 1))]);
         }
 
@@ -747,14 +747,19 @@ namespace TorleLio
             }
             if (cond.Count > 0) where.Append(" AND (" + string.Join(" OR ", cond) + ")");
             string from = " FROM RelacionClientes AS RC INNER JOIN RelacionAgrupaciones AS RA ON RA.ReAId = RC.ReCReAId INNER JOIN vistaRelaciones AS R ON R.RelId = RA.ReARelId"
-                + " INNER JOIN vistaClientes AS C ON C.CliId = RC.ReCCliId INNER JOIN Permisos AS P ON P.PerId = C.CliPerId LEFT OUTER JOIN vistaSecciones AS S ON S.SecId = RA.ReASecId";
-            string clave = "RC.ReCReECode, C.CliPerId, R.ReTId, P.PerOrden, R.ReTOrden";
-            string[] grupos = { null, "RA.ReASecId, RA.ReAPrfUsuId", "RA.ReASecId, RA.ReAPrfUsuId, CAST(" + fecha + " AS date)", "RC.ReCCliId, C._CliIdentificador", "RC.ReCCliId, C._CliIdentificador, CAST(" + fecha + " AS date)" };
+                + " INNER JOIN vistaClientes AS C ON C.CliId = RC.ReCCliId INNER JOIN Permisos AS P ON P.PerId = C.CliPerId LEFT OUTER JOIN vistaSecciones AS S ON S.SecId = RA.ReASecId"
+                + " LEFT OUTER JOIN vistaUsuarios AS Prf ON Prf.UsuId = RA.ReAPrfUsuId";
+            string clave = "RC.ReCReECode, C.CliPerId, R.ReTId, P.PerOrden, R.ReTOrden, P.PerNombre, R.ReTNombre";
+            string prfSec = "ISNULL(Prf._UsuIdentificador, S._SecIdentificador)", dia = "CAST(" + fecha + " AS date)";
+            string[] grupos = { null, "RA.ReASecId, RA.ReAPrfUsuId, " + prfSec, "RA.ReASecId, RA.ReAPrfUsuId, " + prfSec + ", " + dia, "RC.ReCCliId, C._CliIdentificador", "RC.ReCCliId, C._CliIdentificador, " + dia };
+            string sinCli = "CAST(NULL AS uniqueidentifier) AS CliId, RA.ReASecId, RA.ReAPrfUsuId, " + prfSec + " AS _ProfesorSeccion";
+            string[] campos = { null, sinCli, sinCli + ", " + dia + " AS RelFechaFin", "RC.ReCCliId AS CliId, C._CliIdentificador", "RC.ReCCliId AS CliId, C._CliIdentificador, " + dia + " AS RelFechaFin" };
             string grupo = TipoAgrupado > 0 && TipoAgrupado < grupos.Length ? grupos[TipoAgrupado] : null;
             string sql = grupo == null
-                ? "SELECT RC.*, R.RelFechaIni, R.RelFechaFin, R.ReTId, R.ReTNombre, R.ReTOrden, C._CliIdentificador, C.CliPerId, P.PerOrden, Ci.*, 1 AS Numero" + from
+                ? "SELECT RC.ReCCliId AS CliId, RC.*, R.RelFechaIni, R.RelFechaFin, R.ReTId, R.ReTNombre, R.ReTOrden, C._CliIdentificador, C.CliPerId, P.PerOrden, P.PerNombre, " + prfSec + " AS _ProfesorSeccion,"
+                  + " U._UsuIdentificador AS _Usuario, Ta.TasNumero, Ci.*, 1 AS Numero" + from + " LEFT OUTER JOIN vistaUsuarios AS U ON U.UsuId = RC.ReCUsuId LEFT OUTER JOIN Tasas AS Ta ON Ta.TasId = RC.ReCTasId"
                   + " LEFT OUTER JOIN Citas AS Ci ON Ci.CitReCId = RC.ReCId" + where + " ORDER BY " + fecha + ", C._CliIdentificador"
-                : "SELECT " + clave + ", " + grupo + ", COUNT(*) AS Numero, CAST(MAX(CAST(RC.ReCEsRva AS int)) AS bit) AS ReCEsRva" + from + where
+                : "SELECT " + campos[TipoAgrupado] + ", " + clave + ", COUNT(*) AS Numero, CAST(MAX(CAST(RC.ReCEsRva AS int)) AS bit) AS ReCEsRva" + from + where
                   + " GROUP BY " + clave + ", " + grupo + " ORDER BY " + grupo;
             return db.SqlSelectDTAsync(sql);
         }
