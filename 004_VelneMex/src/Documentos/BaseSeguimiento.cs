@@ -22,7 +22,7 @@ namespace VelneMex.Documentos
             set => _DocNombre = value;
         }
 
-        private readonly GDataGrid DataGrid1 = new GDataGrid { IsReadOnly = true };
+        private readonly GDataGrid DataGrid1 = new GDataGrid { IsReadOnly = true, AutoGenerateColumns = true };
 
         public BaseSeguimiento()
         {
