@@ -69,6 +69,7 @@ namespace TorleLio
         /// <summary>
         /// Secciones (o profesores si DepenPrf) con su agrupación en la relación: Activo indica que ya la tiene.
         /// Las que no la tienen traen ReARelId y ReASecId/ReAPrfUsuId rellenos para darla de alta.
+        /// Las columnas de la agrupación van primero (ReAId, la clave con que se graba la tabla).
         /// </summary>
         public Task<DataTable> GetRelacionAgrupaciones(bool DepenPrf, Guid RelId)
         {
@@ -80,9 +81,9 @@ namespace TorleLio
             IDbAccess db = CreateDbAccess(false);
             db.AddParam("@RelId", RelId);
             string sql = DepenPrf
-                ? "SELECT U.UsuId AS Value, U._UsuIdentificador AS Display, CAST(CASE WHEN A.ReAId IS NULL THEN 0 ELSE 1 END AS bit) AS Activo, A.* FROM vistaUsuarios AS U"
+                ? "SELECT A.*, U.UsuId AS Value, U._UsuIdentificador AS Display, CAST(CASE WHEN A.ReAId IS NULL THEN 0 ELSE 1 END AS bit) AS Activo FROM vistaUsuarios AS U"
                   + " LEFT OUTER JOIN RelacionAgrupaciones AS A ON A.ReAPrfUsuId = U.UsuId AND A.ReARelId = @RelId WHERE A.ReAId IS NOT NULL OR " + RelPrfPredicado
-                : "SELECT S.SecId AS Value, S._SecIdentificador AS Display, CAST(CASE WHEN A.ReAId IS NULL THEN 0 ELSE 1 END AS bit) AS Activo, A.* FROM vistaSecciones AS S"
+                : "SELECT A.*, S.SecId AS Value, S._SecIdentificador AS Display, CAST(CASE WHEN A.ReAId IS NULL THEN 0 ELSE 1 END AS bit) AS Activo FROM vistaSecciones AS S"
                   + " LEFT OUTER JOIN RelacionAgrupaciones AS A ON A.ReASecId = S.SecId AND A.ReARelId = @RelId";
             DataTable dt = db.SqlSelectDT(sql + " ORDER BY CASE WHEN A.ReAOrden IS NULL THEN 1 ELSE 0 END, A.ReAOrden, Display");
             foreach (DataColumn c in dt.Columns) c.ReadOnly = false;
