@@ -446,7 +446,7 @@ namespace TorleLio
         private async Task<DataTable> GetRelacionesClasesSeleccionado(Guid RelId)
         {
             IDbAccess db = CreateDbAccess(false);
-            db.AddSql("SELECT * FROM RelacionClases" + (RelId == Guid.Empty ? string.Empty : " WHERE ReClRelId = @RelId"));
+            db.AddSql("SELECT * FROM RelacionesClases" + (RelId == Guid.Empty ? string.Empty : " WHERE ReClRelId = @RelId"));
             db.AddParam(RelId != Guid.Empty, "RelId", RelId);
             DataTable dt = await db.SqlSelectDTAsync();
             dt.TableName = "RelacionesClases";

@@ -175,7 +175,7 @@ namespace TorleLio
             db.AddParam("@RelId", RelId);
             db.AddParam("@Tipo", Tipo);
             db.AddParam("@Vacio", Guid.Empty);
-            string sql = "SELECT ReClId AS Value, ReClCodigo AS Display, ReClOrden FROM RelacionClases WHERE ReClRelId = @RelId AND ReClT = @Tipo";
+            string sql = "SELECT ReClId AS Value, ReClCodigo AS Display, ReClOrden FROM RelacionesClases WHERE ReClRelId = @RelId AND ReClT = @Tipo";
             if (ConVacio) sql = "SELECT @Vacio AS Value, '' AS Display, -1 AS ReClOrden UNION ALL " + sql;
             return db.SqlSelectDTAsync(sql + " ORDER BY ReClOrden");
         }
@@ -329,13 +329,13 @@ namespace TorleLio
 
         public DataTable GetRelClasesImpNoAsync(Guid RelId)
         {
-            return RelImp("RelacionClases", "SELECT * FROM RelacionClases WHERE ReClRelId = @RelId ORDER BY ReClOrden", RelId);
+            return RelImp("RelacionClases", "SELECT * FROM RelacionesClases WHERE ReClRelId = @RelId ORDER BY ReClOrden", RelId);
         }
 
         /// <summary>Una fila por código de clase del curso (el informe hace una tabla "Clases" + código por fila).</summary>
         public DataTable GetRelClasesImpAgrupNoAsync(Guid RelId)
         {
-            return RelImp("RelacionClasesAgrupadas", "SELECT ReClCodigo, MIN(ReClT) AS ReClT, MIN(ReClOrden) AS ReClOrden, SUM(ReClTTiempo) AS ReClTTiempo FROM RelacionClases WHERE ReClRelId = @RelId GROUP BY ReClCodigo ORDER BY MIN(ReClOrden)", RelId);
+            return RelImp("RelacionClasesAgrupadas", "SELECT ReClCodigo, MIN(ReClT) AS ReClT, MIN(ReClOrden) AS ReClOrden, SUM(ReClTTiempo) AS ReClTTiempo FROM RelacionesClases WHERE ReClRelId = @RelId GROUP BY ReClCodigo ORDER BY MIN(ReClOrden)", RelId);
         }
 
         public DataTable GetPrfRelacionClienteClasesNoAsync(Guid ReAId)
@@ -350,7 +350,7 @@ namespace TorleLio
 
         public DataTable GetRelacionClasesPxP(Guid RelId)
         {
-            return RelImp("RelacionClasesPxP", "SELECT * FROM RelacionClases WHERE ReClRelId = @RelId ORDER BY ReClOrden", RelId);
+            return RelImp("RelacionClasesPxP", "SELECT * FROM RelacionesClases WHERE ReClRelId = @RelId ORDER BY ReClOrden", RelId);
         }
 
         public DataTable GetRelacionFormadoresPxP(Guid RelId)

@@ -50,5 +50,20 @@ namespace TorleLio.Tests
                 Assert.Equal(secId, dt.Rows[0]["ReASecId"]);
             }
         }
+
+        [Fact]
+        public async Task ClassesOfAnExamListAreReadFromTheTableTheDetailSavesThemTo()
+        {
+            using (var servicio = new FakeSqlWs((op, sql) => InvoicesTests.Tabla(("ReClId", typeof(Guid), null))))
+            {
+                dbAccess db = InvoicesTests.Db(servicio);
+                db.IdSeleccionado = Guid.NewGuid();
+
+                DataTable dt = await db.GetRelacionesClasesSeleccionadoAsync();
+
+                Assert.Contains("FROM " + dt.TableName + " ", servicio.Llamadas.Single().Sql);
+                Assert.Equal(db.IdSeleccionado.ToString(), servicio.Llamadas.Single().Parametros["RelId"]);
+            }
+        }
     }
 }

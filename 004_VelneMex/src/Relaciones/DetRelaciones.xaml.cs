@@ -260,6 +260,7 @@ namespace VelneMex.Relaciones
                 DataTable dt = await DbCore.GetRelacionesClasesSeleccionadoAsync();
                 // Classes are shown in ReClOrden order.
                 dt.DefaultView.Sort = "ReClOrden";
+                dt.TableNewRow += (b, c) => { c.Row["ReClId"] = Guid.NewGuid(); c.Row["ReClRelId"] = mBaseDetalle.DrBase["RelId"]; };
 
                 DataTable dtComboFormadores = await DbCore.getComboUsuariosAsync(false, true, true, true); // PxP 
                 DataTable dtPxPTipos = ComboUtils.DtVacio(string.Empty, string.Empty);
