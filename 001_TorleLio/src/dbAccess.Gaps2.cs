@@ -116,7 +116,7 @@ namespace TorleLio
         public DataTable GetTasaUsuLibreOfficeNoAsync(Guid UsuId, string Codigo)
         {
             IDbAccess db = CreateDbAccess(false);
-            db.AddSql("SELECT * FROM Tasas WHERE TasUsuId = @UsuId AND TasCodigo = @Codigo");
+            db.AddSql("SELECT * FROM Tasas WHERE UsuId = @UsuId AND TasTCode = @Codigo AND ISNULL(Usada, 0) = 0");
             db.AddParam("UsuId", UsuId);
             db.AddParam("Codigo", Codigo);
             return db.SqlSelectDT();

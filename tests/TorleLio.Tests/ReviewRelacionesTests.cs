@@ -65,5 +65,21 @@ namespace TorleLio.Tests
                 Assert.Equal(db.IdSeleccionado.ToString(), servicio.Llamadas.Single().Parametros["RelId"]);
             }
         }
+
+        [Fact]
+        public void FeeWizardOpensOnlyOnUnusedFeesOfTheTypeTheUserHolds()
+        {
+            using (var servicio = new FakeSqlWs((op, sql) => InvoicesTests.Tabla(("TasId", typeof(Guid), Guid.NewGuid()))))
+            {
+                dbAccess db = InvoicesTests.Db(servicio);
+
+                Assert.True(db.HayTasasDisponiblesNoAsync("2.1"));
+
+                var llamada = servicio.Llamadas.Single();
+                Assert.Equal("SELECT * FROM Tasas WHERE UsuId = @UsuId AND TasTCode = @Codigo AND ISNULL(Usada, 0) = 0", llamada.Sql.Trim());
+                Assert.Equal("2.1", llamada.Parametros["Codigo"]);
+                Assert.Equal(db.UsuIdSeleccionada.ToString(), llamada.Parametros["UsuId"]);
+            }
+        }
     }
 }
