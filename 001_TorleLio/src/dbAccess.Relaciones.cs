@@ -69,6 +69,7 @@ namespace TorleLio
         /// <summary>
         /// Secciones (o profesores si DepenPrf) con su agrupación en la relación: Activo indica que ya la tiene.
         /// Las que no la tienen traen ReARelId y ReASecId/ReAPrfUsuId rellenos para darla de alta.
+        /// Las columnas de la agrupación van primero (ReAId, la clave con que se graba la tabla).
         /// </summary>
         public Task<DataTable> GetRelacionAgrupaciones(bool DepenPrf, Guid RelId)
         {
@@ -80,9 +81,9 @@ namespace TorleLio
             IDbAccess db = CreateDbAccess(false);
             db.AddParam("@RelId", RelId);
             string sql = DepenPrf
-                ? "SELECT U.UsuId AS Value, U._UsuIdentificador AS Display, CAST(CASE WHEN A.ReAId IS NULL THEN 0 ELSE 1 END AS bit) AS Activo, A.* FROM vistaUsuarios AS U"
+                ? "SELECT A.*, U.UsuId AS Value, U._UsuIdentificador AS Display, CAST(CASE WHEN A.ReAId IS NULL THEN 0 ELSE 1 END AS bit) AS Activo FROM vistaUsuarios AS U"
                   + " LEFT OUTER JOIN RelacionAgrupaciones AS A ON A.ReAPrfUsuId = U.UsuId AND A.ReARelId = @RelId WHERE A.ReAId IS NOT NULL OR " + RelPrfPredicado
-                : "SELECT S.SecId AS Value, S._SecIdentificador AS Display, CAST(CASE WHEN A.ReAId IS NULL THEN 0 ELSE 1 END AS bit) AS Activo, A.* FROM vistaSecciones AS S"
+                : "SELECT A.*, S.SecId AS Value, S._SecIdentificador AS Display, CAST(CASE WHEN A.ReAId IS NULL THEN 0 ELSE 1 END AS bit) AS Activo FROM vistaSecciones AS S"
                   + " LEFT OUTER JOIN RelacionAgrupaciones AS A ON A.ReASecId = S.SecId AND A.ReARelId = @RelId";
             DataTable dt = db.SqlSelectDT(sql + " ORDER BY CASE WHEN A.ReAOrden IS NULL THEN 1 ELSE 0 END, A.ReAOrden, Display");
             foreach (DataColumn c in dt.Columns) c.ReadOnly = false;
@@ -174,7 +175,7 @@ namespace TorleLio
             db.AddParam("@RelId", RelId);
             db.AddParam("@Tipo", Tipo);
             db.AddParam("@Vacio", Guid.Empty);
-            string sql = "SELECT ReClId AS Value, ReClCodigo AS Display, ReClOrden FROM RelacionClases WHERE ReClRelId = @RelId AND ReClT = @Tipo";
+            string sql = "SELECT ReClId AS Value, ReClCodigo AS Display, ReClOrden FROM RelacionesClases WHERE ReClRelId = @RelId AND ReClT = @Tipo";
             if (ConVacio) sql = "SELECT @Vacio AS Value, '' AS Display, -1 AS ReClOrden UNION ALL " + sql;
             return db.SqlSelectDTAsync(sql + " ORDER BY ReClOrden");
         }
@@ -328,13 +329,13 @@ namespace TorleLio
 
         public DataTable GetRelClasesImpNoAsync(Guid RelId)
         {
-            return RelImp("RelacionClases", "SELECT * FROM RelacionClases WHERE ReClRelId = @RelId ORDER BY ReClOrden", RelId);
+            return RelImp("RelacionClases", "SELECT * FROM RelacionesClases WHERE ReClRelId = @RelId ORDER BY ReClOrden", RelId);
         }
 
         /// <summary>Una fila por código de clase del curso (el informe hace una tabla "Clases" + código por fila).</summary>
         public DataTable GetRelClasesImpAgrupNoAsync(Guid RelId)
         {
-            return RelImp("RelacionClasesAgrupadas", "SELECT ReClCodigo, MIN(ReClT) AS ReClT, MIN(ReClOrden) AS ReClOrden, SUM(ReClTTiempo) AS ReClTTiempo FROM RelacionClases WHERE ReClRelId = @RelId GROUP BY ReClCodigo ORDER BY MIN(ReClOrden)", RelId);
+            return RelImp("RelacionClasesAgrupadas", "SELECT ReClCodigo, MIN(ReClT) AS ReClT, MIN(ReClOrden) AS ReClOrden, SUM(ReClTTiempo) AS ReClTTiempo FROM RelacionesClases WHERE ReClRelId = @RelId GROUP BY ReClCodigo ORDER BY MIN(ReClOrden)", RelId);
         }
 
         public DataTable GetPrfRelacionClienteClasesNoAsync(Guid ReAId)
@@ -349,7 +350,7 @@ namespace TorleLio
 
         public DataTable GetRelacionClasesPxP(Guid RelId)
         {
-            return RelImp("RelacionClasesPxP", "SELECT * FROM RelacionClases WHERE ReClRelId = @RelId ORDER BY ReClOrden", RelId);
+            return RelImp("RelacionClasesPxP", "SELECT * FROM RelacionesClases WHERE ReClRelId = @RelId ORDER BY ReClOrden", RelId);
         }
 
         public DataTable GetRelacionFormadoresPxP(Guid RelId)
