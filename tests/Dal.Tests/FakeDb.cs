@@ -58,7 +58,9 @@ namespace Dal.Tests
                 {
                     HttpListenerContext ctx;
                     try { ctx = listener.GetContext(); } catch (HttpListenerException) { return; } catch (ObjectDisposedException) { return; }
-                    XElement op = XDocument.Load(ctx.Request.InputStream).Descendants().First(e => e.Name.LocalName == "Body").Elements().First();
+                    XElement op;
+                    try { op = XDocument.Load(ctx.Request.InputStream).Descendants().First(e => e.Name.LocalName == "Body").Elements().First(); }
+                    catch (System.Xml.XmlException) { ctx.Response.Close(); continue; }
                     string sql = op.Element(XName.Get("sql", Ns)).Value;
                     Llamadas.Add((op.Name.LocalName, sql, op.Descendants(XName.Get("Parametro", Ns))
                         .ToDictionary(e => e.Element(XName.Get("Nombre", Ns)).Value, e => e.Element(XName.Get("Valor", Ns)).Value)));

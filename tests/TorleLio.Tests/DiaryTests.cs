@@ -1,66 +1,29 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
-using System.Xml.Linq;
-using TorleLio;
+using Dal.Tests;
 using Xunit;
 
 namespace TorleLio.Tests
 {
-    /// <summary>The SQL web service on a local port: records each statement with its parameters and answers an empty table.</summary>
+    /// <summary>The SQL web service on a local port, answering an empty table; Ultima is the last statement with its parameters.</summary>
     public sealed class SqlWsLocal : IDisposable
     {
-        private static readonly XNamespace Ns = "https://tempuri.org/";
-        private readonly HttpListener listener = new HttpListener();
-        public readonly List<(string Sql, Dictionary<string, string> Parametros)> Sentencias = new List<(string, Dictionary<string, string>)>();
+        private readonly FakeSqlWs ws = new FakeSqlWs((op, sql) => InvoicesTests.Tabla(("Id", typeof(Guid), null)));
         public readonly dbAccess Db;
 
         public SqlWsLocal()
         {
-            var libre = new TcpListener(IPAddress.Loopback, 0);
-            libre.Start();
-            int puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
-            libre.Stop();
-            listener.Prefixes.Add("http://127.0.0.1:" + puerto + "/");
-            listener.Start();
-            Task.Run(Atiende);
-            ConfigLocal.Write("Admin", "CadenaConexion", "Server=http://127.0.0.1:" + puerto + "/;Password=x");
-            ConfigLocal.Write("Admin", "UrlWebSocket", "ws://127.0.0.1:" + puerto + "/");
+            ConfigLocal.Write("Admin", "CadenaConexion", "Server=" + ws.Url + ";Password=x");
+            ConfigLocal.Write("Admin", "UrlWebSocket", "ws" + ws.Url.Substring(4));
             Db = new dbAccess(new Version(1, 0));
         }
 
-        private async Task Atiende()
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext c;
-                try { c = await listener.GetContextAsync(); } catch { return; }
-                try {
-                XElement op = XDocument.Load(c.Request.InputStream).Descendants().First(e => e.Element(Ns + "sql") != null);
-                lock (Sentencias)
-                    Sentencias.Add((op.Element(Ns + "sql").Value, op.Descendants(Ns + "Parametro").ToDictionary(p => p.Element(Ns + "Nombre").Value, p => p.Element(Ns + "Valor").Value)));
-                var ds = new DataSet();
-                ds.Tables.Add("T").Columns.Add("Id", typeof(Guid));
-                var xml = new StringWriter();
-                ds.WriteXml(xml, XmlWriteMode.WriteSchema);
-                byte[] cuerpo = System.Text.Encoding.UTF8.GetBytes(new XDocument(new XElement(XName.Get("Envelope", "http://schemas.xmlsoap.org/soap/envelope/"),
-                    new XElement(XName.Get("Body", "http://schemas.xmlsoap.org/soap/envelope/"),
-                        new XElement(Ns + (op.Name.LocalName + "Response"), new XElement(Ns + (op.Name.LocalName + "Result"), xml.ToString()))))).ToString());
-                c.Response.ContentType = "text/xml; charset=utf-8";
-                c.Response.OutputStream.Write(cuerpo, 0, cuerpo.Length);
-                c.Response.Close();
-                } catch { c.Response.Close(); }
-            }
-        }
+        public (string Sql, Dictionary<string, string> Parametros) Ultima => (ws.Llamadas.Last().Sql, ws.Llamadas.Last().Parametros);
 
-        public (string Sql, Dictionary<string, string> Parametros) Ultima => Sentencias.Last();
-
-        public void Dispose() => listener.Close();
+        public void Dispose() => ws.Dispose();
     }
 
     public class DiaryTests
