@@ -703,8 +703,8 @@ namespace TorleLio
         {
             Dal.IDbAccess P = getDatosGenerales(false);
 
-            P.AddSql("SELECT CliIdTarifa FROM {prefijo}CliEntes Where CliId={0}".Replace("{prefijo}", BBDDAux));
-            P.AddSql("SELECT TarId FROM {prefijo}Tarifas Where TarCod='50'".Replace("{prefijo}", BBDDAux));
+            P.AddSql("SELECT CliIdTarifa FROM {prefijo}CliEntes Where CliId={0}");
+            P.AddSql("SELECT TarId FROM {prefijo}Tarifas Where TarCod='50'");
             P.AddSql(@"Select Count(*) CantidadRegistros from TarConceptos where 
                        TarId=@TarId and ConId = {1}");
 
@@ -731,7 +731,7 @@ namespace TorleLio
             try
             {
                 Dal.IDbAccess P = getDatosGenerales(false);
-                P.AddSql("select rtrim(FicheroPlantillaId) Code,RTRIM(FicheroNombre) NOMBRE from {prefijo}ficheros f, {prefijo}EnlacesFicherosPlantillas F".Replace("{prefijo}", BBDDAux));
+                P.AddSql("select rtrim(FicheroPlantillaId) Code,RTRIM(FicheroNombre) NOMBRE from {prefijo}ficheros f, {prefijo}EnlacesFicherosPlantillas F");
                 P.AddSql(" where f.FicheroId = F.FicheroId and EncPlatipoEntidad=2 and EncPlaId = 9");
                 P.AddSql("and PlantillaAlumnoId ={0}");
                 P.AddSql(" And f.FicheroImagen =1 and f.LenguajeId = 'es-ES' order by NOMBRE");
@@ -808,7 +808,7 @@ namespace TorleLio
 
             P.AddParam("L_Autorizado", Solapado);
 
-            return P.SqlUpdate("ZonClaves", strsql.Replace("{prefijo}", BBDDAux));
+            return P.SqlUpdate("ZonClaves", strsql);
         }
 
         public async Task<int> CargaSolapamiento(bool DiarioTodasZonas, Guid ZonId)
@@ -849,7 +849,7 @@ namespace TorleLio
 
                 strSql += "And L_Autorizado=0";
 
-                P.AddSql(strSql.Replace("{prefijo}", BBDDAux));
+                P.AddSql(strSql);
                 return (int)P.SqlOneField();
             }
             catch (Exception ex)
@@ -941,12 +941,12 @@ namespace TorleLio
                         sqlFormatter.Concatena(ref strpreguntas, sqlFormatter.ToSql(PrfId), ",", true, string.Empty);
                     }
                     Fin = Fin.AddHours(23).AddMinutes(59).AddSeconds(59);
-                    P.AddSql(("Select *, Usrcod, UsrValor from {prefijo}horariosmoviles H" +
+                    P.AddSql("Select *, Usrcod, UsrValor from {prefijo}horariosmoviles H" +
                         " Left join {prefijo}Parametros on (PrfId =-1 or H.Prfid = Parametros.PrfId)" +
                         " inner join {prefijo}PerUsr U on U.PrfUsuId = H.PrfUsuid" +
                         " and(Usrcod = 'NOMBRE' or Usrcod = 'ORDEN' or Usrcod = 'COLOR1' or Usrcod ='COLOR2')" +
                         " Where(PrfusuId is not null and H.PrfUsuid in(" + strpreguntas + ") and VigenciaDesde < = " + sqlFormatter.ToSql(Ini) +
-                        " And VigenciaHasta>" + sqlFormatter.ToSql(Fin) + ")").Replace("{prefijo}", BBDDAux));
+                        " And VigenciaHasta>" + sqlFormatter.ToSql(Fin) + ")");
                     Dt = P.SqlSelectDTCache();
                 }
             }
@@ -975,7 +975,7 @@ namespace TorleLio
                     {
                         sqlFormatter.Concatena(ref strpreguntas, sqlFormatter.ToSql(PrfId), ",", true, string.Empty);
                     }
-                    P.AddSql(("Select DesdeHora2 from {prefijo}horariosmoviles H Where H.PrfUsuid in(" + strpreguntas + ") order by VigenciaDesde desc ").Replace("{prefijo}", BBDDAux));
+                    P.AddSql("Select DesdeHora2 from {prefijo}horariosmoviles H Where H.PrfUsuid in(" + strpreguntas + ") order by VigenciaDesde desc ");
                     Dt = P.SqlSelectDTCache();
 
                     if (Dt.Rows.Count == 0)
@@ -1018,8 +1018,8 @@ namespace TorleLio
             try
             {
                 Dal.IDbAccess P = getDatosGenerales();
-                P.AddSql("select VehId,VehAlias,VehMatricula,VehNumBastidor from {prefijo}Vehiculos V".Replace("{prefijo}", BBDDAux));
-                P.AddSql("inner join {prefijo}AgCalEntidades A on (A.TipId=V.TipId and A.SecId=V.SecId)".Replace("{prefijo}", BBDDAux));
+                P.AddSql("select VehId,VehAlias,VehMatricula,VehNumBastidor from {prefijo}Vehiculos V");
+                P.AddSql("inner join {prefijo}AgCalEntidades A on (A.TipId=V.TipId and A.SecId=V.SecId)");
                 P.AddSql("where((V.VehFecha_Baja is NULL) or(V.VehFecha_Baja is not null and V.VehFecha_Baja = '19000101'))");
                 P.AddSql("and (A.CliId = " + sqlFormatter.GuidToSql(CliId) + " )and(V.VigenciaHasta > getdate())");
                 P.AddSql(" group by VehAlias,VehMatricula,VehNumBastidor,VehId order by veh_alias");
@@ -1045,9 +1045,9 @@ namespace TorleLio
                     {
                         sqlFormatter.Concatena(ref strpreguntas, sqlFormatter.ToSql(PrfId), ",", true, string.Empty);
                     }
-                    P.AddSql((@"select PrfUsuId,Prfnombre,PrfApellido1,PrfApellido2,Prfcodigo from {prefijo}PerUsr U INNER JOIN {prefijo}Perfiles P ON U.PRFID=P.PRFID 
+                    P.AddSql(@"select PrfUsuId,Prfnombre,PrfApellido1,PrfApellido2,Prfcodigo from {prefijo}PerUsr U INNER JOIN {prefijo}Perfiles P ON U.PRFID=P.PRFID 
                     WHERE (U.PrfusuId in(" + strpreguntas + @")) and SecId = @SecId and PrfusuEsProf = 1 and(PrfDesde <= getDate() And PrfLimite >= getDate())
-                    and Prfactivo=1 order by PrfApellido1,PrfApellido2").Replace("{prefijo}", BBDDAux));
+                    and Prfactivo=1 order by PrfApellido1,PrfApellido2");
                     P.AddParam("@SecId", SecIdSeleccionada);
                     return await P.SqlSelectDTAsync();
                 }
@@ -1075,8 +1075,8 @@ namespace TorleLio
                     {
                         sqlFormatter.Concatena(ref strpreguntas, sqlFormatter.ToSql(VehId), ",", true, string.Empty);
                     }
-                    P.AddSql((@" select VehId,VehMatricula,VehAlias,VehNumBastidor from {prefijo}Vehiculos V WHERE vehid in(" + strpreguntas + @") and SecId = @SecId
-                    and (VehFecha_Baja is NULL or VehFecha_Baja='19000101' ) and (VigenciaHasta>getdate()) order by veh_alias").Replace("{prefijo}", BBDDAux));
+                    P.AddSql(@" select VehId,VehMatricula,VehAlias,VehNumBastidor from {prefijo}Vehiculos V WHERE vehid in(" + strpreguntas + @") and SecId = @SecId
+                    and (VehFecha_Baja is NULL or VehFecha_Baja='19000101' ) and (VigenciaHasta>getdate()) order by veh_alias");
                     P.AddParam("@SecId", SecIdSeleccionada);
                     return await P.SqlSelectDTAsync();
                 }
@@ -1164,7 +1164,7 @@ namespace TorleLio
                     strSql = strSql + "And V.VehId in(" + StrVehiculos + ")";
                 }
 
-                P.AddSql(strSql.Replace("{prefijo}", BBDDAux));
+                P.AddSql(strSql);
 
 
                 DataTable Dt = P.SqlSelectDT();

@@ -55,7 +55,9 @@ namespace TorleLio
 
         public Dal.IDbAccess CreateDbAccess(bool SystemAccess)
         {
-            return NuevoAcceso(string.Format(connectionString, BBDD), EsSqlWS, urlForzada, BBDD, SystemAccess);
+            Dal.IDbAccess db = NuevoAcceso(string.Format(connectionString, BBDD), EsSqlWS, urlForzada, BBDD, SystemAccess);
+            db.Prefijo = BBDDAux;
+            return db;
         }
 
         public Dal.IDbAccess GetDbAccess(bool SystemAccess) => CreateDbAccess(SystemAccess);
@@ -71,27 +73,25 @@ namespace TorleLio
 
         public BusquedaClientes getDatosClientes(object Leng)
         {
-            BusquedaClientes P = new BusquedaClientes(getDatosGenerales(false), BBDDAux);
+            BusquedaClientes P = new BusquedaClientes(getDatosGenerales(false));
             P.AddParam("@Leng", Leng);
             return P;
         }
 
         /// <summary>
         /// Búsqueda de clientes: la ficha de CliFichaViewModel con las condiciones dadas unidas con AND;
-        /// {prefijo} es BBDDAux, {0} y {1} filtran tipo y sección, y un @P_ no dado vale NULL. Cada consulta
+        /// {prefijo} es el del acceso, {0} y {1} filtran tipo y sección, y un @P_ no dado vale NULL. Cada consulta
         /// vuelve a dar todos los parámetros, con el último valor de cada nombre.
         /// </summary>
         public sealed class BusquedaClientes
         {
             private readonly Dal.IDbAccess db;
-            private readonly string prefijo;
             private readonly List<string> condiciones = new List<string>();
             private readonly Dictionary<string, Action> parametros = new Dictionary<string, Action>(StringComparer.OrdinalIgnoreCase);
 
-            public BusquedaClientes(Dal.IDbAccess Db, string Prefijo)
+            public BusquedaClientes(Dal.IDbAccess Db)
             {
                 db = Db;
-                prefijo = Prefijo;
             }
 
             public void AddSql(string Condicion) => condiciones.Add(Condicion.Trim());
@@ -109,7 +109,7 @@ namespace TorleLio
                     if (!parametros.ContainsKey(m.Value.Substring(1))) AddParam(m.Value, DBNull.Value);
                 db.ClearParam();
                 foreach (Action a in parametros.Values) a();
-                return db.SqlSelectDTAsync(string.Format(sql.Replace("{prefijo}", prefijo), " and Z.TipId=@P_Tipo", " and Z.SecId=@P_Seccion", string.Empty));
+                return db.SqlSelectDTAsync(string.Format(sql.Replace("{prefijo}", db.Prefijo), " and Z.TipId=@P_Tipo", " and Z.SecId=@P_Seccion", string.Empty));
             }
         }
 

@@ -32,6 +32,9 @@ namespace Dal
         protected Dictionary<string, SqlDbType> spParamTypes = new Dictionary<string, SqlDbType>();
         public bool AutoTrim = true;
         public bool SystemAccess { get; set; }
+        public string Prefijo { get; set; } = string.Empty;
+
+        protected string ConPrefijo(string stSql) => stSql.Replace("{prefijo}", Prefijo ?? string.Empty);
 
         /// <summary>La clave se busca en connectionStrings y appSettings; si no está, es la propia cadena.</summary>
         public DbBase(string CnnStrKey)
@@ -74,7 +77,7 @@ namespace Dal
                     textos[i] = Valores[i];
                 }
             }
-            string sql = string.Format(spSql.ToString(), textos);
+            string sql = string.Format(ConPrefijo(spSql.ToString()), textos);
             for (int i = 0; i < textos.Length; i++) sql = sql.Replace("ģ" + (i + 1) + "ĥ", Convert.ToString(textos[i]));
             spSql.Clear().Append(sql);
         }

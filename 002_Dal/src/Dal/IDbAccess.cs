@@ -15,6 +15,8 @@ namespace Dal
     public interface IDbAccess : IDisposable
     {
         bool SystemAccess { get; set; }
+        /// <summary>Lo que ponen las sentencias en lugar de {prefijo} (el prefijo de las tablas).</summary>
+        string Prefijo { get; set; }
 
         bool BeginTransaction();
         bool AbortTransaction();

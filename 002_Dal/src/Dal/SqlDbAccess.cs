@@ -119,7 +119,7 @@ namespace Dal
 		/// <summary>Command on the open connection, with the pending common parameters it names bound and taken.</summary>
 		private SqlCommand NewCommand(String stSql)
 		{
-			var cmd = new SqlCommand(stSql, dbConnection) { CommandType = CommandType.Text, CommandTimeout = CommandTimeout };
+			var cmd = new SqlCommand(ConPrefijo(stSql), dbConnection) { CommandType = CommandType.Text, CommandTimeout = CommandTimeout };
 			if (inTransaction) cmd.Transaction = dbTrans;
 			foreach (var (nombre, valor, tipo) in TomarParams(stSql))
 			{

@@ -57,7 +57,7 @@ namespace Dal
                     new XElement(XName.Get("cadena", Ns), strConn),
                     new XElement(XName.Get("usuario", Ns), usuario),
                     new XElement(XName.Get("clave", Ns), clave),
-                    new XElement(XName.Get("sql", Ns), stSql),
+                    new XElement(XName.Get("sql", Ns), ConPrefijo(stSql)),
                     parametros)));
             try
             {
