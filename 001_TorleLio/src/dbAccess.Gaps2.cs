@@ -1115,7 +1115,7 @@ namespace TorleLio
 
             void IAsyncStateMachine.MoveNext()
             {
-                builder.SetResult(false);
+                builder.SetException(new NotSupportedException("BoolAsyncMachine: consulta no disponible."));
             }
         }
 

@@ -274,15 +274,15 @@ namespace TorleLio
 		private sealed class ClienteBeingData { public Guid idCliente; }
 		private readonly ClienteBeingData clienteBeingData = new ClienteBeingData();
 
-		// Sin consulta conocida: no hay llamadores ni nombre que diga qué tabla leen.
-		private DataTable FetchTableTwo() { return new DataTable(); }
-		private DataTable FetchTablePlain() { return new DataTable(); }
-		private DataTable FetchTableSimple() { return new DataTable(); }
-		private DataTable bdp() { return new DataTable(); }
-		private DataTable bcn() { return new DataTable(); }
-		private DataTable bcz() { return new DataTable(); }
-		private static DataTable bdj() { return new DataTable(); }
-		private string GetUpdateAuesNoAsync() { return string.Empty; }
+		// Consultas no disponibles: cada una lanza NotSupportedException con el nombre de su llamada.
+		private DataTable FetchTableTwo() { throw new NotSupportedException("FetchTableTwoAsync: consulta no disponible."); }
+		private DataTable FetchTablePlain() { throw new NotSupportedException("FetchTablePlainAsync: consulta no disponible."); }
+		private DataTable FetchTableSimple() { throw new NotSupportedException("FetchTableSimpleAsync: consulta no disponible."); }
+		private DataTable bdp() { throw new NotSupportedException("ExecuteDataTableAsync: consulta no disponible."); }
+		private DataTable bcn() { throw new NotSupportedException("ExecuteDataTableBAsync: consulta no disponible."); }
+		private DataTable bcz() { throw new NotSupportedException("ExecuteDataTableCAsync: consulta no disponible."); }
+		private static DataTable bdj() { throw new NotSupportedException("DataTableTaskMachine: consulta no disponible."); }
+		private string GetUpdateAuesNoAsync() { throw new NotSupportedException("UpdateAuesAsync: consulta no disponible."); }
 
 		/// <summary>Sumas de comprobación de la tabla en el servidor (una fila por id).</summary>
 		private DataTable getDataTableChecksumTablaNoAsync(string table, string id, string clienteId)
@@ -616,38 +616,157 @@ namespace TorleLio
 			return db.SqlSelectDT("SELECT * FROM Clientes WHERE ISNULL(CliBaja, 0) = 0 AND CliId NOT IN (SELECT FraCliId FROM FraCab WHERE FraMensual = 1 AND FraFecha >= @Desde AND FraFecha <= @Hasta AND FraCliId IS NOT NULL)" + noIn);
 		}
 
-		// Consultas sin tabla conocida (sin llamadores): devuelven vacío.
-		private sealed class GuidListDataTableQuery { public dbAccess Owner; public List<Guid> GuidList; internal DataTable LoadByGuids() { return new DataTable(); } }
+		// Consultas no disponibles: cada una lanza NotSupportedException con el nombre de su llamada.
+		private sealed class GuidListDataTableQuery
+		{
+			public dbAccess Owner;
+			public List<Guid> GuidList;
+
+			internal DataTable LoadByGuids() { throw new NotSupportedException("LoadByGuidsAsync: consulta no disponible."); }
+		}
+
 		private sealed class RelationsFetchClosure
 		{
-			public dbAccess Owner; public Guid Id; public int Count; public Guid ParentId; public DateTime Date; public Guid ChildId; public bool Flag; public Guid ExtraId;
-			internal DataTable FetchRelations() { return new DataTable(); }
+			public dbAccess Owner;
+			public Guid Id;
+			public int Count;
+			public Guid ParentId;
+			public DateTime Date;
+			public Guid ChildId;
+			public bool Flag;
+			public Guid ExtraId;
+
+			internal DataTable FetchRelations() { throw new NotSupportedException("FetchRelationsAsync: consulta no disponible."); }
 		}
-		private sealed class FilteredCachedQuery { public dbAccess Owner; public bool Flag; public Guid UserId; internal DataTable Select() { return new DataTable(); } }
-		private sealed class DataTableJobContext { public dbAccess Database; public int Page; public int MinimumCode; public string Name; public object Filter; internal DataTable Execute() { return new DataTable(); } }
-		private sealed class CachedIntTableQuery { public dbAccess Owner; public int Limit; internal DataTable Execute() { return new DataTable(); } }
-		private sealed class ObjectJobContext { public dbAccess Owner; public bool IncludeAll; internal object LoadSectionGroupings() { return null; } }
-		private sealed class DateRangeQuery3 { public dbAccess Owner; public object Filter; public DateTime StartDate; public DateTime EndDate; internal DataTable SelectByDateRange() { return new DataTable(); } }
+
+		private sealed class FilteredCachedQuery
+		{
+			public dbAccess Owner;
+			public bool Flag;
+			public Guid UserId;
+
+			internal DataTable Select() { throw new NotSupportedException("SelectFilteredCachedAsync: consulta no disponible."); }
+		}
+
+		private sealed class DataTableJobContext
+		{
+			public dbAccess Database;
+			public int Page;
+			public int MinimumCode;
+			public string Name;
+			public object Filter;
+
+			internal DataTable Execute() { throw new NotSupportedException("SqlDataTableAsync: consulta no disponible."); }
+		}
+
+		private sealed class CachedIntTableQuery
+		{
+			public dbAccess Owner;
+			public int Limit;
+
+			internal DataTable Execute() { throw new NotSupportedException("ServiceDataTableAsync: consulta no disponible."); }
+		}
+
+		private sealed class ObjectJobContext
+		{
+			public dbAccess Owner;
+			public bool IncludeAll;
+
+			internal object LoadSectionGroupings() { throw new NotSupportedException("ObjectTaskAsync: consulta no disponible."); }
+		}
+
+		private sealed class DateRangeQuery3
+		{
+			public dbAccess Owner;
+			public object Filter;
+			public DateTime StartDate;
+			public DateTime EndDate;
+
+			internal DataTable SelectByDateRange() { throw new NotSupportedException("TimedDataTableAsync: consulta no disponible."); }
+		}
+
 		private sealed class DateRangeQueryArgs
 		{
-			public dbAccess Owner; public object ClientId; public object CategoryId; public object TypeId; public object GroupId; public DateTime FromDate; public DateTime ToDate;
-			internal DataTable GetScheduleReport() { return new DataTable(); }
+			public dbAccess Owner;
+			public object ClientId;
+			public object CategoryId;
+			public object TypeId;
+			public object GroupId;
+			public DateTime FromDate;
+			public DateTime ToDate;
+
+			internal DataTable GetScheduleReport() { throw new NotSupportedException("GetScheduleReportAsync: consulta no disponible."); }
 		}
+
 		private sealed class SystemQuery { public dbAccess Owner; public string Query; internal DataTable RunSystemQuery() { return Owner.CreateDbAccess(true).SqlSelectDT(Query); } }
-		private sealed class CachedTableQuery4 { public dbAccess Owner; public bool IncludeDeleted; internal DataTable ExecuteCached() { return new DataTable(); } }
-		private sealed class TableQuery { public dbAccess Owner; public object FirstFilter; public object SecondFilter; public object KeyValue; internal DataTable LoadTable() { return new DataTable(); } }
-		private sealed class dp { public dbAccess bga; public Guid bgb; internal DataTable bgc() { return new DataTable(); } }
+
+		private sealed class CachedTableQuery4
+		{
+			public dbAccess Owner;
+			public bool IncludeDeleted;
+
+			internal DataTable ExecuteCached() { throw new NotSupportedException("FilteredTableTaskStateMachine: consulta no disponible."); }
+		}
+
+		private sealed class TableQuery
+		{
+			public dbAccess Owner;
+			public object FirstFilter;
+			public object SecondFilter;
+			public object KeyValue;
+
+			internal DataTable LoadTable() { throw new NotSupportedException("ExecuteTableAsync: consulta no disponible."); }
+		}
+
+		private sealed class dp
+		{
+			public dbAccess bga;
+			public Guid bgb;
+
+			internal DataTable bgc() { throw new NotSupportedException("ExecuteTableByIdAsync: consulta no disponible."); }
+		}
+
 		private sealed class DateRangeFilter
 		{
-			public dbAccess Owner; public bool FilterByStart; public bool FilterByEnd; public DateTime StartDate; public DateTime EndDate; public bool IncludeStart; public bool IncludeEnd; public object FilterValue;
-			internal DataTable BuildDateRangeTable() { return new DataTable(); }
+			public dbAccess Owner;
+			public bool FilterByStart;
+			public bool FilterByEnd;
+			public DateTime StartDate;
+			public DateTime EndDate;
+			public bool IncludeStart;
+			public bool IncludeEnd;
+			public object FilterValue;
+
+			internal DataTable BuildDateRangeTable() { throw new NotSupportedException("GetRemesasTitularesPendientesWebAsync: consulta no disponible."); }
 		}
-		private sealed class ItemLookup { public dbAccess Owner; public int Id; internal DataTable SelectTable() { return new DataTable(); } }
+
+		private sealed class ItemLookup
+		{
+			public dbAccess Owner;
+			public int Id;
+
+			internal DataTable SelectTable() { throw new NotSupportedException("GetTablaPorIdAsync: consulta no disponible."); }
+		}
+
 		private sealed class GuidQuery2 { public dbAccess Owner; public Guid Identifier; internal DataTable GetTransfers() { return Owner.getTableTrasladosNoAsync(Identifier); } }
 		private sealed class CountContext { public dbAccess Owner; public Guid Id; internal int GetTimeValue() { return Owner.GetReClTTiempoNoAsync(Id); } }
 		private sealed class RunCheckContext { public dbAccess Owner; public string Key; public bool IncludeDetails; internal bool Check() { return Owner.bcb(Key, IncludeDetails); } }
-		private sealed class SelectionTableQuery { public dbAccess Owner; public Guid RecordId; internal DataTable SelectionTable() { return new DataTable(); } }
-		private sealed class ClientPermissionsQuery { public dbAccess Db; public Guid Id; internal DataTable Execute() { return new DataTable(); } }
+
+		private sealed class SelectionTableQuery
+		{
+			public dbAccess Owner;
+			public Guid RecordId;
+
+			internal DataTable SelectionTable() { throw new NotSupportedException("GetSelectionTableAsync: consulta no disponible."); }
+		}
+
+		private sealed class ClientPermissionsQuery
+		{
+			public dbAccess Db;
+			public Guid Id;
+
+			internal DataTable Execute() { throw new NotSupportedException("GetDailyPracticeAppointmentsAsync: consulta no disponible."); }
+		}
 
 		/// <summary>¿Existe la entidad Id? (ExisteId).</summary>
 		private sealed class IdExistenceCheck { public dbAccess Owner; public Guid Id; internal bool Exists() { return Owner.ExisteId(Id); } }
