@@ -3,8 +3,6 @@ using System.Threading.Tasks;
 using VelneMex.Controles;
 using static VelneMex.Controles.Base;
 
-using static VelneMex.Controles.Base;
-using static VelneMex.Controles.Base;
 using static VelneMex.Controles.Base.Fun;
 using System.Windows;
 

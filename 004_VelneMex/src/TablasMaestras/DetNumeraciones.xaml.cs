@@ -4,7 +4,6 @@ using VelneMex.Controles;
 using static VelneMex.Controles.Base;
 using System;
 using System.Windows;
-using static VelneMex.Controles.Base;
 using System.Windows.Controls;
 using static VelneMex.Controles.Base.Fun;
 

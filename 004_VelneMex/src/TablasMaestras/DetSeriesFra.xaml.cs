@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using VelneMex.Controles;
 using static VelneMex.Controles.Base;
-using static VelneMex.Controles.Base;
-using static VelneMex.Controles.Base;
 using static VelneMex.Controles.Base.Fun;
 using static TorleLio.BaseWS;
 using MahApps.Metro.IconPacks;
