@@ -376,7 +376,7 @@ namespace TorleLio
         public Task<DataTable> GetCitasActualizar()
         {
             IDbAccess db = CreateDbAccess(false);
-            db.AddParam("@Hoy", DateTime.Today);
+            db.AddParam("@Hoy", Ahora.Today);
             return db.SqlSelectDTAsync(CitSelect + " WHERE Ci.CitFechaExamen IS NOT NULL AND Ci.CitFechaExamen >= @Hoy ORDER BY Ci.CitFechaPeticionCita");
         }
 
@@ -778,7 +778,7 @@ namespace TorleLio
                 IDbAccess db = CreateDbAccess(false);
                 db.AddParam("@TasId", Guid.NewGuid());
                 db.AddParam("@TasNumero", numero);
-                db.AddParam("@TasFecha", DateTime.Today);
+                db.AddParam("@TasFecha", Ahora.Today);
                 db.AddParam("@UsuId", UsuIdSeleccionada);
                 altas += Math.Max(0, db.SqlExecNonQuery("INSERT INTO Tasas (TasId, TasNumero, TasFecha, UsuId) SELECT @TasId, @TasNumero, @TasFecha, @UsuId WHERE NOT EXISTS (SELECT 1 FROM Tasas WHERE TasNumero = @TasNumero)"));
             }
