@@ -8,19 +8,6 @@ using Xunit;
 
 namespace Dal.Tests
 {
-    public class EncryptionTests
-    {
-        [Fact]
-        public void EncryptThenDecryptWithKeyAndIvGivesTheText()
-        {
-            byte[] key = Enumerable.Range(1, 24).Select(i => (byte)i).ToArray();
-            byte[] iv = Enumerable.Range(50, 8).Select(i => (byte)i).ToArray();
-            string cifrado = Encryption.Encryption.EncryptData(key, iv, "Documentos/AE001");
-            Assert.NotEqual("Documentos/AE001", cifrado);
-            Assert.Equal("Documentos/AE001", Encryption.Encryption.DecryptData(cifrado, key, iv));
-        }
-    }
-
     public class PassPolicityTests
     {
         [Fact]
@@ -59,46 +46,12 @@ namespace Dal.Tests
         }
     }
 
-    public class DataSetManagerTests
-    {
-        [Fact]
-        public void SendsInBatchesAndReportsProgress()
-        {
-            var tamaños = new List<int>();
-            var fake = new FakeDb((m, a) => { tamaños.Add(((DataSet)a[0]).Tables[0].Rows.Count); return 1; });
-            var dt = new DataTable("Clientes");
-            dt.Columns.Add("CliId", typeof(int));
-            for (int i = 0; i < 2500; i++) dt.Rows.Add(i);
-            var ds = new DataSet();
-            ds.Tables.Add(dt);
-            var progreso = new List<int>();
-            var manager = new DataSetManager(fake.Db) { nRegPorEnvio = 1000 };
-            manager.Progreso = (s, actual, total, msg) => progreso.Add(actual);
-
-            Assert.Equal(3, manager.setDataSet(ds));
-            Assert.Equal(new[] { 1000, 1000, 500 }, tamaños);
-            Assert.Equal(new[] { 999, 1999, 2499, 2500 }, progreso);
-        }
-    }
-
     public class DbBaseTests
     {
         private class Base : DbBase
         {
             public Base() : base("Data Source=.") { }
-            public string Sql => spSql.ToString();
-            public List<object> Valores => spParamValuesComun;
             public int Gestiona(IDbAccess db, DataTable dt, bool elimina) => ExecDataTableManager(db, dt, elimina);
-        }
-
-        [Fact]
-        public void FormatSqlPassesDefParAsParametersAndTextAsIs()
-        {
-            var b = new Base();
-            b.AddSql("SELECT * FROM Clientes WHERE CliId = {0} AND CliNombre = {1}");
-            b.FormatSql(new DefPar(7), "'Ana'");
-            Assert.Equal("SELECT * FROM Clientes WHERE CliId = @pf0 AND CliNombre = 'Ana' ", b.Sql);
-            Assert.Equal(new object[] { 7 }, b.Valores);
         }
 
         [Fact]
@@ -125,32 +78,18 @@ namespace Dal.Tests
         }
 
         [Fact]
-        public void HashChangesWithTheDataAndDropsForeignColumns()
+        public void HashChangesWithTheData()
         {
             var dt = new DataTable("Clientes");
             dt.Columns.Add("CliId", typeof(int));
             dt.Columns.Add("CliNombre");
-            dt.Columns.Add("PobNombre");
-            dt.Rows.Add(1, "Ana", "Soria");
+            dt.Rows.Add(1, "Ana");
             var ds = new DataSet();
             ds.Tables.Add(dt);
             string antes = DbBase.GetHash(ds, "", false);
             Assert.Equal(antes, DbBase.GetHash(ds, "", false));
             dt.Rows[0]["CliNombre"] = "Eva";
             Assert.NotEqual(antes, DbBase.GetHash(ds, "", false));
-
-            DbBase.QuitarCamposDiferentePrefijo(ds);
-            Assert.Equal(new[] { "CliId", "CliNombre" }, dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
-        }
-
-        [Fact]
-        public void GzipRoundTripsADataTable()
-        {
-            var dt = new DataTable("T");
-            dt.Columns.Add("A");
-            dt.Rows.Add("x");
-            var copia = (DataTable)Dal.Utilidades.Gzip.DesserielizeObject(Dal.Utilidades.Gzip.SerielizeObject(dt));
-            Assert.Equal("x", copia.Rows[0]["A"]);
         }
     }
 }

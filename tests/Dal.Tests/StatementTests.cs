@@ -24,9 +24,9 @@ namespace Dal.Tests
         public void OneBasedMarkersAreFilledLikeNumberedOnes()
         {
             var b = new Base();
-            b.AddSql("WHERE  SecAE=ģ1ĥ AND SecSeccion=ģ2ĥ");
-            b.FormatSql("'AE1'", 3);
-            Assert.Equal("WHERE  SecAE='AE1' AND SecSeccion=3 ", b.Sql);
+            b.AddSql("WHERE CliId = {0} AND SecAE=ģ2ĥ AND SecSeccion=ģ3ĥ");
+            b.FormatSql(new DefPar(7), "'AE1'", 3);
+            Assert.Equal("WHERE CliId = @pf0 AND SecAE='AE1' AND SecSeccion=3 ", b.Sql);
 
             Guid secId = Guid.NewGuid();
             using (var ws = new FakeSqlWs((op, sql) => FakeSqlWs.Fila(Guid.NewGuid())))

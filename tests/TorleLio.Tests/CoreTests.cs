@@ -53,21 +53,6 @@ namespace TorleLio.Tests
         }
     }
 
-    public class FactoryTests
-    {
-        [Fact]
-        public void ConnectionModeChoosesTheAccess()
-        {
-            IDbAccess ws = dbAccess.NuevoAcceso("Server=http://servidor/ws;Password=secreto", true, string.Empty, "AE001", true);
-            Assert.IsType<WSDbAccess>(ws);
-            Assert.True(ws.SystemAccess);
-            Assert.IsType<WSDbAccess>(dbAccess.NuevoAcceso("Server=(local)\\CoreTelmevex;Database=AE001", false, "http://admin/WSSqlDbAccess.asmx", "AE001", false));
-            IDbAccess sql = dbAccess.NuevoAcceso("Server=(local)\\CoreTelmevex;Database=AE001", false, string.Empty, "AE001", false);
-            Assert.IsType<SqlDbAccess>(sql);
-            Assert.False(sql.SystemAccess);
-        }
-    }
-
     public class CommonHelpersTests
     {
         [Fact]

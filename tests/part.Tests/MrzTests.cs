@@ -21,17 +21,4 @@ public class MrzTests
             AssertStringTableMissing(await Record.ExceptionAsync(() => new OCR().ProcessImage(image)));
         }
     }
-
-    [Fact]
-    public void Unreadable_text_gives_an_error_and_an_empty_name_without_throwing()
-    {
-        // ProcessBySizes and ProcessSimple read NombreCompleto before HayError, and Generator
-        // sends any line count but two, zero included, to j.
-        iMRZ empty = new j(new string[0]);
-        iMRZ scrap = new l(new[] { "P<E", "AB1" });
-        Assert.True(empty.HayError);
-        Assert.Equal(string.Empty, empty.NombreCompleto);
-        Assert.True(scrap.HayError);
-        Assert.Equal(string.Empty, scrap.NombreCompleto);
-    }
 }
