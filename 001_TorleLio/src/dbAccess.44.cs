@@ -149,6 +149,7 @@ namespace TorleLio
                 {
                     Dal.IDbAccess bd = CreateDbAccess(false);
                     bd.AddSql(RelacionarGruposCirculacion.ObtenerGrupoCirculacion(inGuid));
+                    bd.AddParam("@AspiranteId", inGuid);
                     return bd.SqlSelectDT();
                 });
             }

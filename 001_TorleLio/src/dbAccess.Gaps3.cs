@@ -845,7 +845,7 @@ namespace TorleLio
 		{
 			internal string ObtenerGrupoCirculacion(Guid AspiranteId)
 			{
-				return "SELECT * FROM GruposCirculacion WHERE AspiranteId = '" + AspiranteId.ToString("D") + "'";
+				return "SELECT * FROM GruposCirculacion WHERE AspiranteId = @AspiranteId";
 			}
 		}
 
