@@ -564,7 +564,7 @@ namespace TorleLio
             {
                 using (Dal.IDbAccess dbAccess = Contexto.NuevoDbContexto())
                 {
-                    string stSql = "Select TelId, Telefonos.PreId, Telefono, Propietario, OrigenId, TabId FROM Telefonos WHERE Telefonos.OrigenId = " + sqlFormatter.ToSql(IdSeleccionado);
+                    string stSql = "Select TelId, Telefonos.PreId, Telefono, Propietario, OrigenId, TabId FROM Telefonos WHERE TelId = " + sqlFormatter.ToSql(IdSeleccionado);
                     return dbAccess.SqlSelectDT(stSql);
                 }
             });
@@ -812,11 +812,9 @@ namespace TorleLio
             var ds = await Task<DataSet>.Run(() =>
             {
                 Dal.IDbAccess dbAccess = Contexto.NuevoDbContexto();
-                DataTable dtTabla = getTableNoAsync(Tabla, IdSeleccionado);
-                dtTabla.TableName = Tabla;
-                DataSet dsTabla = new DataSet();
-                dsTabla.Tables.Add(dtTabla);
-                return dsTabla;
+                DataTable dtTabla = SelectSystemTable(Tabla);
+                string stSql = "SELECT * FROM " + Tabla;
+                return dbAccess.SqlSelectDS(stSql);
             });
             return ds;
 
@@ -830,6 +828,7 @@ namespace TorleLio
             if (CampoId == String.Empty) CampoId = dtTabla.Rows[0]["TablaClave"].ToString();
 
             DataTable dt = dbAccess.SqlSelectDT("SELECT * FROM " + Tabla + " " + Inner + " WHERE " + CampoId + "  = '" + Id.ToString() + "'");
+            dt.TableName = Tabla;
 
             if (Id.Equals(ConstanteNuevoId))
             {

@@ -14,9 +14,12 @@ namespace TorleLio
         public int delusumenperfChat(Guid idMens, Guid idUsu, Guid idMensOrigen)
         {
             IDbAccess bd = this.CreateDbAccess(false);
-            int filas = bd.SqlDelete("uniTablaMensajesUsuarios", ("uniTablaMensajesUsuarios.MensajesId="+this.sqlFormatter.ToSql(idMens)));
-            bd.AddSql("delete uniTablaMensperfMensajesUsuarios where MensajesId={0} and MensajesUsuariosId={1} and MensajesIdOrigenId={2}");
-            bd.FormatSql(new DefPar(idMens), new DefPar(idUsu), new DefPar(idMensOrigen));
+            int filas = bd.SqlDelete("uniTablaMensagesUsuarios", ("uniTablaMensagesUsuarios.MensajesId="+this.sqlFormatter.ToSql(idMens)));
+            bd.AddSql("delete uniTablaMensperfMensajesUsuarios where MensajesId=@MensajesId and MensajesUsuariosId=@MensajesUsuariosId and MensajesIdOrigenId=@MensajesIdOrigenId");
+            bd.FormatSql(this.sqlFormatter.ToSql(idMens), this.sqlFormatter.ToSql(idUsu), this.sqlFormatter.ToSql(idMensOrigen));
+            bd.AddParam("@MensajesId", idMens);
+            bd.AddParam("@MensajesUsuariosId", idUsu);
+            bd.AddParam("@MensajesIdOrigenId", idMensOrigen);
             filas += bd.SqlExecNonQuery();
             return filas;
         }

@@ -36,11 +36,12 @@ namespace Dal.Tests
         }
     }
 
-    /// <summary>SQL web service on localhost: records each operation's SQL and parameters and answers from a function.</summary>
+    /// <summary>SQL web service on localhost: records each operation's SQL and parameters (as text, and as the service reads them:
+    /// xsi:nil as null, xsd:base64Binary as bytes) and answers from a function.</summary>
     public class FakeSqlWs : IDisposable
     {
         private const string Ns = "https://tempuri.org/";
-        public readonly List<(string Operacion, string Sql, Dictionary<string, string> Parametros)> Llamadas = new List<(string, string, Dictionary<string, string>)>();
+        public readonly List<(string Operacion, string Sql, Dictionary<string, string> Parametros, Dictionary<string, object> Valores)> Llamadas = new List<(string, string, Dictionary<string, string>, Dictionary<string, object>)>();
         private readonly HttpListener listener = new HttpListener();
         public readonly string Url;
 
@@ -63,7 +64,8 @@ namespace Dal.Tests
                     catch (System.Xml.XmlException) { ctx.Response.Close(); continue; }
                     string sql = op.Element(XName.Get("sql", Ns)).Value;
                     Llamadas.Add((op.Name.LocalName, sql, op.Descendants(XName.Get("Parametro", Ns))
-                        .ToDictionary(e => e.Element(XName.Get("Nombre", Ns)).Value, e => e.Element(XName.Get("Valor", Ns)).Value)));
+                        .ToDictionary(e => e.Element(XName.Get("Nombre", Ns)).Value, e => e.Element(XName.Get("Valor", Ns)).Value),
+                        op.Descendants(XName.Get("Parametro", Ns)).ToDictionary(e => e.Element(XName.Get("Nombre", Ns)).Value, e => Leido(e.Element(XName.Get("Valor", Ns))))));
                     string res = "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><" + op.Name.LocalName + "Response xmlns=\"" + Ns + "\"><"
                         + op.Name.LocalName + "Result>" + SecurityElement.Escape(respuesta(op.Name.LocalName, sql)) + "</" + op.Name.LocalName + "Result></" + op.Name.LocalName + "Response></s:Body></s:Envelope>";
                     byte[] cuerpo = Encoding.UTF8.GetBytes(res);
@@ -72,6 +74,14 @@ namespace Dal.Tests
                     ctx.Response.Close();
                 }
             }) { IsBackground = true }.Start();
+        }
+
+        private static object Leido(XElement Valor)
+        {
+            XNamespace xsi = "http://www.w3.org/2001/XMLSchema-instance";
+            if ((bool?)Valor.Attribute(xsi + "nil") == true) return null;
+            string tipo = (string)Valor.Attribute(xsi + "type");
+            return tipo != null && tipo.EndsWith(":base64Binary") ? (object)Convert.FromBase64String(Valor.Value) : Valor.Value;
         }
 
         public IDbAccess Db => new WSDbAccess("Data Source=.", Url, "u", "c");

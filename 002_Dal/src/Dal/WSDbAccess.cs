@@ -50,7 +50,7 @@ namespace Dal
             var parametros = new XElement(XName.Get("parametros", Ns),
                 TomarParams(stSql).Select(p => new XElement(XName.Get("Parametro", Ns),
                     new XElement(XName.Get("Nombre", Ns), p.Nombre),
-                    new XElement(XName.Get("Valor", Ns), Convert.ToString(p.Valor is DBNull ? null : p.Valor, System.Globalization.CultureInfo.InvariantCulture)))));
+                    Valor(p.Valor))));
             XNamespace soap = "http://schemas.xmlsoap.org/soap/envelope/";
             var sobre = new XElement(soap + "Envelope", new XElement(soap + "Body",
                 new XElement(XName.Get(operacion, Ns),
@@ -78,6 +78,20 @@ namespace Dal
                 SetError(e, operacion + ": " + stSql);
                 return null;
             }
+        }
+
+        /// <summary>El valor como lo lee el servicio: NULL con xsi:nil, byte[] en Base64 (xsd:base64Binary), el resto como texto.</summary>
+        private static XElement Valor(object v)
+        {
+            XNamespace xsi = "http://www.w3.org/2001/XMLSchema-instance";
+            var valor = new XElement(XName.Get("Valor", Ns));
+            if (v == null || v is DBNull)
+                valor.Add(new XAttribute(xsi + "nil", true));
+            else if (v is byte[] bytes)
+                valor.Add(new XAttribute(xsi + "type", "xsd:base64Binary"), new XAttribute(XNamespace.Xmlns + "xsd", "http://www.w3.org/2001/XMLSchema"), Convert.ToBase64String(bytes));
+            else
+                valor.Add(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture));
+            return valor;
         }
 
         private void SetError(Exception e, string txt)
@@ -135,6 +149,7 @@ namespace Dal
             var ds = new DataSet();
             using (var lector = new StringReader(res.Value)) ds.ReadXml(lector, XmlReadMode.ReadSchema);
             foreach (DataTable dt in ds.Tables) if (AutoTrim) TrimData(dt);
+            ds.AcceptChanges();
             return ds;
         }
 

@@ -117,7 +117,8 @@ public partial class BaseDetalle : Base
         {
             EsNuevo = true;
             base.IsEnabled = false;
-            dsBase = await DbCore.getSeleccionado(Tabla);
+            dsBase = new DataSet();
+            dsBase.Tables.Add(await DbCore.getTable(Tabla, DbCore.IdSeleccionado));
             res = DrBase != null;
             if (!res)
             {
@@ -171,7 +172,8 @@ public partial class BaseDetalle : Base
             else
             {
                 IsEnabled = false;
-                dsBase = await DbCore.getSeleccionado(Tabla);
+                dsBase = new DataSet();
+                dsBase.Tables.Add(await DbCore.getTable(Tabla, DbCore.IdSeleccionado));
                 if (dsBase != null && dsBase.Tables.Count > 0 && dsBase.Tables[0].Rows.Count > 0)
                 {
                     DataContext = dsBase.Tables[0].DefaultView[0];

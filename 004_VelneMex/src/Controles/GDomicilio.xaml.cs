@@ -218,7 +218,7 @@ namespace VelneMex.Controles
         {
             try
             {
-                DataTable dt = await DbCore.getTelefonosSeleccionado();
+                DataTable dt = await DbCore.getTable("Telefonos", DbCore.IdSeleccionado, "", "OrigenId");
                 Telefono1.DataContext = dt.DefaultView;
                 dt.DefaultView.Sort = "TelOrden";
                 // Adding a table with a name already in dsBase throws; the exception ends up in
