@@ -153,4 +153,26 @@ namespace Dal.Tests
             Assert.Equal("x", copia.Rows[0]["A"]);
         }
     }
+
+    public class WebServiceValuesTests
+    {
+        [Fact]
+        public void SavedBytesAndNullReachTheServiceApartFromText()
+        {
+            var dt = new DataTable("Imagenes");
+            dt.Columns.Add("ImaId", typeof(Guid));
+            dt.Columns.Add("ImaImagen", typeof(byte[]));
+            dt.Columns.Add("ImaNotas");
+            dt.Columns.Add("ImaTitulo");
+            dt.Rows.Add(Guid.NewGuid(), new byte[] { 0, 1, 254 }, DBNull.Value, "");
+            using (var ws = new FakeSqlWs((op, sql) => "1"))
+            {
+                Assert.Equal(1, ws.Db.DataTableManager(dt, false));
+                var valores = ws.Llamadas.Single().Valores;
+                Assert.Equal(new byte[] { 0, 1, 254 }, (byte[])valores["ImaImagen"]);
+                Assert.Null(valores["ImaNotas"]);
+                Assert.Equal("", valores["ImaTitulo"]);
+            }
+        }
+    }
 }

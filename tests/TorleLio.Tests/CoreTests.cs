@@ -83,4 +83,39 @@ namespace TorleLio.Tests
             Assert.Equal("'00000000-0000-0000-0000-000000000000'", f.ToSql(Guid.Empty));
         }
     }
+
+    public class DetailTableTests
+    {
+        /// <summary>tabla40 names the key of the table; the table itself answers with its Id column (and PPrTipo).</summary>
+        private static string Responde(string op, string sql, string Clave, object Id) => op == "SqlExecNonQuery" ? "1" : sql.Contains("tabla40")
+            ? InvoicesTests.Tabla(("TablaClave", typeof(string), Clave), ("TablaCampo", typeof(string), Clave), ("TablaSql", typeof(string), null))
+            : InvoicesTests.Tabla((Clave, typeof(Guid), Id), ("PPrTipo", typeof(string), null));
+
+        [Fact]
+        public async Task DetailReadsTheSelectedRowByItsKey()
+        {
+            Guid id = Guid.NewGuid();
+            using (var servicio = new Dal.Tests.FakeSqlWs((op, sql) => Responde(op, sql, "CliId", id)))
+            {
+                var db = InvoicesTests.Db(servicio);
+                db.IdSeleccionado = id;
+                var dt = await db.getTable("Clientes", db.IdSeleccionado);
+                Assert.Equal("SELECT * FROM Clientes  WHERE CliId  = '" + id + "'", servicio.Llamadas.Last().Sql);
+                Assert.Equal(id, dt.Rows.Cast<System.Data.DataRow>().Single()["CliId"]);
+            }
+        }
+
+        [Fact]
+        public async Task NewRowIsSavedToItsTable()
+        {
+            using (var servicio = new Dal.Tests.FakeSqlWs((op, sql) => Responde(op, sql, "PPrId", null)))
+            {
+                var db = InvoicesTests.Db(servicio);
+                var dt = await db.getTable("PeticionPrivilegios", db.ConstanteNuevoId);
+                dt.Rows[0]["PPrTipo"] = "Permitir";
+                Assert.Equal(1, db.setDataTable(dt));
+                Assert.StartsWith("UPDATE PeticionPrivilegios SET [PPrId] = @PPrId, [PPrTipo] = @PPrTipo", servicio.Llamadas.Last().Sql);
+            }
+        }
+    }
 }
