@@ -219,6 +219,7 @@ namespace VelneMex.Controles
             try
             {
                 DataTable dt = await DbCore.getTable("Telefonos", DbCore.IdSeleccionado, "", "OrigenId");
+                Telefono1.OriId = DbCore.IdSeleccionado;
                 Telefono1.DataContext = dt.DefaultView;
                 dt.DefaultView.Sort = "TelOrden";
                 // Adding a table with a name already in dsBase throws; the exception ends up in
