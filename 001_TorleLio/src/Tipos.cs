@@ -154,18 +154,16 @@ namespace TorleLio
 
     /// <summary>
     /// Fragmentos SQL de la ficha del cliente: juntos, de WPaginarFotoGrande a PaginarOs, son la fila de la
-    /// búsqueda de alumnos (BuscarClientes), a la que se añaden condiciones "and ...". El texto de los de la
-    /// foto no está en el repositorio: fallan al usarse.
+    /// búsqueda de alumnos (BuscarClientes), a la que se añaden condiciones "and ...". Facturación, pago, datos
+    /// completos, complementarios y optativas no añaden columnas: quien lee la fila lee el id, el código, los
+    /// datos básicos y Editable. PaginarFotoGrande ({0}: nombre de la foto grande sin usuario) abre la
+    /// sincronización con TuAutoescuela dejando ese nombre en los alumnos enlazados; la sincronización da luego
+    /// a cada alumno de la plataforma el suyo (NombreFicheroFotoGrande + usuario + extensión).
     /// </summary>
     public static class CliFichaViewModel
     {
-        private static string NoDisponible(string nombre)
-        {
-            throw new NotSupportedException("CliFichaViewModel." + nombre + ": el fragmento SQL no está disponible.");
-        }
-
         public static string WPaginarFotoGrande { get { return "SELECT C.CliId, C.CliCode"; } }
-        public static string PaginarFotoGrande { get { return NoDisponible("PaginarFotoGrande"); } }
+        public static string PaginarFotoGrande { get { return "UPDATE CliEntes SET CliFoto = {0} WHERE CliId IN (SELECT CliId FROM CliTuAutoescuela);"; } }
         public static string PaginarDatosBasicos { get { return ", C.CliNombre, C.CliApellido1, C.CliApellido2, C.CliIdentificador, C.CliActivo"; } }
         public static string PaginarFacturacion { get { return string.Empty; } }
         public static string PaginarPago { get { return string.Empty; } }
@@ -174,21 +172,24 @@ namespace TorleLio
         public static string PaginarOptativas { get { return string.Empty; } }
         public static string PaginarOs { get { return ", CASE WHEN EXISTS (SELECT NULL FROM CliTuAutoescuela Cta WHERE Cta.CliId = C.CliId) THEN 0 ELSE 1 END AS Editable FROM Clientes C WHERE 1 = 1"; } }
         public static string Ficha { get { return WPaginarFotoGrande + PaginarDatosBasicos + PaginarFacturacion + PaginarPago + PaginarDatosCompletos + PaginarDatosComplementarios + PaginarOptativas + PaginarOs; } }
-        public static string NombreFicheroFotoGrande { get { return NoDisponible("NombreFicheroFotoGrande"); } }
-        public static string Ficheroextension(string extension) { return NoDisponible("Ficheroextension"); }
+        public static string NombreFicheroFotoGrande { get { return "FotoCarnet"; } }
+        public static string Ficheroextension(string extension) { return "." + (string.IsNullOrEmpty(extension) ? "jpg" : extension.TrimStart('.')); }
     }
 
     /// <summary>
     /// Sustituto del cliente de tuautoescuela.net: el servicio externo y su API no están aquí ni los
     /// describe el código, así que cada operación devuelve un resultado vacío de su tipo (tabla sin
-    /// filas, diccionario vacío, cadena vacía, 0, false) sin llamar a nada. Las credenciales son las
-    /// de la configuración de la autoescuela.
+    /// filas, cadena vacía, 0, false) sin llamar a nada; la ficha de un alumno (ViewAlumno) trae las
+    /// claves que lee la pestaña del alumno, vacías y los días a 0. Las credenciales son las de la
+    /// configuración de la autoescuela.
     /// </summary>
     public class TuAutoescuelaReader
     {
         private readonly string email;
         private readonly string clave;
         private readonly List<KeyValuePair<string, string>> parametros = new List<KeyValuePair<string, string>>();
+        private static readonly string[] ClavesAlumno = { "permisos", "email", "dias_caducidad", "conectado", "dias_caducidad_sistema", "limite_test", "limite_repeticiones",
+            "acceso_videos", "explicaciones_previas", "bloqueo_resolucion_test", "correccion_test_auto", "manual", "manuala1", "manualam", "estado" };
 
         public TuAutoescuelaReader(dbAccess db)
             : this(db.Privilegios.GetConfig("tuautoescuela_email"), db.Privilegios.GetConfig("tuautoescuela_password")) { }
@@ -232,7 +233,7 @@ namespace TorleLio
             parametros.Clear();
             if (typeof(T) == typeof(string)) return (T)(object)string.Empty;
             if (typeof(T) == typeof(DataTable)) return (T)(object)new DataTable(operacion);
-            if (typeof(T) == typeof(Dictionary<string, string>)) return (T)(object)new Dictionary<string, string>();
+            if (typeof(T) == typeof(Dictionary<string, string>)) return (T)(object)ClavesAlumno.ToDictionary(c => c, c => c.StartsWith("dias_") ? "0" : string.Empty);
             return default(T);
         }
     }

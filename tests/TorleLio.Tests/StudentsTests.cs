@@ -32,4 +32,29 @@ namespace TorleLio.Tests
             }
         }
     }
+
+    public class StudentsWithAccountTests
+    {
+        [Fact]
+        public async Task SearchWithAccountSyncsTuAutoescuelaBeforeSearchingAgain()
+        {
+            using (var servicio = new FakeSqlWs((op, sql) => op == "SqlExecNonQuery" ? "0" : InvoicesTests.Tabla(("CliCode", typeof(int), 7), ("Editable", typeof(int), 0))))
+            {
+                dbAccess db = InvoicesTests.Db(servicio);
+                var privado = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+                typeof(dbAccess).GetField("sqlFormatter", privado).SetValue(db, new CommonHelpers());
+                db.Privilegios = new Privilegios();
+                var config = (Dictionary<string, string>)typeof(Privilegios).GetField("config", privado).GetValue(db.Privilegios);
+                config["tuautoescuela_email"] = "a@b.es";
+                config["tuautoescuela_password"] = "clave";
+
+                DataTable dt = await db.BuscarClientes(-1, null, null, null, null, null, null, null, null, null, -1, 1, false);
+
+                Assert.Equal(7, dt.Rows.Cast<DataRow>().Single()["CliCode"]);
+                Assert.Equal(new[] { "SqlSelectDS", "SqlExecNonQuery", "SqlSelectDS" }, servicio.Llamadas.Select(l => l.Operacion));
+                Assert.StartsWith("UPDATE CliEntes SET CliFoto = 'FotoCarnet.jpg' WHERE CliId IN (SELECT CliId FROM CliTuAutoescuela);", servicio.Llamadas[1].Sql);
+                Assert.Contains("Update CarGas set CargDesactualizado = 1", servicio.Llamadas[1].Sql);
+            }
+        }
+    }
 }
