@@ -409,7 +409,7 @@ namespace TorleLio
 
         private string CompletarTuAutoEscuela()
         {
-            return "IF OBJECT_ID('myOrdenTuAuto') IS NULL EXEC('CREATE VIEW myOrdenTuAuto AS SELECT C.*, T.CliTuAutoescuela FROM Clientes C INNER JOIN CliTuAutoescuela T ON T.CliId = C.CliId');";
+            return "IF OBJECT_ID('myOrdenTuAuto') IS NULL EXEC('CREATE VIEW myOrdenTuAuto AS SELECT C.*, T.CliTuAutoescuela, T.CliTuAutoescuela AS code, T.CliTuAutoescuela AS id_alumno, C.CliEMail AS email FROM Clientes C INNER JOIN CliTuAutoescuela T ON T.CliId = C.CliId');";
         }
 
         private DataTable getListadoClientes(object Tipo, object Seccion, object Permiso, object Tarifa, object Grupo, int Activo, string Orden, List<string> Filtros)
