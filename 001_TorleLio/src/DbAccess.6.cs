@@ -386,6 +386,22 @@ namespace TorleLio
             }
         }
 
+        /// <summary>Teléfonos del alumno (los de Telefonos cuyo OrigenId es el alumno), con el número como TelTelefono.</summary>
+        public DataTable getTelefonosClienteNoAsync(Guid CliId)
+        {
+            try
+            {
+                Dal.IDbAccess P = getDatosGenerales(false);
+                P.AddParam("@CliId", CliId);
+                return P.SqlSelectDT("SELECT TelId, Telefono AS TelTelefono FROM Telefonos WHERE OrigenId = @CliId");
+            }
+            catch (Exception ex)
+            {
+                ExcepcionesDespachador.Despacha(ex);
+                throw new Exception(string.Empty);
+            }
+        }
+
         public async Task<string> CliIdentificadorIgualDNI(string Dni, Guid CliId)
         {
             try

@@ -568,7 +568,7 @@ namespace VelneMex.Alumnos
                     ComboNacionalidad.SelectedValue = DbCore.GetCampoNoAsync("Fijas.Paises", "PaiChar3", (int)dr["CliNacionalidadPaiCode"]).ToString();
             }
             //Teléfono
-            DataTable dtTelSec = DbCore.getTelefonosSeleccionadoNoAsync(CliId);
+            DataTable dtTelSec = DbCore.getTelefonosClienteNoAsync(CliId);
             string Telefono = string.Empty;
             // A phone number is taken only from the first row. It is capped at 15 characters, then
             // reduced to digits, so it can still fail the nine-digit check in EsTodoValido.
