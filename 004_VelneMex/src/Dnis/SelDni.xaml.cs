@@ -59,7 +59,7 @@ namespace VelneMex.Dnis
                     // The capture runs through LanzaEnOtroHilo so the click handler returns at
                     // once; the dialog is closed below without waiting for the camera.
                     Base.LanzaEnOtroHilo((d,y)=> {
-                        FotoShowCamera.Abre(TipoDni: Tipo);
+                        FotoShowCamera.Abre(false, Tipo);
                     });
                     // Calls the base accept directly, skipping this class's override, to close the
                     // dialog as accepted once a type is chosen.
