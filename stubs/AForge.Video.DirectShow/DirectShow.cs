@@ -1,9 +1,12 @@
 // Stand-in for AForge.Video.DirectShow (AForge.Video.DirectShow.dll, AForge.NET Framework), the webcam access.
-// No DirectShow here: the device list is always empty and a capture device never delivers a frame.
+// No DirectShow here: the device list holds one camera with one capability (640x480), and a started capture
+// device delivers a blank frame of that size every 100 ms until it is told to stop.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Drawing;
+using System.Drawing.Imaging;
+using System.Threading;
 
 namespace AForge.Video.DirectShow
 {
@@ -14,24 +17,38 @@ namespace AForge.Video.DirectShow
 
     public class FilterInfo
     {
+        internal FilterInfo(string name, string monikerString)
+        {
+            Name = name;
+            MonikerString = monikerString;
+        }
+
         public string Name { get; private set; }
         public string MonikerString { get; private set; }
     }
 
     public class FilterInfoCollection : ReadOnlyCollection<FilterInfo>
     {
-        public FilterInfoCollection(Guid category) : base(new List<FilterInfo>())
+        public FilterInfoCollection(Guid category) : base(new List<FilterInfo> { new FilterInfo("Stand-in camera", "@device:stand-in") })
         {
         }
     }
 
     public class VideoCapabilities
     {
+        internal VideoCapabilities(Size frameSize)
+        {
+            FrameSize = frameSize;
+        }
+
         public Size FrameSize { get; private set; }
     }
 
     public class VideoCaptureDevice
     {
+        private readonly VideoCapabilities[] capabilities = { new VideoCapabilities(new Size(640, 480)) };
+        private CancellationTokenSource parar;
+
         public VideoCaptureDevice(string deviceMoniker)
         {
         }
@@ -40,21 +57,47 @@ namespace AForge.Video.DirectShow
 
         public VideoCapabilities[] VideoCapabilities
         {
-            get { return new VideoCapabilities[0]; }
+            get { return capabilities; }
         }
 
         public VideoCapabilities VideoResolution { get; set; }
 
         public void Start()
         {
+            if (parar != null)
+                return;
+            parar = new CancellationTokenSource();
+            CancellationToken token = parar.Token;
+            new Thread(() =>
+            {
+                while (!token.IsCancellationRequested)
+                {
+                    Frame();
+                    token.WaitHandle.WaitOne(100);
+                }
+            }) { IsBackground = true }.Start();
         }
 
         public void SignalToStop()
         {
+            if (parar != null)
+            {
+                parar.Cancel();
+                parar = null;
+            }
         }
 
         public void DisplayPropertyPage(IntPtr parentWindow)
         {
+        }
+
+        private void Frame()
+        {
+            Size size = (VideoResolution ?? capabilities[0]).FrameSize;
+            using (Bitmap frame = new Bitmap(size.Width, size.Height, PixelFormat.Format24bppRgb))
+            {
+                NewFrame?.Invoke(this, new NewFrameEventArgs(frame));
+            }
         }
     }
 }
