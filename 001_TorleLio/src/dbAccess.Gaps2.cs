@@ -239,7 +239,8 @@ namespace TorleLio
             return new FilteredListQuery { Owner = this, HasDateRange = trabajador, IncludePending = incidencia, ExcludeInactive = huella, FilterId = pIdEmpresaVisor, EndId = pIdCentro, IncludeEmptyRow = pConVacio }.Load();
         }
 
-        /// <summary>Búsqueda de facturas (FraCab) del listado busFacturas. Un filtro null/DBNull/vacío no filtra;
+        /// <summary>Búsqueda de facturas (FraCab) del listado busFacturas. Un filtro null/DBNull/vacío no filtra; TipId Guid.Empty
+        /// ("Cliente ingresos") busca FraCliId NULL y FPaId Guid.Empty ("No pagado") FraFPaId NULL;
         /// los estados (Normales...Borradores) a false excluyen los suyos; Enviadas/Impresas a true exigen la marca.
         /// Tablas: FraCab, Iva (bases por FrLIvaId), Total, _Pago (por forma de pago) y _PagoTotal.</summary>
         public Task<DataSet> getBusFacturas(bool Factura, bool Ingreso, object FrSId, DateTime Desde, DateTime Hasta, object nDesde, object nHasta, object TipId, object FPaId, object Busqueda, object SuNumero, object CliId,
@@ -257,8 +258,10 @@ namespace TorleLio
                 if (hay(FrSId)) { w += " AND FraFrSId = @FrSId"; db.AddParam("FrSId", FrSId); }
                 if (hay(nDesde)) { w += " AND FraNumeracion >= @nDesde"; db.AddParam("nDesde", nDesde); }
                 if (hay(nHasta)) { w += " AND FraNumeracion <= @nHasta"; db.AddParam("nHasta", nHasta); }
-                if (hay(TipId)) { w += " AND FraCliId IN (SELECT CliId FROM Clientes WHERE CliTipId = @TipId)"; db.AddParam("TipId", TipId); }
-                if (hay(FPaId)) { w += " AND FraFPaId = @FPaId"; db.AddParam("FPaId", FPaId); }
+                if (Guid.Empty.Equals(TipId)) w += " AND FraCliId IS NULL";
+                else if (hay(TipId)) { w += " AND FraCliId IN (SELECT CliId FROM Clientes WHERE CliTipId = @TipId)"; db.AddParam("TipId", TipId); }
+                if (Guid.Empty.Equals(FPaId)) w += " AND FraFPaId IS NULL";
+                else if (hay(FPaId)) { w += " AND FraFPaId = @FPaId"; db.AddParam("FPaId", FPaId); }
                 if (hay(Busqueda)) { w += " AND (FraNombre LIKE @Busqueda OR FraCif LIKE @Busqueda)"; db.AddParam("Busqueda", "%" + Busqueda + "%"); }
                 if (hay(SuNumero)) { w += " AND FraSuNumeracion = @SuNumero"; db.AddParam("SuNumero", SuNumero); }
                 if (hay(CliId)) { w += " AND FraCliId = @CliId"; db.AddParam("CliId", CliId); }
