@@ -97,6 +97,35 @@ namespace TorleLio
             return dt;
         }
 
+        /// <summary>
+        /// Fechas del listado de relaciones: las nReg últimas que empiezan en Fecha o antes y las nReg + 1 siguientes,
+        /// en orden; _nRow (la primera columna) las numera, Value es RelId.
+        /// </summary>
+        public Task<DataTable> GetRelacionesFechas(int PTiCode, object JptId, DateTime Fecha, object ReTId, int nReg)
+        {
+            IDbAccess db = CreateDbAccess(false);
+            StringBuilder w = new StringBuilder(" FROM vistaRelaciones WHERE ReTPTiCode = @PTiCode");
+            db.AddParam("@PTiCode", PTiCode);
+            if (PTiCode == 1) RelFiltro(db, w, "RelJptId", JptId);
+            RelFiltro(db, w, "ReTId", ReTId);
+            db.AddParam("@Fecha", Fecha);
+            db.AddParam("@nReg", nReg);
+            const string campos = " RelId, RelFechaIni, RelFechaFin, RelReGId AS ReGId, ReGNombre, RelId AS Value, CONVERT(nvarchar(10), RelFechaIni, 103) + ' ' + ReGNombre AS Display";
+            return db.SqlSelectDTAsync("SELECT ROW_NUMBER() OVER (ORDER BY RelFechaIni) AS _nRow, RelId, RelFechaIni, RelFechaFin, ReGId, ReGNombre, Value, Display FROM ("
+                + "SELECT * FROM (SELECT TOP (@nReg)" + campos + w + " AND RelFechaIni <= @Fecha ORDER BY RelFechaIni DESC) AS Antes UNION ALL "
+                + "SELECT * FROM (SELECT TOP (@nReg + 1)" + campos + w + " AND RelFechaIni > @Fecha ORDER BY RelFechaIni) AS Despues) AS R ORDER BY _nRow");
+        }
+
+        /// <summary>Agrupaciones (profesores o, si no DepenPrf, secciones) de la relación: Value es ReAId y OrigenId el profesor o la sección.</summary>
+        public Task<DataTable> GetRelacionAgrupacionesRelacion(bool DepenPrf, Guid RelId)
+        {
+            IDbAccess db = CreateDbAccess(false);
+            db.AddParam("@RelId", RelId);
+            return db.SqlSelectDTAsync(DepenPrf
+                ? "SELECT A.ReAId AS Value, U._UsuIdentificador AS Display, U._UsuIdentificador AS PrfNombreCompleto, A.ReAPrfUsuId AS OrigenId FROM RelacionAgrupaciones AS A INNER JOIN vistaUsuarios AS U ON U.UsuId = A.ReAPrfUsuId WHERE A.ReARelId = @RelId ORDER BY A.ReAOrden"
+                : "SELECT A.ReAId AS Value, S._SecIdentificador AS Display, S._SecIdentificador AS PrfNombreCompleto, A.ReASecId AS OrigenId FROM RelacionAgrupaciones AS A INNER JOIN vistaSecciones AS S ON S.SecId = A.ReASecId WHERE A.ReARelId = @RelId ORDER BY A.ReAOrden");
+        }
+
         public bool HayRelacionClientes(Guid ReAId)
         {
             return GetNumClientesNoAsync(ReAId) > 0;

@@ -593,7 +593,7 @@ namespace VelneMex.Relaciones
 
             // Fetches three times the window size so there are enough rows both before and after
             // the selected date to fill the list.
-            dt = await DbCore.GetRelaciones((Int32)PTiCode, JptId, FechaIniSel, ReTId, nRegFechas * 3);
+            dt = await DbCore.GetRelacionesFechas((Int32)PTiCode, JptId, FechaIniSel, ReTId, nRegFechas * 3);
             
             if (dt.Rows.Count == 0)
             {
@@ -832,7 +832,7 @@ namespace VelneMex.Relaciones
 
             GridDetalle.DataContext = dtRel.DefaultView[0];
 
-            var dtAgru = await DbCore.GetComboRelacionAgrupaciones(true, DepenPrf, RelId);
+            var dtAgru = await DbCore.GetRelacionAgrupacionesRelacion(DepenPrf, RelId);
 
             // Ids of every grouping of this relation, converted for SQL, used by DatosImprimir to
             // fetch all students of the relation.
@@ -875,7 +875,7 @@ namespace VelneMex.Relaciones
 
             // Estado, auxiliary and reserve columns get image paths added here before binding,
             // because the grid templates bind to those path columns.
-            dtReCSel = await DbCore.GetRelacionClientes(ReTId, ReAId,null);
+            dtReCSel = await System.Threading.Tasks.Task.Run(() => DbCore.GetRelacionClientesPxP(ReAId));
             if (dtReCSel.Rows.Count == 0)
             {
                 FotoCli.ImaOrigenId = Guid.Empty;
@@ -1337,7 +1337,7 @@ namespace VelneMex.Relaciones
                 try
                 {
                     await DbCore.ordenRow("RelacionAgrupaciones", (Guid)dr["Value"], TorleLio.dbAccess.DirOrden.Arriba, "ReARelId = '" + RelId + "'");
-                    var dt = await DbCore.GetComboRelacionAgrupaciones(true, DepenPrf, RelId);
+                    var dt = await DbCore.GetRelacionAgrupacionesRelacion(DepenPrf, RelId);
                     DataGridPrfSec.DataContext = dt.DefaultView;
                     DataGridPrfSec.Items.Refresh();
 
@@ -1369,7 +1369,7 @@ namespace VelneMex.Relaciones
                 {
                     await DbCore.ordenRow("RelacionAgrupaciones", (Guid)dr["Value"], TorleLio.dbAccess.DirOrden.Abajo, "ReARelId = '" + RelId + "'");
 
-                    var dt = await DbCore.GetComboRelacionAgrupaciones(true, DepenPrf, RelId);
+                    var dt = await DbCore.GetRelacionAgrupacionesRelacion(DepenPrf, RelId);
                     DataGridPrfSec.DataContext = dt.DefaultView;
                     DataGridPrfSec.Items.Refresh();
                 
