@@ -61,6 +61,30 @@ namespace TorleLio {
       return dsRet;
     }
 
+    /// <summary>Listado de tasas: "Tasas" (con TasFUso, la fecha de uso), "Resumen" por tipo (NTasa) y "Total".
+    /// El rango de fechas se aplica a la fecha de uso de las usadas; un filtro vacío no filtra.</summary>
+    public Task<DataSet> GetTasasListado(DateTime Desde, DateTime Hasta, bool SinUsar, bool Usada, object TaTCode, object SecId, object UsuId, string Obs, string NTasa) {
+      return Task.Run(() => {
+        IDbAccess db = CreateDbAccess(false);
+        string w = " FROM Tasas AS T WHERE 1 = 1";
+        if (SinUsar && !Usada) w += " AND ISNULL(T.Usada, 0) = 0";
+        if (Usada && !SinUsar) w += " AND T.Usada = 1";
+        if (Usada) { w += " AND (ISNULL(T.Usada, 0) = 0 OR T.FechaUso >= @Desde AND T.FechaUso < @Hasta)"; db.AddParam("Desde", Desde.Date); db.AddParam("Hasta", Hasta.Date.AddDays(1)); }
+        if (TaTCode != null && TaTCode != DBNull.Value && TaTCode.ToString().Length > 0) { w += " AND T.NTasa = @TaTCode"; db.AddParam("TaTCode", TaTCode); }
+        if (SecId != null && SecId != DBNull.Value) { w += " AND (T.SecId = @SecId OR (T.Impresa = 0 AND T.JptId = (SELECT JptId FROM Secciones WHERE SecId = @SecId)))"; db.AddParam("SecId", SecId); }
+        if (UsuId != null && UsuId != DBNull.Value) { w += " AND T.SecId IS NULL AND ((T.UsuId = @UsuId AND T.Usada = 0) OR (T.UsuIdUso = @UsuId AND T.Usada = 1))"; db.AddParam("UsuId", UsuId); }
+        if (!string.IsNullOrEmpty(Obs)) { w += " AND T.Obs LIKE @Obs"; db.AddParam("Obs", "%" + Obs + "%"); }
+        if (!string.IsNullOrEmpty(NTasa)) { w += " AND CAST(T.TasNumero AS nvarchar(20)) LIKE @NTasa"; db.AddParam("NTasa", "%" + NTasa + "%"); }
+        DataSet ds = db.SqlSelectDS("SELECT T.*, T.FechaUso AS TasFUso" + w + " ORDER BY T.TasNumero;"
+          + " SELECT T.NTasa, COUNT(*) AS Tasas" + w + " GROUP BY T.NTasa ORDER BY T.NTasa;"
+          + " SELECT COUNT(*) AS Tasas" + w);
+        string[] nombres = { "Tasas", "Resumen", "Total" };
+        for (int i = 0; i < nombres.Length && i < ds.Tables.Count; i++)
+          ds.Tables[i].TableName = nombres[i];
+        return ds;
+      });
+    }
+
     public long[] GetTasasNumerosExistentes(long[] TasNumeros) {
       if (TasNumeros.Length == 0)
         return new long[] { };

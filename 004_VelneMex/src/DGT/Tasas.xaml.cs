@@ -298,7 +298,7 @@ namespace VelneMex.DGT
 
             // "Desde" and "Hasta" are cast directly, so both must hold dates even when the range
             // is hidden. The data set must contain the "Tasas", "Resumen" and "Total" tables.
-            DataSet ds = await DbCore.GetTasas((DateTime)drFiltro["Desde"], (DateTime)drFiltro["Hasta"], (bool)drFiltro["SinUsar"], (bool)drFiltro["Usada"], drFiltro["TaTCode"], drFiltro["SecId"], drFiltro["UsuId"], TextBoxObs.Text, TextBoxNTasa.Text);
+            DataSet ds = await DbCore.GetTasasListado((DateTime)drFiltro["Desde"], (DateTime)drFiltro["Hasta"], (bool)drFiltro["SinUsar"], (bool)drFiltro["Usada"], drFiltro["TaTCode"], drFiltro["SecId"], drFiltro["UsuId"], TextBoxObs.Text, TextBoxNTasa.Text);
 
             AsignarDataGrid(DataGridTasas, ds.Tables["Tasas"]);
             AsignarDataGrid(DataGridResumen, ds.Tables["Resumen"]);
