@@ -9,8 +9,8 @@ using VelneMex.Controles;
 namespace VelneMex.DGT
 {
     /// <summary>
-    /// Pestaña de TabDGT sobre una operación del servicio de la DGT: un botón la lanza y, si hay
-    /// actualización de citas, otro abre la importación de las citas ya tramitadas.
+    /// Pestaña de TabDGT sobre una operación del servicio de la DGT: su botón avisa de que la petición no está
+    /// disponible y, si hay actualización de citas, otro abre la importación de las citas ya tramitadas.
     /// </summary>
     public abstract class CitaDGTBase : Controles.Base
     {
@@ -18,18 +18,8 @@ namespace VelneMex.DGT
         {
             StackPanel Panel = new StackPanel { Orientation = Orientation.Horizontal };
             Button BtnOperacion = new Button { Content = Traduce(Operacion), Margin = new Thickness(5) };
-            BtnOperacion.Click += async (s, e) =>
-            {
-                try
-                {
-                    await LlamaServicio();
-                    Alertas.Toast(Operacion + ": hecho", ToastTipos.Success);
-                }
-                catch (Exception ex)
-                {
-                    Alertas.Toast(ex);
-                }
-            };
+            // El programa no da campos a la petición de la operación: no se envía ni se da por hecha.
+            BtnOperacion.Click += (s, e) => Alertas.Toast(Operacion + ": no disponible, el programa no tiene el contenido de la petición", ToastTipos.Warning);
             Panel.Children.Add(BtnOperacion);
             if (Actualizacion != null)
             {
@@ -39,32 +29,26 @@ namespace VelneMex.DGT
             }
             Content = Panel;
         }
-
-        protected abstract Task LlamaServicio();
     }
 
     public class CitaTeorico : CitaDGTBase
     {
         // ActualizacionCitas solo trata citas de teórico ('T').
         public CitaTeorico() : base("Solicitar cita de teórico", () => new ActualizacionCitas()) { }
-        protected override Task LlamaServicio() => BaseWS.WS.SolicitudCitaTeoricoAsync(new SolicitudCitaTeoricoRequest());
     }
 
     public class CitaDestreza : CitaDGTBase
     {
         public CitaDestreza() : base("Solicitar cita de destreza", () => new ActualizacionCitasV2()) { }
-        protected override Task LlamaServicio() => BaseWS.WS.SolicitudCitaDestrezaAsync(new SolicitudCitaDestrezaRequest());
     }
 
     public class CitaCirculacion : CitaDGTBase
     {
         public CitaCirculacion() : base("Solicitar cita de circulación", () => new ActualizacionCitasV2()) { }
-        protected override Task LlamaServicio() => BaseWS.WS.SolicitudCitaCirculacionAsync(new SolicitudCitaCirculacionRequest());
     }
 
     public class ResultadoDGT : CitaDGTBase
     {
         public ResultadoDGT() : base("Consultar notas de los aspirantes", null) { }
-        protected override Task LlamaServicio() => BaseWS.WS.ConsultarNotasAspirantesAsync(new ConsultarNotasAspirantesRequest());
     }
 }
