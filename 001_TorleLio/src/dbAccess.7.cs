@@ -892,6 +892,16 @@ namespace TorleLio
 			return await dbaccess.SqlSelectDTAsync();
 		}
 
+		/// <summary>
+		/// Tipos de cliente (ClienteTipos) con su TipPTiCode, el código con que los filtros cargan los conceptos del tipo.
+		/// </summary>
+		async public Task<DataTable> getComboClienteTiposPTi(bool Activo)
+		{
+			IDbAccess dbaccess = NewAccess();
+			dbaccess.AddSql("SELECT TipId AS _KEY, TipNombre AS _VALUE, TipPTiCode FROM ClienteTipos" + (Activo ? " WHERE TipActivo = 1" : "") + " ORDER BY TipNombre");
+			return await dbaccess.SqlSelectDTAsync();
+		}
+
 		async public Task<DataTable> getComboPaises(bool Comun)
 		{
 			IDbAccess dbaccess = NewAccess();

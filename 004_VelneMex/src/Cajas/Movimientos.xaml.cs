@@ -88,7 +88,7 @@ namespace VelneMex.Cajas
 
             ComboUtils.CargaComboAsync(ComboUsuario, DbCore.getComboUsuariosAsync(true, false, false, true));
             ComboUtils.CargaComboAsync(ComboGrupo, DbCore.getComboGrupoClientes(true, false));
-            ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTipos(true, false));
+            ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTiposPTi(true));
             ComboUtils.CargaComboAsync(ComboSeccion, DbCore.getComboSeccionesAsync(true, true, true));
             ComboUtils.CargaComboAsync(ComboSeccionUsu, DbCore.getComboSeccionesAsync(true, true, true), null, false);
             ComboUtils.CargaComboAsync(ComboPago, DbCore.getComboPagoFormas(true, false, false));

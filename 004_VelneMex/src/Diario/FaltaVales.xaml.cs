@@ -42,7 +42,7 @@ namespace VelneMex.Diario
             Filtro.DataContext = Filtro.dtFiltro.DefaultView[0];
 
             ComboUtils.CargaComboAsync(ComboGrupo, DbCore.getComboGrupoClientes(true, true), null, true, null, true);
-            ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTipos(true, false), null, true, null, true);
+            ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTiposPTi(true), null, true, null, true);
             ComboUtils.CargaComboAsync(ComboSeccion, DbCore.getComboSeccionesAsync(true, true, true), null, true, null, true);
 
             ComboFiltro.Items.Clear();

@@ -101,7 +101,7 @@ namespace VelneMex.Historiales
             ComboUtils.CargaComboAsync(ComboZona, DbCore.getComboZonas());
             ComboUtils.CargaComboAsync(ComboUsuario, DbCore.getComboUsuariosAsync());
             ComboUtils.CargaComboAsync(ComboGrupo, DbCore.getComboGrupoClientes(true, false));
-            ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTipos(true, false));
+            ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTiposPTi(true));
             ComboUtils.CargaComboAsync(ComboSeccion, DbCore.getComboSeccionesAsync(SoloIndividuales:true));
             // Called directly to fill the instructor list before any zone is picked.
             ComboZona_SelectionChanged(null, null);

@@ -81,7 +81,7 @@ namespace VelneMex.Historiales
 
          ComboUtils.CargaComboAsync(ComboUsuario, DbCore.getComboUsuariosAsync(true, false, false, true, false));
          ComboUtils.CargaComboAsync(ComboGrupo, DbCore.getComboGrupoClientes(true, false));
-         ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTipos(true, false, -1));
+         ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTiposPTi(true));
          ComboUtils.CargaComboAsync(ComboSeccion, DbCore.getComboSeccionesAsync(true, true, true));
          ComboUtils.CargaComboAsync(ComboZona, DbCore.getComboZonas(true));
       }

@@ -47,7 +47,7 @@ namespace VelneMex.Historiales
             ComboUtils.CargaComboAsync(ComboUsuario, Controles.Base.DbCore.getComboUsuariosAsync(true, false, false, true, false), null, true, null, true);
             ComboUtils.CargaComboAsync(ComboSeccion, Controles.Base.DbCore.getComboSeccionesAsync(true, true, true), null, true, null, true);
 
-            ComboUtils.CargaComboAsync(ComboTipo, Controles.Base.DbCore.getComboClienteTipos(true, false), null, true, null, true);
+            ComboUtils.CargaComboAsync(ComboTipo, Controles.Base.DbCore.getComboClienteTiposPTi(true), null, true, null, true);
 
             // The first search starts only after the date range has its reference date set to
             // today, and auto-search is turned back on at that point.

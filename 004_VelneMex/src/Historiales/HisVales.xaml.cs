@@ -52,7 +52,7 @@ namespace VelneMex.Historiales
 
 			Filtro.DataContext = Filtro.dtFiltro.DefaultView[0];
 			ComboUtils.CargaComboAsync(ComboUsuario, DbCore.getComboUsuariosAsync(true, false, false, true, false), null, true, null, true);
-			ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTipos(true, false, -1), null, true, null, true);
+			ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTiposPTi(true), null, true, null, true);
 			ComboUtils.CargaComboAsync(ComboSeccion, DbCore.getComboSeccionesAsync(true, true, true), null, true, null, true);
 
 			ComboFiltro.Items.Clear();
