@@ -216,6 +216,66 @@ namespace TorleLio
 			return await dbaccess.SqlSelectDTAsync();
 		}
 		/// <summary>
+		/// Vale SecId/Vale (Vales.ValNSerie) para la entrada de vales: su primera línea activa sin clase (si no la hay, la usada),
+		/// con CliId, ConId, VLiId, VImReImp (NULL si nunca se imprimió), y Profesor y ClaFecha de la clase que ya la usa.
+		/// _NVale, Resultado y ClaCEsCode los rellena la pantalla.
+		/// </summary>
+		public async Task<DataTable> GetIntroValeLinea(Guid SecId, int Vale)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@SecId", SecId);
+			db.AddParam("@Vale", Vale);
+			DataTable dt = await db.SqlSelectDTAsync("SELECT TOP 1 CONVERT(nvarchar(max), '') AS _NVale, L.VLiId, V.CliId, L.VLiConId AS ConId, P.Profesor, P.ClaFecha,"
+				+ " CASE WHEN I.Veces = 0 THEN NULL ELSE CONVERT(bit, CASE WHEN I.Veces > 1 THEN 1 ELSE 0 END) END AS VImReImp, CONVERT(nvarchar(max), NULL) AS Resultado, CONVERT(int, NULL) AS ClaCEsCode"
+				+ " FROM Vales AS V INNER JOIN ValesLineas AS L ON L.ValId = V.ValId"
+				+ " OUTER APPLY (SELECT COUNT(*) AS Veces FROM ValesImpresiones WHERE VImVLiId = L.VLiId) AS I"
+				+ " OUTER APPLY (SELECT TOP 1 ISNULL(U._UsuIdentificador, '') AS Profesor, Cl.ClaFecha FROM Clases AS Cl LEFT JOIN vistaUsuarios AS U ON U.UsuId = Cl.ClaPrfUsuId WHERE Cl.ClaVLiId = L.VLiId) AS P"
+				+ " WHERE V.SecId = @SecId AND V.ValNSerie = @Vale AND L.Activo = 1 ORDER BY CASE WHEN P.ClaFecha IS NULL THEN 0 ELSE 1 END, L.VLiId");
+			foreach (DataColumn c in dt.Columns) c.ReadOnly = false;
+			return dt;
+		}
+
+		/// <summary>
+		/// Clases del día Fecha del profesor PrfUsuId, del vehículo VehId, del alumno CliId o la clase ClaId (Guid.Empty no filtra),
+		/// con el vale que ya tienen (_NVale AE/sección/número, vacío si no tienen).
+		/// </summary>
+		public async Task<DataTable> GetIntroValeClasesDia(Guid PrfUsuId, Guid VehId, DateTime Fecha, Guid CliId, Guid ClaId)
+		{
+			IDbAccess db = CreateDbAccess(false);
+			System.Text.StringBuilder sql = new System.Text.StringBuilder("SELECT C.ClaId, C.ClaFecha, C.ClaCliId AS CliId, A._CliIdentificador AS Alumno, C.ClaConId AS ConId, Co.ConNombre, C.ClaCEsCode, C.ClaVLiId,"
+				+ " ISNULL(S.SecAE + '/' + CONVERT(nvarchar(10), S.SecSeccion) + '/' + CONVERT(nvarchar(20), V.ValNSerie), '') AS _NVale"
+				+ " FROM Clases AS C LEFT JOIN vistaClientes AS A ON A.CliId = C.ClaCliId LEFT JOIN Conceptos AS Co ON Co.ConId = C.ClaConId"
+				+ " LEFT JOIN ValesLineas AS L ON L.VLiId = C.ClaVLiId LEFT JOIN Vales AS V ON V.ValId = L.ValId LEFT JOIN Secciones AS S ON S.SecId = V.SecId WHERE 1 = 1");
+			sql.Append(" AND C.ClaFecha >= @Desde AND C.ClaFecha < @Hasta");
+			db.AddParam("@Desde", Fecha.Date);
+			db.AddParam("@Hasta", Fecha.Date.AddDays(1));
+			RelFiltro(db, sql, "C.ClaPrfUsuId", PrfUsuId);
+			RelFiltro(db, sql, "C.ClaVehId", VehId);
+			RelFiltro(db, sql, "C.ClaCliId", CliId);
+			RelFiltro(db, sql, "C.ClaId", ClaId);
+			DataTable dt = await db.SqlSelectDTAsync(sql.Append(" ORDER BY C.ClaFecha").ToString());
+			foreach (DataColumn c in dt.Columns) c.ReadOnly = false;
+			return dt;
+		}
+
+		/// <summary>Graba en Clases el vale (ClaVLiId), el estado y el concepto de las clases con vale; devuelve cuántas.</summary>
+		public async Task<int> SetIntroValeClases(DataTable dt)
+		{
+			int n = 0;
+			foreach (DataRow dr in dt.Rows)
+			{
+				if (dr["ClaVLiId"] == DBNull.Value) continue;
+				IDbAccess db = CreateDbAccess(false);
+				db.AddParam("@ClaId", dr["ClaId"]);
+				db.AddParam("@VLiId", dr["ClaVLiId"]);
+				db.AddParam("@CEsCode", dr["ClaCEsCode"]);
+				db.AddParam("@ConId", dr["ConId"]);
+				n += await Task.Run(() => db.SqlExecNonQuery("UPDATE Clases SET ClaVLiId = @VLiId, ClaCEsCode = @CEsCode, ClaConId = @ConId WHERE ClaId = @ClaId"));
+			}
+			return n;
+		}
+
+		/// <summary>
 		/// Reverses the automatic charge entry MovId and its child movements. If none of the
 		/// children is invoiced yet, the charges are deleted outright. Otherwise a credit entry is
 		/// posted and the payments go back to the client's account.
@@ -604,6 +664,17 @@ namespace TorleLio
 			else
 				dbaccess.AddSql(" ORDER BY _KEY ASC");
 			
+			return await dbaccess.SqlSelectDTAsync();
+		}
+		/// <summary>
+		/// Conceptos activos del tipo ConPTiCode para las líneas de tarifa, con ConTaTCode, la tasa que fija el importe de la línea.
+		/// </summary>
+		async public Task<DataTable> getComboConceptosTarifa(int ConPTiCode)
+		{
+			IDbAccess dbaccess = NewAccess();
+			dbaccess.AddParam("@Vacio", Guid.Empty);
+			dbaccess.AddParam("@ConPTiCode", ConPTiCode);
+			dbaccess.AddSql("SELECT ConId AS _KEY, ConNombre AS _VALUE, ConTaTCode FROM Conceptos WHERE ConId <> @Vacio AND ConActivo = 1 AND ConPTiCode = @ConPTiCode ORDER BY ConNombre");
 			return await dbaccess.SqlSelectDTAsync();
 		}
         /// <summary>

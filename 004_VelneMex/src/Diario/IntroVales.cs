@@ -61,9 +61,9 @@ namespace VelneMex.Diario
             // OwnerKeyPrf selects whether SelId is passed as the first or the second key of the
             // class query; the other is Guid.Empty.
             if (OwnerKeyPrf)
-                dt = await DbCore.GetIntroValeClases(SelId, Guid.Empty, Fecha, CliId, ClaId);
+                dt = await DbCore.GetIntroValeClasesDia(SelId, Guid.Empty, Fecha, CliId, ClaId);
             else
-                dt = await DbCore.GetIntroValeClases(Guid.Empty, SelId, Fecha, CliId, ClaId);
+                dt = await DbCore.GetIntroValeClasesDia(Guid.Empty, SelId, Fecha, CliId, ClaId);
 
             dtClases = dt;
             DataGridClases.DataContext = dtClases.DefaultView;
@@ -172,7 +172,7 @@ namespace VelneMex.Diario
                     return FalloVale("Ae/Seccion no encontrado");
 
 
-                DataTable dt = await DbCore.GetIntroVale(SecId, Vale);
+                DataTable dt = await DbCore.GetIntroValeLinea(SecId, Vale);
                 if (dt.Rows.Count == 0)
                     return FalloVale("NºVale no existe");
 
@@ -310,7 +310,7 @@ namespace VelneMex.Diario
         public async override void Aceptar_Click(object sender, RoutedEventArgs e)
         {
             // Only the class table is saved; the voucher list is display-only.
-            NotificarDatosGuardados(await DbCore.SetIntroVale(dtClases), "Clases");
+            NotificarDatosGuardados(await DbCore.SetIntroValeClases(dtClases), "Clases");
             base.Aceptar_Click(sender, e);
         }
 
