@@ -43,7 +43,7 @@ namespace VelneMex.TablasMaestras
                 Traduce("Tarifa: ") + await DbCore.GetCampoSeleccionado("Tarifas", "Nombre");
 
             ComboUtils.CargaItemsSourceAsync(ComboTarifaCargo, DbCore.getComboTarifaCargos(false));
-            ComboUtils.CargaItemsSourceAsync(ComboConceptos, DbCore.getComboConceptos(true, false, BusTarifas.PTiCode));
+            ComboUtils.CargaItemsSourceAsync(ComboConceptos, DbCore.getComboConceptosTarifa(BusTarifas.PTiCode));
             await base.OnLoaded();
         }
 
