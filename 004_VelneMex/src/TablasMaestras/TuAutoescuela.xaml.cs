@@ -106,7 +106,7 @@ namespace VelneMex.TablasMaestras
         protected override async Task CargaCombos()
         {
             DataTable dt = await DbCore.getComboPermisosConTipos(true);
-            ListPermiso.ItemsSource = new DataView(dt, "Activo=1", "", DataViewRowState.CurrentRows);
+            ListPermiso.ItemsSource = ComboUtils.Nombres(dt).DefaultView;
 
             CargaComboRepeticiones();
         }
