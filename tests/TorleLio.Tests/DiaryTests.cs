@@ -119,5 +119,34 @@ namespace TorleLio.Tests
                 Assert.Empty(ws.Ultima.Parametros);
             }
         }
+
+        [Fact]
+        public async Task VoucherEntryFindsTheVoucherBySectionAndNumberAndSavesOnlyClassesGivenOne()
+        {
+            using (var servicio = new FakeSqlWs((op, sql) => sql.StartsWith("UPDATE") ? "1" : InvoicesTests.Tabla(("VLiId", typeof(Guid), null))))
+            {
+                dbAccess db = InvoicesTests.Db(servicio);
+                Guid sec = Guid.NewGuid(), cla = Guid.NewGuid(), lin = Guid.NewGuid(), con = Guid.NewGuid();
+                await db.GetIntroValeLinea(sec, 125);
+                var vale = servicio.Llamadas.Last();
+                Assert.Contains("WHERE V.SecId = @SecId AND V.ValNSerie = @Vale", vale.Sql);
+                Assert.Equal(sec.ToString(), vale.Parametros["SecId"]);
+                Assert.Equal("125", vale.Parametros["Vale"]);
+
+                var clases = new DataTable();
+                foreach (string c in new[] { "ClaId", "ClaVLiId", "ConId" }) clases.Columns.Add(c, typeof(Guid));
+                clases.Columns.Add("ClaCEsCode", typeof(int));
+                Assert.Equal(0, await db.SetIntroValeClases(clases));
+                clases.Rows.Add(Guid.NewGuid(), DBNull.Value, con, 0);
+                clases.Rows.Add(cla, lin, con, 1);
+                int antes = servicio.Llamadas.Count;
+                Assert.Equal(1, await db.SetIntroValeClases(clases));
+                var grabada = servicio.Llamadas.Last();
+                Assert.Equal("UPDATE Clases SET ClaVLiId = @VLiId, ClaCEsCode = @CEsCode, ClaConId = @ConId WHERE ClaId = @ClaId", grabada.Sql);
+                Assert.Equal(cla.ToString(), grabada.Parametros["ClaId"]);
+                Assert.Equal(lin.ToString(), grabada.Parametros["VLiId"]);
+                Assert.Equal(antes + 1, servicio.Llamadas.Count);
+            }
+        }
     }
 }

@@ -77,5 +77,19 @@ namespace TorleLio.Tests
                 Assert.Equal(fraId.ToString(), llamada.Parametros["FraId"]);
             }
         }
+
+        [Fact]
+        public async Task UnpaidAndIncomeCustomerFiltersFindInvoicesWithNoPaymentFormOrClient()
+        {
+            using (var servicio = new FakeSqlWs((op, sql) => Tabla(("FraId", typeof(Guid), null))))
+            {
+                await Db(servicio).getBusFacturas(true, true, null, new DateTime(2026, 1, 1), new DateTime(2026, 1, 31), null, null, Guid.Empty, Guid.Empty, null, null, null, null, null, null, null, null, null, true, true);
+
+                var llamada = servicio.Llamadas.Last();
+                Assert.Contains(" AND FraCliId IS NULL AND FraFPaId IS NULL", llamada.Sql);
+                Assert.False(llamada.Parametros.ContainsKey("TipId"));
+                Assert.False(llamada.Parametros.ContainsKey("FPaId"));
+            }
+        }
     }
 }

@@ -1,4 +1,7 @@
 using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Dal.Tests;
 using Dal.Password;
 using TorleLio;
 using Xunit;
@@ -16,6 +19,17 @@ namespace TorleLio.Tests
 
             // DetUsuarios.NuevosDatos and setUsuDefaultPass store GetDefaultPass(); the reset dialog shows it.
             Assert.True(politica.CorrectPass(mostrada, politica.GetDefaultPass(), DateTime.MaxValue, Guid.NewGuid().ToString()));
+        }
+
+        [Fact]
+        public async Task ClientTypeFiltersGetTheTypeIdAndTheCodeTheirConceptsLoadBy()
+        {
+            using (var servicio = new FakeSqlWs((op, sql) => InvoicesTests.Tabla(("_KEY", typeof(Guid), null))))
+            {
+                await InvoicesTests.Db(servicio).getComboClienteTiposPTi(true);
+
+                Assert.Equal("SELECT TipId AS _KEY, TipNombre AS _VALUE, TipPTiCode FROM ClienteTipos WHERE TipActivo = 1 ORDER BY TipNombre", servicio.Llamadas.Last().Sql.Trim());
+            }
         }
     }
 }

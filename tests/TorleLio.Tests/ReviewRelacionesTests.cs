@@ -81,5 +81,46 @@ namespace TorleLio.Tests
                 Assert.Equal(db.UsuIdSeleccionada.ToString(), llamada.Parametros["UsuId"]);
             }
         }
+
+        [Fact]
+        public async Task ExamListDatesComeNumberedFirstAndGroupingsByTheIdTheirStudentsLoadBy()
+        {
+            Guid relId = Guid.NewGuid(), tipo = Guid.NewGuid();
+            using (var servicio = new FakeSqlWs((op, sql) => InvoicesTests.Tabla(("Value", typeof(Guid), null))))
+            {
+                dbAccess db = InvoicesTests.Db(servicio);
+
+                await db.GetRelacionesFechas(1, DBNull.Value, new DateTime(2026, 3, 4), tipo, 3);
+                var fechas = servicio.Llamadas.Last();
+                Assert.StartsWith("SELECT ROW_NUMBER() OVER (ORDER BY RelFechaIni) AS _nRow, RelId, RelFechaIni, RelFechaFin, ReGId, ", fechas.Sql);
+                Assert.Equal(tipo.ToString(), fechas.Parametros["ReTId"]);
+                Assert.Equal("3", fechas.Parametros["nReg"]);
+                Assert.False(fechas.Parametros.ContainsKey("RelJptId"));
+
+                await db.GetRelacionAgrupacionesRelacion(true, relId);
+                var agrupaciones = servicio.Llamadas.Last();
+                Assert.StartsWith("SELECT A.ReAId AS Value, ", agrupaciones.Sql);
+                Assert.Contains("A.ReAPrfUsuId AS OrigenId", agrupaciones.Sql);
+                Assert.Equal(relId.ToString(), agrupaciones.Parametros["RelId"]);
+            }
+        }
+
+        [Fact]
+        public async Task FeesListNamesItsThreeTablesAndGivesTheUseDateAsTasFUso()
+        {
+            var tres = new DataSet();
+            for (int i = 0; i < 3; i++) tres.Tables.Add(new DataTable("T" + i) { Columns = { { "X", typeof(int) } } });
+            var sw = new System.IO.StringWriter();
+            tres.WriteXml(sw, XmlWriteMode.WriteSchema);
+            using (var servicio = new FakeSqlWs((op, sql) => sw.ToString()))
+            {
+                DataSet ds = await InvoicesTests.Db(servicio).GetTasasListado(new DateTime(2026, 1, 1), new DateTime(2026, 1, 31), true, false, "10", DBNull.Value, DBNull.Value, "", "");
+
+                Assert.Equal(new[] { "Tasas", "Resumen", "Total" }, ds.Tables.Cast<DataTable>().Select(t => t.TableName));
+                var llamada = servicio.Llamadas.Last();
+                Assert.StartsWith("SELECT T.*, T.FechaUso AS TasFUso FROM Tasas AS T WHERE 1 = 1 AND ISNULL(T.Usada, 0) = 0 AND T.NTasa = @TaTCode ", llamada.Sql);
+                Assert.Equal("10", llamada.Parametros["TaTCode"]);
+            }
+        }
     }
 }
