@@ -132,7 +132,7 @@ namespace VelneMex.Facturas
                 if (TabFacturas.EsIngresos)
                 {
                     TextBoxSuNumero.Visibility = Visibility.Hidden;
-                    ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTipos(true, false, -1), (b, c) => ComboUtils.AddTodt("Cliente ingresos", Guid.Empty, ((DataView)ComboTipo.ItemsSource).Table), true, null);
+                    ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTiposPTi(true), (b, c) => ComboUtils.AddTodt("Cliente ingresos", Guid.Empty, ((DataView)ComboTipo.ItemsSource).Table), true, null);
                 }
                 else
                 {
