@@ -1,9 +1,7 @@
 using System;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using TorleLio;
-using TorleLio.WS;
 using VelneMex.Controles;
 
 namespace VelneMex.DGT
