@@ -173,11 +173,12 @@ namespace TorleLio
             }
         }
 
+        /// <summary>Dirección IPv4 del equipo como literal SQL ('x.x.x.x'), NULL si no tiene.</summary>
         private static string getHostIPv4Address()
         {
             foreach (IPAddress ip in Dns.GetHostAddresses(Dns.GetHostName()))
-                if (ip.AddressFamily == AddressFamily.InterNetwork) return ip.ToString();
-            return string.Empty;
+                if (ip.AddressFamily == AddressFamily.InterNetwork) return "'" + ip.ToString() + "'";
+            return "NULL";
         }
 
         /// <summary>Límites de un día para los filtros de fecha (datetime de SQL Server redondea a 3 ms).</summary>

@@ -361,8 +361,7 @@ namespace TorleLio
 
                 if (Convert.ToInt64(IDbAccess.SqlSelectHashTable("Select count(*) Existe from FunActResAct where Farmaquina =@FarMaquina and FarResultado =@FarResultado and FarResValor =@FarResValor")["Existe"]) > 0)
                 {
-                    IDbAccess.AddParam("FarIlocalHost", getHostIPv4Address());
-                    IDbAccess.SqlUpdate("FunActResAct", @"FarFecha=getdate(),FarModificable=TMP.FarModificable.value('FarModificable[1]','bit'),FarUsuDescrip=SYSTEM_USER,FarIlocalHost=@FarIlocalHost
+                    IDbAccess.SqlUpdate("FunActResAct", @"FarFecha=getdate(),FarModificable=TMP.FarModificable.value('FarModificable[1]','bit'),FarUsuDescrip=SYSTEM_USER,FarIlocalHost=" + getHostIPv4Address() + @"
                                        FROM
                                        (VALUES(@FarResXML)) TMP(FarModificable)
                                        WHERE 
@@ -372,8 +371,7 @@ namespace TorleLio
                 }
                 else
                 {
-                    IDbAccess.AddParam("FarIlocalHost", getHostIPv4Address());
-                    IDbAccess.SqlUpdate("FunActResAct", @"INSERT Into FunActResAct Select  TMP.FarModificable.value('FarMaquina[1]','varchar(200)'), TMP.FarModificable.value('FarResultado[1]','varchar(200)'),u.AppId,TMP.FarModificable.value('FarResValor[1]','numeric(10,0)'),TMP.FarModificable.value('FarModificable[1]','bit'),SYSTEM_USER,getdate(),null,0,@FarIlocalHost FROM Users u,(VALUES(@FarResXML))TMP(FarModificable) where UsuClave='00USYS'");
+                    IDbAccess.SqlUpdate("FunActResAct", @"INSERT Into FunActResAct Select  TMP.FarModificable.value('FarMaquina[1]','varchar(200)'), TMP.FarModificable.value('FarResultado[1]','varchar(200)'),u.AppId,TMP.FarModificable.value('FarResValor[1]','numeric(10,0)'),TMP.FarModificable.value('FarModificable[1]','bit'),SYSTEM_USER,getdate(),null,0," + getHostIPv4Address() + " FROM Users u,(VALUES(@FarResXML))TMP(FarModificable) where UsuClave='00USYS'");
                 }
             }
             IDbAccess.SqlUpdate("FunActResAct", @"UPDATE FunActResAct SET FarClaveBaja = FarClaveBaja+1 where FarClaveBaja <= 20 and FarResValor not in (Select FarResValor from FunActRes)");
