@@ -11,8 +11,22 @@ namespace TorleLio
     {
         #region Core: estado de la sesión
 
-        /// <summary>Base de datos (autoescuela) seleccionada.</summary>
-        public string BBDD { get; set; } = string.Empty;
+        private string bbdd = string.Empty;
+
+        /// <summary>
+        /// Base de datos (autoescuela) seleccionada. Al elegir una base local se toman su LdbId y su nombre
+        /// como alias, que el sincronizado envía al servicio.
+        /// </summary>
+        public string BBDD
+        {
+            get { return bbdd; }
+            set
+            {
+                bbdd = value ?? string.Empty;
+                aux_BBDDAlias = bbdd;
+                aux_LdbId = bbdd != string.Empty && EsSqlLocal && SqlServerLocal.ExisteBBDDLocal(bbdd) ? GetInfoVersionBBDD(bbdd).LdbId : Guid.Empty;
+            }
+        }
 
         public bool HayBBDD => !string.IsNullOrEmpty(BBDD);
 
