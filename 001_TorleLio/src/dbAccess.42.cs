@@ -88,26 +88,6 @@ namespace TorleLio
             }
         }
 
-        /// <summary>
-        /// Unlike the other methods, this one returns no value; awaiting it still raises the same
-        /// empty-message exception if logging fails.
-        /// </summary>
-        public async Task RegistraLoginSinSync_Old(string modulo, string detalle)
-        {
-            try
-            {
-                await Task.Run(() =>
-                {
-                    new LoginLogger { Owner = this, LoginModule = modulo, LoginDetail = detalle }.LogLogin();
-                });
-            }
-            catch (Exception er)
-            {
-                ExcepcionesDespachador.Despacha(er);
-                throw new Exception(string.Empty);
-            }
-        }
-
         public async Task<DataTable> LogQueryAsync(string tabla, string clave)
         {
             try

@@ -410,6 +410,7 @@ namespace TorleLio
 
             await Task.Run(() =>
             {
+                new LoginLogger { Owner = this, LoginModule = IdRemoto, LoginDetail = TablasNoSync }.LogLogin();
                 using (Dal.IDbAccess dbAccess = Contexto.NuevoDbContexto())
                 {
 

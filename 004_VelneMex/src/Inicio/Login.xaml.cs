@@ -309,6 +309,7 @@ namespace VelneMex.Inicio
                 DbCore.UsuIdSeleccionada = r.UsuId;
                 await DbCore.Privilegios.Inicia();
                 await DbCore.RegistraLogin(false);
+                await DbCore.RegistraLoginAsync(null, null, false);
                 ((MainWindow)MainWindow.Current).CargaPersonalizacion(true);
                 ((MainWindow)MainWindow.Current).BackNavegacion(true);
                 ((MainWindow)MainWindow.Current).AddNavegacion(new VelneMex.Principal.MenuPrincipal(), false);
@@ -395,6 +396,7 @@ namespace VelneMex.Inicio
                 {
                     await DbCore.RegistraLogoutLocal();
                     await DbCore.RegistraLogin(false);
+                    await DbCore.RegistraLoginAsync(null, null, false);
                 }
 
                 await Traductor.Inicia();
