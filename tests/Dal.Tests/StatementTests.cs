@@ -100,5 +100,19 @@ namespace Dal.Tests
             b.AddParam(true, "@L_SoloCode", 4);
             Assert.Equal(new object[] { -1, -1, false, DBNull.Value, 4 }, b.Valores);
         }
+
+        [Fact]
+        public void ProcedureNameWithAnArgumentListRunsAsTheProcedureCall()
+        {
+            using (var ws = new FakeSqlWs(Responde))
+            {
+                IDbAccess db = ws.Db;
+                db.AddParam("TraId", 7);
+                db.SqlUpdate("Tra", @" SP_INSERT_GALIBO9", @"(@TraId,null,'00')");
+                var llamada = ws.Llamadas.Single();
+                Assert.Equal("EXEC SP_INSERT_GALIBO9 @TraId,null,'00'", llamada.Sql);
+                Assert.Equal("7", llamada.Parametros["TraId"]);
+            }
+        }
     }
 }

@@ -263,9 +263,15 @@ namespace Dal
             AddParam(Nombre, DBNull.Value);
         }
 
-        /// <summary>UPDATE tbName SET tbSet WHERE tbWhere, con los parámetros comunes.</summary>
+        /// <summary>
+        /// UPDATE tbName SET tbSet WHERE tbWhere, con los parámetros comunes. Si tbSet es un nombre sin asignación y
+        /// tbWhere la lista de argumentos entre paréntesis, ejecuta ese procedimiento con esos argumentos.
+        /// </summary>
         public int SqlUpdate(string tbName, string tbSet, string tbWhere)
         {
+            string argumentos = tbWhere.Trim();
+            if (!tbSet.Contains("=") && argumentos.StartsWith("(") && argumentos.EndsWith(")"))
+                return Db.SqlExecNonQuery("EXEC " + tbSet.Trim() + " " + argumentos.Substring(1, argumentos.Length - 2));
             return Db.SqlExecNonQuery("UPDATE " + tbName + " SET " + tbSet + (tbWhere == string.Empty ? string.Empty : " WHERE " + tbWhere));
         }
 
@@ -386,9 +392,10 @@ namespace Dal
             }
         }
 
-        public static string GetMD5(string Texto)
+        /// <summary>MD5 (hexadecimal) del contenido del fichero.</summary>
+        public static string GetMD5(string Fichero)
         {
-            return GetMD5(Encoding.UTF8.GetBytes(Texto ?? string.Empty));
+            return GetMD5(File.ReadAllBytes(Fichero));
         }
 
         /// <summary>Huella de los datos de una fila, sin las columnas que empiezan por Excluir.</summary>
@@ -401,7 +408,13 @@ namespace Dal
                 object v = Fila.RowState == DataRowState.Deleted ? Fila[col, DataRowVersion.Original] : Fila[col];
                 sb.Append(v is byte[] b ? Convert.ToBase64String(b) : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)).Append('\u001f');
             }
-            return GetMD5(sb.ToString());
+            return GetMD5(Encoding.UTF8.GetBytes(sb.ToString()));
+        }
+
+        /// <summary>Huella de todas las filas de la tabla.</summary>
+        public static string GetHash(DataTable dt)
+        {
+            return GetMD5(Encoding.UTF8.GetBytes(string.Concat(dt.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted).Select(r => GetHash(r, string.Empty)))));
         }
 
         /// <summary>Huella de todas las filas de todas las tablas; con Esquema incluye los nombres de columna.</summary>
@@ -417,7 +430,7 @@ namespace Dal
                     if (row.RowState != DataRowState.Deleted) sb.Append(GetHash(row, Excluir));
                 }
             }
-            return GetMD5(sb.ToString());
+            return GetMD5(Encoding.UTF8.GetBytes(sb.ToString()));
         }
 
         /// <summary>
