@@ -155,7 +155,7 @@ namespace VelneMex.Super
             }
         }
 
-        public static void LoginSuper()
+        public static async void LoginSuper()
         {
             // Without a section there is nothing to sign in to, so it stops with a notice.
             if (Base.DbCore.SecIdSeleccionada == Guid.Empty)
@@ -167,6 +167,7 @@ namespace VelneMex.Super
             Base.DbCore.UsuIdSeleccionada = Base.DbCore.IdSeleccionado;     // Id del usuario seleccionado en super par apote
             Base.DbCore.ModoInvisible = true;        // Modo apote
             Base.DbCore.SUsIdSeleccionada = Guid.Empty;         // Salimos del ligin como super
+            await Base.DbCore.Privilegios.Inicia();
             // Cache stays off while navigating back so the data is reloaded, and is turned back on
             // before the main menu opens.
             MainWindow.Current.BackNavegacion(true);
