@@ -1540,7 +1540,7 @@ namespace VelneMex
 
                     if (HayFondoCorporativo)
                     {
-                        string Archivo_MD5_server = FileLibrary.Md5Fichero(FicheroFondoCorporativo);
+                        string Archivo_MD5_server = Dal.DbBase.GetMD5(FicheroFondoCorporativo);
                         string Archivo_MD5_bbdd = await DbCore.GetImagenHash("SeccionesFondo", DbCore.SecIdSeleccionada);
 
                         // The background is downloaded again only when the local file's MD5

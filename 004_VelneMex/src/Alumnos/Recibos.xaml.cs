@@ -36,7 +36,7 @@ namespace VelneMex.Alumnos {
             await base.OnLoaded();
             if (base.PrimerLoaded) {
                 // Hides the totals grid unless the user holds the receipts-total privilege.
-                if (!GetPrivilegio("AlumnoRecibosTotal"))
+                if (!GetPrivilegio("AlumnoRecibosTotal", TorleLio.TiposPrivilegio.Escritura))
                     DataGridTotal.Visibility = Visibility.Collapsed;
 
                 // Clear before adding so the toolbars are not duplicated; the block also only runs

@@ -195,4 +195,11 @@ namespace VelneMex.Controles
             }
         }
     }
+
+    /// <summary>Extensiones de formato SQL para el texto de las pantallas.</summary>
+    public static class SqlExtensiones
+    {
+        /// <summary>Literal SQL del texto (entre comillas, con las comillas dobladas), como Base.Fun.ToSql.</summary>
+        public static string ToSql(this string Valor) => Base.Fun.ToSql(Valor);
+    }
 }

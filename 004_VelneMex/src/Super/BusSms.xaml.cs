@@ -41,7 +41,7 @@ namespace VelneMex.Super
             var dt = await Base.DbCore.GetBusSuperSMS((DateTime)dr["Desde"], (DateTime)dr["Hasta"]);
             // The label shows the current database name together with the remaining SMS balance,
             // fetched again on every search.
-            LabelTotal.Content = Base.DbCore.BBDD + "\tSaldo actual: " + await Base.DbCore.getSaldoSMS("") + " Sms";
+            LabelTotal.Content = Base.DbCore.BBDD + "\tSaldo actual: " + await Base.DbCore.GetSaldoSMS("") + " Sms";
             if (dt?.Rows?.Count > 0)
             {
                 AsignarDataGrid(DataGrid1, dt);

@@ -30,7 +30,7 @@ namespace VelneMex.Super
 			{
 				// The balance is read before base loading, which then calls CargaDatos and needs
 				// this value.
-				this.Saldo = await DbCore.getSaldoSMS("");
+				this.Saldo = await DbCore.GetSaldoSMS("");
 			}
 			await base.OnLoaded();
 		}

@@ -149,8 +149,8 @@ namespace VelneMex.TablasMaestras
                     DataRowView dr = ListGrupo.SelectedItem as DataRowView;
                     if (dr != null)
                     {
-                        dv1.RowFilter = "PriGrupo = '" + dr["Value"] + "' and PriTema=" + Base.Fun.ToSql(ComboTema.SelectedValue.ToString()) + " and PriEspeciales=" + false.ToString();
-                        dv2.RowFilter = "PriGrupo = '" + dr["Value"] + "' and PriTema=" + Base.Fun.ToSql(ComboTema.SelectedValue.ToString()) + " and PriEspeciales=" + true.ToString();
+                        dv1.RowFilter = "PriGrupo = '" + dr["Value"] + "' and PriTema=" + ComboTema.SelectedValue.ToString().ToSql() + " and PriEspeciales=" + false.ToString();
+                        dv2.RowFilter = "PriGrupo = '" + dr["Value"] + "' and PriTema=" + ComboTema.SelectedValue.ToString().ToSql() + " and PriEspeciales=" + true.ToString();
 
                         // A grid with no rows for this group and topic is disabled and drawn half
                         // transparent.

@@ -131,7 +131,7 @@ namespace VelneMex.TablasMaestras
                 return;
             }
 
-            HashPermisosTuAutoescuela = string.Concat(dtPermisosTuAutoescuela.Rows.Cast<DataRow>().Select(r => DbBase.GetHash(r, string.Empty)));
+            HashPermisosTuAutoescuela = DbBase.GetHash(dtPermisosTuAutoescuela);
             // Only rows with _estado = 1 and a parent permission are shown, ordered by _orden and
             // then _id_permiso.
             ListPermisoTuAutoescuela.ItemsSource = new DataView(dtPermisosTuAutoescuela, "_estado = 1 and _id_permiso_padre > 0", "_orden, _id_permiso", DataViewRowState.CurrentRows);
@@ -148,7 +148,7 @@ namespace VelneMex.TablasMaestras
             {
                 try
                 {
-                    if (HashPermisosTuAutoescuela == string.Concat(dtPermisosTuAutoescuela.Rows.Cast<DataRow>().Select(r => DbBase.GetHash(r, string.Empty))))
+                    if (HashPermisosTuAutoescuela == DbBase.GetHash(dtPermisosTuAutoescuela))
                         return false;
 
                     DataSet ds = new DataSet();

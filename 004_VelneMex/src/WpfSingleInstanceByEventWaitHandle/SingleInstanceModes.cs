@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Interop;
 using VelneMex.Controles;
 using VelneMex.Comun;
+using static TorleLio.Logger;
 
 
 
