@@ -22,9 +22,9 @@ namespace TorleLio
             get { return bbdd; }
             set
             {
-                bbdd = value ?? string.Empty;
+                bbdd = value;
                 aux_BBDDAlias = bbdd;
-                aux_LdbId = bbdd != string.Empty && EsSqlLocal && SqlServerLocal.ExisteBBDDLocal(bbdd) ? GetInfoVersionBBDD(bbdd).LdbId : Guid.Empty;
+                aux_LdbId = !string.IsNullOrEmpty(bbdd) && EsSqlLocal && SqlServerLocal.ExisteBBDDLocal(bbdd) ? GetInfoVersionBBDD(bbdd).LdbId : Guid.Empty;
             }
         }
 
