@@ -343,8 +343,9 @@ namespace VelneMex
                 }
             }
 
-            // When the update manifest cannot be reached there is no update to apply.
-            return false;
+            // When the update manifest cannot be reached, this returns true, so Inicio treats an
+            // unreachable update URL as an update and stops there, handing over to AutoUpdate.
+            return true;
         }
 
 
@@ -396,8 +397,9 @@ namespace VelneMex
                 }
             }
 
-            // Same rule as HayActualizacion: an unreachable backup manifest counts as no update.
-            return false;
+            // Same rule as HayActualizacion: an unreachable backup manifest counts as an update,
+            // while a failed AliveAsync above counts as none.
+            return true;
         }
 
 
