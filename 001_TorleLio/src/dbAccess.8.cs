@@ -815,7 +815,7 @@ namespace TorleLio
                 Dal.IDbAccess dbAccess = Contexto.NuevoDbContexto();
                 DataTable dtTabla = SelectSystemTable(Tabla);
                 string stSql = "SELECT * FROM " + Tabla;
-                return dbAccess.SqlSelectDS(stSql);
+                return dbAccess.SqlSelect(stSql);
             });
             return ds;
 

@@ -277,6 +277,8 @@ namespace Dal
 
         public int SqlExecute() => Db.SqlExecNonQuery();
 
+        public DataSet SqlSelect(string stSql) => Db.SqlSelectDS(stSql);
+
         public int Max(string Table, string Field)
         {
             return Convert.ToInt32(Db.SqlOneField("SELECT ISNULL(MAX(" + Field + "), 0) FROM " + Table));

@@ -73,6 +73,7 @@ namespace Dal
         void AddParam(string Nombre);
         int SqlUpdate(string tbName, string tbSet, string tbWhere);
         int SqlExecute();
+        DataSet SqlSelect(string stSql);
         int Max(string Table, string Field);
         bool IsNull(object Valor);
         DateTime ToSqlDateTimeNow();
