@@ -303,6 +303,20 @@ namespace TorleLio
 
         #region Alumnos: tarifa del alumno
 
+        /// <summary>Tipos de alumno activos (ClienteTipos): la clave es el TipId que guarda CliTipId.</summary>
+        public Task<DataTable> getComboTiposAlumno()
+        {
+            return CreateDbAccess(false).SqlSelectDTAsync("SELECT TipId AS _KEY, TipNombre AS _VALUE FROM ClienteTipos WHERE TipActivo = 1 ORDER BY TipNombre");
+        }
+
+        /// <summary>Opciones (TarifaOpciones) de la tarifa TarId, en su orden: la clave es el TaOId que leen las líneas de tarifa y de presupuesto.</summary>
+        public Task<DataTable> getComboOpcionesTarifa(Guid TarId)
+        {
+            IDbAccess db = CreateDbAccess(false);
+            db.AddParam("@TarId", TarId);
+            return db.SqlSelectDTAsync("SELECT TaOId AS _KEY, TaONombre AS _VALUE FROM TarifaOpciones WHERE TaOTarId = @TarId ORDER BY TaOOrden");
+        }
+
         /// <summary>Líneas de tarifa del alumno, o las de la opción TaOId de la tarifa TarId si se da.</summary>
         public Task<DataTable> GetClienteTarifaLineas(Guid CliId, Guid TarId, Guid TaOId, bool PuedePersonalizar)
         {
@@ -549,7 +563,7 @@ namespace TorleLio
             {
                 MovId = SetMovimiento(ClaId, ConId, MasterId == Guid.Empty ? CliId : MasterId);
             }
-            Guid CarId = SetCargo(Fecha, MovId, Concepto, Unidades, Precio, SecId, UsuId, ConId, TarId, PagId);
+            Guid CarId = SetCargo(Fecha, MovId, Concepto, Unidades, Precio, SecId, UsuId, ConId, TarId, PagId, CliId);
             if (SaldAut)
             {
                 DataTable Cuentas = GetdtACuenta(CliId);
@@ -691,7 +705,7 @@ namespace TorleLio
 
         #region Alumnos: DGT (solicitudes, traslados y relaciones)
 
-        private Task<DataTable> GetClienteTramites(string Tabla, string Prefijo, string Fecha, string Usuario, DateTime Desde, DateTime Hasta, object SecId, object UsuId, object CliId)
+        private Task<DataTable> GetClienteTramites(string Tabla, string Cliente, string Fecha, string Usuario, DateTime Desde, DateTime Hasta, object SecId, object UsuId, object CliId)
         {
             return Task.Run(() =>
             {
@@ -701,9 +715,9 @@ namespace TorleLio
                 db.AddParam("@SecId", SecId ?? DBNull.Value);
                 db.AddParam("@UsuId", UsuId ?? DBNull.Value);
                 db.AddParam("@CliId", CliId ?? DBNull.Value);
-                DataTable dt = db.SqlSelectDT("SELECT T.*, C._CliIdentificador, C.CliDni FROM " + Tabla + " T INNER JOIN vistaClientes C ON C.CliId = T." + Prefijo + "CliId"
+                DataTable dt = db.SqlSelectDT("SELECT T.*, C._CliIdentificador, C.CliDni FROM " + Tabla + " T INNER JOIN vistaClientes C ON C.CliId = T." + Cliente
                     + " WHERE T." + Fecha + " >= @Desde AND T." + Fecha + " < @Hasta AND (@SecId IS NULL OR C.CliSecId = @SecId)"
-                    + " AND (@UsuId IS NULL OR T." + Usuario + " = @UsuId) AND (@CliId IS NULL OR T." + Prefijo + "CliId = @CliId) ORDER BY T." + Fecha + " DESC");
+                    + " AND (@UsuId IS NULL OR T." + Usuario + " = @UsuId) AND (@CliId IS NULL OR T." + Cliente + " = @CliId) ORDER BY T." + Fecha + " DESC");
                 dt.TableName = Tabla;
                 return dt;
             });
@@ -711,12 +725,12 @@ namespace TorleLio
 
         public Task<DataTable> GetClienteSolicitudes(DateTime Desde, DateTime Hasta, object SecId, object UsuId, object CliId)
         {
-            return GetClienteTramites("Citas", "Cit", "CitFechaPeticionCita", "CitReCUsuId", Desde, Hasta, SecId, UsuId, CliId);
+            return GetClienteTramites("Citas", "CitCliId", "CitFechaPeticionCita", "CitReCUsuId", Desde, Hasta, SecId, UsuId, CliId);
         }
 
         public Task<DataTable> GetClienteTraslados(DateTime Desde, DateTime Hasta, object SecId, object UsuId, object CliId)
         {
-            return GetClienteTramites("Traslados", "Tra", "TraFecha", "TraUsuId", Desde, Hasta, SecId, UsuId, CliId);
+            return GetClienteTramites("Traslados", "TraClidId", "TraFecha", "TraUsuId", Desde, Hasta, SecId, UsuId, CliId);
         }
 
         /// <summary>El alumno es apto (ReECode 1) en una relación del tipo de prueba ReRCode.</summary>
@@ -760,7 +774,7 @@ namespace TorleLio
 
         #region Alumnos: presupuestos
 
-        /// <summary>Presupuestos del permiso PerId (todos si vacío); Activo (índice de GComboActivo): 1 activos, 0 inactivos, otro todos.</summary>
+        /// <summary>Presupuestos de las tarifas del permiso PerId (todos si vacío); Activo (índice de GComboActivo): 1 activos, 0 inactivos, otro todos.</summary>
         public Task<DataTable> GetBusPresupuestos(Guid PerId, int Activo)
         {
             return Task.Run(() =>
@@ -768,8 +782,8 @@ namespace TorleLio
                 IDbAccess db = CreateDbAccess(false);
                 db.AddParam("@PerId", PerId);
                 DataTable dt = db.SqlSelectDT("SELECT P.*, T.TarNombre FROM Presupuestos P LEFT JOIN Tarifas T ON T.TarId = P.PreTarId"
-                    + " WHERE (@PerId = '00000000-0000-0000-0000-000000000000' OR P.PrePerId = @PerId)"
-                    + (Activo == 1 ? " AND P.Activo = 1" : Activo == 0 ? " AND P.Activo = 0" : string.Empty) + " ORDER BY P.PreNombre");
+                    + " WHERE (@PerId = '00000000-0000-0000-0000-000000000000' OR T.TarPerId = @PerId)"
+                    + (Activo == 1 ? " AND P.PreActivo = 1" : Activo == 0 ? " AND P.PreActivo = 0" : string.Empty) + " ORDER BY P.PreNombre");
                 dt.TableName = "Presupuestos";
                 return dt;
             });

@@ -342,7 +342,7 @@ namespace TorleLio
             return SetCargo(Ahora.Now, MovId, Concepto, Cantidad, Precio, SecId == Guid.Empty ? SecIdSeleccionada : SecId, UsuId == Guid.Empty ? UsuIdSeleccionada : UsuId, ConId, Guid.Empty, Guid.Empty);
         }
 
-        public Guid SetCargo(DateTime Fecha, Guid MovId, string Concepto, int Cantidad, decimal Precio, Guid SecId, Guid UsuId, Guid ConId, Guid TarId, Guid PagId)
+        public Guid SetCargo(DateTime Fecha, Guid MovId, string Concepto, int Cantidad, decimal Precio, Guid SecId, Guid UsuId, Guid ConId, Guid TarId, Guid PagId, Guid CliId = default(Guid))
         {
             IDbAccess db = CreateDbAccess(false);
             Guid CarId = Guid.NewGuid(), CarMovId = Guid.NewGuid();
@@ -358,6 +358,7 @@ namespace TorleLio
             db.SqlInsert("Movimientos");
             db.AddParam("@CarId", CarId);
             db.AddParam("@CarMovId", CarMovId);
+            db.AddParam(CliId != Guid.Empty, "@CarCliId", CliId);
             db.AddParam(TarId != Guid.Empty, "@CarTarId", TarId);
             db.AddParam(PagId != Guid.Empty, "@CarPagId", PagId);
             db.SqlInsert("Cargos");

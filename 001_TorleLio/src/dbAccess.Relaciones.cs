@@ -32,11 +32,11 @@ namespace TorleLio
             db.AddParam(p, Valor);
         }
 
+        /// <summary>Desde DateTime.MinValue y Hasta DateTime.MaxValue no limitan.</summary>
         private static void RelRango(IDbAccess db, StringBuilder Sql, string Campo, DateTime Desde, DateTime Hasta)
         {
-            Sql.Append(" AND " + Campo + " >= @Desde AND " + Campo + " < @Hasta");
-            db.AddParam("@Desde", Desde.Date);
-            db.AddParam("@Hasta", Hasta.Date.AddDays(1));
+            if (Desde != DateTime.MinValue) { Sql.Append(" AND " + Campo + " >= @Desde"); db.AddParam("@Desde", Desde.Date); }
+            if (Hasta.Date != DateTime.MaxValue.Date) { Sql.Append(" AND " + Campo + " < @Hasta"); db.AddParam("@Hasta", Hasta.Date.AddDays(1)); }
         }
 
         private static DataTable RelNombre(DataTable dt, string Nombre)

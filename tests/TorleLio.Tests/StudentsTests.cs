@@ -31,5 +31,53 @@ namespace TorleLio.Tests
                 Assert.Equal("", llamada.Parametros["P_Tipo"]);
             }
         }
+
+        [Fact]
+        public async Task ChargeMadeForAStudentCarriesTheStudent()
+        {
+            Guid cliId = Guid.NewGuid();
+            using (var servicio = new FakeSqlWs((op, sql) => "1"))
+            {
+                await Task.Run(() => InvoicesTests.Db(servicio).SetCargoInteligente(cliId, Guid.NewGuid(), Guid.NewGuid(), "Matrícula", 1, 50m,
+                    Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.Empty, false, DateTime.Today, Guid.Empty, Guid.Empty));
+
+                var cargo = servicio.Llamadas.Single(l => l.Sql.StartsWith("INSERT INTO Cargos"));
+                Assert.Contains("[CarCliId]", cargo.Sql);
+                Assert.Equal(cliId.ToString(), cargo.Parametros["CarCliId"]);
+            }
+        }
+
+        [Fact]
+        public async Task BudgetListFiltersByTheTariffPermitAndTheSavedActiveColumn()
+        {
+            Guid perId = Guid.NewGuid();
+            using (var servicio = new FakeSqlWs((op, sql) => InvoicesTests.Tabla(("PreNombre", typeof(string), "Permiso B"))))
+            {
+                DataTable dt = await InvoicesTests.Db(servicio).GetBusPresupuestos(perId, 1);
+
+                Assert.Equal("Permiso B", dt.Rows.Cast<DataRow>().Single()["PreNombre"]);
+                var llamada = servicio.Llamadas.Single();
+                Assert.Contains("T.TarPerId = @PerId", llamada.Sql);
+                Assert.Contains("P.PreActivo = 1", llamada.Sql);
+                Assert.Equal(perId.ToString(), llamada.Parametros["PerId"]);
+            }
+        }
+
+        [Fact]
+        public async Task VoucherLinesWithTheScreensOpenRangeAreNotLimitedByDate()
+        {
+            Guid valId = Guid.NewGuid();
+            using (var servicio = new FakeSqlWs((op, sql) => InvoicesTests.Tabla(("VLiNombre", typeof(string), "Clase práctica"))))
+            {
+                DataTable dt = await InvoicesTests.Db(servicio).ValesDetalles(0, valId, Guid.Empty, Guid.Empty, DBNull.Value, 0, DateTime.MinValue, DateTime.MaxValue,
+                    DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, true, true, true);
+
+                Assert.Equal("Clase práctica", dt.Rows.Cast<DataRow>().Single()["VLiNombre"]);
+                var llamada = servicio.Llamadas.Single();
+                Assert.DoesNotContain("@Desde", llamada.Sql);
+                Assert.DoesNotContain("@Hasta", llamada.Sql);
+                Assert.Equal(valId.ToString(), llamada.Parametros["V_ValId"]);
+            }
+        }
     }
 }

@@ -35,6 +35,17 @@ namespace VelneMex.Alumnos
         protected override async Task CargaCombos()
         {
             ComboUtils.CargaComboAsync(ComboSeccion, DbCore.getComboSeccionesAsync(true, true, true), null, true, null, true);
+            ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboTiposAlumno(), null, true, null, true);
+        }
+
+        /// <summary>
+        /// Un alumno nuevo toma el siguiente número de su tipo y sección (CliNumeracion), el que la
+        /// baja desde el listado devuelve si es el último dado.
+        /// </summary>
+        protected override void PreGrabaDatos()
+        {
+            if (EsNuevo && DrBase["CliNumeracion"] == DBNull.Value && DrBase["CliTipId"] is Guid TipId && DrBase["CliSecId"] is Guid SecId)
+                DrBase["CliNumeracion"] = DbCore.setNumeraciones(TipId, SecId);
         }
 
         /// <summary>

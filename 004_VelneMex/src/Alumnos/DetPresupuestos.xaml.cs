@@ -112,7 +112,7 @@ namespace VelneMex.Alumnos
                  {
                      ComboTipo.SelectedValue=(Guid) DrBase["PreTipId"] ;
                  }, false);
-                ComboUtils.CargaComboAsync(ComboTarifaOpcion,DbCore.getComboTarifaOpciones(true, (Guid) DrBase["PreTarId"]),
+                ComboUtils.CargaComboAsync(ComboTarifaOpcion,DbCore.getComboOpcionesTarifa((Guid) DrBase["PreTarId"]),
                                            delegate (object a, EventArgs b)
                  {
                      //for para edición
@@ -157,7 +157,7 @@ namespace VelneMex.Alumnos
                 {
                     if (ComboTarifa.SelectedValue!=null)
                     {
-                        ComboUtils.CargaComboAsync(ComboTarifaOpcion, DbCore.getComboTarifaOpciones(true, (Guid) ComboTarifa.SelectedValue));                        
+                        ComboUtils.CargaComboAsync(ComboTarifaOpcion, DbCore.getComboOpcionesTarifa((Guid) ComboTarifa.SelectedValue));                        
                     }
                 }                
                 else

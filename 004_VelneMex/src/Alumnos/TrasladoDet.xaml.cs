@@ -369,6 +369,8 @@ namespace VelneMex.Alumnos
                 // The request is saved locally before it is sent, so TraId exists for
                 // SetRespuestaTrasladoNoAsync when the answer arrives.
                 TraId = await DbCore.InsertTrasalado(SolicitudTrasladoExpedienteRequest, this.CliId, DbCore.UsuIdSeleccionada);
+                // The insert stores no date; the transfers list filters and orders by TraFecha.
+                DbCore.setCampo("Traslados", TraId, "TraFecha", Ahora.Now);
                 NotificarDatosGuardados(1, ["Traslado"]);
 
                 WorkerTrasladoExpediente.RunWorkerAsync();

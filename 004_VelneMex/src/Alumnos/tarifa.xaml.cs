@@ -146,7 +146,7 @@ namespace VelneMex.Alumnos
       if (ComboTarifa.IsEnabled && ComboTarifa.SelectedValue != null)
       {
         TarId = (Guid)ComboTarifa.SelectedValue;
-        ComboUtils.CargaComboAsync(ComboTarifaOpcion, DbCore.getComboTarifaOpciones(true, (Guid)ComboTarifa.SelectedValue), (b, c) =>
+        ComboUtils.CargaComboAsync(ComboTarifaOpcion, DbCore.getComboOpcionesTarifa((Guid)ComboTarifa.SelectedValue), (b, c) =>
         {
           if (NuevaAsignacion)
           {
