@@ -330,7 +330,7 @@ namespace TorleLio
                 DataTable dt = db.SqlSelectDT(TarId == Guid.Empty
                     ? "SELECT L.*, L.CTLImporte * L.CTLUnidades AS Total, CONVERT(bit, @Personalizable) AS Personalizable FROM ClienteTarifaLineas L WHERE L.CTLCliId = @CliId ORDER BY L.CTLTaCCode"
                     : "SELECT NEWID() AS CTLId, @CliId AS CTLCliId, T.ConId AS CTLConId, T.TaCCode AS CTLTaCCode, T.TaCImporte AS CTLImporte, T.TaCUnidades AS CTLUnidades, T.TaCNCExa AS CTLNCExa,"
-                    + " T.TaCImporte * T.TaCUnidades AS Total, CONVERT(bit, @Personalizable) AS Personalizable FROM TarConceptos T WHERE T.TarId = @TarId AND T.TaOId = @TaOId ORDER BY T.TaCCode");
+                    + " T.TaCImporte * T.TaCUnidades AS Total, CONVERT(bit, @Personalizable) AS Personalizable FROM" + SqlTarifaOpcionLineas + " ORDER BY T.TaCCode");
                 dt.TableName = "ClienteTarifaLineas";
                 return dt;
             });
@@ -376,8 +376,15 @@ namespace TorleLio
             return Task.Run(() => NeedUpdateTarifaNoAsync(CliId, TarId, TaOId));
         }
 
-        private const string SqlTarifaLineasNuevas = " FROM TarConceptos T WHERE T.TarId = @TarId AND T.TaOId = @TaOId"
-            + " AND NOT EXISTS (SELECT 1 FROM ClienteTarifaLineas L WHERE L.CTLCliId = @CliId AND L.CTLTaCCode = T.TaCCode)";
+        /// <summary>
+        /// Líneas (TarifaLineas) de la tarifa @TarId marcadas para la opción @TaOId (TarifaLinOpc), como las guarda el detalle
+        /// de líneas de tarifa, con los nombres que leen las líneas del alumno y del presupuesto.
+        /// </summary>
+        private const string SqlTarifaOpcionLineas = " (SELECT TL.TaLConId AS ConId, TL.TaLTaCCode AS TaCCode, TL.TaLImporte AS TaCImporte, TL.TaLUnidades AS TaCUnidades, TL.TaLNCExa AS TaCNCExa"
+            + " FROM TarifaLineas TL INNER JOIN TarifaLinOpc TLO ON TLO.TLOTaLId = TL.TaLId WHERE TL.TaLTarId = @TarId AND TLO.TLOTaOId = @TaOId AND TLO.TLOActivo = 1) T";
+
+        private const string SqlTarifaLineasNuevas = " FROM" + SqlTarifaOpcionLineas + " WHERE"
+            + " NOT EXISTS (SELECT 1 FROM ClienteTarifaLineas L WHERE L.CTLCliId = @CliId AND L.CTLTaCCode = T.TaCCode)";
 
         /// <summary>La opción de tarifa tiene conceptos que el alumno aún no tiene en sus líneas.</summary>
         public Task<bool> IsUpdateTarifa(Guid CliId, Guid TarId, Guid TaOId)
@@ -801,8 +808,8 @@ namespace TorleLio
                 DataTable dt = db.SqlSelectDT(TarId == Guid.Empty
                     ? "SELECT L.*, L.PrLImporte * L.PrLUnidades AS Total FROM PresupuestoLineas L WHERE L.PrLPreId = @PreId ORDER BY L.PrLNombre"
                     : "SELECT NEWID() AS PrLId, @PreId AS PrLPreId, T.ConId AS PrLConId, Co.ConNombre AS PrLNombre, T.TaCImporte AS PrLImporte, T.TaCUnidades AS PrLUnidades,"
-                    + " CONVERT(bit, 1) AS PrLPrintPresupuesto, T.TaCImporte * T.TaCUnidades AS Total FROM TarConceptos T LEFT JOIN Conceptos Co ON Co.ConId = T.ConId"
-                    + " WHERE T.TarId = @TarId AND T.TaOId = @TaOId ORDER BY T.TaCCode");
+                    + " CONVERT(bit, 1) AS PrLPrintPresupuesto, T.TaCImporte * T.TaCUnidades AS Total FROM" + SqlTarifaOpcionLineas + " LEFT JOIN Conceptos Co ON Co.ConId = T.ConId"
+                    + " ORDER BY T.TaCCode");
                 dt.TableName = "PresupuestoLineas";
                 return dt;
             });
