@@ -422,30 +422,35 @@ namespace VelneMex.Inicio
 
         private async void AccesoSuper()
         {
-            try {
-            TorleLio.WS.AccesoSuperRespuesta Resultado = await DbCore.AccesoSuper(TextBoxUsuario.Text, TextBoxPassword.Password);
-            DbCore.SUsIdSeleccionada = Resultado.SUsId;
-            DbCore.SUsParCodeSeleccionada = Resultado.SUsParCode;
-            if (!string.IsNullOrEmpty(Resultado.MensajeCambioPassword))
+            try
             {
-                await Alertas.Aviso(Resultado.MensajeCambioPassword);
-                if (!CambioPassword.Abrir(TextBoxPassword.Password, true))
+                TorleLio.WS.AccesoSuperRespuesta Resultado = await DbCore.AccesoSuper(TextBoxUsuario.Text, TextBoxPassword.Password);
+                DbCore.SUsIdSeleccionada = Resultado.SUsId;
+                DbCore.SUsParCodeSeleccionada = Resultado.SUsParCode;
+                if (!string.IsNullOrEmpty(Resultado.MensajeCambioPassword))
                 {
-                    EnError("No puedes continuar sin cambiar la contraseña");
-                    return;
+                    await Alertas.Aviso(Resultado.MensajeCambioPassword);
+                    if (!CambioPassword.Abrir(TextBoxPassword.Password, true))
+                    {
+                        EnError("No puedes continuar sin cambiar la contraseña");
+                        return;
+                    }
+                }
+
+                if (string.IsNullOrEmpty(Resultado.Error)){
+                    base.Aceptar_Click(null, null);
+                    ((MainWindow)MainWindow.Current).BackNavegacion(true);
+                    ((MainWindow)MainWindow.Current).AddNavegacion(new VelneMex.Super.MasterTabSuper(), false);
+                }
+                else
+                {
+                    await Alertas.Aviso(Resultado.Error);
                 }
             }
-
-            if (string.IsNullOrEmpty(Resultado.Error)){
-                base.Aceptar_Click(null, null);
-                ((MainWindow)MainWindow.Current).BackNavegacion(true);
-                ((MainWindow)MainWindow.Current).AddNavegacion(new VelneMex.Super.MasterTabSuper(), false);
-            }
-            else
+            catch (Exception ex)
             {
-                await Alertas.Aviso(Resultado.Error);
+                EnError(ex.Message);
             }
-            } catch (Exception ex) { EnError(ex.Message); }
         }
         #endregion Acceso 
 
