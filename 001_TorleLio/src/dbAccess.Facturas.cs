@@ -387,6 +387,58 @@ namespace TorleLio
             });
         }
 
+        /// <summary>Búsqueda de facturas (FraCab) del listado busFacturas. Un filtro null/DBNull/vacío no filtra; TipId Guid.Empty
+        /// ("Cliente ingresos") busca FraCliId NULL y FPaId Guid.Empty ("No pagado") FraFPaId NULL;
+        /// los estados (Normales...Borradores) a false excluyen los suyos; Enviadas/Impresas a true exigen la marca.
+        /// Tablas: FraCab, Iva (bases por FrLIvaId), Total, _Pago (por forma de pago) y _PagoTotal.</summary>
+        public Task<DataSet> getBusFacturas(bool Factura, bool Ingreso, object FrSId, DateTime Desde, DateTime Hasta, object nDesde, object nHasta, object TipId, object FPaId, object Busqueda, object SuNumero, object CliId,
+            bool? Normales, bool? Anuladas, bool? Rectificadas, bool? Enviadas, bool? Impresas, bool? Borradores, bool Manual, bool Mensual)
+        {
+            return Task.Run(() =>
+            {
+                IDbAccess db = CreateDbAccess(false);
+                Func<object, bool> hay = v => v != null && v != DBNull.Value && v.ToString().Length > 0;
+                string w = " WHERE FraFactura = @Factura AND FraIngreso = @Ingreso AND FraFecha >= @Desde AND FraFecha < @Hasta";
+                db.AddParam("Factura", Factura);
+                db.AddParam("Ingreso", Ingreso);
+                db.AddParam("Desde", Desde.Date);
+                db.AddParam("Hasta", Hasta.Date.AddDays(1));
+                if (hay(FrSId)) { w += " AND FraFrSId = @FrSId"; db.AddParam("FrSId", FrSId); }
+                if (hay(nDesde)) { w += " AND FraNumeracion >= @nDesde"; db.AddParam("nDesde", nDesde); }
+                if (hay(nHasta)) { w += " AND FraNumeracion <= @nHasta"; db.AddParam("nHasta", nHasta); }
+                if (Guid.Empty.Equals(TipId)) w += " AND FraCliId IS NULL";
+                else if (hay(TipId)) { w += " AND FraCliId IN (SELECT CliId FROM Clientes WHERE CliTipId = @TipId)"; db.AddParam("TipId", TipId); }
+                if (Guid.Empty.Equals(FPaId)) w += " AND FraFPaId IS NULL";
+                else if (hay(FPaId)) { w += " AND FraFPaId = @FPaId"; db.AddParam("FPaId", FPaId); }
+                if (hay(Busqueda)) { w += " AND (FraNombre LIKE @Busqueda OR FraCif LIKE @Busqueda)"; db.AddParam("Busqueda", "%" + Busqueda + "%"); }
+                if (hay(SuNumero)) { w += " AND FraSuNumeracion = @SuNumero"; db.AddParam("SuNumero", SuNumero); }
+                if (hay(CliId)) { w += " AND FraCliId = @CliId"; db.AddParam("CliId", CliId); }
+                if (Normales == false) w += " AND (FraAnulada = 1 OR FraRectificada = 1 OR FraBorrador = 1)";
+                if (Anuladas == false) w += " AND FraAnulada = 0";
+                if (Rectificadas == false) w += " AND FraRectificada = 0";
+                if (Borradores == false) w += " AND FraBorrador = 0";
+                if (Enviadas == true) w += " AND FraEnviada = 1";
+                if (Impresas == true) w += " AND FraImpresa = 1";
+                if (!Manual) w += " AND FraManual = 0";
+                if (!Mensual) w += " AND FraMensual = 0";
+                string lin = " FROM FraLin INNER JOIN FraCab ON FrLFraId = FraId" + w;
+                DataSet ds = db.SqlSelectDS("SELECT FraCab.*, FraCliId AS CliId, FPaNombre FROM FraCab LEFT JOIN PagoFormas ON FPaId = FraFPaId" + w + " ORDER BY FraFecha, FraNumeracion;"
+                    + " SELECT FrLIvaId AS IvaId, SUM(FrLUnidades * FrLImporte) AS Base, 1 AS Activo" + lin + " GROUP BY FrLIvaId;"
+                    + " SELECT COUNT(DISTINCT FraId) AS Facturas, ISNULL(SUM(FrLUnidades * FrLImporte), 0) AS Total" + lin + ";"
+                    + " SELECT FPaId, FPaNombre, SUM(FrLUnidades * FrLImporte) AS Total, 1 AS Activo" + " FROM FraLin INNER JOIN FraCab ON FrLFraId = FraId INNER JOIN PagoFormas ON FPaId = FraFPaId" + w + " GROUP BY FPaId, FPaNombre;"
+                    + " SELECT ISNULL(SUM(FrLUnidades * FrLImporte), 0) AS Total" + lin + " AND FraFPaId IS NOT NULL");
+                string[] nombres = { "FraCab", "Iva", "Total", "_Pago", "_PagoTotal" };
+                for (int i = 0; i < nombres.Length && i < ds.Tables.Count; i++)
+                    ds.Tables[i].TableName = nombres[i];
+                return ds;
+            });
+        }
+
+        public Task<DataSet> getBusFacturas(Guid CliId)
+        {
+            return getBusFacturas(true, true, null, new DateTime(1900, 1, 1), new DateTime(2999, 12, 31), null, null, null, null, null, null, CliId, null, null, null, null, null, null, true, true);
+        }
+
         #endregion
     }
 }

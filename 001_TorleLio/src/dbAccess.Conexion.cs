@@ -211,7 +211,7 @@ namespace TorleLio
 
         #endregion
 
-        #region Miembros de D1b
+        #region Sincronización y consultas síncronas
 
         private dbAccess Self => this;
         private dbAccess ServiciosRest => this;
@@ -304,95 +304,7 @@ namespace TorleLio
                 + " GROUP BY FacCliId" + trimestre + (PorTrimestre ? string.Empty : " HAVING SUM(FacImporte) > 3005.06"));
         }
 
-        #region Cargos, pagos y cuenta
-
-        public bool PasoPagoACuenta(Guid MovId, Guid CueId)
-        {
-            IDbAccess db = CreateDbAccess(false);
-            db.AddParam("@MovClaId", CueId);
-            db.AddParam("@MovId", MovId);
-            return db.SqlUpdate("Movimientos", "MovClaId = @MovClaId", "MovId = @MovId") > 0;
-        }
-
-        public bool PagoConACuenta(Guid CarId, DataTable Pagos, string Referencia)
-        {
-            IDbAccess db = CreateDbAccess(false);
-            foreach (DataRow dr in Pagos.Rows)
-            {
-                db.AddParam("@MovClaId", CarId);
-                db.AddParam("@MovId", dr["MovId"]);
-                db.SqlUpdate("Movimientos", "MovClaId = @MovClaId", "MovId = @MovId");
-            }
-            return true;
-        }
-
-        public Guid SetMovimiento(Guid ClaId, Guid ConId, Guid MasterId)
-        {
-            IDbAccess db = CreateDbAccess(false);
-            Guid MovId = Guid.NewGuid();
-            db.AddParam("@MovId", MovId);
-            db.AddParam("@MovClaId", ClaId);
-            db.AddParam("@MovConId", ConId);
-            db.AddParam(MasterId != Guid.Empty, "@MovMasterId", MasterId);
-            db.SqlInsert("Movimientos");
-            return MovId;
-        }
-
-        public Guid SetCargo(Guid MovId, string Concepto, int Cantidad, decimal Precio, Guid SecId, Guid UsuId, Guid ConId)
-        {
-            return SetCargo(Ahora.Now, MovId, Concepto, Cantidad, Precio, SecId == Guid.Empty ? SecIdSeleccionada : SecId, UsuId == Guid.Empty ? UsuIdSeleccionada : UsuId, ConId, Guid.Empty, Guid.Empty);
-        }
-
-        public Guid SetCargo(DateTime Fecha, Guid MovId, string Concepto, int Cantidad, decimal Precio, Guid SecId, Guid UsuId, Guid ConId, Guid TarId, Guid PagId, Guid CliId = default(Guid))
-        {
-            IDbAccess db = CreateDbAccess(false);
-            Guid CarId = Guid.NewGuid(), CarMovId = Guid.NewGuid();
-            db.AddParam("@MovId", CarMovId);
-            db.AddParam("@MovMasterId", MovId);
-            db.AddParam("@MovFecha", Fecha);
-            db.AddParam("@MovConcepto", Concepto);
-            db.AddParam("@MovCantidad", Cantidad);
-            db.AddParam("@MovPrecio", Precio);
-            db.AddParam("@MovSecId", SecId);
-            db.AddParam("@MovUsuId", UsuId);
-            db.AddParam(ConId != Guid.Empty, "@MovConId", ConId);
-            db.SqlInsert("Movimientos");
-            db.AddParam("@CarId", CarId);
-            db.AddParam("@CarMovId", CarMovId);
-            db.AddParam(CliId != Guid.Empty, "@CarCliId", CliId);
-            db.AddParam(TarId != Guid.Empty, "@CarTarId", TarId);
-            db.AddParam(PagId != Guid.Empty, "@CarPagId", PagId);
-            db.SqlInsert("Cargos");
-            return CarId;
-        }
-
-        /// <summary>
-        /// Con un código de línea de tarifa ("Alt": alta), carga al alumno sus líneas de ese código; con "SET ...",
-        /// actualiza la relación ReTId del alumno.
-        /// </summary>
-        public bool SetCargosAuto(Guid CliId, string Valores, Guid ReTId, bool SecSaldAut, Guid SecId, Guid UsuId, int Contador = 1)
-        {
-            IDbAccess db = CreateDbAccess(false);
-            db.AddParam("@CliId", CliId);
-            if (Valores != null && !Valores.StartsWith("SET"))
-            {
-                db.AddParam("@Codigo", Valores);
-                DataTable lineas = db.SqlSelectDT("SELECT L.CTLConId, L.CTLUnidades, L.CTLImporte, Co.ConNombre, C.CliTarId FROM ClienteTarifaLineas L INNER JOIN Clientes C ON C.CliId = L.CTLCliId"
-                    + " LEFT JOIN Conceptos Co ON Co.ConId = L.CTLConId WHERE L.CTLCliId = @CliId AND L.CTLTaCCode = @Codigo");
-                foreach (DataRow dr in lineas.Rows)
-                    SetCargoInteligente(CliId, (Guid)dr["CTLConId"], Guid.Empty, dr["ConNombre"].ToString(), Convert.ToInt32(dr["CTLUnidades"]), Convert.ToDecimal(dr["CTLImporte"]),
-                        SecId, UsuId, dr["CliTarId"] is Guid TarId ? TarId : Guid.Empty, Guid.Empty, SecSaldAut, Ahora.Now, Guid.Empty, Guid.Empty);
-                return lineas.Rows.Count > 0;
-            }
-            db.AddParam("@ReTId", ReTId);
-            db.AddParam("@Contador", Contador);
-            string set = Valores != null && Valores.StartsWith("SET ") ? Valores + ", " : "SET ";
-            return db.SqlExecNonQuery("UPDATE RelacionClientes " + set + "Autorizado = @Contador WHERE CliId = @CliId AND ReTId = @ReTId") > 0;
-        }
-
-        #endregion
-
-        #region Tu Autoescuela, listados e históricos (DbAccess.6)
+        #region Tu Autoescuela, listados e históricos
 
         private void SetPermisoTuAutoescuela(IDbAccess P, string Permiso, string CliId, Guid UsuId)
         {
@@ -536,7 +448,7 @@ namespace TorleLio
 
         #endregion
 
-        #region Clases auxiliares (D1b)
+        #region Clases auxiliares de las consultas
 
         private static class Caracteres
         {

@@ -115,7 +115,7 @@ namespace TorleLio
 			return cliente < bbdd && Ahora.Now - info.FechaSincronizado <= tsMargen;
 		}
 
-		#region Cargos, pagos y deuda (34, 39, 43, 45)
+		#region Cargos, pagos y deuda
 
 		/// <summary>Registra un pago de Importe con la forma de pago FPaId contra el movimiento MovId; devuelve el PagId.</summary>
 		public Guid SetPago(Guid MovId, Guid FPaId, string Nombre, decimal Importe, DateTime Fecha)
@@ -268,7 +268,7 @@ namespace TorleLio
 
 		#endregion
 
-		#region Cuerpos síncronos (34 - 49, Huecos, Uni, 2026)
+		#region Consultas síncronas: tablas, facturación y clientes
 
 		/// <summary>Datos del cliente que se está editando.</summary>
 		private sealed class ClienteBeingData { public Guid idCliente; }
@@ -447,7 +447,7 @@ namespace TorleLio
 
 		#endregion
 
-		#region Cuerpos y consultas (37 - 49, 2026)
+		#region Consultas de informes, relaciones y exportación
 
 		/// <summary>Tablas de los informes fijos del cliente: "_Clientes" (su ficha) y "_Relaciones" (sus relaciones).</summary>
 		public List<DataTable> GetClienteDTReportesNoAsync(Guid CliId, bool ModoNormal, bool ConFirma)
@@ -773,7 +773,7 @@ namespace TorleLio
 
 		#endregion
 
-		#region Seguridad, imágenes y grupos de circulación (44)
+		#region Seguridad, imágenes y grupos de circulación
 
 		private SegUsuarioWs WsSegUsuario { get { return new SegUsuarioWs { Owner = this }; } }
 		private SegAutImagenesWs WsSegAutImagenes { get { return new SegAutImagenesWs { Owner = this }; } }
