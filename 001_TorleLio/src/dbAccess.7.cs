@@ -964,12 +964,14 @@ namespace TorleLio
 		}
 
 		/// <summary>
-		/// Tipos de cliente (ClienteTipos) con su TipPTiCode, el código con que los filtros cargan los conceptos del tipo.
+		/// Tipos de cliente (ClienteTipos) con su TipPTiCode, el código con que los filtros cargan los conceptos del tipo;
+		/// con PTiCode mayor que 0, solo los de ese tipo de producto.
 		/// </summary>
-		async public Task<DataTable> getComboClienteTiposPTi(bool Activo)
+		async public Task<DataTable> getComboClienteTiposPTi(bool Activo, int PTiCode = -1)
 		{
 			IDbAccess dbaccess = NewAccess();
-			dbaccess.AddSql("SELECT TipId AS _KEY, TipNombre AS _VALUE, TipPTiCode FROM ClienteTipos" + (Activo ? " WHERE TipActivo = 1" : "") + " ORDER BY TipNombre");
+			dbaccess.AddParam("@PTiCode", PTiCode);
+			dbaccess.AddSql("SELECT TipId AS _KEY, TipNombre AS _VALUE, TipPTiCode FROM ClienteTipos WHERE 1 = 1" + (Activo ? " AND TipActivo = 1" : "") + (PTiCode > 0 ? " AND TipPTiCode = @PTiCode" : "") + " ORDER BY TipNombre");
 			return await dbaccess.SqlSelectDTAsync();
 		}
 

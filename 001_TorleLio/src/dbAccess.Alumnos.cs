@@ -303,12 +303,6 @@ namespace TorleLio
 
         #region Alumnos: tarifa del alumno
 
-        /// <summary>Tipos de alumno activos (ClienteTipos): la clave es el TipId que guarda CliTipId.</summary>
-        public Task<DataTable> getComboTiposAlumno()
-        {
-            return CreateDbAccess(false).SqlSelectDTAsync("SELECT TipId AS _KEY, TipNombre AS _VALUE FROM ClienteTipos WHERE TipActivo = 1 ORDER BY TipNombre");
-        }
-
         /// <summary>Opciones (TarifaOpciones) de la tarifa TarId, en su orden: la clave es el TaOId que leen las líneas de tarifa y de presupuesto.</summary>
         public Task<DataTable> getComboOpcionesTarifa(Guid TarId)
         {

@@ -36,7 +36,7 @@ namespace TorleLio.Tests
             {
                 await InvoicesTests.Db(servicio).getComboClienteTiposPTi(true);
 
-                Assert.Equal("SELECT TipId AS _KEY, TipNombre AS _VALUE, TipPTiCode FROM ClienteTipos WHERE TipActivo = 1 ORDER BY TipNombre", servicio.Llamadas.Last().Sql.Trim());
+                Assert.Equal("SELECT TipId AS _KEY, TipNombre AS _VALUE, TipPTiCode FROM ClienteTipos WHERE 1 = 1 AND TipActivo = 1 ORDER BY TipNombre", servicio.Llamadas.Last().Sql.Trim());
             }
         }
     }

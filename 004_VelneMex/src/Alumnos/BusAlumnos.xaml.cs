@@ -93,7 +93,7 @@ namespace VelneMex.Alumnos
                     DbCore.getComboGrupoClientes(true, false), null, true, null, true);
 
                 ComboUtils.CargaComboAsync(this.ComboTipo,
-                    DbCore.getComboClienteTipos(true, false, PTiCode), null, true, null, true);
+                    DbCore.getComboClienteTiposPTi(true, PTiCode), null, true, null, true);
 
                 ComboUtils.CargaComboAsync(this.ComboSeccion,
                     DbCore.getComboSeccionesAsync(true, true, false), null, true, null, true);

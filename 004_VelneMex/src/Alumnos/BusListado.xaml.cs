@@ -49,7 +49,7 @@ namespace VelneMex.Alumnos
             {
                 //Combos
                 ComboUtils.CargaComboAsync(ComboGrupo, DbCore.getComboGrupoClientes(true, false), null, true, null, true);
-                ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTipos(true, false, -1), null, true, null, true);
+                ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTiposPTi(true), null, true, null, true);
                 ComboUtils.CargaComboAsync(ComboSeccion, DbCore.getComboSeccionesAsync(true, true, true), null, true, null, true);
                 CargaComboOrden();
 

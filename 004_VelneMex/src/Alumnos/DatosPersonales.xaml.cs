@@ -35,7 +35,7 @@ namespace VelneMex.Alumnos
         protected override async Task CargaCombos()
         {
             ComboUtils.CargaComboAsync(ComboSeccion, DbCore.getComboSeccionesAsync(true, true, true), null, true, null, true);
-            ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboTiposAlumno(), null, true, null, true);
+            ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTiposPTi(true), null, true, null, true);
         }
 
         /// <summary>

@@ -108,7 +108,7 @@ namespace VelneMex.Alumnos
             
             if (ModoEdicion)
             {
-                ComboUtils.CargaComboAsync(ComboTipo,DbCore.getComboClienteTipos(true,true,BusPresupuestos.PTiCode), delegate (object a, EventArgs b)
+                ComboUtils.CargaComboAsync(ComboTipo,DbCore.getComboClienteTiposPTi(true, BusPresupuestos.PTiCode), delegate (object a, EventArgs b)
                  {
                      ComboTipo.SelectedValue=(Guid) DrBase["PreTipId"] ;
                  }, false);
@@ -132,7 +132,7 @@ namespace VelneMex.Alumnos
             }
             else
             {
-                ComboUtils.CargaComboAsync(ComboTipo,DbCore.getComboClienteTipos(true,true, BusPresupuestos.PTiCode));
+                ComboUtils.CargaComboAsync(ComboTipo,DbCore.getComboClienteTiposPTi(true, BusPresupuestos.PTiCode));
             }
         }
         

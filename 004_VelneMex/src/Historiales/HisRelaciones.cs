@@ -83,7 +83,7 @@ namespace VelneMex.Historiales
             ComboUtils.CargaComboAsync(ComboGrupo, DbCore.getComboGrupoClientes(true, false), null, true, null, true);
             ComboUtils.CargaComboAsync(ComboUsuario, DbCore.getComboUsuariosAsync(), null, true, null, true);
             ComboUtils.CargaComboAsync(ComboZona, DbCore.getComboZonas(), null, true, null, true);
-            ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTipos(true, false), null, true, null, true);
+            ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTiposPTi(true), null, true, null, true);
             ComboUtils.CargaComboAsync(ComboPTi, DbCore.getComboPermisoTipos(), delegate (object x, EventArgs y) { ComboPTi.SelectedIndex = 0; }, true, null, true);
             ComboUtils.CargaComboAsync(ComboJefatura, DbCore.getComboJefaturas(), null, true, null, true);
 
