@@ -103,7 +103,7 @@ namespace VelneMex.Relaciones
         {
             Wait(DataGridPrfSec);
 
-            var dtPrfSec = await DbCore.GetComboRelacionAgrupaciones(true, DepenPrf, RelId);
+            var dtPrfSec = await DbCore.GetRelacionAgrupacionesRelacion(DepenPrf, RelId);
             if (!DepenPrf)
             {
                 foreach (DataRow drPrfSec in dtPrfSec.Rows)
