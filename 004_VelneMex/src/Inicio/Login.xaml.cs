@@ -309,7 +309,7 @@ namespace VelneMex.Inicio
                 DbCore.UsuIdSeleccionada = r.UsuId;
                 await DbCore.Privilegios.Inicia();
                 await DbCore.RegistraLogin(false);
-                await DbCore.RegistraLoginAsync(null, null, false);
+                await DbCore.RegistraLoginAsync(null, null, true);
                 ((MainWindow)MainWindow.Current).CargaPersonalizacion(true);
                 ((MainWindow)MainWindow.Current).BackNavegacion(true);
                 ((MainWindow)MainWindow.Current).AddNavegacion(new VelneMex.Principal.MenuPrincipal(), false);
@@ -396,7 +396,7 @@ namespace VelneMex.Inicio
                 {
                     await DbCore.RegistraLogoutLocal();
                     await DbCore.RegistraLogin(false);
-                    await DbCore.RegistraLoginAsync(null, null, false);
+                    await DbCore.RegistraLoginAsync(null, null, true);
                 }
 
                 await Traductor.Inicia();
