@@ -9,7 +9,7 @@ namespace VelneMex
     {
         public static DataTable DtVacio()
         {
-            return DtVacio(string.Empty, Guid.Empty);
+            return DtVacio(string.Empty, string.Empty);
         }
 
         public static DataTable DtVacio(string Display, object Value)
@@ -18,7 +18,7 @@ namespace VelneMex
             dt.Columns.Add("Display", typeof(string));
             dt.Columns.Add("Value", Value.GetType());
             // An empty Display gives a table with columns only; the Value column type comes from
-            // Value, so Guid.Empty yields a Guid column.
+            // Value, so DtVacio() yields a string column that takes text codes and Guids alike.
             if (Display != string.Empty)
                 dt.Rows.Add(new object[]{Display, Value});
             return dt;
@@ -85,8 +85,8 @@ namespace VelneMex
             if (Value == null)
                 Value = Guid.Empty;
             dt2["Value"] = Value;
-            // Unlike AddTodt, this assumes an Activo column exists and fails without one.
-            dt2["Activo"] = true;
+            if (dt.Columns.Contains("Activo"))
+                dt2["Activo"] = true;
             dt.Rows.InsertAt(dt2, 0);
         }
 

@@ -116,8 +116,8 @@ namespace VelneMex.Facturas
             this.DataContext = dtConfig.DefaultView[0];
 
             // PostCarga must run only after all four lists have loaded, since it reads dtCon,
-            // dtTip, dtPer and dtGru; the count is 5, not 4.
-            Invocador mInvocador = new Invocador(5, (s, ee) => { PostCarga(); });
+            // dtTip, dtPer and dtGru.
+            Invocador mInvocador = new Invocador(4, (s, ee) => { PostCarga(); });
 
 
             ComboUtils.CargaItemsSourceAsync(ListCon, DbCore.getComboConceptosTodos(false), (_sender, _e) =>
@@ -152,6 +152,8 @@ namespace VelneMex.Facturas
 
             for (int i = 0; i < CamposIds.Length; i++)
             {
+                if (!dtTipos[i].Columns.Contains("Activo"))
+                    dtTipos[i].Columns.Add(new DataColumn("Activo", typeof(bool)) { DefaultValue = false });
                 // An empty id string means "all", so the Activo flags are left as loaded.
                 if (DrBase["FEx" + CamposIds[i] + "Ids"].ToString() != string.Empty)
                 {
