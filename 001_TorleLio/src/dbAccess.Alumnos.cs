@@ -629,6 +629,10 @@ namespace TorleLio
             db.AddParam(CliId != Guid.Empty, "@CarCliId", CliId);
             db.AddParam(TarId != Guid.Empty, "@CarTarId", TarId);
             db.AddParam(PagId != Guid.Empty, "@CarPagId", PagId);
+            db.AddParam("@CarFecha", Fecha);
+            db.AddParam("@CarNombre", Concepto);
+            db.AddParam("@CarUnidades", Cantidad);
+            db.AddParam("@CarImporte", Precio);
             db.SqlInsert("Cargos");
             return CarId;
         }
@@ -668,9 +672,9 @@ namespace TorleLio
                 IDbAccess db = CreateDbAccess(false);
                 db.AddParam("@CliId", CliId);
                 db.AddParam("@TarId", TarId);
-                return db.SqlSelectDT("SELECT Co.ConId AS Id, Co.ConId, Co.ConNombre AS Nombre, T.TaCUnidades AS Unidades, T.TaCImporte AS Importe FROM TarConceptos T"
-                    + " INNER JOIN Conceptos Co ON Co.ConId = T.ConId WHERE Co.ConVale = 1"
-                    + " AND T.TarId = CASE WHEN @TarId = '00000000-0000-0000-0000-000000000000' THEN (SELECT CliTarId FROM Clientes WHERE CliId = @CliId) ELSE @TarId END ORDER BY Co.ConNombre");
+                return db.SqlSelectDT("SELECT Co.ConId AS Id, Co.ConId, Co.ConNombre AS Nombre, T.TaLUnidades AS Unidades, T.TaLImporte AS Importe FROM TarifaLineas T"
+                    + " INNER JOIN Conceptos Co ON Co.ConId = T.TaLConId WHERE Co.ConVale = 1"
+                    + " AND T.TaLTarId = CASE WHEN @TarId = '00000000-0000-0000-0000-000000000000' THEN (SELECT CliTarId FROM Clientes WHERE CliId = @CliId) ELSE @TarId END ORDER BY Co.ConNombre");
             });
         }
 
@@ -721,7 +725,7 @@ namespace TorleLio
         {
             IDbAccess db = CreateDbAccess(false);
             Guid ValId = Guid.NewGuid();
-            Guid CarId = SetCargoInteligente(CliId, ConId, Guid.Empty, Nombre, 1, Importe, SecIdSeleccionada, UsuIdSeleccionada, TarId, Guid.Empty, SaldAut, Ahora.Now, Guid.Empty, Guid.Empty);
+            Guid CarId = SetCargoInteligente(CliId, ConId, Guid.Empty, Nombre, Unidades, Importe, SecIdSeleccionada, UsuIdSeleccionada, TarId, Guid.Empty, SaldAut, Ahora.Now, Guid.Empty, Guid.Empty);
             db.AddParam("@ValId", ValId);
             db.AddParam("@CliId", CliId);
             db.AddParam("@ValFecha", Ahora.Now);

@@ -283,7 +283,7 @@ namespace TorleLio
             db.AddParam("@CliId", CliId);
             db.AddParam("@TarId", TarId);
             db.AddParam("@TaOId", TaOId);
-            return Convert.ToInt32(db.SqlOneField("SELECT COUNT(*) FROM ClienteTarifa WHERE CliId = @CliId AND (TarId <> @TarId OR TaOId <> @TaOId)")) > 0;
+            return Convert.ToInt32(db.SqlOneField("SELECT COUNT(*) FROM Clientes WHERE CliId = @CliId AND (CliTarId <> @TarId OR CliTaOId <> @TaOId)")) > 0;
         }
 
         public DataTable getComboZonasNoAsync(bool ConVacio)

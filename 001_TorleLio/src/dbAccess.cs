@@ -1063,7 +1063,7 @@ namespace TorleLio
                 o.AddParam("SolResNuePru", respuestaPruebaAptitud.datosSolicitudComplementarios.siguientePrueba);
             }
 
-            o.SqlUpdate("Sol", "SolNumErrores=0" + sqlFormatter.ToSql(SolId));
+            o.SqlUpdate("Sol", "SolId=" + sqlFormatter.ToSql(SolId));
             #endregion
         }
 
@@ -1093,7 +1093,7 @@ namespace TorleLio
                 o.AddParam("TraResNuePru", respuestaTrasladoExpediente.datosSolicitudComplementarios.siguientePrueba);
             }
 
-            o.SqlUpdate("Tra", "TraNumErrores=0" + sqlFormatter.ToSql(TraId));
+            o.SqlUpdate("Tra", "TraId=" + sqlFormatter.ToSql(TraId));
             #endregion
         }
     }

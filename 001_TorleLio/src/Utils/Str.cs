@@ -74,11 +74,11 @@ namespace TorleLio
     }
 
     /// <summary>
-    /// Tablas que lee la caché de marcajes (Cache.Inicia).
+    /// Vistas que lee la caché de marcajes (Cache.Inicia), las mismas con que MenuPrincipal lee el usuario y la sección.
     /// </summary>
     public static class QuerysMarcajes
     {
-        public const string SeccionesOperario = "Secciones";
-        public const string Usuario = "Usuarios";
+        public const string SeccionesOperario = "vistaSecciones";
+        public const string Usuario = "vistaUsuarios";
     }
 }

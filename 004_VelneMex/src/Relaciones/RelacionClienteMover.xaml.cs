@@ -48,9 +48,10 @@ namespace VelneMex.Relaciones
         //Carga combo contenido
         private async void CargaFechas()
         {
-            // Only exams from today onward are offered. When there are none, the list is emptied
-            // and the right-hand grid stays unloaded.
-            var dt = await DbCore.GetRelacionesProx(RelId, PTiCode, JptId, Ahora.Today, ReTId, DepenPrf, ReAPrfSec);
+            // Only exams from today onward are offered (the traffic office filters only PTiCode 1, as
+            // on the exam lists screen). When there are none, the list is emptied and the right-hand
+            // grid stays unloaded.
+            var dt = await DbCore.BusRelaciones(PTiCode, PTiCode == 1 ? (object)JptId : null, ReTId, null, Ahora.Today.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture), null);
 
             if (dt.Rows.Count == 0)
             {

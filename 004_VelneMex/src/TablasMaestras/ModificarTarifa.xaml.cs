@@ -37,7 +37,7 @@ namespace VelneMex.TablasMaestras
             Radio2.Content = "Alumnos " + BusTarifas.PTiNombre;
             ComboUtils.CargaComboAsync(ComboPermiso, DbCore.getComboPermisos(true, false, BusTarifas.PTiCode));
             ComboUtils.CargaComboAsync(ComboGrupo, DbCore.getComboGrupoClientes(true, false));
-            ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTiposPTi(true, BusTarifas.PTiCode));
+            ComboUtils.CargaComboAsync(ComboTipo, DbCore.getComboClienteTipos(true, false, BusTarifas.PTiCode));
             ComboUtils.CargaComboAsync(ComboSeccion, DbCore.getComboSeccionesAsync(true, true, true));
             ComboUtils.CargaComboAsync(ComboConcepto, DbCore.getComboConceptos(true, false, BusTarifas.PTiCode));
         }

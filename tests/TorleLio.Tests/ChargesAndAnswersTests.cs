@@ -1,0 +1,71 @@
+using System;
+using System.Data;
+using System.Globalization;
+using System.Linq;
+using System.Threading.Tasks;
+using Dal.Tests;
+using TorleLio.WS;
+using Xunit;
+
+namespace TorleLio.Tests
+{
+    public class ChargesAndAnswersTests
+    {
+        [Fact]
+        public void DgtAnswersUpdateTheRequestTheyAnswer()
+        {
+            Guid solId = Guid.NewGuid(), traId = Guid.NewGuid();
+            using (var servicio = new FakeSqlWs((op, sql) => "1"))
+            {
+                dbAccess db = InvoicesTests.Db(servicio);
+                typeof(dbAccess).GetField("sqlFormatter", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(db, new CommonHelpers());
+
+                db.SetRespuestaSolicitudNoAsync(solId, new respuestaPruebaAptitud(), 1, 2, Guid.Empty);
+                db.SetRespuestaTrasladoNoAsync(traId, new respuestaTrasladoExpediente());
+
+                Assert.EndsWith(" WHERE SolId='" + solId + "'", servicio.Llamadas[0].Sql);
+                Assert.EndsWith(" WHERE TraId='" + traId + "'", servicio.Llamadas[1].Sql);
+            }
+        }
+
+        [Fact]
+        public async Task VoucherPurchaseFromTheTariffLinesChargesUnitsTimesPriceOnCargos()
+        {
+            Guid conId = Guid.NewGuid(), tarId = Guid.NewGuid();
+            using (var servicio = new FakeSqlWs((op, sql) => op == "SqlSelectDS"
+                ? InvoicesTests.Tabla(("ConId", typeof(Guid), conId), ("Nombre", typeof(string), "Bono 10"), ("Unidades", typeof(int), 10), ("Importe", typeof(decimal), 12.5m))
+                : "1"))
+            {
+                dbAccess db = InvoicesTests.Db(servicio);
+                DataRow tarifa = (await db.GetClienteVales(Guid.Empty, tarId)).Rows[0];
+                db.SetClientesVales(Guid.NewGuid(), conId, "Bono 10", tarId, (int)tarifa["Unidades"], (decimal)tarifa["Importe"], false);
+
+                Assert.Contains("FROM TarifaLineas T INNER JOIN Conceptos Co ON Co.ConId = T.TaLConId", servicio.Llamadas[0].Sql);
+                var cargo = servicio.Llamadas.Single(l => l.Sql.StartsWith("INSERT INTO Cargos"));
+                Assert.Equal("10", cargo.Parametros["CarUnidades"]);
+                Assert.Equal("12.5", cargo.Parametros["CarImporte"]);
+                Assert.Equal("Bono 10", cargo.Parametros["CarNombre"]);
+                Assert.True(cargo.Parametros.ContainsKey("CarFecha"));
+                Assert.Equal(10, servicio.Llamadas.Count(l => l.Sql.StartsWith("INSERT INTO ValesLineas")));
+            }
+        }
+
+        [Fact]
+        public async Task MovingAStudentListsTheExamListsFromTodayOnWithTheirIdsAndDates()
+        {
+            Guid relId = Guid.NewGuid(), reTId = Guid.NewGuid();
+            using (var servicio = new FakeSqlWs((op, sql) => InvoicesTests.Tabla(("RelId", typeof(Guid), relId), ("RelFechaIni", typeof(DateTime), DateTime.Today), ("RelFechaFin", typeof(DateTime), DateTime.Today))))
+            {
+                DataTable dt = await InvoicesTests.Db(servicio).BusRelaciones(2, null, reTId, null, DateTime.Today.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), null);
+
+                Assert.Equal(relId, dt.Rows.Cast<DataRow>().Single()["RelId"]);
+                var llamada = servicio.Llamadas.Single();
+                Assert.Contains("CONVERT(date, RelFechaIni) >= @IniDesde", llamada.Sql);
+                Assert.Equal(DateTime.Today, DateTime.Parse(llamada.Parametros["IniDesde"], CultureInfo.InvariantCulture));
+                Assert.Equal("", llamada.Parametros["IniHasta"]);
+                Assert.Equal("", llamada.Parametros["JptId"]);
+                Assert.Equal(reTId.ToString(), llamada.Parametros["ReTId"]);
+            }
+        }
+    }
+}
