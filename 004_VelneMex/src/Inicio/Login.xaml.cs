@@ -422,35 +422,29 @@ namespace VelneMex.Inicio
 
         private async void AccesoSuper()
         {
-            try
+            TorleLio.WS.AccesoSuperRespuesta Resultado = await DbCore.AccesoSuper(TextBoxUsuario.Text, TextBoxPassword.Password);
+            DbCore.SUsIdSeleccionada = Resultado.SUsId;
+            DbCore.SUsParCodeSeleccionada = Resultado.SUsParCode;
+            if (!string.IsNullOrEmpty(Resultado.MensajeCambioPassword))
             {
-                TorleLio.WS.AccesoSuperRespuesta Resultado = await DbCore.AccesoSuper(TextBoxUsuario.Text, TextBoxPassword.Password);
-                DbCore.SUsIdSeleccionada = Resultado.SUsId;
-                DbCore.SUsParCodeSeleccionada = Resultado.SUsParCode;
-                if (!string.IsNullOrEmpty(Resultado.MensajeCambioPassword))
+                await Alertas.Aviso(Resultado.MensajeCambioPassword);
+                if (!CambioPassword.Abrir(TextBoxPassword.Password, true))
                 {
-                    await Alertas.Aviso(Resultado.MensajeCambioPassword);
-                    if (!CambioPassword.Abrir(TextBoxPassword.Password, true))
-                    {
-                        EnError("No puedes continuar sin cambiar la contraseña");
-                        return;
-                    }
+                    EnError("No puedes continuar sin cambiar la contraseña");
+                    return;
                 }
+            }
 
-                if (string.IsNullOrEmpty(Resultado.Error)){
-                    base.Aceptar_Click(null, null);
-                    ((MainWindow)MainWindow.Current).BackNavegacion(true);
-                    ((MainWindow)MainWindow.Current).AddNavegacion(new VelneMex.Super.MasterTabSuper(), false);
-                }
-                else
-                {
-                    await Alertas.Aviso(Resultado.Error);
-                }
+            if (string.IsNullOrEmpty(Resultado.Error)){
+                base.Aceptar_Click(null, null);
+                ((MainWindow)MainWindow.Current).BackNavegacion(true);
+                ((MainWindow)MainWindow.Current).AddNavegacion(new VelneMex.Super.MasterTabSuper(), false);
             }
-            catch (Exception ex)
+            else
             {
-                EnError(ex.Message);
+                await Alertas.Aviso(Resultado.Error);
             }
+
         }
         #endregion Acceso 
 
