@@ -132,7 +132,10 @@ namespace Dal
         public DataTable SqlSelectDT(string stSql)
         {
             DataSet ds = SqlSelectDS(stSql);
-            return ds == null ? null : ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable();
+            DataTable dt = ds == null ? null : ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable();
+            // Free of its DataSet, as SqlDbAccess gives it: the screens add it to their own.
+            dt?.DataSet?.Tables.Remove(dt);
+            return dt;
         }
 
         public DataSet SqlSelectDS()
