@@ -95,7 +95,7 @@ namespace TorleLio
                 string sql = SqlRegistrosDocTabla(Tabla, "Nombre");
                 DataTable registros = sql == null ? new DataTable() : CreateDbAccess(false).SqlSelectDT(sql);
                 Dictionary<Guid, DataRow> porId = registros.AsEnumerable().ToDictionary(r => (Guid)r["Id"]);
-                foreach (DataRow dr in Dirs.Rows)
+                foreach (DataRow dr in Dirs.Select())
                 {
                     if (porId.TryGetValue((Guid)dr["Id"], out DataRow reg) && (Activo < 0 || Convert.ToInt32(reg["_Activo"]) == Activo))
                         dr["Nombre"] = reg["Nombre"];
