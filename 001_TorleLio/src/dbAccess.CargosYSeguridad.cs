@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
@@ -559,10 +559,16 @@ namespace TorleLio
 			return valor is DateTime ? (DateTime)valor : DateTime.MinValue;
 		}
 
-		/// <summary>¿Hay que actualizar la tarifa del cliente? (mismo criterio que NeedUpdateTarifaNoAsync).</summary>
+		/// <summary>
+		/// La opción de tarifa que el alumno tiene guardada trae conceptos que aún no están en sus líneas (el criterio de IsUpdateTarifa).
+		/// BaseTab, su llamador, pasa el alumno seleccionado en primer lugar y ninguna tarifa.
+		/// </summary>
 		private bool IsUpdateTarifaNo(Guid pIdTarifa, Guid pIdArticulo, Guid pIdCliente)
 		{
-			return NeedUpdateTarifaNoAsync(pIdCliente, pIdTarifa, pIdArticulo);
+			IDbAccess db = CreateDbAccess(false);
+			db.AddParam("@CliId", pIdTarifa);
+			DataTable dt = db.SqlSelectDT("SELECT CliTarId, CliTaOId FROM Clientes WHERE CliId = @CliId");
+			return dt.Rows.Count == 1 && dt.Rows[0]["CliTarId"] is Guid TarId && dt.Rows[0]["CliTaOId"] is Guid TaOId && IsUpdateTarifa(pIdTarifa, TarId, TaOId).Result;
 		}
 
 		private DataTable SqlDistinctSelectEsCache(object pNomTabla, object pNomCampo)

@@ -79,6 +79,24 @@ namespace TorleLio.Tests
                 Assert.Equal(valId.ToString(), llamada.Parametros["V_ValId"]);
             }
         }
+
+        [Fact]
+        public async Task TariffTabMarkerLooksForNewConceptsInTheSelectedStudentsOwnTariffOption()
+        {
+            Guid cliId = Guid.NewGuid(), tarId = Guid.NewGuid(), taOId = Guid.NewGuid();
+            using (var servicio = new FakeSqlWs((op, sql) => sql.StartsWith("SELECT CliTarId")
+                ? InvoicesTests.Tabla(("CliTarId", typeof(Guid), tarId), ("CliTaOId", typeof(Guid), taOId))
+                : InvoicesTests.Tabla(("n", typeof(int), 2))))
+            {
+                Assert.True(await Task.Run(() => InvoicesTests.Db(servicio).IsUpdateTarifaNoAsync(cliId, Guid.Empty, Guid.Empty)));
+
+                var cuenta = servicio.Llamadas[1];
+                Assert.Contains("NOT EXISTS (SELECT 1 FROM ClienteTarifaLineas L WHERE L.CTLCliId = @CliId", cuenta.Sql);
+                Assert.Equal(cliId.ToString(), cuenta.Parametros["CliId"]);
+                Assert.Equal(tarId.ToString(), cuenta.Parametros["TarId"]);
+                Assert.Equal(taOId.ToString(), cuenta.Parametros["TaOId"]);
+            }
+        }
     }
 
     public class StudentsWithAccountTests

@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using TorleLio;
 using System.Collections.Generic;
 using System.Linq;
@@ -153,8 +153,8 @@ namespace VelneMex.Controles
             get
             {
                 // A marker " (!)" is added when IsUpdateTarifaNoAsync reports true for the
-                // selected record.
-                var NumAsync = DbCore.IsUpdateTarifaNoAsync(DbCore.IdSeleccionado, Guid.Empty, Guid.Empty).Result;
+                // selected record. It is awaited off the UI thread, which this handler holds.
+                var NumAsync = System.Threading.Tasks.Task.Run(() => DbCore.IsUpdateTarifaNoAsync(DbCore.IdSeleccionado, Guid.Empty, Guid.Empty)).Result;
                 if (!NumAsync) return string.Empty;
                 return " (!)";
             }
