@@ -857,7 +857,7 @@ namespace TorleLio
                 IDbAccess db = CreateDbAccess(false);
                 db.AddParam("@Tabla", DocTabla);
                 db.AddParam("@Id", OrigenId);
-                return db.SqlSelectDT("SELECT S.*, U.UsuNombre FROM Seguimientos S LEFT JOIN Usuarios U ON U.UsuId = S.SegUsuId WHERE S.SegTabla = @Tabla AND S.SegOrigenId = @Id ORDER BY S.SegFecha DESC");
+                return db.SqlSelectDT("SELECT S.*, U.UsuNombre FROM Seguimientos S LEFT JOIN Usuarios U ON U.UsuId = S.SegUsuId WHERE S.SegTabla = @Tabla AND S.SegOrigenId = @Id ORDER BY S.SegAlarma DESC");
             });
         }
 
@@ -904,14 +904,16 @@ namespace TorleLio
             return db.SqlExecNonQuery("DELETE FROM PresupuestoLineas WHERE PrLPreId = @PreId");
         }
 
-        /// <summary>Anota la impresión del presupuesto seleccionado.</summary>
+        /// <summary>Anota la impresión del presupuesto seleccionado, con la sección y el usuario actuales y el tipo, permiso y tarifa del presupuesto.</summary>
         public void SetPresupuestoImpresos()
         {
             IDbAccess db = CreateDbAccess(false);
             db.AddParam("@PreId", IdSeleccionado);
+            db.AddParam("@SecId", SecIdSeleccionada);
             db.AddParam("@UsuId", UsuIdSeleccionada);
             db.AddParam("@Fecha", Ahora.Now);
-            db.SqlExecNonQuery("INSERT INTO PresupuestoImpresos (PImId, PImPreId, PImUsuId, PImFecha) VALUES (NEWID(), @PreId, @UsuId, @Fecha)");
+            db.SqlExecNonQuery("INSERT INTO PresupuestoImpresos (PrIId, PrIPreId, PrIFecha, PrISecId, PrIUsuId, PrITipId, PrIPerId, PrITarId)"
+                + " SELECT NEWID(), P.PreId, @Fecha, @SecId, @UsuId, P.PreTipId, T.TarPerId, P.PreTarId FROM Presupuestos P LEFT JOIN Tarifas T ON T.TarId = P.PreTarId WHERE P.PreId = @PreId");
         }
 
         #endregion

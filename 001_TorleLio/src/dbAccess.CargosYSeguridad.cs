@@ -449,7 +449,10 @@ namespace TorleLio
 
 		#region Consultas de informes, relaciones y exportación
 
-		/// <summary>Tablas de los informes fijos del cliente: "_Clientes" (su ficha) y "_Relaciones" (sus relaciones).</summary>
+		/// <summary>
+		/// Tablas de los informes fijos del cliente: "_Clientes" (su ficha), "_Relaciones" (sus relaciones, con su tipo) y
+		/// "_Clases" (sus clases, con los tipos de su concepto, las zonas de sus ejercicios y las columnas que rellena la ficha de prácticas).
+		/// </summary>
 		public List<DataTable> GetClienteDTReportesNoAsync(Guid CliId, bool ModoNormal, bool ConFirma)
 		{
 			IDbAccess db = CreateDbAccess(false);
@@ -457,13 +460,19 @@ namespace TorleLio
 			DataTable clientes = db.SqlSelectDT("SELECT * FROM Clientes WHERE CliId = @CliId");
 			clientes.TableName = "_Clientes";
 			db.AddParam("@CliId", CliId);
-			DataTable relaciones = db.SqlSelectDT("SELECT Relaciones.*, RelacionClientes.* FROM RelacionClientes INNER JOIN Relaciones ON Relaciones.RelId = RelacionClientes.ReCRelId WHERE RelacionClientes.ReCCliId = @CliId ORDER BY Relaciones.RelFechaIni");
+			DataTable relaciones = db.SqlSelectDT("SELECT R.*, RC.* FROM RelacionClientes AS RC INNER JOIN RelacionAgrupaciones AS RA ON RA.ReAId = RC.ReCReAId INNER JOIN vistaRelaciones AS R ON R.RelId = RA.ReARelId WHERE RC.ReCCliId = @CliId ORDER BY R.RelFechaIni");
 			relaciones.TableName = "_Relaciones";
-			return new List<DataTable> { clientes, relaciones };
+			db.AddParam("@CliId", CliId);
+			// Sin tipo de ejercicio guardado (EjercicioDet no lo graba), _ClaEjTCodigo va vacía.
+			DataTable clases = db.SqlSelectDT("SELECT C.*, Co.ConCTiCode, Co.ConPTiCode, CAST(NULL AS nvarchar(50)) AS _ClaKMIni, CAST(NULL AS nvarchar(50)) AS _ClaKMFin,"
+				+ " (SELECT E.EjeZoENombre + ',' FROM Ejercicios AS E WHERE E.EjeClaId = C.ClaId ORDER BY E.EjeOrden FOR XML PATH('')) AS _ClaZoENombre, CAST(NULL AS nvarchar(max)) AS _ClaEjTCodigo"
+				+ " FROM Clases AS C LEFT JOIN Conceptos AS Co ON Co.ConId = C.ClaConId WHERE C.ClaCliId = @CliId ORDER BY C.ClaFecha");
+			clases.TableName = "_Clases";
+			return new List<DataTable> { clientes, relaciones, clases };
 		}
 
 		/// <summary>
-		/// Relaciones del tipo PTiCode (agenda JptId, tipo ReTId, grupo ReGId; null o DBNull no filtran) con
+		/// Relaciones del tipo PTiCode (jefatura JptId solo en el tipo 1, tipo ReTId, grupo ReGId; null o DBNull no filtran) con
 		/// inicio entre FechaIniDesde y FechaIniHasta y, si se dan, fin entre FechaFinDesde y FechaFinHasta (dd/MM/yyyy).
 		/// </summary>
 		public DataTable BusRelacionesNoAsync(int PTiCode, object JptId, object ReTId, object ReGId, string FechaIniDesde, string FechaIniHasta, string FechaFinDesde = null, string FechaFinHasta = null)
@@ -477,7 +486,7 @@ namespace TorleLio
 			db.AddParam("@IniHasta", ParseFecha(FechaIniHasta));
 			db.AddParam("@FinDesde", ParseFecha(FechaFinDesde));
 			db.AddParam("@FinHasta", ParseFecha(FechaFinHasta));
-			return db.SqlSelectDT("SELECT * FROM vistaRelaciones WHERE ReTPTiCode = @PTiCode AND (@JptId IS NULL OR RelJptId = @JptId) AND (@ReTId IS NULL OR ReTId = @ReTId) AND (@ReGId IS NULL OR RelReGId = @ReGId)"
+			return db.SqlSelectDT("SELECT * FROM vistaRelaciones WHERE ReTPTiCode = @PTiCode AND (@PTiCode <> 1 OR @JptId IS NULL OR RelJptId = @JptId) AND (@ReTId IS NULL OR ReTId = @ReTId) AND (@ReGId IS NULL OR RelReGId = @ReGId)"
 				+ " AND (@IniDesde IS NULL OR CONVERT(date, RelFechaIni) >= @IniDesde) AND (@IniHasta IS NULL OR CONVERT(date, RelFechaIni) <= @IniHasta)"
 				+ " AND (@FinDesde IS NULL OR CONVERT(date, RelFechaFin) >= @FinDesde) AND (@FinHasta IS NULL OR CONVERT(date, RelFechaFin) <= @FinHasta) ORDER BY RelFechaIni");
 		}

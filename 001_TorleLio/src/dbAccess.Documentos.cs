@@ -167,7 +167,7 @@ namespace TorleLio
         {
             IDbAccess db = CreateDbAccess(false);
             db.AddParam("@CliId", IdSeleccionado);
-            return db.SqlSelectDTAsync("SELECT Pagos.*, PagFecha AS Fecha, FPaNombre FROM Pagos LEFT JOIN PagoFormas ON FPaId = PagFPaId WHERE PagCliId = @CliId ORDER BY PagFecha")
+            return db.SqlSelectDTAsync("SELECT P.*, P.PagFecha AS Fecha, F.FPaNombre FROM Pagos P INNER JOIN vistaCargosPagos CP ON CP.PagId = P.PagId LEFT JOIN PagoFormas F ON F.FPaId = P.PagFPaId WHERE CP.MovCliId = @CliId ORDER BY P.PagFecha")
                 .ContinueWith(t => { t.Result.TableName = "ReciboPago"; return t.Result; });
         }
 
@@ -178,8 +178,8 @@ namespace TorleLio
             db.AddParam("@Fecha", Fecha.Date);
             db.AddParam("@JptId", JptId);
             db.AddParam("@SecId", SecId);
-            DataTable tipos = db.SqlSelectDT("SELECT ReTNombre, COUNT(ReCId) AS Num FROM RelacionClientes INNER JOIN Relaciones ON RelId = ReCRelId INNER JOIN RelacionTipos ON ReTId = RelReTId"
-                + " LEFT JOIN RelacionAgrupaciones ON ReAId = ReCReAId WHERE CONVERT(date, RelFechaIni) = @Fecha AND RelJptId = @JptId"
+            DataTable tipos = db.SqlSelectDT("SELECT ReTNombre, COUNT(ReCId) AS Num FROM RelacionClientes INNER JOIN RelacionAgrupaciones ON ReAId = ReCReAId INNER JOIN vistaRelaciones ON RelId = ReARelId"
+                + " WHERE CONVERT(date, RelFechaIni) = @Fecha AND RelJptId = @JptId"
                 + " AND (@SecId = '00000000-0000-0000-0000-000000000000' OR ReASecId = @SecId) GROUP BY ReTNombre");
             DataTable dt = new DataTable("ResumenRelacion");
             DataRow dr = dt.NewRow();
@@ -200,7 +200,7 @@ namespace TorleLio
             db.AddParam("@RelId", RelId);
             db.AddParam("@ReAId", ReAId);
             db.AddParam("@VehId", VehId);
-            return (await db.SqlSelectDTAsync("SELECT TOP 1 ReCId FROM RelacionClientes WHERE ReCRelId = @RelId AND ReCReAId <> @ReAId AND ReCVehId = @VehId")).Rows.Count > 0;
+            return (await db.SqlSelectDTAsync("SELECT TOP 1 ReCId FROM RelacionClientes INNER JOIN RelacionAgrupaciones ON ReAId = ReCReAId WHERE ReARelId = @RelId AND ReCReAId <> @ReAId AND ReCVehId = @VehId")).Rows.Count > 0;
         }
 
         /// <summary>Profesores activos de la zona con permiso A.</summary>

@@ -599,7 +599,7 @@ namespace TorleLio
         public Task<DataTable> getComboTablas(object UsuId, DateTime Desde, DateTime Hasta)
         {
             IDbAccess db = CreateDbAccess(false);
-            StringBuilder sql = new StringBuilder("SELECT DISTINCT A.AudTableName AS Value, A.AudTableName AS Display FROM Auditoria AS A INNER JOIN Logins AS L ON L.LogId = A.AudLogId WHERE 1 = 1");
+            StringBuilder sql = new StringBuilder("SELECT DISTINCT A.AudTableName AS Value, A.AudTableName AS Display FROM Auditoria AS A INNER JOIN Login AS L ON L.LogId = A.AudLogId WHERE 1 = 1");
             RelRango(db, sql, "A.AudUpdateDate", Desde, Hasta);
             RelFiltro(db, sql, "L.LogUsuId", UsuId);
             return db.SqlSelectDTAsync(sql + " ORDER BY Display");
@@ -628,23 +628,26 @@ namespace TorleLio
             return db.SqlSelectDTAsync(sql + " ORDER BY C.ChaFecha");
         }
 
+        /// <summary>Fichajes de alumnos (ClientesRegistros) y usuarios (UsuariosRegistros) del periodo; la sección es la del alumno o el usuario.</summary>
         public Task<DataTable> HisControlHorario(DateTime Desde, DateTime Hasta, bool Entrada, bool Salida, object SecId, bool Alumno, bool Usuario)
         {
             IDbAccess db = CreateDbAccess(false);
-            StringBuilder sql = new StringBuilder("SELECT * FROM ControlHorario WHERE 1 = 1");
-            RelRango(db, sql, "CHoFecha", Desde, Hasta);
-            RelFiltro(db, sql, "CHoSecId", SecId);
-            if (Entrada != Salida) sql.Append(" AND CHoEntrada = " + (Entrada ? "1" : "0"));
-            if (Alumno != Usuario) sql.Append(Alumno ? " AND CHoCliId IS NOT NULL" : " AND CHoUsuId IS NOT NULL");
-            return db.SqlSelectDTAsync(sql + " ORDER BY CHoFecha");
+            StringBuilder sql = new StringBuilder("SELECT * FROM (SELECT R.ClRCliId AS CliId, CAST(NULL AS uniqueidentifier) AS UsuId, C._CliIdentificador AS Nombre, C.CliSecId AS SecId, R.ClRFAlta AS Fecha, R.ClREntrada AS Entrada, R.ClROrigen AS Origen"
+                + " FROM ClientesRegistros AS R INNER JOIN vistaClientes AS C ON C.CliId = R.ClRCliId UNION ALL SELECT CAST(NULL AS uniqueidentifier), R.UsRUsuId, U._UsuIdentificador, U.UsuSecId, R.UsRFAlta, R.UsREntrada, R.UsROrigen"
+                + " FROM UsuariosRegistros AS R INNER JOIN vistaUsuarios AS U ON U.UsuId = R.UsRUsuId) AS H WHERE 1 = 1");
+            RelRango(db, sql, "H.Fecha", Desde, Hasta);
+            RelFiltro(db, sql, "H.SecId", SecId);
+            if (Entrada != Salida) sql.Append(" AND H.Entrada = " + (Entrada ? "1" : "0"));
+            if (Alumno != Usuario) sql.Append(Alumno ? " AND H.CliId IS NOT NULL" : " AND H.UsuId IS NOT NULL");
+            return db.SqlSelectDTAsync(sql + " ORDER BY H.Fecha");
         }
 
         /// <summary>Sesiones del periodo con sus minutos; con operación o tabla, solo las que tienen esa auditoría.</summary>
         public Task<DataTable> HisLogin(DateTime Desde, DateTime Hasta, object SecId, object UsuId, object OpeId, object TabId)
         {
             IDbAccess db = CreateDbAccess(false);
-            StringBuilder sql = new StringBuilder("SELECT L.*, U._UsuIdentificador AS _Usuario, DATEDIFF(minute, L.LogFechaIni, L.LogFechaFin) AS Minutos FROM Logins AS L LEFT OUTER JOIN vistaUsuarios AS U ON U.UsuId = L.LogUsuId WHERE 1 = 1");
-            RelRango(db, sql, "L.LogFechaIni", Desde, Hasta);
+            StringBuilder sql = new StringBuilder("SELECT L.*, U._UsuIdentificador AS _Usuario, DATEDIFF(minute, L.LogFAlta, L.LogFActividad) AS Minutos FROM Login AS L LEFT OUTER JOIN vistaUsuarios AS U ON U.UsuId = L.LogUsuId WHERE 1 = 1");
+            RelRango(db, sql, "L.LogFAlta", Desde, Hasta);
             RelFiltro(db, sql, "L.LogSecId", SecId);
             RelFiltro(db, sql, "L.LogUsuId", UsuId);
             if (RelHay(OpeId) || RelHay(TabId))
@@ -654,7 +657,7 @@ namespace TorleLio
                 RelFiltro(db, aud, "A.AudTableName", TabId);
                 sql.Append(aud + ")");
             }
-            return db.SqlSelectDTAsync(sql + " ORDER BY L.LogFechaIni DESC");
+            return db.SqlSelectDTAsync(sql + " ORDER BY L.LogFAlta DESC");
         }
 
         public Task<DataTable> getAuditoria(Guid LogId, object OpeId, object TabId)
