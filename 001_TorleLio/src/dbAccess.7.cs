@@ -742,6 +742,32 @@ namespace TorleLio
 
 			return await dbaccess.SqlSelectDTAsync();
 		}
+		/// <summary>
+		/// Los conceptos de getComboConceptosMovimientosManuales con lo que lee el cargo manual: Aviso (concepto de vales),
+		/// ConIvaId, y el Importe y Personalizable de su línea en la tarifa del alumno CliId (NULL si no la tiene).
+		/// </summary>
+		public Task<DataTable> getComboConceptosMovimientosManualesAlumno(int ConPTiCode, bool Todos, Guid CliId, bool Personalizable)
+		{
+			IDbAccess dbaccess = NewAccess();
+			dbaccess.AddParam("@CliId", CliId);
+			dbaccess.AddParam("@Personalizable", Personalizable);
+			dbaccess.AddParam("@Vacio", Guid.Empty);
+			dbaccess.AddParam("@PTiCode", ConPTiCode);
+			string tipos = string.Empty;
+			int[] codigos = ConstsAgora.CUENTA_MANUAL;
+			for (int i = 0; i < codigos.Length; i++)
+			{
+				dbaccess.AddParam("@CTi" + i, codigos[i]);
+				tipos += (i == 0 ? "@CTi" : ",@CTi") + i;
+			}
+			string sql = "SELECT ConId AS _KEY, " + sqlFormatter.SqlIdiomaField("ConDesc") + " AS _VALUE, " + sqlFormatter.SqlIdiomaFieldAs("ConDesc", "ConDesc")
+				+ ", CONVERT(bit, CASE WHEN ConVale = 1 THEN 1 ELSE 0 END) AS Aviso, ConIvaId, L.CTLImporte AS Importe,"
+				+ " CASE WHEN L.CTLId IS NULL THEN NULL ELSE CONVERT(bit, @Personalizable) END AS Personalizable FROM Conceptos"
+				+ " OUTER APPLY (SELECT TOP 1 CTLId, CTLImporte FROM ClienteTarifaLineas WHERE CTLCliId = @CliId AND CTLConId = ConId) L WHERE ConActivo=1"
+				+ (Todos ? string.Empty : " AND ConCTiCode IN (" + tipos + ")")
+				+ " AND ConId<>@Vacio" + (ConPTiCode > 0 ? " AND ConPTiCode=@PTiCode" : string.Empty) + " ORDER BY ConCTiCode";
+			return dbaccess.SqlSelectDTAsync(sql);
+		}
 		async public Task<DataTable> getComboConceptosTodos(bool Activo)
 		{
 			IDbAccess dbaccess = NewAccess();

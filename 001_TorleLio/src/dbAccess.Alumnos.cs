@@ -406,9 +406,10 @@ namespace TorleLio
         {
             IDbAccess db = CreateDbAccess(false);
             db.AddParam("@CliId", CliId);
-            return db.SqlExecNonQuery("UPDATE M SET MovPrecio = L.CTLImporte FROM Movimientos M INNER JOIN Cargos C ON C.CarMovId = M.MovId"
+            string cargos = " FROM Movimientos M INNER JOIN Cargos C ON C.CarMovId = M.MovId"
                 + " INNER JOIN ClienteTarifaLineas L ON L.CTLCliId = C.CarCliId AND L.CTLConId = M.MovConId"
-                + " WHERE C.CarCliId = @CliId AND C.CarTarId IS NOT NULL AND C.CarFraId IS NULL AND C.CarArqId IS NULL");
+                + " WHERE C.CarCliId = @CliId AND C.CarTarId IS NOT NULL AND C.CarFraId IS NULL AND C.CarArqId IS NULL";
+            return db.SqlExecNonQuery("UPDATE M SET MovPrecio = L.CTLImporte" + cargos + "; UPDATE C SET CarImporte = L.CTLImporte" + cargos);
         }
 
         public bool HayPagos(Guid CliId)
@@ -573,12 +574,13 @@ namespace TorleLio
             return CarId;
         }
 
-        public bool PasoPagoACuenta(Guid MovId, Guid CueId)
+        /// <summary>El pago PagId pasa a un movimiento nuevo de dinero a cuenta del alumno CliId, como los que crea SetPagoACuenta.</summary>
+        public bool PasoPagoACuenta(Guid PagId, Guid CliId)
         {
             IDbAccess db = CreateDbAccess(false);
-            db.AddParam("@MovClaId", CueId);
-            db.AddParam("@MovId", MovId);
-            return db.SqlUpdate("Movimientos", "MovClaId = @MovClaId", "MovId = @MovId") > 0;
+            db.AddParam("@PagMovId", SetMovimiento(CliId));
+            db.AddParam("@PagId", PagId);
+            return db.SqlUpdate("Pagos", "PagMovId = @PagMovId", "PagId = @PagId") > 0;
         }
 
         public bool PagoConACuenta(Guid CarId, DataTable Pagos, string Referencia)
@@ -760,7 +762,7 @@ namespace TorleLio
         {
             return Task.Run(async () =>
             {
-                DataTable dt = await SelectCliente("SELECT P.*, CP.Nombre, CP.ConNombre FROM Pagos P INNER JOIN vistaCargosPagos CP ON CP.PagId = P.PagId"
+                DataTable dt = await SelectCliente("SELECT CP.*, P.PagFecha, P.PagFPaId FROM Pagos P INNER JOIN vistaCargosPagos CP ON CP.PagId = P.PagId"
                     + " WHERE CP.MovCliId = @Id AND P.PagFraId IS NULL AND P.Activo = 1 ORDER BY P.PagFecha", CliId, "Pagos");
                 dt.Columns.Add(new DataColumn("_Selected", typeof(bool)) { DefaultValue = false });
                 return dt;

@@ -1,4 +1,4 @@
-﻿using System;
+using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
@@ -134,13 +134,14 @@ namespace TorleLio
 			return PagId;
 		}
 
-		/// <summary>Crea un movimiento nuevo que cuelga del movimiento maestro y devuelve su MovId.</summary>
+		/// <summary>Crea un movimiento nuevo de dinero a cuenta (concepto ConIdACuenta) que cuelga del maestro (el alumno) y devuelve su MovId.</summary>
 		public Guid SetMovimiento(Guid MovMasterId)
 		{
 			IDbAccess db = CreateDbAccess(false);
 			Guid MovId = Guid.NewGuid();
 			db.AddParam("@MovId", MovId);
 			db.AddParam("@MovMasterId", MovMasterId);
+			db.AddParam("@MovConId", ConIdACuenta);
 			db.AddParam("@MovFecha", Ahora.Now);
 			db.SqlInsert("Movimientos");
 			return MovId;

@@ -167,7 +167,7 @@ namespace TorleLio
                 string activo = "CAST(CASE WHEN @Avanzado = 0 OR EXISTS (SELECT 1 FROM FraExperto WHERE FExFrSId = @FrSId AND FExActivo = 1"
                     + regla("MovConId", "FExConIds") + regla("CliTipId", "FExTipIds") + regla("CliIdPermiso", "FExPerIds") + regla("CliIdGrupo", "FExGruIds") + ") THEN 1 ELSE 0 END AS bit)";
                 string cargos = " FROM Cargos INNER JOIN Movimientos ON MovId = CarMovId INNER JOIN Clientes ON CliId = CarCliId"
-                    + " WHERE CarFraId IS NULL AND MovSecId = @SecId AND CarFecha >= @Desde AND CarFecha < @Hasta"
+                    + " WHERE CarFraId IS NULL AND Cargos.Activo = 1 AND MovSecId = @SecId AND CarFecha >= @Desde AND CarFecha < @Hasta"
                     + (sqlFormatter.IsNull(QueryFiltro) ? string.Empty : " AND CarCliId IN (SELECT A.CliId FROM Clientes A LEFT JOIN TipCli B ON B.CliId = A.CliId LEFT JOIN SecCli C ON C.CliId = A.CliId WHERE 1=1" + QueryFiltro + ")");
                 DataSet ds = db.SqlSelectDS("SELECT CarId, CarCliId, CliNombre, CarFecha, CarNombre, CarUnidades, CarImporte, MovIvaId, MovConId, " + activo + " AS Activo" + cargos + " ORDER BY CliNombre, CarCliId, CarFecha;"
                     + " SELECT CarCliId" + cargos + " GROUP BY CarCliId HAVING SUM(CarUnidades * CarImporte) = 0;"

@@ -67,5 +67,41 @@ namespace TorleLio.Tests
                 Assert.Equal(reTId.ToString(), llamada.Parametros["ReTId"]);
             }
         }
+
+        [Fact]
+        public async Task MoneyOnAccountAndAPaymentPassedToItGoOnANewOnAccountMovementOfTheStudent()
+        {
+            Guid conId = Guid.NewGuid(), cliId = Guid.NewGuid(), pagId = Guid.NewGuid();
+            using (var servicio = new FakeSqlWs((op, sql) => sql.Contains("ConACuenta = 1") ? InvoicesTests.Tabla(("ConId", typeof(Guid), conId)) : "1"))
+            {
+                dbAccess db = InvoicesTests.Db(servicio);
+                db.SetPagoACuenta(cliId, Guid.Empty, "A cuenta", 50m, DateTime.Today);
+                await db.PasoPagoACuentaAsync(pagId, cliId);
+
+                var movimientos = servicio.Llamadas.Where(l => l.Sql.StartsWith("INSERT INTO Movimientos")).ToList();
+                Assert.Equal(2, movimientos.Count);
+                Assert.All(movimientos, m => Assert.Equal(new[] { conId.ToString(), cliId.ToString() }, new[] { m.Parametros["MovConId"], m.Parametros["MovMasterId"] }));
+                Assert.Equal(movimientos[0].Parametros["MovId"], servicio.Llamadas.Single(l => l.Sql.StartsWith("INSERT INTO Pagos")).Parametros["PagMovId"]);
+                var paso = servicio.Llamadas.Single(l => l.Sql.StartsWith("UPDATE Pagos"));
+                Assert.Equal(new[] { movimientos[1].Parametros["MovId"], pagId.ToString() }, new[] { paso.Parametros["PagMovId"], paso.Parametros["PagId"] });
+            }
+        }
+
+        [Fact]
+        public async Task ManualChargeConceptsCarryTheVoucherWarningVatAndTheStudentsTariffLine()
+        {
+            Guid cliId = Guid.NewGuid();
+            using (var servicio = new FakeSqlWs((op, sql) => InvoicesTests.Tabla(("_KEY", typeof(Guid), null))))
+            {
+                dbAccess db = InvoicesTests.Db(servicio);
+                typeof(dbAccess).GetField("sqlFormatter", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(db, new CommonHelpers());
+                await db.getComboConceptosMovimientosManualesAlumno(0, true, cliId, true);
+
+                var llamada = servicio.Llamadas.Single();
+                Assert.Contains("CONVERT(bit, CASE WHEN ConVale = 1 THEN 1 ELSE 0 END) AS Aviso, ConIvaId, L.CTLImporte AS Importe,", llamada.Sql);
+                Assert.Contains("FROM ClienteTarifaLineas WHERE CTLCliId = @CliId AND CTLConId = ConId) L WHERE ConActivo=1 AND ConId<>@Vacio ORDER BY ConCTiCode", llamada.Sql);
+                Assert.Equal(new[] { cliId.ToString(), "True" }, new[] { llamada.Parametros["CliId"], llamada.Parametros["Personalizable"] });
+            }
+        }
     }
 }

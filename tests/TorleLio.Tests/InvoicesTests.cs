@@ -91,5 +91,33 @@ namespace TorleLio.Tests
                 Assert.False(llamada.Parametros.ContainsKey("FPaId"));
             }
         }
+
+        [Fact]
+        public async Task ReceiptPaymentsComeWithTheViewsLineColumnsAndTheirDateAndForm()
+        {
+            using (var servicio = new FakeSqlWs((op, sql) => Tabla(("PagId", typeof(Guid), null))))
+            {
+                await Db(servicio).getAlumnosPagosSinRecibo(Guid.NewGuid());
+
+                Assert.StartsWith("SELECT CP.*, P.PagFecha, P.PagFPaId FROM Pagos P INNER JOIN vistaCargosPagos CP ON CP.PagId = P.PagId", servicio.Llamadas.Single().Sql);
+            }
+        }
+
+        [Fact]
+        public async Task MonthlyInvoicingLeavesVoidedChargesOut()
+        {
+            var ds = new DataSet();
+            for (int i = 0; i < 6; i++) ds.Tables.Add(new DataTable("T" + i) { Columns = { { "CarCliId", typeof(Guid) } } });
+            var sw = new StringWriter();
+            ds.WriteXml(sw, XmlWriteMode.WriteSchema);
+            using (var servicio = new FakeSqlWs((op, sql) => sw.ToString()))
+            {
+                dbAccess db = Db(servicio);
+                typeof(dbAccess).GetField("sqlFormatter", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(db, new CommonHelpers());
+                await db.GetFraMensual(Guid.NewGuid(), Guid.NewGuid(), DateTime.Today, DateTime.Today, false, null);
+
+                Assert.Contains(" WHERE CarFraId IS NULL AND Cargos.Activo = 1 AND MovSecId = @SecId", servicio.Llamadas.Single().Sql);
+            }
+        }
     }
 }

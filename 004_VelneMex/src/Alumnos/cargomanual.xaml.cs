@@ -105,7 +105,7 @@ namespace VelneMex.Alumnos
 
         private void CargaCombo()
         {
-            ComboUtils.CargaComboAsync(ComboConcepto, DbCore.getComboConceptosMovimientosManuales(DbCore.PTiCodeSeleccionado, TienePrivilegoTodo), null, true);
+            ComboUtils.CargaComboAsync(ComboConcepto, DbCore.getComboConceptosMovimientosManualesAlumno(DbCore.PTiCodeSeleccionado, TienePrivilegoTodo, DbCore.IdSeleccionado, GetPrivilegio("CambiarTarifaAlumnos", TiposPrivilegio.GrabarO)), null, true);
         }
 
         private void ComboConcepto_SelectionChanged(object sender, SelectionChangedEventArgs e)

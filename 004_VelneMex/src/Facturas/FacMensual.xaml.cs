@@ -319,7 +319,7 @@ namespace VelneMex.Facturas
                     // The MAX query yields null when no draft exists; FechaHastaBorrador then
                     // stays at DateTime.MinValue, which the delete and issue buttons treat as "no
                     // draft".
-                    FechaHastaBorrador = existe != null ? (DateTime)existe : DateTime.MinValue;
+                    FechaHastaBorrador = !Fun.IsNullOrDbNull(existe) ? (DateTime)existe : DateTime.MinValue;
 
                     // Each result table holds detail rows and one row whose Facturacion is
                     // 'Total'; the rows are split between the main grid and its total grid, and
