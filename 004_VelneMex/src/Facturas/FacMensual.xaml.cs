@@ -316,7 +316,7 @@ namespace VelneMex.Facturas
                         " AND FraFrSId =" + Fun.GuidToSql((Guid)dr["FrSId"])
                         + " AND FraSecId = " + Fun.GuidToSql((Guid)dr["SecId"])
                         )));
-                    // The MAX query yields null when no draft exists; FechaHastaBorrador then
+                    // The MAX query yields DBNull (one row, a NULL value) when no draft exists; FechaHastaBorrador then
                     // stays at DateTime.MinValue, which the delete and issue buttons treat as "no
                     // draft".
                     FechaHastaBorrador = !Fun.IsNullOrDbNull(existe) ? (DateTime)existe : DateTime.MinValue;
