@@ -39,7 +39,7 @@ namespace TorleLio.Tests
             using (var ws = new FakeVelneMexWs(op => new InvalidOperationException("sin datos")))
             {
                 await Assert.ThrowsAnyAsync<Exception>(() => LessonsTests.Db().getCajasMovimientos(new DateTime(2026, 3, 1), new DateTime(2026, 3, 31), true, false, false, true,
-                    secMovi, null, null, null, null, null, null, null, false, null, cli, true));
+                    secMovi, DBNull.Value, null, null, null, null, null, null, false, null, cli, true));
 
                 var llamada = ws.Ultima("getCajasMovimientos");
                 Assert.StartsWith("2026-03-31", llamada["Hasta"]);

@@ -645,7 +645,7 @@ namespace TorleLio.WS
         Task<System.Xml.Linq.XElement> getArqueoLineas(Guid LdbId, string Cabecera);
 
         [OperationContract(Action = "https://tempuri.org/esArqueoUltimo", ReplyAction = "*")]
-        Task<System.Xml.Linq.XDocument> esArqueoUltimo(Guid LdbId);
+        Task<System.Xml.Linq.XElement> esArqueoUltimo(Guid LdbId);
 
         [OperationContract(Action = "https://tempuri.org/getFechaArqueoUltimo", ReplyAction = "*")]
         Task<object> getFechaArqueoUltimo(object ArqSecId, object ArqUsuId, Guid LdbId);

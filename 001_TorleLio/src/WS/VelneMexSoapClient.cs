@@ -907,12 +907,12 @@ namespace TorleLio.WS
 
         public Task<DataSet> getCajasMovimientos(DateTime Desde, DateTime Hasta, bool Cargo, bool Pago, bool GCargo, bool GPago, object SecIdMovi, object SecId, object GruId, object UsuId, object FPaId, object TipId, object PerId, object ConId, bool SoloNoArqueado, object ArqId, object CliId, Guid LdbId, string Cabecera, string Desc, string Importe14, string Importe21, string ImporteTotal, string Vehiculo, string Alumno, string DoiUsuario, string Cargo2, string Pago2, string GCargo2, string GPago2, string RecCob2, string Fecha2, string TiM2, string Mensaje, string Documento, string TFaPluralLU, string TFaTipLU, string TmpTGId, string Comentario, string IdSerVeh, string IdServicioDepositado, string Serie, string Modelo, string IdTramitacion, string TipoPago, string IdDevolucion)
         {
-            return base.Channel.getCajasMovimientos(Desde, Hasta, Cargo, Pago, GCargo, GPago, SecIdMovi, SecId, GruId, UsuId, FPaId, TipId, PerId, ConId, SoloNoArqueado, ArqId, CliId, LdbId, Cabecera, Desc, Importe14, Importe21, ImporteTotal, Vehiculo, Alumno, DoiUsuario, Cargo2, Pago2, GCargo2, GPago2, RecCob2, Fecha2, TiM2, Mensaje, Documento, TFaPluralLU, TFaTipLU, TmpTGId, Comentario, IdSerVeh, IdServicioDepositado, Serie, Modelo, IdTramitacion, TipoPago, IdDevolucion);
+            return base.Channel.getCajasMovimientos(Desde, Hasta, Cargo, Pago, GCargo, GPago, Nulo(SecIdMovi), Nulo(SecId), Nulo(GruId), Nulo(UsuId), Nulo(FPaId), Nulo(TipId), Nulo(PerId), Nulo(ConId), SoloNoArqueado, Nulo(ArqId), Nulo(CliId), LdbId, Cabecera, Desc, Importe14, Importe21, ImporteTotal, Vehiculo, Alumno, DoiUsuario, Cargo2, Pago2, GCargo2, GPago2, RecCob2, Fecha2, TiM2, Mensaje, Documento, TFaPluralLU, TFaTipLU, TmpTGId, Comentario, IdSerVeh, IdServicioDepositado, Serie, Modelo, IdTramitacion, TipoPago, IdDevolucion);
         }
 
         public Task<DataTable> getCajasBusArqueos(DateTime Desde, DateTime Hasta, object SecId, object UsuId, object FPaId, object CreadorUsuId, Guid LdbId, string Cabecera, string DoiUsuario)
         {
-            return base.Channel.getCajasBusArqueos(Desde, Hasta, SecId, UsuId, FPaId, CreadorUsuId, LdbId, Cabecera, DoiUsuario);
+            return base.Channel.getCajasBusArqueos(Desde, Hasta, Nulo(SecId), Nulo(UsuId), Nulo(FPaId), Nulo(CreadorUsuId), LdbId, Cabecera, DoiUsuario);
         }
 
         public Task<System.Xml.Linq.XElement> getArqueoLineas(Guid LdbId, string Cabecera)
@@ -920,19 +920,31 @@ namespace TorleLio.WS
             return base.Channel.getArqueoLineas(LdbId, Cabecera);
         }
 
-        public Task<System.Xml.Linq.XDocument> esArqueoUltimo(Guid LdbId)
+        Task<System.Xml.Linq.XElement> VelneMexSoap.esArqueoUltimo(Guid LdbId)
         {
             return base.Channel.esArqueoUltimo(LdbId);
         }
 
+        // El servicio responde un XElement; dbAccess lee la respuesta como documento.
+        public async Task<System.Xml.Linq.XDocument> esArqueoUltimo(Guid LdbId)
+        {
+            return new System.Xml.Linq.XDocument(await base.Channel.esArqueoUltimo(LdbId));
+        }
+
         public Task<object> getFechaArqueoUltimo(object ArqSecId, object ArqUsuId, Guid LdbId)
         {
-            return base.Channel.getFechaArqueoUltimo(ArqSecId, ArqUsuId, LdbId);
+            return base.Channel.getFechaArqueoUltimo(Nulo(ArqSecId), Nulo(ArqUsuId), LdbId);
         }
 
         public Task<object> getArqueosFechaAntertior(DateTime Fecha, object SecId, object UsuId, Guid LdbId, string Cabecera)
         {
-            return base.Channel.getArqueosFechaAntertior(Fecha, SecId, UsuId, LdbId, Cabecera);
+            return base.Channel.getArqueosFechaAntertior(Fecha, Nulo(SecId), Nulo(UsuId), LdbId, Cabecera);
+        }
+
+        // Un filtro vacío (DBNull) viaja como null, el "sin filtro" del servicio: el serializador no admite DBNull.
+        private static object Nulo(object Valor)
+        {
+            return Valor == DBNull.Value ? null : Valor;
         }
 
         public string ReparaSincronizado(object Clase, Guid ATaId, string Message, string StackTrace, byte[] bDatosReparar, string BBDD, string Maquina, string Version)

@@ -133,7 +133,7 @@ namespace Dal
         {
             DataSet ds = SqlSelectDS(stSql);
             DataTable dt = ds == null ? null : ds.Tables.Count > 0 ? ds.Tables[0] : new DataTable();
-            // Free of its DataSet, as SqlDbAccess gives it: the screens add it to their own.
+            // Libre de su DataSet, como la da SqlDbAccess: las pantallas la añaden al suyo.
             dt?.DataSet?.Tables.Remove(dt);
             return dt;
         }

@@ -426,6 +426,7 @@ namespace VelneMex.Cajas
 
                     var UsuId = SecArqueoPorUsuario ? this.DrBase["ArqUsuId"] : null;
                     dtLineas = await DbCore.getArqueoLineasNuevo(this.DrBase["ArqArTCode"].ToString(), this.DrBase["ArqSecId"], UsuId);
+                    dtLineas.TableName = "ArqueoLineas";
 
                     dtLineas.Columns.Add("strArqueo");
                     dtLineas.Columns.Add("ImageFilePath");
@@ -459,6 +460,7 @@ namespace VelneMex.Cajas
                 else
                 {
                     dtLineas = await DbCore.getArqueoLineas();
+                    dtLineas.TableName = "ArqueoLineas";
 
                     dtLineas.Columns.Add("strArqueo");
                     dtLineas.Columns.Add("ImageFilePath");
