@@ -14,15 +14,22 @@ namespace TorleLio
         }
 
         /// <summary>
-        /// Being async void, callers cannot await this; drSeccion and drUsuario throw until both
-        /// queries have finished.
+        /// Being async void, callers cannot await this; drSeccion and drUsuario return null until
+        /// their queries have finished, or if a query fails.
         /// </summary>
         public async void Inicia(dbAccess mdbAccess)//void nos pemite no tener que usar await,pero luego no te valdrá para Task
         {
             // Section query runs before the user query, each for the id currently selected in
             // mdbAccess.
-            _dtSeccion = await mdbAccess.getTable(QuerysMarcajes.SeccionesOperario, mdbAccess.SecIdSeleccionada, string.Empty, string.Empty);
-            _dtUsuario = await mdbAccess.getTable(QuerysMarcajes.Usuario, mdbAccess.UsuIdSeleccionada, string.Empty, string.Empty);
+            try
+            {
+                _dtSeccion = await mdbAccess.getTable(QuerysMarcajes.SeccionesOperario, mdbAccess.SecIdSeleccionada, string.Empty, string.Empty);
+                _dtUsuario = await mdbAccess.getTable(QuerysMarcajes.Usuario, mdbAccess.UsuIdSeleccionada, string.Empty, string.Empty);
+            }
+            catch (Exception)
+            {
+                // Tables that were not loaded stay null; drSeccion and drUsuario then return null.
+            }
         }   
         
         public System.Data.DataRow drSeccion
@@ -30,7 +37,7 @@ namespace TorleLio
             get
             {
                 // Only the first row is used; an empty result gives null rather than an exception.
-                if (_dtSeccion.Rows.Count > 0)
+                if (_dtSeccion != null && _dtSeccion.Rows.Count > 0)
                 {
                     return _dtSeccion.Rows[0];
                 }
@@ -43,7 +50,7 @@ namespace TorleLio
         {
             get
             {
-                if (_dtUsuario.Rows.Count > 0)
+                if (_dtUsuario != null && _dtUsuario.Rows.Count > 0)
                 {
                     return _dtUsuario.Rows[0];
                 }
