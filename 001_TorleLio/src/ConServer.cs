@@ -360,6 +360,7 @@ namespace TorleLio
 
         protected void WebsocketOnOpen(object sender, EventArgs e)
         {
+            if (this.timerReconexion != null) { this.timerReconexion.Enabled = false; }
             CambiaCanal(true);
             this.EnviaPing();
         }
@@ -411,7 +412,7 @@ namespace TorleLio
             {
                 if (this.webSocket != null)
                 {
-                    this.webSocket = null;
+                    this.CloseSocket();
                 }
                 CreaSocket();
             }
@@ -549,7 +550,7 @@ namespace TorleLio
 
         private string GetKey()
         {
-            var dt = DateTime.UtcNow.AddTicks(desfaseTicks);
+            var dt = DateTime.UtcNow.AddTicks(-desfaseTicks);
             var odt = Str.UnoDos + dt.Year.ToString() + Str.Separador_derecha_vertical + dt.Month.ToString() + Str.Separador_derecha_vertical + dt.Day.ToString() + Str.DosUno + dt.Hour.ToString() + Str.Separador_izquierda_horizontal + dt.Minute.ToString();
             return Dal.DbBase.GetMD5(Encoding.UTF8.GetBytes(odt));
         }
