@@ -58,7 +58,7 @@ namespace TorleLio
 
                 // Looks up an existing logo for this company and image type; a null result means
                 // no row exists yet and an insert follows.
-                object oId = dba.SqlOneField("SELECT empLogo FROM " + BBDDAux + "ConfigUsuarios WHERE empTipoImagen = '" + sqlFormatter.ToSql(tipo) + "' AND empEId = '" + sqlFormatter.ToSql((object)empresa));
+                object oId = dba.SqlOneField("SELECT empLogo FROM " + BBDDAux + "ConfigUsuarios WHERE empTipoImagen = " + sqlFormatter.ToSql(tipo) + " AND empEId = " + sqlFormatter.ToSql((object)empresa));
                 dba.AddParam("@empTipoImagen", tipo);
                 dba.AddParam("@empEId", empresa);
                 dba.AddParam("@empImgOrg", data);
@@ -77,7 +77,7 @@ namespace TorleLio
                 }
                 else
                 {
-                    dba.SqlUpdate(BBDDAux + "ConfigUsuarios", "empLogo = '" + sqlFormatter.ToSql((object)(Guid)oId));
+                    dba.SqlUpdate(BBDDAux + "ConfigUsuarios", "empLogo = " + sqlFormatter.ToSql((object)(Guid)oId));
                 }
             });
         }
