@@ -541,7 +541,7 @@ namespace TorleLio
 						{
 							object objSum = dba.SqlOneField(string.Concat(new string[]
 							{
-								"select sum(*) from ",
+								"select checksum(*) from ",
 								DelimitaIdentificador(drow["tabla"]?.ToString()),
 								" with (nolock) where ",
 								DelimitaIdentificador(drow["idinternarowevent"]?.ToString()),
