@@ -83,6 +83,7 @@ namespace TorleLio {
             Acceso.AddSql("SELECT RA.ReAId, RA.ReALimPrf, RA.ReALimPrfAux FROM RelacionesTerminos AS RE1");
             Acceso.AddSql("INNER JOIN RelacionesTerminos AS RE2 ON RE2.ReAId = RE1.ReAId");
             Acceso.AddSql("INNER JOIN RelacionAgrupaciones AS RA ON RA.ReAId = RE1.ReAId");
+            Acceso.AddSql("WHERE RE1.ReTId = {0}");
             Acceso.FormatSql(sqlFormatter.ToSql(ReTId), sqlFormatter.ToSql(CliId));
             // Rows[0] throws when the query returns nothing. Only the first row's limits are used.
             DataRow drRel = Acceso.SqlSelectDT().Rows[0];
@@ -341,7 +342,7 @@ namespace TorleLio {
 
             // Relaciones del cliente
 
-            Acceso.AddSql("SELECT ReTId, ReAId, ReRCode, PrfBalance, PrfBlqModBalance, CAC, CDC");
+            Acceso.AddSql("SELECT RelacionClientes.ReTId, RelacionClientes.ReAId, RelacionClientes.ReRCode, PrfBalance, PrfBlqModBalance, CAC, CDC");
             Acceso.AddSql("FROM RelacionClientes");
             Acceso.AddSql("INNER JOIN RelacionesTerminos ON RelacionClientes.ReTId = RelacionesTerminos.ReTId AND RelacionesTerminos.Activo = 1"); 
             Acceso.AddSql("LEFT OUTER JOIN Terminos ON Terminos.TrmId = RelacionesTerminos.TrmId");
@@ -636,9 +637,8 @@ namespace TorleLio {
                 sbSql.AppendLine("SELECT TOP " + (nReg + i).ToString() + " A.*, T.ReTId, T.ReTRevFecha, T.ReTCadFecha, T.ReTDesc1");
                 sbSql.AppendLine("FROM RelacionAgrupaciones AS A");
                 sbSql.AppendLine("INNER JOIN RelacionesTerminos AS T ON A.ReAId = T.ReAId");
-                // The date is written in invariant "G" format inside quotes, so the server must
-                // parse that form.
-                sbSql.AppendLine("WHERE T.ReTRevFecha " + (i == 1 ? ">" : "<=") + " '" + Fecha.ToString("G", CultureInfo.InvariantCulture) + "'");
+                // The date is written through sqlFormatter, as in the other queries.
+                sbSql.AppendLine("WHERE T.ReTRevFecha " + (i == 1 ? ">" : "<=") + " " + sqlFormatter.ToSql(Fecha));
                 sbSql.AppendLine("AND A.ReAPTiCode = " + PTiCode.ToString());
                 // The jornada filter applies only to type 1 with a value.
                 if (PTiCode == 1 && JptId != DBNull.Value && JptId != null) {
