@@ -401,7 +401,7 @@ namespace TorleLio
 
 			internal void Send()
 			{
-				Owner.setFraEnviadaAsync(Invoices);
+				Owner.setFraEnviadaAsync(Invoices).GetAwaiter().GetResult();
 			}
 		}
 
