@@ -360,6 +360,7 @@ namespace TorleLio
                 // field shorter than three characters makes Substring throw before the try block.
                 string activeField = keyField.Substring(0, 3) + SqlTextCatalog.ResolveString(-486921653);
                 int num = 0;
+                bool deleted = false;
                 try
                 {
                     // This check applies only when the metadata lists the built field. The cast
@@ -373,7 +374,7 @@ namespace TorleLio
                         return false;
                     }
                     num = v.SqlDelete(this.TableName, keyField + SqlTextCatalog.ResolveString(-486824546) + this.Owner.sqlFormatter.GuidToSql(this.Owner.IdSeleccionado));
-                    return true;
+                    deleted = true;
                 }
                 catch
                 {
@@ -392,7 +393,7 @@ namespace TorleLio
                     v.SqlDelete(this.Owner.BBDDAux + SqlTextCatalog.ResolveString(-486921682), SqlTextCatalog.ResolveString(-486921278) + this.TableName + SqlTextCatalog.ResolveString(-486921225) + this.Owner.sqlFormatter.GuidToSql(this.Owner.IdSeleccionado));
                     v.SqlDelete(this.Owner.BBDDAux + SqlTextCatalog.ResolveString(-486921236), SqlTextCatalog.ResolveString(-486921343) + this.TableName + SqlTextCatalog.ResolveString(-486921290) + this.Owner.sqlFormatter.GuidToSql(this.Owner.IdSeleccionado));
                 }
-                return false;
+                return deleted;
             }
         }
 
