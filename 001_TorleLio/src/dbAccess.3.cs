@@ -35,7 +35,7 @@ namespace TorleLio {
             }
 
             // Groups with a null ReAJornada match any JptId.
-            sql = sql + " where '" + Fecha.ToString("G", CultureInfo.InvariantCulture) + "' between T.ReTRevFecha and T.ReTCadFecha and (A.ReAPTiCode = " + PTiCode.ToString() + " and (ReAJornada is null or ReAJornada = " + sqlFormatter.ToSql(JptId);
+            sql = sql + " where '" + Fecha.ToString("yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture) + "' between T.ReTRevFecha and T.ReTCadFecha and (A.ReAPTiCode = " + PTiCode.ToString() + " and (ReAJornada is null or ReAJornada = " + sqlFormatter.ToSql(JptId);
 
             if (DepenPrf) {
                 sql = sql + ")) AND T.ReTId = " + sqlFormatter.ToSql(ReTId) + " AND (A.ReAPrfSecGr = " + sqlFormatter.ToSql(RelId) + ")";
