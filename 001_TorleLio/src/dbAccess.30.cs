@@ -270,7 +270,7 @@ namespace TorleLio
                         {
                             formatter.Concatena(ref filtro, SqlTextCatalog.ResolveString(-486929242), separadorOr, true, string.Empty);
                             if (formatter.IsNull(IsPriority) || !(bool)IsPriority || formatter.IsNull(IsFlagged) || !(bool)IsFlagged)
-                                junta.AddSql(SqlTextCatalog.ResolveString(-486929303) + ((bool)IsFlagged ? 1 : 0).ToString());
+                                junta.AddSql(SqlTextCatalog.ResolveString(-486929303) + (!formatter.IsNull(IsFlagged) && (bool)IsFlagged ? 1 : 0).ToString());
                         }
                         else if (!formatter.IsNull(IsSpecial) && !formatter.IsNull(IsFree))
                         {
