@@ -334,7 +334,7 @@ namespace TorleLio
           sql.AddSql(SqlTextCatalog.ResolveString(-486916857));
           sql.AddSql(SqlTextCatalog.ResolveString(-486916823));
           sql.AddSql(SqlTextCatalog.ResolveString(-486916412));
-          sql.FormatSql(this.BBDDAux, pNombre);
+          sql.FormatSql(this.BBDDAux, pNombre?.Replace("'", "''"));
           return sql.SqlSelectDT();
         }).ConfigureAwait(true);
       }
