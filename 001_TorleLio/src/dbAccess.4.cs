@@ -22,7 +22,7 @@ namespace TorleLio {
 #endif
       strSQL = strSQL + " where";
       strSQL = strSQL + " TasNumero >= " + sqlFormatter.ToSql(1) + " and TasNumero<= " + sqlFormatter.ToSql(9999999999);
-      string sqlParamFecha = Hasta != DateTime.MinValue ? " AND (@fecha@ >= '" + Desde.ToString("yyyyMMdd 00:00:00") + "' AND @fecha@ <= '" + Hasta.ToString("yyyyMMdd 23:59:59") + "' )" : " AND ('@fecha@' >= '" + Desde.ToString("yyyyMMdd 00:00:00") + "' OR '@fecha@' = CAST ('2007-12-31' as smalldatetime))";
+      string sqlParamFecha = Hasta != DateTime.MinValue ? " AND (@fecha@ >= '" + Desde.ToString("yyyyMMdd 00:00:00") + "' AND @fecha@ <= '" + Hasta.ToString("yyyyMMdd 23:59:59") + "' )" : " AND (@fecha@ >= '" + Desde.ToString("yyyyMMdd 00:00:00") + "' OR @fecha@ = CAST ('2007-12-31' as smalldatetime))";
 
       strSQL = strSQL + " AND ((TasPedida = 0 AND Usada = 0" + sqlParamFecha.Replace("@fecha@", "TasFecha") + ") OR (Usada = 1" + sqlParamFecha.Replace("@fecha@", "FechaUso") + "))";
 
