@@ -173,10 +173,10 @@ namespace TorleLio
                     cuentasActualizadas = true;
                     savedHandler.Items.Add(SqlTextCatalog.ResolveString(-486876568));
                 }
-                // The MaxConta lookup here reads its value from the -486876918 setting, not from
-                // -486876895. The reset below, however, uses -486876895.
+                // The MaxConta lookup here reads its value from the -486876895 setting, and the
+                // reset below also uses -486876895.
                 if ((Db.Privilegios.GetConfigInt(SqlTextCatalog.ResolveString(-486876895), true)==1) ||
-                    (Db.sqlFormatter.ToInt(Db.MaxConta(SqlTextCatalog.ResolveString(-486876568), SqlTextCatalog.ResolveString(-486876895), Db.Privilegios.GetConfig(SqlTextCatalog.ResolveString(-486876918), true), 0), 0) == 0))
+                    (Db.sqlFormatter.ToInt(Db.MaxConta(SqlTextCatalog.ResolveString(-486876568), SqlTextCatalog.ResolveString(-486876895), Db.Privilegios.GetConfig(SqlTextCatalog.ResolveString(-486876895), true), 0), 0) == 0))
                 {//Actualizamos cuenta
                     Db.resetCuenta(
                         SqlTextCatalog.ResolveString(-486876895),
