@@ -263,7 +263,7 @@ namespace TorleLio
 
                 // Select returns an array copy, which is why rows can be removed from the table
                 // while iterating it.
-                foreach (DataRow row in table.Select(filter))
+                foreach (DataRow row in filter.Length == 0 ? new DataRow[0] : table.Select(filter))
                 {
                     table.Rows.Remove(row);
                 }
