@@ -610,8 +610,8 @@ namespace TorleLio
 		}
 
 		/// <summary>
-		/// Builds the two charge levels without a table. The UNION joins the two SELECTs into one
-		/// result only when ConNulos is true.
+		/// Builds the two charge levels without a table. The two SELECTs are always joined into one
+		/// result; ConNulos picks UNION rather than UNION ALL.
 		/// </summary>
 		async public Task<DataTable> getComboTarifaCargos(bool ConNulos = false)
 		{
@@ -620,6 +620,8 @@ namespace TorleLio
 			dbaccess.AddSql("SELECT {0} AS _KEY, " + ((int)ETarifaCargoNivel.SEMANAS).ToString() + " AS _VALUE, {0} AS TacNivelSemana2");
 			if ( ConNulos == true )
 				dbaccess.AddSql("    UNION");
+			else
+				dbaccess.AddSql("    UNION ALL");
 			dbaccess.AddSql("SELECT {1} AS _KEY, " + ((int)ETarifaCargoNivel.MESES).ToString() + " AS _VALUE, {1} AS TacNivelMeses2");
 			dbaccess.FormatSql((int)ETarifaCargoNivel.SEMANAS, (int)ETarifaCargoNivel.MESES);
 			return await dbaccess.SqlSelectDTAsync();
