@@ -360,7 +360,8 @@ namespace TorleLio
                             +"'00000000-0000-0000-0000-000000000000') AS LogoId, eSecciones.SeSEnRed FROM "
                             + "Empresas INNER JOIN "
                             + "ParametrosTipos ON Empresas.EmpPTicodTipo = ParametrosTipos.PTiCode INNER JOIN "
-                            + "eSecciones ON Empresas.EmpId = eSecciones.EmpId";
+                            + "eSecciones ON Empresas.EmpId = eSecciones.EmpId WHERE eSecciones.SeSId = @SecId";
+                    dbAccess.AddParam("@SecId", SecId);
                     return dbAccess.SqlSelectDT(stSql);
                 }
             });
@@ -578,7 +579,7 @@ namespace TorleLio
             try
             {
                 Dal.IDbAccess dbAccess = CreateDbAccess(false);
-                string stSql = "Select TelId,pRelacion.PRedescripcion, Telefono, Propietario, NotasInternas from Telefonos WHERE Telefonos.OrigenId = '" + OriId + "'";
+                string stSql = "Select TelId,pRelacion.PRedescripcion, Telefono, Propietario, NotasInternas from Telefonos inner join ParametrosRelaciones as pRelacion on pRelacion.PreId = Telefonos.PreId WHERE Telefonos.OrigenId = '" + OriId + "'";
                 return dbAccess.SqlSelectDT(stSql);
             }
             catch (Exception ex)
