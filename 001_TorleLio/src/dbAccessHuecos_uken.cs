@@ -51,14 +51,14 @@ namespace TorleLio
                     bd.AddSql("where m.ChatPrincipalUsuariosMens='" + now.AddDays(-1).ToString("d") + "' order by m.MensajesFecha desc");
                     DataTable dt = bd.SqlSelectDT();
 
-                    // Both SqlOneField lookups must return a value, because the (int) casts need a
-                    // boxed int. With "d" the time is dropped, so AddSeconds(1) only moves the
+                    // When a SqlOneField lookup returns no value, the field keeps the int
+                    // default. With "d" the time is dropped, so AddSeconds(1) only moves the
                     // date at 23:59:59, e.g. to the next day.
                     getChatPrincipalRespuesta respuesta = new getChatPrincipalRespuesta()
                     {
                         dt = dt,
-                        ChatComun = (int)bd.SqlOneField( "select top 1 ChatIdComun from uniTablaMensajes left join Mensajes on uniTablaMensajes.MensajesId=Mensajes.MensajesId where MensajesFechaInicio <='" + now.AddSeconds(1).ToString("d") + "' and isnull(Mensajes.MensajesAvisarSN,0)=1 and uniTablaMensajes.MensajesUsuariosEnviado=0 order by uniTablaMensajes.MensajesFecha desc"),
-                        ChatUsuario = (int)bd.SqlOneField( "select top 1 ChatIdUsuarios from uniTablaMensajes left join Mensajes on uniTablaMensajes.MensajesId=Mensajes.MensajesId where uniTablaMensajes.MensajesUsuariosEnviado="+ this.sqlFormatter.ToSql(this.UsuIdSeleccionada)+ " and MensajesFechaInicio <='" + now.AddSeconds(1).ToString("d") + "' and isnull(Mensajes.MensajesAvisarSN,0)=1 order by uniTablaMensajes.MensajesFecha desc")
+                        ChatComun = (bd.SqlOneField( "select top 1 ChatIdComun from uniTablaMensajes left join Mensajes on uniTablaMensajes.MensajesId=Mensajes.MensajesId where MensajesFechaInicio <='" + now.AddSeconds(1).ToString("d") + "' and isnull(Mensajes.MensajesAvisarSN,0)=1 and uniTablaMensajes.MensajesUsuariosEnviado=0 order by uniTablaMensajes.MensajesFecha desc") as int?) ?? default(int),
+                        ChatUsuario = (bd.SqlOneField( "select top 1 ChatIdUsuarios from uniTablaMensajes left join Mensajes on uniTablaMensajes.MensajesId=Mensajes.MensajesId where uniTablaMensajes.MensajesUsuariosEnviado="+ this.sqlFormatter.ToSql(this.UsuIdSeleccionada)+ " and MensajesFechaInicio <='" + now.AddSeconds(1).ToString("d") + "' and isnull(Mensajes.MensajesAvisarSN,0)=1 order by uniTablaMensajes.MensajesFecha desc") as int?) ?? default(int)
                     };
                     return respuesta;
                 });
