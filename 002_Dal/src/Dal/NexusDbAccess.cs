@@ -66,7 +66,7 @@ namespace Dal
 
         public System.Data.ConnectionState ConnectionState()
         {
-            if (!ConnectDb.IsRegistered())
+            if (ConnectDb == null || !ConnectDb.IsRegistered())
             {
                 return System.Data.ConnectionState.Closed;
             }
@@ -152,8 +152,7 @@ namespace Dal
         {
             try
             {
-                this.SqlOneField("SELECT 1 FROM " + Table);
-                return true;
+                return this.SqlSelectDT("SELECT 1 FROM " + Table) != null;
             }
             catch
             {
@@ -166,8 +165,7 @@ namespace Dal
         {
             try
             {
-                this.SqlOneField("SELECT " + FieldName + " FROM " + Table);
-                return true;
+                return this.SqlSelectDT("SELECT " + FieldName + " FROM " + Table) != null;
             }
             catch
             {
@@ -263,9 +261,9 @@ namespace Dal
 
         public int SqlUpdateInsert(string tbName, List<string> tbFields, List<object> tbValues, string tbWhere)
         {
-            int ret = SqlUpdate(tbName, spParamNamesComun, spParamValuesComun, tbWhere);
+            int ret = SqlUpdate(tbName, tbFields, tbValues, tbWhere);
             if (ret != 0) { return ret; }
-            return SqlInsert(tbName, spParamNamesComun, spParamValuesComun);
+            return SqlInsert(tbName, tbFields, tbValues);
         }
 
         public int SqlUpdate(string tbName)
@@ -293,7 +291,7 @@ namespace Dal
                 {
                     stSql = stSql + tbFields[i] + " = " + AddValor(tbValues[i]) + i.ToString() + ", ";
                 }
-                stSql = stSql.Substring(0, stSql.Length - 1);
+                stSql = stSql.Substring(0, stSql.Length - 2);
                 if (tbWhere != string.Empty)
                 {
                     stSql = stSql + " WHERE " + tbWhere;
