@@ -283,6 +283,7 @@ namespace Dal
 			DataTable dk = SqlSelectDT(stSql);
 			// More than one row always throws, whatever the error mode. No rows gives null, and so
 			// does a failed query that leaves dk null.
+			if (dk == null) return val;
 			if (dk.Rows.Count > 1)
 			{
 				throw new Exception("Más de un registro encontrado. Se acepta un sólo registro");
@@ -513,8 +514,8 @@ namespace Dal
 		public String SqlSelectXml(String stSql)
 		{
 			DataSet dsTemp = SqlSelectDS(stSql);
-			// Throws when SqlSelectDS returns null after a failed query.
-			return dsTemp.GetXml();
+			// Returns null when SqlSelectDS returns null after a failed query.
+			return dsTemp == null ? null : dsTemp.GetXml();
 		}
 
 		/// <summary>
@@ -547,10 +548,9 @@ namespace Dal
 
 			if (Connect(true))
 			{
-				// Field names are joined with "," and a single "=?" is appended, so the result is
-				// valid SQL only when there is exactly one field. Names and the where clause are
-				// put into the SQL unescaped.
-				String strSql = "UPDATE " + tbName + "  SET " + StringJoiner.JoinWithSeparator(tbFields, ",") + "=?";
+				// Each field name is followed by "=?" and the pairs are joined with ",". Names and
+				// the where clause are put into the SQL unescaped.
+				String strSql = "UPDATE " + tbName + "  SET " + StringJoiner.JoinWithSeparator(tbFields, "=?,") + "=?";
 
 				Int32 i, iCount;
 
@@ -563,9 +563,9 @@ namespace Dal
 				{ 
 					// Values whose text is empty are sent as null. OleDB binds parameters by
 					// position, so the "@p" names are not used for matching and the order must
-					// follow the placeholders. A null value makes ToString throw here.
-					if (tbValues[i].ToString() == String.Empty)
-					{  dbCommand.Parameters.AddWithValue("@p" + i.ToString(), null); }
+					// follow the placeholders. Null values are sent as null too.
+					if (tbValues[i] == null || tbValues[i].ToString() == String.Empty)
+					{  dbCommand.Parameters.AddWithValue("@p" + i.ToString(), DBNull.Value); }
 					else
 					{  dbCommand.Parameters.AddWithValue("@p" + i.ToString(), tbValues[i]); }
 				}
@@ -720,9 +720,9 @@ namespace Dal
 			OleDbCommand dbCommand;
 			int rows = -1;
 
-			// Calls Connect(false), so inserts made inside a transaction throw, unlike update and
+			// Calls Connect(true), so inserts also run inside a transaction, like update and
 			// delete.
-			if (Connect(false))
+			if (Connect(true))
 			{
 				Int32 tbCount = tbValues.Count;
 
@@ -842,10 +842,9 @@ namespace Dal
 
 				OleDbDataAdapter dbAdapter = new OleDbDataAdapter() { SelectCommand = dbCommand };
 
-				// The names list spParams is what gets bound as values, and spParamValues is
-				// ignored.
+				// The values in spParamValues are bound by position, one per name in spParams.
 				for (Int32 i = 0; i < tbCount; i++)
-					dbCommand.Parameters.AddWithValue("@p" + i.ToString(), (Object)spParams[i]);
+					dbCommand.Parameters.AddWithValue("@p" + i.ToString(), spParamValues[i]);
 
 				try
 				{
@@ -891,7 +890,7 @@ namespace Dal
 				OleDbDataAdapter dbAdapter = new OleDbDataAdapter() { SelectCommand = dbCommand };
 
 				for (Int32 i = 0; i < tbCount; i++)
-					dbCommand.Parameters.AddWithValue("@p" + i.ToString(), (Object)spParams[i]);
+					dbCommand.Parameters.AddWithValue("@p" + i.ToString(), spParamValues[i]);
 
 				try
 				{
