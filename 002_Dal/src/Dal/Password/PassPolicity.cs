@@ -196,7 +196,7 @@ namespace Dal.Password
         return CheckActivation(Password, ValidityDate);
       }
 
-      if (this.notAllowEqualOld || Password == (caseSensitive == false ? GetDefaultPass(false).ToUpper() : GetDefaultPass(false)))
+      if (!this.useCheckSum || Password == (caseSensitive == false ? GetDefaultPass(false).ToUpper() : GetDefaultPass(false)))
       {
         if (!caseSensitive)
           PasswordDB = PasswordDB.ToUpper();
@@ -587,6 +587,8 @@ namespace Dal.Password
     {
       if (string.IsNullOrEmpty(IdCliente))
         return string.Empty;
+      lock (attempts)
+      {
       if (attempts.ContainsKey(GetCacheKey(IdCliente) + "_LOCKED"))
       {
         TimeSpan CalculoTiempo = ((DateTime)attempts[GetCacheKey(IdCliente) + "_LOCKED"]) - DateTime.Now;
@@ -604,6 +606,7 @@ namespace Dal.Password
       }
       // Nos aseguramos si no se ha desbloqueado por timer.
       attempts.Remove(GetCacheKey(IdCliente) + "_LOCKED");
+      }
       return string.Empty;
     }
 
