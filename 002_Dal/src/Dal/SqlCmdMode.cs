@@ -50,7 +50,7 @@ namespace Dal
                 {"SQLCMDDISABLECMDANDSCRIPT", "OFF" },
                 {"SQLCMDDEBUG", "OFF" }};
       protectedVariables = new System.Collections.Generic.List<string>() { "SQLCMDDEBUG" };
-      ignoredCommands = new System.Collections.Generic.List<string>() { @"EXIT", @"QUIT", @"IF", @"ELSE", @"GOTO", @":XML",
+      ignoredCommands = new System.Collections.Generic.List<string>() { @"EXIT", @"QUIT", @"GOTO", @":XML",
         @":R", @":CONNECT", @":ERROR", @":OUT", @"!!" };
       onErrorMode = errorMode.errExit;
       allowVariableOverwrites = false;
@@ -120,7 +120,7 @@ namespace Dal
           string uprLine = sqlLines[i].Replace('\t', ' ').Trim().ToUpper() + " ";
           if (!ignoredCommands.Contains(uprLine.Split(' ')[0]))
           {
-            if (uprLine.StartsWith(@"GO"))
+            if (uprLine.StartsWith(@"GO "))
             {
               try
               {
@@ -131,7 +131,10 @@ namespace Dal
               {
                 exceptionOnList.Add(new SqlCmdMode.ExceptionSql() { Error = ex1, Sql = mySqlCmd.ToString() });
                 if (onErrorMode != errorMode.errIgnore)
+                {
+                  Trans.Rollback();
                   return exceptionOnList;
+                }
               }
               mySqlCmd = new System.Text.StringBuilder();
             }
@@ -184,6 +187,20 @@ namespace Dal
             }
           }
         }
+        try
+        {
+          if (mySqlCmd.ToString().Trim().Length > 0)
+            new System.Data.SqlClient.SqlCommand(mySqlCmd.ToString(), connection, Trans).ExecuteNonQuery();
+        }
+        catch (Exception ex1)
+        {
+          exceptionOnList.Add(new SqlCmdMode.ExceptionSql() { Error = ex1, Sql = mySqlCmd.ToString() });
+          if (onErrorMode != errorMode.errIgnore)
+          {
+            Trans.Rollback();
+            return exceptionOnList;
+          }
+        }
         Trans.Commit();
       }
       catch (Exception execpt)
@@ -191,6 +208,10 @@ namespace Dal
         if (Trans != null)
           Trans.Rollback();
         throw execpt;
+      }
+      finally
+      {
+        connection.Close();
       }
       return exceptionOnList;
     }
