@@ -10,6 +10,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using Microsoft.Win32;
 
@@ -180,6 +181,10 @@ internal sealed class ServerClient
                 // Each read appends at received. The buffer grows by chunkSize after every pass,
                 // so there is always room for a full chunk.
                 read = stream.Read(buffer, received, chunkSize);
+                if (read == 0)
+                {
+                    throw new IOException();
+                }
                 received += read;
                 // Only the last 20 bytes received are checked, so the end marker must fit within
                 // 20 bytes.
@@ -232,7 +237,13 @@ internal sealed class ServerClient
     [SuppressMessage("Microsoft.Security", "CA2100")]
     private void StartServer(object argument)
     {
-        this.RunProcess((ServerClient.installPath + StringResolver.Resolve(780096445)) + this.serverFileName, argument.ToString());
+        try
+        {
+            this.RunProcess((ServerClient.installPath + StringResolver.Resolve(780096445)) + this.serverFileName, argument.ToString());
+        }
+        catch (Exception)
+        {
+        }
     }
 
     public string ReadInstallPath()
@@ -316,9 +327,10 @@ internal sealed class ServerClient
             };
             process.StartInfo = startInfo;
             process.Start();
+            Task<string> outputTask = process.StandardOutput.ReadToEndAsync();
             error = process.StandardError.ReadToEnd();
             process.WaitForExit();
-            output = process.StandardOutput.ReadToEnd();
+            output = outputTask.Result;
             process.WaitForExit();
             if (process.ExitCode != 0 && error == null)
             {
