@@ -17,6 +17,7 @@ namespace DevComponents.WPF.Controls
         private readonly CellCollection _CellCollection = new CellCollection();
         private AdvRowControl _ParentRow;
         private bool _IsUpdateCellsPending;
+        private double _ArrangeWidth;
 
         internal AdvRowControl ParentRow
         {
@@ -117,6 +118,7 @@ namespace DevComponents.WPF.Controls
                 return base.ArrangeOverride(finalSize);
 
             Rect finalRect = new Rect(0, 0, 0, finalSize.Height);
+            _ArrangeWidth = finalSize.Width;
             double pinnedLeftmostCellRight = 0;
 
             // we'll keep track of the left side of the right pinned cells so we know where to clip
@@ -145,9 +147,9 @@ namespace DevComponents.WPF.Controls
 
                 cell.ClearValue(UIElement.ClipProperty);
 
-                // Zero here means no right-pinned cell has been placed yet, so the starting X is
+                // A count of one means no right-pinned cell has been placed yet, so the starting X is
                 // set only once, from the panel's right edge.
-                if (pinnedRightmostCellsRight == 0)
+                if (pinnedRightCount == 1)
                 {
                     pinnedRightmostCellsRight = GetRightBoundary();
                     finalRect.X = pinnedRightmostCellsRight;
@@ -381,7 +383,7 @@ namespace DevComponents.WPF.Controls
 
         internal virtual double GetRightBoundary()
         {
-            return ActualWidth;
+            return _ArrangeWidth;
         }
 
         internal void Disconnect(ColumnDefinitionCollection cellDefinitions)
