@@ -424,7 +424,7 @@ namespace DevComponents.WPF.Controls
                 {
                     // Calculate extent based on the ratio of rows know to rows in whole result set.
                     // For 1 unit of extent, we know virtualizedImmediateCount units
-                    extent = extent * ItemCount / virtualizedImmediateCount + 1;
+                    extent = extent * ItemCount / (virtualizedImmediateCount + 1) + 1;
                     ScheduleUpdateLayout(DispatcherPriority.Render);
                     break;
                 }
