@@ -1489,10 +1489,10 @@ namespace DevComponents.WPF.Controls
                     {
                     if (ReferenceEquals(col, changedColumn))
                         {
-                        // The changed column is skipped, and its slot is given back when the walk
-                        // was still before its target index, so the columns that follow close the
+                        // The changed column is skipped, and its slot is given back unless the walk
+                        // is exactly at its target index, so the columns that follow close the
                         // gap it left.
-                        if (oldIndex < newIndex)
+                        if (oldIndex != newIndex)
                             {
 
                             oldIndex--;
@@ -2060,15 +2060,14 @@ namespace DevComponents.WPF.Controls
 
                         // When the descriptions run out, the remaining grouped columns are simply
                         // appended.
-                        if (GroupDescriptions.Count <= c)
+                        if (GroupDescriptions.Count <= c + offset)
                             {
                             GroupDescriptions.Add(new PropertyGroupDescription(propertyName));
                             continue;
                             }
 
-                        // The description is read at c + offset, but the check above compares the
-                        // count against c alone. This lookup assumes offset descriptions exist
-                        // beyond c.
+                        // The description is read at c + offset, which the check above has
+                        // confirmed is within the descriptions.
                         var existingGroup
                             = GroupDescriptions[c + offset] as PropertyGroupDescription;
 
