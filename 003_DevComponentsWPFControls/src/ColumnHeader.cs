@@ -109,9 +109,9 @@ namespace DevComponents.WPF.Controls
             RaiseEvent(newEventArgs);
 
             //  push command if set.
-            if (this.Command != null && this.Command.CanExecute(this.CommandParameter))
+            if (this.Command != null && this.Command.CanExecute(GetValue(CommandParameterProperty)))
             {
-                this.Command.Execute(this.CommandParameter);
+                this.Command.Execute(GetValue(CommandParameterProperty));
             }
         }
 
@@ -490,10 +490,17 @@ namespace DevComponents.WPF.Controls
             // shown.
             var e = new OpeningBuiltInContextMenuEventArgs(contentMenu, this);
             RaiseEvent(e);
-            // When handled, the menu is not attached; any UIElement headers moved above are not
-            // put back on this path.
+            // When handled, the menu is not attached; any UIElement headers moved above are put
+            // back right away.
             if (e.Handled)
             {
+                if (headersToPutBack != null)
+                {
+                    foreach (var c in headersToPutBack.Keys)
+                    {
+                        c.Header = headersToPutBack[c];
+                    }
+                }
                 return;
             }
             RoutedEventHandler handler = null;
