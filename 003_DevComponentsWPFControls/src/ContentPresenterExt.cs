@@ -90,7 +90,9 @@ namespace DevComponents.WPF.Controls
         protected override Size MeasureOverride(Size constraint)
         {
             var padding = Padding;
-            var result = base.MeasureOverride(constraint);
+            var inner = new Size(Math.Max(0, constraint.Width - padding.Left - padding.Right),
+                                 Math.Max(0, constraint.Height - padding.Top - padding.Bottom));
+            var result = base.MeasureOverride(inner);
             // Padding is added to the content's desired size, so the measured size includes it.
             result.Width += padding.Left + padding.Right;
             result.Height += padding.Top + padding.Bottom;
