@@ -180,8 +180,14 @@ namespace DevComponents.WPF.Controls
                         // public parameterless constructor. Otherwise the form stays empty.
                         var ctor = DataType.GetConstructor(Type.EmptyTypes);
                         if (ctor != null)
+                        {
                             Data = ctor.Invoke(null);
+                            if (!HasItems)
+                                AutoGenerateFields(true);
+                        }
                     }
+                    // Sorting set before load is applied once the fields have been generated.
+                    Dispatcher.BeginInvoke((Action)(() => HandleSortingChanged(Sorting)), DispatcherPriority.ContextIdle);
                 };
             Loaded += loadedHandler;
         }
