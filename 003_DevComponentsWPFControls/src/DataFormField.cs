@@ -662,7 +662,7 @@ namespace DevComponents.WPF.Controls
                 // A top-level field reads the form's DataType. A nested field reads its parent
                 // field's PropertyType, which is null when the parent has no property descriptor.
                 var dataType = ParentField != null ? ParentField.PropertyType : ParentForm.DataType;
-                if (dataType.IsValueType)
+                if (dataType != null && dataType.IsValueType)
                 {
                     var expression = ParentField != null
                         ? ParentField.GetBindingExpression(ValueProperty)
@@ -894,9 +894,18 @@ namespace DevComponents.WPF.Controls
 
             // Traverse to the next layout container.
             if (ParentField != null)
-                return ParentField.GetAdjacentField(1);
+                return ParentField.GetNextSiblingField();
 
             return null;
+        }
+
+        private DataFormField GetNextSiblingField()
+        {
+            var parent = ParentField ?? (ItemsControl)ParentForm;
+            var index = parent.ItemContainerGenerator.IndexFromContainer(this) + 1;
+            if (index >= 0 && index < parent.Items.Count)
+                return parent.ItemContainerGenerator.ContainerFromIndex(index) as DataFormField;
+            return ParentField != null ? ParentField.GetNextSiblingField() : null;
         }
 
         private void HandleKeyDownEditing(KeyEventArgs e)
@@ -1054,7 +1063,7 @@ namespace DevComponents.WPF.Controls
 
             // If this isn't a top level node and the parent is rendering it's own content,
             // update the parent field's content.
-            if (HierarchyLevel > 1 && ParentField.Editor != null)
+            if (HierarchyLevel > 0 && ParentField.Editor != null)
                 Dispatcher.BeginInvoke(ParentField.Editor.InvalidateContentString);
 
             OnValueChanged(oldValue, newValue);
@@ -1064,7 +1073,7 @@ namespace DevComponents.WPF.Controls
             // Only trigger a re-evaluation of the bindings if this is not a dependency object.
             // Dependency objects will raise a notification as needed.
             var dataType = ParentField != null ? ParentField.PropertyType : ParentForm.DataType;
-            if (dataType.GetInterface("INotifyPropertyChanged") == null)
+            if (dataType != null && dataType.GetInterface("INotifyPropertyChanged") == null)
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
                     // All direct siblings are refreshed, including this field, so computed or
