@@ -55,7 +55,7 @@ namespace DevComponents.WPF.Controls
                     {
                         // For example value 5 with "1,0,2,0" gives Left 5 and Right 10; text that
                         // cannot be parsed falls back to a uniform thickness.
-                        var par = (Thickness)new ThicknessConverter().ConvertFromString( stringValue );
+                        var par = (Thickness)new ThicknessConverter().ConvertFromInvariantString( stringValue );
                         return new Thickness( par.Left * thickness, par.Top * thickness, par.Right * thickness, par.Bottom * thickness );
                     }
                     catch( Exception )
