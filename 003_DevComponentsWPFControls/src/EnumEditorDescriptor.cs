@@ -196,9 +196,9 @@ namespace DevComponents.WPF.Controls
                         var enumValues = Enum.GetValues(enumType);
                         // Matching compares display text exactly and case-sensitively; the first
                         // match wins when names repeat.
-                        foreach (int enumValue in enumValues)
+                        foreach (object enumValue in enumValues)
                         {
-                            if (GetEnumName(enumType, enumValue, descriptor.DisplayNames, enumValues) == stringValue)
+                            if (GetEnumName(enumType, System.Convert.ToInt32(enumValue, CultureInfo.InvariantCulture), descriptor.DisplayNames, enumValues) == stringValue)
                             {
                                 return Enum.ToObject(enumType, enumValue);
                             }
@@ -244,9 +244,9 @@ namespace DevComponents.WPF.Controls
 
             var enumValues = enumType.GetEnumValues();
             var names = new List<string>(enumValues.Length);
-            foreach (int enumValue in enumValues)
+            foreach (object enumValue in enumValues)
             {
-                names.Add(GetEnumName(enumType, enumValue, DisplayNames, enumValues));
+                names.Add(GetEnumName(enumType, System.Convert.ToInt32(enumValue, CultureInfo.InvariantCulture), DisplayNames, enumValues));
             }
 
             return names;
