@@ -64,13 +64,15 @@ namespace DevComponents.WPF.Controls
                 if (list == null)
                     return null;
 
-                list.Clear();
                 var strValue = (string) value;
 
                 // Empty text, or text equal to the fixed display Text, yields null after the list
                 // has already been cleared.
                 if (string.IsNullOrEmpty(strValue) || strValue == primitiveCollectionEditorSettings.Text)
+                {
+                    list.Clear();
                     return null;
+                }
 
                 var primitiveType = primitiveCollectionEditorSettings.PropertyType != null
                             ? primitiveCollectionEditorSettings.PropertyType.GetCollectionMemberType()
@@ -78,6 +80,7 @@ namespace DevComponents.WPF.Controls
 
                 // Empty entries are skipped, so "1,,2" gives two items. Each piece is trimmed, and
                 // Convert.ChangeType throws if a piece does not convert to the element type.
+                var typedValues = new ArrayList();
                 var values = strValue.Split(new[] {','}, StringSplitOptions.RemoveEmptyEntries);
                 if (values.Length > 0)
                 {
@@ -87,9 +90,12 @@ namespace DevComponents.WPF.Controls
 
                         if (primitiveType != typeof (string))
                             typedValue = System.Convert.ChangeType(typedValue, primitiveType);
-                        list.Add(typedValue);
+                        typedValues.Add(typedValue);
                     }
                 }
+                list.Clear();
+                foreach (var typedValue in typedValues)
+                    list.Add(typedValue);
                 return list;
             }
         }
