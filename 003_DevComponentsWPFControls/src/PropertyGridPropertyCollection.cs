@@ -556,6 +556,8 @@ namespace DevComponents.WPF.Controls
 			{
 				this.LoadProperties(propertyDescriptors.Cast<PropertyDescriptor>(), this.TargetType, null);
 				this.AddCustomProperties(this.Target);
+				if (this.Target != null && (this.ParentProperty == null || this.ParentProperty.Property == null))
+					this.DefaultProperty = this.GetDefaultProperty(this.Target);
 			}
 		}
 
@@ -625,7 +627,7 @@ namespace DevComponents.WPF.Controls
 				{
 					// A property with an explicit show override still gets an entry even when the
 					// override hides it. InsertItem then decides whether it is visible or parked.
-					if (definition.ShowPropertyOverride == null)
+					if (definition == null || definition.ShowPropertyOverride == null)
 						continue;
 				}
 
@@ -663,7 +665,7 @@ namespace DevComponents.WPF.Controls
 				{
 					// A definition with a read-only override never shows the multiple-values
 					// marker.
-					if (definition.IsReadOnlyOverride == null)
+					if (definition == null || definition.IsReadOnlyOverride == null)
 						gridProperty.HasMultipleTargetsWithDifferentValues = true;
 					else
 						gridProperty.HasMultipleTargetsWithDifferentValues = false;
