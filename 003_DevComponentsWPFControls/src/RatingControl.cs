@@ -343,6 +343,16 @@ namespace DevComponents.WPF.Controls
             GoToPreviewState(item.Value);
         }
 
+        /// <summary>
+        /// Returns the RatingItem containers for the current items.
+        /// </summary>
+        private System.Collections.Generic.IEnumerable<RatingItem> GetRatingItems()
+        {
+            return Items.Cast<object>()
+                .Select(o => o as RatingItem ?? ItemContainerGenerator.ContainerFromItem(o) as RatingItem)
+                .Where(r => r != null);
+        }
+
         #region STATE METHODS
         /// <summary>
         /// Goes to 'normal' state which depends on whether Rating, or AverageRating have been set.
@@ -364,8 +374,8 @@ namespace DevComponents.WPF.Controls
             // Items up to the ceiling of the average are marked AverageRated. For example, 3.4
             // gives a ceiling of 4, so items 1 to 4 are marked.
             int ceil = (int)Math.Ceiling(average);
-            // Every item must be a RatingItem, or the cast throws.
-            foreach (RatingItem item in Items.Cast<RatingItem>())
+            // Each item's RatingItem container is updated.
+            foreach (RatingItem item in GetRatingItems())
             {
                 if (item.Value <= ceil)
                     item.State = RatingItem.RatingItemState.AverageRated;
@@ -387,7 +397,7 @@ namespace DevComponents.WPF.Controls
         private void GoToRatedStates()
         {
             int localRating = Rating;
-            foreach (RatingItem item in Items.Cast<RatingItem>())
+            foreach (RatingItem item in GetRatingItems())
             {
                 if (item.Value <= localRating)
                     item.State = RatingItem.RatingItemState.Rated;
@@ -402,7 +412,7 @@ namespace DevComponents.WPF.Controls
         /// <param name="rating">Current rating being previewed.</param>
         private void GoToPreviewState(int rating)
         {
-            foreach (RatingItem item in Items.Cast<RatingItem>())
+            foreach (RatingItem item in GetRatingItems())
             {
                 // Items up to the hovered Value show as preview-rated, and the rest as
                 // preview-unrated.
