@@ -245,6 +245,7 @@ namespace DevComponents.WPF.Controls
 
             void TearDown()
                 {
+                _ScrollViewer.Loaded -= HandleScrollViewerLoaded;
                 if (_Timer == null)
                     return;
 
