@@ -52,6 +52,9 @@ namespace DevComponents.WPF.Controls
             if (((UIElement)e.OriginalSource).GetVisualParent<Thumb>(null, true, false) != null)
                 return;
 
+            if (e.ChangedButton != MouseButton.Left)
+                return;
+
             var slider = (Slider)sender;
             var pos = e.GetPosition(slider);
             SetSliderValueFromMousePosition(slider, pos);
@@ -88,14 +91,13 @@ namespace DevComponents.WPF.Controls
             {
             if (slider.Orientation == Orientation.Horizontal)
                 {
-                // The result is an offset from Minimum and is not added to Minimum, so it matches
-                // a position only when Minimum is 0.
+                // The result is an offset from Minimum and is added to Minimum when the value is set.
                 double v = (slider.Maximum - slider.Minimum) * pos.X;
                 v = v / (slider.ActualWidth - slider.BorderThickness.Left - slider.BorderThickness.Right);
                 if (slider.IsDirectionReversed)
                     v = slider.Maximum - slider.Minimum - v;
 
-                slider.Value = v;
+                slider.Value = slider.Minimum + v;
                 }
             else
                 {
@@ -106,7 +108,7 @@ namespace DevComponents.WPF.Controls
                 if (!slider.IsDirectionReversed)
                     v = slider.Maximum - slider.Minimum - v;
 
-                slider.Value = v;
+                slider.Value = slider.Minimum + v;
                 }
             }
         }
