@@ -174,6 +174,10 @@ namespace DevComponents.WPF.Controls
 
             double sliceWidth = finalSize.Width / resetCount;
             double remainingWidth = finalSize.Width;
+            // Width kept back for the children that are not stretched.
+            double fixedWidth = (from c in elements
+                                 where !(c.DesiredSize.Width < sliceWidth && CanResetWidth(c))
+                                 select c.DesiredSize.Width).Sum();
             // Every child gets the full height, and children are laid out left to right.
             Rect slot = new Rect(0, 0, 0, finalSize.Height);
 
@@ -184,9 +188,13 @@ namespace DevComponents.WPF.Controls
                 // different size than it was measured for.
                 if (arrangeWidth < sliceWidth && CanResetWidth(item))
                 {
-                    // The last resizable child gets no more than what is left, so the row never
-                    // runs past finalSize.Width.
-                    arrangeWidth = Math.Min(sliceWidth, remainingWidth);
+                    // A resizable child gets no more than what is left after the width kept for
+                    // the other children, so the row never runs past finalSize.Width.
+                    arrangeWidth = Math.Min(sliceWidth, remainingWidth - fixedWidth);
+                }
+                else
+                {
+                    fixedWidth -= arrangeWidth;
                 }
                 slot.Width = arrangeWidth;
                 item.Arrange(slot);
@@ -217,6 +225,10 @@ namespace DevComponents.WPF.Controls
 
             double sliceHeight = finalSize.Height / resetCount;
             double remainingHeight = finalSize.Height;
+            // Height kept back for the children that are not stretched.
+            double fixedHeight = (from c in elements
+                                  where !(c.DesiredSize.Height < sliceHeight && CanResetHeight(c))
+                                  select c.DesiredSize.Height).Sum();
             // Every child gets the full width, and children are laid out top to bottom.
             Rect slot = new Rect(0, 0, finalSize.Width, 0);
 
@@ -225,9 +237,13 @@ namespace DevComponents.WPF.Controls
                 double arrangeHeight = item.DesiredSize.Height;
                 if (arrangeHeight < sliceHeight && CanResetHeight(item))
                 {
-                    // The last resizable child gets no more than what is left, so the column never
-                    // runs past finalSize.Height.
-                    arrangeHeight = Math.Min(sliceHeight, remainingHeight);
+                    // A resizable child gets no more than what is left after the height kept for
+                    // the other children, so the column never runs past finalSize.Height.
+                    arrangeHeight = Math.Min(sliceHeight, remainingHeight - fixedHeight);
+                }
+                else
+                {
+                    fixedHeight -= arrangeHeight;
                 }
                 slot.Height = arrangeHeight;
                 item.Arrange(slot);
