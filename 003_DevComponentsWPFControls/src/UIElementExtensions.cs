@@ -32,7 +32,7 @@ namespace DevComponents.WPF.Controls
 
         /// <summary>
         /// Returns the element's own open context menu first, otherwise the first open ContextMenu
-        /// found among its visual descendants, or null.
+        /// assigned to one of its visual descendants, or null.
         /// </summary>
         public static ContextMenu GetOpenContextMenuWithin(this UIElement element)
         {
@@ -45,7 +45,8 @@ namespace DevComponents.WPF.Controls
 
             // Descendants are searched breadth first, so a shallower open menu wins over a deeper
             // one.
-            return element.GetVisuals<ContextMenu>().FirstOrDefault((c) => c.IsOpen);
+            FrameworkElement owner = element.GetVisuals<FrameworkElement>((FrameworkElement f) => { ContextMenu m = f.ContextMenu; return m != null && m.IsOpen; }).FirstOrDefault();
+            return owner == null ? null : owner.ContextMenu;
         }
 
 
