@@ -85,9 +85,8 @@ namespace VelneMex.Alumnos
             }
             else
             {
-                // Unticking only writes the combo value back when the column already holds one;
-                // from DBNull the write is left to the next selection change.
-                if (DrBase["CliUsuIdTeorica"] != DBNull.Value && ComboTeorica.SelectedValue != null)
+                // Unticking writes the combo value back so the shown teacher becomes an explicit choice.
+                if (ComboTeorica.SelectedValue != null)
                 {
                     DrBase["CliUsuIdTeorica"] = (Guid)ComboTeorica.SelectedValue;
                 }
@@ -115,8 +114,8 @@ namespace VelneMex.Alumnos
         private void ComboTeorica_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Only an explicit choice is written; with the box ticked the column must stay null.
-            // The cast assumes a non-null SelectedValue.
-            if (CheckTeorica.IsChecked != true)
+            // An empty selection writes nothing.
+            if (CheckTeorica.IsChecked != true && ComboTeorica.SelectedValue != null)
                 DrBase["CliUsuIdTeorica"] = (Guid)ComboTeorica.SelectedValue;
         }
 
