@@ -299,17 +299,19 @@ namespace VelneMex.Alumnos
             {
                 DataTable dt = null;
 
-                DbCore.LastPTiCode = this.PTiCode;
                 // Apostrophes are stripped from the text fields before they reach the query. Any
                 // failure leaves the previous cache in place and the grid shows it unchanged.
                 dt = await DbCore.BuscarClientes(PTiCode,
                     ddr["Nombre"].ToString().Replace("'", ""), ddr["Apellido1"].ToString().Replace("'", ""), ddr["Apellido2"].ToString().Replace("'", ""), ddr["Dni"].ToString().Replace("'", ""),
                     ddr["ComboTipo"], ddr["ComboSeccion"], ddr["ComboPermiso"], ddr["ComboTarifa"], ddr["ComboGrupo"], (int)ddr["ComboActivo"], (int)ddr["ComboTuAuto"], (bool)ddr["Solo50"]);
 
+                DbCore.LastPTiCode = this.PTiCode;
                 DbCore.dtCacheCliente = dt;
             }
             catch
             {
+                LastBusqueda = string.Empty;
+                Alertas.Toast("No ha sido posible realizar la búsqueda", ToastTipos.Info);
             }
 
             MuestraDatos();
@@ -433,11 +435,13 @@ namespace VelneMex.Alumnos
             if (PedirPrivilegio(GetCode(), TiposPrivilegio.RestringePorSeccion))
             {
                 Botonera.IsEnabled = false;
+                bool confirmado = false;
                 try
                 {
                     if (await Alertas.Pregunta("¿Confirma que desea ELIMINAR?\n\n(No podrá deshacer esta acción)",
                             Alertas.TiposPregunta.AceptarCancelar) == MessageDialogResult.Affirmative)
                     {
+                        confirmado = true;
                         DataRow dr = await DbCore.GetRow("Clientes", DbCore.IdSeleccionado, "CliId");
                         if (dr != null)
                         {
@@ -466,10 +470,9 @@ namespace VelneMex.Alumnos
                 finally
                 {
                     Botonera.IsEnabled = true;
-                    // This runs even when the user cancels: the selected row is removed from the
-                    // cache and the selection cleared in every case. Without a cache a fresh
-                    // search is forced instead.
-                    if (DbCore.dtCacheCliente != null)
+                    // Once the user confirms, the selected row is removed from the cache and the
+                    // selection cleared. Without a cache a fresh search is forced instead.
+                    if (confirmado && DbCore.dtCacheCliente != null)
                     {
                         string filtro = "CliId ='{0}'";
                         filtro = string.Format(filtro, DbCore.IdSeleccionado.ToString("D"));
@@ -482,7 +485,7 @@ namespace VelneMex.Alumnos
                         DbCore.IdSeleccionado = Guid.Empty;
                         MuestraDatos();
                     }
-                    else
+                    else if (confirmado)
                     {
                         BaseTab.NecesitaActualizacionBusqueda = true;
                         Buscar_Click(null, null);
