@@ -48,6 +48,7 @@ namespace VelneMex.Alumnos
                 PTiCode = Convert.ToInt32(rb.Tag);
                 PTiNombre = rb.Content.ToString();
                 PerId = Guid.Empty;
+                PerNombre = string.Empty;
             }
 
             //Permisos
