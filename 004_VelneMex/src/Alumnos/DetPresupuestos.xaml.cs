@@ -253,7 +253,7 @@ namespace VelneMex.Alumnos
             
             // Select returns an array, so removing rows while looping over it doesn't disturb the
             // loop.
-            DataRow[] rPrint=ds.Tables[2].Select("PrLPrintPresupuesto = true");
+            DataRow[] rPrint=ds.Tables[2].Select("ISNULL(PrLPrintPresupuesto, false) = false");
 			for (int i=0,max=rPrint.Length;i<max ;i++) {
 				ds.Tables[2].Rows.Remove(rPrint[i]);
 			}            
