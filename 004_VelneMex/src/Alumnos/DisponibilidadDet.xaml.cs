@@ -79,12 +79,13 @@ namespace VelneMex.Alumnos
             }
             try
             {
+                if (string.IsNullOrWhiteSpace(dr["DisHFinal"]?.ToString())) throw new FormatException();
                 DateTime fecDis = DateTime.Parse("01/01/1900 " + dr["DisHFinal"]?.ToString());
                 dr["DisHFinal"] = fecDis.Hour.ToString().PadLeft(2, '0') + ":" + fecDis.Minute.ToString().PadLeft(2, '0');
             }
             catch
             {
-                // An unparseable end time falls back to 20:00.
+                // An empty or unparseable end time falls back to 20:00.
                 dr["DisHFinal"] = "20:00";
             }
 
