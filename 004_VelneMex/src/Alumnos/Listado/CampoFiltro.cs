@@ -151,7 +151,7 @@ namespace VelneMex.Alumnos.Listado
                     return "";
 
                 if (ComboCampo.Text == "--Predefinidos--")
-                    return ComboPredefinidos.SelectedValue.ToString().Substring(0, ComboPredefinidos.SelectedValue.ToString().IndexOf("#"));
+                    return ComboPredefinidos.SelectedValue == null ? "" : ComboPredefinidos.SelectedValue.ToString().Substring(0, ComboPredefinidos.SelectedValue.ToString().IndexOf("#"));
 
                 // * * * * Columna principal * * * *
                 string Linea = string.Empty;
@@ -160,7 +160,7 @@ namespace VelneMex.Alumnos.Listado
                 // 2 => carga caso de texto (1 valor o 2 valores)
                 if (ComboCampo.Text.ToLower().Contains("fecha"))
                 {
-                    Linea = ComboOperador.SelectedIndex == 0
+                    Linea = ComboOperador.SelectedIndex == 0 || DatePicker1.SelectedDate == null || DatePicker2.SelectedDate == null
                         ? "" :
                           $"{ComboCampo.SelectedValue.ToString()}" 
                           + string.Format(ComboOperador.SelectedValue.ToString(), 
