@@ -87,7 +87,7 @@ namespace VelneMex.Alumnos {
                     Guid lastPagFPaId = Controles.Base.Fun.GuidorEmpty( dtPagos.Rows[dtPagos.Rows.Count-1]["PagFPaId"]);
                     string lastFecha = ((DateTime)dtPagos.Rows[dtPagos.Rows.Count - 1]["PagFecha"]).ToString("dd/MM/yyyy");
                     foreach (DataRow dr in dtPagos.Rows) {
-                        dr["_Selected"] = ((DateTime)dr["PagFecha"]).ToString("dd/MM/yyyy") == lastFecha && (Guid)dr["PagFPaId"] == lastPagFPaId;
+                        dr["_Selected"] = ((DateTime)dr["PagFecha"]).ToString("dd/MM/yyyy") == lastFecha && Controles.Base.Fun.GuidorEmpty(dr["PagFPaId"]) == lastPagFPaId;
                     }
                 }
                 DataGridPagos.DataContext = dtPagos.DefaultView;
@@ -160,7 +160,7 @@ namespace VelneMex.Alumnos {
                 // A receipt may only group payments with the same day and payment method as the
                 // first selected one; any mismatch cancels without opening the form.
                 foreach (DataRow dr in dtPagosSelecc.Rows) {
-                    if (((DateTime)dr["PagFecha"]).ToString("dd/MM/yyyy") != PriFecha || (Guid)dr["PagFPaId"] != PriPagFPaId) {
+                    if (((DateTime)dr["PagFecha"]).ToString("dd/MM/yyyy") != PriFecha || Controles.Base.Fun.GuidorEmpty(dr["PagFPaId"]) != PriPagFPaId) {
                         Controles.Base.Alertas.Aviso("Los pagos del recibo seleccionados deben tener la misma fecha y forma de pago.");
                         return;
                     }
