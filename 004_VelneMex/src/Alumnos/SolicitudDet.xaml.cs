@@ -189,11 +189,10 @@ namespace VelneMex.Alumnos
             Guid CliSecId = (Guid)DbCore.GetCampoNoAsync("vistaClientes", "CliSecId", CliId);
             DataTable Caducidades = DbCore.GetCaducidadesNoAsync(new DateTime(1900, 1, 1), DateTime.Now, new TorleLio.dbAccess.ParamCaducidades { CliId = CliId, SecId = CliSecId });
             bool EsMedico = false;
-            // Only the last row decides EsMedico, because each pass overwrites the value instead
-            // of accumulating it.
+            // EsMedico is set if any row is a pending medical expiry.
             foreach (DataRow dr1 in Caducidades.Rows)
             {
-                EsMedico = (dr1["Code"].ToString() == "TaC" || dr1["Code"].ToString() == "MaC");
+                EsMedico = EsMedico || (dr1["Code"].ToString() == "TaC" || dr1["Code"].ToString() == "MaC");
             }
             // A pending medical expiry turns the result into NO APTO ("N"), increments ReCNExp and
             // resets ReCCExp to 1. The check skips rows already at "N", so the counter is not
@@ -367,7 +366,7 @@ namespace VelneMex.Alumnos
             // A single error whose description starts with "No existe reconocimiento m" is not
             // fatal: the flow goes on and only shows it as a warning further down. Any other
             // single error, or two or more errors of any kind, aborts the dialog.
-            if (ComprobarTramitabilidadResponse.respuestaTramitabilidad.numErrores > 1 || (ComprobarTramitabilidadResponse.respuestaTramitabilidad.numErrores == 1 && !ComprobarTramitabilidadResponse.respuestaTramitabilidad.errores[0].descripcion.StartsWith("No existe reconocimiento m")))
+            if (ComprobarTramitabilidadResponse.respuestaTramitabilidad.numErrores > 1 || (ComprobarTramitabilidadResponse.respuestaTramitabilidad.numErrores == 1 && (ComprobarTramitabilidadResponse.respuestaTramitabilidad.errores[0].descripcion == null || !ComprobarTramitabilidadResponse.respuestaTramitabilidad.errores[0].descripcion.StartsWith("No existe reconocimiento m"))))
             {
                 foreach (error Error in ComprobarTramitabilidadResponse.respuestaTramitabilidad.errores)
                 {
@@ -747,9 +746,11 @@ namespace VelneMex.Alumnos
                 LabelProgreso.Content = "Enviando solicitud a la DGT y creando CITA del permiso " + PerNombre + "...";
 
                 // If reading an attached document fails, CargaFormulario closes the dialog via
-                // EnError but returns normally, so the insert and the service call below still
-                // run.
+                // EnError and leaves documentos unset, so the insert and the service call below
+                // are skipped.
                 CargaFormulario(); //Rellena la clase SolicitudPruebaAptitudRequest con los datos del formulario
+                if (SolicitudPruebaAptitudRequest.documentos == null)
+                    return;
 
                 SolId = await DbCore.InsertSolicitud(SolicitudPruebaAptitudRequest, CliId, DbCore.UsuIdSeleccionada, ComboSolProfesor.SelectedValue, ComboSolVehiculo.SelectedValue, NecesitaDomicilio, IsPractico);
                 NotificarDatosGuardados(1, "Solicitudes");
