@@ -242,7 +242,7 @@ namespace VelneMex.Alumnos
                 EnError(sMsg);
                 return;
             }
-            else if (ComprobarTramitabilidadTrasladoResponse.respuestaTramitabilidad.numErrores > 1 || (ComprobarTramitabilidadTrasladoResponse.respuestaTramitabilidad.numErrores == 1 && !ComprobarTramitabilidadTrasladoResponse.respuestaTramitabilidad.errores[0].descripcion.StartsWith("No existe reconocimiento m")))
+            else if (ComprobarTramitabilidadTrasladoResponse.respuestaTramitabilidad.numErrores > 1 || (ComprobarTramitabilidadTrasladoResponse.respuestaTramitabilidad.numErrores == 1 && ComprobarTramitabilidadTrasladoResponse.respuestaTramitabilidad.errores[0].descripcion?.StartsWith("No existe reconocimiento m") != true))
             {
                 foreach (var er in ComprobarTramitabilidadTrasladoResponse.respuestaTramitabilidad.errores)
                 {
