@@ -251,9 +251,8 @@ namespace VelneMex.Alumnos
                         s = "¿Está seguro de querer ELIMINAR la factura rectificada y sus dependientes?\n\n(No podrá revertir esta acción)";
                         if (await Alertas.Pregunta(s, Alertas.TiposPregunta.AceptarCancelar) == MahApps.Metro.Controls.Dialogs.MessageDialogResult.Affirmative)
                         {
-                            // Not awaited, so this deletion may still be running when the next one
-                            // starts.
-                            DbCore.delRow("Fracab", (Guid)dr["FraId"], "FraIdRect");
+                            // Dependent rows are deleted first, before the invoice itself.
+                            await DbCore.delRow("Fracab", (Guid)dr["FraId"], "FraIdRect");
                             await DbCore.delRow("Fracab", (Guid)dr["FraId"], "FraId");
                             NotificarDatosGuardados(1, new string[] { "Fracab" });
                         }
@@ -277,7 +276,7 @@ namespace VelneMex.Alumnos
                             DbCore.setCampo("Fracab", (Guid)dr["FraIdRect"], "FraObs", string.Empty);
                             // Removes every invoice linked to the same original, not only this
                             // one.
-                            DbCore.delRow("Fracab", (Guid)dr["FraIdRect"], "FraIdRect");
+                            await DbCore.delRow("Fracab", (Guid)dr["FraIdRect"], "FraIdRect");
                             await DbCore.delRow("Fracab", (Guid)dr["FraId"], "FraId");
                             NotificarDatosGuardados(1, new string[] { "Fracab" });
                         }
