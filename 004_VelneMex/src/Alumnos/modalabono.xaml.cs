@@ -64,9 +64,9 @@ namespace VelneMex.Alumnos {
             Unidades= Fun.ToInt(dr["Unidades"]);
             RadioUnidades.IsChecked = Unidades>1;
             if(dr["CarId"]!=DBNull.Value) {
-				// The stored text swaps dots for commas before conversion, which assumes a culture
-				// with a comma as decimal separator.
-				Importe = Convert.ToDecimal( dr["Importe"].ToString().Replace( '.', ',' ) );
+				// The stored value is converted directly, without depending on the decimal separator
+				// of the current culture.
+				Importe = Fun.ToDecimal( dr["Importe"] );
 				// When vouchers point at this movement, only crediting by units is allowed and the
 				// amount and total boxes are hidden.
 				bool conVales = (int)DbCore.GetCampoNoAsync( "Vales", "count(0)", (Guid)dr["MovId"], "ValMovId" )>0;
@@ -163,7 +163,7 @@ namespace VelneMex.Alumnos {
 		}
 
 		/// <summary>
-		/// Unparseable input shows a total of 0 and leaves the previous parsed values in place.
+		/// Unparseable input shows a total of 0 and resets the parsed values to 0.
 		/// </summary>
 		private void TextBoxImporte_KeyUp(object sender, KeyEventArgs e) {
 			try {
@@ -172,6 +172,8 @@ namespace VelneMex.Alumnos {
 				TextBoxTotal.Text = (UnidadesEntrada * ImporteEntrada).ToString();
 
 			} catch {
+				UnidadesEntrada = 0;
+				ImporteEntrada = 0;
 				TextBoxTotal.Text = "0";
             }
         }
