@@ -350,11 +350,11 @@ namespace VelneMex.Alumnos
       MahApps.Metro.Controls.NumericUpDown nud = sender as MahApps.Metro.Controls.NumericUpDown;
       if (nud != null)
       {
-        DataRowView dr = DataGrid1.SelectedItem as DataRowView;
+        DataRowView dr = nud.DataContext as DataRowView;
         if (dr != null)
         {
           // The binding is OneWay, so the new count has to be copied into the row here. It goes
-          // into the grid's selected row, which must be the row being edited. A cleared value is
+          // into the row that owns the control. A cleared value is
           // stored as 0.
           dr["CTLNCExa"] = nud.Value ?? 0;
         }
