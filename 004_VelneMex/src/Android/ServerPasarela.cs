@@ -206,10 +206,22 @@ namespace VelneMex.Android
 							// The personal-data screen calls this once the new student form
 							// exists, filling it from the MRZ and then saving the photos under
 							// that client's folder.
-							Alumnos.DatosPersonales.EventoTrasAlta = new EventHandler((x, y) =>
+							Alumnos.DatosPersonales.EventoTrasAlta = new EventHandler(async (x, y) =>
 							{
 								((Alumnos.DatosPersonales)x).CargaMrz(mMrz, aFoto);
-								GrabaFotosAsync(Path.Combine(Path.Combine(DbCore.DirDocs, "Clientes " + DbCore.IdSeleccionado.ToString()), TipoDoc.ToString() + "_" + mMrz.DNI), bmp1, bmp2);
+								try
+								{
+									await GrabaFotosAsync(Path.Combine(Path.Combine(DbCore.DirDocs, "Clientes " + DbCore.IdSeleccionado.ToString()), TipoDoc.ToString() + "_" + mMrz.DNI), bmp1, bmp2);
+								}
+								catch (Exception mErr)
+								{
+									Base.Alertas.Aviso(mErr);
+								}
+								finally
+								{
+									bmp1?.Dispose();
+									bmp2?.Dispose();
+								}
 							});
 							if (MainWindow.Current.ActualNavegacion is Alumnos.TabAlumnos)
 							{
@@ -225,9 +237,6 @@ namespace VelneMex.Android
 						}
 						finally
 						{
-							bmp1?.Dispose();
-							bmp2?.Dispose();
-
 							// The callback stays registered for two seconds so the freshly opened
 							// form can still pick it up, then it is cleared so later registrations
 							// do not reuse this document.
