@@ -499,7 +499,7 @@ namespace VelneMex.Cajas
                         // Only positive amounts are written back to the text column. A zero or
                         // negative value stays blank in the editable cell while ArLArqueo still
                         // holds it.
-                        if (this.dsBase.Tables["ArqueoLineas"].Columns.Contains("strArqueo") && ((decimal)dsConservar.Tables["ArqueoLineas"].Rows[i]["ArLArqueo"]) > 0)
+                        if (this.dsBase.Tables["ArqueoLineas"].Columns.Contains("strArqueo") && dsConservar.Tables["ArqueoLineas"].Rows[i]["ArLArqueo"] != DBNull.Value && ((decimal)dsConservar.Tables["ArqueoLineas"].Rows[i]["ArLArqueo"]) > 0)
                         {
                             this.dsBase.Tables["ArqueoLineas"].Rows[i]["strArqueo"] = dsConservar.Tables["ArqueoLineas"].Rows[i]["ArLArqueo"].ToString();
                         }
@@ -709,7 +709,7 @@ namespace VelneMex.Cajas
                     }
                 }
 
-                if (!Fun.IsNull(this.DrBase["FechaAnterior"]))
+                if (this.DrBase != null && !Fun.IsNull(this.DrBase["FechaAnterior"]))
                 {
                     this.FechaAnterior.Content = ((DateTime)this.DrBase["FechaAnterior"])
                                                     .ToString("dd/MM/yyyy HH:mm");
@@ -801,6 +801,12 @@ namespace VelneMex.Cajas
             }
             else
             {
+                if (this.DataGrid1.DataContext != null)
+                {
+                    ((DataView)this.DataGrid1.DataContext).Table.RowChanged += this.DtLineas_RowChanged;
+                }
+
+                this.ComboUsuario.SelectionChanged += ComboUsuario_SelectionChanged;
                 return false;
             }
         }
