@@ -286,6 +286,9 @@ namespace VelneMex.Cajas
             Mouse.OverrideCursor = Cursors.Wait;
             Wait(DataGrid1, DataGridPagos, DataGridPagoTotal, DataGridTotal);
 
+            try
+            {
+
             VisibilidadColumnas();
 
             FiltroTexto = Filtro.FiltroTexto;
@@ -341,9 +344,16 @@ namespace VelneMex.Cajas
                 DataGridPagoTotal.SelectedIndex = 0;
                 DataGridTotal.SelectedIndex = 0;
             }
-
-            EndWait(DataGrid1, DataGridPagos, DataGridPagoTotal, DataGridTotal);
-            Mouse.OverrideCursor = null;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
+            finally
+            {
+                EndWait(DataGrid1, DataGridPagos, DataGridPagoTotal, DataGridTotal);
+                Mouse.OverrideCursor = null;
+            }
         }
 
         protected override void IrAlumno(DataGrid mDataGrid, string TabNombre)
