@@ -255,13 +255,16 @@ namespace VelneMex.Chat
                 if ((bool)Row["Chat"])
                 {
                     // After 3 s on screen the user's unread flag is cleared locally and the icons
-                    // are rebuilt. This runs on a System.Timers thread, not the UI thread.
+                    // are rebuilt on the UI thread, since the timer fires on a System.Timers thread.
                     TimerLeido = new Timer() { Interval = 3000 };
                     TimerLeido.Elapsed += (a, b) =>
                     {
                         TimerLeido.Stop();
-                        Row["Chat"] = false;
-                        Iconos(Row.DataView.Table);
+                        Dispatcher.Invoke(() =>
+                        {
+                            Row["Chat"] = false;
+                            Iconos(Row.DataView.Table);
+                        });
                         TimerLeido.Dispose();
                         TimerLeido = null;
                     };
