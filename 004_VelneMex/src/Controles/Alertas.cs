@@ -118,6 +118,8 @@ namespace VelneMex.Controles
         {
             lock (LockerToast)
             {
+                if (Traducir)
+                    Mensaje = ParamMensaje(Mensaje, Traducir);
                 // Each toast is scheduled at least 5000 ms after the previously scheduled one, and
                 // never sooner than 100 ms from now. Example: previous toast scheduled at 12.0 s,
                 // new call at 13.0 s: it waits 4000 ms and shows at 17.0 s.
@@ -413,6 +415,8 @@ namespace VelneMex.Controles
             {
                 if (SoporteOtroHilo)
                 {
+                    if (Application.Current.Dispatcher.CheckAccess())
+                        return await Pregunta(Mensaje, TipoPregunta, Titulo, Animacion, false, false);
                     // The question is re-asked on the dispatcher, and this thread polls every 100
                     // ms until it has been answered.
                     var Respuesta = MessageDialogResult.Affirmative;
