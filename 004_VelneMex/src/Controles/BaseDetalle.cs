@@ -178,7 +178,7 @@ public partial class BaseDetalle : Base
                 {
                     DataContext = dsBase.Tables[0].DefaultView[0];
                 }
-                if (DataContext == null)
+                if (DataContext == null || DrBase == null)
                 {
                     SinSeleccion();
                     return;
