@@ -206,10 +206,11 @@ namespace VelneMex.Controles
                     if (IrAlumnosTabNombre != string.Empty)
                     {
                         Botonera.AddBoton("Ficha del|alumno", PackIconModernKind.SocialPerson, IrAlumno_Click);
-                        // The double-click handler is attached each time the toolbar is rebuilt,
-                        // so repeated reloads add further subscriptions to the same grid.
+                        // The double-click handler is detached and attached again each time the toolbar
+                        // is rebuilt, so the grid keeps a single subscription.
                         if (mGDataGrid != null)
                         {
+                            mGDataGrid.MouseDoubleClick -= IrAlumno_MouseDoubleClick;
                             mGDataGrid.MouseDoubleClick += IrAlumno_MouseDoubleClick;
                         }
                     }
