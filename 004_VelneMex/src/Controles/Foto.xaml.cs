@@ -38,6 +38,10 @@ namespace VelneMex.Controles
         private void Foto_Loaded(object sender, RoutedEventArgs e)
         {
             // The placeholder depends on EsLogo, so EsLogo must be set before the control loads.
+            if (Cargada)
+            {
+                return;
+            }
             if (!EsLogo)
             {
                 Uri uriSource = new Uri(@"pack://application:,,,/VelneMex;component/Assets/Photos/FotoCarnet.jpg");
