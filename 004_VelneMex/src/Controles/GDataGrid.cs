@@ -141,8 +141,9 @@ namespace VelneMex.Controles
                 }
             }
 
-            // If no visible column has a variable size the total is zero, so the proportion is
-            // infinite or NaN; the loop below then writes every variable width from it.
+            // If no visible column has a variable size the total is zero, so there is nothing to
+            // share and the variable widths are left as they are.
+            if (totalNonFixedWidth == 0) return;
             double proporcion = remainingWidth / totalNonFixedWidth;
             // Unlike the first pass, hidden columns are not skipped here, so they still receive a
             // proportional width.
