@@ -176,9 +176,8 @@ namespace VelneMex.Controles
                         // "08001".
                         ComboCodPos.Text = CodPos.ToString().PadLeft(5, '0');
                         ComboProvincia.SelectedValue = CodPro;
-                        // Uses CodPosEnEntrada, which still holds the text as typed rather than
-                        // the padded code.
-                        ComboUtils.CargaCombo(ComboMunicipio, await DbCore.getComboMunicipios(CodPosEnEntrada), true, true);
+                        // Uses the padded five-digit code rather than the text as typed.
+                        ComboUtils.CargaCombo(ComboMunicipio, await DbCore.getComboMunicipios(CodPos.ToString().PadLeft(5, '0')), true, true);
                         ComboMunicipio.SelectedValue = dt.Rows[0]["Value"];
                         // Only towns whose municipality Value matches the first row's are listed.
                         ComboUtils.CargaComboTexto(ComboPoblacion, dt, "PobNombre", "Value = '" + dt.Rows[0]["Value"]?.ToString() + "'");
