@@ -79,11 +79,11 @@ namespace VelneMex.Controles
             dr[2] = string.Empty;
 
 
-            // The order is the last table row's order plus one, e.g. 4 gives 5. An empty table or
+            // The order is the highest order in the table plus one, e.g. 4 gives 5. An empty table or
             // a non-int value throws and falls back to 1.
             try
             {
-                dr[3] = (int)dt.Rows[dt.Rows.Count - 1][3] + 1;
+                dr[3] = dt.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted).Max(r => (int)r[3]) + 1;
             }
             catch (Exception)
             {
