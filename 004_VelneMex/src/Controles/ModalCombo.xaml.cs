@@ -116,6 +116,7 @@ namespace VelneMex.Controles
             // inactive single row accepts with no selection.
             if (dt.Rows.Count == 1)
             {
+                if (ListRadio.Count == 1) ListRadio[0].IsChecked = true;
                 Aceptar_Click(null, null);
             }
         }
