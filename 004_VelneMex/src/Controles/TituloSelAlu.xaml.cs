@@ -84,9 +84,9 @@ namespace VelneMex.Controles
 
         private async Task CargaTitulo()
         {
-            // The cache is keyed on the global selection, not on CliId, so a different explicit
-            // CliId with the same selection reuses the cached row.
-            if (DbCore.IdSeleccionado != LastId)
+            // The cache is keyed on the effective CliId, so only the same client reuses the
+            // cached row.
+            if (CliId != LastId)
             {
                 // Cleared before the query so a failed or empty lookup leaves DataContext null,
                 // which the Loaded handler treats as no selection.
@@ -97,7 +97,7 @@ namespace VelneMex.Controles
                 {
                     ActualizarCliIdSeleccionado();
                     DataContext = dt.DefaultView[0];
-                    LastId = DbCore.IdSeleccionado;
+                    LastId = CliId;
                     Lastdv = dt.DefaultView;
                 }
             }
