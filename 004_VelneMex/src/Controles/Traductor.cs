@@ -61,11 +61,10 @@ namespace VelneMex.Controles
         }
         public void TraduceControl(Control mControl)
         {
-            // Only string content is translated; the Content.GetType call requires a CheckBox to
-            // have content.
-            if (mControl is CheckBox && ((CheckBox)mControl).Content.GetType() == typeof(string))
+            // Only string content is translated; a CheckBox without content is skipped.
+            if (mControl is CheckBox && ((CheckBox)mControl).Content is string)
                  ((CheckBox)mControl).Content = Base.Traductor.Traduce(((CheckBox)mControl).Content);
-            if (mControl is RadioButton) 
+            if (mControl is RadioButton && ((RadioButton)mControl).Content is string) 
                  ((RadioButton)mControl).Content = Base.Traductor.Traduce(((RadioButton)mControl).Content);
            
 
