@@ -366,9 +366,9 @@ namespace VelneMex.Controles
             if (EventoClick != null)
             {
                 // The button is disabled while the handler runs, and for at least 200 ms from the
-                // click, to swallow repeated clicks. The wait runs inside the click handler, so
-                // the window does not respond during it.
-                mButton.Click += (sender, e) =>
+                // click, to swallow repeated clicks. The wait is awaited, so the window keeps
+                // responding during it.
+                mButton.Click += async (sender, e) =>
                 {
                     // Evitamos la doble pulsación
                     ((Button)sender).IsEnabled = false;
@@ -387,7 +387,7 @@ namespace VelneMex.Controles
                         {
                             // Polls every 50 ms, so the real wait can overshoot 200 ms by up to
                             // about 50 ms.
-                            System.Threading.Thread.Sleep(50);
+                            await System.Threading.Tasks.Task.Delay(50);
                         }
                         // Activamos el control
                         if (sender != null)
@@ -533,9 +533,9 @@ namespace VelneMex.Controles
             // The new name is translated like the one given at creation. It is set whole, without
             // splitting into lines.
             string Traduccion = Base.Traductor.Traduce(nuevoNombre);
-            // The content is checked for a StackPanel holding labels. Otherwise the translated
+            // The parent is checked for a StackPanel holding labels. Otherwise the translated
             // text replaces the whole content, including any icon.
-            StackPanel mStackPanel = boton.Content as StackPanel;
+            StackPanel mStackPanel = boton.Parent as StackPanel;
             if (mStackPanel != null)
             {
                 foreach (object mObject in mStackPanel.Children)
@@ -569,9 +569,9 @@ namespace VelneMex.Controles
 
         private void ScrollViewer_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            // A width difference is taken to mean the buttons overflow. The left arrow handler is
-            // reused to scroll back to the start and show only the right arrow.
-            if (mScrollViewer.ActualWidth != MainPanel.ActualWidth)
+            // An inner panel wider than the viewer is taken to mean the buttons overflow. The left
+            // arrow handler is reused to scroll back to the start and show only the right arrow.
+            if (MainPanel.ActualWidth > mScrollViewer.ActualWidth)
             {
                 // Si hay salto de scroll, hay que mostrar las fechas de derecha e izquierda
                 BtnIzq_MouseDown(null, null);
