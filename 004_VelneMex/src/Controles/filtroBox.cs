@@ -337,11 +337,11 @@ namespace VelneMex.Controles
                     {
                         // A check box always contributes "Si" or "No", so it always appears in the
                         // summary, even when unchecked.
-                        if (mCheckBox.Content.GetType() == typeof(string))
+                        if (mCheckBox.Content is string)
                         {
                             Resultado += _AddFiltroTexto(mCheckBox.Content.ToString(), mCheckBox.IsChecked == true ? "Si" : "No");
                         }
-                        else if (mCheckBox.Tag.GetType() == typeof(string))
+                        else if (mCheckBox.Tag is string)
                         {
                             Resultado += _AddFiltroTexto(mCheckBox.Tag.ToString(), mCheckBox.IsChecked == true ? "Si" : "No");
                         }
