@@ -267,18 +267,18 @@ namespace VelneMex.DGT
                                     EventoProgreso.Invoke(progres, null);
                                 }
                             }
+                        }
 
-                            //Actualizar BBDD Peticiones de Cita.
-                            foreach (var f in CitPetIdList)
-                            {
-                                DbCore.setCampo("CitasPeticion", f, "CitPetFechaUpdate", Ahora.Now);
-                                NombreTablas.Add("CitasPeticion");
-                            }
+                        //Actualizar BBDD Peticiones de Cita.
+                        foreach (var f in CitPetIdList)
+                        {
+                            DbCore.setCampo("CitasPeticion", f, "CitPetFechaUpdate", Ahora.Now);
+                            NombreTablas.Add("CitasPeticion");
+                        }
 
-                            if (iCitasPeticion > 0)
-                            {
-                                NombreTablas.Add("Citas");
-                            }
+                        if (iCitasPeticion > 0)
+                        {
+                            NombreTablas.Add("Citas");
                         }
                     }
                     catch
@@ -436,7 +436,7 @@ namespace VelneMex.DGT
                         foreach (DataRow item in dtRelCliCheck.Rows)
                         {
                             //Modificación del 08/09/2017 para luego eliminar los cargos.
-                            HayCargos = DbCore.SetRelacion_Cargos(item, dtRelacion.Rows[0],
+                            HayCargos |= DbCore.SetRelacion_Cargos(item, dtRelacion.Rows[0],
                                 DbCore.SecSaldAut, (Guid)item["_CliSecId"], (Guid)item["ReCUsuId"]);
                         }
 
