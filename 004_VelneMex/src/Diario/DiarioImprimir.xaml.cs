@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 
@@ -120,7 +121,7 @@ namespace VelneMex.Diario
 
                 // The single-day pass gives FechaIni equal to FechaFin, so it yields the
                 // ClasesConVacios table.
-                PonHorariosVacios(Dat, PrfIds, VihIdsu, Fecha, Fecha);
+                await PonHorariosVacios(Dat, PrfIds, VihIdsu, Fecha, Fecha);
 
                 int DiaSemana = (int)Fecha.DayOfWeek;
                 // Sunday comes back as 0, so it is moved to 7 to make the week run Monday (1) to
@@ -138,7 +139,7 @@ namespace VelneMex.Diario
                 dsImprimir.Tables.Add(Dat);
 
                 // The week pass yields ClasesConVaciosWeek.
-                PonHorariosVacios(Dat, PrfIds, VihIdsu, FechaIni, FechaFin);
+                await PonHorariosVacios(Dat, PrfIds, VihIdsu, FechaIni, FechaFin);
 
                 if (OwnerKeyPrf)
                     Dat = await DbCore.DiarioProfesores(PrfIds);
@@ -167,7 +168,7 @@ namespace VelneMex.Diario
         /// vehicle (from fixed slots). It stores the result in dsImprimir under a name that depends
         /// on the range.
         /// </summary>
-        private async void PonHorariosVacios(DataTable dt, List<Guid> PrfIds, List<Guid> VihIds, DateTime FechaIni, DateTime FechaFin)
+        private async Task PonHorariosVacios(DataTable dt, List<Guid> PrfIds, List<Guid> VihIds, DateTime FechaIni, DateTime FechaFin)
         {
             DataTable DatHorarios = await DbCore.Horarios(PrfIds, FechaIni, FechaFin);
 
@@ -257,14 +258,15 @@ namespace VelneMex.Diario
                             {
                                 DataRow[] drsAntes = dt.Select("ClaPrfUsuId = '" + PrfId + "' and ClaFecha < '" + fechacompleta + "' and ClaFecha >= '" + Dia.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) + " 00:00:00' and ClaFecha <= '" + Dia.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) + " 23:59:59'", "ClaFecha");
                                 DataRow[] drsDespues = dt.Select("ClaPrfUsuId = '" + PrfId + "' and ClaFecha > '" + fechacompleta + "' and ClaFecha < '" + Convert.ToDateTime(fechacompleta).AddMinutes(MinHoras) + "' and ClaFecha >= '" + Dia.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) + " 00:00:00' and ClaFecha <= '" + Dia.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) + " 23:59:59'", "ClaFecha");
+                                if (drsDespues.Length != 0)
+                                    continue;
                                 if (drsAntes.Length != 0)
                                 {
                                     string hora2 = ((DateTime)drsAntes[drsAntes.Length - 1]["ClaFecha"]).ToString("HH:mm");
                                     // If an earlier lesson that day starts at 7:00 and lasts 30
                                     // minutes, it ends at 7:30. That is not past a 7:30 slot, so
                                     // the slot is kept. A lesson that starts inside the slot also
-                                    // drops it, but that test runs only when an earlier lesson
-                                    // exists that day.
+                                    // drops it.
                                     if (HoraToMinutos(hora2) + (int)drsAntes[drsAntes.Length - 1]["ClaMinutos"] > IdHorario//7:00+30<=7:30
                                         || drsDespues.Length != 0)
                                         continue;
@@ -494,7 +496,6 @@ namespace VelneMex.Diario
         {
             if (Fecha != selFecha)
             {
-                Aceptar_Click(sender, null);
                 Aceptar_Click(sender, null);
             }
             else
