@@ -88,7 +88,7 @@ namespace VelneMex.Diario
         private void ComboPermiso_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // The tariff list needs both a type and a permission; without either it is cleared.
-            if (ComboTipo.SelectedItem != null && ComboPermiso.SelectedItem != null)
+            if (ComboTipo.SelectedValue != null && ComboPermiso.SelectedValue != null)
                 ComboUtils.CargaComboAsync(ComboTarifa, DbCore.getComboTarifas(true, false, (Guid)ComboPermiso.SelectedValue, (Guid)ComboTipo.SelectedValue), null, true, null, true);
             else
                 ComboTarifa.ItemsSource = null;
