@@ -152,6 +152,7 @@ namespace VelneMex.Dnis
 
 
             var Resultado = new List<IntPoint>[GrifosObjetivo.Count];
+            Bitmap Bmp = null, BmpGris = null, BmpResultado = null, tmp = null;
 
 
             try
@@ -159,7 +160,7 @@ namespace VelneMex.Dnis
                 double Reduccion = 1;
 
 
-                Bitmap Bmp = BmpEntrada;
+                Bmp = BmpEntrada;
 
                 // Document images wider than 1920 px are searched at reduced size. For example,
                 // 3840 px gives Reduccion = 2, and the corners are scaled back by 2 before they
@@ -172,8 +173,8 @@ namespace VelneMex.Dnis
                 }
 
                 //convertimos la imagen en una mascara de ocachos para detectar donde están los grifos
-                Bitmap BmpGris = Grayscale.CommonAlgorithms.BT709.Apply(Bmp);
-                Bitmap BmpResultado = new DifferenceEdgeDetector().Apply(BmpGris);
+                BmpGris = Grayscale.CommonAlgorithms.BT709.Apply(Bmp);
+                BmpResultado = new DifferenceEdgeDetector().Apply(BmpGris);
                 // The threshold of 40 and the 28 px minimum blob size discard weak edges and small
                 // shapes before shape checking.
                 new AForge.Imaging.Filters.Threshold(40).ApplyInPlace(BmpResultado);
@@ -188,7 +189,7 @@ namespace VelneMex.Dnis
                 blobCounter.ProcessImage(BmpResultado);
                 Blob[] blobs = blobCounter.GetObjectsInformation();
 
-                Bitmap tmp = AForge.Imaging.Image.Clone(Bmp);
+                tmp = AForge.Imaging.Image.Clone(Bmp);
 
 
                 // lock image
@@ -208,6 +209,9 @@ namespace VelneMex.Dnis
                 List<List<IntPoint>> quadrilateral = new List<List<IntPoint>>();
 
                 SimpleShapeChecker shapeChecker = new SimpleShapeChecker();
+
+                try
+                {
 
                 for (int i = 0, n = blobs.Length; i < n; i++)
                 {
@@ -271,8 +275,12 @@ namespace VelneMex.Dnis
 
 
 
-                tmp.UnlockBits(tmpData);
-                BmpGris.UnlockBits(bitmapData);
+                }
+                finally
+                {
+                    tmp.UnlockBits(tmpData);
+                    BmpGris.UnlockBits(bitmapData);
+                }
 
                 int SequenceNumber = 1;
 
@@ -292,6 +300,8 @@ namespace VelneMex.Dnis
                     SquareBinaryGlyphRecognizer oGr = new SquareBinaryGlyphRecognizer(GlyphSize);
 
                     bool[,] bmpip = oGr.Recognize(BmpThreshold, new Rectangle(0, 0, 250, 250));
+                    bmp_qt.Dispose();
+                    BmpThreshold.Dispose();
 
                     // Candidates whose grid is read with low confidence are ignored. If the same
                     // marker matches more than once, the later match overwrites the earlier one.
@@ -345,6 +355,13 @@ namespace VelneMex.Dnis
 
             }catch
             {
+            }
+            finally
+            {
+                if (Bmp != null && Bmp != BmpEntrada) Bmp.Dispose();
+                if (BmpGris != null) BmpGris.Dispose();
+                if (BmpResultado != null) BmpResultado.Dispose();
+                if (tmp != null) tmp.Dispose();
             }
             return null;
         }
