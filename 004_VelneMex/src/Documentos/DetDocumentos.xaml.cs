@@ -232,13 +232,8 @@ namespace VelneMex.Documentos
                 {
                     if (await Alertas.Pregunta("El nombre de fichero ya existe en documentos\n¿Desea sobrescribirlo?") == MahApps.Metro.Controls.Dialogs.MessageDialogResult.Affirmative)
                     {
-                        // The existence check is repeated because the file may have been removed
-                        // while the question was shown.
-                        if (File.Exists(Destino))
-                        {
-                            File.Delete(Destino);
-                        }
-
+                        // The existing file is replaced by the copy below, only once the source
+                        // has been checked.
                     }
                     else
                     {
@@ -254,7 +249,10 @@ namespace VelneMex.Documentos
                         await Alertas.Aviso("El fichero: " + dlg.FileName + " esta abierto por otra aplicación.\nDebe cerrarlo previamente para poder continuar.\n");
                         return;
                     }
-                    File.Copy(dlg.FileName, Destino);
+                    if (!string.Equals(Path.GetFullPath(dlg.FileName), Path.GetFullPath(Destino), StringComparison.OrdinalIgnoreCase))
+                    {
+                        File.Copy(dlg.FileName, Destino, true);
+                    }
 
                     //Enviamos fichero al FileServer
                     string fileName = Path.GetFileName(dlg.FileName);
@@ -1023,11 +1021,12 @@ namespace VelneMex.Documentos
             // not from data.
             byte[] data = new byte[memory.Length];
             memory.Read(data, 0, Convert.ToInt32(memory.Length));
+            memory.Position = 0;
 
             BitmapImage bitmapImage = new BitmapImage();
             bitmapImage.BeginInit();
-            // The stream is not rewound after the Read above, so the BitmapImage decodes from
-            // wherever the read left the position.
+            // The stream is rewound after the Read above, so the BitmapImage decodes from the
+            // start.
             bitmapImage.StreamSource = memory;
             bitmapImage.EndInit();
             
