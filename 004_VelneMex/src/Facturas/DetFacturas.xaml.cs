@@ -1023,7 +1023,7 @@ namespace VelneMex.Facturas
                 return false;
             }
             // The flag is set before CommitEdit so that committing the pending cell edit does not
-            // recalculate the totals. The flag is not cleared again in this method.
+            // recalculate the totals. The flag is cleared again once the base save has run.
             In_DetFacturas_RowChanged = true;
             DataGrid1.CommitEdit();
             // AcceptChanges on both tables clears the extra display columns from the pending
@@ -1051,6 +1051,7 @@ namespace VelneMex.Facturas
             dr["FraFrSId"] = DrBase["FraFrSId"];
             dr["FraFecha"] = DrBase["FraFecha"];
             var resu = base.GrabaDatos();
+            In_DetFacturas_RowChanged = false;
             if (resu)
             {
                 // Receipts and expense invoices have no draft step. When they are new, they are
