@@ -130,7 +130,7 @@ namespace VelneMex.Facturas
 			}
 			else
 			{
-				if (this.DrTCode != DireccionTipos.Agenda)
+				if (this.DrTCode != DireccionTipos.Agenda && base.DrBase["DirConta"].ToString().Length >= 3)
 				{
 					base.DrBase["DirConta"] = base.DrBase["DirConta"].ToString().Remove(0, 3);
 				}
