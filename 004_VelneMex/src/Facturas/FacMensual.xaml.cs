@@ -279,6 +279,7 @@ namespace VelneMex.Facturas
 
             DataRow dr = Filtro.drFiltro;
 
+            if (Fun.IsNull(dr["SecId"]) || Fun.IsNull(dr["FrSId"]) || Fun.IsNull(dr["Desde"]) || Fun.IsNull(dr["Hasta"])) { return; }
             DateTime Desde = (DateTime)dr["Desde"];
             // With "SoloNuevos" set, the range starts at the latest monthly invoice date for this
             // series and section instead of the picked date; if that lookup returns
