@@ -107,7 +107,7 @@ namespace VelneMex.Facturas
 		{
             // Ha dado error al detectar el click de un usuario dado de baja estando en la ventana
             // con lo que el control se encuentra en NULL
-            if (Filtro == null || Filtro.dtFiltro == null) return;
+            if (Filtro == null || Filtro.dtFiltro == null || TextBoxAno.Value == null) return;
 
             Mouse.OverrideCursor = Cursors.Wait;
             // Grids are marked as waiting before the await, and EndWait restores them once all
