@@ -318,13 +318,14 @@ namespace VelneMex.Facturas
 
         private async void Impresion_Masivo_Click(object sender, RoutedEventArgs e)
         {
-            // Here Tabla is changed and never put back to "FraCab", so actions run after a bulk
-            // print see the readable name.
+            // Here Tabla is changed to the readable name only for the message and put back to
+            // "FraCab" right after, so later actions see the real table name.
             Tabla = TabFacturas.TipoFactura.ToString() + " " + (TabFacturas.EsIngresos ? "ingresos" : "gastos");
             if(dtFra == null || dtFra.Rows.Count == 0)
             {
-                Alertas.Toast("No existe " + Tabla + " con el filtro actual.", ToastTipos.Warning); return;
+                Alertas.Toast("No existe " + Tabla + " con el filtro actual.", ToastTipos.Warning); Tabla = "FraCab"; return;
             }
+            Tabla = "FraCab";
             var ids = new StringBuilder();
             // Builds a comma separated list of the FraId values of every row in the current
             // result, not just the selected one, so the bulk print covers the whole filter.
