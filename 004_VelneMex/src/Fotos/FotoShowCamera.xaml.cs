@@ -160,11 +160,14 @@ namespace VelneMex.Fotos
             }
 
             this.ListBoxCamaras.SelectedIndex = this.nCamera;
-            Base.LanzaEnOtroHilo(
-                            (b, c) =>
-                            {
-                                this.InitCamera();
-                            });
+            if (this.LoaclWebCamsCollection.Count > 0)
+            {
+                Base.LanzaEnOtroHilo(
+                                (b, c) =>
+                                {
+                                    this.InitCamera();
+                                });
+            }
 
             this.ListBoxCamaras.SelectionChanged += this.ListBoxCamaras_SelectionChanged;
         }
@@ -229,8 +232,11 @@ namespace VelneMex.Fotos
             false,
             (b, c) =>
             {
-                NewFrameEventArgs mArgs = new NewFrameEventArgs(((Bitmap)mFrame.Bytes2Image()));
-                this.Cam_NewFrame(this, mArgs);
+                using (Bitmap mBmpFrame = (Bitmap)mFrame.Bytes2Image())
+                {
+                    NewFrameEventArgs mArgs = new NewFrameEventArgs(mBmpFrame);
+                    this.Cam_NewFrame(this, mArgs);
+                }
             });
         }
 
@@ -251,6 +257,7 @@ namespace VelneMex.Fotos
                 lock (this.BloqueoLastBmp)
                 {
                     //guarda el ultimo bitmap
+                    this.LastBmp?.Dispose();
                     this.LastBmp = (Bitmap)eventArgs.Frame.Clone();
                 }
 
@@ -324,6 +331,13 @@ namespace VelneMex.Fotos
         {
             if (this.Cerrando)
             {
+                // While the window is still open the search is rescheduled, so it resumes once
+                // the flag is cleared.
+                if (Current == this)
+                {
+                    this.RepiteBuscaGrifos();
+                }
+
                 return;
             }
 
@@ -812,6 +826,7 @@ namespace VelneMex.Fotos
             {
                 if (EsquinasGrifos.Length != 2)
                 {
+                    Bmp.UnlockBits(bmp);
                     return;
                 }
 
@@ -826,6 +841,7 @@ namespace VelneMex.Fotos
             {
                 if (EsquinasGrifos.Length != 4)
                 {
+                    Bmp.UnlockBits(bmp);
                     return;
                 }
 
@@ -897,6 +913,11 @@ namespace VelneMex.Fotos
         private void ImageCamera_MouseMove(object sender, MouseEventArgs e)
         {
             this.RatonEnFoto = true;
+            if (this.ImageCamera.Source == null)
+            {
+                return;
+            }
+
             // Converts a mouse position in control units to frame pixels. For example, if a 1280
             // px frame is shown 640 wide, the scale is 0.5, so X = 100 becomes 200.
             double ConversionResolucion = this.ImageCamera.ActualWidth / this.ImageCamera.Source.Width;
