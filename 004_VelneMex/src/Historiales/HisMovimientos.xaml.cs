@@ -194,12 +194,12 @@ namespace VelneMex.Historiales
 
          var dt = await DbCore.HisMovimientos((DateTime)drFiltro["Desde"], (DateTime)drFiltro["Hasta"], drFiltro["PerId"], drFiltro["ConId"], drFiltro["SecId"],
                                                  drFiltro["TipId"], drFiltro["TarId"], drFiltro["GruId"], drFiltro["ZonId"], EEs, drFiltro["UsuId"], (int)TipoOrden);
-         // An empty result clears the grids but returns without EndWait, unlike the other early
-         // exits.
+         // An empty result clears the grids and ends the wait, like the other early exits.
          if (dt.Rows.Count == 0) {
             DataGrid1.DataContext = null;
             DataGridResumen.DataContext = null;
             DataGridTotal.DataContext = null;
+            EndWait(DataGrid1, DataGridResumen, DataGridTotal);
             return;
          }
 
