@@ -204,7 +204,7 @@ namespace VelneMex.Historiales
                     ComboSeccionRel.Visibility = Visibility.Visible;
                 }
                 //Deternimos el tipo de reservas para habilitar o no filtro expediente
-                if (EsDGT)
+                if ((int)drv["ReTReRCode"] >= 1 && (int)drv["ReTReRCode"] <= 3)
                 {
                     ComboUtils.CargaComboAsync(ComboExpediente, DbCore.getComboRelacionTExp(), null, true, null, true);
                     Filter1.Visibility = Visibility.Visible;
@@ -319,6 +319,7 @@ namespace VelneMex.Historiales
                 DataGrid1.DataContext = null;
                 DataGridResumen.DataContext = null;
                 DataGridTotal.DataContext = null;
+                LastBuscar_Click = string.Empty;
                 await VisibilidadColumnasAsync();
                 return;
             }              
