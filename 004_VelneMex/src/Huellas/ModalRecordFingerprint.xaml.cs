@@ -50,7 +50,10 @@ namespace VelneMex.Huellas
 
             // If Init returned -1 or threw, no modal is shown and the caller gets false.
             if (!c1.InitializeReader)
+            {
+                c1.m_DigitalClockTimer.Stop();
                 return false;
+            }
 
             var mModal = new BaseModal();
             bool? op;
@@ -259,6 +262,7 @@ namespace VelneMex.Huellas
         #region DISPOSE
         public void EndEngineZK()
         {
+            m_DigitalClockTimer?.Stop();
             try
             {
                 // The token is cancelled before CloseZK so the capture loop stops before the
