@@ -46,12 +46,14 @@ namespace VelneMex.Impresion
         {
             m_Handle = Handle;
             report = new Report();
-            report.Load(Path.Combine(DirReportes, File));
+            PathFichero = Path.Combine(DirReportes, File);
+            report.Load(PathFichero);
         }
         public BaseFrx(string File)
         {
             report = new Report();
-            report.Load(Path.Combine(DirReportes, File));
+            PathFichero = Path.Combine(DirReportes, File);
+            report.Load(PathFichero);
         }
         public BaseFrx(IntPtr Handle)
         {
@@ -108,9 +110,8 @@ namespace VelneMex.Impresion
                 dtImpresion.Rows.Add(dr.ItemArray);
             }
 
-            // Ordinals are gathered for all names first and then removed from the highest index
-            // down. This only works if the list is ascending, so mixing patterns that produce
-            // out-of-order indexes could remove the wrong column or fail.
+            // Ordinals are gathered for all names first, sorted ascending and then removed from
+            // the highest index down, so earlier removals do not shift the remaining ordinals.
             List<int> deletedIndexes = new List<int>();
 
             foreach (var campo in delCampos)
@@ -133,6 +134,7 @@ namespace VelneMex.Impresion
                 }
             }
 
+            deletedIndexes.Sort();
             for (int i = deletedIndexes.Count - 1; i >= 0; i--)
             {
                 dtImpresion.Columns.RemoveAt(deletedIndexes[i]);
@@ -578,11 +580,13 @@ namespace VelneMex.Impresion
                                         // that would index out of range. Leading zeros are
                                         // stripped from office:value only. For example, "007"
                                         // shows as "007" but stores 7.
-                                        aBorrar[j - 3] = aBorrar[j - 3].Replace("office:value-type=\"string\" calcext:value-type=\"string\"", "office:value-type=\"float\" office:value=\"" + valores[x].TrimStart('0') + "\" calcext:value-type=\"float\"");
+                                        string valorNumero = valores[x].TrimStart('0');
+                                        if (valorNumero == string.Empty) valorNumero = "0";
+                                        aBorrar[j - 3] = aBorrar[j - 3].Replace("office:value-type=\"string\" calcext:value-type=\"string\"", "office:value-type=\"float\" office:value=\"" + valorNumero + "\" calcext:value-type=\"float\"");
                                         // This second replace handles cells that have no calcext
                                         // attribute. After the first replace the string no longer
                                         // matches, so only one of the two applies.
-                                        aBorrar[j - 3] = aBorrar[j - 3].Replace("office:value-type=\"string\"", "office:value-type=\"float\" office:value=\"" + valores[x].TrimStart('0') + "\"");
+                                        aBorrar[j - 3] = aBorrar[j - 3].Replace("office:value-type=\"string\"", "office:value-type=\"float\" office:value=\"" + valorNumero + "\"");
                                     }
                                     else if (DateTime.TryParseExact(valores[x].ToString().Trim(), "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime fechaConvertida))
                                     {
