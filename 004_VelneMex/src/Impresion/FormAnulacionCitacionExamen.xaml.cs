@@ -73,7 +73,7 @@ namespace VelneMex.Impresion
         async Task CargaTablas()
         {
             // Carga el representante si se ha seleccionado...
-            var dtRepresentante = await DbCore.getTable("vistaUsuarios", (Guid)drForm["RepresentanteUsuId"]);
+            var dtRepresentante = await DbCore.getTable("vistaUsuarios", drForm["RepresentanteUsuId"] as Guid? ?? Guid.Empty);
             dtRepresentante.TableName = "UsuRepresentante";
             // The table is removed before it is added again because a DataSet rejects two tables
             // with the same name, and this runs on every row change.
