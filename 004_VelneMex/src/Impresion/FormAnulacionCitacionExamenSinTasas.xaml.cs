@@ -57,7 +57,7 @@ namespace VelneMex.Impresion
 		{
 			// Replacing the table by name keeps exactly one UsuRepresentante table when this
 			// reruns on every row change.
-			var usutab = await DbCore.getTable("vistaUsuarios", (Guid)drForm["RepresentanteUsuId"]);
+			var usutab = await DbCore.getTable("vistaUsuarios", drForm["RepresentanteUsuId"] is Guid usuId ? usuId : Guid.Empty);
 			usutab.TableName = "UsuRepresentante";
 			if (dsForm.Tables.Contains("UsuRepresentante"))
 				dsForm.Tables.Remove("UsuRepresentante");
