@@ -52,7 +52,7 @@ namespace VelneMex.Impresion
                 // The handler is detached while the default instructor is written into the row, so
                 // this default does not trigger a reload of its own.
                 dtForm.RowChanged -= DtForm_RowChanged;
-                drForm["UsuPrfId"] = DbCore.GetUsuIdPractica(DbCore.IdSeleccionado);
+                drForm["UsuPrfId"] = DbCore.GetUsuIdTeorica(DbCore.IdSeleccionado);
                 dtForm.RowChanged += DtForm_RowChanged;
             }
 
@@ -143,6 +143,7 @@ namespace VelneMex.Impresion
     public partial class FormRelacionResumen : BaseForm
     {
         Guid SecId;
+        bool Cargado;
 
         public FormRelacionResumen()
         {
@@ -170,8 +171,9 @@ namespace VelneMex.Impresion
 
             // The summary is fetched again only when the selected section differs from the one
             // last loaded. Otherwise only Total is recomputed below.
-            if (ComboSeccion.SelectedValue == null || SecId != (Guid)ComboSeccion.SelectedValue)
+            if (!Cargado || ComboSeccion.SelectedValue == null || SecId != (Guid)ComboSeccion.SelectedValue)
             {
+                Cargado = true;
                 SecId = Guid.Empty;
                 if (ComboSeccion.SelectedValue != null)
                 {
