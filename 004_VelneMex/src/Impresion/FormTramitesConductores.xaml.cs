@@ -141,7 +141,7 @@ namespace VelneMex.Impresion
                 {
                     // When a data-change checkbox is already set, the reasons stay cleared.
                     // Otherwise Extravío is the default if no reason is chosen yet.
-                    if ((bool)drForm["NombreApellido"] || (bool)drForm["DniNif"] || (bool)drForm["SusSusTraccion"])
+                    if ((bool)drForm["NombreApellido"] || (bool)drForm["DniNif"] || (bool)drForm["Otros"])
                     {
                         drForm["DuExtravio"] = false;
                         drForm["DuDeterioro"] = false;
@@ -180,7 +180,6 @@ namespace VelneMex.Impresion
                 }
                 if (rb.Name == "Sustitucion")
                 {
-                    drForm["SusExtravio"] = true;
                     if (!(bool)drForm["SusExtravio"] && !(bool)drForm["SusDeterioro"] && !(bool)drForm["SusSusTraccion"])
                     {
                         drForm["SusExtravio"] = true;
