@@ -295,7 +295,7 @@ namespace VelneMex.Impresion
                     }
                 }
             }
-            if (DirReporteAux != string.Empty)
+            if (DirReporteAux != string.Empty && Directory.Exists(this.DirReporteAux))
             {
                 foreach (String Fichero in Directory.GetFiles(this.DirReporteAux, "*.frx"))
                 {
@@ -398,7 +398,7 @@ namespace VelneMex.Impresion
                 }
             }
 
-            if (this.EventoCargaDatos != null) this.EventoCargaDatos?.Invoke(this, new System.EventArgs());
+            if (this.EventoCargaDatos != null) await this.EventoCargaDatos.Invoke(this, new System.EventArgs());
 
             Guid CliId = BaseTab.EspecialClientes && BaseTab.CliIdSeleccionado != Guid.Empty
                                     ? BaseTab.CliIdSeleccionado
