@@ -247,8 +247,9 @@ namespace VelneMex.Inicio
             {
                 Base.Alertas.Aviso(Mensaje, null, Animaciones.Si, false, true);
             }
-            // Enabling Aceptar lets the user retry, because Aceptar_Click runs IniciaDescarga
-            // again.
+            // Showing and enabling Aceptar lets the user retry, because Aceptar_Click runs
+            // IniciaDescarga again.
+            BaseModal.BtnAceptar.Visibility = Visibility.Visible;
             BaseModal.BtnAceptar.IsEnabled = true;
         }
 
@@ -264,6 +265,7 @@ namespace VelneMex.Inicio
         #region "Es obligatorio para aplicar ahora"
         public override void Aceptar_Click(object sender, RoutedEventArgs e)
         {
+            BaseModal.BtnAceptar.Visibility = Visibility.Hidden;
             IniciaDescarga();
         }
         public override void Cancelar_Click(object sender, RoutedEventArgs e)
