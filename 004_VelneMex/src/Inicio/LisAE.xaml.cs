@@ -85,9 +85,11 @@ namespace VelneMex.Inicio
             var result = await Base.Alertas.Pregunta("¿Estás seguro que quieres eliminar esta autoescuela?", Controles.Alertas.TiposPregunta.AceptarCancelar, null, Controles.Alertas.Animaciones.Si, true);
             if (result == MahApps.Metro.Controls.Dialogs.MessageDialogResult.Affirmative)
             {
-                // The database deleted is the one named by the third command-line argument, not
-                // the grid selection.
-                await Base.DbCore.BorraBBDDLocal(App.args[2]);
+                // The database deleted is the one selected in the grid.
+                if (DataGrid1.SelectedItem is System.Data.DataRowView Fila)
+                {
+                    await Base.DbCore.BorraBBDDLocal(Fila[0].ToString());
+                }
             }
 
             LisAE_Loaded(null, null);
