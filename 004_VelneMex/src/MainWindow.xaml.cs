@@ -343,9 +343,9 @@ namespace VelneMex
                 }
             }
 
-            // When the update manifest cannot be reached, this returns true, so Inicio treats an
-            // unreachable update URL as an update and stops there, handing over to AutoUpdate.
-            return true;
+            // When the update manifest cannot be reached, this returns false, so Inicio treats an
+            // unreachable update URL as no update and carries on.
+            return false;
         }
 
 
@@ -397,9 +397,9 @@ namespace VelneMex
                 }
             }
 
-            // Same rule as HayActualizacion: an unreachable backup manifest counts as an update,
-            // while a failed AliveAsync above counts as none.
-            return true;
+            // Same rule as HayActualizacion: an unreachable backup manifest counts as no update,
+            // as does a failed AliveAsync above.
+            return false;
         }
 
 
@@ -1644,7 +1644,9 @@ namespace VelneMex
             // rollback al menu principal
             while (NavegacionCount > 0)
             {
+                int nAntes = NavegacionCount;
                 BackNavegacion();
+                if (NavegacionCount == nAntes) break;
             }
         }
 
