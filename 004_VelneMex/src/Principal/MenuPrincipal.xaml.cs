@@ -36,6 +36,7 @@ namespace VelneMex.Principal
         private readonly int TiempoNoticias = 3 * 60 * 60 * 1000; // 3 horas * 60 minutos * 60 segundos * 1000 milisegundos
         private Guid UltNotId = Guid.Empty;
         private bool primeraCarga = true;
+        private bool MensajeSistemaProgramado = false;
 
         // Chat
         public MahApps.Metro.IconPacks.PackIconFontAwesome IconoChatUsuario2;
@@ -536,6 +537,9 @@ namespace VelneMex.Principal
                 DataRow dr = dt.Rows[0];
                 if (dr["AutMsg"] != DBNull.Value && dr["AutMsg"].ToString() != string.Empty)
                 {
+                    if (MensajeSistemaProgramado)
+                        return;
+                    MensajeSistemaProgramado = true;
                     // After the dialog and toast, reschedules itself every two hours, so the
                     // message repeats while it stays set in the database.
                     LanzaEnOtroHilo(1000, async (s, a) =>
@@ -544,6 +548,7 @@ namespace VelneMex.Principal
                         Alertas.Toast(dr["AutMsg"].ToString(), ToastTipos.Warning, false);
                         LanzaEnOtroHilo(new TimeSpan(2, 0, 0), true, (s2, a2) =>
                         {
+                            MensajeSistemaProgramado = false;
                             CargaMensajesSistema();
                         });
                     });
@@ -875,16 +880,13 @@ namespace VelneMex.Principal
         {
             MainWindow.Current.FlyoutHerramientas.IsOpen = false;
 
-            // Launching and polling are delayed 100 ms each so the flyout closes first and the
-            // timer exists before the tool exits.
+            // Launching is delayed 100 ms so the flyout closes first; the polling timer is
+            // created before the tool starts, so it exists before the tool exits.
             LanzaEnOtroHilo(100, false, (s, a) =>
             {
-                RemoteVelneMexAsync();
+                CheckId();
 
-                LanzaEnOtroHilo(100, false, (s2, a2) =>
-                {
-                    CheckId();
-                });
+                RemoteVelneMexAsync();
             });
         }
 
