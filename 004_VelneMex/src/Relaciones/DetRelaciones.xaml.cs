@@ -126,6 +126,12 @@ namespace VelneMex.Relaciones
                         ListBox1.IsEnabled = false;
                     }
                 }
+                else
+                {
+                    FechaIni.IsEnabled = true;
+                    FechaFin.IsEnabled = true;
+                    ListBox1.IsEnabled = true;
+                }
                 LabelList.Content = DepenPrf ? "Profesores" : "Secciones";
                 DataTable f = await DbCore.GetRelacionAgrupaciones(DepenPrf, DbCore.IdSeleccionado);
                 f.TableName = "RelacionAgrupaciones";
@@ -376,9 +382,9 @@ namespace VelneMex.Relaciones
             // group whose start date is exactly RelFechaIni, formatted as dd/MM/yyyy with the
             // invariant culture.
             DataTable dt = DbCore.BusRelacionesNoAsync(BusRelaciones.PTiCode, BusRelaciones.PTiCode == 1 ? BusRelaciones.JptId : (object)DBNull.Value, DBNull.Value, (Guid)DrBase["RelReGId"], ((DateTime)DrBase["RelFechaIni"]).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), ((DateTime)DrBase["RelFechaIni"]).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture));
-            // Only the first returned row is compared; finding the record being edited itself is
+            // Every returned row is compared; finding the record being edited itself is
             // not a clash.
-            if (dt.Rows.Count > 0 && (Guid)dt.Rows[0]["RelId"] != (Guid)DrBase["RelId"])
+            if (HayOtraRelacion(dt, (Guid)DrBase["RelId"]))
             {
                 if (DrBase["RelFechaFin"].IsNullOrDbNull() || string.IsNullOrEmpty(DrBase["RelFechaFin"].ToString()))
                 {
@@ -388,7 +394,7 @@ namespace VelneMex.Relaciones
                 // With a start-date match, the end date must also be free; this searches for the
                 // same start and same end date together.
                 DataTable dt3 = DbCore.BusRelacionesNoAsync(BusRelaciones.PTiCode, BusRelaciones.PTiCode == 1 ? BusRelaciones.JptId : (object)DBNull.Value, DBNull.Value, (Guid)DrBase["RelReGId"], ((DateTime)DrBase["RelFechaIni"]).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), ((DateTime)DrBase["RelFechaIni"]).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), ((DateTime)DrBase["RelFechaFin"]).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), ((DateTime)DrBase["RelFechaFin"]).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture));
-                if (dt3.Rows.Count > 0 && (Guid)dt3.Rows[0]["RelId"] != (Guid)DrBase["RelId"])
+                if (HayOtraRelacion(dt3, (Guid)DrBase["RelId"]))
                 {
                     Alertas.Toast("Revise la fecha de presentación y examen, ya existe examen en esas fechas", ToastTipos.Warning, true, false);
                     return false;
@@ -398,6 +404,18 @@ namespace VelneMex.Relaciones
                 Alertas.Toast("Existen varios exámenes con la fecha de presentación " + ((DateTime)DrBase["RelFechaIni"]).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), ToastTipos.Info, true, false);
             }
             return base.EsTodoValido();
+        }
+
+        private static bool HayOtraRelacion(DataTable dt, Guid relId)
+        {
+            foreach (DataRow r in dt.Rows)
+            {
+                if ((Guid)r["RelId"] != relId)
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         protected override void BtnAceptar_Click(object sender, RoutedEventArgs e)
