@@ -332,6 +332,7 @@ namespace VelneMex.Relaciones
                         {
                             ListBoxFechas.ItemsSource = null;
                             GridDetalle.Visibility = System.Windows.Visibility.Hidden;
+                            LastCargaCabecerasRelId = Guid.Empty;
                         } else ListBoxTipo.SelectedIndex = 0;
 
                         ComboJefatura.Visibility = PTiCode == 1 ? Visibility.Visible: Visibility.Collapsed;
@@ -599,6 +600,7 @@ namespace VelneMex.Relaciones
             {
                 ListBoxFechas.ItemsSource = null;
                 GridDetalle.Visibility = System.Windows.Visibility.Hidden;
+                LastCargaCabecerasRelId = Guid.Empty;
                 return;
             }
 
@@ -849,7 +851,7 @@ namespace VelneMex.Relaciones
             if (LastIndexPrfSec > dtAgru.Rows.Count - 1) LastIndexPrfSec = dtAgru.Rows.Count - 1;
             DataGridPrfSec.SelectedIndex = LastIndexPrfSec;
 
-            Wait(DataGrid1, DataGridPrfSec, Botonera1, Botonera2);
+            EndWait(DataGrid1, DataGridPrfSec, Botonera1, Botonera2);
 
             Mouse.OverrideCursor = null;
         }
