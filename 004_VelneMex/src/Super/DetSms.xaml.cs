@@ -12,7 +12,7 @@ namespace VelneMex.Super
 	public partial class DetSms : BaseDetalle
 	{
 		/// <summary>
-		/// Current SMS balance, read once on the first load.
+		/// Current SMS balance, read on the first load and again whenever a top-up is loaded or created.
 		/// </summary>
 		private int Saldo;
 		private int UnidadesAlInicio;
@@ -41,6 +41,9 @@ namespace VelneMex.Super
 		/// </summary>
 		protected override async Task<bool> NuevosDatos()
 		{
+			this.Saldo = await DbCore.GetSaldoSMS("");
+			this.TextBoxUnidades.IsEnabled = true;
+			this.UnidadesAlInicio = 0;
 			this.dsBase = new DataSet();
 			this.dsBase.Tables.Add(await DbCore.getDetSmsRecarga(DbCore.IdSeleccionado));
 			this.CalculaHash(false);
@@ -68,6 +71,7 @@ namespace VelneMex.Super
 				}
 				return;
 			}
+			this.Saldo = await DbCore.GetSaldoSMS("");
 			// Units can be edited only on the latest top-up, the one whose stored balance equals
 			// the current balance; older top-ups cannot be changed.
 			this.TextBoxUnidades.IsEnabled = (this.Saldo == (int)this.DrBase["SmRSaldo"]);
