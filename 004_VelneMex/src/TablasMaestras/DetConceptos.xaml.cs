@@ -160,10 +160,11 @@ namespace VelneMex.TablasMaestras
             }
             else
             {
-                // On edit, or on a second save of a new row, the prefix shown in the code box is
-                // prepended to the suffix the user edited. Changing the VAT type before saving
-                // therefore changes the stored prefix.
-                dr["ConConta"] = _CodSubcuentaIng.Text + dr["ConConta"].ToString();
+                // On edit, the prefix shown in the code box is prepended to the suffix the user
+                // edited; a nine-character account that already carries its prefix is kept as is.
+                // Changing the VAT type before saving therefore changes the stored prefix.
+                if (dr["ConConta"].ToString().Length != 9)
+                    dr["ConConta"] = _CodSubcuentaIng.Text + dr["ConConta"].ToString();
             }
         }
 
@@ -172,14 +173,15 @@ namespace VelneMex.TablasMaestras
             if (EsNuevo && !ConContaAsignadaGas)
             {
                 ConContaAsignadaGas = true;
-                // Same allocation for the expense account, using the income prefix text and
+                // Same allocation for the expense account, using the expense prefix text and
                 // Conceptos for both maximums. The flag keeps it to one run per new record.
-                dr["ConConta2"] = Fun.ToInt(DbCore.MaxConta("Conceptos", "ConConta2", this._CodSubcuentaIng.Text), 0) >= Fun.ToInt(DbCore.MaxConta("Conceptos", "ConConta2", DbCore.Privilegios.GetConfig("ConContaSup")), 0) ?
-                   DbCore.MaxConta("Conceptos", "ConConta2", _CodSubcuentaIng.Text, 1) : DbCore.MaxConta("Conceptos", "ConConta2", DbCore.Privilegios.GetConfig("ConContaSup"), 1);
+                dr["ConConta2"] = Fun.ToInt(DbCore.MaxConta("Conceptos", "ConConta2", this._CodSubcuentaGas.Text), 0) >= Fun.ToInt(DbCore.MaxConta("Conceptos", "ConConta2", DbCore.Privilegios.GetConfig("ConContaSup")), 0) ?
+                   DbCore.MaxConta("Conceptos", "ConConta2", _CodSubcuentaGas.Text, 1) : DbCore.MaxConta("Conceptos", "ConConta2", DbCore.Privilegios.GetConfig("ConContaSup"), 1);
             }
             else
             {
-                dr["ConConta2"] = _CodSubcuentaGas.Text + dr["ConConta2"].ToString();
+                if (dr["ConConta2"].ToString().Length != 9)
+                    dr["ConConta2"] = _CodSubcuentaGas.Text + dr["ConConta2"].ToString();
             }
         }
 
