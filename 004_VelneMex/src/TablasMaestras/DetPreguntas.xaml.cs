@@ -58,11 +58,12 @@ namespace VelneMex.TablasMaestras
                 dr["PrgNombre"] = Controles.Base.Fun.MaxLength(dr["PrgNombre"], 50);
             }
 
-            // Rows with an empty name are removed before saving instead of being rejected.
+            // Rows with an empty name are rejected before saving.
             DataRow[] rows = dt.Select("PrgNombre = ''");
             for (int i = 0; i < rows.Length; i++)
             {
-                dt.Rows.Remove(rows[i]);
+                Alertas.Toast("La pregunta es obligatoria", ToastTipos.Warning, true, false);
+                return false;
             }
 
             return true;
