@@ -62,11 +62,11 @@ namespace VelneMex.TablasMaestras
 
         protected override bool GrabaDatos()
         {
-            // The base save result is ignored and this always returns true. Personalisation
+            // The base save result is returned to the caller. Personalisation
             // reloads even when the save fails.
-            base.GrabaDatos();
+            bool grabado = base.GrabaDatos();
             MainWindow.Current.CargaPersonalizacion(true);
-            return true;
+            return grabado;
         }
 
         private void MCuadrado_Click(object sender, RoutedEventArgs e)
@@ -100,8 +100,8 @@ namespace VelneMex.TablasMaestras
                 }
                 Tenir.Visibility = Visibility.Visible;
                 MainPanel.Visibility = Visibility.Visible;
-                // If SecAparienciaColor is set but SecTenirFondo is DBNull, this cast throws.
-                Tenir.IsChecked = (bool)DrBase["SecTenirFondo"];
+                // If SecAparienciaColor is set but SecTenirFondo is DBNull, the tint shows unchecked.
+                Tenir.IsChecked = DrBase["SecTenirFondo"] != DBNull.Value && (bool)DrBase["SecTenirFondo"];
             }
 
         }
