@@ -120,6 +120,7 @@ namespace VelneMex.TablasMaestras
                         // actCount keeps only the count returned for the last new line. It is not
                         // a sum over all lines.
                         actCount = DbCore.AddTarifaLineaAlumnosActivos((Guid)row["TaLId"]);
+                        TarifaLineasAdd.Remove((Guid)row["TaLId"]);
                     }
                 }
             }
@@ -397,7 +398,7 @@ namespace VelneMex.TablasMaestras
                             // Acts only on a real user change (dropdown open and a different name)
                             // or on an empty name. This keeps the handler from overwriting an
                             // amount typed by hand when the combo is just rebinding.
-                            if ((cb.IsDropDownOpen && drv["TaLNombre"].ToString() != conNombre) || string.IsNullOrEmpty(conNombre))
+                            if ((cb.IsDropDownOpen && drv["TaLNombre"].ToString() != conNombre) || string.IsNullOrEmpty(drv["TaLNombre"].ToString()))
                             {
                                 EnCambioConcepto = true;
 
