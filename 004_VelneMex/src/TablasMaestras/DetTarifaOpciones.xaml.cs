@@ -87,6 +87,8 @@ namespace VelneMex.TablasMaestras
 
             foreach (DataRow dr in dt.Rows)
             {
+                if (dr.RowState == DataRowState.Deleted)
+                    continue;
                 // Names are cut to 50 characters and contracts to 1024 before saving.
                 dr["TaONombre"] = Controles.Base.Fun.MaxLength(dr["TaONombre"], 50);
                 dr["TaOContrato"] = Controles.Base.Fun.MaxLength(dr["TaOContrato"], 1024);
@@ -97,7 +99,7 @@ namespace VelneMex.TablasMaestras
             DataRow[] rows = dt.Select("TaONombre = ''");
             for (int i = 0; i < rows.Length; i++)
             {
-                dt.Rows.Remove(rows[i]);
+                rows[i].Delete();
             }
 
             return true;
