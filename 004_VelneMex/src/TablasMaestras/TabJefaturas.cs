@@ -14,7 +14,7 @@ namespace VelneMex.TablasMaestras
             // Tabs appear in the order they are added.
             AddBase("Listado", typeof(BusJefaturas));
             AddBase("Detalles", typeof(DetJefaturas));
-            AddBase("Seguimientos", typeof(SegJaqfaturas));
+            AddBase("Seguimientos", typeof(SegJefaturas));
             AddBase("Documentos", typeof(DocJefaturas));
         }
     }

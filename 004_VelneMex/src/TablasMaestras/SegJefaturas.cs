@@ -5,9 +5,9 @@ namespace VelneMex.TablasMaestras
     /// <summary>
     /// Follow-up tab for the "Jefaturas" table.
     /// </summary>
-    class SegJaqfaturas : BaseSeguimiento
+    class SegJefaturas : BaseSeguimiento
     {
-        public SegJaqfaturas() : base()
+        public SegJefaturas() : base()
         {
             DocTabla = "Jefaturas";
         }
