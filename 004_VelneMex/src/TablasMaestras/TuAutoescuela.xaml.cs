@@ -139,8 +139,8 @@ namespace VelneMex.TablasMaestras
 
 
         /// <summary>
-        /// Returns true only when the table changed and was sent to be saved. The table is always
-        /// cleared afterwards, even on failure, so the same edits are never sent twice.
+        /// Returns true only when the table changed and was sent to be saved. The stored hash is always
+        /// refreshed afterwards, even on failure, so the same edits are never sent twice.
         /// </summary>
         private Boolean GrabaDatosPermisosTuAutoescuela()
         {
@@ -163,7 +163,7 @@ namespace VelneMex.TablasMaestras
                 }
                 finally
                 {
-                    dtPermisosTuAutoescuela = null;
+                    HashPermisosTuAutoescuela = DbBase.GetHash(dtPermisosTuAutoescuela);
                 }
             }
             else
