@@ -85,6 +85,12 @@ public partial class OCR
 
                 // The second pass binarizes the stretched, contrast-corrected image: pixels at or
                 // above 128 become white and the rest black.
+                if (Img.PixelFormat != PixelFormat.Format8bppIndexed)
+                {
+                    Bitmap gray = Grayscale.CommonAlgorithms.BT709.Apply(Img);
+                    Img.Dispose();
+                    Img = gray;
+                }
                 new Threshold(128).ApplyInPlace(Img);
                 page = engine.Process(Img);
                 iMRZ = MRZ.Generator(page.GetText());
