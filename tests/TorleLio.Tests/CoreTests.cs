@@ -103,4 +103,15 @@ namespace TorleLio.Tests
             }
         }
     }
+
+    public class CacheTests
+    {
+        [Fact]
+        public void SectionAndUserAreNullUntilLoaded()
+        {
+            var cache = new Cache();
+            Assert.Null(cache.drSeccion);
+            Assert.Null(cache.drUsuario);
+        }
+    }
 }
