@@ -122,5 +122,32 @@ namespace TorleLio.Tests
                 Assert.Equal("10", llamada.Parametros["TaTCode"]);
             }
         }
+
+        [Fact]
+        public void RelationsOfATermReadTheLimitsOfThatTermsGroup()
+        {
+            Guid reTId = Guid.NewGuid();
+            using (var servicio = new FakeSqlWs((op, sql) => InvoicesTests.Tabla(("ReAId", typeof(Guid), Guid.NewGuid()), ("ReALimPrf", typeof(bool), false), ("ReALimPrfAux", typeof(bool), false))))
+            {
+                LessonsTests.Db(servicio).GetRelaciones_EnClientesNoAsync(reTId, Guid.NewGuid());
+
+                Assert.Contains("WHERE RE1.ReTId = '" + reTId + "'", servicio.Llamadas[0].Sql);
+            }
+        }
+
+        [Fact]
+        public void TermsAreChosenByADateThatReadsTheSameInAnyDateFormat()
+        {
+            using (var servicio = new FakeSqlWs((op, sql) => InvoicesTests.Tabla(("ReAId", typeof(Guid), null))))
+            {
+                dbAccess db = LessonsTests.Db(servicio);
+
+                db.GetRelacionesNoAsync(1, DBNull.Value, new DateTime(2026, 3, 13), DBNull.Value, 2);
+                Assert.Contains("T.ReTRevFecha <= '2026-03-13T00:00:00.000'", servicio.Llamadas.Last().Sql);
+
+                db.GetRelacionesProxNoAsync(Guid.NewGuid(), 1, Guid.NewGuid(), new DateTime(2026, 3, 13), Guid.NewGuid(), true, Guid.NewGuid());
+                Assert.Contains("where '2026-03-13T00:00:00.000' between", servicio.Llamadas.Last().Sql);
+            }
+        }
     }
 }
