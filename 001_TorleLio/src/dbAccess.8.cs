@@ -552,7 +552,8 @@ namespace TorleLio
             {
                 using (Dal.IDbAccess dbAccess = Contexto.NuevoDbContexto())
                 {
-                    string stSql = "Select TelId,pRelacion.PRedescripcion, Telefono, Propietario, NotasInternas, pRelacion.PreId from Telefonos inner join ParametrosRelaciones as pRelacion on pRelacion.PreId = Telefonos.PreId";
+                    string stSql = "Select TelId,pRelacion.PRedescripcion, Telefono, Propietario, NotasInternas, pRelacion.PreId from Telefonos inner join ParametrosRelaciones as pRelacion on pRelacion.PreId = Telefonos.PreId WHERE Telefonos.OrigenId = @OrigenId";
+                    dbAccess.AddParam("@OrigenId", TelId);
                     return dbAccess.SqlSelectDT(stSql);
                 }
             });
