@@ -119,5 +119,20 @@ namespace TorleLio.Tests
                 Assert.Contains(" WHERE CarFraId IS NULL AND Cargos.Activo = 1 AND MovSecId = @SecId", servicio.Llamadas.Single().Sql);
             }
         }
+
+        [Fact]
+        public async Task SectionOfTheInvoicesAndPhonesOfTheAddressAreTheOnesAskedFor()
+        {
+            Guid secId = Guid.NewGuid(), dirId = Guid.NewGuid();
+            using (var servicio = new FakeSqlWs((op, sql) => Tabla(("SeSId", typeof(Guid), null))))
+            {
+                dbAccess db = Db(servicio);
+                await db.getSecciones(secId);
+                Assert.Equal(secId.ToString(), servicio.Llamadas.Last().Parametros["SecId"]);
+
+                await db.getTelefonos(dirId);
+                Assert.Equal(dirId.ToString(), servicio.Llamadas.Last().Parametros["OrigenId"]);
+            }
+        }
     }
 }
