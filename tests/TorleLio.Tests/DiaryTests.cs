@@ -148,5 +148,15 @@ namespace TorleLio.Tests
                 Assert.Equal(antes + 1, servicio.Llamadas.Count);
             }
         }
+
+        [Fact]
+        public async Task MainChatLoadsBeforeAnyMessageAsksForANotice()
+        {
+            using (var servicio = new FakeSqlWs((op, sql) => InvoicesTests.Tabla(("ChatIdComun", typeof(int), null))))
+            {
+                var respuesta = await LessonsTests.Db(servicio).getChatPrincipalAsync(20);
+                Assert.Equal(new[] { 0, 0 }, new[] { respuesta.ChatComun, respuesta.ChatUsuario });
+            }
+        }
     }
 }
