@@ -133,6 +133,7 @@ namespace Dal
         public object SqlOneField(string stSql)
         {
             DataTable dt = SqlSelectDT(stSql);
+            if (dt == null) return null;
 
             //La consulta devuelve mas de un registro
             if (dt.Rows.Count > 1)
@@ -248,7 +249,8 @@ namespace Dal
         //Retorna el resultado del select en XML
         public string SqlSelectXml(string stSql)
         {
-            return SqlSelectDS(stSql).GetXml();
+            DataSet ds = SqlSelectDS(stSql);
+            return ds == null ? null : ds.GetXml();
         }
 
         //Actualiza tabla  de campos y de valores previamente agregados (AddParam)
