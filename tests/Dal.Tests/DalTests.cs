@@ -40,6 +40,14 @@ namespace Dal.Tests
         }
 
         [Fact]
+        public void CorrectPassAcceptsPlainTextStoredWithoutCheckSum()
+        {
+            var p = new PassPolicity();
+            p.LoadPolicity("UseCheckSum=false");
+            Assert.True(p.CorrectPass("Secreto1", "Secreto1", null, Guid.NewGuid().ToString()));
+        }
+
+        [Fact]
         public void CheckSumIsTheSaltedMd5InUpperHex()
         {
             Assert.Equal("0CA3A66554DF024106C999874891421D", PassPolicity.GetCheckSum("Secreto1"));
