@@ -104,7 +104,7 @@ namespace VelneMex.Alumnos
             }
             else
             {
-                if (DrBase["CliUsuIdPractica"] != DBNull.Value && ComboPractica.SelectedValue != null)
+                if (ComboPractica.SelectedValue != null)
                 {
                     DrBase["CliUsuIdPractica"] = (Guid)ComboPractica.SelectedValue;
                 }
@@ -121,7 +121,7 @@ namespace VelneMex.Alumnos
 
         private void ComboPractica_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (CheckPractica.IsChecked != true)
+            if (CheckPractica.IsChecked != true && ComboPractica.SelectedValue != null)
                 DrBase["CliUsuIdPractica"] = (Guid)ComboPractica.SelectedValue;
         }
     }
