@@ -337,11 +337,11 @@ namespace VelneMex.Alumnos
                         // syncs accounts and does not replace the cache.
                         if (ddr != null)
                         {
-                            DbCore.LastPTiCode = this.PTiCode;
                             DataTable dtt = await DbCore.BuscarClientes(PTiCode,
                                 ddr["Nombre"].ToString().Replace("'", ""), ddr["Apellido1"].ToString().Replace("'", ""), ddr["Apellido2"].ToString().Replace("'", ""), ddr["Dni"].ToString().Replace("'", ""),
                                 ddr["ComboTipo"], ddr["ComboSeccion"], ddr["ComboPermiso"], ddr["ComboTarifa"], ddr["ComboGrupo"], (int)ddr["ComboActivo"], (int)ddr["ComboTuAuto"], (bool)ddr["Solo50"]);
 
+                            DbCore.LastPTiCode = this.PTiCode;
                             DbCore.dtCacheCliente = dtt;
                         }
                         
