@@ -70,6 +70,7 @@ namespace VelneMex.Alumnos
             {
                 // Any parseable time is normalised to "HH:mm", e.g. "9:5" becomes "09:05";
                 // unparseable or empty text falls back to 09:00.
+                if (string.IsNullOrWhiteSpace(dr["DisHInicio"]?.ToString())) throw new FormatException();
                 DateTime fecDis = DateTime.Parse("01/01/1900 " + dr["DisHInicio"]?.ToString());
                 dr["DisHInicio"]=fecDis.Hour.ToString().PadLeft(2,'0') + ":" + fecDis.Minute.ToString().PadLeft(2, '0');
             }
