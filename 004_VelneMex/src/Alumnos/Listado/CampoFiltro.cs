@@ -233,7 +233,7 @@ namespace VelneMex.Alumnos.Listado
                 if (ComboCampoExamen.SelectedIndex > 0)
                 {
                     LineaC =    ComboCampoExamen.Text.ToLower().Contains("fecha")
-                                ? ComboOperador.SelectedIndex == 0 
+                                ? ComboOperador.SelectedIndex == 0 || DatePicker1.SelectedDate == null || DatePicker2.SelectedDate == null
                                     ? "" 
                                     : " AND " + $"{ComboCampoExamen.SelectedValue.ToString()}" 
                                                 + string.Format(ComboOperador.SelectedValue.ToString(),
