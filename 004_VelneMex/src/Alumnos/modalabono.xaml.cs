@@ -82,7 +82,7 @@ namespace VelneMex.Alumnos {
 				// A row without CarId is treated as a payment: one unit, credited by amount only.
 				EsCargo=false;
 				LabelAbono.Content = Traduce( "Abono de pago" );
-				Importe= Convert.ToDecimal( dr["Pago"].ToString().Replace( '.', ',' ) );
+				Importe= Fun.ToDecimal( dr["Pago"] );
 				Unidades=1;
 				TextBoxUnidades.Visibility = Visibility.Hidden;
 				TextBoxTotal.Visibility = Visibility.Hidden;
