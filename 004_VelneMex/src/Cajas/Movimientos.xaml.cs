@@ -279,8 +279,8 @@ namespace VelneMex.Cajas
                 return;
             }
 
-            // Stored before the query runs, so if the query throws, the same filters are treated
-            // as already searched until the key is cleared.
+            // Stored before the query runs; a query that throws clears it again, so the same
+            // filters can be searched again.
             LastBuscar_Click = readidi;
 
             Mouse.OverrideCursor = Cursors.Wait;
@@ -347,6 +347,7 @@ namespace VelneMex.Cajas
             }
             catch (Exception ex)
             {
+                LastBuscar_Click = string.Empty;
                 MessageBox.Show(ex.Message);
             }
             finally
