@@ -323,16 +323,13 @@ namespace VelneMex.DGT
                                     EventoProgreso(totalPor, null);
                                 }
                             }
-                            // The request timestamp update and the "Citas" notice only happen when
-                            // this second pass has rows; requests collected in the first pass are
-                            // not stamped otherwise.
-                            foreach (Guid iCitCiPetId in CitPetIdList)
-                            {
-                                DbCore.setCampo("CitasPeticion", iCitCiPetId, "CitPetFechaUpdate", Ahora.Now);
-                                NombreTablas.Add("CitasPeticion");
-                            }
-                            if (iCitasPeticion > 0) { NombreTablas.Add("Citas"); }
                         }
+                        foreach (Guid iCitCiPetId in CitPetIdList)
+                        {
+                            DbCore.setCampo("CitasPeticion", iCitCiPetId, "CitPetFechaUpdate", Ahora.Now);
+                            NombreTablas.Add("CitasPeticion");
+                        }
+                        if (iCitasPeticion > 0) { NombreTablas.Add("Citas"); }
                         #endregion
                     }
                     catch
