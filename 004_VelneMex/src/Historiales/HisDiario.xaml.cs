@@ -270,6 +270,7 @@ namespace VelneMex.Historiales
                 this.DataGrid1.DataContext = null;
                 this.DataGridResumen.DataContext = null;
                 this.DataGridTotal.DataContext = null;
+                LastBuscar_Click = string.Empty;
                 VisibilidadColumnas();
                 return;
             }

@@ -158,6 +158,7 @@ namespace VelneMex.Historiales
             DataGrid1.DataContext = null;
             DataGridResumen.DataContext = null;
             DataGridTotal.DataContext = null;
+            LastBuscar_Click = string.Empty;
             EndWait(DataGrid1, DataGridResumen, DataGridTotal);
             return;
          }
