@@ -310,7 +310,7 @@ namespace VelneMex.Historiales
                 this.DataGrid1.DataContext = null;
                 DataGridResumen.DataContext = null;
                 DataGridTotal.DataContext = null;
-                EndWait(DataGrid1);
+                EndWait(DataGrid1, DataGridResumen, DataGridTotal);
                 return;
             }
 
