@@ -44,9 +44,7 @@ namespace VelneMex.Impresion
 
 		private async Task CargaTablas()
 		{
-			// The cast throws if the representative field is DBNull, so it must already have been
-			// set by CargaInicial.
-			var dt = await DbCore.getTable("vistaUsuarios", (Guid)drForm["RepresentanteUsuId"]);
+			var dt = await DbCore.getTable("vistaUsuarios", drForm["RepresentanteUsuId"] as Guid? ?? Guid.Empty);
 			dt.TableName = "UsuRepresentante";
 			if (dsForm.Tables.Contains("UsuRepresentante"))
 				dsForm.Tables.Remove("UsuRepresentante");

@@ -43,9 +43,7 @@ namespace VelneMex.Impresion
 
 		private async Task CargaTablas()
 		{
-			// The representative is always set before this runs, because CargaInicial fills it
-			// first.
-			var dt = await DbCore.getTable("vistaUsuarios", (Guid)drForm["RepresentanteUsuId"]);
+			var dt = await DbCore.getTable("vistaUsuarios", drForm["RepresentanteUsuId"] as Guid? ?? Guid.Empty);
 			dt.TableName = "UsuRepresentante";
 			if (dsForm.Tables.Contains("UsuRepresentante"))
 				dsForm.Tables.Remove("UsuRepresentante");
