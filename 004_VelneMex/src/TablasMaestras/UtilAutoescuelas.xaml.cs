@@ -149,7 +149,9 @@ namespace VelneMex.TablasMaestras
             for (; ; )
             {
                 if (MainWindow.Current.NavegacionCount == 0) break;
+                int nAntes = MainWindow.Current.NavegacionCount;
                 MainWindow.Current.BackNavegacion(false);
+                if (MainWindow.Current.NavegacionCount == nAntes) break;
             }
         }
 
