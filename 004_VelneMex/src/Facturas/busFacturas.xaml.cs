@@ -268,7 +268,7 @@ namespace VelneMex.Facturas
                             {
                                 // Deleting a corrected invoice also deletes the rows that point to
                                 // it through FraIdRect.
-                                DbCore.delRow("Fracab", DbCore.IdSeleccionado, "FraIdRect");
+                                await DbCore.delRow("Fracab", DbCore.IdSeleccionado, "FraIdRect");
 
                                 await AccionBaja();
                                 DbCore.IdSeleccionado = Guid.Empty;
@@ -291,7 +291,7 @@ namespace VelneMex.Facturas
                                 else
                                     DbCore.setCampo("Fracab", (Guid)dr["FraIdRect"], "FraRectificada", false);
                                 DbCore.setCampo("Fracab", (Guid)dr["FraIdRect"], "FraObs", string.Empty);
-                                DbCore.delRow("Fracab", (Guid)dr["FraIdRect"], "FraIdRect");
+                                await DbCore.delRow("Fracab", (Guid)dr["FraIdRect"], "FraIdRect");
 
                                 await AccionBaja();
                                 DbCore.IdSeleccionado = Guid.Empty;
