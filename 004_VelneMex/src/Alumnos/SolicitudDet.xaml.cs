@@ -1350,7 +1350,7 @@ namespace VelneMex.Alumnos
                     dtCodPos = null;
                     TextBoxSolCodigoPostal.Text = CodPos.ToString().PadLeft(5, '0');
                     ComboSolProvincia.SelectedValue = TextBoxSolCodigoPostal.Text.Substring(0, 2);
-                    CargaCombo(ComboSolMunicipio, await DbCore.getComboMunicipios(CodPosEnEntrada));
+                    CargaCombo(ComboSolMunicipio, await DbCore.getComboMunicipios(TextBoxSolCodigoPostal.Text));
                     ComboSolMunicipio.SelectedValue = dt.Rows[0]["Value"];
                     CargaComboTexto(ComboSolPoblacion, dt, "PobNombre", "Value = '" + dt.Rows[0]["Value"] + "'");
                     ComboSolPoblacion.Text = dt.Rows[0]["PobNombre"].ToString();
