@@ -66,7 +66,7 @@ namespace Dal
 
         public System.Data.ConnectionState ConnectionState()
         {
-            if (!ConnectDb.IsRegistered())
+            if (ConnectDb == null || !ConnectDb.IsRegistered())
             {
                 return System.Data.ConnectionState.Closed;
             }
@@ -133,6 +133,7 @@ namespace Dal
         public object SqlOneField(string stSql)
         {
             DataTable dt = SqlSelectDT(stSql);
+            if (dt == null) return null;
 
             //La consulta devuelve mas de un registro
             if (dt.Rows.Count > 1)
@@ -152,8 +153,7 @@ namespace Dal
         {
             try
             {
-                this.SqlOneField("SELECT 1 FROM " + Table);
-                return true;
+                return this.SqlSelectDT("SELECT 1 FROM " + Table) != null;
             }
             catch
             {
@@ -166,8 +166,7 @@ namespace Dal
         {
             try
             {
-                this.SqlOneField("SELECT " + FieldName + " FROM " + Table);
-                return true;
+                return this.SqlSelectDT("SELECT " + FieldName + " FROM " + Table) != null;
             }
             catch
             {
@@ -250,7 +249,8 @@ namespace Dal
         //Retorna el resultado del select en XML
         public string SqlSelectXml(string stSql)
         {
-            return SqlSelectDS(stSql).GetXml();
+            DataSet ds = SqlSelectDS(stSql);
+            return ds == null ? null : ds.GetXml();
         }
 
         //Actualiza tabla  de campos y de valores previamente agregados (AddParam)
@@ -263,9 +263,9 @@ namespace Dal
 
         public int SqlUpdateInsert(string tbName, List<string> tbFields, List<object> tbValues, string tbWhere)
         {
-            int ret = SqlUpdate(tbName, spParamNamesComun, spParamValuesComun, tbWhere);
+            int ret = SqlUpdate(tbName, tbFields, tbValues, tbWhere);
             if (ret != 0) { return ret; }
-            return SqlInsert(tbName, spParamNamesComun, spParamValuesComun);
+            return SqlInsert(tbName, tbFields, tbValues);
         }
 
         public int SqlUpdate(string tbName)
@@ -293,7 +293,7 @@ namespace Dal
                 {
                     stSql = stSql + tbFields[i] + " = " + AddValor(tbValues[i]) + i.ToString() + ", ";
                 }
-                stSql = stSql.Substring(0, stSql.Length - 1);
+                stSql = stSql.Substring(0, stSql.Length - 2);
                 if (tbWhere != string.Empty)
                 {
                     stSql = stSql + " WHERE " + tbWhere;

@@ -279,12 +279,15 @@ namespace VelneMex.Cajas
                 return;
             }
 
-            // Stored before the query runs, so if the query throws, the same filters are treated
-            // as already searched until the key is cleared.
+            // Stored before the query runs; a query that throws clears it again, so the same
+            // filters can be searched again.
             LastBuscar_Click = readidi;
 
             Mouse.OverrideCursor = Cursors.Wait;
             Wait(DataGrid1, DataGridPagos, DataGridPagoTotal, DataGridTotal);
+
+            try
+            {
 
             VisibilidadColumnas();
 
@@ -341,9 +344,17 @@ namespace VelneMex.Cajas
                 DataGridPagoTotal.SelectedIndex = 0;
                 DataGridTotal.SelectedIndex = 0;
             }
-
-            EndWait(DataGrid1, DataGridPagos, DataGridPagoTotal, DataGridTotal);
-            Mouse.OverrideCursor = null;
+            }
+            catch (Exception ex)
+            {
+                LastBuscar_Click = string.Empty;
+                MessageBox.Show(ex.Message);
+            }
+            finally
+            {
+                EndWait(DataGrid1, DataGridPagos, DataGridPagoTotal, DataGridTotal);
+                Mouse.OverrideCursor = null;
+            }
         }
 
         protected override void IrAlumno(DataGrid mDataGrid, string TabNombre)
