@@ -257,7 +257,7 @@ namespace TorleLio
 			internal TValue ajj() { return total; }
 		}
 
-		/// <summary>Agrupación de las líneas por id con su total (37.cs).</summary>
+		/// <summary>Agrupación de las líneas por id con su total (dbAccess.Consultas.InformeExamenYSolicitudAptitud.cs).</summary>
 		private static class LineTotals
 		{
 			internal static Guid hkg(DataRow dr) { return (Guid)dr[SqlTextCatalog.ResolveString(-486804573)]; }
