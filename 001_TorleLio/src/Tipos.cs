@@ -255,9 +255,9 @@ namespace TorleLio
     /// <summary>Políticas de contraseña en uso por la aplicación (el servicio devuelve también este tipo).</summary>
     public partial class PassPolicities
     {
-        public static PassPolicity Usuarios = new PassPolicity();
+        public static PassPolicy Usuarios = new PassPolicy();
 
-        /// <summary>Política de los usuarios (cadena de PassPolicity.LoadPolicity) que envía el servicio.</summary>
+        /// <summary>Política de los usuarios (cadena de PassPolicy.LoadPolicity) que envía el servicio.</summary>
         public string StringUsuarios { get; set; }
 
         /// <summary>
@@ -266,10 +266,10 @@ namespace TorleLio
         /// </summary>
         public static void Inicia()
         {
-            PassPolicities Servidor = BaseWS.WS.getPassPolicity(PassPolicity.GetCheckSum(Usuarios.StringPolicity));
+            PassPolicities Servidor = BaseWS.WS.getPassPolicity(PassPolicy.GetCheckSum(Usuarios.StringPolicity));
             if (!string.IsNullOrEmpty(Servidor?.StringUsuarios))
             {
-                PassPolicity Nueva = new PassPolicity();
+                PassPolicy Nueva = new PassPolicy();
                 Nueva.LoadPolicity(Servidor.StringUsuarios);
                 Usuarios = Nueva;
             }

@@ -347,7 +347,7 @@ namespace TorleLio
 
         #region Usuarios, autoescuela y utilidades
 
-        public PassPolicity PassPolicitiesUsuarios => PassPolicities.Usuarios;
+        public PassPolicy PassPolicitiesUsuarios => PassPolicities.Usuarios;
 
         /// <summary>Licencias de la app contratadas por la autoescuela (servicio).</summary>
         public int LicApp => BaseWS.WS.GetLicApp(BBDD);

@@ -8,12 +8,12 @@ using Xunit;
 
 namespace Dal.Tests
 {
-    public class PassPolicityTests
+    public class PassPolicyTests
     {
         [Fact]
         public void ValidatePassAppliesThePolicyRules()
         {
-            var p = new PassPolicity();
+            var p = new PassPolicy();
             Assert.Equal(string.Empty, p.ValidatePass("Secreto1"));
             string corta = p.ValidatePass("ab");
             Assert.Contains("mínimo de 6", corta);
@@ -26,9 +26,9 @@ namespace Dal.Tests
         [Fact]
         public void CorrectPassLocksAfterTooManyFailures()
         {
-            var p = new PassPolicity();
+            var p = new PassPolicy();
             p.LoadPolicity("FallosPasoEspera=1,TiempoEsperaBase=60");
-            string guardada = PassPolicity.GetCheckSum("Secreto1");
+            string guardada = PassPolicy.GetCheckSum("Secreto1");
             string id = Guid.NewGuid().ToString();
             Assert.True(p.CorrectPass("Secreto1", guardada, null, id));
             Assert.False(p.CorrectPass("Mala1", guardada, null, id));
@@ -42,7 +42,7 @@ namespace Dal.Tests
         [Fact]
         public void CorrectPassAcceptsPlainTextStoredWithoutCheckSum()
         {
-            var p = new PassPolicity();
+            var p = new PassPolicy();
             p.LoadPolicity("UseCheckSum=false");
             Assert.True(p.CorrectPass("Secreto1", "Secreto1", null, Guid.NewGuid().ToString()));
         }
@@ -50,7 +50,7 @@ namespace Dal.Tests
         [Fact]
         public void CheckSumIsTheSaltedMd5InUpperHex()
         {
-            Assert.Equal("0CA3A66554DF024106C999874891421D", PassPolicity.GetCheckSum("Secreto1"));
+            Assert.Equal("0CA3A66554DF024106C999874891421D", PassPolicy.GetCheckSum("Secreto1"));
         }
     }
 

@@ -68,10 +68,10 @@ namespace Dal.Tests
         {
             using (var ws = new FakeSqlWs(Responde))
             {
-                Assert.Equal(string.Empty, new PassPolicity().SetPass(ws.Db, "Usuarios", "UsuPassword", "UsuFechaPass", "WHERE UsuId = 5", "Secreto1", false));
+                Assert.Equal(string.Empty, new PassPolicy().SetPass(ws.Db, "Usuarios", "UsuPassword", "UsuFechaPass", "WHERE UsuId = 5", "Secreto1", false));
                 var update = ws.Llamadas.Last();
                 Assert.Equal("UPDATE Usuarios SET [UsuPassword] = @UsuPassword, [UsuFechaPass] = @UsuFechaPass WHERE UsuId = 5", update.Sql);
-                Assert.Equal(PassPolicity.GetCheckSum("Secreto1"), update.Parametros["UsuPassword"]);
+                Assert.Equal(PassPolicy.GetCheckSum("Secreto1"), update.Parametros["UsuPassword"]);
             }
         }
 

@@ -13,8 +13,8 @@ namespace TorleLio.Tests
         [Fact]
         public void DefaultPasswordShownOpensResetUsers()
         {
-            PassPolicity anterior = PassPolicities.Usuarios;
-            PassPolicities.Usuarios = new PassPolicity();
+            PassPolicy anterior = PassPolicities.Usuarios;
+            PassPolicities.Usuarios = new PassPolicy();
             PassPolicities.Usuarios.LoadPolicity("UseCheckSum=true,CaseSensitive=false,DefaultPass=Inicio1");
             try
             {

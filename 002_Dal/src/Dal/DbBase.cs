@@ -235,7 +235,7 @@ namespace Dal
             return tomados;
         }
 
-        /// <summary>La condición puede traer ya la palabra WHERE (PassPolicity la pasa así).</summary>
+        /// <summary>La condición puede traer ya la palabra WHERE (PassPolicy la pasa así).</summary>
         protected static string ConWhere(string tbWhere)
         {
             return tbWhere.TrimStart().StartsWith("WHERE ", StringComparison.OrdinalIgnoreCase) ? " " + tbWhere : " WHERE " + tbWhere;

@@ -6,7 +6,7 @@ namespace Dal.Password
     /// <summary>
     /// Gestión de las politicas de contraseñas.
     /// </summary>
-  public class PassPolicity
+  public class PassPolicy
   {
 
     private int minChars = 6;
@@ -37,7 +37,7 @@ namespace Dal.Password
     /// <summary>
     /// Constructor.
     /// </summary>
-    public PassPolicity()
+    public PassPolicy()
     {
       Initialize();
     }
@@ -47,7 +47,7 @@ namespace Dal.Password
     /// Constructor de la clase que permite establecer la politica mediante el string correspondiente.
     /// </summary>
     /// <param name="ConfigStringKey">Clave del appsetting que define la política.</param>
-    public PassPolicity(string ConfigStringKey)
+    public PassPolicy(string ConfigStringKey)
     {
       Initialize();
       string ConfigString = System.Configuration.ConfigurationManager.AppSettings[ConfigStringKey].ToString();
