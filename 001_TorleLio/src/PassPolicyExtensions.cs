@@ -2,7 +2,7 @@ using Dal.Password;
 
 namespace TorleLio
 {
-    public static class PassPolicityExtensions
+    public static class PassPolicyExtensions
     {
         /// <summary>
         /// Contraseña por defecto tal cual (sin checksum): la que se enseña al usuario y la que se graba al
