@@ -98,7 +98,7 @@ namespace TorleLio
     public enum TiposAccion { SinDefinir }
 
     /// <summary>El valor indexa dbAccess.syncTableNames (columna de permiso del usuario).</summary>
-    public enum UsuarioTiposAccessos { AccesoPrograma, AccesoWeb, AccesoApp }
+    public enum UsuarioTiposAccesos { AccesoPrograma, AccesoWeb, AccesoApp }
 
     public enum ETarifaCargoNivel { SEMANAS = 1, MESES = 2 }
 

@@ -284,7 +284,7 @@ namespace TorleLio
 
             public string Password;
 
-            public UsuarioTiposAccessos AccessType;
+            public UsuarioTiposAccesos AccessType;
 
             public Guid UserId;
 

@@ -85,7 +85,7 @@ namespace TorleLio
 				Login = Usuario,
 				Password = Password,
 				SkipPassword = AccesoHuella,
-				AccessType = UsuarioTiposAccessos.AccesoPrograma,
+				AccessType = UsuarioTiposAccesos.AccesoPrograma,
 				UserId = SecId,
 				ExpectedUserId = SecIdDefecto
 			};
