@@ -132,7 +132,7 @@ namespace TorleLio
         public static class ClientesTipos
         {
             /// <summary>Códigos de tipo de cliente del tipo de producto, separados por comas.</summary>
-            public static string GetComboClienteTIpos(int PTiCode)
+            public static string GetComboClienteTipos(int PTiCode)
             {
                 return string.Join(",", Lista(ConfigLocal.Read("ConstsAgora", "ClientesTipos" + PTiCode, string.Empty)));
             }

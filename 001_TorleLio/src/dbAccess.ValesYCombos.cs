@@ -985,7 +985,7 @@ namespace TorleLio
 			if (PTiCode > 0)
 			{
 				dbaccess.AddSql("   AND CTiCode " + ConstsAgora.ALMA_DATABASE_FILTRO_ARRAY_GENERAL);
-				dbaccess.FormatSql(ConstsAgora.ClientesTipos.GetComboClienteTIpos(PTiCode));
+				dbaccess.FormatSql(ConstsAgora.ClientesTipos.GetComboClienteTipos(PTiCode));
 			}
 			dbaccess.AddSql(" ORDER BY CTiCode");
 			return await dbaccess.SqlSelectDTAsync();
