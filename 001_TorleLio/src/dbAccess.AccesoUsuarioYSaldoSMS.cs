@@ -66,7 +66,7 @@ namespace TorleLio
             /// </summary>
             public bool Upsert()
             {
-                Dal.IDbAccess dbAccess = this.Owner.bcb(false);
+                Dal.IDbAccess dbAccess = this.Owner.CreaDbAccess(false);
                 if (dbAccess == null)
                 {
                     return false;
@@ -102,7 +102,7 @@ namespace TorleLio
 
             public DataTable SelectRecords()
             {
-                Dal.IDbAccess dbAccess = this.Owner.bcb(false);
+                Dal.IDbAccess dbAccess = this.Owner.CreaDbAccess(false);
                 dbAccess.AddSql(SqlTextCatalog.ResolveString(-486849990));
                 dbAccess.AddSql(SqlTextCatalog.ResolveString(-486849550));
                 dbAccess.AddSql(SqlTextCatalog.ResolveString(-486849555));
@@ -130,7 +130,7 @@ namespace TorleLio
 
             public DataTable SelectCached()
             {
-                Dal.IDbAccess dbAccess = this.Owner.bcb(false);
+                Dal.IDbAccess dbAccess = this.Owner.CreaDbAccess(false);
                 dbAccess.AddSql(SqlTextCatalog.ResolveString(-486868130));
                 dbAccess.AddSql(SqlTextCatalog.ResolveString(-486868429));
                 dbAccess.AddSql(SqlTextCatalog.ResolveString(-486868434));
@@ -297,7 +297,7 @@ namespace TorleLio
             /// </summary>
             public dbAccess.AccesoUsuarioRespuesta ResolveAccess()
             {
-                this.Owner.bcb(false);
+                this.Owner.CreaDbAccess(false);
                 string sql = string.Format(this.Owner.connectionString, this.UserName);
                 Dal.IDbAccess dalLocal;
                 if (this.Owner.EsSqlWS)

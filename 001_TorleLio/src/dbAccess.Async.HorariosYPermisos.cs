@@ -13,7 +13,7 @@ namespace TorleLio
             // Saves are never recorded for super or invisible sessions.
             if (EsSuper || ModoInvisible) { return; }
             if (BBDD == string.Empty) { return; }
-            IDbAccess ia = bcb(false);
+            IDbAccess ia = CreaDbAccess(false);
             if (ia == null) { return; }
             object checksum = ia.SqlOneField("SELECT CheckSum FROM " + BBDDAux + ".dbo.tblClientes WHERE (ID = " + sqlFormatter.ToSql(clienteId) + ")");
             ia.AddParam("@ClienteId", clienteId);
@@ -76,7 +76,7 @@ namespace TorleLio
             {
                 return await Task.Run(async () =>
                 {
-                    Dal.IDbAccess ia = bcb(false);
+                    Dal.IDbAccess ia = CreaDbAccess(false);
                     DataTable dt = ia.GetCacheDataTable("GetPermisos");
                     if (dt == null)
                     {

@@ -196,7 +196,7 @@ namespace TorleLio {
 			public bool IncludeDeleted;
 
 			internal DataTable LoadTable() {
-				Dal.IDbAccess _db = Owner.bcb(false);
+				Dal.IDbAccess _db = Owner.CreaDbAccess(false);
 				_db.AddSql(SqlTextCatalog.ResolveString(-486874937));
 				// Each flag adds its own fragment. When both flags are false, only the fixed
 				// fragments are sent.
@@ -237,7 +237,7 @@ namespace TorleLio {
 			public Guid Id;
 
 			internal DataTable SelectById() {
-				Dal.IDbAccess _db = Owner.bcb(false);
+				Dal.IDbAccess _db = Owner.CreaDbAccess(false);
 				_db.AddSql(SqlTextCatalog.ResolveString(-486849858));
 				_db.AddSql(SqlTextCatalog.ResolveString(-486850547));
 				_db.AddSql(SqlTextCatalog.ResolveString(-486849954));
@@ -255,7 +255,7 @@ namespace TorleLio {
 			public string Filter;
 
 			internal DataTable SelectFiltered() {
-				Dal.IDbAccess _db = Owner.bcb(false);
+				Dal.IDbAccess _db = Owner.CreaDbAccess(false);
 				_db.AddSql(SqlTextCatalog.ResolveString(-486868383));
 				_db.AddSql(SqlTextCatalog.ResolveString(-486868429));
 				_db.AddSql(SqlTextCatalog.ResolveString(-486868434));
@@ -280,7 +280,7 @@ namespace TorleLio {
 			public string Name;
 
 			internal DataTable SearchByName() {
-				Dal.IDbAccess _db = Owner.bcb(false);
+				Dal.IDbAccess _db = Owner.CreaDbAccess(false);
 				_db.AddSql(SqlTextCatalog.ResolveString(-486920733));
 				_db.AddSql(SqlTextCatalog.ResolveString(-486849550));
 				_db.AddSql(SqlTextCatalog.ResolveString(-486849555));

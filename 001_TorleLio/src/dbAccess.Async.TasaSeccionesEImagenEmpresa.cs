@@ -48,7 +48,7 @@ namespace TorleLio
         {
             await Task.Run(() =>
             {
-                IDbAccess dba = bcb(false);
+                IDbAccess dba = CreaDbAccess(false);
                 // Images over 1920 pixels in either dimension are replaced with a shrunk copy
                 // before anything is saved; the loaded Image is disposed before the database work
                 // starts.
@@ -101,7 +101,7 @@ namespace TorleLio
         {
             return await Task.Run(() =>
             {
-                IDbAccess dba = bcb(false);
+                IDbAccess dba = CreaDbAccess(false);
                 dba.AddSql(SqlTextCatalog.ResolveString(-486879321));
                 dba.AddSql(SqlTextCatalog.ResolveString(-486879447));
                 dba.AddSql(SqlTextCatalog.ResolveString(-486883133));
@@ -209,7 +209,7 @@ namespace TorleLio
         {
             return await Task.Run(() =>
             {
-                IDbAccess dba = bcb(false);
+                IDbAccess dba = CreaDbAccess(false);
                 dba.AddSql(SqlTextCatalog.ResolveString(-486852848));
                 dba.FormatSql(new object[] { sqlFormatter.ToSql((object)id) });
                 return dba.SqlSelectDT();
@@ -220,7 +220,7 @@ namespace TorleLio
         {
             return await Task.Run(() =>
             {
-                IDbAccess dba = bcb(false);
+                IDbAccess dba = CreaDbAccess(false);
                 dba.AddSql(SqlTextCatalog.ResolveString(-486896944));
                 dba.AddSql(SqlTextCatalog.ResolveString(-486896987));
                 dba.AddSql(SqlTextCatalog.ResolveString(-486897083));
@@ -264,7 +264,7 @@ namespace TorleLio
         {
             return await Task.Run(() =>
             {
-                IDbAccess dba = bcb(false);
+                IDbAccess dba = CreaDbAccess(false);
                 dba.AddSql(SqlTextCatalog.ResolveString(-486882336));
                 dba.AddSql(SqlTextCatalog.ResolveString(-486869514));
                 // A negative index leaves the query unfiltered.
@@ -279,7 +279,7 @@ namespace TorleLio
         {
             return await Task.Run(() =>
             {
-                IDbAccess dba = bcb(false);
+                IDbAccess dba = CreaDbAccess(false);
                 dba.AddSql(SqlTextCatalog.ResolveString(-486918982));
                 dba.FormatSql(new object[] { sqlFormatter.ToSql((object)firstId), sqlFormatter.ToSql((object)secondId) });
                 object value = dba.SqlOneField();

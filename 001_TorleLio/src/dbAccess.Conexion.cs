@@ -62,7 +62,7 @@ namespace TorleLio
 
         public Dal.IDbAccess GetDbAccess(bool SystemAccess) => CreateDbAccess(SystemAccess);
         public Dal.IDbAccess NewAccess(bool SystemAccess = false) => CreateDbAccess(SystemAccess);
-        public Dal.IDbAccess bcb(bool SystemAccess) => CreateDbAccess(SystemAccess);
+        public Dal.IDbAccess CreaDbAccess(bool SystemAccess) => CreateDbAccess(SystemAccess);
         public Dal.IDbAccess GetAccess(bool SystemAccess) => CreateDbAccess(SystemAccess);
         public Dal.IDbAccess GetConexion(bool SystemAccess = false) => CreateDbAccess(SystemAccess);
         public Dal.IDbAccess Access2(bool SystemAccess) => CreateDbAccess(SystemAccess);

@@ -17,7 +17,7 @@ namespace TorleLio
 
 			internal string GetSingleField()
 			{
-				Dal.IDbAccess dbA = Owner.bcb(false);
+				Dal.IDbAccess dbA = Owner.CreaDbAccess(false);
 				object nom = null;
 				dbA.AddSql(SqlTextCatalog.ResolveString(-486859797));
 				dbA.AddSql(SqlTextCatalog.ResolveString(-486859962));
@@ -49,7 +49,7 @@ namespace TorleLio
 
 			internal DataTable LoadSettings()
 			{
-				Dal.IDbAccess dbA = Owner.bcb(false);
+				Dal.IDbAccess dbA = Owner.CreaDbAccess(false);
 				dbA.AddSql(SqlTextCatalog.ResolveString(-486896153));
 				dbA.AddSql(SqlTextCatalog.ResolveString(-486896208));
 				dbA.AddSql(SqlTextCatalog.ResolveString(-486896304));
@@ -71,7 +71,7 @@ namespace TorleLio
 
 			internal DataTable LoadFiltered()
 			{
-				Dal.IDbAccess dbA = Owner.bcb(false);
+				Dal.IDbAccess dbA = Owner.CreaDbAccess(false);
 				dbA.AddSql(SqlTextCatalog.ResolveString(-486882343));
 				dbA.AddSql(SqlTextCatalog.ResolveString(-486882092));
 				// A negative FilterId means no filter, so every row is returned.
@@ -113,7 +113,7 @@ namespace TorleLio
 			{
 				// The returned handle is not used, because the rows come from the web service
 				// rather than from SQL.
-				Owner.bcb(false);
+				Owner.CreaDbAccess(false);
 				return BaseWS.WS.getBusAutoescuelas(Code, Name, Category, Region, Level, Group, Extra, Title, FromDate, ToDate);
 			}
 		}
@@ -128,7 +128,7 @@ namespace TorleLio
 
 			internal DataTable LoadFilteredByGuid()
 			{
-				Dal.IDbAccess dbA = Owner.bcb(false);
+				Dal.IDbAccess dbA = Owner.CreaDbAccess(false);
 				dbA.AddSql(SqlTextCatalog.ResolveString(-486898931));
 				if (IncludeA)
 					dbA.AddSql(SqlTextCatalog.ResolveString(-486886224));
@@ -157,7 +157,7 @@ namespace TorleLio
 
 			internal int ExecuteByGuid()
 			{
-				Dal.IDbAccess dbA = Owner.bcb(false);
+				Dal.IDbAccess dbA = Owner.CreaDbAccess(false);
 				dbA.AddSql(SqlTextCatalog.ResolveString(-486881436));
 				dbA.AddSql(SqlTextCatalog.ResolveString(-486881530));
 				dbA.AddSql(SqlTextCatalog.ResolveString(-486876934));
@@ -177,7 +177,7 @@ namespace TorleLio
 
 			internal DataTable LoadNamedTable()
 			{
-				Dal.IDbAccess dbA = Owner.bcb(false);
+				Dal.IDbAccess dbA = Owner.CreaDbAccess(false);
 				dbA.AddSql(SqlTextCatalog.ResolveString(-486927273));
 				dbA.AddSql(SqlTextCatalog.ResolveString(-486926863));
 				dbA.AddSql(SqlTextCatalog.ResolveString(-486926872));

@@ -14,7 +14,7 @@ namespace TorleLio
 		{
 			internal void AddRequestParameters()
 			{
-				IDbAccess db = Owner.bcb(false);
+				IDbAccess db = Owner.CreaDbAccess(false);
 				db.AddParam(SqlTextCatalog.ResolveString(-486862225), RequestId);
 				db.AddParam(SqlTextCatalog.ResolveString(-486862309), Id);
 				// Records the local time of the application server, not UTC.
@@ -97,7 +97,7 @@ namespace TorleLio
 
 			internal DataTable LoadCachedTable()
 			{
-				IDbAccess db = Owner.bcb(false);
+				IDbAccess db = Owner.CreaDbAccess(false);
 				db.AddSql(SqlTextCatalog.ResolveString(-486892724));
 				// The optional fragment must sit between the opening fragment and the fixed tail.
 				// The order of AddSql calls is the order of the SQL text.
@@ -121,7 +121,7 @@ namespace TorleLio
 
 			internal string BuildJoinedValues()
 			{
-				IDbAccess db = Owner.bcb(false);
+				IDbAccess db = Owner.CreaDbAccess(false);
 				db.AddSql(SqlTextCatalog.ResolveString(-486878830));
 				db.AddSql(SqlTextCatalog.ResolveString(-486875398));
 				db.AddSql(SqlTextCatalog.ResolveString(-486878795));
@@ -161,7 +161,7 @@ namespace TorleLio
 
 			internal DataSet BuildReportDataSet()
 			{
-				IDbAccess db = Owner.bcb(false);
+				IDbAccess db = Owner.CreaDbAccess(false);
 				string[] amountColumns = new string[]
 				{
 					SqlTextCatalog.ResolveString(-486808450),

@@ -9,7 +9,7 @@ namespace TorleLio
 		{
 			internal DataTable Load()
 			{
-				Dal.IDbAccess db = this.Owner.bcb(false);
+				Dal.IDbAccess db = this.Owner.CreaDbAccess(false);
 				db.AddSql(SqlTextCatalog.ResolveString(-486895188));
 				bool hasDateRange = this.HasDateRange;
 				if (hasDateRange)
@@ -79,7 +79,7 @@ namespace TorleLio
 			public int Level;
 			internal DataTable LoadAll()
 			{
-				Dal.IDbAccess db = this.Owner.bcb(false);
+				Dal.IDbAccess db = this.Owner.CreaDbAccess(false);
 				db.AddSql(SqlTextCatalog.ResolveString(-486816090));
 				db.AddSql(SqlTextCatalog.ResolveString(-486922017));
 				// A negative Level means no level filter; zero and above append the level as a
@@ -102,7 +102,7 @@ namespace TorleLio
 			public DateTime ReadDate;
 			internal DataTable LoadAndMarkRead()
 			{
-				Dal.IDbAccess db = this.Owner.bcb(false);
+				Dal.IDbAccess db = this.Owner.CreaDbAccess(false);
 				db.AddSql(SqlTextCatalog.ResolveString(-486804104));
 				db.FormatSql(new object[]
 				{
@@ -126,7 +126,7 @@ namespace TorleLio
 			public Guid Id;
 			internal DataTable LoadById()
 			{
-				Dal.IDbAccess db = this.Owner.bcb(false);
+				Dal.IDbAccess db = this.Owner.CreaDbAccess(false);
 				db.AddSql(SqlTextCatalog.ResolveString(-486836044));
 				db.FormatSql(new object[]
 				{
@@ -145,7 +145,7 @@ namespace TorleLio
 			public bool IncludeAll;
 			internal DataTable LoadFilteredByType()
 			{
-				Dal.IDbAccess db = this.Owner.bcb(false);
+				Dal.IDbAccess db = this.Owner.CreaDbAccess(false);
 				string filter = SqlTextCatalog.ResolveString(-486894045);
 				// SearchText must not be null here, or Equals throws before any query is built.
 				bool matches = this.SearchText.Equals(SqlTextCatalog.ResolveString(-486894040)) || this.SearchText.Equals(SqlTextCatalog.ResolveString(-486893616));
@@ -212,7 +212,7 @@ namespace TorleLio
 			public string Text;
 			internal DataTable LoadByText()
 			{
-				Dal.IDbAccess db = this.Owner.bcb(false);
+				Dal.IDbAccess db = this.Owner.CreaDbAccess(false);
 				db.AddSql(SqlTextCatalog.ResolveString(-486817315) + this.Owner.sqlFormatter.ToSql(this.Text));
 				return db.SqlSelectDT();
 			}
@@ -224,7 +224,7 @@ namespace TorleLio
 			public Guid SecondId;
 			internal DataTable LoadByIds()
 			{
-				Dal.IDbAccess db = this.Owner.bcb(false);
+				Dal.IDbAccess db = this.Owner.CreaDbAccess(false);
 				string column = SqlTextCatalog.ResolveString(-486837036);
 				db.AddSql(SqlTextCatalog.ResolveString(-486837054));
 				db.AddSql(SqlTextCatalog.ResolveString(-486837057));
@@ -265,7 +265,7 @@ namespace TorleLio
 			public bool SkipTheoretical;
 			internal DataTable LoadRelations()
 			{
-				Dal.IDbAccess db = this.Owner.bcb(false);
+				Dal.IDbAccess db = this.Owner.CreaDbAccess(false);
 				db.AddSql(SqlTextCatalog.ResolveString(-486871864));
 				bool includeExtra = this.IncludeExtra;
 				if (includeExtra)
@@ -291,7 +291,7 @@ namespace TorleLio
 			public Guid Id;
 			internal int ExecuteById()
 			{
-				Dal.IDbAccess db = this.Owner.bcb(false);
+				Dal.IDbAccess db = this.Owner.CreaDbAccess(false);
 				string sql = SqlTextCatalog.ResolveString(-486921508);
 				Guid id = this.Id;
 				// The id is put into the statement as text by Guid.ToString; the return value is

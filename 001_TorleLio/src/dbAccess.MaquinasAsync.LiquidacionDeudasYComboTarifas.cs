@@ -47,7 +47,7 @@ namespace TorleLio
 							{
 								this.innerIndex = 16;
 							}
-							parameter.Owner.bcb(false);
+							parameter.Owner.CreaDbAccess(false);
 							this.clientEnumerator = parameter.PendingIds.GetEnumerator();
 						}
 						try
@@ -275,7 +275,7 @@ namespace TorleLio
 		{
 			internal int ExecuteCount()
 			{
-				IDbAccess dbAccess = this.Owner.bcb(false);
+				IDbAccess dbAccess = this.Owner.CreaDbAccess(false);
 				dbAccess.AddSql(SqlTextCatalog.ResolveString(-486804623));
 				dbAccess.AddSql(SqlTextCatalog.ResolveString(-486804714) + this.Owner.sqlFormatter.ToSql(this.ClientId) + SqlTextCatalog.ResolveString(-486804255) + this.Owner.sqlFormatter.ToSql(this.TariffId));
 				// The scalar is unboxed straight to int. A null, DBNull or non-int result throws.
@@ -293,7 +293,7 @@ namespace TorleLio
 		{
 			internal DataTable Select()
 			{
-				IDbAccess dbAccess = this.Owner.bcb(false);
+				IDbAccess dbAccess = this.Owner.CreaDbAccess(false);
 				string text = SqlTextCatalog.ResolveString(-486838475) + this.Owner.sqlFormatter.GuidToSql(this.ClientId);
 				// A negative Filter means no filter clause is added.
 				if (this.Filter >= 0)
@@ -348,7 +348,7 @@ namespace TorleLio
 						TaskAwaiter<DataTable> awaiter;
 						if (num != 0)
 						{
-							IDbAccess dbAccess = parameter.Owner.bcb(false);
+							IDbAccess dbAccess = parameter.Owner.CreaDbAccess(false);
 							dbAccess.AddSql(SqlTextCatalog.ResolveString(-486894777));
 							dbAccess.AddSql(SqlTextCatalog.ResolveString(-486894745));
 							dbAccess.AddSql(SqlTextCatalog.ResolveString(-486894821));
@@ -417,7 +417,7 @@ namespace TorleLio
 		{
 			internal DataTable Load()
 			{
-				IDbAccess dbAccess = this.Owner.bcb(false);
+				IDbAccess dbAccess = this.Owner.CreaDbAccess(false);
 				// Single quotes are doubled so the code stays inside its SQL string literal, and a
 				// null code is treated as empty.
 				dbAccess.AddSql(SqlTextCatalog.ResolveString(-486922054) + (this.ComboCode ?? string.Empty).Replace("'", "''"));
@@ -803,7 +803,7 @@ namespace TorleLio
 		{
 			internal DataTable Fetch()
 			{
-				IDbAccess dbAccess = this.Owner.bcb(false);
+				IDbAccess dbAccess = this.Owner.CreaDbAccess(false);
 				// This statement runs on its own before the select is assembled, on the same
 				// access object.
 				dbAccess.SqlExecNonQuery(SqlTextCatalog.ResolveString(-486803954));
@@ -832,7 +832,7 @@ namespace TorleLio
 		{
 			internal DataTable Fetch()
 			{
-				IDbAccess dbAccess = this.Owner.bcb(false);
+				IDbAccess dbAccess = this.Owner.CreaDbAccess(false);
 				dbAccess.AddSql(SqlTextCatalog.ResolveString(-486835817));
 				dbAccess.FormatSql(new object[]
 				{
@@ -853,7 +853,7 @@ namespace TorleLio
 		{
 			internal DataTable Query()
 			{
-				IDbAccess dbAccess = this.Owner.bcb(false);
+				IDbAccess dbAccess = this.Owner.CreaDbAccess(false);
 				object secIds = null;
 				// Without the view privilege the query is limited to the grouped sections returned
 				// here. With it, secIds stays null and no section filter is added.

@@ -365,7 +365,7 @@ namespace TorleLio
 
             internal DataTable SelectCached()
             {
-                IDbAccess dbAccess = this.Owner.bcb(false);
+                IDbAccess dbAccess = this.Owner.CreaDbAccess(false);
                 dbAccess.AddSql(SqlTextCatalog.ResolveString(-486870832));
                 bool flag = this.IncludeExtra;
                 if (flag)
@@ -407,7 +407,7 @@ namespace TorleLio
 
             internal DataTable Query()
             {
-                IDbAccess dbAccess = this.Owner.bcb(false);
+                IDbAccess dbAccess = this.Owner.CreaDbAccess(false);
                 string str = SqlTextCatalog.ResolveString(-486923772) + this.StartDate.ToString(SqlTextCatalog.ResolveString(-486824852), CultureInfo.InvariantCulture) + SqlTextCatalog.ResolveString(-486810757) + this.EndDate.ToString(SqlTextCatalog.ResolveString(-486824852), CultureInfo.InvariantCulture) + SqlTextCatalog.ResolveString(-486814447);
                 dbAccess.AddSql(str);
                 bool flag = this.FilterA != DBNull.Value;
@@ -906,7 +906,7 @@ namespace TorleLio
 
             internal DataTable BuildRelaciones()
             {
-                IDbAccess dbAccess = this.Owner.bcb(false);
+                IDbAccess dbAccess = this.Owner.CreaDbAccess(false);
                 dbAccess.AddSql(SqlTextCatalog.ResolveString(-486844656));
                 dbAccess.AddSql(SqlTextCatalog.ResolveString(-486889248));
                 dbAccess.AddSql(SqlTextCatalog.ResolveString(-486889341));
@@ -1005,7 +1005,7 @@ namespace TorleLio
 
             internal DataTable LoadGuidTable()
             {
-                IDbAccess dbAccess = this.Owner.bcb(false);
+                IDbAccess dbAccess = this.Owner.CreaDbAccess(false);
                 dbAccess.AddSql(SqlTextCatalog.ResolveString(-486869426));
                 dbAccess.AddSql(SqlTextCatalog.ResolveString(-486869450));
                 dbAccess.AddSql(SqlTextCatalog.ResolveString(-486869514));
@@ -1034,7 +1034,7 @@ namespace TorleLio
 
             internal int UpdateFile()
             {
-                IDbAccess dbAccess = this.Owner.bcb(false);
+                IDbAccess dbAccess = this.Owner.CreaDbAccess(false);
                 dbAccess.AddParam(SqlTextCatalog.ResolveString(-486916429), this.Content);
                 dbAccess.AddParam(SqlTextCatalog.ResolveString(-486916446), this.Name);
                 dbAccess.AddParam(SqlTextCatalog.ResolveString(-486916523), DbBase.GetMD5(this.Content));
