@@ -218,7 +218,7 @@ namespace TorleLio {
 			public bool Strict;
 
 			internal bool Check() {
-				return Owner.bcb(Name, Strict);
+				return Owner.ExisteTabla(Name, Strict);
 			}
 		}
 

@@ -405,7 +405,7 @@ namespace TorleLio
 		}
 
 		/// <summary>¿Existe la tabla Name? (Strict: con acceso de sistema).</summary>
-		private bool bcb(string Name, bool Strict)
+		private bool ExisteTabla(string Name, bool Strict)
 		{
 			return CreateDbAccess(Strict).ExistTable(Name);
 		}
@@ -766,7 +766,7 @@ namespace TorleLio
 
 		private sealed class GuidQuery2 { public dbAccess Owner; public Guid Identifier; internal DataTable GetTransfers() { return Owner.getTableTrasladosNoAsync(Identifier); } }
 		private sealed class CountContext { public dbAccess Owner; public Guid Id; internal int GetTimeValue() { return Owner.GetReClTTiempoNoAsync(Id); } }
-		private sealed class RunCheckContext { public dbAccess Owner; public string Key; public bool IncludeDetails; internal bool Check() { return Owner.bcb(Key, IncludeDetails); } }
+		private sealed class RunCheckContext { public dbAccess Owner; public string Key; public bool IncludeDetails; internal bool Check() { return Owner.ExisteTabla(Key, IncludeDetails); } }
 
 		private sealed class SelectionTableQuery
 		{
