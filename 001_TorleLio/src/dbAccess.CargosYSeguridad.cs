@@ -240,7 +240,7 @@ namespace TorleLio
 		}
 
 		/// <summary>Importe de cada línea sumado en la fila de resumen, columna a columna (las decimales de ambas).</summary>
-		private void bcb(DataRow Linea, DataRow Resumen)
+		private void SumaLineaEnResumen(DataRow Linea, DataRow Resumen)
 		{
 			foreach (DataColumn c in Resumen.Table.Columns)
 				if (c.DataType == typeof(decimal) && Linea.Table.Columns.Contains(c.ColumnName))

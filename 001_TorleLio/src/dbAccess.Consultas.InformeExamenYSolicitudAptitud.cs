@@ -341,7 +341,7 @@ namespace TorleLio
 
 				foreach (DataRow row in lines.Rows)
 				{
-					Owner.bcb(row, firstSummary.Rows[2]);
+					Owner.SumaLineaEnResumen(row, firstSummary.Rows[2]);
 				}
 
 				// Each flagged rule row claims the lines that are not yet assigned and that match
@@ -364,8 +364,8 @@ namespace TorleLio
 									&& (rule[SqlTextCatalog.ResolveString(-486804601)].ToString() == string.Empty || rule[SqlTextCatalog.ResolveString(-486804601)].ToString().IndexOf(line[SqlTextCatalog.ResolveString(-486804553)].ToString()) >= 0))
 								{
 									line[assignedColumn] = true;
-									Owner.bcb(line, secondSummary.Rows[3]);
-									Owner.bcb(line, rule);
+									Owner.SumaLineaEnResumen(line, secondSummary.Rows[3]);
+									Owner.SumaLineaEnResumen(line, rule);
 								}
 							}
 						}
@@ -375,7 +375,7 @@ namespace TorleLio
 					{
 						if (!(bool)line[assignedColumn])
 						{
-							Owner.bcb(line, secondSummary.Rows[2]);
+							Owner.SumaLineaEnResumen(line, secondSummary.Rows[2]);
 						}
 					}
 				}
