@@ -247,14 +247,14 @@ namespace TorleLio
 					Resumen[c] = ToAmount(Resumen[c]) + ToAmount(Linea[c.ColumnName]);
 		}
 
-		/// <summary>Total agrupado por clave (aji: clave, ajj: total).</summary>
+		/// <summary>Total agrupado por clave.</summary>
 		private sealed class KeyValueTotal<TKey, TValue>
 		{
 			private readonly TKey key;
 			private readonly TValue total;
 			public KeyValueTotal(TKey Key, TValue Total) { key = Key; total = Total; }
-			internal TKey aji() { return key; }
-			internal TValue ajj() { return total; }
+			internal TKey Clave() { return key; }
+			internal TValue Total() { return total; }
 		}
 
 		/// <summary>Agrupación de las líneas por id con su total (dbAccess.Consultas.InformeExamenYSolicitudAptitud.cs).</summary>

@@ -395,11 +395,11 @@ namespace TorleLio
 				zeroTotals.PrimaryKey = new DataColumn[] { zeroTotals.Columns[idColumn] };
 				foreach (KeyValueTotal<Guid, decimal> item in totalsById)
 				{
-					if (item.ajj() == decimal.Zero)
+					if (item.Total() == decimal.Zero)
 					{
 						DataRow newRow = zeroTotals.NewRow();
-						newRow[idColumn] = item.aji();
-						newRow[totalColumn] = item.ajj();
+						newRow[idColumn] = item.Clave();
+						newRow[totalColumn] = item.Total();
 						zeroTotals.Rows.Add(newRow);
 					}
 				}
