@@ -260,8 +260,8 @@ namespace TorleLio
 		/// <summary>Agrupación de las líneas por id con su total (dbAccess.Consultas.InformeExamenYSolicitudAptitud.cs).</summary>
 		private static class LineTotals
 		{
-			internal static Guid hkg(DataRow dr) { return (Guid)dr[SqlTextCatalog.ResolveString(-486804573)]; }
-			internal static KeyValueTotal<Guid, decimal> cxh(IGrouping<Guid, DataRow> g)
+			internal static Guid IdDeLinea(DataRow dr) { return (Guid)dr[SqlTextCatalog.ResolveString(-486804573)]; }
+			internal static KeyValueTotal<Guid, decimal> TotalDelGrupo(IGrouping<Guid, DataRow> g)
 			{
 				return new KeyValueTotal<Guid, decimal>(g.Key, g.Sum(dr => (decimal)dr[SqlTextCatalog.ResolveString(-486804562)]));
 			}

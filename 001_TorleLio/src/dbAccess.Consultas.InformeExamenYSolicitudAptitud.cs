@@ -384,8 +384,8 @@ namespace TorleLio
 				// exactly zero are kept in the table below, keyed by id so that ids are never
 				// duplicated.
 				IEnumerable<KeyValueTotal<Guid, decimal>> totalsById = lines.AsEnumerable()
-					.GroupBy<DataRow, Guid>(LineTotals.hkg)
-					.Select<IGrouping<Guid, DataRow>, KeyValueTotal<Guid, decimal>>(LineTotals.cxh);
+					.GroupBy<DataRow, Guid>(LineTotals.IdDeLinea)
+					.Select<IGrouping<Guid, DataRow>, KeyValueTotal<Guid, decimal>>(LineTotals.TotalDelGrupo);
 
 				string idColumn = SqlTextCatalog.ResolveString(-486804573);
 				string totalColumn = SqlTextCatalog.ResolveString(-486804562);
