@@ -258,12 +258,12 @@ namespace TorleLio
 
         private async Task<DataTable> ExecuteTableByIdAsync(Guid recordId)
         {
-            dp query = new dp();
-            query.bga = this;
-            query.bgb = recordId;
+            TableByIdQuery query = new TableByIdQuery();
+            query.Owner = this;
+            query.RecordId = recordId;
             try
             {
-                return await Task.Run<DataTable>(new Func<DataTable>(query.bgc));
+                return await Task.Run<DataTable>(new Func<DataTable>(query.LoadTable));
             }
             catch (Exception e)
             {

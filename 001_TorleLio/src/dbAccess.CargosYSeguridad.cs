@@ -734,12 +734,12 @@ namespace TorleLio
 			internal DataTable LoadTable() { throw new NotSupportedException("ExecuteTableAsync: consulta no disponible."); }
 		}
 
-		private sealed class dp
+		private sealed class TableByIdQuery
 		{
-			public dbAccess bga;
-			public Guid bgb;
+			public dbAccess Owner;
+			public Guid RecordId;
 
-			internal DataTable bgc() { throw new NotSupportedException("ExecuteTableByIdAsync: consulta no disponible."); }
+			internal DataTable LoadTable() { throw new NotSupportedException("ExecuteTableByIdAsync: consulta no disponible."); }
 		}
 
 		private sealed class DateRangeFilter
