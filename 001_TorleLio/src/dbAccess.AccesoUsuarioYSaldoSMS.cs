@@ -200,7 +200,7 @@ namespace TorleLio
         {
             try
             {
-                return await Task.Run<DataTable>(new Func<DataTable>(this.bdp));
+                return await Task.Run<DataTable>(new Func<DataTable>(this.ExecuteDataTable));
             }
             catch (Exception e)
             {
@@ -213,7 +213,7 @@ namespace TorleLio
         {
             try
             {
-                return await Task.Run<DataTable>(new Func<DataTable>(this.bcn));
+                return await Task.Run<DataTable>(new Func<DataTable>(this.ExecuteDataTableB));
             }
             catch (Exception e)
             {
@@ -247,7 +247,7 @@ namespace TorleLio
         {
             try
             {
-                return await Task.Run<DataTable>(new Func<DataTable>(this.bcz));
+                return await Task.Run<DataTable>(new Func<DataTable>(this.ExecuteDataTableC));
             }
             catch (Exception e)
             {

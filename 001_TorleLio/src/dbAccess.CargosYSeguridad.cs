@@ -279,9 +279,9 @@ namespace TorleLio
 		private DataTable FetchTableTwo() { throw new NotSupportedException("FetchTableTwoAsync: consulta no disponible."); }
 		private DataTable FetchTablePlain() { throw new NotSupportedException("FetchTablePlainAsync: consulta no disponible."); }
 		private DataTable FetchTableSimple() { throw new NotSupportedException("FetchTableSimpleAsync: consulta no disponible."); }
-		private DataTable bdp() { throw new NotSupportedException("ExecuteDataTableAsync: consulta no disponible."); }
-		private DataTable bcn() { throw new NotSupportedException("ExecuteDataTableBAsync: consulta no disponible."); }
-		private DataTable bcz() { throw new NotSupportedException("ExecuteDataTableCAsync: consulta no disponible."); }
+		private DataTable ExecuteDataTable() { throw new NotSupportedException("ExecuteDataTableAsync: consulta no disponible."); }
+		private DataTable ExecuteDataTableB() { throw new NotSupportedException("ExecuteDataTableBAsync: consulta no disponible."); }
+		private DataTable ExecuteDataTableC() { throw new NotSupportedException("ExecuteDataTableCAsync: consulta no disponible."); }
 		private static DataTable bdj() { throw new NotSupportedException("DataTableTaskMachine: consulta no disponible."); }
 		private string GetUpdateAuesNoAsync() { throw new NotSupportedException("UpdateAuesAsync: consulta no disponible."); }
 
