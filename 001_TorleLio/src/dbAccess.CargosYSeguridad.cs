@@ -282,7 +282,7 @@ namespace TorleLio
 		private DataTable ExecuteDataTable() { throw new NotSupportedException("ExecuteDataTableAsync: consulta no disponible."); }
 		private DataTable ExecuteDataTableB() { throw new NotSupportedException("ExecuteDataTableBAsync: consulta no disponible."); }
 		private DataTable ExecuteDataTableC() { throw new NotSupportedException("ExecuteDataTableCAsync: consulta no disponible."); }
-		private static DataTable bdj() { throw new NotSupportedException("DataTableTaskMachine: consulta no disponible."); }
+		private static DataTable DataTableTaskMachineQuery() { throw new NotSupportedException("DataTableTaskMachine: consulta no disponible."); }
 		private string GetUpdateAuesNoAsync() { throw new NotSupportedException("UpdateAuesAsync: consulta no disponible."); }
 
 		/// <summary>Sumas de comprobación de la tabla en el servidor (una fila por id).</summary>

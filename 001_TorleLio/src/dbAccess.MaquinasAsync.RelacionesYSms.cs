@@ -821,7 +821,7 @@ namespace TorleLio
                         bool flag = num != 0;
                         if (flag)
                         {
-                            awaiter = Task.Run<DataTable>(new Func<DataTable>(dbAccess.bdj)).GetAwaiter();
+                            awaiter = Task.Run<DataTable>(new Func<DataTable>(dbAccess.DataTableTaskMachineQuery)).GetAwaiter();
                             bool isCompleted = awaiter.IsCompleted;
                             if (!isCompleted)
                             {
