@@ -521,7 +521,7 @@ namespace TorleLio
 			return ds;
 		}
 
-		private int hjy() { return 0; }
+		private int CountTask() { return 0; }
 
 		/// <summary>Valor SQL con que se marca "a cuenta" (bit) al aplicar el saldo.</summary>
 		private const string ConNombreACuenta = "1";

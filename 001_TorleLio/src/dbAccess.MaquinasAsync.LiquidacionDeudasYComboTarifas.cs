@@ -962,7 +962,7 @@ namespace TorleLio
 						{
 							// The work runs on a thread pool thread, and its errors take the same
 							// dispatch-and-rethrow path as the other wrappers.
-							awaiter = Task.Run<int>(new Func<int>(parameter.hjy)).GetAwaiter();
+							awaiter = Task.Run<int>(new Func<int>(parameter.CountTask)).GetAwaiter();
 							if (!awaiter.IsCompleted)
 							{
 								this.State = 0;
