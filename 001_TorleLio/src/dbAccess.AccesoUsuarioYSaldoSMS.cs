@@ -302,7 +302,7 @@ namespace TorleLio
                 Dal.IDbAccess dalLocal;
                 if (this.Owner.EsSqlWS)
                 {
-                    Dal.IDbAccess dbAccess = new Dal.WSDbAccess(sql, SqlTextCatalog.ResolveString(-486825320), this.UserName, ad.ajp());
+                    Dal.IDbAccess dbAccess = new Dal.WSDbAccess(sql, SqlTextCatalog.ResolveString(-486825320), this.UserName, ClaveServicioSql.Password());
                     dalLocal = dbAccess;
                 }
                 else

@@ -886,9 +886,9 @@ namespace TorleLio
 	}
 
 	/// <summary>Clave del servicio web SQL: la contraseña de la cadena de conexión configurada.</summary>
-	internal static class ad
+	internal static class ClaveServicioSql
 	{
-		internal static string ajp()
+		internal static string Password()
 		{
 			DbConnectionStringBuilder cnn = new DbConnectionStringBuilder { ConnectionString = ConfigLocal.AdminCadenaConexion + ConfigLocal.AdminUsuarioConexion };
 			object clave;
