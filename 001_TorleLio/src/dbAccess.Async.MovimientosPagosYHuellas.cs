@@ -263,7 +263,7 @@ namespace TorleLio
     public async Task<System.Data.DataTable> getBusquedaClientesNoAsync()
     {
       var result = await Task.Run(() => {
-        return this.GetBusquedaClientesNoAsync(clienteBeingData.idCliente);
+        return this.GetBusquedaClientesNoAsync(clienteEnEdicion.idCliente);
       });
       return result;
     }

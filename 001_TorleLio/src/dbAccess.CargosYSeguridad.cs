@@ -272,8 +272,8 @@ namespace TorleLio
 		#region Consultas síncronas: tablas, facturación y clientes
 
 		/// <summary>Datos del cliente que se está editando.</summary>
-		private sealed class ClienteBeingData { public Guid idCliente; }
-		private readonly ClienteBeingData clienteBeingData = new ClienteBeingData();
+		private sealed class ClienteEnEdicion { public Guid idCliente; }
+		private readonly ClienteEnEdicion clienteEnEdicion = new ClienteEnEdicion();
 
 		// Consultas no disponibles: cada una lanza NotSupportedException con el nombre de su llamada.
 		private DataTable FetchTableTwo() { throw new NotSupportedException("FetchTableTwoAsync: consulta no disponible."); }
