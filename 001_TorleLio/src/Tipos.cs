@@ -160,7 +160,7 @@ namespace TorleLio
     /// sincronización con TuAutoescuela dejando ese nombre en los alumnos enlazados; la sincronización da luego
     /// a cada alumno de la plataforma el suyo (NombreFicheroFotoGrande + usuario + extensión).
     /// </summary>
-    public static class CliFichaViewModel
+    public static class FichaClienteSql
     {
         public static string WPaginarFotoGrande { get { return "SELECT C.CliId, C.CliCode"; } }
         public static string PaginarFotoGrande { get { return "UPDATE CliEntes SET CliFoto = {0} WHERE CliId IN (SELECT CliId FROM CliTuAutoescuela);"; } }

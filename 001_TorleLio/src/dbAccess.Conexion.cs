@@ -79,7 +79,7 @@ namespace TorleLio
         }
 
         /// <summary>
-        /// Búsqueda de clientes: la ficha de CliFichaViewModel con las condiciones dadas unidas con AND;
+        /// Búsqueda de clientes: la ficha de FichaClienteSql con las condiciones dadas unidas con AND;
         /// {prefijo} es el del acceso, {0} y {1} filtran tipo y sección, y un @P_ no dado vale NULL. Cada consulta
         /// vuelve a dar todos los parámetros, con el último valor de cada nombre.
         /// </summary>
@@ -102,7 +102,7 @@ namespace TorleLio
 
             public Task<DataTable> SqlSelectDTAsync()
             {
-                string sql = CliFichaViewModel.Ficha;
+                string sql = FichaClienteSql.Ficha;
                 foreach (string c in condiciones)
                     sql += c.StartsWith("and ", StringComparison.OrdinalIgnoreCase) ? " " + c : " and (" + c + ")";
                 foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(sql, @"@P_\w+"))
@@ -317,7 +317,7 @@ namespace TorleLio
         private void SetFotoTuAutoescuela(IDbAccess P, string Usuario, string CliId)
         {
             P.AddParam("@CliId", new Guid(CliId));
-            P.AddParam("@Foto", CliFichaViewModel.NombreFicheroFotoGrande + Usuario + CliFichaViewModel.Ficheroextension(""));
+            P.AddParam("@Foto", FichaClienteSql.NombreFicheroFotoGrande + Usuario + FichaClienteSql.Ficheroextension(""));
             P.SqlExecNonQuery("UPDATE CliEntes SET CliFoto = @Foto WHERE CliId = @CliId");
         }
 
