@@ -153,25 +153,25 @@ namespace TorleLio
     }
 
     /// <summary>
-    /// Fragmentos SQL de la ficha del cliente: juntos, de WPaginarFotoGrande a PaginarOs, son la fila de la
+    /// Fragmentos SQL de la ficha del cliente: juntos, de SelectIdYCodigo a DesdeClientesYEditable, son la fila de la
     /// búsqueda de alumnos (BuscarClientes), a la que se añaden condiciones "and ...". Facturación, pago, datos
     /// completos, complementarios y optativas no añaden columnas: quien lee la fila lee el id, el código, los
-    /// datos básicos y Editable. PaginarFotoGrande ({0}: nombre de la foto grande sin usuario) abre la
+    /// datos básicos y Editable. UpdateFotoGrandeEnlazados ({0}: nombre de la foto grande sin usuario) abre la
     /// sincronización con TuAutoescuela dejando ese nombre en los alumnos enlazados; la sincronización da luego
     /// a cada alumno de la plataforma el suyo (NombreFicheroFotoGrande + usuario + extensión).
     /// </summary>
     public static class FichaClienteSql
     {
-        public static string WPaginarFotoGrande { get { return "SELECT C.CliId, C.CliCode"; } }
-        public static string PaginarFotoGrande { get { return "UPDATE CliEntes SET CliFoto = {0} WHERE CliId IN (SELECT CliId FROM CliTuAutoescuela);"; } }
+        public static string SelectIdYCodigo { get { return "SELECT C.CliId, C.CliCode"; } }
+        public static string UpdateFotoGrandeEnlazados { get { return "UPDATE CliEntes SET CliFoto = {0} WHERE CliId IN (SELECT CliId FROM CliTuAutoescuela);"; } }
         public static string PaginarDatosBasicos { get { return ", C.CliNombre, C.CliApellido1, C.CliApellido2, C.CliIdentificador, C.CliActivo"; } }
         public static string PaginarFacturacion { get { return string.Empty; } }
         public static string PaginarPago { get { return string.Empty; } }
         public static string PaginarDatosCompletos { get { return string.Empty; } }
         public static string PaginarDatosComplementarios { get { return string.Empty; } }
         public static string PaginarOptativas { get { return string.Empty; } }
-        public static string PaginarOs { get { return ", CASE WHEN EXISTS (SELECT NULL FROM CliTuAutoescuela Cta WHERE Cta.CliId = C.CliId) THEN 0 ELSE 1 END AS Editable FROM Clientes C WHERE 1 = 1"; } }
-        public static string Ficha { get { return WPaginarFotoGrande + PaginarDatosBasicos + PaginarFacturacion + PaginarPago + PaginarDatosCompletos + PaginarDatosComplementarios + PaginarOptativas + PaginarOs; } }
+        public static string DesdeClientesYEditable { get { return ", CASE WHEN EXISTS (SELECT NULL FROM CliTuAutoescuela Cta WHERE Cta.CliId = C.CliId) THEN 0 ELSE 1 END AS Editable FROM Clientes C WHERE 1 = 1"; } }
+        public static string Ficha { get { return SelectIdYCodigo + PaginarDatosBasicos + PaginarFacturacion + PaginarPago + PaginarDatosCompletos + PaginarDatosComplementarios + PaginarOptativas + DesdeClientesYEditable; } }
         public static string NombreFicheroFotoGrande { get { return "FotoCarnet"; } }
         public static string Ficheroextension(string extension) { return "." + (string.IsNullOrEmpty(extension) ? "jpg" : extension.TrimStart('.')); }
     }

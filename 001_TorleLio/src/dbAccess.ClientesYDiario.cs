@@ -116,14 +116,14 @@ namespace TorleLio
             try
             {
                 Dal.IDbAccess P = getDatosGenerales();
-                P.AddSql(FichaClienteSql.WPaginarFotoGrande);
+                P.AddSql(FichaClienteSql.SelectIdYCodigo);
                 P.AddSql(FichaClienteSql.PaginarDatosBasicos);
                 P.AddSql(FichaClienteSql.PaginarFacturacion);
                 P.AddSql(FichaClienteSql.PaginarPago);
                 P.AddSql(FichaClienteSql.PaginarDatosCompletos);
                 P.AddSql(FichaClienteSql.PaginarDatosComplementarios);
                 P.AddSql(FichaClienteSql.PaginarOptativas);
-                P.AddSql(FichaClienteSql.PaginarOs);
+                P.AddSql(FichaClienteSql.DesdeClientesYEditable);
                 P.AddSql(string.Format(@"and C.CliId={0}", sqlFormatter.ToSql(CliIdSeleccionado)));
                 return await P.SqlSelectDTAsync();
             }
@@ -139,14 +139,14 @@ namespace TorleLio
             try
             {
                 Dal.IDbAccess P = getDatosGenerales(false);
-                P.AddSql(FichaClienteSql.WPaginarFotoGrande);
+                P.AddSql(FichaClienteSql.SelectIdYCodigo);
                 P.AddSql(FichaClienteSql.PaginarDatosBasicos);
                 P.AddSql(FichaClienteSql.PaginarFacturacion);
                 P.AddSql(FichaClienteSql.PaginarPago);
                 P.AddSql(FichaClienteSql.PaginarDatosCompletos);
                 P.AddSql(FichaClienteSql.PaginarDatosComplementarios);
                 P.AddSql(FichaClienteSql.PaginarOptativas);
-                P.AddSql(FichaClienteSql.PaginarOs);
+                P.AddSql(FichaClienteSql.DesdeClientesYEditable);
                 P.AddSql(string.Format(@" and C.CliId={0}", sqlFormatter.ToSql(CliIdSeleccionado)));
                 
                 return P.SqlSelectDT();
@@ -165,7 +165,7 @@ namespace TorleLio
                 TuAutoescuelaReader tu = new TuAutoescuelaReader(this);
                 DataTable dt = tu.ListadoUsuarios();
                 Dal.IDbAccess P = getDatosGenerales(false);
-                P.AddSql(string.Format( FichaClienteSql.PaginarFotoGrande, sqlFormatter.ToSql(FichaClienteSql.NombreFicheroFotoGrande + FichaClienteSql.Ficheroextension(""))));
+                P.AddSql(string.Format( FichaClienteSql.UpdateFotoGrandeEnlazados, sqlFormatter.ToSql(FichaClienteSql.NombreFicheroFotoGrande + FichaClienteSql.Ficheroextension(""))));
                 P.AddSql(@"
                             Update CarGas set CargDesactualizado = 1 where CargId in(
                             Select c.CargId from CarGas c, CliTuAutoescuela t where(c.CliId = t.CliId)

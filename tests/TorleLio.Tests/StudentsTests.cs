@@ -19,7 +19,7 @@ namespace TorleLio.Tests
 
                 Assert.Equal("Ana", dt.Rows.Cast<DataRow>().Single()["CliNombre"]);
                 var llamada = servicio.Llamadas.Single();
-                Assert.StartsWith(FichaClienteSql.WPaginarFotoGrande, llamada.Sql);
+                Assert.StartsWith(FichaClienteSql.SelectIdYCodigo, llamada.Sql);
                 Assert.Contains("WHERE 1 = 1 and (@L_Activo <0 or C.CliActivo=@L_Activo) and (@P_Tipo is null or", llamada.Sql);
                 Assert.Contains("Z.CliId=C.CliId and Z.TipId=@P_Tipo))", llamada.Sql);
                 Assert.Contains("and (@P_Apellido1 is null or C.CliApellido1 like @P_Apellido1+'%')", llamada.Sql);
