@@ -144,11 +144,11 @@ namespace TorleLio
         public static string FormatCliCodeEdit { get { return ConfigLocal.Read("Rentautomatico", "FormatCliCodeEdit", string.Empty); } }
     }
 
-    namespace Lwf
+    namespace Cultura
     {
-        public static class SrvPaginar
+        public static class IdiomaUI
         {
-            public static string Leng { get { return CultureInfo.CurrentUICulture.TwoLetterISOLanguageName; } }
+            public static string Codigo { get { return CultureInfo.CurrentUICulture.TwoLetterISOLanguageName; } }
         }
     }
 

@@ -29,7 +29,7 @@ namespace TorleLio
         {
             try
             {                
-                var P = getDatosClientes(Lwf.SrvPaginar.Leng);
+                var P = getDatosClientes(Cultura.IdiomaUI.Codigo);
                 P.AddSql("@L_Activo <0 or C.CliActivo=@L_Activo");
                 P.AddSql(@"and (@P_Tipo is null or
                         exists(SELECT null from {prefijo}TipCli Z Where Z.CliId=C.CliId{0}))");
