@@ -115,7 +115,7 @@ namespace TorleLio
     /// <summary>Códigos de conceptos y tipos de cliente: se leen de la configuración local.</summary>
     public static class ConstsAgora
     {
-        public const string ALMA_DATABASE_FILTRO_ARRAY_GENERAL = "IN ({0})";
+        public const string FILTRO_IN = "IN ({0})";
 
         public static int[] CUENTA_MANUAL { get { return Lista(ConfigLocal.Read("ConstsAgora", "CUENTA_MANUAL", string.Empty)); } }
 

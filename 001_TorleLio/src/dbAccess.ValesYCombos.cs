@@ -984,7 +984,7 @@ namespace TorleLio
 				dbaccess.AddSql("   AND CTiDepoDefecto=1");
 			if (PTiCode > 0)
 			{
-				dbaccess.AddSql("   AND CTiCode " + ConstsAgora.ALMA_DATABASE_FILTRO_ARRAY_GENERAL);
+				dbaccess.AddSql("   AND CTiCode " + ConstsAgora.FILTRO_IN);
 				dbaccess.FormatSql(ConstsAgora.ClientesTipos.GetComboClienteTipos(PTiCode));
 			}
 			dbaccess.AddSql(" ORDER BY CTiCode");
