@@ -31,10 +31,10 @@ public class MRZ
         // never change the count.
         Entrada = Entrada.Replace(p.bz(478999309), string.Empty).Replace(p.bz(478999301), string.Empty);
         string[] Lineas = Entrada.Split(new string[] { p.bz(478999325) }, System.StringSplitOptions.RemoveEmptyEntries);
-        // Exactly two lines go to l; any other count, zero included, goes to j.
+        // Exactly two lines go to l; any other count, zero included, goes to MrzDnie.
         if (Lineas.Length != 2)
         {
-            j ResultadoD = new j(Lineas);
+            MrzDnie ResultadoD = new MrzDnie(Lineas);
             return ResultadoD;
         }
         else

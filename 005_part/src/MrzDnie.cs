@@ -6,9 +6,9 @@
 /// (15-17), optional data (18-28), composite check (29).
 /// Line 3: name, surnames and given names separated by '&lt;&lt;'.
 /// </summary>
-public class j : MRZ, iMRZ
+public class MrzDnie : MRZ, iMRZ
 {
-    public j(string[] Lineas)
+    public MrzDnie(string[] Lineas)
     {
         this.Lineas = Lineas;
     }
