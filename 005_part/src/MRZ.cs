@@ -31,7 +31,7 @@ public class MRZ
         // never change the count.
         Entrada = Entrada.Replace(p.bz(478999309), string.Empty).Replace(p.bz(478999301), string.Empty);
         string[] Lineas = Entrada.Split(new string[] { p.bz(478999325) }, System.StringSplitOptions.RemoveEmptyEntries);
-        // Exactly two lines go to l; any other count, zero included, goes to MrzDnie.
+        // Exactly two lines go to MrzPasaporte; any other count, zero included, goes to MrzDnie.
         if (Lineas.Length != 2)
         {
             MrzDnie ResultadoD = new MrzDnie(Lineas);
@@ -39,7 +39,7 @@ public class MRZ
         }
         else
         {
-            l ResultadoP = new l(Lineas);
+            MrzPasaporte ResultadoP = new MrzPasaporte(Lineas);
             return ResultadoP;
         }
     }

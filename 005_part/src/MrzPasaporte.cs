@@ -5,9 +5,9 @@
 /// Line 2: document number (0-8) and check (9), nationality (10-12), birth YYMMDD (13-18) and check
 /// (19), sex (20), expiry YYMMDD (21-26) and check (27), optional data from 28 on.
 /// </summary>
-public class l : MRZ, iMRZ
+public class MrzPasaporte : MRZ, iMRZ
 {
-    public l(string[] Lineas)
+    public MrzPasaporte(string[] Lineas)
     {
         this.Lineas = Lineas;
     }
