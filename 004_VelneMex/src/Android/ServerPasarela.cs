@@ -40,7 +40,7 @@ namespace VelneMex.Android
             // so consecutive frames of the same type reuse them.
             if (mDni == null || (int)mDni.Tipo != ParamMrz.TipoDoc)
             {
-                mDni = new Dnis.LectorDni((Dnis.LectorDni.Tipos)ParamMrz.TipoDoc, Dnis.TiposGrifos.Grifos4EsquinasPeque);
+                mDni = new Dnis.LectorDni((Dnis.LectorDni.Tipos)ParamMrz.TipoDoc, Dnis.TiposGlifos.Glifos4EsquinasPeque);
                 mGrifos = new Dnis.Grifos(mDni);
             }
 

@@ -38,15 +38,15 @@ namespace VelneMex.Dnis
                 // The position of each hash in this list fixes the slot in which its marker
                 // corners are stored, and AdquiereObjetivoDnis reads those slots by index, so the
                 // order matters.
-                switch (mDni.TipoGrifo)
+                switch (mDni.TipoGlifo)
                 {
-                    case TiposGrifos.Grifos4Esquinas:
+                    case TiposGlifos.Glifos4Esquinas:
                         GrifosObjetivo.Add("3a839df13813921f17a62ce657468d42");
                         GrifosObjetivo.Add("3aa639dbfe3fdace138c7c9bb67e2dde");
                         GrifosObjetivo.Add("742908c57f0b3d65a639ba727340fb7a");
                         GrifosObjetivo.Add("ab2268f1faee536b303bcf577e457429");
                         break;
-                    case TiposGrifos.Grifos4EsquinasPeque:
+                    case TiposGlifos.Glifos4EsquinasPeque:
                         GrifosObjetivo.Add("3a839df13813921f17a62ce657468d42");
                         GrifosObjetivo.Add("3aa639dbfe3fdace138c7c9bb67e2dde");
                         GrifosObjetivo.Add("742908c57f0b3d65a639ba727340fb7a");

@@ -35,7 +35,7 @@ namespace VelneMex.Dnis
         public float AireGrifos;
         public float OffSetMargen;
         public Tipos Tipo;
-        public TiposGrifos TipoGrifo;
+        public TiposGlifos TipoGlifo;
         public string NombreFiltroAplicado = string.Empty;
 
         private float PPM;
@@ -45,22 +45,22 @@ namespace VelneMex.Dnis
         public LectorDni() { }
         
         /// <summary>
-        /// Only Grifos2EsquinasFicticios and Grifos4EsquinasPeque set marker spacing here; any
+        /// Only Glifos2EsquinasFicticios and Glifos4EsquinasPeque set marker spacing here; any
         /// other marker type leaves every spacing at zero.
         /// </summary>
-        public LectorDni(Tipos Tipo, TiposGrifos TipoGrifo)
+        public LectorDni(Tipos Tipo, TiposGlifos TipoGlifo)
         {
             this.Tipo = Tipo;
-            this.TipoGrifo = TipoGrifo;
+            this.TipoGlifo = TipoGlifo;
 
-            if (TipoGrifo == TiposGrifos.Grifos2EsquinasFicticios)
+            if (TipoGlifo == TiposGlifos.Glifos2EsquinasFicticios)
             {
                 MmEntreGrifosH = 130;
                 MmEntreGrifosV = 90;
                 AireGrifos = 2;
                 OffSetMargen = 1;
             }
-            if (TipoGrifo == TiposGrifos.Grifos4EsquinasPeque)
+            if (TipoGlifo == TiposGlifos.Glifos4EsquinasPeque)
             {
                 MmEntreGrifosH = 90;
                 MmEntreGrifosV = 70;

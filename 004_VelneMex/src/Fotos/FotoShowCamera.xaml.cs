@@ -179,7 +179,7 @@ namespace VelneMex.Fotos
         {
             if (!this.ModoFoto)
             {
-                this.mDni = new LectorDni(this.TipoDni, TiposGrifos.Grifos4EsquinasPeque);
+                this.mDni = new LectorDni(this.TipoDni, TiposGlifos.Glifos4EsquinasPeque);
             }
 
             this.mGrifos = new Grifos(this.mDni);

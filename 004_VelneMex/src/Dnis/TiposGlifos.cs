@@ -5,10 +5,10 @@ using static VelneMex.Controles.Base;
 
 namespace VelneMex.Dnis
 {
-    public enum TiposGrifos
+    public enum TiposGlifos
     {
-        Grifos4Esquinas,
-        Grifos4EsquinasPeque,
-        Grifos2EsquinasFicticios
+        Glifos4Esquinas,
+        Glifos4EsquinasPeque,
+        Glifos2EsquinasFicticios
     }
 }
