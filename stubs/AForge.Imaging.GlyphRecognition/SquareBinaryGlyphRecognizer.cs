@@ -1,5 +1,5 @@
 // Stand-in for SquareBinaryGlyphRecognizer of the square binary glyph recognition library built on AForge.NET,
-// with the members 004_VelneMex/src/Dnis/Grifos.cs calls: reads the N x N black/white cells of a glyph that
+// with the members 004_VelneMex/src/Dnis/Glifos.cs calls: reads the N x N black/white cells of a glyph that
 // fills a rectangle of a thresholded (black and white) image.
 using System;
 using System.Drawing;

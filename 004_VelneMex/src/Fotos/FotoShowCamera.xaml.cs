@@ -39,7 +39,7 @@ namespace VelneMex.Fotos
         public Dnis.LectorDni.Tipos TipoDni;
         private FilterInfoCollection LoaclWebCamsCollection;
         private VideoCaptureDevice LocalWebCam;
-        private Grifos mGrifos;
+        private Glifos mGrifos;
         private LectorDni mDni;
 
         /// <summary>
@@ -182,7 +182,7 @@ namespace VelneMex.Fotos
                 this.mDni = new LectorDni(this.TipoDni, TiposGlifos.Glifos4EsquinasPeque);
             }
 
-            this.mGrifos = new Grifos(this.mDni);
+            this.mGrifos = new Glifos(this.mDni);
         }
 
         private void InitCamera()
@@ -270,13 +270,13 @@ namespace VelneMex.Fotos
                     {
                         // The manual box is drawn only in photo mode, with the mouse over the
                         // image and nothing detected; any detected corners take priority.
-                        if (this.RatonEnFoto && this.mGrifos.EsquinasGrifos == null && this.ModoFoto)
+                        if (this.RatonEnFoto && this.mGrifos.EsquinasGlifos == null && this.ModoFoto)
                         {
                             this.PintaCuadroManual(Color.OrangeRed, Frame);
                         }
                         else
                         {
-                            this.PintaCuadroAutomatico(this.mGrifos.EsquinasGrifos, Color.OrangeRed, Frame);
+                            this.PintaCuadroAutomatico(this.mGrifos.EsquinasGlifos, Color.OrangeRed, Frame);
                         }
                     }
                 }
@@ -358,7 +358,7 @@ namespace VelneMex.Fotos
 
                 // The detector works on a private copy, so the capture thread can keep replacing
                 // LastBmp during a slow pass.
-                using (Bitmap mRes = this.mGrifos.DameGrifos(mLastBmp))
+                using (Bitmap mRes = this.mGrifos.DameGlifos(mLastBmp))
                 {
                     this.Detectado(mRes);
                 }
@@ -811,9 +811,9 @@ namespace VelneMex.Fotos
             gx.DrawRectangle(new Pen(new SolidBrush(color), 2), this.Cuadro);
         }
 
-        private void PintaCuadroAutomatico(List<IntPoint>[] EsquinasGrifos, Color color, Bitmap Bmp)
+        private void PintaCuadroAutomatico(List<IntPoint>[] EsquinasGlifos, Color color, Bitmap Bmp)
         {
-            if (EsquinasGrifos == null)
+            if (EsquinasGlifos == null)
             {
                 return;
             }
@@ -824,7 +824,7 @@ namespace VelneMex.Fotos
             List<IntPoint> Esquinas = new List<IntPoint>();
             if (this.ModoFoto)
             {
-                if (EsquinasGrifos.Length != 2)
+                if (EsquinasGlifos.Length != 2)
                 {
                     Bmp.UnlockBits(bmp);
                     return;
@@ -832,24 +832,24 @@ namespace VelneMex.Fotos
 
                 // In photo mode there are two detected groups of corners; the outline is made from
                 // the outer corners of each, in drawing order.
-                Esquinas.Add(EsquinasGrifos[0][0]);
-                Esquinas.Add(EsquinasGrifos[1][1]);
-                Esquinas.Add(EsquinasGrifos[1][2]);
-                Esquinas.Add(EsquinasGrifos[0][3]);
+                Esquinas.Add(EsquinasGlifos[0][0]);
+                Esquinas.Add(EsquinasGlifos[1][1]);
+                Esquinas.Add(EsquinasGlifos[1][2]);
+                Esquinas.Add(EsquinasGlifos[0][3]);
             }
             else
             {
-                if (EsquinasGrifos.Length != 4)
+                if (EsquinasGlifos.Length != 4)
                 {
                     Bmp.UnlockBits(bmp);
                     return;
                 }
 
                 // In card mode each of the four groups provides one corner of the polygon.
-                Esquinas.Add(EsquinasGrifos[0][1]);
-                Esquinas.Add(EsquinasGrifos[1][0]);
-                Esquinas.Add(EsquinasGrifos[2][0]);
-                Esquinas.Add(EsquinasGrifos[3][1]);
+                Esquinas.Add(EsquinasGlifos[0][1]);
+                Esquinas.Add(EsquinasGlifos[1][0]);
+                Esquinas.Add(EsquinasGlifos[2][0]);
+                Esquinas.Add(EsquinasGlifos[3][1]);
             }
 
             Drawing.Polygon(bmp, Esquinas, color);

@@ -14,24 +14,24 @@ namespace VelneMex.Dnis
     /// Finds square binary marker glyphs in an image, identifies each one by the MD5 of its
     /// serialized cell grid, and uses their corners to straighten and crop the target.
     /// </summary>
-    class Grifos
+    class Glifos
     {
         private readonly LectorDni mDni;
-        public List<string> GrifosObjetivo;
+        public List<string> GlifosObjetivo;
 
         public  int GlyphSize = 5;
-        private List<IntPoint>[] _EsquinasGrifos;
+        private List<IntPoint>[] _EsquinasGlifos;
         const double angleError1 = 45;
         const double angleError2 = 75;
         const double lengthError = 0.75;
         const int stepSize = 3;
         readonly int MaximoLargo = 1920;
 
-        public Grifos(LectorDni mDni)
+        public Glifos(LectorDni mDni)
         {
             this.mDni = mDni;
 
-            GrifosObjetivo = new List<string>();
+            GlifosObjetivo = new List<string>();
 
             if (mDni != null)
             {
@@ -41,16 +41,16 @@ namespace VelneMex.Dnis
                 switch (mDni.TipoGlifo)
                 {
                     case TiposGlifos.Glifos4Esquinas:
-                        GrifosObjetivo.Add("3a839df13813921f17a62ce657468d42");
-                        GrifosObjetivo.Add("3aa639dbfe3fdace138c7c9bb67e2dde");
-                        GrifosObjetivo.Add("742908c57f0b3d65a639ba727340fb7a");
-                        GrifosObjetivo.Add("ab2268f1faee536b303bcf577e457429");
+                        GlifosObjetivo.Add("3a839df13813921f17a62ce657468d42");
+                        GlifosObjetivo.Add("3aa639dbfe3fdace138c7c9bb67e2dde");
+                        GlifosObjetivo.Add("742908c57f0b3d65a639ba727340fb7a");
+                        GlifosObjetivo.Add("ab2268f1faee536b303bcf577e457429");
                         break;
                     case TiposGlifos.Glifos4EsquinasPeque:
-                        GrifosObjetivo.Add("3a839df13813921f17a62ce657468d42");
-                        GrifosObjetivo.Add("3aa639dbfe3fdace138c7c9bb67e2dde");
-                        GrifosObjetivo.Add("742908c57f0b3d65a639ba727340fb7a");
-                        GrifosObjetivo.Add("ab2268f1faee536b303bcf577e457429");
+                        GlifosObjetivo.Add("3a839df13813921f17a62ce657468d42");
+                        GlifosObjetivo.Add("3aa639dbfe3fdace138c7c9bb67e2dde");
+                        GlifosObjetivo.Add("742908c57f0b3d65a639ba727340fb7a");
+                        GlifosObjetivo.Add("ab2268f1faee536b303bcf577e457429");
                         break;
                     default:
                         throw new Exception("faltan grifos");
@@ -62,17 +62,17 @@ namespace VelneMex.Dnis
             {
                 // Without a document, two markers are searched for and a photo crop is taken
                 // relative to them.
-                GrifosObjetivo.Add("bd24e6d56ac0f9f864cd9b2f8999650c");
-                GrifosObjetivo.Add("02686df0db10d3a4faacb7054c9cdfd9");
+                GlifosObjetivo.Add("bd24e6d56ac0f9f864cd9b2f8999650c");
+                GlifosObjetivo.Add("02686df0db10d3a4faacb7054c9cdfd9");
             }
         }
         
-        private Bitmap AdquiereObjetivo(List<IntPoint>[] EsquinasGrifos, Bitmap Bmp)
+        private Bitmap AdquiereObjetivo(List<IntPoint>[] EsquinasGlifos, Bitmap Bmp)
         {
             if (mDni == null)
-                return AdquiereObjetivoFoto(EsquinasGrifos, Bmp);
+                return AdquiereObjetivoFoto(EsquinasGlifos, Bmp);
 
-            return AdquiereObjetivoDnis(EsquinasGrifos, Bmp);
+            return AdquiereObjetivoDnis(EsquinasGlifos, Bmp);
 
         }
         /// <summary>
@@ -80,14 +80,14 @@ namespace VelneMex.Dnis
         /// bottom-right, bottom-left, so that the warp maps the marker rectangle to its real aspect
         /// ratio.
         /// </summary>
-        private Bitmap AdquiereObjetivoDnis(List<IntPoint>[] EsquinasGrifos, Bitmap Bmp)
+        private Bitmap AdquiereObjetivoDnis(List<IntPoint>[] EsquinasGlifos, Bitmap Bmp)
         {
             var Corners = new List<IntPoint>();
-            Corners.Add(EsquinasGrifos[0][1]);
+            Corners.Add(EsquinasGlifos[0][1]);
            
-            Corners.Add(EsquinasGrifos[1][0]);
-            Corners.Add(EsquinasGrifos[2][0]);
-            Corners.Add(EsquinasGrifos[3][1]);
+            Corners.Add(EsquinasGlifos[1][0]);
+            Corners.Add(EsquinasGlifos[2][0]);
+            Corners.Add(EsquinasGlifos[3][1]);
 
             //NOS ASEGURAMOS QUE CREAMOS UN RECTANGULO COMO EL JPG PARA REDUCIR DISTORSION
             float Ancho = Bmp.Width;
@@ -105,7 +105,7 @@ namespace VelneMex.Dnis
         /// The crop sits above the two markers, is 38 mm tall and 38 × 0.75 = 28.5 mm wide, and is
         /// centred on the first marker's 15 mm span.
         /// </summary>
-        private Bitmap AdquiereObjetivoFoto(List<IntPoint>[] EsquinasGrifos, Bitmap Bmp)
+        private Bitmap AdquiereObjetivoFoto(List<IntPoint>[] EsquinasGlifos, Bitmap Bmp)
         {
             const double pLengthError = lengthError;
             const int GIfotSize = 15;
@@ -113,16 +113,16 @@ namespace VelneMex.Dnis
             const float Alto = 38;
             // Pixels per millimetre taken from the diagonal between the two markers. For example,
             // 300 px / 15 gives 20, which makes the crop 570 × 760 px.
-            float Ppm = EsquinasGrifos[0][0].DistanceTo(EsquinasGrifos[1][1]) / GIfotSize;
+            float Ppm = EsquinasGlifos[0][0].DistanceTo(EsquinasGlifos[1][1]) / GIfotSize;
             float Ancho = Alto * Convert.ToSingle(pLengthError);
 
             const float offset = 2;
 
 
-            float x = EsquinasGrifos[0][0].X + (GIfotSize * Ppm) / 2 - (Ancho / 2 * Ppm);
+            float x = EsquinasGlifos[0][0].X + (GIfotSize * Ppm) / 2 - (Ancho / 2 * Ppm);
             // Starts 40 mm above the lower of the two corners, so the 38 mm tall crop ends 2 mm
             // above the markers.
-            float y = Math.Max(EsquinasGrifos[0][0].Y, EsquinasGrifos[1][1].Y) - (Alto + offset) * Ppm;
+            float y = Math.Max(EsquinasGlifos[0][0].Y, EsquinasGlifos[1][1].Y) - (Alto + offset) * Ppm;
 
             float W = Ancho * Ppm;
             float H = Alto * Ppm;
@@ -134,24 +134,24 @@ namespace VelneMex.Dnis
             return c.Apply(Bmp);
         }
 
-        public List<IntPoint>[] EsquinasGrifos
+        public List<IntPoint>[] EsquinasGlifos
         {
             get
             {
-                return _EsquinasGrifos;
+                return _EsquinasGlifos;
             }
         }
 
         /// <summary>
         /// Returns the straightened target, or null when any marker is missing or any step throws.
-        /// EsquinasGrifos is null after a miss and holds the marker corners after a hit.
+        /// EsquinasGlifos is null after a miss and holds the marker corners after a hit.
         /// </summary>
-        public Bitmap DameGrifos(Bitmap BmpEntrada)
+        public Bitmap DameGlifos(Bitmap BmpEntrada)
         {
 
 
 
-            var Resultado = new List<IntPoint>[GrifosObjetivo.Count];
+            var Resultado = new List<IntPoint>[GlifosObjetivo.Count];
             Bitmap Bmp = null, BmpGris = null, BmpResultado = null, tmp = null;
 
 
@@ -172,7 +172,7 @@ namespace VelneMex.Dnis
 
                 }
 
-                //convertimos la imagen en una mascara de ocachos para detectar donde están los grifos
+                //convertimos la imagen en una mascara de ocachos para detectar donde están los glifos
                 BmpGris = Grayscale.CommonAlgorithms.BT709.Apply(Bmp);
                 BmpResultado = new DifferenceEdgeDetector().Apply(BmpGris);
                 // The threshold of 40 and the 28 px minimum blob size discard weak edges and small
@@ -307,18 +307,18 @@ namespace VelneMex.Dnis
                     // marker matches more than once, the later match overwrites the earlier one.
                     if (oGr.confidence > 0.1)
                     {
-                        string HashCodeGrifo = Dal.DbBase.GetMD5(Dal.Utilidades.Gzip.SerielizeObject(bmpip));
+                        string HashCodeGlifo = Dal.DbBase.GetMD5(Dal.Utilidades.Gzip.SerielizeObject(bmpip));
 
-                        if (GrifosObjetivo.Contains(HashCodeGrifo))
+                        if (GlifosObjetivo.Contains(HashCodeGlifo))
                         {
 
                             if (Reduccion == 1)
                             {
-                                Resultado[GrifosObjetivo.IndexOf(HashCodeGrifo)] = item;
+                                Resultado[GlifosObjetivo.IndexOf(HashCodeGlifo)] = item;
                             }
                             else
                             {
-                                Resultado[GrifosObjetivo.IndexOf(HashCodeGrifo)] = new List<IntPoint>
+                                Resultado[GlifosObjetivo.IndexOf(HashCodeGlifo)] = new List<IntPoint>
                                                                                         {
                                                                                         new IntPoint(Convert.ToInt32(item[0].X * Reduccion),Convert.ToInt32(item[0].Y * Reduccion)),
                                                                                         new IntPoint(Convert.ToInt32(item[1].X * Reduccion),Convert.ToInt32(item[1].Y * Reduccion)),
@@ -344,13 +344,13 @@ namespace VelneMex.Dnis
 
                 if (Completos)
                 {
-                    _EsquinasGrifos = Resultado;
+                    _EsquinasGlifos = Resultado;
                     // Straightens the full-size input, not the reduced copy, using the corners
                     // already scaled back.
                     return AdquiereObjetivo(Resultado, BmpEntrada);
                 }
 
-                _EsquinasGrifos = null;
+                _EsquinasGlifos = null;
                 
 
             }catch
