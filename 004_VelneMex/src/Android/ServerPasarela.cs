@@ -31,7 +31,7 @@ namespace VelneMex.Android
         }
 
         #region Espera Comandos
-        Dnis.Glifos mGrifos;
+        Dnis.Glifos mGlifos;
         Dnis.LectorDni mDni;
 
         protected override async Task<string> Mrz(PasarelaAltaDoc ParamMrz)
@@ -41,7 +41,7 @@ namespace VelneMex.Android
             if (mDni == null || (int)mDni.Tipo != ParamMrz.TipoDoc)
             {
                 mDni = new Dnis.LectorDni((Dnis.LectorDni.Tipos)ParamMrz.TipoDoc, Dnis.TiposGlifos.Glifos4EsquinasPeque);
-                mGrifos = new Dnis.Glifos(mDni);
+                mGlifos = new Dnis.Glifos(mDni);
             }
 
             using (Bitmap bmp = (Bitmap)FunImage.Bytes2Image(ParamMrz.Foto1))
@@ -50,7 +50,7 @@ namespace VelneMex.Android
                 // corner detection.
                 var image = new AForge.Imaging.Filters.ResizeBicubic(bmp.Width / 4, bmp.Height / 4).Apply(bmp);
                 image.Save(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\VelneMex\\DebugMrzAndroid.jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
-                Bitmap NewBmp = mGrifos.DameGlifos(image);
+                Bitmap NewBmp = mGlifos.DameGlifos(image);
                 image.Dispose();
 
                 if (NewBmp != null)

@@ -93,7 +93,7 @@ namespace VelneMex.Dnis
             float Ancho = Bmp.Width;
             // The output keeps the input width and takes its height from the ratio, for example
             // 1920 px wide gives 1920 × 0.778 ≈ 1494 px.
-            var quadrilateralTransformation = new QuadrilateralTransformation(Corners, Convert.ToInt32(Ancho), Convert.ToInt32(Ancho * mDni.RelacionAspectoEntreGrifos));
+            var quadrilateralTransformation = new QuadrilateralTransformation(Corners, Convert.ToInt32(Ancho), Convert.ToInt32(Ancho * mDni.RelacionAspectoEntreGlifos));
             var Resultado = quadrilateralTransformation.Apply(Bmp);
 
             var Crop = new Crop(mDni.DameRectangulo(Resultado));

@@ -29,10 +29,10 @@ namespace VelneMex.Dnis
             Dni = 6
         }
 
-        public float MmEntreGrifosH;
-        public float MmEntreGrifosV;
-        public float RelacionAspectoEntreGrifos;
-        public float AireGrifos;
+        public float MmEntreGlifosH;
+        public float MmEntreGlifosV;
+        public float RelacionAspectoEntreGlifos;
+        public float AireGlifos;
         public float OffSetMargen;
         public Tipos Tipo;
         public TiposGlifos TipoGlifo;
@@ -55,23 +55,23 @@ namespace VelneMex.Dnis
 
             if (TipoGlifo == TiposGlifos.Glifos2EsquinasFicticios)
             {
-                MmEntreGrifosH = 130;
-                MmEntreGrifosV = 90;
-                AireGrifos = 2;
+                MmEntreGlifosH = 130;
+                MmEntreGlifosV = 90;
+                AireGlifos = 2;
                 OffSetMargen = 1;
             }
             if (TipoGlifo == TiposGlifos.Glifos4EsquinasPeque)
             {
-                MmEntreGrifosH = 90;
-                MmEntreGrifosV = 70;
-                AireGrifos = 2;
+                MmEntreGlifosH = 90;
+                MmEntreGlifosV = 70;
+                AireGlifos = 2;
                 OffSetMargen = 1;
             }
                 
 
             // Height-to-width ratio of the marker rectangle, for example 90 / 130 ≈ 0.692 or 70 /
             // 90 ≈ 0.778. It stays NaN when both spacings are zero.
-            RelacionAspectoEntreGrifos = MmEntreGrifosV / MmEntreGrifosH;
+            RelacionAspectoEntreGlifos = MmEntreGlifosV / MmEntreGlifosH;
 
         }
 
@@ -236,7 +236,7 @@ namespace VelneMex.Dnis
         /// </summary>
         public List<IntPoint> DameEsquinas(Bitmap Bmp)
         {
-            var Grifos = new List<IntPoint>()
+            var Glifos = new List<IntPoint>()
             {
                 new IntPoint(0, 0),
                 new IntPoint(Bmp.Width, 0),
@@ -244,7 +244,7 @@ namespace VelneMex.Dnis
                 new IntPoint(0, Bmp.Height)
             };
 
-            return DameEsquinas(Grifos);
+            return DameEsquinas(Glifos);
 
         }
 
@@ -262,10 +262,10 @@ namespace VelneMex.Dnis
             }
 
             // Pixels per millimetre taken from the top edge, for example 1170 px / 130 mm = 9.
-            PPM = Esquinas[0].DistanceTo(Esquinas[1]) / MmEntreGrifosH;
+            PPM = Esquinas[0].DistanceTo(Esquinas[1]) / MmEntreGlifosH;
 
             //Ajustamos la esquina de la izquierda abajo
-            IpEscaneadas[3] = new IntPoint(IpEscaneadas[3].X + (int)(PPM * (AireGrifos - OffSetMargen)), IpEscaneadas[3].Y - (int)(PPM * (AireGrifos - OffSetMargen)));
+            IpEscaneadas[3] = new IntPoint(IpEscaneadas[3].X + (int)(PPM * (AireGlifos - OffSetMargen)), IpEscaneadas[3].Y - (int)(PPM * (AireGlifos - OffSetMargen)));
 
             // Builds an upright rectangle of the document size plus one margin on each side from
             // that corner. For an 86 × 54 mm card at 9 px/mm this is 88 × 56 mm, or 792 × 504 px.

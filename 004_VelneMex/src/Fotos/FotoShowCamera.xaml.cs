@@ -32,14 +32,14 @@ namespace VelneMex.Fotos
     {
         public static FotoShowCamera Current;
         private readonly object BloqueoLastBmp = new object();
-        private readonly object BloqueoLastEsquinasGrifos = new object();
+        private readonly object BloqueoLastEsquinasGlifos = new object();
         private int nCamera;
         public bool ModoFoto;
         public bool ModoDroid;
         public Dnis.LectorDni.Tipos TipoDni;
         private FilterInfoCollection LoaclWebCamsCollection;
         private VideoCaptureDevice LocalWebCam;
-        private Glifos mGrifos;
+        private Glifos mGlifos;
         private LectorDni mDni;
 
         /// <summary>
@@ -48,7 +48,7 @@ namespace VelneMex.Fotos
         private Bitmap LastBmp;
 
         private int SegundosDetectado = 3;
-        private System.Timers.Timer mTimerBuscaGrifos;
+        private System.Timers.Timer mTimerBuscaGlifos;
         private DateTime Hora = DateTime.MinValue;
         private bool BloqueoDtector;
         private int ErroresDetectado;
@@ -118,7 +118,7 @@ namespace VelneMex.Fotos
             Base.LanzaEnOtroHilo(
                 (b, c) =>
                 {
-                    this.IniciaGrifos();
+                    this.IniciaGlifos();
 
                     if (!this.ModoDroid)
                     {
@@ -127,7 +127,7 @@ namespace VelneMex.Fotos
                     else
                     {
                         this.PanelCamaras.Visibility = Visibility.Collapsed;
-                        this.RepiteBuscaGrifos();
+                        this.RepiteBuscaGlifos();
                     }
                 });
         }
@@ -173,16 +173,16 @@ namespace VelneMex.Fotos
         }
 
         /// <summary>
-        /// Arranca los grifos
+        /// Arranca los glifos
         /// </summary>
-        private void IniciaGrifos()
+        private void IniciaGlifos()
         {
             if (!this.ModoFoto)
             {
                 this.mDni = new LectorDni(this.TipoDni, TiposGlifos.Glifos4EsquinasPeque);
             }
 
-            this.mGrifos = new Glifos(this.mDni);
+            this.mGlifos = new Glifos(this.mDni);
         }
 
         private void InitCamera()
@@ -211,7 +211,7 @@ namespace VelneMex.Fotos
             this.LocalWebCam.Start();
 
             //Empieza el control
-            this.RepiteBuscaGrifos();
+            this.RepiteBuscaGlifos();
         }
 
         /// <summary>
@@ -252,7 +252,7 @@ namespace VelneMex.Fotos
                 }
 
                 Bitmap Frame = eventArgs.Frame;
-                // LastBmp is replaced on every frame under its lock, so BuscaGrifos and the click
+                // LastBmp is replaced on every frame under its lock, so BuscaGlifos and the click
                 // crop can copy it without racing the capture thread.
                 lock (this.BloqueoLastBmp)
                 {
@@ -263,20 +263,20 @@ namespace VelneMex.Fotos
 
                 // The overlay is drawn on the live frame after the clone is stored, so LastBmp,
                 // and any crop or detection taken from it, never contains the rectangle.
-                lock (this.BloqueoLastEsquinasGrifos)
+                lock (this.BloqueoLastEsquinasGlifos)
                 {
                     //lo muestra en el pictureBox
-                    if (this.mGrifos != null)
+                    if (this.mGlifos != null)
                     {
                         // The manual box is drawn only in photo mode, with the mouse over the
                         // image and nothing detected; any detected corners take priority.
-                        if (this.RatonEnFoto && this.mGrifos.EsquinasGlifos == null && this.ModoFoto)
+                        if (this.RatonEnFoto && this.mGlifos.EsquinasGlifos == null && this.ModoFoto)
                         {
                             this.PintaCuadroManual(Color.OrangeRed, Frame);
                         }
                         else
                         {
-                            this.PintaCuadroAutomatico(this.mGrifos.EsquinasGlifos, Color.OrangeRed, Frame);
+                            this.PintaCuadroAutomatico(this.mGlifos.EsquinasGlifos, Color.OrangeRed, Frame);
                         }
                     }
                 }
@@ -312,22 +312,22 @@ namespace VelneMex.Fotos
         /// <summary>
         /// Y lanza de nuevo la busqueda
         /// </summary>
-        private void RepiteBuscaGrifos()
+        private void RepiteBuscaGlifos()
         {
             // The timer is created once and has AutoReset off, so each search pass restarts it
             // itself; a slow pass can never overlap the next one.
-            if (this.mTimerBuscaGrifos == null)
+            if (this.mTimerBuscaGlifos == null)
             {
-                this.mTimerBuscaGrifos = new Timer() { Interval = 5, AutoReset = false };
+                this.mTimerBuscaGlifos = new Timer() { Interval = 5, AutoReset = false };
 
-                ElapsedEventHandler mDo = (b, c) => { this.BuscaGrifos(); };
-                this.mTimerBuscaGrifos.Elapsed += mDo;
+                ElapsedEventHandler mDo = (b, c) => { this.BuscaGlifos(); };
+                this.mTimerBuscaGlifos.Elapsed += mDo;
             }
 
-            this.mTimerBuscaGrifos.Start();
+            this.mTimerBuscaGlifos.Start();
         }
 
-        private void BuscaGrifos()
+        private void BuscaGlifos()
         {
             if (this.Cerrando)
             {
@@ -335,7 +335,7 @@ namespace VelneMex.Fotos
                 // the flag is cleared.
                 if (Current == this)
                 {
-                    this.RepiteBuscaGrifos();
+                    this.RepiteBuscaGlifos();
                 }
 
                 return;
@@ -346,7 +346,7 @@ namespace VelneMex.Fotos
                 // No frame has arrived yet, so the search is rescheduled instead of waiting.
                 if (this.LastBmp == null)
                 {
-                    this.RepiteBuscaGrifos();
+                    this.RepiteBuscaGlifos();
                     return;
                 }
 
@@ -358,7 +358,7 @@ namespace VelneMex.Fotos
 
                 // The detector works on a private copy, so the capture thread can keep replacing
                 // LastBmp during a slow pass.
-                using (Bitmap mRes = this.mGrifos.DameGlifos(mLastBmp))
+                using (Bitmap mRes = this.mGlifos.DameGlifos(mLastBmp))
                 {
                     this.Detectado(mRes);
                 }
@@ -373,7 +373,7 @@ namespace VelneMex.Fotos
             {
                 // The search is rescheduled here even after an exception, which keeps the loop
                 // alive for the whole life of the window.
-                this.RepiteBuscaGrifos();
+                this.RepiteBuscaGlifos();
             }
         }
 
@@ -397,7 +397,7 @@ namespace VelneMex.Fotos
             Bitmap BmpObjetivo = null;
             if (BmpObjetivoEntrada != null)
             {
-                // The result is cloned because BuscaGrifos disposes it as soon as this method
+                // The result is cloned because BuscaGlifos disposes it as soon as this method
                 // returns, while the pass below runs later on another thread.
                 BmpObjetivo = (Bitmap)BmpObjetivoEntrada.Clone();
             }
