@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace VelneMex.Comun
 {
-    public static class ColorEstension
+    public static class ColorExtensiones
     {
         /// <summary>
         /// Scales HSL lightness by 1 + percent, capped at 1. Example: 0.4 with percent 0.25 gives
