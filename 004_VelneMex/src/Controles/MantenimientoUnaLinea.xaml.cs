@@ -14,20 +14,20 @@ using System.Windows.Documents;
 namespace VelneMex.Controles
 {
     /// <summary>
-    /// Lógica de interacción para MatenimientoUnaLinea.xaml
+    /// Lógica de interacción para MantenimientoUnaLinea.xaml
     /// </summary>
-    public partial class MatenimientoUnaLinea : Base
+    public partial class MantenimientoUnaLinea : Base
     {
         public int MinRowCount;
         public EventHandler EventoBtnClick;
 
-        public MatenimientoUnaLinea()
+        public MantenimientoUnaLinea()
         {
             InitializeComponent();
-            Loaded += MatenimientoUnaLinea_Loaded;
+            Loaded += MantenimientoUnaLinea_Loaded;
             DataGrid1.IsReadOnly = false;
             DataGrid1.MargenScroll = 0;
-            DataContextChanged += MatenimientoUnaLinea_DataContextChanged;
+            DataContextChanged += MantenimientoUnaLinea_DataContextChanged;
         }
 
         public bool ConBoton { get; set; }
@@ -36,7 +36,7 @@ namespace VelneMex.Controles
         /// The table is read by position: 0 Guid key, 1 owner id, 2 the text shown, 3 an int order.
         /// Only a DataView context rebinds the column.
         /// </summary>
-        private void MatenimientoUnaLinea_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        private void MantenimientoUnaLinea_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             if (DataContext is DataView)
             {
@@ -60,7 +60,7 @@ namespace VelneMex.Controles
         /// <summary>
         /// ConBoton is read here, so it must be set before the control loads.
         /// </summary>
-        private void MatenimientoUnaLinea_Loaded(object sender, RoutedEventArgs e)
+        private void MantenimientoUnaLinea_Loaded(object sender, RoutedEventArgs e)
         {
             DataGrid1.HeadersVisibility = System.Windows.Controls.DataGridHeadersVisibility.None;
             ColumnaBoton.Visibility = ConBoton ? Visibility.Visible : Visibility.Collapsed;
