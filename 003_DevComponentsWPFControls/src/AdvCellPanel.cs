@@ -363,14 +363,14 @@ namespace DevComponents.WPF.Controls
         {
             switch (e.Reason)
             {
-                case ColumnRenderDataInvlidatedReason.ColumnIsVirtualizedChanged:
+                case ColumnRenderDataInvalidatedReason.ColumnIsVirtualizedChanged:
                     // before we call update we will recheck the column virtualization against all changed columns
                     _CellCollection.Update(this, e.Columns ?? new List<ColumnDefinition>() {e.Column});
                     break;
-                case ColumnRenderDataInvlidatedReason.CollectionChanged:
+                case ColumnRenderDataInvalidatedReason.CollectionChanged:
                     _CellCollection.Update(this, null);
                     break;
-                case ColumnRenderDataInvlidatedReason.ColumnPixelWidthChanged:
+                case ColumnRenderDataInvalidatedReason.ColumnPixelWidthChanged:
                     InvalidateMeasure();
                     if (ParentRow != null)
                         ParentRow.InvalidateMeasure();

@@ -113,7 +113,7 @@ namespace DevComponents.WPF.Controls
 
             base.HandleColumnRenderDataInvalidated(sender, e);
 
-            if (e.Reason == ColumnRenderDataInvlidatedReason.ColumnPixelWidthChanged)
+            if (e.Reason == ColumnRenderDataInvalidatedReason.ColumnPixelWidthChanged)
             {
                 // A null column stands for all columns. A virtualized first column does not
                 // trigger a reset, since its offset is applied through the starting position

@@ -149,7 +149,7 @@ namespace DevComponents.WPF.Controls
 
 				// A change to separator visibility is reported as a pin change so the layout is
 				// rebuilt.
-				OnRenderDataInvalidated(null, ColumnRenderDataInvlidatedReason.ColumnPinChanged, null);
+				OnRenderDataInvalidated(null, ColumnRenderDataInvalidatedReason.ColumnPinChanged, null);
 				}
 			}
 
@@ -883,7 +883,7 @@ namespace DevComponents.WPF.Controls
 
 			// Every collection change also invalidates the render data, or is recorded for later
 			// while a suspension is active.
-			OnRenderDataInvalidated(null, ColumnRenderDataInvlidatedReason.CollectionChanged, e);
+			OnRenderDataInvalidated(null, ColumnRenderDataInvalidatedReason.CollectionChanged, e);
 			}
 
 		/// <summary>
@@ -906,7 +906,7 @@ namespace DevComponents.WPF.Controls
 		/// </summary>
 		/// <param name="column">The column.</param>
 		/// <param name="reason">The reason.</param>
-		protected virtual void OnRenderDataInvalidated(ColumnDefinition column, ColumnRenderDataInvlidatedReason reason, object originalEventArgs)
+		protected virtual void OnRenderDataInvalidated(ColumnDefinition column, ColumnRenderDataInvalidatedReason reason, object originalEventArgs)
 			{
 			if (_RenderDataInvalidatedSuspendHelper != null)
 				{
@@ -1120,7 +1120,7 @@ namespace DevComponents.WPF.Controls
             DependencyPropertyChangedEventArgs e)
             {
             var col = (ColumnDefinition)sender;
-            var reason = ColumnRenderDataInvlidatedReason.None;
+            var reason = ColumnRenderDataInvalidatedReason.None;
 
             if (e.Property == ColumnDefinition.IsSelectedProperty)
                 {
@@ -1128,7 +1128,7 @@ namespace DevComponents.WPF.Controls
                 }
             else if (e.Property == ColumnDefinition.PixelWidthProperty)
                 {
-                reason = ColumnRenderDataInvlidatedReason.ColumnPixelWidthChanged;
+                reason = ColumnRenderDataInvalidatedReason.ColumnPixelWidthChanged;
                 }
             else if (e.Property == ColumnDefinition.SortPriorityLevelProperty)
             {
@@ -1136,14 +1136,14 @@ namespace DevComponents.WPF.Controls
                     // then no render invalidation is raised.
                     if(SortingHelper.OnColumnSortPriorityLevelChanged(col))
                     {
-                    reason = ColumnRenderDataInvlidatedReason.ColumnSortPriorityLevel;
+                    reason = ColumnRenderDataInvalidatedReason.ColumnSortPriorityLevel;
                 }
             }
             else if (e.Property == ColumnDefinition.ColumnSortProperty)
                 {
                 if(SortingHelper.OnColumnSortChanged(col))
                     {
-                    reason = ColumnRenderDataInvlidatedReason.ColumnSort;
+                    reason = ColumnRenderDataInvalidatedReason.ColumnSort;
                     }
                 }
             else if (e.Property == ColumnDefinition.PinProperty)
@@ -1154,19 +1154,19 @@ namespace DevComponents.WPF.Controls
 
                 ResetPinOrderedColumns();
 
-                reason = ColumnRenderDataInvlidatedReason.ColumnPinChanged;
+                reason = ColumnRenderDataInvalidatedReason.ColumnPinChanged;
             }
             else if (e.Property == ColumnDefinition.GroupByLevelProperty)
                 {
                 GroupingHelper.OnColumnGroupByLevelChanged(col, (int) e.NewValue, (int) e.OldValue);
 
-                reason = ColumnRenderDataInvlidatedReason.ColumnGroupByLevel;
+                reason = ColumnRenderDataInvalidatedReason.ColumnGroupByLevel;
             }
             else if (e.Property == ColumnDefinition.ColumnFilterProperty)
             {
                 EnsureColumnFilterInternal();
 
-                reason = ColumnRenderDataInvlidatedReason.ColumnFilter;
+                reason = ColumnRenderDataInvalidatedReason.ColumnFilter;
             }
             else if(e.Property==ColumnDefinition.ColumnIndexProperty)
                 {
@@ -1174,7 +1174,7 @@ namespace DevComponents.WPF.Controls
                 // Move, unless it came from index renumbering.
                 MoveColumn(col, (int) e.OldValue, (int) e.NewValue);
 
-                reason = ColumnRenderDataInvlidatedReason.ColumnIndex;
+                reason = ColumnRenderDataInvalidatedReason.ColumnIndex;
                 }
             else if(e.Property==ColumnDefinition.VisibilityProperty)
                 {
@@ -1185,14 +1185,14 @@ namespace DevComponents.WPF.Controls
                     FocusedColumn = null;
                     }
 
-                reason = ColumnRenderDataInvlidatedReason.ColumnVisibility;
+                reason = ColumnRenderDataInvalidatedReason.ColumnVisibility;
                 }
             else if(e.Property==ColumnDefinition.IsColumnVirtualizedProperty)
                 {
-                reason = ColumnRenderDataInvlidatedReason.ColumnIsVirtualizedChanged;
+                reason = ColumnRenderDataInvalidatedReason.ColumnIsVirtualizedChanged;
                 }
 
-            if(reason!=ColumnRenderDataInvlidatedReason.None)
+            if(reason!=ColumnRenderDataInvalidatedReason.None)
                 {
                 OnRenderDataInvalidated(col, reason, e);
                 }
@@ -1827,7 +1827,7 @@ namespace DevComponents.WPF.Controls
             private readonly ColumnDefinitionCollection _Columns;
 
             private ColumnDefinition _EventColumn;
-            private ColumnRenderDataInvlidatedReason _EventReason;
+            private ColumnRenderDataInvalidatedReason _EventReason;
             private readonly bool _Surpress;
             private List<ColumnDefinition> _EventColumns;
 
@@ -1839,7 +1839,7 @@ namespace DevComponents.WPF.Controls
                 _Columns = columns;
                 }
 
-            public void OnRenderDataInvalidated(ColumnDefinition column, ColumnRenderDataInvlidatedReason reason)
+            public void OnRenderDataInvalidated(ColumnDefinition column, ColumnRenderDataInvalidatedReason reason)
                 {
                 // The first event in a suspension is recorded as a single column and reason. A
                 // null column, meaning a collection-level event, leaves _EventColumn null, so the
@@ -1890,7 +1890,7 @@ namespace DevComponents.WPF.Controls
 
                 // When surpress is set, or nothing was recorded, the events gathered during the
                 // suspension are dropped and not raised at all.
-                if (_Surpress || _EventReason == ColumnRenderDataInvlidatedReason.None)
+                if (_Surpress || _EventReason == ColumnRenderDataInvalidatedReason.None)
                     {
                     return;
                     }

@@ -10,14 +10,14 @@ namespace DevComponents.WPF.Controls
     /// </summary>
     public class ColumnRenderDataInvidatedEventArgs : EventArgs
     {
-        public ColumnRenderDataInvidatedEventArgs( ColumnDefinition column, ColumnRenderDataInvlidatedReason reason, object originalEventArgs )
+        public ColumnRenderDataInvidatedEventArgs( ColumnDefinition column, ColumnRenderDataInvalidatedReason reason, object originalEventArgs )
         {
             Column = column;
             Reason = reason;
             OriginalEventArgs = originalEventArgs;
         }
 
-        public ColumnRenderDataInvidatedEventArgs( IList<ColumnDefinition> columns, ColumnRenderDataInvlidatedReason reason )
+        public ColumnRenderDataInvidatedEventArgs( IList<ColumnDefinition> columns, ColumnRenderDataInvalidatedReason reason )
         {
             Columns = columns;
             Reason = reason;
@@ -27,7 +27,7 @@ namespace DevComponents.WPF.Controls
 
         public IList<ColumnDefinition> Columns { get; private set; }
 
-        public ColumnRenderDataInvlidatedReason Reason { get; private set; }
+        public ColumnRenderDataInvalidatedReason Reason { get; private set; }
 
         public object OriginalEventArgs { get; private set; }
     }

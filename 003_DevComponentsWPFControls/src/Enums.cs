@@ -31,7 +31,7 @@ namespace DevComponents.WPF.Controls
         Right
     }
 
-    public enum ColumnRenderDataInvlidatedReason
+    public enum ColumnRenderDataInvalidatedReason
     {
         None,
         CollectionChanged,
