@@ -359,7 +359,7 @@ namespace DevComponents.WPF.Controls
                 InvalidateArrange();
         }
 
-        protected virtual void HandleColumnRenderDataInvalidated(object sender, ColumnRenderDataInvidatedEventArgs e)
+        protected virtual void HandleColumnRenderDataInvalidated(object sender, ColumnRenderDataInvalidatedEventArgs e)
         {
             switch (e.Reason)
             {

@@ -106,7 +106,7 @@ namespace DevComponents.WPF.Controls
         /// </summary>
         /// <param name="sender">ColumnRenderData raising the event.</param>
         /// <param name="e">Event arguments</param>
-        protected override void HandleColumnRenderDataInvalidated(object sender, ColumnRenderDataInvidatedEventArgs e)
+        protected override void HandleColumnRenderDataInvalidated(object sender, ColumnRenderDataInvalidatedEventArgs e)
         {
             if (!ParentRow.IsConnected || ParentRow.CellDefinitions == null)
                 return;

@@ -293,7 +293,7 @@ namespace DevComponents.WPF.Controls
         /// <summary>
         /// Event raised when the render data has been invalidate from a column collection and/ or column definition property change.
         /// </summary>
-		public event ColumnRenderDataInvidatedEventHandler
+		public event ColumnRenderDataInvalidatedEventHandler
             RenderDataInvalidated;
 
         /// <summary>
@@ -917,7 +917,7 @@ namespace DevComponents.WPF.Controls
 				var subscribers = RenderDataInvalidated;
 				if (subscribers != null)
 					{
-					subscribers(this, new ColumnRenderDataInvidatedEventArgs(column, reason, originalEventArgs));
+					subscribers(this, new ColumnRenderDataInvalidatedEventArgs(column, reason, originalEventArgs));
 					}
 				}
 			}
@@ -1896,8 +1896,8 @@ namespace DevComponents.WPF.Controls
                     }
 
                 var args = _EventColumns != null
-                    ? new ColumnRenderDataInvidatedEventArgs(_EventColumns, _EventReason)
-                    : new ColumnRenderDataInvidatedEventArgs(_EventColumn, _EventReason, null);
+                    ? new ColumnRenderDataInvalidatedEventArgs(_EventColumns, _EventReason)
+                    : new ColumnRenderDataInvalidatedEventArgs(_EventColumn, _EventReason, null);
 
                 var subscribers = _Columns.RenderDataInvalidated;
                 if (subscribers != null)

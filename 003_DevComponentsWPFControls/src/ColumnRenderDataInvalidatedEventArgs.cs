@@ -3,21 +3,21 @@ using System.Collections.Generic;
 
 namespace DevComponents.WPF.Controls
 {
-    public delegate void ColumnRenderDataInvidatedEventHandler( object sender, ColumnRenderDataInvidatedEventArgs e );
+    public delegate void ColumnRenderDataInvalidatedEventHandler( object sender, ColumnRenderDataInvalidatedEventArgs e );
 
     /// <summary>
     /// Tells the panels that one column (Column), several (Columns) or all (both null) must be drawn again, and why.
     /// </summary>
-    public class ColumnRenderDataInvidatedEventArgs : EventArgs
+    public class ColumnRenderDataInvalidatedEventArgs : EventArgs
     {
-        public ColumnRenderDataInvidatedEventArgs( ColumnDefinition column, ColumnRenderDataInvalidatedReason reason, object originalEventArgs )
+        public ColumnRenderDataInvalidatedEventArgs( ColumnDefinition column, ColumnRenderDataInvalidatedReason reason, object originalEventArgs )
         {
             Column = column;
             Reason = reason;
             OriginalEventArgs = originalEventArgs;
         }
 
-        public ColumnRenderDataInvidatedEventArgs( IList<ColumnDefinition> columns, ColumnRenderDataInvalidatedReason reason )
+        public ColumnRenderDataInvalidatedEventArgs( IList<ColumnDefinition> columns, ColumnRenderDataInvalidatedReason reason )
         {
             Columns = columns;
             Reason = reason;
