@@ -118,7 +118,7 @@ namespace DevComponents.WPF.Controls
                 ScheduleUpdateLayout(DispatcherPriority.DataBind);
         }
 
-        protected override void OnGroupsChanging(ItemsCollection.GroupsChanagingEventArgs args)
+        protected override void OnGroupsChanging(ItemsCollection.GroupsChangingEventArgs args)
         {
             base.OnGroupsChanging(args);
             // The temporary row cache is used only in non-virtualized mode.

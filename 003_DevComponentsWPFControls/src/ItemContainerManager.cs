@@ -302,7 +302,7 @@ namespace DevComponents.WPF.Controls
             _Realized = realized;
         }
 
-        protected virtual void OnGroupsChanging( ItemsCollection.GroupsChanagingEventArgs args )
+        protected virtual void OnGroupsChanging( ItemsCollection.GroupsChangingEventArgs args )
         {
         }
 

@@ -19,14 +19,14 @@ namespace DevComponents.WPF.Controls
             {
                 var handler = GroupsChanging;
                 if( handler != null )
-                    handler( this, new GroupsChanagingEventArgs( _Owner.Items.GroupDescriptions.Count > 0 ) );
+                    handler( this, new GroupsChangingEventArgs( _Owner.Items.GroupDescriptions.Count > 0 ) );
             };
         }
 
         /// <summary>
         /// Raised when grouping is turned on, changed or turned off, before the items are regrouped.
         /// </summary>
-        public event EventHandler<GroupsChanagingEventArgs> GroupsChanging;
+        public event EventHandler<GroupsChangingEventArgs> GroupsChanging;
 
         public bool IsGrouping
         {
@@ -101,9 +101,9 @@ namespace DevComponents.WPF.Controls
             list.Insert( Math.Min( newIndex, list.Count ), item );
         }
 
-        public class GroupsChanagingEventArgs : EventArgs
+        public class GroupsChangingEventArgs : EventArgs
         {
-            public GroupsChanagingEventArgs( bool isGrouping )
+            public GroupsChangingEventArgs( bool isGrouping )
             {
                 IsGrouping = isGrouping;
             }
