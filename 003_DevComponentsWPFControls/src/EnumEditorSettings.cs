@@ -26,7 +26,7 @@ namespace DevComponents.WPF.Controls
       this.SeparatorToken = ", ";
       this.IsInCellEditingEnabled = false;
       this.IsButtonHighlightedOnMouseOver = true;
-      this.ToStringValueConverter = new EnumEditorDescriptorValaueConverter();
+      this.ToStringValueConverter = new EnumEditorDescriptorValueConverter();
     }
 
     public EnumEditorSettings( params string[] displayNames )
@@ -150,7 +150,7 @@ namespace DevComponents.WPF.Controls
       return enumName;
     }
 
-    private class EnumEditorDescriptorValaueConverter : PropertyToStringValueConverter
+    private class EnumEditorDescriptorValueConverter : PropertyToStringValueConverter
     {
       public override object Convert( object value, Type targetType, object parameter, CultureInfo culture )
       {
