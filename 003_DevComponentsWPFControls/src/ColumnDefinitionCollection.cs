@@ -50,8 +50,8 @@ namespace DevComponents.WPF.Controls
         private bool
             _UpdatingColumnIndexes;
 
-        private PinnedColumnSeparatorVisiblityOption
-            _PinnedColumnSeparatorVisiblityOption;
+        private PinnedColumnSeparatorVisibilityOption
+            _PinnedColumnSeparatorVisibilityOption;
 
         private IList<ColumnDefinition>
             _PinOrderedColumns;
@@ -135,17 +135,17 @@ namespace DevComponents.WPF.Controls
 		/// <summary>
         /// Gets or sets a value that determines the visiblity of the pinned column separator
 		/// </summary>
-		public PinnedColumnSeparatorVisiblityOption PinnedColumnSeparatorVisiblityOption
+		public PinnedColumnSeparatorVisibilityOption PinnedColumnSeparatorVisibilityOption
 			{
-			get { return _PinnedColumnSeparatorVisiblityOption; }
+			get { return _PinnedColumnSeparatorVisibilityOption; }
 			set
 				{
-				if (value == _PinnedColumnSeparatorVisiblityOption)
+				if (value == _PinnedColumnSeparatorVisibilityOption)
 					{
 					return;
 					}
 
-				_PinnedColumnSeparatorVisiblityOption = value;
+				_PinnedColumnSeparatorVisibilityOption = value;
 
 				// A change to separator visibility is reported as a pin change so the layout is
 				// rebuilt.

@@ -95,7 +95,7 @@ namespace DevComponents.WPF.Controls
         Both
     }
 
-    public enum PinnedColumnSeparatorVisiblityOption
+    public enum PinnedColumnSeparatorVisibilityOption
     {
         HeaderOnly,
         HeaderOnlyWhenGrouping

@@ -163,10 +163,10 @@ namespace DevComponents.WPF.Controls
         {
             if (!IsVisible || _AdjacentPinnedColumn == null || _AdjacentPinnedColumn.ParentCollection == null)
                 return false;
-            var option = _AdjacentPinnedColumn.ParentCollection.PinnedColumnSeparatorVisiblityOption;
+            var option = _AdjacentPinnedColumn.ParentCollection.PinnedColumnSeparatorVisibilityOption;
             // HeaderOnlyWhenGrouping counts as header-only only while the collection is grouping.
-            return option == PinnedColumnSeparatorVisiblityOption.HeaderOnly ||
-                   (option == PinnedColumnSeparatorVisiblityOption.HeaderOnlyWhenGrouping &&
+            return option == PinnedColumnSeparatorVisibilityOption.HeaderOnly ||
+                   (option == PinnedColumnSeparatorVisibilityOption.HeaderOnlyWhenGrouping &&
                     _AdjacentPinnedColumn.ParentCollection.IsGrouping);
         }
 
