@@ -123,10 +123,10 @@ namespace VelneMex.Enviar
             Titulo.TextChanged += Titulo_TextChanged;
             Cuerpo.TextChanged += Cuerpo_TextChanged;
             // The load runs after a 200 ms delay, once the dialog is on screen.
-            Base.LanzaEnOtroHilo(200, bda);
+            Base.LanzaEnOtroHilo(200, CargaDiferida);
         }
 
-        private async void bda(object b=null,EventArgs c=null)
+        private async void CargaDiferida(object b=null,EventArgs c=null)
         {
             await Carga();
             if (Emisor.TipoEnvio == dbAccess.TiposEnvio.SMS)
