@@ -1071,7 +1071,7 @@ namespace VelneMex.Principal
             }
         }
 
-        private void awr(object s, EventArgs a)
+        private void CargaMensajesSistema_Tick(object s, EventArgs a)
         {
             CargaMensajesSistema();
         }
