@@ -158,9 +158,9 @@ namespace TorleLio
                 // Actualizamos el pipe. Modificamos el registro.
                 RegistryKey _keyInstanciaSql = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\" + NombreInstancia, true);
                 string pipename = instancia.InstancePipeName;
-                var rg = Regex.Matches(pipename, @"[0-9A-F]{8}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{12}");
-                // The pipe name is rewritten in the registry only when the match carries a capture
-                // group beyond the whole match; otherwise the registry value stays as it is.
+                var rg = Regex.Matches(pipename, @"([0-9A-F]{8}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{12})");
+                // The pipe name is rewritten in the registry with the identifier found in the
+                // instance's pipe; without one the registry value stays as it is.
                 if (rg.Count > 0 && rg[0].Groups.Count > 1)
                 {
                     pipename = rg[0].Groups[1].Value;
@@ -377,12 +377,19 @@ namespace TorleLio
             // Restore
             dataFactory.AddSql(@"RESTORE DATABASE [{0}] FROM DISK = '{1}' WITH REPLACE, MOVE '{4}' TO '{2}', MOVE '{4}_log' TO '{3}', STATS = 10");
             dataFactory.FormatSql(SqlIdentifier(BBDD), SqlLiteral(FicheroBak), SqlLiteral(FicheroMdf(BBDD)), SqlLiteral(FicheroLog(BBDD)), SqlLiteral(BBDD));
-            rea += dataFactory.SqlExecNonQuery();
-            if (ExisteBBDD)
+            try
             {
-                dataFactory.AddSql(@"ALTER DATABASE [{0}] SET MULTI_USER");
-                dataFactory.FormatSql(SqlIdentifier(BBDD), SqlLiteral(FicheroBak), SqlLiteral(FicheroMdf(BBDD)), SqlLiteral(FicheroLog(BBDD)), SqlLiteral(BBDD));
                 rea += dataFactory.SqlExecNonQuery();
+            }
+            finally
+            {
+                // A failed restore still gives the database back to all users.
+                if (ExisteBBDD)
+                {
+                    dataFactory.AddSql(@"ALTER DATABASE [{0}] SET MULTI_USER");
+                    dataFactory.FormatSql(SqlIdentifier(BBDD), SqlLiteral(FicheroBak), SqlLiteral(FicheroMdf(BBDD)), SqlLiteral(FicheroLog(BBDD)), SqlLiteral(BBDD));
+                    rea += dataFactory.SqlExecNonQuery();
+                }
             }
             // Audit tables are cleared after every restore, so a restored database never keeps
             // them.
