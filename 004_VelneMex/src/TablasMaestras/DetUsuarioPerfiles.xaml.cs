@@ -10,6 +10,12 @@ namespace VelneMex.TablasMaestras
 {
     public partial class DetUsuarioPerfiles : BaseDetalle
     {
+        /// <summary>
+        /// Profile whose privileges were replaced by Copiar_Click; its stored privileges are
+        /// deleted only when the copy is saved, so cancelling leaves them as they were.
+        /// </summary>
+        private System.Guid UsPIdCopiado;
+
         public DetUsuarioPerfiles()
         {
             InitializeComponent();
@@ -52,8 +58,7 @@ namespace VelneMex.TablasMaestras
                 if (dsBase.Tables.Contains("UsuarioPerfilPrivilegios"))
                     dsBase.Tables.Remove("UsuarioPerfilPrivilegios");
 
-                NotificarDatosGuardados(DbCore.DelUsuarioPerfilPriviliegios(DbCore.IdSeleccionado)
-                    , "UsuarioPerfilPrivilegios");
+                UsPIdCopiado = DbCore.IdSeleccionado;
 
                 await UsuarioPerfilPriviliegios((System.Guid)perfil);
 
@@ -108,6 +113,13 @@ namespace VelneMex.TablasMaestras
             }
 
             dt.RowChanged += (s, ev) => { BtnCancelar.IsEnabled = true; };
+        }
+
+        protected override void PreGrabaDatos()
+        {
+            if (UsPIdCopiado != System.Guid.Empty)
+                NotificarDatosGuardados(DbCore.DelUsuarioPerfilPriviliegios(UsPIdCopiado)
+                    , "UsuarioPerfilPrivilegios");
         }
 
         protected override void PosGrabaDatos()
