@@ -315,12 +315,12 @@ namespace VelneMex.Huellas
         /// </remarks>
         private void FingerPrint_Registered(object sender, RegisteredEventArgs e)
         {
+            // Waits on the engine's thread, not the UI's, for the third image to be stored,
+            // because the template can be reported before ImageReady has filled HueImage3 on the
+            // UI thread.
+            while (huella_obj.HueImage3 == null) { Thread.Sleep(100); }
             Base.LanzaEnUI((b, c) =>
             {
-                // Runs inside the UI callback and waits for the third image to be stored, because
-                // the template can be reported before ImageReady has filled HueImage3. If the
-                // third image never arrives, this loop never ends.
-                while (huella_obj.HueImage3 == null) { Thread.Sleep(100); }
                 try
                 {
                     Fill_object(e.TemplateRegistered);
