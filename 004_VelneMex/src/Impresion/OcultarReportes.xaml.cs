@@ -69,11 +69,11 @@ namespace VelneMex.Impresion
                     {
                         row["Activo"] = !ocultosPersonales.Contains(row["RPeNombre"].ToString());
                     }
+                    // Accept is enabled only once the personal reports and their Activo column are
+                    // in place.
+                    BaseModal.BtnAceptar.IsEnabled = true;
                 }
                 );
-            // This runs right after the async load starts, not when it finishes, so Accept can be
-            // pressed while dtListPersonalizados is still null or before its Activo column exists.
-            BaseModal.BtnAceptar.IsEnabled = true;
         }
 
         private void CargarReportes(string directorio, DataTable dataTable, List<string> ocultos)
