@@ -116,9 +116,6 @@ namespace VelneMex.Super
 			this.dsBase = await DbCore.getDTDetAutoescuelas(BusAutoescuelas.AutId);
 
 			this.dsBase.Tables[0].TableName = Tabla;
-			// The checkbox is inverted: ticked means automatic daily charges are off. DrBase is
-			// read before the empty-table check below.
-			this.CheckVales.IsChecked = new bool?(!(await DiarioCargoAutoAsync(DrBase["AutBBDD"].ToString())));
 			if (this.dsBase.Tables[0].Rows.Count == 0)
 			{
 				BaseTab mPadre = this.FindParentBaseTab();
@@ -128,6 +125,8 @@ namespace VelneMex.Super
 				}
 				return;
 			}
+			// The checkbox is inverted: ticked means automatic daily charges are off.
+			this.CheckVales.IsChecked = new bool?(!(await DiarioCargoAutoAsync(DrBase["AutBBDD"].ToString())));
 			base.DataContext = this.dsBase.Tables[0].DefaultView[0];
 			this.CalculaHash(false);
 			await this.CargaCombos();
