@@ -120,6 +120,7 @@ namespace VelneMex.TablasMaestras
             if (UsPIdCopiado != System.Guid.Empty)
                 NotificarDatosGuardados(DbCore.DelUsuarioPerfilPriviliegios(UsPIdCopiado)
                     , "UsuarioPerfilPrivilegios");
+            UsPIdCopiado = System.Guid.Empty;
         }
 
         protected override void PosGrabaDatos()
