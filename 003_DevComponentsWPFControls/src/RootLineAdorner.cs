@@ -81,11 +81,11 @@ namespace DevComponents.WPF.Controls
         protected virtual void CreatePens()
         {
             VerticalPen =
-                _Node.TryFindResource(AdvTreeNode.HorizontalRootLinePenKey) as Pen
+                _Node.TryFindResource(AdvTreeNode.VerticalRootLinePenKey) as Pen
                 ?? new Pen(Brushes.Black, 1);
 
             HorizontalPen =
-                _Node.TryFindResource(AdvTreeNode.VerticalRootLinePenKey) as Pen
+                _Node.TryFindResource(AdvTreeNode.HorizontalRootLinePenKey) as Pen
                 ?? new Pen(Brushes.Black, 1);
 
             // Freezing lets WPF skip change tracking on pens used in every render pass. A pen
