@@ -771,8 +771,8 @@ namespace VelneMex.Facturas
 
             bool tocado = false;
 
-            // tocado becomes true when the lines differ from the original, and that case stops
-            // with the "no changes" message.
+            // tocado becomes true when the lines differ from the original; when it stays false
+            // the save stops with the "no changes" message.
             if (dsBase.Tables["FraLin"].Rows.Count != dsRectificativa.Tables["FraLin"].Rows.Count)
             {
                 tocado = true;
@@ -781,7 +781,9 @@ namespace VelneMex.Facturas
             {
                 foreach (DataRow drFraLinOri in dsRectificativa.Tables["FraLin"].Rows)
                 {
-                    DataRow drLin = dsBase.Tables["FraLin"].AsEnumerable().FirstOrDefault(r => r.Field<Guid?>("FrLId") == drFraLinOri.Field<Guid?>("FrLId") && r.Field<int>("FrLUnidades") != 0 && r.Field<Guid?>("FrLId").HasValue == true);
+                    // The edited lines got new ids in CargaDatos, so each is compared with the
+                    // original line in the same position.
+                    DataRow drLin = dsBase.Tables["FraLin"].Rows[dsRectificativa.Tables["FraLin"].Rows.IndexOf(drFraLinOri)];
                     if (!Fun.IsNull(drLin))
                     {
                         // Y además dtLinAnterior tenga una línea modificada.
@@ -793,7 +795,7 @@ namespace VelneMex.Facturas
                 }
             }
 
-            if (tocado)
+            if (!tocado)
             {
                 Base.Alertas.Toast("No se han hecho cambios en la factura.\n No se generará ninguna factura rectificativa.", ToastTipos.Warning, true);
                 return false;
