@@ -142,6 +142,8 @@ namespace VelneMex.Impresion
                     if (bindingExpression == null)
                         bindingExpression = fe.GetBindingExpression(DatePicker.SelectedDateProperty);
                     if (bindingExpression == null)
+                        bindingExpression = fe.GetBindingExpression(DateTimePicker.SelectedDateTimeProperty);
+                    if (bindingExpression == null)
                         bindingExpression = fe.GetBindingExpression(NumericUpDown.ValueProperty);
 
                     if (bindingExpression != null)
@@ -161,13 +163,13 @@ namespace VelneMex.Impresion
                                 }
                                 // The column type follows the control type, so a value written
                                 // through the binding is stored with that type. A TextBox column
-                                // has no type given and holds strings. ComboBox and ComboTasa hold
-                                // Guid, GComboActivo and NumericUpDown hold int.
+                                // has no type given and holds strings. ComboBox, GComboBox and
+                                // ComboTasa hold Guid, GComboActivo and NumericUpDown hold int.
                                 if (fe.GetType() == typeof(TextBox))
                                 {
                                     dtForm.Columns.Add(nombre);
                                 }
-                                if (fe.GetType() == typeof(ComboBox) || fe.GetType() == typeof(ComboTasa))
+                                if (fe.GetType() == typeof(ComboBox) || fe.GetType() == typeof(GComboBox) || fe.GetType() == typeof(ComboTasa))
                                 {
                                     dtForm.Columns.Add(nombre, typeof(Guid));
                                 }
@@ -175,7 +177,7 @@ namespace VelneMex.Impresion
                                 {
                                     dtForm.Columns.Add(nombre, typeof(int));
                                 }
-                                if (fe.GetType() == typeof(DatePicker))
+                                if (fe.GetType() == typeof(DatePicker) || fe.GetType() == typeof(DateTimePicker))
                                 {
                                     dtForm.Columns.Add(nombre, typeof(DateTime));
                                 }
