@@ -453,7 +453,7 @@ namespace TorleLio
                 flag = (this.Reference.Length > 0);
                 if (flag)
                 {
-                    dbAccess.AddSql(SqlTextCatalog.ResolveString(-486922571) + this.Reference + SqlTextCatalog.ResolveString(-486819453));
+                    dbAccess.AddSql(SqlTextCatalog.ResolveString(-486922571) + this.Reference.Replace("'", "''") + SqlTextCatalog.ResolveString(-486819453));
                 }
                 dbAccess.AddSql(SqlTextCatalog.ResolveString(-486922686));
                 flag = (this.Mode == 0);
