@@ -485,7 +485,7 @@ namespace TorleLio
                 P.SqlDelete("CliEntes", "CliId=" + sqlFormatter.ToSql(CliId));
                 P.SqlDelete(BBDDAux + "ClientesReferido", "rtrim(CliId)=" + sqlFormatter.ToSql(CliId));
                 P.SqlDelete(BBDDAux + "CliTarifasOpcionales", "CliId=" + sqlFormatter.ToSql(CliId));
-                P.SqlDelete(BBDDAux + "SecCli", "SecId=" + sqlFormatter.GuidToSql(IdSeleccionado));                
+                P.SqlDelete(BBDDAux + "SecCli", "CliId=" + sqlFormatter.ToSql(CliId));                
             }
             catch (Exception ex)
             {           

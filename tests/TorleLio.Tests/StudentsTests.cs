@@ -97,6 +97,22 @@ namespace TorleLio.Tests
                 Assert.Equal(taOId.ToString(), cuenta.Parametros["TaOId"]);
             }
         }
+
+        [Fact]
+        public async Task RemovingAStudentDeletesThatStudentsSectionLinks()
+        {
+            Guid cliId = Guid.NewGuid();
+            using (var servicio = new FakeSqlWs((op, sql) => op == "SqlExecNonQuery" ? "1" : InvoicesTests.Tabla(("CliTuAutoescuela", typeof(int), null))))
+            {
+                dbAccess db = InvoicesTests.Db(servicio);
+                typeof(dbAccess).GetField("sqlFormatter", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(db, new CommonHelpers());
+                db.IdSeleccionado = cliId;
+
+                Assert.True(await Task.Run(() => db.DelMovimientosAlumno(cliId, "Baja")));
+
+                Assert.Equal("DELETE FROM SecCli WHERE CliId='" + cliId + "'", servicio.Llamadas.Single(l => l.Sql.StartsWith("DELETE FROM SecCli")).Sql);
+            }
+        }
     }
 
     public class StudentsWithAccountTests
