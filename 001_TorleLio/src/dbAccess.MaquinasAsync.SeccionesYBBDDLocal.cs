@@ -197,7 +197,7 @@ namespace TorleLio
           m.AddSql(SqlTextCatalog.ResolveString(-486857643));
           if (obj != null)
           {
-            m.AddSql("AND      MP.Agrupacion = " + Owner.sqlFormatter.ToSql(obj));
+            m.AddSql("     MP.Agrupacion = " + Owner.sqlFormatter.ToSql(obj) + " AND");
           }
           m.AddSql("     MP.AplicacionId = " + Owner.sqlFormatter.ToSql((object)Id));
           m.AddSql(SqlTextCatalog.ResolveString(-486857222));
