@@ -266,11 +266,11 @@ namespace TorleLio
                            SqlTextCatalog.ResolveString(-486814447);
                     if (!ambosExtremos)
                     {
-                        if (inIncluirInicio)
+                        if (!inIncluirFin)
                         {
                             sql += SqlTextCatalog.ResolveString(-486860876);
                         }
-                        if (inIncluirFin)
+                        if (!inIncluirInicio)
                         {
                             sql += SqlTextCatalog.ResolveString(-486860974);
                         }
@@ -299,11 +299,11 @@ namespace TorleLio
                            SqlTextCatalog.ResolveString(-486814447);
                     if (!ambosExtremos)
                     {
-                        if (inIncluirInicio)
+                        if (!inIncluirFin)
                         {
                             sql += SqlTextCatalog.ResolveString(-486839983);
                         }
-                        if (inIncluirFin)
+                        if (!inIncluirInicio)
                         {
                             sql += SqlTextCatalog.ResolveString(-486839985);
                         }
