@@ -253,9 +253,8 @@ namespace VelneMex
                         Tag = item["Value"].ToString(),
                         Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent)
                     };
-                    // Only the first visible row becomes the fallback, because later matches set
-                    // Id and stop this branch.
-                    if (seleccion.Id == null)
+                    // Only the first visible row becomes the fallback.
+                    if (rbDefecto == null)
                     {
                         rbDefecto = rb;
                         idDefecto = item["Value"];
