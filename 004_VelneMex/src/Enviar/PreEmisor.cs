@@ -205,19 +205,6 @@ namespace VelneMex.Enviar
                 {
                     Resumen();
                 };
-                if (ExInformar != null)
-                {
-                    Titulo.TextChanged -= Titulo_TextChanged;
-                    TextDestinatarios.Text = "soporte@empresa.example";
-                    TextDestinatarios.IsEnabled = false;
-                    // The binding is removed so the fixed incident title cannot be overwritten by
-                    // a bound value.
-                    BindingOperations.ClearBinding(Titulo, TextBox.TextProperty);
-                    Titulo.Text = "Reporte de inicidencia de " + (await DbCore.getAutoescuelaBBDD()).Rows[0]["AutNombre"] +
-                                  " el " + Ahora.Now.ToString("dd/MM/yyyy HH:mm");
-                    Titulo.IsEnabled = false;
-                    LabelError.Visibility = Visibility.Visible;
-                }
             }
             else
             {
@@ -225,6 +212,19 @@ namespace VelneMex.Enviar
                 // typed text, so an empty id list is passed.
                 dtDestinatarios=await DbCore.GetEnviar("Cli", "", Emisor.TipoEnvio);
                 TextDestinatarios_TextChanged(null, null);
+            }
+            if (ExInformar != null)
+            {
+                Titulo.TextChanged -= Titulo_TextChanged;
+                TextDestinatarios.Text = "soporte@empresa.example";
+                TextDestinatarios.IsEnabled = false;
+                // The binding is removed so the fixed incident title cannot be overwritten by
+                // a bound value.
+                BindingOperations.ClearBinding(Titulo, TextBox.TextProperty);
+                Titulo.Text = "Reporte de inicidencia de " + (await DbCore.getAutoescuelaBBDD()).Rows[0]["AutNombre"] +
+                              " el " + Ahora.Now.ToString("dd/MM/yyyy HH:mm");
+                Titulo.IsEnabled = false;
+                LabelError.Visibility = Visibility.Visible;
             }
 
         }
