@@ -895,13 +895,13 @@ namespace TorleLio
 
         #region Historico Diario
         public async Task<DataTable> HisDiario(DateTime Desde, DateTime Hasta, object PrfUsuId, object PerId, object ConId,
-                                       object SecId, object TipId, object TarId, object ZonId, String Estados, object UsuId,
+                                       object SecId, object TipId, object TarId, object GruId, object ZonId, String Estados, object UsuId,
                                        int TipoAgrupado)
         {
             try
             {
                 return await Task.Run(() =>
-                       getHisDiario(Desde, Hasta, PrfUsuId, PerId, ConId, SecId, TipId, TarId, ZonId, Estados, UsuId, TipoAgrupado));
+                       getHisDiario(Desde, Hasta, PrfUsuId, PerId, ConId, SecId, TipId, TarId, GruId, ZonId, Estados, UsuId, TipoAgrupado));
             }
             catch (Exception ex)
             {

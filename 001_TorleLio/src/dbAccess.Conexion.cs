@@ -418,7 +418,7 @@ namespace TorleLio
 
         /// <summary>Clases del periodo; TipoAgrupado 1 por alumno, 2 por profesor, 3 por días y profesor, con Numero las clases de cada grupo.</summary>
         private DataTable getHisDiario(DateTime Desde, DateTime Hasta, object PrfUsuId, object PerId, object ConId, object SecId, object TipId, object TarId,
-            object ZonId, string Estados, object UsuId, int TipoAgrupado)
+            object GruId, object ZonId, string Estados, object UsuId, int TipoAgrupado)
         {
             IDbAccess P = getDatosGenerales(false);
             System.Text.StringBuilder where = new System.Text.StringBuilder(" WHERE 1 = 1");
@@ -429,6 +429,7 @@ namespace TorleLio
             RelFiltro(P, where, "Cl.ClaSecId", SecId);
             RelFiltro(P, where, "C.CliTipId", TipId);
             RelFiltro(P, where, "C.CliTarId", TarId);
+            RelFiltro(P, where, "C.CliGruId", GruId);
             RelFiltro(P, where, "Cl.ClaZonId", ZonId);
             RelFiltro(P, where, "Cl.ClaUsuId", UsuId);
             RelEnLista(P, where, "Cl.ClaCEsCode", Estados);

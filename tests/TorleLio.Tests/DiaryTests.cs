@@ -88,8 +88,8 @@ namespace TorleLio.Tests
         {
             using (var ws = new SqlWsLocal())
             {
-                Guid prf = Guid.NewGuid();
-                await ws.Db.HisDiario(new DateTime(2026, 1, 1), new DateTime(2026, 1, 31), prf, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, "0,11", DBNull.Value, 3);
+                Guid prf = Guid.NewGuid(), gru = Guid.NewGuid();
+                await ws.Db.HisDiario(new DateTime(2026, 1, 1), new DateTime(2026, 1, 31), prf, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, gru, DBNull.Value, "0,11", DBNull.Value, 3);
                 var (sql, par) = ws.Ultima;
                 Assert.StartsWith("SELECT CAST(NULL AS uniqueidentifier) AS CliId", sql);
                 Assert.Contains("COUNT(*) AS Numero", sql);
@@ -98,6 +98,7 @@ namespace TorleLio.Tests
                 Assert.Contains("Cl.ClaCEsCode IN (@Cl_ClaCEsCode0, @Cl_ClaCEsCode1)", sql);
                 Assert.Equal("11", par["Cl_ClaCEsCode1"]);
                 Assert.Equal(prf.ToString(), par["Cl_ClaPrfUsuId"]);
+                Assert.Equal(gru.ToString(), par["C_CliGruId"]);
             }
         }
 

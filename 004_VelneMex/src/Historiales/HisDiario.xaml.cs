@@ -302,7 +302,7 @@ namespace VelneMex.Historiales
             // Applies column types before the query results are assigned to the grid.
             this.DataGrid1.AplicaTipoCampos();
 
-            DataTable dt = await DbCore.HisDiario((DateTime)dr["Desde"], (DateTime)dr["Hasta"], dr["PrfUsuId"], dr["PerId"], dr["ConId"], dr["SecId"], dr["TipId"], dr["TarId"], dr["ZonId"], EEs, dr["UsuId"], (int)TipoAgrupado);
+            DataTable dt = await DbCore.HisDiario((DateTime)dr["Desde"], (DateTime)dr["Hasta"], dr["PrfUsuId"], dr["PerId"], dr["ConId"], dr["SecId"], dr["TipId"], dr["TarId"], dr["GruId"], dr["ZonId"], EEs, dr["UsuId"], (int)TipoAgrupado);
 
             // Si no hay nada en la tabla, vaciar grid y no hacer mas.
             if (dt.Rows.Count == 0)
