@@ -383,9 +383,12 @@ namespace VelneMex.Alumnos
         {
             if (dtPermisosTuAutoescuela != null && DrBase != null)
             {
-                // The reset password is a fixed default, and the same default is given at sign-up.
-                // It is shown to the user on success.
-                mTuAutoescuelaReader.AddParam("clave_alum", ClaveDefecto);
+                // The reset password is drawn at random, eight digits like the sign-up default, so
+                // students do not share it. It is shown to the user on success.
+                byte[] azar = new byte[4];
+                using (var rng = new System.Security.Cryptography.RNGCryptoServiceProvider()) rng.GetBytes(azar);
+                string Clave = (BitConverter.ToUInt32(azar, 0) % 100000000).ToString("D8");
+                mTuAutoescuelaReader.AddParam("clave_alum", Clave);
                 try
                 {
                     if(!mTuAutoescuelaReader.CambiarPassword(IdTuautoescuela))
@@ -399,7 +402,7 @@ namespace VelneMex.Alumnos
                     await Controles.Base.Alertas.Aviso(ex.Message, null, VelneMex.Controles.Alertas.Animaciones.Si, false, true);
                     return;
                 }
-                await Controles.Base.Alertas.Aviso("Contraseña reiniciada a " + ClaveDefecto, null, VelneMex.Controles.Alertas.Animaciones.Si, true, true);
+                await Controles.Base.Alertas.Aviso("Contraseña reiniciada a " + Clave, null, VelneMex.Controles.Alertas.Animaciones.Si, true, true);
             }
         }
 
