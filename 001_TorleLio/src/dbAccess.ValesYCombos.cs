@@ -326,7 +326,7 @@ namespace TorleLio
 						// The charge movement is deleted first, then its split rows. Anything
 						// other than exactly one deleted split row raises an error naming the
 						// charge.
-						dbaccess.SqlDelete("Movimientos", "MovId=" + sqlFormatter.ToSql((Guid) drCargo["CarMovId"]));
+						dbaccess.SqlDelete("Movimientos", "MovId=" + sqlFormatter.ToSql((Guid) drCargo["CarId"]));
 						if ( dbaccess.SqlExecNonQuery("DELETE FROM MovimientosSplit WHERE MSpIdFac IN (SELECT FacId FROM Facturas WHERE FacMovido=" + sqlFormatter.ToSql((Guid) drCargo["CarId"]) + " AND FacId<>NewId())") != 1 )
 							throw new Exception("Error al anular el cargo[" + sqlFormatter.ToSql((Guid) drCargo["CarId"]) + "]");
 					}

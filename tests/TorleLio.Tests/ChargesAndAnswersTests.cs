@@ -51,6 +51,28 @@ namespace TorleLio.Tests
         }
 
         [Fact]
+        public void FreeingAClassDeletesTheChargeMovementOfItsUninvoicedDailyEntry()
+        {
+            Guid claId = Guid.NewGuid(), movId = Guid.NewGuid(), carId = Guid.NewGuid();
+            using (var servicio = new FakeSqlWs((op, sql) => op == "SqlExecNonQuery" ? "1"
+                : sql.Contains("FROM Clases") ? InvoicesTests.Tabla(("ClaId", typeof(Guid), claId), ("ClaDiarioMId", typeof(Guid), movId))
+                : sql.Contains("COUNT(*)") ? InvoicesTests.Tabla(("N", typeof(int), 0))
+                : sql.Contains("AS CarId") ? InvoicesTests.Tabla(("CarId", typeof(Guid), carId), ("CarMovId", typeof(Guid), null))
+                : InvoicesTests.Tabla(("MovId", typeof(Guid), null))))
+            {
+                dbAccess db = InvoicesTests.Db(servicio);
+                var privado = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+                typeof(dbAccess).GetField("sqlFormatter", privado).SetValue(db, new CommonHelpers());
+                db.Privilegios = new Privilegios();
+                ((System.Collections.Generic.Dictionary<string, string>)typeof(Privilegios).GetField("config", privado).GetValue(db.Privilegios))["SinVales"] = "1";
+
+                Assert.Equal(string.Empty, db.DiarioCargoAuto(claId, 0, false));
+
+                Assert.Contains(servicio.Llamadas, l => l.Sql.StartsWith("DELETE FROM Movimientos WHERE MovId='" + carId + "'"));
+            }
+        }
+
+        [Fact]
         public async Task MovingAStudentListsTheExamListsFromTodayOnWithTheirIdsAndDates()
         {
             Guid relId = Guid.NewGuid(), reTId = Guid.NewGuid();
