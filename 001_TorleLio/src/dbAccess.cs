@@ -358,6 +358,9 @@ namespace TorleLio
                                     </FunActRes>";
 
                 IDbAccess.AddParam("FarResXML", MaquinaXML, SqlDbType.Xml);
+                IDbAccess.AddParam("FarMaquina", Maquina);
+                IDbAccess.AddParam("FarResultado", dr["FarResultado"]);
+                IDbAccess.AddParam("FarResValor", dr["FarResValor"]);
 
                 if (Convert.ToInt64(IDbAccess.SqlSelectHashTable("Select count(*) Existe from FunActResAct where Farmaquina =@FarMaquina and FarResultado =@FarResultado and FarResValor =@FarResValor")["Existe"]) > 0)
                 {
