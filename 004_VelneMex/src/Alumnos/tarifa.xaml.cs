@@ -226,10 +226,13 @@ namespace VelneMex.Alumnos
       Mouse.OverrideCursor = Cursors.Wait;
       if (NuevaAsignacion) // Al terminar nueva Asignacion
       {
-        // A non-empty string returned here means the plan could not be set, and nothing is
-        // deleted.
+        // A non-empty string returned here means the plan could not be set: nothing is deleted,
+        // the lines are emptied so the save writes none, and Cancelado makes PosGrabaDatos stop.
         if (DbCore.SetClienteTarifa(TarId, TaOId) != string.Empty)
         {
+          Cancelado = true;
+          dsBase.Clear();
+          Mouse.OverrideCursor = null;
           await Alertas.Aviso("Importe incorrecto");
           return;
         }
@@ -247,6 +250,10 @@ namespace VelneMex.Alumnos
 
     protected override void PosGrabaDatos()
     {
+      if (Cancelado)
+      {
+        return;
+      }
       if (NuevaAsignacion) // Al terminar nueva Asignacion
       {
         // After a new assignment, the automatic "Alt" charges are created. The student's row in
