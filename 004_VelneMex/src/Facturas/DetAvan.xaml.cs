@@ -159,9 +159,9 @@ namespace VelneMex.Facturas
                 {
                     foreach (DataRow Dr in dtTipos[i].Rows)
                     {
-                        // This is a substring test, not a list lookup: a value that appears inside
-                        // another stored id also counts as selected.
-                        Dr["Activo"] = (DrBase["FEx" + CamposIds[i] + "Ids"].ToString().IndexOf(Dr["value"].ToString()) >= 0);
+                        // The list is split as Aceptar_Click writes it, so only whole ids count as
+                        // selected.
+                        Dr["Activo"] = DrBase["FEx" + CamposIds[i] + "Ids"].ToString().Split(new[] { ", " }, StringSplitOptions.None).Contains(Fun.ToSql(Dr["value"]));
                     }
                 }
                 DrBase["_" + CamposIds[i] + "Todos"] = (DrBase["FEx" + CamposIds[i] + "Ids"].ToString() == string.Empty);
