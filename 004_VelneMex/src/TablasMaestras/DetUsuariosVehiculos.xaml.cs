@@ -136,8 +136,8 @@ namespace VelneMex.TablasMaestras
                     var itemArray = r1.ItemArray;
                     r1.ItemArray = r2.ItemArray;
                     r2.ItemArray = itemArray;
-                    // Accepting here clears the change state, so a later save will not see this
-                    // reorder.
+                    // Accepting here clears only the row states; the save compares each row with
+                    // its hash taken at load, so the swapped order values are still written.
                     dt.AcceptChanges();
                     DataGrid1.Items.Refresh();
                     DataGrid1.SelectedIndex -= 1;
