@@ -163,7 +163,7 @@ namespace TorleLio
                 db.AddParam("@Desde", Desde.Date);
                 db.AddParam("@Hasta", Hasta.Date.AddDays(1));
                 db.AddParam("@Avanzado", ModoAvanzado);
-                Func<string, string, string> regla = (campo, lista) => " AND (ISNULL(" + lista + ", '') = '' OR CHARINDEX(CONVERT(varchar(36), " + campo + "), " + lista + ") > 0)";
+                Func<string, string, string> regla = (campo, lista) => " AND (ISNULL(" + lista + ", '') = '' OR CHARINDEX(', ' + CONVERT(varchar(36), " + campo + ") + ', ', ', ' + REPLACE(" + lista + ", '''', '') + ', ') > 0)";
                 string activo = "CAST(CASE WHEN @Avanzado = 0 OR EXISTS (SELECT 1 FROM FraExperto WHERE FExFrSId = @FrSId AND FExActivo = 1"
                     + regla("MovConId", "FExConIds") + regla("CliTipId", "FExTipIds") + regla("CliIdPermiso", "FExPerIds") + regla("CliIdGrupo", "FExGruIds") + ") THEN 1 ELSE 0 END AS bit)";
                 string cargos = " FROM Cargos INNER JOIN Movimientos ON MovId = CarMovId INNER JOIN Clientes ON CliId = CarCliId"
