@@ -230,13 +230,13 @@ namespace TorleLio
             System.Guid v = System.Guid.NewGuid();
             @as.AddParam("LsyLdbId", v);
             @as.AddParam("LsyLsyFecha", o);
-            if (@as.SqlUpdate("" + e + "SyncLog") != 1)
+            if (@as.SqlUpdate("" + e + "..SyncLog") != 1)
             {
                 throw new Exception("SyncLocal No existia la tabla SyncLog");
             }
             @as.AddParam("LsyLdbId", v);
             @as.AddParam("LsyLsyFecha", o);
-            if (@as.SqlUpdate("" + e + "SyncNextLog") != 1)
+            if (@as.SqlUpdate("" + e + "..SyncNextLog") != 1)
             {
                 throw new Exception("SyncLocal No existia la tabla SyncLog");
             }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -100,6 +101,29 @@ namespace TorleLio.Tests
                 dt.Rows[0]["PPrTipo"] = "Permitir";
                 Assert.Equal(1, db.setDataTable(dt));
                 Assert.StartsWith("UPDATE PeticionPrivilegios SET [PPrId] = @PPrId, [PPrTipo] = @PPrTipo", servicio.Llamadas.Last().Sql);
+            }
+        }
+    }
+
+    public class SyncLogTests
+    {
+        [Fact]
+        public void MissingSyncDatesAreWrittenToTheSchoolsSyncLog()
+        {
+            Guid ldb = Guid.NewGuid();
+            bool escrito = false;
+            using (var servicio = new Dal.Tests.FakeSqlWs((op, sql) =>
+            {
+                if (op == "SqlExecNonQuery") { escrito = true; return "1"; }
+                return InvoicesTests.Tabla(("LsyLdbId", typeof(Guid), escrito ? (object)ldb : DBNull.Value), ("LsyLsyFecha", typeof(DateTime), escrito ? (object)new DateTime(2026, 1, 1) : DBNull.Value),
+                    ("ParValor", typeof(string), "5"), ("CfgValor", typeof(string), "1"));
+            }))
+            {
+                var db = InvoicesTests.Db(servicio);
+                typeof(dbAccess).GetField("installedAppVersion", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(db, new Version(1, 0));
+                InfoVersionBBDD info = db.GetInfoVersionBBDD("AE001");
+                Assert.Equal(new[] { "AE001..SyncLog", "AE001..SyncNextLog" }, servicio.Llamadas.Where(l => l.Operacion == "SqlExecNonQuery").Select(l => l.Sql.Split(' ')[1]));
+                Assert.Equal(ldb, info.LdbId);
             }
         }
     }
