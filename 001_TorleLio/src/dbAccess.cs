@@ -425,7 +425,7 @@ namespace TorleLio
             {
                 DataRow dr = dtTxn.Rows[i];
 
-                if ((string)dr["LsyLdtTabla"] != "f")
+                if ((string)dr["LsyLdtAccion"] != "f")
                 {
                     LdbIds[i] = (Guid)dr["LsyLdbId"];
                     LdtIds[i] = (int)dr["LsyLdtNumero"];
