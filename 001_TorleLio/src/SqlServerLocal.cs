@@ -283,7 +283,7 @@ namespace TorleLio
         public static void DelAuditTables(string BBDD)
         {
             // Borrar tablas de auditoría
-            DataFactory.SqlDelete("[" + SqlIdentifier(BBDD) + "]" + ".sys.tables where [name] like '\\_\\_audit\\__%' escape '\\'");
+            DataFactory.SqlExecNonQuery(string.Format(@"USE [{0}]; DECLARE @sql nvarchar(max) = N''; SELECT @sql += N'DROP TABLE ' + QUOTENAME(SCHEMA_NAME([schema_id])) + N'.' + QUOTENAME([name]) + N';' FROM sys.tables where [name] like '\_\_audit\__%' escape '\'; EXEC sp_executesql @sql", SqlIdentifier(BBDD)));
         }
 
         public static void CrearUsuarioSqlServer(string BBDD, string User, string Password)
