@@ -435,7 +435,7 @@ namespace TorleLio
                 // picks the key set.
                 if (GetValueOfKey("Name") != null) // Web/Developer SQLServer
                 {
-                    Init("Name", "Version", "Shared Name", "Owner", "Auto-create", "State", "Last start time", "Instance pipe name");
+                    Init("Name", "Version", "Shared name", "Owner", "Auto-create", "State", "Last start time", "Instance pipe name");
                     return;
                 }
                 if (GetValueOfKey("Nombre") != null) // Español SQLServer

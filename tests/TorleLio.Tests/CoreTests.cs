@@ -41,9 +41,10 @@ namespace TorleLio.Tests
         [Fact]
         public void ReadsTheInstanceInfoInEnglishAndSpanish()
         {
-            var ingles = new SqlServerLocal.Info(new[] { "Name:               CoreTelmevex", "Version:            15.0.4153.1", "Shared name:", "Owner:              PC\\ana", "Auto-create:        No", "State:              Running" });
+            var ingles = new SqlServerLocal.Info(new[] { "Name:               CoreTelmevex", "Version:            15.0.4153.1", "Shared name:        CoreTelmevex", "Owner:              PC\\ana", "Auto-create:        No", "State:              Running" });
             Assert.Equal("CoreTelmevex", ingles.Name);
             Assert.Equal(new Version(15, 0, 4153, 1), ingles.Version);
+            Assert.Equal("CoreTelmevex", ingles.SharedName);
             Assert.False(ingles.AutoCreate);
             Assert.Equal(SqlServerLocal.Info.States.Running, ingles.State);
 
