@@ -748,7 +748,7 @@ namespace TorleLio
             {
                 if (((bool)by["IsIngreso"]) && (by["Cargo"] != DBNull.Value))
                 {
-                    DataRow[] ch = o.Select("Desc = '" + by["Desc"]?.ToString() + "'");
+                    DataRow[] ch = o.Select("Desc = '" + by["Desc"]?.ToString().Replace("'", "''") + "'");
                     if (ch.Length != 0)
                     {
                         ch[0]["Cargo"] = (decimal)ch[0]["Cargo"] + (decimal)by["Cargo"];
@@ -757,7 +757,7 @@ namespace TorleLio
                 }
                 if (((bool)by["IsIngreso"]) && (by["Pago"] != DBNull.Value))
                 {
-                    DataRow[] @do = o.Select("Desc = '" + by["Desc"]?.ToString() + "'");
+                    DataRow[] @do = o.Select("Desc = '" + by["Desc"]?.ToString().Replace("'", "''") + "'");
                     if (@do.Length != 0)
                     {
                         @do[0]["Pago"] = (decimal)@do[0]["Pago"] + (decimal)by["Pago"];
