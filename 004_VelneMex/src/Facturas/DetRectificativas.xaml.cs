@@ -225,7 +225,7 @@ namespace VelneMex.Facturas
                 if (dsBase.Tables["FraLin"].Rows.Count > 1)
                     NewRow["FrLOrden"] = Fun.ToInt(dsBase.Tables["FraLin"].AsEnumerable().Max(row => row["FrLOrden"]), 0) + 1;
 
-                AsignaIva();
+                AsignaIva(null, NewRow);
 
                 RefrescaLinea(NewRow);
             }
@@ -943,11 +943,12 @@ namespace VelneMex.Facturas
             return totalImponible;
         }
 
-        private void AsignaIva(DataRow drIva = null)
+        private void AsignaIva(DataRow drIva = null, DataRow dr = null)
         {
-            if (Fun.IsNull(DataGrid1.SelectedItem) || DataGrid1.SelectedItem.GetType() != typeof(DataRowView) || DataGrid1.SelectedIndex < 0) return;
+            // Without a line given, the rate goes to the line selected in the grid.
+            if (Fun.IsNull(dr) && (Fun.IsNull(DataGrid1.SelectedItem) || DataGrid1.SelectedItem.GetType() != typeof(DataRowView) || DataGrid1.SelectedIndex < 0)) return;
 
-            DataRow dr = dsBase.Tables["FraLin"].Rows[DataGrid1.SelectedIndex];
+            if (Fun.IsNull(dr)) dr = dsBase.Tables["FraLin"].Rows[DataGrid1.SelectedIndex];
             // With no rate row given, the rate is looked up from the line's FrLIvaId. Every column
             // starting with "Iva" is then copied into the line, so the two tables must share those
             // column names.
