@@ -493,13 +493,22 @@ namespace VelneMex.Facturas
             dsBase.Tables["FraCab"].AcceptChanges();
             dsBase.Tables["FraLin"].AcceptChanges();
 
-            if (SubTipoFactura == DetFacturas.SubTiposFacturas.Anulada)
-                return generaFacturaAnulada();
-            else if (SubTipoFactura == DetFacturas.SubTiposFacturas.Sustitución)
-                return generaFacturaRectificadaSustitucion();
-            else if (SubTipoFactura == DetFacturas.SubTiposFacturas.Diferencia)
-                return generaFacturaRectificadaDiferencia();
-            else return true;
+            try
+            {
+                if (SubTipoFactura == DetFacturas.SubTiposFacturas.Anulada)
+                    return generaFacturaAnulada();
+                else if (SubTipoFactura == DetFacturas.SubTiposFacturas.Sustitución)
+                    return generaFacturaRectificadaSustitucion();
+                else if (SubTipoFactura == DetFacturas.SubTiposFacturas.Diferencia)
+                    return generaFacturaRectificadaDiferencia();
+                else return true;
+            }
+            finally
+            {
+                // When the save stops, the user keeps editing, so line changes must refresh the
+                // totals again.
+                In_DetRectificativas_RowChanged = false;
+            }
         }
 
         private bool generaFacturaAnulada()
