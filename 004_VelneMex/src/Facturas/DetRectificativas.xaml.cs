@@ -120,9 +120,8 @@ namespace VelneMex.Facturas
         protected override async void Imprimir_Click(object sender, RoutedEventArgs e)
         {
             if (Fun.IsNull(dsBase) || EnCargaDatos) return;
-            // Works on a copy of dsBase so that the print padding rows added below never reach the
-            // data that is saved.
-            dsBase = dsBase.Copy();
+            // DsImprimir returns a copy of dsBase, so the print padding rows added below never
+            // reach the data that is saved.
             DataSet dsImp = DsImprimir();
             DataTable dtFraLin = dsImp.Tables["FraLin"];
 
