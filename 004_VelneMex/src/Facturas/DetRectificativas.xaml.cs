@@ -247,6 +247,9 @@ namespace VelneMex.Facturas
                     dsBase.Tables["FraLin"].Rows.Remove(dr);
                 }
                 dsBase.Tables["FraLin"].AcceptChanges();
+                // The removed row is detached, so its RowChanged leaves the totals alone; when no
+                // line is left, no other row refreshes them either.
+                RefrescaIvas();
                 DataGrid1.SelectedIndex = (dsBase.Tables["FraLin"].Rows.Count - 1);
             }
             else Base.Alertas.Toast("Por favor seleccione una línea de factura.", ToastTipos.Info, true);
