@@ -732,6 +732,14 @@ namespace VelneMex.Facturas
                 }
             }
 
+            // Lines added on screen have no original line with their FrLId, so they go into the
+            // difference invoice whole.
+            foreach (DataRow drLinAdd in dsBase.Tables["FraLin"].AsEnumerable().Where(r => !dtLinAnterior.AsEnumerable().Any(o => o.Field<Guid?>("FrLId") == r.Field<Guid?>("FrLId")) && r.Field<int>("FrLUnidades") != 0))
+            {
+                DataRow drNew = dtLinNueva.Rows.Add(drLinAdd.ItemArray.Clone() as object[]);
+                drNew["FrLFraId"] = NewFraId;
+            }
+
             DataSet dsRectificativa2 = new DataSet();
             dsRectificativa2.Tables.Add(dt);
             dsRectificativa2.Tables.Add(dtLinNueva);
