@@ -120,9 +120,8 @@ namespace VelneMex.Facturas
         protected override async void Imprimir_Click(object sender, RoutedEventArgs e)
         {
             if (Fun.IsNull(dsBase) || EnCargaDatos) return;
-            // Works on a copy of dsBase so that the print padding rows added below never reach the
-            // data that is saved.
-            dsBase = dsBase.Copy();
+            // DsImprimir returns a copy of dsBase, so the print padding rows added below never
+            // reach the data that is saved.
             DataSet dsImp = DsImprimir();
             DataTable dtFraLin = dsImp.Tables["FraLin"];
 
@@ -225,7 +224,7 @@ namespace VelneMex.Facturas
                 if (dsBase.Tables["FraLin"].Rows.Count > 1)
                     NewRow["FrLOrden"] = Fun.ToInt(dsBase.Tables["FraLin"].AsEnumerable().Max(row => row["FrLOrden"]), 0) + 1;
 
-                AsignaIva();
+                AsignaIva(null, NewRow);
 
                 RefrescaLinea(NewRow);
             }
@@ -248,6 +247,9 @@ namespace VelneMex.Facturas
                     dsBase.Tables["FraLin"].Rows.Remove(dr);
                 }
                 dsBase.Tables["FraLin"].AcceptChanges();
+                // The removed row is detached, so its RowChanged leaves the totals alone; when no
+                // line is left, no other row refreshes them either.
+                RefrescaIvas();
                 DataGrid1.SelectedIndex = (dsBase.Tables["FraLin"].Rows.Count - 1);
             }
             else Base.Alertas.Toast("Por favor seleccione una línea de factura.", ToastTipos.Info, true);
@@ -493,13 +495,22 @@ namespace VelneMex.Facturas
             dsBase.Tables["FraCab"].AcceptChanges();
             dsBase.Tables["FraLin"].AcceptChanges();
 
-            if (SubTipoFactura == DetFacturas.SubTiposFacturas.Anulada)
-                return generaFacturaAnulada();
-            else if (SubTipoFactura == DetFacturas.SubTiposFacturas.Sustitución)
-                return generaFacturaRectificadaSustitucion();
-            else if (SubTipoFactura == DetFacturas.SubTiposFacturas.Diferencia)
-                return generaFacturaRectificadaDiferencia();
-            else return true;
+            try
+            {
+                if (SubTipoFactura == DetFacturas.SubTiposFacturas.Anulada)
+                    return generaFacturaAnulada();
+                else if (SubTipoFactura == DetFacturas.SubTiposFacturas.Sustitución)
+                    return generaFacturaRectificadaSustitucion();
+                else if (SubTipoFactura == DetFacturas.SubTiposFacturas.Diferencia)
+                    return generaFacturaRectificadaDiferencia();
+                else return true;
+            }
+            finally
+            {
+                // When the save stops, the user keeps editing, so line changes must refresh the
+                // totals again.
+                In_DetRectificativas_RowChanged = false;
+            }
         }
 
         private bool generaFacturaAnulada()
@@ -719,6 +730,14 @@ namespace VelneMex.Facturas
                         }
                     }
                 }
+            }
+
+            // Lines added on screen have no original line with their FrLId, so they go into the
+            // difference invoice whole.
+            foreach (DataRow drLinAdd in dsBase.Tables["FraLin"].AsEnumerable().Where(r => !dtLinAnterior.AsEnumerable().Any(o => o.Field<Guid?>("FrLId") == r.Field<Guid?>("FrLId")) && r.Field<int>("FrLUnidades") != 0))
+            {
+                DataRow drNew = dtLinNueva.Rows.Add(drLinAdd.ItemArray.Clone() as object[]);
+                drNew["FrLFraId"] = NewFraId;
             }
 
             DataSet dsRectificativa2 = new DataSet();
@@ -943,11 +962,12 @@ namespace VelneMex.Facturas
             return totalImponible;
         }
 
-        private void AsignaIva(DataRow drIva = null)
+        private void AsignaIva(DataRow drIva = null, DataRow dr = null)
         {
-            if (Fun.IsNull(DataGrid1.SelectedItem) || DataGrid1.SelectedItem.GetType() != typeof(DataRowView) || DataGrid1.SelectedIndex < 0) return;
+            // Without a line given, the rate goes to the line selected in the grid.
+            if (Fun.IsNull(dr) && (Fun.IsNull(DataGrid1.SelectedItem) || DataGrid1.SelectedItem.GetType() != typeof(DataRowView) || DataGrid1.SelectedIndex < 0)) return;
 
-            DataRow dr = dsBase.Tables["FraLin"].Rows[DataGrid1.SelectedIndex];
+            if (Fun.IsNull(dr)) dr = dsBase.Tables["FraLin"].Rows[DataGrid1.SelectedIndex];
             // With no rate row given, the rate is looked up from the line's FrLIvaId. Every column
             // starting with "Iva" is then copied into the line, so the two tables must share those
             // column names.
