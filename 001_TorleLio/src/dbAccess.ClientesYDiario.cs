@@ -619,8 +619,8 @@ namespace TorleLio
             Dal.IDbAccess P = getDatosGenerales(false);
             P.AddSql("Select count(*)");
             P.AddSql("from CarAlbaran where CargId ={0}");
-            P.AddSql("and existe(0 from srCarAlbaran ori, srCarAlbaran des where");
-            P.AddSql("ori.CartHId* == des.CartHId and ori.CargId={0}CartHId is null)");
+            P.AddSql("and exists(select 0 from srCarAlbaran ori left join srCarAlbaran des on ori.CartHId = des.CartHId where");
+            P.AddSql("ori.CargId={0} and des.CartHId is null)");
             P.FormatSql(sqlFormatter.ToSql(CartId));
             return (int)P.SqlOneField() == 0;
         }
