@@ -629,9 +629,9 @@ namespace TorleLio
         {
             Dal.IDbAccess P = getDatosGenerales(false);
             P.AddSql("Select count(*)");
-            P.AddSql("from CarAlbaran where CargId ={0}");
-            P.AddSql("and existe(0 from srPagAlbaran ori, srPagAlbaran des where");
-            P.AddSql("ori.PHId* == des.PHId and ori.PagId={0}and des.PHId is null)");
+            P.AddSql("from srPagAlbaran where PagId ={0}");
+            P.AddSql("and exists(select 0 from srPagAlbaran ori left join srPagAlbaran des on ori.PHId = des.PHId where");
+            P.AddSql("ori.PagId={0} and des.PHId is null)");
             P.FormatSql(sqlFormatter.ToSql(PagId));
             return (int)P.SqlOneField() == 0;
         }
@@ -650,7 +650,7 @@ namespace TorleLio
         {
             Dal.IDbAccess P = getDatosGenerales(false);
             P.AddSql("Select count(*)");
-            P.AddSql("from CarAlbaran where CargId ={0}");
+            P.AddSql("from srPagAlbaran where PagId ={0}");
             P.AddSql("and existe(0 from srArqPago ori, srPArqPago des where ori.PArqHId* == des.PArqHIdand ori.PagId={0}and des.PArqHId is null)");
             P.FormatSql(sqlFormatter.ToSql(PagId));
             return (int)P.SqlOneField() == 0;

@@ -125,5 +125,20 @@ namespace TorleLio.Tests
                 Assert.Equal(new[] { cliId.ToString(), "True" }, new[] { llamada.Parametros["CliId"], llamada.Parametros["Personalizable"] });
             }
         }
+
+        [Fact]
+        public void InvoicedAndCashedUpChecksOfAPaymentLookUpThePaymentNotACharge()
+        {
+            Guid pagId = Guid.NewGuid();
+            using (var servicio = new FakeSqlWs((op, sql) => FakeSqlWs.Fila(0)))
+            {
+                dbAccess db = InvoicesTests.Db(servicio);
+                typeof(dbAccess).GetField("sqlFormatter", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(db, new CommonHelpers());
+
+                Assert.True(db.IsFacturadoPago(pagId));
+                Assert.True(db.IsArqueadoPago(pagId));
+                Assert.All(servicio.Llamadas, l => Assert.StartsWith("Select count(*) from srPagAlbaran where PagId ='" + pagId + "' and ", l.Sql));
+            }
+        }
     }
 }
