@@ -641,7 +641,7 @@ namespace TorleLio
             Dal.IDbAccess P = getDatosGenerales(false);
             P.AddSql("Select count(*)");
             P.AddSql("from CarAlbaran where CargId ={0}");
-            P.AddSql("and existe(0 from srCarAlbaranArq ori, srCarAlbaranArq des where ori.CArqId* == des.CArqId and ori.CargId={0}aqtCArqId is null)");
+            P.AddSql("and exists(select 0 from srCarAlbaranArq ori left join srCarAlbaranArq des on ori.CArqId = des.CArqId where ori.CargId={0} and des.CArqId is null)");
             P.FormatSql(sqlFormatter.ToSql(CartId));
             return (int)P.SqlOneField() == 0;
         }
