@@ -651,7 +651,7 @@ namespace TorleLio
             Dal.IDbAccess P = getDatosGenerales(false);
             P.AddSql("Select count(*)");
             P.AddSql("from srPagAlbaran where PagId ={0}");
-            P.AddSql("and existe(0 from srArqPago ori, srPArqPago des where ori.PArqHId* == des.PArqHIdand ori.PagId={0}and des.PArqHId is null)");
+            P.AddSql("and exists(select 0 from srArqPago ori left join srArqPago des on ori.PArqHId = des.PArqHId where ori.PagId={0} and des.PArqHId is null)");
             P.FormatSql(sqlFormatter.ToSql(PagId));
             return (int)P.SqlOneField() == 0;
         }
