@@ -1038,7 +1038,7 @@ namespace TorleLio
                 P.AddSql("inner join {prefijo}AgCalEntidades A on (A.TipId=V.TipId and A.SecId=V.SecId)");
                 P.AddSql("where((V.VehFecha_Baja is NULL) or(V.VehFecha_Baja is not null and V.VehFecha_Baja = '19000101'))");
                 P.AddSql("and (A.CliId = " + sqlFormatter.GuidToSql(CliId) + " )and(V.VigenciaHasta > getdate())");
-                P.AddSql(" group by VehAlias,VehMatricula,VehNumBastidor,VehId order by veh_alias");
+                P.AddSql(" group by VehAlias,VehMatricula,VehNumBastidor,VehId order by VehAlias");
                 return await P.SqlSelectDTAsync();
             }
             catch (Exception ex)
@@ -1092,7 +1092,7 @@ namespace TorleLio
                         sqlFormatter.Concatena(ref strpreguntas, sqlFormatter.ToSql(VehId), ",", true, string.Empty);
                     }
                     P.AddSql(@" select VehId,VehMatricula,VehAlias,VehNumBastidor from {prefijo}Vehiculos V WHERE vehid in(" + strpreguntas + @") and SecId = @SecId
-                    and (VehFecha_Baja is NULL or VehFecha_Baja='19000101' ) and (VigenciaHasta>getdate()) order by veh_alias");
+                    and (VehFecha_Baja is NULL or VehFecha_Baja='19000101' ) and (VigenciaHasta>getdate()) order by VehAlias");
                     P.AddParam("@SecId", SecIdSeleccionada);
                     return await P.SqlSelectDTAsync();
                 }
