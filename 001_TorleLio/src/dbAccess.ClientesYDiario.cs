@@ -719,12 +719,13 @@ namespace TorleLio
         {
             Dal.IDbAccess P = getDatosGenerales(false);
 
-            P.AddSql("SELECT CliIdTarifa FROM {prefijo}CliEntes Where CliId={0}");
-            P.AddSql("SELECT TarId FROM {prefijo}Tarifas Where TarCod='50'");
+            P.AddSql("DECLARE @TarId uniqueidentifier SELECT @TarId = CliIdTarifa FROM {prefijo}CliEntes Where CliId=@CliId");
+            P.AddSql("IF @TarId IS NULL SELECT @TarId = TarId FROM {prefijo}Tarifas Where TarCod='50'");
             P.AddSql(@"Select Count(*) CantidadRegistros from TarConceptos where 
-                       TarId=@TarId and ConId = {1}");
+                       TarId=@TarId and ConId = @ConId");
 
-            P.FormatSql(sqlFormatter.ToSql(CliId), sqlFormatter.ToSql(ConId));
+            P.AddParam("@CliId", CliId);
+            P.AddParam("@ConId", ConId);
             return (int)P.SqlOneField() > 0;
         }
 

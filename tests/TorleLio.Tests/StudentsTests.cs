@@ -138,5 +138,19 @@ namespace TorleLio.Tests
                 Assert.Contains("Update CarGas set CargDesactualizado = 1", servicio.Llamadas[1].Sql);
             }
         }
+
+        [Fact]
+        public void ConceptInTariffSetsTheStudentsTariffBeforeCountingAndTakesTheIdsAsParameters()
+        {
+            Guid cliId = Guid.NewGuid(), conId = Guid.NewGuid();
+            using (var servicio = new FakeSqlWs((op, sql) => FakeSqlWs.Fila(1)))
+            {
+                Assert.True(InvoicesTests.Db(servicio).IsConceptoEnTarifa(cliId, conId));
+
+                var llamada = servicio.Llamadas.Single();
+                Assert.StartsWith("DECLARE @TarId uniqueidentifier SELECT @TarId = CliIdTarifa FROM CliEntes Where CliId=@CliId", llamada.Sql);
+                Assert.Equal(new[] { cliId.ToString(), conId.ToString() }, new[] { llamada.Parametros["CliId"], llamada.Parametros["ConId"] });
+            }
+        }
     }
 }
