@@ -87,7 +87,8 @@ namespace TorleLio
                     continue;
                 if (this.GetRowNoAsync("uniTablaMensajesUsuariosRecibidos", (Guid)fila["MensajesId"], "MensajesId") != null)
                     continue;
-                int funcionesasignadas = (int)bd.SqlOneField("select count(*) from uniTablaRolesFunciones where FuncionesId=15 and RolesId=" + this.sqlFormatter.ToSql(fila["MensajesId"]));
+                bd.AddParam("@UsuId", this.UsuIdSeleccionada);
+                int funcionesasignadas = (int)bd.SqlOneField("select count(*) from uniTablaRolesFunciones where FuncionesId=15 and RolesId in (select RolesId from MembersAspNetUsers where Id=@UsuId)");
                 bd.AddParam("MensajesId", fila["MensajesId"]);
                 bd.AddParam("MensajesUsuariosRecibidos", this.UsuIdSeleccionada);
                 bd.AddParam("MensajesUsuariosFechaRecibidos", Ahora.Now);

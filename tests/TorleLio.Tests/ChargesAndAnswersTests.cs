@@ -140,5 +140,24 @@ namespace TorleLio.Tests
                 Assert.All(servicio.Llamadas, l => Assert.StartsWith("Select count(*) from srPagAlbaran where PagId ='" + pagId + "' and ", l.Sql));
             }
         }
+
+        [Fact]
+        public void MarkingAMessageReadCountsTheReadFunctionOnTheUsersRole()
+        {
+            Guid mensajesId = Guid.NewGuid(), usuId = Guid.NewGuid();
+            using (var servicio = new FakeSqlWs((op, sql) => op == "SqlExecNonQuery" ? "1" : sql.Contains("count(*)") ? FakeSqlWs.Fila(1) : InvoicesTests.Tabla(("MensajesId", typeof(Guid), null))))
+            {
+                dbAccess db = InvoicesTests.Db(servicio);
+                typeof(dbAccess).GetField("sqlFormatter", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(db, new CommonHelpers());
+                db.UsuIdSeleccionada = usuId;
+                var dt = new DataTable { Columns = { { "MensajesId", typeof(Guid) } } };
+                dt.Rows.Add(mensajesId);
+
+                db.PonerTodosLeidos(dt);
+
+                Assert.Equal(usuId.ToString(), servicio.Llamadas.Single(l => l.Sql.Contains("count(*)")).Parametros["UsuId"]);
+                Assert.Equal("True", servicio.Llamadas.Single(l => l.Sql.StartsWith("INSERT INTO uniTablaMensajesUsuariosRecibidos")).Parametros["MensajesUsuariosRecibidosSN"]);
+            }
+        }
     }
 }
