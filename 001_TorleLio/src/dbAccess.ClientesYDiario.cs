@@ -619,8 +619,8 @@ namespace TorleLio
             Dal.IDbAccess P = getDatosGenerales(false);
             P.AddSql("Select count(*)");
             P.AddSql("from CarAlbaran where CargId ={0}");
-            P.AddSql("and existe(0 from srCarAlbaran ori, srCarAlbaran des where");
-            P.AddSql("ori.CartHId* == des.CartHId and ori.CargId={0}CartHId is null)");
+            P.AddSql("and exists(select 0 from srCarAlbaran ori left join srCarAlbaran des on ori.CartHId = des.CartHId where");
+            P.AddSql("ori.CargId={0} and des.CartHId is null)");
             P.FormatSql(sqlFormatter.ToSql(CartId));
             return (int)P.SqlOneField() == 0;
         }
@@ -629,9 +629,9 @@ namespace TorleLio
         {
             Dal.IDbAccess P = getDatosGenerales(false);
             P.AddSql("Select count(*)");
-            P.AddSql("from CarAlbaran where CargId ={0}");
-            P.AddSql("and existe(0 from srPagAlbaran ori, srPagAlbaran des where");
-            P.AddSql("ori.PHId* == des.PHId and ori.PagId={0}and des.PHId is null)");
+            P.AddSql("from srPagAlbaran where PagId ={0}");
+            P.AddSql("and exists(select 0 from srPagAlbaran ori left join srPagAlbaran des on ori.PHId = des.PHId where");
+            P.AddSql("ori.PagId={0} and des.PHId is null)");
             P.FormatSql(sqlFormatter.ToSql(PagId));
             return (int)P.SqlOneField() == 0;
         }
@@ -641,7 +641,7 @@ namespace TorleLio
             Dal.IDbAccess P = getDatosGenerales(false);
             P.AddSql("Select count(*)");
             P.AddSql("from CarAlbaran where CargId ={0}");
-            P.AddSql("and existe(0 from srCarAlbaranArq ori, srCarAlbaranArq des where ori.CArqId* == des.CArqId and ori.CargId={0}aqtCArqId is null)");
+            P.AddSql("and exists(select 0 from srCarAlbaranArq ori left join srCarAlbaranArq des on ori.CArqId = des.CArqId where ori.CargId={0} and des.CArqId is null)");
             P.FormatSql(sqlFormatter.ToSql(CartId));
             return (int)P.SqlOneField() == 0;
         }
@@ -650,8 +650,8 @@ namespace TorleLio
         {
             Dal.IDbAccess P = getDatosGenerales(false);
             P.AddSql("Select count(*)");
-            P.AddSql("from CarAlbaran where CargId ={0}");
-            P.AddSql("and existe(0 from srArqPago ori, srPArqPago des where ori.PArqHId* == des.PArqHIdand ori.PagId={0}and des.PArqHId is null)");
+            P.AddSql("from srPagAlbaran where PagId ={0}");
+            P.AddSql("and exists(select 0 from srArqPago ori left join srArqPago des on ori.PArqHId = des.PArqHId where ori.PagId={0} and des.PArqHId is null)");
             P.FormatSql(sqlFormatter.ToSql(PagId));
             return (int)P.SqlOneField() == 0;
         }
@@ -719,12 +719,13 @@ namespace TorleLio
         {
             Dal.IDbAccess P = getDatosGenerales(false);
 
-            P.AddSql("SELECT CliIdTarifa FROM {prefijo}CliEntes Where CliId={0}");
-            P.AddSql("SELECT TarId FROM {prefijo}Tarifas Where TarCod='50'");
+            P.AddSql("DECLARE @TarId uniqueidentifier SELECT @TarId = CliIdTarifa FROM {prefijo}CliEntes Where CliId=@CliId");
+            P.AddSql("IF @TarId IS NULL SELECT @TarId = TarId FROM {prefijo}Tarifas Where TarCod='50'");
             P.AddSql(@"Select Count(*) CantidadRegistros from TarConceptos where 
-                       TarId=@TarId and ConId = {1}");
+                       TarId=@TarId and ConId = @ConId");
 
-            P.FormatSql(sqlFormatter.ToSql(CliId), sqlFormatter.ToSql(ConId));
+            P.AddParam("@CliId", CliId);
+            P.AddParam("@ConId", ConId);
             return (int)P.SqlOneField() > 0;
         }
 
@@ -1038,7 +1039,7 @@ namespace TorleLio
                 P.AddSql("inner join {prefijo}AgCalEntidades A on (A.TipId=V.TipId and A.SecId=V.SecId)");
                 P.AddSql("where((V.VehFecha_Baja is NULL) or(V.VehFecha_Baja is not null and V.VehFecha_Baja = '19000101'))");
                 P.AddSql("and (A.CliId = " + sqlFormatter.GuidToSql(CliId) + " )and(V.VigenciaHasta > getdate())");
-                P.AddSql(" group by VehAlias,VehMatricula,VehNumBastidor,VehId order by veh_alias");
+                P.AddSql(" group by VehAlias,VehMatricula,VehNumBastidor,VehId order by VehAlias");
                 return await P.SqlSelectDTAsync();
             }
             catch (Exception ex)
@@ -1092,7 +1093,7 @@ namespace TorleLio
                         sqlFormatter.Concatena(ref strpreguntas, sqlFormatter.ToSql(VehId), ",", true, string.Empty);
                     }
                     P.AddSql(@" select VehId,VehMatricula,VehAlias,VehNumBastidor from {prefijo}Vehiculos V WHERE vehid in(" + strpreguntas + @") and SecId = @SecId
-                    and (VehFecha_Baja is NULL or VehFecha_Baja='19000101' ) and (VigenciaHasta>getdate()) order by veh_alias");
+                    and (VehFecha_Baja is NULL or VehFecha_Baja='19000101' ) and (VigenciaHasta>getdate()) order by VehAlias");
                     P.AddParam("@SecId", SecIdSeleccionada);
                     return await P.SqlSelectDTAsync();
                 }
