@@ -140,13 +140,13 @@ namespace Dal
             }
             else if (uprLine.StartsWith(@":SETVAR"))
             {
-              line = sqlLines[i].Trim().Substring(8, sqlLines[i].Trim().Length - 8);
-              idx = line.IndexOf(' ');
+              line = sqlLines[i].Trim().Substring(8, sqlLines[i].Trim().Length - 8).TrimStart();
+              idx = line.IndexOfAny(new[] { ' ', '\t' });
               key = line.Substring(0, idx).Trim().ToUpper();
               value = line.Substring(idx + 1, line.Length - idx - 1).Trim();
               if (value.StartsWith(@"""") && value.EndsWith(@""""))
                 value = value.Substring(1, value.Length - 2);
-              else
+              else if (value.StartsWith(@""""))
                 throw new Exception(string.Format(@"El texto de la variable situado en la linea {0} no se encuentra bien formateado.", i));
               if (variables.ContainsKey(key))
               {
