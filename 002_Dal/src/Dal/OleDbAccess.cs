@@ -763,7 +763,7 @@ namespace Dal
 		{
 			int retVal = -1;
 			try
-			{ retVal = ExecuteSP(spName, spParamNamesComun); }
+			{ retVal = ExecuteSP(spName, spParamValuesComun); }
 			finally
 			{
 				spParamNamesComun = new List<String>();   //limpiando comun
@@ -774,10 +774,9 @@ namespace Dal
 		}
 
 		/// <summary>
-		/// The list of names is what gets bound as the parameter values, one positional parameter
-		/// per entry.
+		/// The values are bound by position, one parameter per entry.
 		/// </summary>
-		public Int32 ExecuteSP(String spName, List<String> spParamValues)
+		public Int32 ExecuteSP(String spName, List<Object> spParamValues)
 		{
 			int retVal = -1; //supongo un error en la ejecución...                        
 
