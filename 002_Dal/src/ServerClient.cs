@@ -37,8 +37,14 @@ internal sealed class ServerClient
         // The server runs on its own thread because RunProcess blocks until the process exits.
         serverThread.Start(StringResolver.Resolve(780098844));
         IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(StringResolver.Resolve(780098817)), 5123);
-        this.client = new TcpClient();
-        this.client.Connect(endPoint);
+        // The server was only just started, so a refused connect is retried until it listens, at
+        // most 50 attempts 100 ms apart.
+        for (int attempt = 1; ; attempt++)
+        {
+            this.client = new TcpClient();
+            try { this.client.Connect(endPoint); break; }
+            catch (SocketException) when (attempt < 50) { this.client.Close(); Thread.Sleep(100); }
+        }
     }
 
     private static string installPath = string.Empty;
