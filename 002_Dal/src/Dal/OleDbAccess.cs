@@ -793,6 +793,8 @@ namespace Dal
 				for (Int32 i = 0; i < tbCount; i++)
 					dbCommand.Parameters.AddWithValue("@p" + i.ToString(), (Object)spParamValues[i]);
 
+				if (inTransaction) dbCommand.Transaction = dbTrans;
+
 				try
 				{
 					dbCommand.ExecuteNonQuery();
