@@ -748,8 +748,8 @@ namespace TorleLio
             try
             {
                 Dal.IDbAccess P = getDatosGenerales(false);
-                P.AddSql("select rtrim(FicheroPlantillaId) Code,RTRIM(FicheroNombre) NOMBRE from {prefijo}ficheros f, {prefijo}EnlacesFicherosPlantillas F");
-                P.AddSql(" where f.FicheroId = F.FicheroId and EncPlatipoEntidad=2 and EncPlaId = 9");
+                P.AddSql("select rtrim(FicheroPlantillaId) Code,RTRIM(FicheroNombre) NOMBRE from {prefijo}ficheros f, {prefijo}EnlacesFicherosPlantillas e");
+                P.AddSql(" where f.FicheroId = e.FicheroId and EncPlatipoEntidad=2 and EncPlaId = 9");
                 P.AddSql("and PlantillaAlumnoId ={0}");
                 P.AddSql(" And f.FicheroImagen =1 and f.LenguajeId = 'es-ES' order by NOMBRE");
                 P.FormatSql(sqlFormatter.ToSql(CliId));

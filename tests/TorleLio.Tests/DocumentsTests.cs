@@ -34,6 +34,27 @@ namespace TorleLio.Tests
         }
 
         [Fact]
+        public async Task TransferDocumentsOfAStudentComeFromTablesWithDistinctAliases()
+        {
+            Guid cli = Guid.NewGuid();
+            using (var servicio = new FakeSqlWs((op, sql) => InvoicesTests.Tabla(("Code", typeof(string), "TRAS"), ("NOMBRE", typeof(string), "Traslado"))))
+            {
+                dbAccess db = InvoicesTests.Db(servicio);
+                typeof(dbAccess).GetField("sqlFormatter", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(db, new CommonHelpers());
+                DataTable dt = await db.getTableTraslados(cli);
+
+                Assert.Equal("ficheros", dt.TableName);
+                Assert.Equal("Traslado", dt.Rows[0]["NOMBRE"]);
+                Assert.True(dt.Columns.Contains("CARPETA") && dt.Columns.Contains("TIPO"));
+                // SQL Server compares aliases without case on a case-insensitive database.
+                var alias = System.Text.RegularExpressions.Regex.Match(servicio.Llamadas.Last().Sql, @"ficheros (\w+), \S*EnlacesFicherosPlantillas (\w+)");
+                Assert.True(alias.Success);
+                Assert.NotEqual(alias.Groups[1].Value.ToLowerInvariant(), alias.Groups[2].Value.ToLowerInvariant());
+                Assert.Contains(cli.ToString(), servicio.Llamadas.Last().Sql);
+            }
+        }
+
+        [Fact]
         public async Task FollowUpsOfARecordAndTheDueAlarms()
         {
             Guid id = Guid.NewGuid();
