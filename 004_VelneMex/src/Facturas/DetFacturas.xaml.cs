@@ -926,9 +926,9 @@ namespace VelneMex.Facturas
                 return;
             }
 
-            // The amount is rewritten with a comma as the decimal separator before it is read back
-            // as decimal, so a value typed with a point is stored in comma form first.
-            dr["FrLImporte"] = dr["FrLImporte"].ToString().Replace('.', ','); // no sé porqué pero si pongo puntos no lo reconoce como decimal
+            // The amount is rewritten in the table's own number format, the one the decimal
+            // column reads it back with, so it keeps its value under any thread culture.
+            dr["FrLImporte"] = Convert.ToString(dr["FrLImporte"], dr.Table.Locale);
             // A suplido line puts its whole amount in _Suplido and leaves _Total at 0, so it
             // reaches _APagar without carrying any VAT.
             if ((bool)dr["IvaSuplido"] == true)

@@ -405,9 +405,9 @@ namespace VelneMex.Facturas
 
             if (dr["IvaValor"] == System.DBNull.Value || dr["IvaSuplido"] == System.DBNull.Value) return;
 
-            // Rewrites the amount with a comma as the decimal mark before the decimal casts below.
-            // This only parses back correctly under a culture that uses a comma decimal separator.
-            dr["FrLImporte"] = dr["FrLImporte"].ToString().Replace('.', ',');
+            // Rewrites the amount in the table's own number format, the one the decimal column
+            // reads it back with, so it keeps its value under any thread culture.
+            dr["FrLImporte"] = Convert.ToString(dr["FrLImporte"], dr.Table.Locale);
 
             if ((bool)dr["IvaSuplido"])
             {

@@ -48,11 +48,11 @@ namespace VelneMex.TablasMaestras
             decimal DestinoPrecio;
             try
             {
-                // Dots are turned into commas so both decimal separators parse under a
-                // comma-decimal culture. Any parse failure, including empty text, is reported as
-                // missing prices.
-                OrigenPrecio = Convert.ToDecimal(TextOrigenPrecio.Text.Replace(".", ","));
-                DestinoPrecio = Convert.ToDecimal(TextDestinoPrecio.Text.Replace(".", ","));
+                // Dots are turned into commas and read under the comma-decimal es-ES culture, so
+                // both decimal separators parse whatever the thread culture. Any parse failure,
+                // including empty text, is reported as missing prices.
+                OrigenPrecio = Convert.ToDecimal(TextOrigenPrecio.Text.Replace(".", ","), System.Globalization.CultureInfo.GetCultureInfo("es-ES"));
+                DestinoPrecio = Convert.ToDecimal(TextDestinoPrecio.Text.Replace(".", ","), System.Globalization.CultureInfo.GetCultureInfo("es-ES"));
             }
             catch
             {
