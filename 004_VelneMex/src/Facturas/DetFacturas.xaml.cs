@@ -1187,7 +1187,7 @@ namespace VelneMex.Facturas
             {
                 return; //se lanza por el solo hecho de usar el origen de datos y al cambiar el origen datagrid1.selectedindex=0!!
             }
-            var dr = dsBase.Tables["FraLin"].Rows[DataGrid1.SelectedIndex];
+            var dr = ((DataRowView)DataGrid1.SelectedItem).Row;
             var drv = (DataRowView)e.AddedItems[0];
             // Selection changes raised while the list is loading or being rebound are ignored.
             // Only a choice the user makes with the dropdown open changes the concept and its
@@ -1220,9 +1220,8 @@ namespace VelneMex.Facturas
             {
                 return; //se lanza por el solo hecho de usar el origen de datos y al cambiar el origen datagrid1.selectedindex=0!!
             }
-            // The selected grid index is used as the FraLin row index. This only holds while the
-            // grid is neither sorted nor filtered.
-            var drFP = dsBase.Tables["FraLin"].Rows[DataGrid1.SelectedIndex];
+            // The selected grid item's own row, so the right line is taken when the grid is sorted.
+            var drFP = ((DataRowView)DataGrid1.SelectedItem).Row;
             if (drIva == null && dtIva != null && dtIva.Rows.Count > 0)
             {
                 drIva = dtIva.Select("Value='" + drFP["FrLIvaId"] + "'")[0];

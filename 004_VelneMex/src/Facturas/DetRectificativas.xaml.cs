@@ -930,7 +930,7 @@ namespace VelneMex.Facturas
             if (e.AddedItems.Count == 0) return;
             if (Fun.IsNull(DataGrid1.SelectedItem) || DataGrid1.SelectedItem.GetType() != typeof(DataRowView) || DataGrid1.SelectedIndex < 0) return;
 
-            DataRow dr = dsBase.Tables["FraLin"].Rows[DataGrid1.SelectedIndex];
+            DataRow dr = ((DataRowView)DataGrid1.SelectedItem).Row;
             DataRowView drvAdded = (DataRowView)e.AddedItems[0];
 
             // Para que se produzca este evento, cambiando el selected Item
@@ -967,7 +967,7 @@ namespace VelneMex.Facturas
             // Without a line given, the rate goes to the line selected in the grid.
             if (Fun.IsNull(dr) && (Fun.IsNull(DataGrid1.SelectedItem) || DataGrid1.SelectedItem.GetType() != typeof(DataRowView) || DataGrid1.SelectedIndex < 0)) return;
 
-            if (Fun.IsNull(dr)) dr = dsBase.Tables["FraLin"].Rows[DataGrid1.SelectedIndex];
+            if (Fun.IsNull(dr)) dr = ((DataRowView)DataGrid1.SelectedItem).Row;
             // With no rate row given, the rate is looked up from the line's FrLIvaId. Every column
             // starting with "Iva" is then copied into the line, so the two tables must share those
             // column names.
